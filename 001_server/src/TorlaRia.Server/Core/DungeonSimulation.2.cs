@@ -1,0 +1,637 @@
+namespace TorlaRia.Server.Core;
+
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Text.Json;
+using TorlaRia.Shared.Gameplay;
+using TorlaRia.Shared.Protocol;
+
+public sealed partial class DungeonSimulation
+{
+    private void SimulateProjectiles(uint serverTick, float delta)
+    {
+        PrepareProjectileOrder();
+        for (var projectileIndex = 0; projectileIndex < _projectileOrder.Count; projectileIndex++)
+        {
+            var projectile = _projectileOrder[projectileIndex];
+            if (!_projectiles.ContainsKey(projectile.EntityId))
+            {
+                continue;
+            }
+            if (Phase != DungeonRunPhase.Active) break;
+            if (projectile.HomingStrength > 0.0f)
+            {
+                SteerSeekerBolt(projectile);
+            }
+            var startPosition = projectile.Position;
+            var travel = projectile.Velocity * delta;
+            var distance = travel.Length;
+            if (distance > projectile.RemainingRange)
+            {
+                travel = travel.Normalized() * projectile.RemainingRange;
+                distance = projectile.RemainingRange;
+            }
+            var endPosition = startPosition + travel;
+
+            var hitsObstacle = GridCollision.SegmentHitsBlocked(
+                CurrentGeometry,
+                startPosition,
+                endPosition,
+                projectile.Radius,
+                out var obstacleDistance);
+            CreatureState? targetCreature = null;
+            PlayerState? targetPlayer = null;
+            var nearestDistance = float.PositiveInfinity;
+
+            if (projectile.IsPlayerOwned)
+            {
+                if (_dungeonKind == DungeonKind.Pvp)
+                {
+                    var attacker = _players.GetValueOrDefault(projectile.OwnerId);
+                    var candidateDistance = 0.0f;
+                    foreach (var candidate in _players.Values)
+                    {
+                        if (!candidate.IsAlive ||
+                            attacker is null ||
+                            candidate.PeerId == attacker.PeerId ||
+                            candidate.Team == attacker.Team ||
+                            projectile.HasHit(PlayerEntityId(candidate.PeerId)))
+                        {
+                            continue;
+                        }
+                        if (!GridCollision.SegmentHitsCircle(
+                            startPosition,
+                            endPosition,
+                            candidate.Position,
+                            projectile.Radius + 21.0f,
+                            ref candidateDistance))
+                        {
+                            continue;
+                        }
+                        if (candidateDistance < nearestDistance ||
+                            (MathF.Abs(candidateDistance - nearestDistance) <= 0.00001f &&
+                                (targetPlayer is null || candidate.PeerId < targetPlayer.PeerId)))
+                        {
+                            nearestDistance = candidateDistance;
+                            targetPlayer = candidate;
+                        }
+                    }
+                }
+                else
+                {
+                    _creatureSpatial.QuerySweptSegment(
+                        startPosition,
+                        endPosition,
+                        projectile.Radius,
+                        _creatureSpatialCandidates);
+                    var creatureDistance = 0.0f;
+                    foreach (var entityId in _creatureSpatialCandidates)
+                    {
+                        if (!_creatures.TryGetValue(entityId, out var creature) ||
+                            creature.State == CreatureAiState.Dead ||
+                            projectile.HasHit(creature.EntityId))
+                        {
+                            continue;
+                        }
+                        if (!GridCollision.SegmentHitsCircle(
+                            startPosition,
+                            endPosition,
+                            creature.Position,
+                            projectile.Radius + creature.Radius,
+                            ref creatureDistance))
+                        {
+                            continue;
+                        }
+                        if (creatureDistance < nearestDistance ||
+                            (MathF.Abs(creatureDistance - nearestDistance) <= 0.00001f &&
+                                (targetCreature is null || creature.EntityId < targetCreature.EntityId)))
+                        {
+                            nearestDistance = creatureDistance;
+                            targetCreature = creature;
+                        }
+                    }
+                }
+            }
+            else
+            {
+                var playerDistance = 0.0f;
+                foreach (var player in _players.Values)
+                {
+                    if (!player.IsAlive) continue;
+                    if (!GridCollision.SegmentHitsCircle(
+                        startPosition,
+                        endPosition,
+                        player.Position,
+                        projectile.Radius + 21.0f,
+                        ref playerDistance))
+                    {
+                        continue;
+                    }
+                    if (playerDistance < nearestDistance ||
+                        (MathF.Abs(playerDistance - nearestDistance) <= 0.00001f &&
+                            (targetPlayer is null || player.PeerId < targetPlayer.PeerId)))
+                    {
+                        nearestDistance = playerDistance;
+                        targetPlayer = player;
+                    }
+                }
+            }
+
+            if (targetCreature is null && targetPlayer is null)
+            {
+                if (hitsObstacle)
+                {
+                    var impact = startPosition + travel * obstacleDistance;
+                    TerminateProjectile(
+                        projectile,
+                        serverTick,
+                        EntityExitReason.Blocked,
+                        impact,
+                        projectile.Velocity.Normalized() * -1.0f,
+                        0);
+                }
+                else
+                {
+                    projectile.Position = endPosition;
+                    projectile.RemainingRange -= distance;
+                    if (projectile.RemainingRange <= 0.001f)
+                    {
+                        TerminateProjectile(
+                            projectile,
+                            serverTick,
+                            EntityExitReason.RangeExpired,
+                            endPosition,
+                            NetVector2.Zero,
+                            0);
+                    }
+                }
+                continue;
+            }
+
+            if (hitsObstacle && obstacleDistance <= nearestDistance)
+            {
+                var impact = startPosition + travel * obstacleDistance;
+                TerminateProjectile(
+                    projectile,
+                    serverTick,
+                    EntityExitReason.Blocked,
+                    impact,
+                    projectile.Velocity.Normalized() * -1.0f,
+                    0);
+                continue;
+            }
+
+            var impactPosition = startPosition + travel * nearestDistance;
+            var targetPosition = targetCreature?.Position ?? targetPlayer!.Position;
+            var delta2 = impactPosition - targetPosition;
+            var impactNormal = delta2.Normalized();
+            var targetEntity = targetCreature?.EntityId ?? PlayerEntityId(targetPlayer!.PeerId);
+            var pierces = projectile.PiercesRemaining > 0 &&
+                (targetCreature is not null ||
+                    (_dungeonKind == DungeonKind.Pvp && targetPlayer is not null));
+            if (!pierces)
+            {
+                TerminateProjectile(
+                    projectile,
+                    serverTick,
+                    EntityExitReason.Hit,
+                    impactPosition,
+                    impactNormal,
+                    targetEntity);
+            }
+
+            if (targetCreature is not null)
+            {
+                var poison = targetCreature.IsDamageOverTimeAt(serverTick);
+                var poisonSourced = poison && (projectile.IsPlayerOwned || projectile.DamageCategory == MagicDamageCategory.ComboReaction);
+                var baseDamage = projectile.AbilityId == 4 && poison
+                    ? projectile.AppliesRuneTimedDamage ? (ushort)62 : (ushort)63
+                    : projectile.Damage;
+                var ownerState = projectile.IsPlayerOwned
+                    ? _players.GetValueOrDefault(projectile.OwnerId)
+                    : null;
+                var pushRatio = projectile.AbilityId == 1
+                    ? Math.Clamp(projectile.RemainingRange / 1100.0f, 0.0f, 1.0f)
+                    : 0.0f;
+                if (projectile.AbilityId == 1)
+                {
+                    baseDamage = (ushort)Math.Max(1, MathF.Round(baseDamage *
+                        (1.0f + 0.5f * pushRatio)));
+                }
+                DamageCreature(
+                    targetCreature,
+                    projectile.EntityId,
+                    baseDamage,
+                    serverTick,
+                    projectile.AbilityId,
+                    DamageKind.Direct,
+                    poisonSourced ? CombatEventFlags.ComboReaction : CombatEventFlags.None,
+                    ownerState,
+                    new MagicDamageRequest(
+                        baseDamage,
+                        poisonSourced ? MagicDamageCategory.ComboReaction : projectile.DamageCategory,
+                        projectile.CanCrit,
+                        poisonSourced,
+                        projectile.AbilityId == 1 &&
+                            (ownerState?.HasRune(RuneKind.StarfireSword) ?? false),
+                        projectile.CriticalChanceBonus));
+                if (projectile.VisualId == 217 && ownerState is not null)
+                {
+                    var magicStats = ownerState.MagicDamageStats;
+                    magicStats = magicStats.Sanitized();
+                    if (IsCriticalHit(
+                        magicStats.CriticalHitChancePercent +
+                            projectile.CriticalChanceBonus,
+                        projectile.EntityId,
+                        targetCreature.EntityId,
+                        projectile.AbilityId,
+                        serverTick))
+                    {
+                        ownerState.HunterCriticalStacks = (byte)Math.Min(6,
+                            ownerState.HunterCriticalStacks + 1);
+                    }
+                }
+                if (projectile.AppliesRuneTimedDamage &&
+                    targetCreature.State != CreatureAiState.Dead)
+                {
+                    targetCreature.ApplyDamageOverTime(
+                        projectile.EntityId,
+                        projectile.OwnerId,
+                        serverTick,
+                        RuneCrafting.Scale(5,
+                            ownerState?.SocketPotency(4) ?? 1.0f));
+                }
+                if (projectile.AbilityId == 1 && (ownerState?.HasRune(RuneKind.FrostShard) ?? false) &&
+                    targetCreature.State != CreatureAiState.Dead)
+                {
+                    targetCreature.SlowEndsAtTick = serverTick +
+                        RuneCrafting.ScaleTicks(
+                            72u,
+                            ownerState.SocketPotency(1));
+                }
+                if (projectile.AbilityId == 1 &&
+                    targetCreature.State != CreatureAiState.Dead)
+                {
+                    ApplyPrimaryCreaturePush(targetCreature, projectile, ownerState, pushRatio);
+                }
+                if (pierces)
+                {
+                    EmitRuneEffect(
+                        ownerState,
+                        1,
+                        RuneEffectKind.SigilTriggered,
+                        projectile.EntityId,
+                        targetCreature.EntityId,
+                        startPosition,
+                        impactPosition,
+                        serverTick);
+                    projectile.RecordHit(targetCreature.EntityId);
+                    projectile.PiercesRemaining--;
+                    projectile.Damage = (ushort)Math.Max(1, MathF.Round(projectile.Damage * 0.82f));
+                    projectile.Position = impactPosition + projectile.Velocity.Normalized() * 2.0f;
+                }
+            }
+            else
+            {
+                if (targetPlayer!.IsShieldedAt(serverTick))
+                {
+                    if (targetPlayer.ShieldRuneActive || targetPlayer.ShieldBulwarkActive)
+                    {
+                        if (!projectile.HasReflected)
+                        {
+                            if (pierces)
+                            {
+                                TerminateProjectile(
+                                    projectile,
+                                    serverTick,
+                                    EntityExitReason.Hit,
+                                    impactPosition,
+                                    impactNormal,
+                                    targetEntity);
+                            }
+                            // Reflect exactly once.
+                            var normal = impactNormal.LengthSquared > 0.0001f
+                                ? impactNormal
+                                : projectile.Velocity.Normalized() * -1.0f;
+                            var startX = impactPosition + normal * 3.0f;
+                            var dot = projectile.Velocity.X * normal.X +
+                                projectile.Velocity.Y * normal.Y;
+                            var reflected = projectile.Velocity - normal * (2.0f * dot);
+                            if (reflected.LengthSquared <= 0.0001f)
+                            {
+                                reflected = normal;
+                            }
+                            const float reflectedMinimumSpeed = 540.0f;
+                            var velocityOut = reflected.Normalized() * MathF.Max(
+                                reflectedMinimumSpeed, projectile.Velocity.Length);
+                            var entityIdReflected = NextAbilityEntityId();
+                            _projectiles.Add(
+                                entityIdReflected,
+                                new ProjectileState(
+                                    entityIdReflected,
+                                    targetPlayer.PeerId,
+                                    isPlayerOwned: true,
+                                    startX,
+                                    velocityOut,
+                                    700.0f,
+                                    MathF.Min(12.0f, projectile.Radius),
+                                    RuneCrafting.Scale(
+                                        18,
+                                        targetPlayer.SocketPotency(2)),
+                                    115,
+                                    2,
+                                    serverTick,
+                                    MagicDamageCategory.TemporaryEffect,
+                                    true)
+                                {
+                                    HasReflected = true
+                                });
+                            _entityRunes[entityIdReflected] = targetPlayer.Socket(2);
+                            // Each reflection builds +1 Retaliation stack (max 4).
+                            if (targetPlayer.HasRune(RuneKind.RetaliationEdge) ||
+                                targetPlayer.ShieldBulwarkActive)
+                            {
+                                targetPlayer.RetaliationStacks = (byte)Math.Min(4, targetPlayer.RetaliationStacks + 1);
+                            }
+                            EmitRuneEffect(
+                                targetPlayer,
+                                2,
+                                RuneEffectKind.ProjectileReflected,
+                                PlayerEntityId(targetPlayer.PeerId),
+                                entityIdReflected,
+                                impactPosition,
+                                startX + reflected.Normalized() * 80.0f,
+                                serverTick);
+                            _projectileOrderDirty = true;
+                            continue;
+                        }
+                    }
+                }
+
+                var ownerState = projectile.IsPlayerOwned
+                    ? _players.GetValueOrDefault(projectile.OwnerId)
+                    : null;
+                var baseDamage = projectile.Damage;
+                if (projectile.AbilityId == 1 && projectile.IsPlayerOwned)
+                {
+                    var pushRatio = Math.Clamp(projectile.RemainingRange / 1100.0f, 0.0f, 1.0f);
+                    baseDamage = (ushort)Math.Max(1, MathF.Round(baseDamage *
+                        (1.0f + 0.5f * pushRatio)));
+                }
+                DamagePlayer(
+                    targetPlayer,
+                    projectile.EntityId,
+                    baseDamage,
+                    serverTick,
+                    projectile.AbilityId,
+                    source: projectile.IsPlayerOwned ? projectile.OwnerId : 0,
+                    magicDamage: ownerState is null
+                        ? null
+                        : new MagicDamageRequest(
+                            baseDamage,
+                            projectile.DamageCategory,
+                            projectile.CanCrit,
+                            false,
+                            projectile.AbilityId == 1 &&
+                                ownerState.HasRune(RuneKind.StarfireSword),
+                            projectile.CriticalChanceBonus));
+                if (pierces)
+                {
+                    EmitRuneEffect(
+                        ownerState,
+                        1,
+                        RuneEffectKind.SigilTriggered,
+                        projectile.EntityId,
+                        PlayerEntityId(targetPlayer.PeerId),
+                        startPosition,
+                        impactPosition,
+                        serverTick);
+                    projectile.RecordHit(PlayerEntityId(targetPlayer.PeerId));
+                    projectile.PiercesRemaining--;
+                    projectile.Damage = (ushort)Math.Max(1, MathF.Round(projectile.Damage * 0.82f));
+                    projectile.Position = impactPosition + projectile.Velocity.Normalized() * 2.0f;
+                }
+
+                if (projectile.SlowTicks > 0 && targetPlayer.IsAlive)
+                {
+                    var slowTicks = _dungeonKind == DungeonKind.Pvp
+                        ? (uint)Math.Max(1, MathF.Round(projectile.SlowTicks *
+                            0.6f))
+                        : projectile.SlowTicks;
+                    targetPlayer.ApplySlow(serverTick, slowTicks);
+                }
+
+                if (_dungeonKind == DungeonKind.Pvp &&
+                    projectile.AbilityId == 1 &&
+                    targetPlayer.IsAlive &&
+                    ownerState is not null)
+                {
+                    var pvpPushRatio = Math.Clamp(projectile.RemainingRange / 1100.0f, 0.0f, 1.0f);
+                    var energyKnockback = 18.0f * pvpPushRatio;
+                    var magicKnockback = ownerState.HasRune(RuneKind.StarfireSword)
+                        ? RuneCrafting.ScaleLength(30.0f, ownerState.SocketPotency(1))
+                        : 0.0f;
+                    var knockback = (energyKnockback + magicKnockback) *
+                        0.7f;
+                    if (knockback > 0.01f)
+                    {
+                        targetPlayer.Impulse = ImpulseField.Clamp(
+                            targetPlayer.Impulse + projectile.Velocity.Normalized() * knockback * 6.5f);
+                    }
+                }
+
+                if (projectile.PullSpeed > 0.0f &&
+                    targetPlayer.IsAlive &&
+                    !targetPlayer.IsDashing &&
+                    _creatures.TryGetValue((uint)projectile.OwnerId, out var caster))
+                {
+                    var pull = (caster.Position - targetPlayer.Position).Normalized();
+                    if (pull.LengthSquared > 0.0001f)
+                    {
+                        targetPlayer.Impulse = ImpulseField.Clamp(pull * projectile.PullSpeed);
+                        targetPlayer.PulledUntilTick = serverTick +
+                            (IsFinalTargetBoss(caster.Slot.Archetype) ? (uint)24 : (uint)21);
+                        RunTelegraphsHit++;
+                    }
+                }
+            }
+        }
+    }
+
+    private void RebuildCreatureSpatialIndex()
+    {
+        PrepareCreatureOrder();
+        _creatureSpatial.BeginRebuild();
+        foreach (var creature in _creatureOrder)
+        {
+            _creatureSpatial.Add(creature.EntityId, creature.Position, creature.Radius);
+        }
+        _creatureSpatialDirty = false;
+    }
+
+    private void EnsureCreatureSpatialIndex()
+    {
+        if (_creatureSpatialDirty)
+        {
+            RebuildCreatureSpatialIndex();
+        }
+    }
+
+    private void TerminateProjectile(
+        ProjectileState projectile,
+        uint serverTick,
+        EntityExitReason reason,
+        NetVector2 finalPosition,
+        NetVector2 impactNormal,
+        uint targetEntityId)
+    {
+        if (!_projectiles.Remove(projectile.EntityId))
+        {
+            return;
+        }
+        _projectileOrderDirty = true;
+        _projectileTerminals.Enqueue(new ProjectileTerminalEvent(
+            projectile.EntityId,
+            projectile.OwnerId,
+            serverTick,
+            reason,
+            finalPosition,
+            impactNormal,
+            targetEntityId));
+    }
+
+    private void TerminateAllProjectiles(uint serverTick)
+    {
+        PrepareProjectileOrder();
+        foreach (var projectile in _projectileOrder)
+        {
+            TerminateProjectile(
+                projectile,
+                serverTick,
+                EntityExitReason.RoomCleared,
+                projectile.Position,
+                NetVector2.Zero,
+                0);
+        }
+    }
+
+    private void TerminateAllAbilityEntities(uint serverTick)
+    {
+        TerminateAllProjectiles(serverTick);
+        PrepareGroundAreaOrder();
+        foreach (var area in _groundAreaOrder)
+        {
+            if (_groundAreas.Remove(area.EntityId))
+            {
+                _groundAreaOrderDirty = true;
+                _projectileTerminals.Enqueue(new ProjectileTerminalEvent(
+                    area.EntityId,
+                    area.OwnerPeerId,
+                    serverTick,
+                    EntityExitReason.RoomCleared,
+                    area.Position,
+                    NetVector2.Zero,
+                    0));
+            }
+        }
+        foreach (var hazard in _environmentalHazards.Values)
+        {
+            _projectileTerminals.Enqueue(new ProjectileTerminalEvent(
+                hazard.EntityId,
+                0,
+                serverTick,
+                EntityExitReason.RoomCleared,
+                hazard.Position,
+                NetVector2.Zero,
+                0));
+        }
+        _environmentalHazards.Clear();
+        foreach (var strike in _meteorStrikes.Values)
+        {
+            _projectileTerminals.Enqueue(new ProjectileTerminalEvent(
+                strike.EntityId,
+                strike.OwnerPeerId,
+                serverTick,
+                EntityExitReason.RoomCleared,
+                strike.Position,
+                NetVector2.Zero,
+                0));
+        }
+        _meteorStrikes.Clear();
+        foreach (var player in _players.Values)
+        {
+            StopBeam(player, serverTick, EntityExitReason.RoomCleared);
+            player.ClearUltimate();
+            player.DashRemaining = 0.0f;
+            player.ShieldEndsAtTick = 0;
+        }
+    }
+
+    private static ResolvedMagicDamage ResolveMagicDamage(
+        PlayerState source,
+        MagicDamageRequest request,
+        uint sourceEntityId,
+        uint targetEntityId,
+        ushort abilityId,
+        uint serverTick)
+    {
+        var stats = source.MagicDamageStats.Sanitized();
+        var value = ApplyPercent(request.BaseDamage, stats.NormalDamagePercent);
+        value = request.Category switch
+        {
+            MagicDamageCategory.DamageOverTime => ApplyPercent(value, stats.DamageOverTimePercent),
+            MagicDamageCategory.TemporaryEffect => ApplyPercent(value, stats.TemporaryEffectDamagePercent),
+            MagicDamageCategory.ComboReaction => ApplyPercent(value, stats.ComboDamagePercent),
+            _ => value
+        };
+
+        var flags = CombatEventFlags.None;
+        if (request.IsCombo)
+        {
+            flags |= CombatEventFlags.ComboReaction;
+        }
+        if (request.CanCrit && (request.ForceCritical || IsCriticalHit(
+            stats.CriticalHitChancePercent + request.CriticalChanceBonusPercent,
+            sourceEntityId,
+            targetEntityId,
+            abilityId,
+            serverTick)))
+        {
+            value = ApplyPercent(value, 50 + stats.CriticalDamagePercent);
+            flags |= CombatEventFlags.Critical;
+        }
+
+        return new ResolvedMagicDamage((ushort)Math.Clamp(value, 1, ushort.MaxValue), flags);
+    }
+
+    private static int ApplyPercent(int value, int percent)
+    {
+        return (int)Math.Clamp(
+            Math.Round(value * (100.0d + percent) / 100.0d, MidpointRounding.AwayFromZero),
+            1.0d,
+            ushort.MaxValue);
+    }
+
+    private static bool IsCriticalHit(
+        int chancePercent,
+        uint sourceEntityId,
+        uint targetEntityId,
+        ushort abilityId,
+        uint serverTick)
+    {
+        if (chancePercent <= 0)
+        {
+            return false;
+        }
+        if (chancePercent >= 100)
+        {
+            return true;
+        }
+
+        var roll = Mix32(sourceEntityId ^ targetEntityId ^ ((uint)abilityId << 16) ^ serverTick) % 100u;
+        return roll < chancePercent;
+    }
+}

@@ -1,0 +1,447 @@
+using TorlaRia.Shared.Gameplay;
+using TorlaRia.Shared.Protocol;
+
+namespace TorlaRia.Server.Core;
+
+public sealed partial class DungeonSimulation
+{
+    private AbilityResolution ResolveAbility(long peerId, AbilityCommand rawCommand, uint serverTick)
+    {
+        var command = AbilityValidator.Sanitize(rawCommand);
+        if (!_players.TryGetValue(peerId, out var player))
+        {
+            return Resolve(AbilityResolutionCode.PlayerUnavailable, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
+        }
+
+        if (player.HasAbilitySequence && !SequenceMath.IsNewer(command.Sequence, player.ResolvedAbilitySequence))
+        {
+            return Resolve(AbilityResolutionCode.StaleSequence, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
+        }
+
+        player.HasAbilitySequence = true;
+        player.ResolvedAbilitySequence = command.Sequence;
+
+        SharedAbilityDefinition definition = default;
+        if (!AbilityCatalog.TryGet(command.AbilityId, ref definition))
+        {
+            return Resolve(AbilityResolutionCode.UnknownAbility, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
+        }
+
+        if (command.Phase == AbilityCommandPhase.Release)
+        {
+            if (command.AbilityId != 6) { return Resolve(AbilityResolutionCode.UnsupportedPhase, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero); }
+            var releasedId = player.ActiveBeamEntityId;
+            StopBeam(player, serverTick, EntityExitReason.Cancelled);
+            return Resolve(AbilityResolutionCode.Accepted, releasedId, player.Position, player.Aim, player.Position);
+        }
+
+        if (command.AbilityId != 6 && player.ActiveBeamEntityId != 0)
+        {
+            StopBeam(player, serverTick, EntityExitReason.Cancelled);
+        }
+
+        if (Phase != DungeonRunPhase.Active)
+        {
+            return Resolve(AbilityResolutionCode.PhaseBlocked, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
+        }
+
+        if (!player.IsAlive)
+        {
+            return Resolve(AbilityResolutionCode.PlayerUnavailable, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
+        }
+
+        if (_dungeonKind == DungeonKind.Pvp && !_pvpCombatActive)
+        {
+            return Resolve(AbilityResolutionCode.CombatInactive, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
+        }
+
+        if (_dungeonKind == DungeonKind.Pvp && !IsAtOrAfter(serverTick, player.InvulnerableUntilTick))
+        {
+            return Resolve(AbilityResolutionCode.SpawnProtected, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
+        }
+
+        if ((definition.TargetMode == AbilityTargetMode.Directed || definition.TargetMode == AbilityTargetMode.GroundArea) &&
+            !AbilityValidator.HasValidDirection(rawCommand))
+        {
+            return Resolve(AbilityResolutionCode.MalformedCommand, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
+        }
+
+        if (!IsAtOrAfter(serverTick, player.CooldownFor(command.AbilityId)))
+        {
+            return Resolve(AbilityResolutionCode.Cooling, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
+        }
+
+        if (command.AbilityId == 6 && player.ActiveBeamEntityId != 0)
+        {
+            return Resolve(AbilityResolutionCode.AlreadyActive, player.ActiveBeamEntityId, player.Position, player.Aim, player.Position);
+        }
+
+        var manaCost = definition.ManaCost * 600;
+        if (command.AbilityId == 5 && player.HasRune(RuneKind.Blink)) { manaCost = 0; }
+        if (command.AbilityId == 6)
+        {
+            if (player.ManaFixed <= 0) { return Resolve(AbilityResolutionCode.InsufficientMana, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero); }
+        }
+        else if (player.ManaFixed < manaCost)
+        {
+            return Resolve(AbilityResolutionCode.InsufficientMana, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
+        }
+
+        player.ManaFixed -= manaCost;
+        var cooldownTicks = command.AbilityId == 5 && player.HasRune(RuneKind.Hyperdash) ? 360u : definition.CooldownTicks;
+        player.SetCooldown(command.AbilityId, serverTick + cooldownTicks);
+        var direction = command.Aim.LengthSquared >= 0.25f
+            ? command.Aim.Normalized()
+            : player.Aim;
+
+        var origin = player.Position;
+        var clientTarget = command.TargetPosition;
+        var rewindTicks = ResolveRewindTicks(command.ViewServerTick, serverTick);
+        var castOrigin = rewindTicks > 0
+                     && TryGetHistoricalPlayer(command.ViewServerTick, player.PeerId, serverTick, out var historicalOrigin)
+            ? historicalOrigin.Position
+            : player.Position;
+        var spawnedEntityId = 0u;
+
+        switch (command.AbilityId)
+        {
+            case 1:
+                spawnedEntityId = NextAbilityEntityId();
+                direction = ProjectileDispersion.Apply(direction, 1_450f, RunId, PlayerEntityId(player.PeerId), command.Sequence, true).Direction;
+                origin = castOrigin;
+                var primaryProjectile = new ProjectileState(
+                    spawnedEntityId,
+                    player.PeerId,
+                    true,
+                    origin,
+                    direction * 1_450f,
+                    1_135f,
+                    12f,
+                    22,
+                    player.HasRune(RuneKind.Blight) ? (ushort)204 :
+                        player.HasRune(RuneKind.Singularity) ? (ushort)207 :
+                        player.HasRune(RuneKind.Meteor) ? (ushort)213 :
+                        player.HasRune(RuneKind.Gravity) ? (ushort)225 :
+                        player.HasRune(RuneKind.Celestial) ? (ushort)219 :
+                        player.HasRune(RuneKind.Comet) ? (ushort)228 :
+                        (ushort)100,
+                    1,
+                    serverTick,
+                    MagicDamageCategory.Physical,
+                    true,
+                    player.HasRune(RuneKind.Celestial) ? RuneCrafting.ScaleTicks(72, player.SocketPotency(1)) : 0,
+                    false,
+                    player.HasRune(RuneKind.Singularity) ? 2 : 0,
+                    0,
+                    0f,
+                    player.HasRune(RuneKind.Gravity) ? player.SocketPotency(1) : 0f);
+                if (!CatchUpPrimaryProjectile(primaryProjectile, player, command.ViewServerTick, serverTick, rewindTicks))
+                {
+                    _projectiles.Add(spawnedEntityId, primaryProjectile);
+                    _projectileOrderDirty = true;
+                }
+                clientTarget = origin + direction * 1_135f;
+                break;
+            case 2:
+                player.ShieldRuneActive = player.HasRune(RuneKind.Womb);
+                player.ShieldPulseWardActive = player.HasRune(RuneKind.Corona);
+                player.ShieldBulwarkActive = player.HasRune(RuneKind.Bulwark);
+                player.ShieldFromAlly = false;
+                var shieldPotency = player.SocketPotency(2);
+                player.ShieldEndsAtTick = serverTick +
+                    (player.ShieldRuneActive || player.ShieldBulwarkActive
+                        ? RuneCrafting.ScaleTicks(390, shieldPotency)
+                        : 300);
+                if (player.ShieldPulseWardActive)
+                {
+                    var wardRadius = RuneCrafting.ScaleLength(150f, shieldPotency);
+                    foreach (var candidate in _creatures.Values)
+                    {
+                        if (candidate.State != CreatureAiState.Dead && (candidate.Position - player.Position).LengthSquared <= wardRadius * wardRadius)
+                        {
+                            candidate.Impulse = ImpulseField.Clamp(candidate.Impulse + (candidate.Position - player.Position).Normalized() * (RuneCrafting.ScaleLength(110f, shieldPotency) * 6.5f));
+                            candidate.SlowEndsAtTick = serverTick + RuneCrafting.ScaleTicks(110, shieldPotency);
+                            candidate.ApplyVulnerability(player.PeerId, serverTick, shieldPotency, HunterDashCooldownTicks);
+                        }
+                    }
+                    if (_dungeonKind == DungeonKind.Pvp)
+                    {
+                        foreach (var opponent in _players.Values)
+                        {
+                            if (!opponent.IsAlive || opponent.Team == player.Team) { continue; }
+                            var offset = opponent.Position - player.Position;
+                            if (offset.LengthSquared <= wardRadius * wardRadius && offset.LengthSquared >= 0.01f)
+                            {
+                                opponent.Impulse += offset.Normalized() * RuneCrafting.ScaleLength(110f, shieldPotency) * 0.7f * 6.5f;
+                                opponent.ApplySlow(serverTick, (uint)Math.Max(1f, MathF.Round(RuneCrafting.ScaleTicks(110, shieldPotency) * 0.6f)));
+                            }
+                        }
+                    }
+                }
+                foreach (var ally in _players.Values)
+                {
+                    if (ally.PeerId == player.PeerId || !ally.IsAlive || (_dungeonKind == DungeonKind.Pvp && ally.Team != player.Team)) { continue; }
+                    if ((ally.Position - player.Position).LengthSquared <= 220f * 220f) { ally.ApplyAllyShield(serverTick); }
+                }
+                clientTarget = player.Position;
+                break;
+            case 3:
+                clientTarget = ClipGroundTarget(castOrigin, command.TargetPosition, direction);
+                spawnedEntityId = NextAbilityEntityId();
+                _groundAreas.Add(spawnedEntityId, new GroundAreaState(spawnedEntityId, player.PeerId, clientTarget, serverTick, serverTick + 18, player.HasRune(RuneKind.Aegis), player.HasRune(RuneKind.Catalyst), player.HasRune(RuneKind.Wildfire), player.HasRune(RuneKind.Tempest), player.HasRune(RuneKind.Venom), player.SocketPotency(3)));
+                _groundAreaOrderDirty = true;
+                origin = clientTarget;
+                break;
+            case 4:
+                spawnedEntityId = NextAbilityEntityId();
+                player.UltimateCastEntityId = spawnedEntityId;
+                player.UltimateEndsAtTick = serverTick + 360;
+                player.NextUltimateShotTick = serverTick;
+                player.UltimateShotsFired = 0;
+                player.UltimateSeed = Mix32(RunId ^ PlayerEntityId(player.PeerId) ^ command.Sequence);
+                player.UltimateInitialOrigin = castOrigin;
+                if (rewindTicks > 0 && TryFindHistoricalUltimateTarget(command.ViewServerTick, serverTick, castOrigin, out var historicalTarget))
+                {
+                    player.UltimateInitialTargetEntityId = historicalTarget.EntityId;
+                    player.UltimateInitialTargetPosition = historicalTarget.Position;
+                }
+                else
+                {
+                    player.UltimateInitialTargetEntityId = 0;
+                    player.UltimateInitialTargetPosition = NetVector2.Zero;
+                }
+                player.UltimateRuneActive = player.HasRune(RuneKind.Ascendance) || player.HasRune(RuneKind.Cataclysm) || player.HasRune(RuneKind.Annihilation);
+                player.UltimateHunterActive = player.HasRune(RuneKind.Annihilation);
+                if (player.HasRune(RuneKind.Ascendance))
+                {
+                    player.UltimateEndsAtTick = serverTick + RuneCrafting.ScaleTicks(420, player.SocketPotency(4));
+                    player.NextUltimateShotTick = serverTick;
+                }
+                var ultimateEffectiveTotalShots = player.HasRune(RuneKind.Dominion) ? (byte)5 : player.HasRune(RuneKind.Cataclysm) ? (byte)7 : player.HasRune(RuneKind.Ascendance) ? (byte)13 : (byte)10;
+                var ultimateEffectiveFireIntervalTicks = player.HasRune(RuneKind.Dominion) ? 72u : player.HasRune(RuneKind.Cataclysm) ? 60u : player.HasRune(RuneKind.Ascendance) ? 32u : 36u;
+                var ultimateEffectiveDurationTicks = (uint)((ultimateEffectiveTotalShots - 1u) * ultimateEffectiveFireIntervalTicks) + 1u;
+                var ultimateShotsEnd = serverTick + ultimateEffectiveDurationTicks;
+                if (IsAtOrAfter(ultimateShotsEnd, player.UltimateEndsAtTick))
+                {
+                    player.UltimateEndsAtTick = ultimateShotsEnd;
+                }
+                clientTarget = player.Position;
+                break;
+            case 5:
+                player.DashDirection = direction;
+                var blinkDistance = player.HasRune(RuneKind.Wormhole) ? 600f : 300f;
+                player.DashSpeedMultiplier = player.HasRune(RuneKind.Wormhole) ? 2f : 1f;
+                player.DashRemaining = blinkDistance;
+                player.DashEndsAtTick = serverTick + 9;
+                clientTarget = player.Position + direction * blinkDistance;
+                break;
+            case 6:
+                spawnedEntityId = NextAbilityEntityId();
+                player.Aim = direction;
+                player.LastAimInputTick = serverTick;
+                player.ActiveBeamEntityId = spawnedEntityId;
+                player.NextBeamPulseTick = serverTick + Math.Max(1u, 5u - rewindTicks);
+                var actualEnd = castOrigin + direction * 35f;
+                origin = actualEnd;
+                _beams.Add(spawnedEntityId, new BeamState(spawnedEntityId, player.PeerId, actualEnd, direction, serverTick, player.HasRune(RuneKind.Arc), player.HasRune(RuneKind.Stasis), player.HasRune(RuneKind.Torrent), player.HasRune(RuneKind.Shatter), player.HasRune(RuneKind.Kinetic), rewindTicks > 0 ? command.ViewServerTick : 0));
+                clientTarget = actualEnd + direction * 440f;
+                break;
+        }
+
+        if (spawnedEntityId != 0 && (_projectiles.ContainsKey(spawnedEntityId) || _groundAreas.ContainsKey(spawnedEntityId) || _beams.ContainsKey(spawnedEntityId)))
+        {
+            _entityRunes[spawnedEntityId] = player.Socket(command.AbilityId);
+        }
+        EmitRuneEffect(player, command.AbilityId, RuneEffectKind.ActivationBurst, PlayerEntityId(peerId), spawnedEntityId, origin, clientTarget, serverTick);
+        return Resolve(AbilityResolutionCode.Accepted, spawnedEntityId, origin, direction, clientTarget);
+
+        AbilityResolution Resolve(AbilityResolutionCode code, uint entityId, NetVector2 resolvedOrigin, NetVector2 resolvedDirection, NetVector2 resolvedTarget)
+        {
+            _players.TryGetValue(peerId, out var owner);
+            var resolution = new AbilityResolution(
+                peerId,
+                command.Sequence,
+                command.AbilityId,
+                command.Phase,
+                code,
+                owner?.ManaRounded ?? 0,
+                owner?.CooldownFor(command.AbilityId) ?? 0,
+                entityId,
+                serverTick,
+                resolvedOrigin,
+                resolvedDirection,
+                resolvedTarget,
+                owner?.Position ?? NetVector2.Zero);
+            _abilityResolutions.Enqueue(resolution);
+            return resolution;
+        }
+    }
+
+    public AbilityResolution RejectAbility(long peerId, uint sequence, AbilityResolutionCode code, uint serverTick = 0)
+        => RejectAbility(peerId, sequence, 1, AbilityCommandPhase.Activate, code, serverTick);
+
+    public AbilityResolution RejectAbility(long peerId, uint sequence, ushort abilityId, AbilityCommandPhase phase, AbilityResolutionCode code, uint serverTick = 0)
+    {
+        if (_players.TryGetValue(peerId, out var player) &&
+            (!player.HasAbilitySequence || SequenceMath.IsNewer(sequence, player.ResolvedAbilitySequence)))
+        {
+            player.HasAbilitySequence = true;
+            player.ResolvedAbilitySequence = sequence;
+        }
+        var resolution = new AbilityResolution(
+            peerId,
+            sequence,
+            abilityId,
+            phase,
+            code,
+            player?.ManaRounded ?? 0,
+            player?.CooldownFor(abilityId) ?? 0,
+            0,
+            serverTick,
+            NetVector2.Zero,
+            NetVector2.Zero,
+            NetVector2.Zero,
+            player?.Position ?? NetVector2.Zero);
+        _abilityResolutions.Enqueue(resolution);
+        return resolution;
+    }
+
+    public void Tick(uint serverTick, float delta)
+    {
+        if (_pendingRunDropAwards is not null)
+        {
+            if (serverTick >= _pendingRuneRetryAtTick)
+            {
+                _pendingRuneRetryAtTick = serverTick + SpawnStaggerPercent;
+                CompleteRun(_pendingRuneCompletionTick, _pendingRuneCompletionReason);
+            }
+            return;
+        }
+
+        CaptureLagCompensationFrame(serverTick);
+        ExpireEnvironmentalHazards(serverTick);
+        if (_players.Count == 0)
+        {
+            if (_hasEmptySinceTick && Elapsed(_emptySinceTick, serverTick) >= EmptyRunGraceTicks)
+            {
+                ResetRun(serverTick, true, DungeonRunPhase.Town);
+                _emptySinceTick = serverTick;
+                _hasEmptySinceTick = true;
+            }
+            return;
+        }
+
+        if (Phase == DungeonRunPhase.Failed) { ProcessAbilityCommands(serverTick); return; }
+
+        ProcessAbilityCommands(serverTick);
+        if (Phase != DungeonRunPhase.Active || _pendingRunDropAwards is not null) { return; }
+
+        if (_dungeonKind == DungeonKind.Pvp)
+        {
+            if (!_pvpCombatActive) { return; }
+            UpdateDisconnectedPlayers(serverTick);
+            SimulateDashes(serverTick);
+            RegenerateResources(delta);
+            RespawnPlayers(serverTick);
+            SimulatePvpStatusEffects(serverTick);
+            SimulateGroundAreas(serverTick);
+            SimulateUltimateVolleys(serverTick);
+            SimulateMeteorStrikes(serverTick);
+            SimulateBeams(serverTick);
+            SimulateProjectiles(serverTick, delta);
+            SimulatePlayerImpulses(serverTick, delta);
+            ExpirePlayerAbilityStates(serverTick);
+            return;
+        }
+
+        UpdateTimedRun(serverTick);
+        if (Phase != DungeonRunPhase.Active) { return; }
+
+        UpdateDisconnectedPlayers(serverTick);
+        if (Phase != DungeonRunPhase.Active) { return; }
+
+        ProcessDownedAndRevives(serverTick);
+        if (Phase != DungeonRunPhase.Active) { return; }
+
+        SimulateDashes(serverTick);
+        RegenerateResources(delta);
+        RespawnPlayers(serverTick);
+
+        ActivateGroups(serverTick);
+        SimulateStatusEffects(serverTick);
+        if (_pendingRunDropAwards is not null) { return; }
+        SimulateGroundAreas(serverTick);
+        if (_pendingRunDropAwards is not null) { return; }
+        SimulateUltimateVolleys(serverTick);
+        if (_pendingRunDropAwards is not null) { return; }
+        SimulateMeteorStrikes(serverTick);
+        if (_pendingRunDropAwards is not null) { return; }
+        SimulateBeams(serverTick);
+        if (_pendingRunDropAwards is not null) { return; }
+        SimulateCreatures(serverTick, delta);
+        if (Phase == DungeonRunPhase.Active)
+        {
+            RebuildCreatureSpatialIndex();
+            SimulateProjectiles(serverTick, delta);
+        }
+
+        if (_pendingRunDropAwards is not null) { return; }
+
+        SimulateEnvironmentalHazards(serverTick);
+        SimulatePlayerImpulses(serverTick, delta);
+        ExpirePlayerAbilityStates(serverTick);
+    }
+
+    private void UpdateTimedRun(uint serverTick)
+    {
+        if (_runStartedAtTick == 0) { return; }
+        var elapsed = serverTick - _runStartedAtTick;
+        DungeonStageSlot target =
+            elapsed >= 16_200 ? DungeonStageSlot.Boss :
+            elapsed >= 10_800 ? DungeonStageSlot.SlotThree :
+            elapsed >= 5_400 ? DungeonStageSlot.SlotTwo :
+            DungeonStageSlot.SlotOne;
+        if (_dungeonKind != DungeonKind.Target && target > _currentStage) { BeginTimedStage(target, serverTick); }
+        PullNextWaveForward(serverTick);
+        if (_currentStage is DungeonStageSlot.SlotOne or DungeonStageSlot.SlotTwo && IsStageCleared(_currentStage))
+        {
+            BeginTimedStage((DungeonStageSlot)((byte)_currentStage + 1), serverTick);
+        }
+        else if (_currentStage == DungeonStageSlot.SlotThree && IsStageCleared(DungeonStageSlot.SlotThree))
+        {
+            BeginTimedStage(DungeonStageSlot.Boss, serverTick);
+        }
+        if (_dungeonKind == DungeonKind.LegacyFiveMinute && IsAtOrAfter(serverTick, _runEndsAtTick)) { Fail(serverTick, DungeonCompletionReason.Expired); }
+    }
+
+    private void PullNextWaveForward(uint serverTick)
+    {
+        var nextGroup = (byte)0;
+        var nextTick = 0u;
+        var hasNext = false;
+        var occupiedMonsters = 0;
+        foreach (var scheduled in _scheduledGroupReleaseTicks)
+        {
+            var groupId = scheduled.Key;
+            var releaseTick = scheduled.Value;
+            if (!_stageByGroup.TryGetValue(groupId, out var stage) || stage != _currentStage) { continue; }
+            if (IsAtOrAfter(serverTick, releaseTick)) { var activeGroup = _spawningGroupId; if (activeGroup == groupId || _queuedActivationGroups.Contains(groupId)) { return; } if (_slotsByGroup.TryGetValue(groupId, out var slots)) { foreach (var slot in slots) { var state = _slotStates[slot.SlotId]; if (state == SpawnSlotState.Locked) { return; } if (state != SpawnSlotState.Dead) { occupiedMonsters++; } } } continue; }
+            if (!hasNext || SequenceMath.IsNewer(nextTick, releaseTick))
+            {
+                hasNext = true;
+                nextGroup = groupId;
+                nextTick = releaseTick;
+            }
+        }
+        if (hasNext && occupiedMonsters <= 6) { _scheduledGroupReleaseTicks[nextGroup] = serverTick; }
+    }
+
+    private void BeginTimedStage(DungeonStageSlot stage, uint serverTick)
+    {
+        if (stage <= _currentStage) { return; }
+        _currentStage = stage;
+        if (_dungeonKind == DungeonKind.Target && stage == DungeonStageSlot.Boss) { DissolveTargetDungeonMinionsForBoss(serverTick); }
+        _nextHazardTick = serverTick + SpawnStaggerPercent;
+        if (stage is DungeonStageSlot.SlotTwo or DungeonStageSlot.SlotThree or DungeonStageSlot.Boss) { ScheduleStage(stage, serverTick); }
+    }
+}

@@ -1,0 +1,9 @@
+namespace TorlaRia.Shared.Gameplay;
+
+public static class FinalDungeonRewardCatalog
+{
+    public const byte MaxStacksPerReward = 5;
+
+    public static bool IsReward(FinalRewardKind kind) =>
+        kind >= FinalRewardKind.ContainmentRing && kind <= FinalRewardKind.ExecutionersFocus;
+}

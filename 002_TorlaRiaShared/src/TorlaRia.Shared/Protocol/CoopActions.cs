@@ -1,0 +1,17 @@
+namespace TorlaRia.Shared.Protocol;
+
+public enum CoopActionKind : byte
+{
+    BeginRevive = 1,
+    CancelRevive = 2,
+}
+
+public enum CoopActionResultCode : byte
+{
+    Accepted = 0,
+    InvalidTarget = 1,
+    OutOfRange = 2,
+    Interrupted = 3,
+    Completed = 4,
+    PhaseLocked = 5,
+}

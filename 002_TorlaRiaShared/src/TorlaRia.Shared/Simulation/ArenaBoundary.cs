@@ -1,0 +1,9 @@
+namespace TorlaRia.Shared.Simulation;
+
+public enum ArenaBoundarySide
+{
+    Top,
+    Bottom,
+    Left,
+    Right
+}

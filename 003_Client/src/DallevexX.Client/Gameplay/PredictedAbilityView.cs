@@ -1,0 +1,357 @@
+using System;
+using Godot;
+using TorlaRia.Shared.Gameplay;
+using TorlaRia.Shared.Protocol;
+
+namespace EvreLor.Gameplay;
+
+/// <summary>Draw-based signature rune and burst-fragment visuals.</summary>
+internal static class AbilityPresentationDrawing
+{
+    private static Color Ink(Color color, float alpha)
+    {
+        color.A = alpha;
+        return color;
+    }
+
+    public static void NovaRune(CanvasItem canvas, AbilityVisualDefinition visual, float radius,
+        float progress, float fade, bool burst)
+    {
+        if (visual.VisualId is not (201 or 210 or 216 or 227)) return;
+        Color ink = Ink(visual.SecondaryColor, fade * (burst ? 0.84f : 0.22f + progress * 0.25f));
+        float inner = burst ? 0.35f + progress * 0.48f : 0.42f;
+        int spokes = visual.VisualId == 201 ? 6 : 4;
+        if (visual.VisualId == 227)
+        {
+            for (int i = 0; i < 3; i++)
+            {
+                float start = i * Mathf.Tau / 3f - Mathf.Pi / 2f;
+                float arcRadius = radius * (burst ? 0.57f - progress * 0.28f : 0.5f);
+                canvas.DrawArc(Vector2.Zero, arcRadius, start, start + 1.18f, 14, ink, 1.6f, true);
+                Vector2 head = Vector2.FromAngle(start + 1.18f);
+                canvas.DrawLine(head * arcRadius, head.Rotated(0.18f) * (arcRadius - 9f), ink, 1.6f, true);
+            }
+            return;
+        }
+        for (int i = 0; i < spokes; i++)
+        {
+            Vector2 outward = Vector2.FromAngle(i * Mathf.Tau / spokes - Mathf.Pi / 2f);
+            Vector2 tangent = outward.Orthogonal();
+            Vector2 center = outward * radius * inner;
+            if (visual.VisualId == 201)
+            {
+                float spokeLength = burst ? 11f + progress * 7f : 12f;
+                float halfWidth = burst ? 3.5f * (1f - progress * 0.4f) : 2.7f;
+                canvas.DrawColoredPolygon(new[] { center - outward * spokeLength, center + tangent * halfWidth,
+                    center + outward * spokeLength, center - tangent * halfWidth },
+                    Ink(visual.PrimaryColor, ink.A * 0.68f));
+                canvas.DrawLine(center - outward * spokeLength * 0.5f, center + outward * spokeLength, ink, 1.25f, true);
+            }
+            else if (visual.VisualId is 216 or 221)
+            {
+                Vector2 bendPoint = center + outward * 10f + tangent * 6f;
+                canvas.DrawLine(center - outward * 10f, bendPoint, ink, 1.4f, true);
+                canvas.DrawLine(bendPoint, center + outward * 24f - tangent * 3f, ink, 1.4f, true);
+                if (visual.VisualId == 221)
+                    canvas.DrawArc(center + outward * 24f - tangent * 3f, 3f, 0f, Mathf.Tau, 10, ink, 1f, true);
+            }
+            else
+            {
+                Vector2 pivot = center + tangent * 5f;
+                canvas.DrawLine(center - outward * 10f, pivot, ink, 1.8f, true);
+                canvas.DrawLine(pivot, center + outward * 17f - tangent * 3f, ink, 1.25f, true);
+            }
+        }
+    }
+
+    public static void BeamRune(CanvasItem canvas, AbilityVisualDefinition visual, Vector2 direction,
+        float length, float age, float fade, float stacks)
+    {
+        if (length < 12f) return;
+        Vector2 side = direction.Orthogonal();
+        Color ink = Ink(visual.SecondaryColor, fade * 0.7f);
+        canvas.DrawArc(Vector2.Zero, 4.8f, direction.Angle() - 1.1f, direction.Angle() + 1.1f, 10,
+            Ink(visual.PrimaryColor, fade * 0.65f), 1.3f, true);
+        if (visual.VisualId is 203 or 208 or 214)
+        {
+            int marks = visual.VisualId == 203 ? 1 + (int)(stacks * 2f) : 2;
+            for (int i = 0; i < marks; i++)
+            {
+                Vector2 anchor = direction * Mathf.Min(length - 5f, 15f + i * 13f);
+                float halfWidth = visual.VisualId == 214 ? 3.2f : 4.4f;
+                canvas.DrawLine(anchor - direction * 3f - side * halfWidth, anchor + direction * 3f, ink, 1f, true);
+                canvas.DrawLine(anchor + direction * 3f, anchor - direction * 3f + side * halfWidth, ink, 1f, true);
+            }
+        }
+        if (visual.VisualId == 224)
+            for (int i = 0; i < 2; i++)
+            {
+                float travel = (age * 0.85f + i * 0.5f) % 1f;
+                Vector2 position = direction * length * (1f - travel);
+                canvas.DrawLine(position, position + direction * 7f,
+                    Ink(visual.SecondaryColor, fade * 0.58f), 1.8f, true);
+            }
+    }
+
+    public static void MeteorRune(CanvasItem canvas, AbilityVisualDefinition visual, Vector2 center,
+        float body, float opacity)
+    {
+        if (visual.VisualId is not (205 or 211 or 217 or 222 or 229)) return;
+        Color ink = Ink(visual.SecondaryColor, opacity * 0.82f);
+        Vector2 fall = Vector2.FromAngle(-0.7f), graze = fall.Orthogonal();
+        if (visual.VisualId is 211 or 217)
+        {
+            canvas.DrawLine(center - fall * body * 0.4f, center + fall * body * 0.53f, ink, 1.7f, true);
+            canvas.DrawLine(center - graze * body * 0.35f, center + graze * body * 0.35f, ink, 1.5f, true);
+            if (visual.VisualId == 217)
+                canvas.DrawArc(center, body * 0.45f, 0.3f, 2.2f, 12, ink, 1.2f, true);
+        }
+        else
+        {
+            canvas.DrawLine(center - fall * body * 0.6f, center + graze * body * 0.1f, ink, 1.4f, true);
+            canvas.DrawLine(center + graze * body * 0.1f, center + fall * body * 0.55f, ink, 1.4f, true);
+            if (visual.VisualId == 229)
+                canvas.DrawLine(center + new Vector2(-body * 0.55f, -body * 0.7f),
+                    center + new Vector2(-body * 0.55f, -body * 1.3f),
+                    Ink(visual.PrimaryColor, opacity * 0.48f), 2f, true);
+        }
+    }
+
+    /// <summary>Bounded, view-owned burst fragments; never gameplay, pooled projectile, or physics state.</summary>
+    public static void BurstFragments(CanvasItem canvas, AbilityVisualDefinition visual,
+        float radius, float progress, int count)
+    {
+        float fade = (1f - progress) * (1f - progress);
+        if (fade < 0.01f) return;
+        float expandProgress = 1f - MathF.Pow(1f - progress, 2f);
+        for (int i = 0; i < count; i++)
+        {
+            Vector2 outward = Vector2.FromAngle(i * 2.39996f + 0.35f);
+            Vector2 tangent = outward.Orthogonal();
+            Vector2 center = outward * radius * (0.24f + expandProgress * (0.46f + (i % 2) * 0.12f));
+            float length = (2.2f + (i % 3) * 0.7f) * (1f - progress * 0.5f);
+            canvas.DrawColoredPolygon(new[] { center - outward * length, center + tangent * length * 0.6f,
+                center + outward * length * 1.7f, center - tangent * length * 0.6f },
+                Ink(visual.PrimaryColor, fade * 0.82f));
+            canvas.DrawLine(center, center + outward * length * 1.5f,
+                Ink(visual.SecondaryColor, fade * 0.72f), 1f, true);
+        }
+    }
+}
+
+/// <summary>
+/// Local-only presentation of a predicted ability cast. It never rewrites the shared body/colors.
+/// </summary>
+public partial class PredictedAbilityView : Node2D
+{
+    private readonly AbilityCommand _command;
+    private readonly AbilityVisualDefinition _visual;
+    private float _life;
+    private float _fade = 1f;
+    private bool _resolved;
+    private readonly Texture2D? _bodyTexture;
+    private readonly float _novaRadius;
+    /// <summary>Optional per-frame muzzle read from the live network beam view so an in-flight
+    /// beam keeps drawing from the channeling projectile face instead of the caster's chest.</summary>
+    private Func<NetworkAbilityEffectView.BeamMuzzlePose?>? _liveBeamMuzzle;
+    /// <summary>Optional per-frame caster position keeps predicted cast marks attached to the caster.
+    /// A null sampler falls back to the snapshotted cast-time position.</summary>
+    private Func<NetVector2>? _liveOrigin;
+    private Vector2 _beamDirection;
+
+    public PredictedAbilityView(AbilityCommand command, NetVector2 origin,
+        Func<NetworkAbilityEffectView.BeamMuzzlePose?>? liveBeamMuzzle = null,
+        Func<NetVector2>? liveOrigin = null, ushort? visualIdOverride = null)
+    {
+        _command = command;
+        _liveBeamMuzzle = liveBeamMuzzle;
+        _liveOrigin = liveOrigin;
+        ushort visualId = visualIdOverride
+            ?? (AbilityCatalog.TryGet(command.AbilityId, out SharedAbilityDefinition definition)
+                ? definition.VisualId : (ushort)0);
+        _visual = VisualCatalog.Ability(visualId);
+        _bodyTexture = VisualCatalog.TryLoadBodyTexture(visualId);
+        _novaRadius = visualId switch
+        {
+            201 => 205f,
+            210 => 125f,
+            227 => 170f,
+            _ => 160f
+        };
+        Position = command.AbilityId == 3 ? new Vector2(command.TargetPosition.X, command.TargetPosition.Y)
+            : command.AbilityId == 6 ? new Vector2(origin.X + command.Aim.X * 35f, origin.Y + command.Aim.Y * 35f)
+            : new Vector2(origin.X, origin.Y);
+        _beamDirection = new Vector2(command.Aim.X, command.Aim.Y).Normalized();
+    }
+
+    public event Action<PredictedAbilityView>? Finished;
+    public uint BoundEntityId { get; private set; }
+
+    public void BindEntity(uint entityId) => BoundEntityId = entityId;
+
+    public void Resolve(bool accepted)
+    {
+        _resolved = true;
+        _liveBeamMuzzle = null;
+        _liveOrigin = null;
+        if (!accepted) _fade = Mathf.Min(_fade, 0.55f);
+    }
+
+    public void DismissImmediately()
+    {
+        // Raise Finished once before the node is released.
+        if (IsQueuedForDeletion()) return;
+        _fade = 0f;
+        Finished?.Invoke(this);
+        QueueFree();
+    }
+
+    /// <summary>Local prediction has no replicated safety bound, so its view lifetime is kept
+    /// well beyond the active authored animation duration.</summary>
+    private float SafetyLife() => 3f + GnAnimationClock.ActiveDurationSeconds * 2f;
+
+    public override void _Process(double delta)
+    {
+        ClientRenderPalette.ApplyGalleryPulse(this);
+        // Pace the local view by the same stable-time authority as its animation player, not raw delta.
+        float paced = GnAnimationClock.Advance((float)SimulationClock.Advance(delta));
+        _life += paced;
+        // The authored duration is authoritative for the end of the view.
+        if (GnAnimationClock.ActiveDurationSeconds > 0f && _life >= GnAnimationClock.ActiveDurationSeconds)
+        {
+            Finished?.Invoke(this);
+            QueueFree();
+            return;
+        }
+        if (_resolved) _fade = Mathf.Max(_fade - paced * 4f, 0f);
+        if (_command.AbilityId == 6)
+        {
+            if (_liveOrigin?.Invoke() is { } livePosition)
+                Position = new Vector2(livePosition.X + _command.Aim.X * 35f, livePosition.Y + _command.Aim.Y * 35f);
+        }
+        else if (_command.AbilityId != 3)
+        {
+            // Keep target/direction labels attached to the live predicted caster.
+            if (_liveOrigin?.Invoke() is { } livePosition) Position = new Vector2(livePosition.X, livePosition.Y);
+        }
+        if (_command.AbilityId == 5 && _liveBeamMuzzle?.Invoke() is { } beamMuzzle)
+        {
+            // Keep the predicted bolt and the authoritative beam invariant.
+            Position = beamMuzzle.Origin;
+            _beamDirection = beamMuzzle.Direction;
+            Rotation = _beamDirection.Angle();
+            _fade = Mathf.Max(_fade, beamMuzzle.Fade);
+        }
+        QueueRedraw();
+    }
+
+    public override void _Draw()
+    {
+        float progress = Mathf.Clamp(_life / GnAnimationClock.ActiveDurationSeconds, 0f, 1f);
+        bool active = _bodyTexture != null && GnAnimationClock.ActiveDurationSeconds > 0f;
+        bool androidTrace = EfreetCanvasMaterialPolicy.UsesPremultipliedPreviewTexture()
+            && VisualCatalog.AbilityExpectsEmissiveHotCore(_command.AbilityId);
+        if (active)
+        {
+            const float renderScale = 0.19f; // authored full-quality VFX on a 640 px window
+            const float groundLift = 92f;
+            Texture2D texture = _bodyTexture!;
+            int layers = EfreetCanvasMaterialPolicy.PreviewLayerCount();
+            int sourceFrames = VisualCatalog.AbilitySourceFrameCount(_command.AbilityId);
+            int subFrame = (int)MathF.Floor(progress * GnAnimationClock.SubFrameSteps);
+            int cell = subFrame / ClientFrames.BlendSubdivisions;
+            if (layers >= 2)
+            {
+                Vector2 current = GnAnimationClock.ComposeFrame(_visual, texture, new Vector2(0f, -groundLift),
+                    new Rect2(Vector2.Zero, texture.GetSize()), renderScale, _visual.PrimaryColor, _fade,
+                    loop: false, sourceFrames);
+                if (androidTrace)
+                {
+                    DrawCasterContactShadow(this, new Vector2(0f, -2f), 0.54f, _fade);
+                    GnAnimationClock.ComposeFrame(_visual, texture, new Vector2(0f, -groundLift),
+                        new Rect2(current, texture.GetSize() * renderScale), 1f,
+                        VisualCatalog.AbilityHotCoreColor(_command.AbilityId), _fade * 0.72f, loop: false,
+                        sourceFrames, EfreetCanvasMaterialPolicy.AndroidTraceBodyTexture(texture));
+                }
+                if (cell < GnAnimationClock.LastComposableCell(sourceFrames))
+                {
+                    Vector2 next = GnAnimationClock.ComposeFrame(_visual, texture, new Vector2(0f, -groundLift),
+                        new Rect2(Vector2.Zero, texture.GetSize()), renderScale, _visual.PrimaryColor, _fade,
+                        loop: false, sourceFrames, subFrame: subFrame + 1);
+                    if (androidTrace)
+                    {
+                        DrawCasterContactShadow(this, new Vector2(0f, -2f), 0.54f, _fade);
+                        GnAnimationClock.ComposeFrame(_visual, texture, new Vector2(0f, -groundLift),
+                            new Rect2(next, texture.GetSize() * renderScale), 1f,
+                            VisualCatalog.AbilityHotCoreColor(_command.AbilityId), _fade * 0.72f, loop: false,
+                            sourceFrames, EfreetCanvasMaterialPolicy.AndroidTraceBodyTexture(texture),
+                            subFrame: subFrame + 1);
+                    }
+                }
+            }
+            else
+            {
+                // Prediction keeps its ground baseline while retaining the blend timing.
+                GnAnimationClock.DrawMechanism(this, _visual, texture,
+                    new Vector2(0f, -groundLift), new Rect2(Vector2.Zero, texture.GetSize()),
+                    renderScale, _visual.PrimaryColor, _fade, loop: false, sourceFrames);
+            }
+        }
+        else
+        {
+        // Draw the ability on the caster so the body effect centers on the player.
+        switch (_visual.VisualId)
+        {
+            case VisualCatalog.NovaHolyLight:
+            case VisualCatalog.NovaHellFire:
+            case VisualCatalog.NovaGloomyAir:
+                // Contact chassis first, then the ring.
+                GnBodyPresentation.NovaChassis(this, _visual.VisualId, Vector2.Zero,
+                    _novaRadius * progress, _fade);
+                DrawArc(Vector2.Zero, _novaRadius * progress, 0, Mathf.Tau, 72,
+                    _visual.PrimaryColor.Lerp(_visual.SecondaryColor, progress), 6f * _fade);
+                DrawCircle(Vector2.Zero, 18f, ClientRenderPalette.Ink(_visual.SecondaryColor, 0.36f * _fade));
+                break;
+            case VisualCatalog.BlackFire:
+                // Presentation only; the predicted marker stays caster-anchored.
+                GnBodyPresentation.Egregore(this, _visual.VisualId, _command.TargetId, Vector2.Zero, _fade);
+                return; // the Egregore body is the content; nothing is drawn on top.
+            case VisualCatalog.GigaBlastSuper:
+                DrawArc(Vector2.Zero, 24f, 0, Mathf.Tau * progress, 48,
+                    _visual.PrimaryColor.Lerp(_visual.SecondaryColor, progress), 7f * _fade);
+                DrawLine(Vector2.Zero, Vector2.FromAngle(_command.Aim.X == 0 ? 0 : Mathf.Atan2(_command.Aim.Y, _command.Aim.X)) * 280f,
+                    ClientRenderPalette.Ink(_visual.PrimaryColor, _fade), 12f, true);
+                break;
+            case VisualCatalog.Tornado:
+                // Spiral read: soft outer halo, then a counter-rotating pair of arcs.
+                DrawCircle(Vector2.Zero, _novaRadius * progress, ClientRenderPalette.Ink(_visual.SecondaryColor, 0.07f * _fade));
+                DrawArc(Vector2.Zero, _novaRadius * progress, 0, Mathf.Tau, 96, ClientRenderPalette.Ink(_visual.PrimaryColor, 0.42f * _fade), 4.5f);
+                DrawArc(Vector2.Zero, _novaRadius * 0.82f * progress, progress * (GnAnimationClock.ActiveDurationSeconds / GnAnimationClock.GnDurationSeconds) * 14f,
+                    progress * (GnAnimationClock.ActiveDurationSeconds / GnAnimationClock.GnDurationSeconds) * 14f + Mathf.Pi * 1.7f, 48,
+                    ClientRenderPalette.Ink(_visual.SecondaryColor, 0.55f * _fade), 3f);
+                DrawArc(Vector2.Zero, _novaRadius * 0.58f * progress, -progress * 10f, -progress * 10f + Mathf.Pi * 1.7f, 36,
+                    ClientRenderPalette.Ink(_visual.PrimaryColor, 0.45f * _fade), 2f);
+                break;
+            case VisualCatalog.Judgement:
+                DrawLine(new Vector2(0f, -170f), new Vector2(0f, -48f), ClientRenderPalette.Ink(Colors.White, _fade), 10f, true);
+                DrawCrossbar(-52f, 54f, ClientRenderPalette.Ink(_visual.PrimaryColor, _fade));
+                DrawCrossbar(-18f, 92f, ClientRenderPalette.Ink(_visual.PrimaryColor, _fade));
+                DrawCrossbar(16f, 130f, ClientRenderPalette.Ink(_visual.PrimaryColor, _fade));
+                DrawCrossbar(50f, 184f, ClientRenderPalette.Ink(_visual.PrimaryColor, _fade));
+                break;
+            case VisualCatalog.GnConcentration:
+            case VisualCatalog.GnGlacierPrison:
+                DrawArc(Vector2.Zero, 34f, 0, Mathf.Tau, 48, ClientRenderPalette.Ink(_visual.PrimaryColor, _fade), 7f);
+                break;
+            case VisualCatalog.GnBuff:
+                // Contact halo, reinforce wash and upward mark.
+                GnStatePresentation.Buff(this, Vector2.Zero, _fade);
+                break;
+            case VisualCatalog.GnTraumaFusion:
+                DrawLine(new Vector2(-22f, -48f), new Vector2(22f, 48f), ClientRenderPalette.Ink(_visual.PrimaryColor, _fade), 7f);
+                DrawLine(new Vector2(22f, -48f), new Vector2(-22f, 48f), ClientRenderPalette.Ink(_visual.SecondaryColor, _fade), 7f);
+                break;
+        }
+        }
+    }
+}

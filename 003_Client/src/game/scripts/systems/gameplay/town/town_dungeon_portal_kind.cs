@@ -1,0 +1,7 @@
+namespace EvreLor.Gameplay;
+
+public enum TownDungeonPortalKind : byte
+{
+    Evolving = 0,
+    Target = 1
+}

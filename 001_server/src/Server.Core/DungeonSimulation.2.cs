@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
-using TorlaRia.Shared.Combat;
 using TorlaRia.Shared.Gameplay;
 using TorlaRia.Shared.Protocol;
 

@@ -1,8 +1,5 @@
-using TorlaRia.Shared.Configuration;
-using TorlaRia.Shared.Combat;
 using TorlaRia.Shared.Gameplay;
 using TorlaRia.Shared.Protocol;
-using TorlaRia.Shared.Pvp;
 using TorlaRia.Shared.Simulation;
 using System;
 using System.Collections.Generic;

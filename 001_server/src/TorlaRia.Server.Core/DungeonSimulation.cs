@@ -1,4 +1,3 @@
-using TorlaRia.Shared.Content;
 using TorlaRia.Shared.Protocol;
 using TorlaRia.Shared.Simulation;
 

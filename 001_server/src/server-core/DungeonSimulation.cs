@@ -1,5 +1,4 @@
 using TorlaRia.Shared.Gameplay;
-using TorlaRia.Shared.Progression;
 using TorlaRia.Shared.Protocol;
 using TorlaRia.Shared.Simulation;
 

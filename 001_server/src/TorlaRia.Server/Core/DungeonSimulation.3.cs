@@ -1,4 +1,3 @@
-using TorlaRia.Shared.MapData;
 using TorlaRia.Shared.Protocol;
 using System.Text.Json;
 using System.Text.Json.Serialization;

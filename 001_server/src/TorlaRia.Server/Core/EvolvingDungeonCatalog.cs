@@ -1,5 +1,4 @@
 using TorlaRia.Shared.Gameplay;
-using TorlaRia.Shared.MapData;
 using TorlaRia.Shared.Protocol;
 
 namespace TorlaRia.Server.Core;

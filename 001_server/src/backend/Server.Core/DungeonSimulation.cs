@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Linq;
 using System.Numerics;
-using TorlaRia.Shared.Assets;
 using TorlaRia.Shared.Gameplay;
 using TorlaRia.Shared.Protocol;
 using TorlaRia.Shared.Simulation;

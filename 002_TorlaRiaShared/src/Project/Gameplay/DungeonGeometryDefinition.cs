@@ -5,6 +5,11 @@ using TorlaRia.Shared.Simulation;
 
 namespace TorlaRia.Shared.Gameplay;
 
+public readonly record struct GeometryCircleObstacle(NetVector2 Center, float Radius)
+{
+    public bool IsValid => Center.IsFinite && float.IsFinite(Radius) && Radius > 0f;
+}
+
 /// <summary>
 /// Immutável e versionado. O teste de walkable e o colisor usam exatamente a mesma geometria.
 /// Nunca exponha a coleção concreta.

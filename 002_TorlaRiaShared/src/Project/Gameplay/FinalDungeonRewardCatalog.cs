@@ -5,5 +5,5 @@ public static class FinalDungeonRewardCatalog
     public const byte MaxStacksPerReward = 5;
 
     public static bool IsReward(FinalRewardKind kind) =>
-        kind >= FinalRewardKind.ContainmentRing && kind <= FinalRewardKind.ExecutionersFocus;
+        kind >= FinalRewardKind.NormalDamage && kind <= FinalRewardKind.ComboDamage;
 }

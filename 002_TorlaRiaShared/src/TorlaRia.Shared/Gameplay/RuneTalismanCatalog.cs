@@ -5,6 +5,7 @@ namespace TorlaRia.Shared.Gameplay;
 /// </summary>
 public enum RuneKind : byte
 {
+    None = 0,
     IceNova = 1,
     Aegis = 2,
     Beam = 3,

@@ -27,3 +27,40 @@ public enum AbilityResult : byte
     MatchLocked = 16,
     SpawnProtected = 17,
 }
+
+public static class TargetingPhase
+{
+    public const AbilityCommandPhase Last = AbilityCommandPhase.Release;
+}
+
+/// <summary>One ability press or release; 31 bytes on the wire in declaration order of the second constructor.</summary>
+public record struct AbilityCommand(
+    uint Sequence,
+    uint ClientTick,
+    ushort AbilityId,
+    AbilityCommandPhase Phase,
+    NetVector2 Aim,
+    NetVector2 TargetPosition,
+    uint ViewServerTick = 0)
+{
+    public AbilityCommand(uint sequence, uint clientTick, uint viewServerTick, ushort abilityId,
+        AbilityCommandPhase phase, NetVector2 aim, NetVector2 targetPosition)
+        : this(sequence, clientTick, abilityId, phase, aim, targetPosition, viewServerTick)
+    {
+    }
+}
+
+public record struct AbilityResolvedMessage(
+    uint RunId,
+    uint Sequence,
+    ushort AbilityId,
+    AbilityCommandPhase Phase,
+    AbilityResult Result,
+    ushort Mana,
+    uint CooldownEndTick,
+    uint CastEntityId,
+    uint ResolvedAtServerTick,
+    NetVector2 Origin,
+    NetVector2 Direction,
+    NetVector2 TargetPosition,
+    NetVector2 PlayerPosition);

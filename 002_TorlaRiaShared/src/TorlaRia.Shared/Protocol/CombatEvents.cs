@@ -31,3 +31,19 @@ public enum DeathImpactProfile : byte
     Explosive = 2,
     Crushing = 3,
 }
+
+public record struct CombatEventMessage(
+    uint EventId,
+    uint ServerTick,
+    uint SourceEntityId,
+    uint TargetEntityId,
+    ushort AbilityId,
+    DamageKind DamageKind,
+    NetVector2 TargetPosition,
+    ushort Amount,
+    bool TargetDied,
+    CombatEventFlags Flags);
+
+public sealed record CombatEventBatch(uint RunId, IReadOnlyList<CombatEventMessage> Events);
+
+public record struct DallevexTitleUnlockedNoticeMessage(uint RunId);

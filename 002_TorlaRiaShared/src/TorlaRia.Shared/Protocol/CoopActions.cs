@@ -15,3 +15,7 @@ public enum CoopActionResultCode : byte
     Completed = 4,
     PhaseLocked = 5,
 }
+
+public record struct CoopActionMessage(uint Sequence, CoopActionKind Kind, ulong PartyId, uint RunId, uint TargetEntityId);
+
+public record struct CoopActionResultMessage(uint Sequence, CoopActionKind Kind, CoopActionResultCode Result, uint TargetEntityId, uint ProgressTicks);

@@ -184,3 +184,19 @@ public enum DungeonEditorResultCode : byte
     CapacityExceeded = 12,
     PartyControlDenied = 13,
 }
+
+public record struct DungeonStateMessage(
+    uint RunId,
+    DungeonPhase Phase,
+    ushort Remaining,
+    ushort Alive,
+    ushort Dormant,
+    uint ResultEndsAtTick,
+    DungeonKind DungeonKind,
+    DungeonAttemptKind AttemptKind,
+    DungeonStageSlot Stage,
+    byte DungeonLevel,
+    DungeonCompletionReason CompletionReason,
+    uint StartedAtTick,
+    uint EndsAtTick,
+    uint BossEntityId);

@@ -13,3 +13,13 @@ public enum EntityExitReason : byte
     ManaDepleted = 8,
     Cancelled = 9,
 }
+
+public record struct EntityExit(
+    uint EntityId,
+    uint ServerTick,
+    EntityExitReason Reason,
+    NetVector2 FinalPosition,
+    NetVector2 ImpactNormal,
+    uint TargetEntityId = 0);
+
+public sealed record EntityExitBatch(uint RunId, IReadOnlyList<EntityExit> Exits);

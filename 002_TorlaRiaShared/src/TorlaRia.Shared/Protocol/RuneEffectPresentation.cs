@@ -1,3 +1,5 @@
+using TorlaRia.Shared.Gameplay;
+
 namespace TorlaRia.Shared.Protocol;
 
 /// <summary>Discrete Rune cues suitable for semi-reliable, unordered delivery.</summary>
@@ -20,3 +22,21 @@ public enum RuneEffectKind : byte
     Dash = 15,
     Cast = 16,
 }
+
+public record struct RuneEffectEvent(
+    uint EventId,
+    uint ServerTick,
+    uint SourceEntityId,
+    uint TargetEntityId,
+    ushort AbilityId,
+    RuneKind PrimaryRune,
+    RuneKind SecondaryRune,
+    RuneEffectKind Kind,
+    NetVector2 SourcePosition,
+    NetVector2 TargetPosition,
+    float Radius,
+    uint DurationTicks);
+
+public sealed record RuneEffectBatch(uint RunId, IReadOnlyList<RuneEffectEvent> Events);
+
+public record struct RuneDropNoticeMessage(uint RunId, uint ServerTick, byte SlotIndex, RuneKind Rune, RuneKind SecondaryKind);

@@ -1,5 +1,4 @@
 using System;
-using TorlaRia.Shared.Actors;
 using TorlaRia.Shared.Gameplay;
 using TorlaRia.Shared.Protocol;
 

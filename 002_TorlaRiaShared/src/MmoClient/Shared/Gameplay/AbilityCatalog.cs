@@ -2,6 +2,9 @@ using System;
 
 namespace TorlaRia.Shared.Gameplay;
 
+/// <summary>Costs and targeting of one ability; <c>default</c> means "not found".</summary>
+public readonly record struct SharedAbilityDefinition(ushort Id, ushort VisualId, ushort ManaCost, uint CooldownTicks, AbilityTargetMode TargetMode);
+
 public static class AbilityCatalog
 {
     public const ushort PrimaryId = 1;

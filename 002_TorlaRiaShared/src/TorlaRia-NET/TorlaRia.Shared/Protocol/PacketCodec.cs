@@ -101,7 +101,7 @@ public static partial class PacketCodec
     public static byte[] EncodePartyState(PartyStateMessage message)
     {
         if (message.Members.Count > 4 ||
-            (byte)message.Phase > (byte)PartyPhase.LaunchPending ||
+            (byte)message.Phase > (byte)PartyPhase.Failed ||
             message.RoomCode.Length is not (0 or 6))
             throw new ArgumentOutOfRangeException(nameof(message));
         var stream = new MemoryStream();
@@ -134,7 +134,7 @@ public static partial class PacketCodec
 
     public static byte[] EncodePartyCommand(PartyCommandMessage message)
     {
-        if (message.Kind is < PartyCommandKind.CreateRoom or > PartyCommandKind.LeaveRoom ||
+        if (message.Kind is < PartyCommandKind.JoinByCode or > PartyCommandKind.AbandonRun ||
             message.RoomCode.Length > 6)
             throw new ArgumentOutOfRangeException(nameof(message));
         var stream = new MemoryStream();
@@ -165,7 +165,7 @@ public static partial class PacketCodec
             var roomCode = reader.ReadString();
             var ready = reader.ReadBoolean();
             var runId = reader.ReadUInt32();
-            if (commandKind is < PartyCommandKind.CreateRoom or > PartyCommandKind.LeaveRoom ||
+            if (commandKind is < PartyCommandKind.JoinByCode or > PartyCommandKind.AbandonRun ||
                 roomCode.Length > 6 ||
                 reader.BaseStream.Position != reader.BaseStream.Length)
                 return false;
@@ -196,8 +196,8 @@ public static partial class PacketCodec
             return false;
         var commandKind = (PartyCommandKind)body[4];
         var result = (PartyCommandResultCode)body[5];
-        if (commandKind is < PartyCommandKind.CreateRoom or > PartyCommandKind.LeaveRoom ||
-            result > PartyCommandResultCode.Rejected)
+        if (commandKind is < PartyCommandKind.JoinByCode or > PartyCommandKind.AbandonRun ||
+            result > PartyCommandResultCode.InvalidRun)
             return false;
         message = new(
             BinaryPrimitives.ReadUInt32LittleEndian(body),
@@ -210,7 +210,7 @@ public static partial class PacketCodec
 
     public static byte[] EncodePvpCommand(PvpCommandMessage message)
     {
-        if (message.Sequence == 0 || message.Kind is < PvpCommandKind.Join or > PvpCommandKind.Leave ||
+        if (message.Sequence == 0 || message.Kind is < PvpCommandKind.OpenLobby or > PvpCommandKind.CloseLobby ||
             message.Team > PvpTeam.Blue)
             throw new ArgumentOutOfRangeException(nameof(message));
         var body = CreatePacket(PacketKind.PvpCommand, 7);
@@ -237,8 +237,8 @@ public static partial class PacketCodec
 
     public static byte[] EncodePvpCommandResult(PvpCommandResultMessage message)
     {
-        if (message.Kind is < PvpCommandKind.Join or > PvpCommandKind.Leave ||
-            (byte)message.Result > (byte)PvpCommandResultCode.MatchEnded)
+        if (message.Kind is < PvpCommandKind.OpenLobby or > PvpCommandKind.CloseLobby ||
+            (byte)message.Result > (byte)PvpCommandResultCode.TeamRequired)
             throw new ArgumentOutOfRangeException(nameof(message));
         var body = CreatePacket(PacketKind.PvpCommandResult, 6);
         var span = body.AsSpan(HeaderSize);
@@ -251,7 +251,7 @@ public static partial class PacketCodec
     {
         message = default;
         if (!TryOpen(packet, out var kind, out var body) || kind != PacketKind.PvpCommandResult ||
-            body.Length != 6 || body[4] is < 1 or > 4 || body[5] > (byte)PvpCommandResultCode.MatchEnded)
+            body.Length != 6 || body[4] is < 1 or > 4 || body[5] > (byte)PvpCommandResultCode.TeamRequired)
             return false;
         message = new(BinaryPrimitives.ReadUInt32LittleEndian(body), (PvpCommandKind)body[4],
             (PvpCommandResultCode)body[5]);
@@ -264,7 +264,7 @@ public static partial class PacketCodec
 
     public static bool TryDecodePvpLobbyState(ReadOnlySpan<byte> packet, out PvpLobbyStateMessage message)
     {
-        message = new(0, PvpPhase.Idle, 0, Array.Empty<PvpMemberState>());
+        message = new(0, PvpPhase.Closed, 0, Array.Empty<PvpMemberState>());
         if (!TryDecodePvpState(packet, PacketKind.PvpLobbyState, out var revision, out _, out var phase,
             out _, out _, out _, out _, out _, out _, out var leader, out var members)) return false;
         message = new(revision, phase, leader, members);
@@ -278,7 +278,7 @@ public static partial class PacketCodec
 
     public static bool TryDecodePvpMatchState(ReadOnlySpan<byte> packet, out PvpMatchStateMessage message)
     {
-        message = new(0, 0, PvpPhase.Idle, 0, 0, 0, 0, 0, PvpTeam.None, Array.Empty<PvpMemberState>());
+        message = new(0, 0, PvpPhase.Closed, 0, 0, 0, 0, 0, PvpTeam.None, Array.Empty<PvpMemberState>());
         if (!TryDecodePvpState(packet, PacketKind.PvpMatchState, out var revision, out var runId, out var phase,
             out var start, out var end, out var resultEnd, out var red, out var blue, out var winner,
             out _, out var members)) return false;
@@ -362,7 +362,7 @@ public static partial class PacketCodec
         message = default;
         return TryOpen(packet, out var kind, out var body) &&
             kind == PacketKind.RunPrepareCancelled && body.Length == 13 &&
-            body[12] <= (byte)PartyCommandResultCode.Rejected &&
+            body[12] <= (byte)PartyCommandResultCode.InvalidRun &&
             (message = new(BinaryPrimitives.ReadUInt64LittleEndian(body),
                 BinaryPrimitives.ReadUInt32LittleEndian(body[8..]),
                 (PartyCommandResultCode)body[12])).PartyId != 0 &&
@@ -952,7 +952,7 @@ public static partial class PacketCodec
 
     public static byte[] EncodeTravel(TravelDestination destination)
     {
-        if (destination is < TravelDestination.GreyVale or > TravelDestination.MoonlitGlade)
+        if (destination is < TravelDestination.Town or > TravelDestination.TownPvpPortal)
             throw new ArgumentOutOfRangeException(nameof(destination));
         return Wrap(PacketKind.Travel, [(byte)destination]);
     }
@@ -1313,7 +1313,7 @@ public static partial class PacketCodec
             var velocity = ReadVector(body, ref offset);
             var primaryRune = (RuneKind)body[offset++];
             var secondaryRune = (RuneKind)body[offset++];
-            if (primaryRune > RuneKind.VenomousStrike || secondaryRune > RuneKind.VenomousStrike || (primaryRune == RuneKind.None && secondaryRune != RuneKind.None))
+            if (primaryRune > RuneKind.BlinkStep || secondaryRune > RuneKind.BlinkStep || (primaryRune == RuneKind.None && secondaryRune != RuneKind.None))
                 return false;
             var entity = new EntityBaseline(entityId, entityKind, archetype, visualId, position,
                 maxHealth, radius, ownerEntityId, abilityId, spawnTick, endTick, velocity,
@@ -1367,9 +1367,9 @@ public static partial class PacketCodec
             offset += 2;
             var entity = new EntitySnapshot(id, entityKind, position, velocity, health,
                 action, facing, status, statusTicks == 0 ? 0 : serverTick + statusTicks, extent);
-            if (entity.EntityId == 0 || entity.Kind is < EntityKind.Boss or > EntityKind.Orb ||
+            if (entity.EntityId == 0 || entity.Kind is < EntityKind.Creature or > EntityKind.RuneDrop ||
                 !entity.Position.IsFinite || !entity.Velocity.IsFinite ||
-                entity.Facing > Facing8.NorthWest || !float.IsFinite(entity.Extent) || entity.Extent < 0)
+                entity.Facing > Facing8.DownRight || !float.IsFinite(entity.Extent) || entity.Extent < 0)
                 return false;
             entities[index] = entity;
         }
@@ -1435,9 +1435,9 @@ public static partial class PacketCodec
             offset += 2;
             var entity = new EntitySnapshot(id, entityKind, position, velocity, health,
                 action, facing, status, statusTicks == 0 ? 0 : serverTick + statusTicks, extent);
-            if (entity.EntityId == 0 || entity.Kind is < EntityKind.Boss or > EntityKind.Orb ||
+            if (entity.EntityId == 0 || entity.Kind is < EntityKind.Creature or > EntityKind.RuneDrop ||
                 !entity.Position.IsFinite || !entity.Velocity.IsFinite ||
-                entity.Facing > Facing8.NorthWest || !float.IsFinite(entity.Extent) || entity.Extent < 0)
+                entity.Facing > Facing8.DownRight || !float.IsFinite(entity.Extent) || entity.Extent < 0)
                 return false;
             destination[index] = entity;
         }
@@ -1598,7 +1598,7 @@ public static partial class PacketCodec
             var impactNormal = ReadVector(body, ref offset);
             var targetEntityId = BinaryPrimitives.ReadUInt32LittleEndian(body[offset..]); offset += 4;
             exits[index] = new(entityId, serverTick, reason, finalPosition, impactNormal, targetEntityId);
-            if (exits[index].EntityId == 0 || reason > EntityExitReason.Stopped ||
+            if (exits[index].EntityId == 0 || reason > EntityExitReason.Cancelled ||
                 !exits[index].FinalPosition.IsFinite || !exits[index].ImpactNormal.IsFinite) return false;
         }
         batch = new(runId, exits);
@@ -1618,8 +1618,8 @@ public static partial class PacketCodec
             reader.ReadUInt32(), reader.ReadUInt32(), reader.ReadUInt32(),
             ReadVector(reader), ReadVector(reader), ReadVector(reader), ReadVector(reader));
         return message.AbilityId != 0 &&
-            message.Phase <= AbilityCommandPhase.Stop &&
-            message.Result <= AbilityResult.Absorbed &&
+            message.Phase <= AbilityCommandPhase.Release &&
+            message.Result <= AbilityResult.SpawnProtected &&
             message.Origin.IsFinite && message.Direction.IsFinite &&
             message.TargetPosition.IsFinite && message.PlayerPosition.IsFinite;
     }
@@ -1668,7 +1668,7 @@ public static partial class PacketCodec
             events[index] = new(eventId, tick, source, target, ability, damageKind, targetPosition,
                 amount, targetDied != 0, flags);
             if (events[index].AbilityId == 0 ||
-                events[index].DamageKind >= DamageKind.Direct ||
+                events[index].DamageKind > DamageKind.Melee ||
                 !events[index].TargetPosition.IsFinite)
                 return false;
         }
@@ -1687,12 +1687,12 @@ public static partial class PacketCodec
         if (!TryOpen(packet, out var kind, out var body) || kind != PacketKind.Travel || body.Length != 1)
             return false;
         destination = (TravelDestination)body[0];
-        return destination is >= TravelDestination.GreyVale and <= TravelDestination.MoonlitGlade;
+        return destination is >= TravelDestination.Town and <= TravelDestination.TownPvpPortal;
     }
 
     public static byte[] EncodePartyActivityNotice(PartyActivityNoticeMessage message)
     {
-        if (message.RequesterPlayerId <= 0 || message.Activity is < PartyActivityKind.Port or > PartyActivityKind.CheckpointRun ||
+        if (message.RequesterPlayerId <= 0 || message.Activity is < PartyActivityKind.TestRun or > PartyActivityKind.CheckpointRun ||
             (message.Activity != PartyActivityKind.CheckpointRun && message.CheckpointLevel != 0))
             throw new ArgumentOutOfRangeException(nameof(message));
         var body = CreatePacket(PacketKind.PartyActivityNotice, 10);
@@ -1709,7 +1709,7 @@ public static partial class PacketCodec
             return false;
         var player = BinaryPrimitives.ReadInt64LittleEndian(body);
         var activity = (PartyActivityKind)body[8];
-        if (player <= 0 || activity is < PartyActivityKind.Port or > PartyActivityKind.CheckpointRun ||
+        if (player <= 0 || activity is < PartyActivityKind.TestRun or > PartyActivityKind.CheckpointRun ||
             (activity != PartyActivityKind.CheckpointRun && body[9] != 0)) return false;
         message = new(player, activity, body[9]);
         return true;
@@ -2009,7 +2009,7 @@ public static partial class PacketCodec
         long leader,
         IReadOnlyList<PvpMemberState> members)
     {
-        if ((byte)phase > (byte)PvpPhase.Cooldown || (byte)winner > (byte)PvpTeam.Blue ||
+        if ((byte)phase > (byte)PvpPhase.Result || (byte)winner > (byte)PvpTeam.Blue ||
             members.Count > 4) throw new ArgumentOutOfRangeException(nameof(members));
         using var stream = new MemoryStream();
         using (var writer = new BinaryWriter(stream, Encoding.UTF8, true))
@@ -2028,6 +2028,101 @@ public static partial class PacketCodec
             }
         }
         return Wrap(kind, stream.ToArray());
+    }
+
+    private static bool TryDecodePvpState(
+        ReadOnlySpan<byte> packet,
+        PacketKind expected,
+        out uint revision,
+        out uint runId,
+        out PvpPhase phase,
+        out uint start,
+        out uint end,
+        out uint resultEnd,
+        out ushort redScore,
+        out ushort blueScore,
+        out PvpTeam winner,
+        out long leader,
+        out IReadOnlyList<PvpMemberState> members)
+    {
+        revision = runId = start = end = resultEnd = 0;
+        redScore = blueScore = 0;
+        phase = PvpPhase.Closed;
+        winner = PvpTeam.None;
+        leader = 0;
+        members = Array.Empty<PvpMemberState>();
+        if (!TryOpen(packet, out var kind, out var body) || kind != expected) return false;
+        try
+        {
+            using var reader = Reader(body);
+            revision = reader.ReadUInt32(); runId = reader.ReadUInt32(); phase = (PvpPhase)reader.ReadByte();
+            start = reader.ReadUInt32(); end = reader.ReadUInt32(); resultEnd = reader.ReadUInt32();
+            redScore = reader.ReadUInt16(); blueScore = reader.ReadUInt16(); winner = (PvpTeam)reader.ReadByte();
+            leader = reader.ReadInt64();
+            var count = reader.ReadByte();
+            if ((byte)phase > (byte)PvpPhase.Result || (byte)winner > (byte)PvpTeam.Blue || count > 4) return false;
+            var decoded = new PvpMemberState[count];
+            for (var index = 0; index < count; index++)
+            {
+                decoded[index] = new(reader.ReadInt64(), reader.ReadUInt64(), reader.ReadString(),
+                    (PvpTeam)reader.ReadByte(), reader.ReadBoolean(), reader.ReadBoolean(),
+                    reader.ReadUInt16(), reader.ReadUInt16());
+                if ((byte)decoded[index].Team > (byte)PvpTeam.Blue || decoded[index].DisplayName.Length > 24) return false;
+            }
+            members = decoded;
+            return reader.BaseStream.Position == reader.BaseStream.Length;
+        }
+        catch (Exception exception) when (exception is EndOfStreamException or IOException) { return false; }
+    }
+
+    public static bool TryDecodePartyState(ReadOnlySpan<byte> packet, out PartyStateMessage message)
+    {
+        message = new(0, 0, Array.Empty<PartyMemberState>(), 0, PartyPhase.Lobby, "");
+        if (!TryOpen(packet, out var kind, out var body) || kind != PacketKind.PartyState) return false;
+        try
+        {
+            using var reader = Reader(body);
+            var revision = reader.ReadUInt32();
+            var leader = reader.ReadInt64();
+            var partyId = reader.ReadUInt64();
+            var phase = (PartyPhase)reader.ReadByte();
+            var roomCode = reader.ReadString();
+            var count = reader.ReadByte();
+            if (phase > PartyPhase.Failed || roomCode.Length is not (0 or 6) || count > 4) return false;
+            var members = new PartyMemberState[count];
+            for (var index = 0; index < count; index++)
+            {
+                members[index] = new(reader.ReadInt64(), reader.ReadString(), reader.ReadBoolean(), reader.ReadBoolean(),
+                    reader.ReadUInt64(), reader.ReadUInt32(), (PartyMemberFlags)reader.ReadByte(), reader.ReadBoolean());
+                if (members[index].DisplayName.Length > 24) return false;
+            }
+            if (reader.BaseStream.Position != reader.BaseStream.Length) return false;
+            message = new(revision, leader, members, partyId, phase, roomCode);
+            return true;
+        }
+        catch (Exception exception) when (exception is EndOfStreamException or IOException) { return false; }
+    }
+
+    public static bool TryDecodeRunPrepare(ReadOnlySpan<byte> packet, out RunPrepareMessage message)
+    {
+        message = new(0, 0, 0, "", Array.Empty<long>());
+        if (!TryOpen(packet, out var kind, out var body) || kind != PacketKind.RunPrepare) return false;
+        try
+        {
+            using var reader = Reader(body);
+            var partyId = reader.ReadUInt64();
+            var runId = reader.ReadUInt32();
+            var deadline = reader.ReadUInt32();
+            var hash = reader.ReadString();
+            var count = reader.ReadByte();
+            if (hash.Length > 128 || count is < 1 or > 4) return false;
+            var roster = new long[count];
+            for (var index = 0; index < count; index++) roster[index] = reader.ReadInt64();
+            if (reader.BaseStream.Position != reader.BaseStream.Length) return false;
+            message = new(partyId, runId, deadline, hash, roster);
+            return true;
+        }
+        catch (Exception exception) when (exception is EndOfStreamException or IOException) { return false; }
     }
 
     private static void WriteDungeonEditorValue(
@@ -2057,7 +2152,7 @@ public static partial class PacketCodec
             0,
             1,
             0,
-            DungeonBlueprintStatus.Empty,
+            DungeonBlueprintStatus.Draft,
             0,
             0,
             0,
@@ -2075,20 +2170,20 @@ public static partial class PacketCodec
 
     private static bool IsDungeonStateValid(DungeonStateMessage message)
     {
-        return message.Phase <= DungeonPhase.Victory &&
+        return message.Phase <= DungeonPhase.Town &&
             message.Remaining == message.Alive + message.Dormant &&
-            message.DungeonKind <= DungeonKind.Divine &&
-            message.AttemptKind <= DungeonAttemptKind.Divine &&
-            message.Stage <= DungeonStageSlot.Divine &&
+            message.DungeonKind <= DungeonKind.Pvp &&
+            message.AttemptKind <= DungeonAttemptKind.Pvp &&
+            message.Stage <= DungeonStageSlot.Inferno &&
             message.DungeonLevel is >= 1 and <= 10 &&
-            message.CompletionReason <= DungeonCompletionReason.Victory &&
+            message.CompletionReason <= DungeonCompletionReason.Abandoned &&
             (message.EndsAtTick == 0 || message.StartedAtTick == 0 ||
                 !SequenceMath.IsNewer(message.StartedAtTick, message.EndsAtTick));
     }
 
     private static bool IsDungeonEditorCommandValid(DungeonEditorCommandMessage message)
     {
-        if (message.Sequence == 0 || message.Kind is < DungeonEditorCommandKind.Resync
+        if (message.Sequence == 0 || message.Kind is < DungeonEditorCommandKind.SetValue
             or > DungeonEditorCommandKind.StartCheckpointReplay) return false;
         if (message.Kind == DungeonEditorCommandKind.SetValue)
             return IsDungeonEditorValueValid(message.Value);
@@ -2102,7 +2197,7 @@ public static partial class PacketCodec
     {
         if (message.DungeonLevel is < 1 or > 10 ||
             message.HighestCheckpoint > 10 || message.HighestCheckpoint > message.DungeonLevel ||
-            message.Status > DungeonBlueprintStatus.Ready ||
+            message.Status > DungeonBlueprintStatus.CompletedCheckpoint ||
             message.TotalCreatures > 600 ||
             message.Values.Count > 96 || message.EffectivePreviousValues.Count > 96 ||
             message.RuneEligibility.Count > 32 ||
@@ -2119,7 +2214,7 @@ public static partial class PacketCodec
         foreach (var candidate in message.RuneEligibility)
         {
             if (candidate.Rune == RuneKind.None || !Enum.IsDefined(candidate.Rune) ||
-                candidate.Rune > RuneKind.VenomousStrike || candidate.RequirementsTotal is < 1 or > 3 ||
+                candidate.Rune > RuneKind.BlinkStep || candidate.RequirementsTotal is < 1 or > 3 ||
                 candidate.RequirementsMet > candidate.RequirementsTotal ||
                 candidate.SelectionPercentTenths > MaxPercentTenths ||
                 candidate.FinalPercentTenths > MaxPercentTenths)
@@ -2134,7 +2229,7 @@ public static partial class PacketCodec
     private static bool IsDungeonEditorResultValid(DungeonEditorResultMessage message)
     {
         return message.Sequence != 0 &&
-            message.Result <= DungeonEditorResultCode.RejectedDungeonEditing &&
+            message.Result <= DungeonEditorResultCode.PartyControlDenied &&
             (byte)message.StartedAttempt <= 3;
     }
 
@@ -2177,7 +2272,7 @@ public static partial class PacketCodec
     private static bool IsDungeonEditorValueValid(DungeonEditorValue value)
     {
         if (value.SpawnGroupId >= 16 ||
-            value.CreatureKind > DungeonCreatureKind.Minor ||
+            value.CreatureKind > DungeonCreatureKind.SupportShaman ||
             value.Property == DungeonEditorProperty.None ||
             !Enum.IsDefined(value.Property)) return false;
         return value.Property switch
@@ -2236,7 +2331,7 @@ public static partial class PacketCodec
 
     private static bool IsEditableStage(DungeonStageSlot stage)
     {
-        return stage is DungeonStageSlot.Initial or DungeonStageSlot.Mid or DungeonStageSlot.Final;
+        return stage is DungeonStageSlot.StageOne or DungeonStageSlot.StageTwo or DungeonStageSlot.StageThree;
     }
 
     private static void ValidateEntityCount(int count)
@@ -2253,7 +2348,7 @@ public static partial class PacketCodec
 
     private static bool IsPlayerSnapshotValid(PlayerSnapshot value)
     {
-        return value.PeerId > 0 && value.Facing <= Facing4.West &&
+        return value.PeerId > 0 && value.Facing <= Facing4.Up &&
             value.Position.IsFinite && value.Velocity.IsFinite && value.Aim.IsFinite &&
             value.Health <= value.MaxHealth && value.Mana <= value.MaxMana &&
             (value.IsAlive || value.Health == 0);
@@ -2261,7 +2356,7 @@ public static partial class PacketCodec
 
     private static bool IsBaselineValid(EntityBaseline value)
     {
-        return value.EntityId != 0 && value.Kind is >= EntityKind.Boss and <= EntityKind.Orb &&
+        return value.EntityId != 0 && value.Kind is >= EntityKind.Creature and <= EntityKind.RuneDrop &&
             value.Position.IsFinite && value.InitialVelocity.IsFinite &&
             float.IsFinite(value.Radius) && value.Radius > 0;
     }
@@ -2312,12 +2407,12 @@ public static partial class PacketCodec
 
     private static bool IsRuneEffectValid(RuneEffectEvent value) =>
         value.EventId != 0 && value.AbilityId is >= 1 and <= 6 &&
-        value.PrimaryRune is >= RuneKind.SearingDamage and <= RuneKind.VenomousStrike &&
-        (value.SecondaryRune == RuneKind.None || value.SecondaryRune is >= RuneKind.SearingDamage and <= RuneKind.VenomousStrike) &&
+        value.PrimaryRune is >= RuneKind.IceNova and <= RuneKind.BlinkStep &&
+        (value.SecondaryRune == RuneKind.None || value.SecondaryRune is >= RuneKind.IceNova and <= RuneKind.BlinkStep) &&
         RuneDefinition.For(value.PrimaryRune).AbilityId == value.AbilityId &&
         (value.SecondaryRune == RuneKind.None || value.SecondaryRune != value.PrimaryRune &&
             RuneDefinition.For(value.SecondaryRune).AbilityId == value.AbilityId) &&
-        value.Kind is >= RuneEffectKind.Mark and <= RuneEffectKind.BeamPath &&
+        value.Kind is >= RuneEffectKind.ContagionBurn and <= RuneEffectKind.Cast &&
         value.SourcePosition.IsFinite && value.TargetPosition.IsFinite &&
         float.IsFinite(value.Radius) && value.Radius is >= 0 and <= 4096;
 

@@ -37,9 +37,9 @@ public partial class BloodDecalLayer : Node2D
     {
         int count = profile switch
         {
-            DeathImpactProfile.SmallSeparation => 2,
-            DeathImpactProfile.SerratedSeparation => 3,
-            DeathImpactProfile.ShardSeparation => 4,
+            DeathImpactProfile.Standard => 2,
+            DeathImpactProfile.Directional => 3,
+            DeathImpactProfile.Explosive => 4,
             _ => 5
         };
         if (partial) count = 2;
@@ -54,9 +54,9 @@ public partial class BloodDecalLayer : Node2D
         // but keep the dead body as the readable focus and leave a restrained pool.
         float spreadScale = partial ? 0.48f : profile switch
         {
-            DeathImpactProfile.SmallSeparation => 0.8f,
-            DeathImpactProfile.SerratedSeparation => 1.05f,
-            DeathImpactProfile.ShardSeparation => 1.22f,
+            DeathImpactProfile.Standard => 0.8f,
+            DeathImpactProfile.Directional => 1.05f,
+            DeathImpactProfile.Explosive => 1.22f,
             _ => 1.32f
         };
         while (_splats.Count + count > MaxSplats) _splats.RemoveAt(0);
@@ -64,7 +64,7 @@ public partial class BloodDecalLayer : Node2D
         for (int i = 0; i < count; i++)
         {
             Vector2 outward = Vector2.FromAngle(rng.NextFloat() * MathF.PI * 2f);
-            if (profile == DeathImpactProfile.SerratedSeparation)
+            if (profile == DeathImpactProfile.Directional)
                 outward = (direction * 0.85f + outward * 0.45f).Normalized();
             Vector2 offset = outward * (4f + rng.NextFloat() * 24f) * spreadScale;
             float radius = (4f + rng.NextFloat() * 8f) *
@@ -90,10 +90,10 @@ public partial class BloodDecalLayer : Node2D
                 worldPosition + offset,
                 radius,
                 8f + rng.NextFloat() * 6f,
-                profile == DeathImpactProfile.SerratedSeparation ? direction.Angle() : rng.NextFloat() * MathF.PI * 2f,
+                profile == DeathImpactProfile.Directional ? direction.Angle() : rng.NextFloat() * MathF.PI * 2f,
                 vertices, children, childSizes,
                 dark, bright,
-                profile == DeathImpactProfile.SerratedSeparation ? 1.48f : 1.16f,
+                profile == DeathImpactProfile.Directional ? 1.48f : 1.16f,
                 0.045f + offset.Length() / 200f));
         }
         SetProcess(true);

@@ -249,6 +249,11 @@ public static class VisualCatalog
             }
         }
     }
+    /// <summary>Fire abilities (nova, ultimate, dash) carry a bright core over their body art.</summary>
+    public static bool AbilityExpectsEmissiveHotCore(ushort abilityId) => abilityId is 3 or 4 or 5;
+    public static Color AbilityHotCoreColor(ushort abilityId) => CombatEventAbility(abilityId).SecondaryColor;
+    /// <summary>Cells in an ability's body art; every body texture of this catalog is a single image.</summary>
+    public static int AbilitySourceFrameCount(ushort abilityId) => 1;
     public static Texture2D TryLoadTexture(ushort visualId) =>
         TryLoadPath(Ability(visualId).IconTexturePath);
     public static Texture2D TryLoadBodyTexture(ushort visualId) =>
@@ -309,7 +314,7 @@ public static class VisualCatalog
         {
             texture = GD.Load<Texture2D>(path);
         }
-        else if (FileAccess.FileExists(path))
+        else if (Godot.FileAccess.FileExists(path))
         {
             var image = Image.LoadFromFile(path);
             if (image is not null && !image.IsEmpty())

@@ -230,14 +230,14 @@ public partial class ClientWorld
 
 	private void PresentCombatAudio(CombatEventMessage message)
 	{
-		if (message.DamageKind is DamageKind.Burn or DamageKind.Bleed)
+		if (message.DamageKind is DamageKind.DamageOverTime)
 			return;
 		if (message.TargetEntityId != PlayerEntityId(_localPeerId))
 			return;
 		if (message.AbilityId == 1016)
 			return;
 		var source = AudioSource(message.SourceEntityId);
-		if (source.Kind is EntityKind.Projectile or EntityKind.AbilityArea)
+		if (source.Kind is EntityKind.Projectile or EntityKind.GroundArea)
 			source = AudioSource(source.OwnerEntityId);
 		var cue = EvreLor.Audio.CombatAudioRouting.Hit(message.AbilityId, message.DamageKind, true,
 			source.Kind == EntityKind.Creature && source.RankKnown, source.Ranked);
@@ -284,7 +284,7 @@ public partial class ClientWorld
 			else
 				_combatAudio?.StopRemoteBeam(baseline.EntityId);
 		}
-		if (exit.Reason != EntityExitReason.Destroyed
+		if (exit.Reason != EntityExitReason.Detonated
 			|| EvreLor.Audio.CombatAudioRouting.Terminal(baseline.AbilityId, exit.Reason) is not { } cue)
 			return;
 		PlayAudio(cue, baseline.EntityId, ToGodot(exit.FinalPosition), Time.GetTicksMsec() / 1000d,
@@ -301,7 +301,7 @@ public partial class ClientWorld
 			new EvreLor.Audio.CombatAudioKey(_runId, cue, identity), cue,
 			remotePlayer ? EvreLor.Audio.CombatAudioFamily.RemotePlayer : definition.Family,
 			position.X, position.Y, ranked ? MaxEstimatedLocalCombatEffects : remotePlayer ? 60 : definition.Priority,
-			normalCreature, 96f, cue is EvreLor.Audio.CombatAudioCue.PlayerGroundHit
+			normalCreature, 96f, cue is EvreLor.Audio.CombatAudioCue.CreatureMelee
 				or EvreLor.Audio.CombatAudioCue.PlayerDash, remotePlayer ? -7f : 0f), listener, now);
 	}
 }

@@ -42,7 +42,7 @@ public partial class ClientWorld
 		{
 			_characterStatsPanel?.Close();
 			_inventoryPanel?.Close();
-			TravelRequested?.Invoke(TravelDestination.TargetPractice);
+			TravelRequested?.Invoke(TravelDestination.TargetDungeon);
 		}
 		else if ((_localPlayer.WorldPosition - TownDefinition.Default.PortalPosition).Length
 			<= 150f && _editorState != null)
@@ -84,25 +84,25 @@ public partial class ClientWorld
 	{
 		if (!_editorFence.AcceptResult(result.Sequence, result.Revision))
 			return;
-		if (result.Result != DungeonEditorResultCode.Applied)
+		if (result.Result != DungeonEditorResultCode.Accepted)
 		{
 			_pendingEditorMutations.Clear();
 			_queuedEditorAction = null;
 			_botDungeonStartPending = false;
 			_editorPanel?.ShowNotice("İşlem uygulanmadı; güncel ayarlar gösteriliyor. Tekrar deneyebilirsin.");
 		}
-		else if (_editorPendingKind is DungeonEditorCommandKind.PresetSmart or DungeonEditorCommandKind.RefreshReward or DungeonEditorCommandKind.Start)
+		else if (_editorPendingKind is DungeonEditorCommandKind.RestorePreviousSettings or DungeonEditorCommandKind.ResetProgression or DungeonEditorCommandKind.StartProgression)
 		{
 			_pendingEditorMutations.Clear();
 			_queuedEditorAction = null;
 		}
-		if (result.Result == DungeonEditorResultCode.MemberNotReady)
+		if (result.Result == DungeonEditorResultCode.RunAlreadyActive)
 		{
 			_editorPanel?.ShowNotice("Koşu başlatılamadı. Herkes takım panelinden hazır olmalı ve açık PvP lobisi kapatılmalı.");
 		}
-		if (result.Result is DungeonEditorResultCode.InvalidValue or DungeonEditorResultCode.ControlDenied)
+		if (result.Result is DungeonEditorResultCode.InvalidValue or DungeonEditorResultCode.PartyControlDenied)
 			GD.PushWarning($"Dungeon editor rejected: {result.Result}");
-		else if (result.Result != DungeonEditorResultCode.Applied)
+		else if (result.Result != DungeonEditorResultCode.Accepted)
 			GD.Print($"Dungeon editor command was not applied: {result.Result}");
 		DrainPendingEditorMutations();
 	}

@@ -15,7 +15,7 @@ public partial class DungeonFloorView : Node2D
     private readonly Texture2D? _microTexture;
     private readonly DungeonKind _kind;
 
-    public DungeonFloorView(WorldGridConfig grid, Texture2D? microTexture = null, DungeonKind kind = DungeonKind.Crypt)
+    public DungeonFloorView(WorldGridConfig grid, Texture2D? microTexture = null, DungeonKind kind = DungeonKind.Evolving)
     {
         _grid = grid;
         _microTexture = microTexture;
@@ -52,6 +52,13 @@ public partial class DungeonFloorView : Node2D
 
     private static int CeilDiv(int value, int divisor) =>
         value <= 0 ? 0 : (value + divisor - 1) / divisor;
+}
+
+internal static class WorldGridPresentation
+{
+    /// <summary>World point of a (fractional) grid coordinate.</summary>
+    public static Vector2 GridToWorld(this WorldGridConfig grid, Vector2 cell) =>
+        new Vector2(grid.Origin.X, grid.Origin.Y) + cell * grid.CellSize;
 }
 
 /// <summary>Authored remains around the arena. These vector strokes replace repeating texture seams.</summary>
@@ -102,7 +109,7 @@ public partial class DungeonFloorChunkView : Node2D
         int startY,
         int columns,
         int rows,
-        DungeonKind kind = DungeonKind.Crypt)
+        DungeonKind kind = DungeonKind.Evolving)
     {
         _grid = grid;
         _startX = startX;

@@ -182,34 +182,34 @@ internal static class InventoryTooltip
 
     private static string AbilityLabel(ushort abilityId) => abilityId switch
     {
-        SharedAbilities.BasicAttack => "TEMEL ATIŞ · SOL TIK",
-        SharedAbilities.SingleLaser => "ARKAN LAZER · SAĞ TIK",
-        SharedAbilities.Shield => "ALEV KALKANI · Q",
-        SharedAbilities.Nova => "NOVA · E",
-        SharedAbilities.FireStorm => "ALEV YAĞMURU · R",
-        SharedAbilities.ForwardDash => "ALEV ATILIMI · SPACE",
+        AbilityCatalog.PrimaryId => "TEMEL ATIŞ · SOL TIK",
+        AbilityCatalog.ArcaneBeamId => "ARKAN LAZER · SAĞ TIK",
+        AbilityCatalog.ShieldId => "ALEV KALKANI · Q",
+        AbilityCatalog.FireNovaId => "NOVA · E",
+        AbilityCatalog.InfernoVolleyId => "ALEV YAĞMURU · R",
+        AbilityCatalog.FlameDashId => "ALEV ATILIMI · SPACE",
         _ => "YETENEK"
     };
 
     private static AbilityTooltipText DefaultTooltip(ushort abilityId, SharedAbilityDefinition definition) =>
         abilityId switch
         {
-            SharedAbilities.BasicAttack => new(
+            AbilityCatalog.PrimaryId => new(
                 "Mana: Yok  •  Bekleme süresi: 0,3 sn  •  Menzil: 1100 px  •  Hasar: 22",
                 "İlk rakibe çarpan, 22 hasarlı hızlı bir büyü atışı yapar."),
-            SharedAbilities.SingleLaser => new(
+            AbilityCatalog.ArcaneBeamId => new(
                 "Mana: 8/sn  •  Menzil: 440 px  •  Hasar: 2 / 0,1 sn",
                 "Hedeflerin içinden geçen bir lazeri tuttuğun yön boyunca kanallarsın."),
-            SharedAbilities.Shield => new(
+            AbilityCatalog.ShieldId => new(
                 "Mana: 10  •  Bekleme süresi: 8 sn  •  Aktif süre: 5 sn",
                 "Gelen hasarı %35 azaltan kişisel bir koruma alanı açar."),
-            SharedAbilities.Nova => new(
+            AbilityCatalog.FireNovaId => new(
                 "Mana: 16  •  Bekleme süresi: 4,5 sn  •  Menzil: 700 px  •  Alan: 160 px  •  Hasar: 20",
                 "Seçtiğin noktada patlar; ilk hasardan sonra hedeflere zamanlı hasar uygular."),
-            SharedAbilities.FireStorm => new(
+            AbilityCatalog.InfernoVolleyId => new(
                 "Mana: 36  •  Bekleme süresi: 25 sn  •  Aktif süre: 6 sn  •  Atış: 10  •  Hasar: 42",
                 "Yakındaki yaratıklara otomatik alev topları yağdırır."),
-            SharedAbilities.ForwardDash => new(
+            AbilityCatalog.FlameDashId => new(
                 "Mana: 10  •  Bekleme süresi: 3,5 sn  •  Atılım: 300 px",
                 "Aim yönünde hızla ilerler; hasar vermez ve engellerden geçmez."),
             _ => new(
@@ -219,12 +219,12 @@ internal static class InventoryTooltip
 
     internal static Color RuneAccent(ushort abilityId) => abilityId switch
     {
-        SharedAbilities.BasicAttack => new Color("65e6ff"),
-        SharedAbilities.SingleLaser => new Color("b976ff"),
-        SharedAbilities.Shield => new Color("80bcff"),
-        SharedAbilities.Nova => new Color("ff9b58"),
-        SharedAbilities.FireStorm => new Color("ff6b43"),
-        SharedAbilities.ForwardDash => new Color("f6ce70"),
+        AbilityCatalog.PrimaryId => new Color("65e6ff"),
+        AbilityCatalog.ArcaneBeamId => new Color("b976ff"),
+        AbilityCatalog.ShieldId => new Color("80bcff"),
+        AbilityCatalog.FireNovaId => new Color("ff9b58"),
+        AbilityCatalog.InfernoVolleyId => new Color("ff6b43"),
+        AbilityCatalog.FlameDashId => new Color("f6ce70"),
         _ => new Color("8fa8bf")
     };
 

@@ -8,7 +8,7 @@ namespace EvreLor.Gameplay;
 /// <summary>Draw-based signature rune and burst-fragment visuals.</summary>
 internal static class AbilityPresentationDrawing
 {
-    private static Color Ink(Color color, float alpha)
+    internal static Color Ink(Color color, float alpha)
     {
         color.A = alpha;
         return color;
@@ -140,6 +140,68 @@ internal static class AbilityPresentationDrawing
 }
 
 /// <summary>
+/// Timing of a predicted cast: its body art plays once over the active duration, each
+/// strip cell blending over <see cref="ClientFrames.BlendSubdivisions"/> sub-frames.
+/// </summary>
+internal static class GnAnimationClock
+{
+    public const float ActiveDurationSeconds = 0.6f;
+    /// <summary>Length the art was authored for; equal to the active duration, so it plays unscaled.</summary>
+    public const float GnDurationSeconds = 0.6f;
+    public const int SubFrameSteps = 8 * ClientFrames.BlendSubdivisions;
+
+    public static float Advance(float seconds) => seconds * GnDurationSeconds / ActiveDurationSeconds;
+
+    public static int LastComposableCell(int sourceFrames) => Math.Max(0, sourceFrames - 1);
+
+    /// <summary>Top-left of the strip cell shown at <paramref name="subFrame"/>, drawn centred on <paramref name="offset"/>.</summary>
+    public static Vector2 ComposeFrame(AbilityVisualDefinition visual, Texture2D texture, Vector2 offset, Rect2 area,
+        float scale, Color tint, float fade, bool loop, int sourceFrames, Texture2D? trace = null, int subFrame = 0)
+    {
+        int frames = Math.Max(1, sourceFrames);
+        int cell = subFrame / ClientFrames.BlendSubdivisions;
+        cell = loop ? cell % frames : Math.Min(cell, frames - 1);
+        Vector2 cellSize = new(area.Size.X / frames, area.Size.Y);
+        return area.Position + new Vector2(cellSize.X * cell, 0f) + offset - cellSize * scale * 0.5f;
+    }
+
+    /// <summary>Draws the first strip cell centred on <paramref name="offset"/>, tinted and faded.</summary>
+    public static void DrawMechanism(CanvasItem canvas, AbilityVisualDefinition visual, Texture2D texture, Vector2 offset,
+        Rect2 area, float scale, Color tint, float fade, bool loop, int sourceFrames)
+    {
+        Vector2 cellSize = new(area.Size.X / Math.Max(1, sourceFrames), area.Size.Y);
+        canvas.DrawTextureRectRegion(texture, new Rect2(offset - cellSize * scale * 0.5f, cellSize * scale),
+            new Rect2(area.Position, cellSize), AbilityPresentationDrawing.Ink(tint.Lerp(Colors.White, 0.5f), fade));
+    }
+}
+
+internal static class ClientFrames
+{
+    public const int BlendSubdivisions = 4;
+}
+
+/// <summary>Frame pacing shared by local presentation: a hitch never skips a whole cast.</summary>
+internal static class SimulationClock
+{
+    public static double Advance(double delta) => Math.Clamp(delta, 0d, 0.1d);
+}
+
+/// <summary>Canvas rendering choices for predicted casts: straight-alpha art on one canvas layer.</summary>
+internal static class EfreetCanvasMaterialPolicy
+{
+    public static bool UsesPremultipliedPreviewTexture() => false;
+    public static int PreviewLayerCount() => 1;
+    public static Texture2D AndroidTraceBodyTexture(Texture2D texture) => texture;
+}
+
+internal static class ClientRenderPalette
+{
+    /// <summary>A soft brightness pulse that marks a cast as local prediction.</summary>
+    public static void ApplyGalleryPulse(CanvasItem canvas) =>
+        canvas.SelfModulate = Colors.White.Lerp(new Color(1.25f, 1.25f, 1.25f), 0.5f + 0.5f * MathF.Sin(Time.GetTicksMsec() / 1000f * 12f));
+}
+
+/// <summary>
 /// Local-only presentation of a predicted ability cast. It never rewrites the shared body/colors.
 /// </summary>
 public partial class PredictedAbilityView : Node2D
@@ -186,6 +248,8 @@ public partial class PredictedAbilityView : Node2D
 
     public event Action<PredictedAbilityView>? Finished;
     public uint BoundEntityId { get; private set; }
+    public uint Sequence => _command.Sequence;
+    public ushort AbilityId => _command.AbilityId;
 
     public void BindEntity(uint entityId) => BoundEntityId = entityId;
 
@@ -234,10 +298,10 @@ public partial class PredictedAbilityView : Node2D
             // Keep target/direction labels attached to the live predicted caster.
             if (_liveOrigin?.Invoke() is { } livePosition) Position = new Vector2(livePosition.X, livePosition.Y);
         }
-        if (_command.AbilityId == 5 && _liveBeamMuzzle?.Invoke() is { } beamMuzzle)
+        if (_command.AbilityId == 6 && _liveBeamMuzzle?.Invoke() is { } beamMuzzle)
         {
             // Keep the predicted bolt and the authoritative beam invariant.
-            Position = beamMuzzle.Origin;
+            Position = beamMuzzle.Position;
             _beamDirection = beamMuzzle.Direction;
             Rotation = _beamDirection.Angle();
             _fade = Mathf.Max(_fade, beamMuzzle.Fade);
@@ -302,56 +366,68 @@ public partial class PredictedAbilityView : Node2D
         // Draw the ability on the caster so the body effect centers on the player.
         switch (_visual.VisualId)
         {
-            case VisualCatalog.NovaHolyLight:
-            case VisualCatalog.NovaHellFire:
-            case VisualCatalog.NovaGloomyAir:
+            case 201:
+            case 210:
+            case 227:
                 // Contact chassis first, then the ring.
-                GnBodyPresentation.NovaChassis(this, _visual.VisualId, Vector2.Zero,
-                    _novaRadius * progress, _fade);
+                AbilityPresentationDrawing.NovaRune(this, _visual,
+                    _novaRadius * progress, progress, _fade, false);
                 DrawArc(Vector2.Zero, _novaRadius * progress, 0, Mathf.Tau, 72,
                     _visual.PrimaryColor.Lerp(_visual.SecondaryColor, progress), 6f * _fade);
-                DrawCircle(Vector2.Zero, 18f, ClientRenderPalette.Ink(_visual.SecondaryColor, 0.36f * _fade));
+                DrawCircle(Vector2.Zero, 18f, AbilityPresentationDrawing.Ink(_visual.SecondaryColor, 0.36f * _fade));
                 break;
-            case VisualCatalog.BlackFire:
+            case 205:
                 // Presentation only; the predicted marker stays caster-anchored.
-                GnBodyPresentation.Egregore(this, _visual.VisualId, _command.TargetId, Vector2.Zero, _fade);
+                AbilityPresentationDrawing.MeteorRune(this, _visual, Vector2.Zero, 34f, _fade);
                 return; // the Egregore body is the content; nothing is drawn on top.
-            case VisualCatalog.GigaBlastSuper:
+            case 114:
                 DrawArc(Vector2.Zero, 24f, 0, Mathf.Tau * progress, 48,
                     _visual.PrimaryColor.Lerp(_visual.SecondaryColor, progress), 7f * _fade);
                 DrawLine(Vector2.Zero, Vector2.FromAngle(_command.Aim.X == 0 ? 0 : Mathf.Atan2(_command.Aim.Y, _command.Aim.X)) * 280f,
-                    ClientRenderPalette.Ink(_visual.PrimaryColor, _fade), 12f, true);
+                    AbilityPresentationDrawing.Ink(_visual.PrimaryColor, _fade), 12f, true);
                 break;
-            case VisualCatalog.Tornado:
+            case 111:
                 // Spiral read: soft outer halo, then a counter-rotating pair of arcs.
-                DrawCircle(Vector2.Zero, _novaRadius * progress, ClientRenderPalette.Ink(_visual.SecondaryColor, 0.07f * _fade));
-                DrawArc(Vector2.Zero, _novaRadius * progress, 0, Mathf.Tau, 96, ClientRenderPalette.Ink(_visual.PrimaryColor, 0.42f * _fade), 4.5f);
+                DrawCircle(Vector2.Zero, _novaRadius * progress, AbilityPresentationDrawing.Ink(_visual.SecondaryColor, 0.07f * _fade));
+                DrawArc(Vector2.Zero, _novaRadius * progress, 0, Mathf.Tau, 96, AbilityPresentationDrawing.Ink(_visual.PrimaryColor, 0.42f * _fade), 4.5f);
                 DrawArc(Vector2.Zero, _novaRadius * 0.82f * progress, progress * (GnAnimationClock.ActiveDurationSeconds / GnAnimationClock.GnDurationSeconds) * 14f,
                     progress * (GnAnimationClock.ActiveDurationSeconds / GnAnimationClock.GnDurationSeconds) * 14f + Mathf.Pi * 1.7f, 48,
-                    ClientRenderPalette.Ink(_visual.SecondaryColor, 0.55f * _fade), 3f);
+                    AbilityPresentationDrawing.Ink(_visual.SecondaryColor, 0.55f * _fade), 3f);
                 DrawArc(Vector2.Zero, _novaRadius * 0.58f * progress, -progress * 10f, -progress * 10f + Mathf.Pi * 1.7f, 36,
-                    ClientRenderPalette.Ink(_visual.PrimaryColor, 0.45f * _fade), 2f);
+                    AbilityPresentationDrawing.Ink(_visual.PrimaryColor, 0.45f * _fade), 2f);
                 break;
-            case VisualCatalog.Judgement:
-                DrawLine(new Vector2(0f, -170f), new Vector2(0f, -48f), ClientRenderPalette.Ink(Colors.White, _fade), 10f, true);
-                DrawCrossbar(-52f, 54f, ClientRenderPalette.Ink(_visual.PrimaryColor, _fade));
-                DrawCrossbar(-18f, 92f, ClientRenderPalette.Ink(_visual.PrimaryColor, _fade));
-                DrawCrossbar(16f, 130f, ClientRenderPalette.Ink(_visual.PrimaryColor, _fade));
-                DrawCrossbar(50f, 184f, ClientRenderPalette.Ink(_visual.PrimaryColor, _fade));
+            case 112:
+                DrawLine(new Vector2(0f, -170f), new Vector2(0f, -48f), AbilityPresentationDrawing.Ink(Colors.White, _fade), 10f, true);
+                DrawCrossbar(-52f, 54f, AbilityPresentationDrawing.Ink(_visual.PrimaryColor, _fade));
+                DrawCrossbar(-18f, 92f, AbilityPresentationDrawing.Ink(_visual.PrimaryColor, _fade));
+                DrawCrossbar(16f, 130f, AbilityPresentationDrawing.Ink(_visual.PrimaryColor, _fade));
+                DrawCrossbar(50f, 184f, AbilityPresentationDrawing.Ink(_visual.PrimaryColor, _fade));
                 break;
-            case VisualCatalog.GnConcentration:
-            case VisualCatalog.GnGlacierPrison:
-                DrawArc(Vector2.Zero, 34f, 0, Mathf.Tau, 48, ClientRenderPalette.Ink(_visual.PrimaryColor, _fade), 7f);
+            case 110:
+            case 202:
+                DrawArc(Vector2.Zero, 34f, 0, Mathf.Tau, 48, AbilityPresentationDrawing.Ink(_visual.PrimaryColor, _fade), 7f);
                 break;
-            case VisualCatalog.GnBuff:
+            case 113:
                 // Contact halo, reinforce wash and upward mark.
-                GnStatePresentation.Buff(this, Vector2.Zero, _fade);
+                DrawCasterContactShadow(this, Vector2.Zero, 1f, _fade);
+                DrawArc(Vector2.Zero, 30f, 0, Mathf.Tau, 40, AbilityPresentationDrawing.Ink(_visual.PrimaryColor, 0.3f * _fade), 5f);
+                DrawLine(new Vector2(0f, -20f), new Vector2(0f, -52f), AbilityPresentationDrawing.Ink(_visual.SecondaryColor, _fade), 3f, true);
                 break;
-            case VisualCatalog.GnTraumaFusion:
-                DrawLine(new Vector2(-22f, -48f), new Vector2(22f, 48f), ClientRenderPalette.Ink(_visual.PrimaryColor, _fade), 7f);
-                DrawLine(new Vector2(22f, -48f), new Vector2(-22f, 48f), ClientRenderPalette.Ink(_visual.SecondaryColor, _fade), 7f);
+            case 215:
+                DrawLine(new Vector2(-22f, -48f), new Vector2(22f, 48f), AbilityPresentationDrawing.Ink(_visual.PrimaryColor, _fade), 7f);
+                DrawLine(new Vector2(22f, -48f), new Vector2(-22f, 48f), AbilityPresentationDrawing.Ink(_visual.SecondaryColor, _fade), 7f);
                 break;
         }
         }
+    }
+
+    private void DrawCrossbar(float y, float width, Color color) =>
+        DrawLine(new Vector2(-width * 0.5f, y), new Vector2(width * 0.5f, y), color, 6f, true);
+
+    private static void DrawCasterContactShadow(CanvasItem canvas, Vector2 center, float scale, float fade)
+    {
+        canvas.DrawSetTransform(center, 0f, new Vector2(1f, 0.42f) * scale);
+        canvas.DrawCircle(Vector2.Zero, 30f, new Color(0f, 0f, 0f, 0.28f * fade));
+        canvas.DrawSetTransform(Vector2.Zero, 0f, Vector2.One);
     }
 }

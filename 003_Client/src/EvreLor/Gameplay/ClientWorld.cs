@@ -2,15 +2,10 @@ using Godot;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TorlaRia.Content;
-using TorlaRia.Shared.AccessControl;
-using TorlaRia.Shared.Economy;
-using TorlaRia.Shared.Geometry;
+using TorlaRia.Shared.Gameplay;
 using TorlaRia.Shared.Protocol;
 using TorlaRia.Shared.Simulation;
 using EvreLor.Audio;
-using EvreLor.Identity;
-using EvreLor.Input;
 using EvreLor.UI;
 
 namespace EvreLor.Gameplay;
@@ -22,7 +17,7 @@ public partial class ClientWorld
 		foreach (EntityBaseline baseline in batch.Entities)
 		{
 			if (_exitTombstones.TryGetValue(baseline.EntityId, out EntityExit tombstone)
-				&& tombstone.Reason == EntityExitReason.Expired
+				&& tombstone.Reason == EntityExitReason.InterestLeave
 				&& SequenceMath.IsNewer(batch.ServerTick, tombstone.ServerTick))
 			{
 				_pendingEntityExits.Remove(baseline.EntityId);
@@ -73,7 +68,7 @@ public partial class ClientWorld
 						}
 						else
 						{
-							bool localPredictedSource = baseline.AbilityId == AbilityCatalog.MagicMissile
+							bool localPredictedSource = baseline.AbilityId == AbilityCatalog.PrimaryId
 								&& baseline.OwnerEntityId == PlayerEntityId(_localPeerId);
 							view = AcquireBaselineProjectile(
 								baseline,
@@ -83,7 +78,7 @@ public partial class ClientWorld
 						_projectiles.Add(baseline.EntityId, view);
 						QueueProjectileAudio(baseline, batch.ServerTick);
 					}
-					else if (baseline.Kind is EntityKind.Aura or EntityKind.Beam)
+					else if (baseline.Kind is EntityKind.GroundArea or EntityKind.Beam)
 					{
 						if (!_abilityEntities.ContainsKey(baseline.EntityId))
 						{
@@ -166,9 +161,9 @@ public partial class ClientWorld
 			sourceId,
 			launchPosition,
 			Godot.Time.GetTicksMsec() / 1000.0,
-			usesListener: true,
-			startsSecondPhase: false,
-			finishesEncounter: false);
+			normalCreature: true,
+			remotePlayer: false,
+			ranked: false);
 	}
 
 	public void ApplyEntitySnapshot(
@@ -286,8 +281,8 @@ public partial class ClientWorld
 			estimatedResolutionTick = message.ResolvedAtServerTick;
 		}
 		_localPlayer?.ApplyAbilityResolved(message, estimatedResolutionTick);
-		if (message.AbilityId == AbilityCatalog.NotderBeam
-			&& message.Phase == AbilityCommandPhase.Started)
+		if (message.AbilityId == AbilityCatalog.ArcaneBeamId
+			&& message.Phase == AbilityCommandPhase.Press)
 		{
 			_combatAudio?.ResolveLocalBeam(
 				message.Sequence,
@@ -407,10 +402,10 @@ public partial class ClientWorld
 		if (state.Phase == DungeonPhase.Active)
 		{
 			bool pvpDuel = state.DungeonKind == DungeonKind.Pvp
-				&& _pvpPhase != PvpPhase.Completed;
+				&& _pvpPhase != PvpPhase.Result;
 			SetGameplayInputBlocked(pvpDuel);
 		}
-		else if (state.Phase == DungeonPhase.Complete)
+		else if (state.Phase == DungeonPhase.Completed)
 		{
 			SetGameplayInputBlocked(false);
 		}
@@ -418,7 +413,7 @@ public partial class ClientWorld
 		SetCombatActionInputBlocked(
 			state.Phase != DungeonPhase.Active
 			|| (state.DungeonKind == DungeonKind.Pvp
-				&& _pvpPhase != PvpPhase.Completed));
+				&& _pvpPhase != PvpPhase.Result));
 		_dungeonArena?.ApplyDungeon(state.DungeonKind, state.Stage);
 		_hud?.UpdateDungeon(state);
 	}
@@ -491,9 +486,9 @@ public partial class ClientWorld
 				message.Flags.DeathImpact(),
 				message.EventId,
 				impactDirection,
-				BurstEnabled: shardRecovery,
-				VeilEnabled: false,
-				ActorEnabled: true,
+				Partial: shardRecovery,
+				Boss: false,
+				Player: true,
 				actorView.DeathTextureRotation));
 			return;
 		}
@@ -510,9 +505,9 @@ public partial class ClientWorld
 			message.Flags.DeathImpact(),
 			message.EventId,
 			impactDirection,
-			BurstEnabled: false,
-			VeilEnabled: creatureView.IsBoss,
-			ActorEnabled: false,
+			Partial: false,
+			Boss: creatureView.IsBoss,
+			Player: false,
 			creatureView.DeathTextureRotation,
 			VisualId: creatureView.VisualId));
 		creatureView.BeginFragmentDeath();
@@ -526,7 +521,7 @@ public partial class ClientWorld
 	{
 		return !InventoryVisible
 			&& !CharacterStatsVisible
-			&& (_localPlayer?.TryAbility(abilityId, AbilityCommandPhase.Started) ?? false);
+			&& (_localPlayer?.TryAbility(abilityId, AbilityCommandPhase.Press) ?? false);
 	}
 
 	public bool TryAbility(
@@ -665,7 +660,7 @@ public partial class ClientWorld
 				EstimatedAuthoritativeTimelineTick());
 			return true;
 		}
-		if ((snapshot.Kind == EntityKind.Aura
+		if ((snapshot.Kind == EntityKind.GroundArea
 			 || snapshot.Kind == EntityKind.Beam)
 			&& _abilityEntities.TryGetValue(snapshot.EntityId, out NetworkAbilityEffectView abilityView))
 		{
@@ -781,55 +776,55 @@ public partial class ClientWorld
 			+ _localPlayer.PresentationCorrectionWorldOffset;
 		Vector2 predictedSourcePosition = ToGodot(origin);
 		double predictedStartedSeconds = Godot.Time.GetTicksMsec() / 1000.0;
-		if (command.Phase == AbilityCommandPhase.Started
-			&& command.AbilityId != AbilityCatalog.NotderBeam)
+		if (command.Phase == AbilityCommandPhase.Press
+			&& command.AbilityId != AbilityCatalog.ArcaneBeamId)
 		{
 			_combatAudio?.StopLocalBeam(false);
 		}
-		if (command.Phase == AbilityCommandPhase.Started
-			&& command.AbilityId == AbilityCatalog.MagicMissile)
+		if (command.Phase == AbilityCommandPhase.Press
+			&& command.AbilityId == AbilityCatalog.PrimaryId)
 		{
 			PlayAudio(
 				CombatAudioCue.PlayerPrimary,
 				command.Sequence,
 				predictedSourcePosition,
 				predictedStartedSeconds,
-				usesListener: false,
-				startsSecondPhase: false,
-				finishesEncounter: false);
+				normalCreature: false,
+				remotePlayer: false,
+				ranked: false);
 		}
-		else if (command.Phase == AbilityCommandPhase.Started
-				 && command.AbilityId == AbilityCatalog.Dash)
+		else if (command.Phase == AbilityCommandPhase.Press
+				 && command.AbilityId == AbilityCatalog.FlameDashId)
 		{
 			PlayAudio(
 				CombatAudioCue.PlayerDash,
 				command.Sequence,
 				predictedSourcePosition,
 				predictedStartedSeconds,
-				usesListener: false,
-				startsSecondPhase: false,
-				finishesEncounter: false);
+				normalCreature: false,
+				remotePlayer: false,
+				ranked: false);
 		}
-		else if (command.Phase == AbilityCommandPhase.Started
-				 && command.AbilityId == AbilityCatalog.NotderBeam)
+		else if (command.Phase == AbilityCommandPhase.Press
+				 && command.AbilityId == AbilityCatalog.ArcaneBeamId)
 		{
 			_combatAudio?.StartLocalBeam(new CombatAudioKey(
 				_runId,
 				CombatAudioCue.PlayerBeam,
 				command.Sequence), predictedSourcePosition, predictedStartedSeconds);
 		}
-		else if (command.AbilityId == AbilityCatalog.NotderBeam
-				 && command.Phase == AbilityCommandPhase.Stopped)
+		else if (command.AbilityId == AbilityCatalog.ArcaneBeamId
+				 && command.Phase == AbilityCommandPhase.Release)
 		{
 			_combatAudio?.StopLocalBeam(false);
 		}
-		if (command.Phase == AbilityCommandPhase.Started
-			&& command.AbilityId != AbilityCatalog.NotderBeam)
+		if (command.Phase == AbilityCommandPhase.Press
+			&& command.AbilityId != AbilityCatalog.ArcaneBeamId)
 		{
 			ResolvePredictedBeamEffects();
 		}
-		if (command.AbilityId == AbilityCatalog.MagicMissile
-			&& command.Phase == AbilityCommandPhase.Started)
+		if (command.AbilityId == AbilityCatalog.PrimaryId
+			&& command.Phase == AbilityCommandPhase.Press)
 		{
 			if (_actorViews.TryGetValue(_localPeerId, out TopDownActorView actorView))
 			{
@@ -849,13 +844,13 @@ public partial class ClientWorld
 			_predictedAbilities[command.Sequence] = predicted;
 			return;
 		}
-		if (command.AbilityId == AbilityCatalog.NotderBeam
-			&& command.Phase == AbilityCommandPhase.Stopped)
+		if (command.AbilityId == AbilityCatalog.ArcaneBeamId
+			&& command.Phase == AbilityCommandPhase.Release)
 		{
 			ResolvePredictedBeamEffects();
 			return;
 		}
-		if (command.Phase != AbilityCommandPhase.Started)
+		if (command.Phase != AbilityCommandPhase.Press)
 		{
 			return;
 		}
@@ -866,10 +861,10 @@ public partial class ClientWorld
 		PredictedAbilityView predictedEffect = new(
 			command,
 			origin,
-			command.AbilityId == AbilityCatalog.NotderBeam
+			command.AbilityId == AbilityCatalog.ArcaneBeamId
 				? LocalBeamMuzzle
 				: null,
-			command.AbilityId == AbilityCatalog.Blink
+			command.AbilityId == AbilityCatalog.FlameDashId
 				? LocalPresentationOrigin
 				: null,
 			RuneVisualFor(command.AbilityId))
@@ -886,14 +881,14 @@ public partial class ClientWorld
 	{
 		foreach (PredictedAbilityView view in _predictedEffects.Values)
 		{
-			if (view.AbilityId == AbilityCatalog.NotderBeam)
+			if (view.AbilityId == AbilityCatalog.ArcaneBeamId)
 			{
 				view.Resolve(true);
 			}
 		}
 		foreach (PredictedAbilityView view in _predictedEffectEntities.Values)
 		{
-			if (view.AbilityId == AbilityCatalog.NotderBeam)
+			if (view.AbilityId == AbilityCatalog.ArcaneBeamId)
 			{
 				view.Resolve(true);
 			}

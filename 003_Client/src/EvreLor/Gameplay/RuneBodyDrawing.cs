@@ -22,7 +22,7 @@ internal static class RuneBodyDrawing
         var visual = VisualCatalog.Ability(definition.VisualId);
         var accentColor = visual.SecondaryColor;
         var tail = center - axis * size * 0.5f;
-        if (secondary is RuneKind.Time or RuneKind.Fear or RuneKind.Dark)
+        if (secondary is RuneKind.FrostBolt or RuneKind.PulseWard or RuneKind.VortexNova)
         {
             canvas.DrawCircle(
                 tail + side * size * 0.5f,

@@ -23,7 +23,7 @@ internal partial class RuneInventorySlotControl : Control
     public event Action<byte>? RightClicked;
 
     public event Action<byte, byte>? RuneDropped;
-    public RuneInventorySlotControl(byte bagIndex, ushort abilityId)
+    public RuneInventorySlotControl(byte bagIndex, ushort abilityId = 0)
     {
         _bagIndex = bagIndex;
         _abilityId = abilityId;

@@ -95,15 +95,15 @@ public partial class CombatEffectView : Node2D
         var t = 1f - Mathf.Clamp(_life / 0.28f, 0f, 1f);
         var ability = VisualCatalog.CombatEventAbility(_message.AbilityId);
 
-        var player = _message.DamageKind == DamageKind.Effect;
+        var player = _message.DamageKind == DamageKind.DamageOverTime;
         var color = player ? new Color("ff9b45") : ability.PrimaryColor;
         if (_message.AbilityId == 1002) color = new Color("f2b36b");
-        if (_message.Flags.HasFlag(CombatEventFlags.Critical)) color = new Color("fff0a4");
-        if (_message.Flags.HasFlag(CombatEventFlags.Finisher)) color = new Color("fff9d7");
-        var radius = 8 + t * (_message.Flags.HasFlag(CombatEventFlags.Critical)
+        if (_message.Flags.HasFlag(CombatEventFlags.CriticalHit)) color = new Color("fff0a4");
+        if (_message.Flags.HasFlag(CombatEventFlags.ComboBonus)) color = new Color("fff9d7");
+        var radius = 8 + t * (_message.Flags.HasFlag(CombatEventFlags.CriticalHit)
             ? 25f
             : 18f);
-        if (_message.Flags.HasFlag(CombatEventFlags.Finisher)) radius *= 1.24f;
+        if (_message.Flags.HasFlag(CombatEventFlags.ComboBonus)) radius *= 1.24f;
         var damageIntensity = player
             ? 0.6f
             : 0.88f + Mathf.Clamp(_message.Amount / 180f, 0f, 0.35f);
@@ -134,8 +134,8 @@ public partial class CombatEffectView : Node2D
             new Color(color.R, color.G, color.B, alpha), .85f + 1.3f * alpha * damageIntensity, true);
         if (player) return;
 
-        if (_message.Flags.HasFlag(CombatEventFlags.Finisher)
-            || _message.Flags.HasFlag(CombatEventFlags.Critical))
+        if (_message.Flags.HasFlag(CombatEventFlags.ComboBonus)
+            || _message.Flags.HasFlag(CombatEventFlags.CriticalHit))
         {
             var seed = Vector2.FromAngle(_message.EventId % 17 * .37f);
             for (var side = 0; side < 2; side++)

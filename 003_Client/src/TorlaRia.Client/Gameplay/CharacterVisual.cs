@@ -6,7 +6,7 @@ using Godot.Collections;
 
 namespace EvreLor.Gameplay;
 
-public partial class CharacterVisual : Node2D
+public partial class TopDownCharacterVisual : Node2D
 {
     private static readonly Vector2 BodyCenter = new(0f, -24f);
     private static readonly Vector2 ArmElbowOffset = new(-44f, 80f);
@@ -50,10 +50,21 @@ public partial class CharacterVisual : Node2D
     private bool _blinkActive;
     private bool _queueSecondBlink;
     private bool _nextBlinkIsFollowup;
+    private Node2D? _manaStone;
+    private Color _stoneEdge = new("1d3440");
+    private Color _stoneFacet;
+    private Color _stoneCore = new("f2fffb");
+    private ushort _equippedRuneMask;
+    private float _castPulse;
+    private bool _dashing;
+    private bool _downed;
 
-    public CharacterVisual(Color playerColor)
+    public TopDownCharacterVisual(Color playerColor)
     {
+        _stoneFacet = playerColor;
     }
+
+    public bool IsLocalActor { get; set; }
 
     public override void _Ready()
     {
@@ -79,9 +90,10 @@ public partial class CharacterVisual : Node2D
         UpdateBlink();
         UpdateAnimationState();
         UpdateDirectionalProjection((float)delta);
+        _castPulse = MathF.Max(0f, _castPulse - (float)delta * 6f);
     }
 
-    public void SetMotion(NetVector2 velocity, NetVector2 aim, Facing4 facing)
+    public void SetMotion(NetVector2 velocity, NetVector2 aim, Facing4 facing, float presentationDistance)
     {
         _velocity = velocity;
         _speed = velocity.Length;
@@ -92,6 +104,55 @@ public partial class CharacterVisual : Node2D
     public void SetCorrectionOffset(Vector2 offset, bool hardCorrection)
     {
         Position = hardCorrection ? Vector2.Zero : offset;
+    }
+
+    public void SetManaStonePalette(Color edge, Color facet, Color core)
+    {
+        (_stoneEdge, _stoneFacet, _stoneCore) = (edge, facet, core);
+        _manaStone?.QueueRedraw();
+    }
+
+    /// <summary>Lights one pip of the chest mana stone per ability that carries a rune.</summary>
+    public void SetEquippedRuneMask(ushort mask)
+    {
+        _equippedRuneMask = mask;
+        _manaStone?.QueueRedraw();
+    }
+
+    public void SetDashPresentation(bool active)
+    {
+        _dashing = active;
+        ApplyTint();
+    }
+
+    /// <summary>A downed body is dimmed; after a full death the shatter effect replaces it.</summary>
+    public void SetDeathPresentation(bool downed, bool fullDeath)
+    {
+        Visible = !fullDeath;
+        _downed = downed;
+        ApplyTint();
+    }
+
+    private void ApplyTint() => Modulate = _downed
+        ? new Color(0.55f, 0.6f, 0.66f, 0.85f)
+        : new Color(1f, 1f, 1f, _dashing ? 0.72f : 1f);
+
+    public void NotifyPrimaryCast() => _castPulse = 1f;
+
+    private void DrawManaStone()
+    {
+        if (_manaStone is null) return;
+        var outer = new[] { new Vector2(0f, -7f), new Vector2(5f, 0f), new Vector2(0f, 7f), new Vector2(-5f, 0f) };
+        var inner = new[] { new Vector2(0f, -3.5f), new Vector2(2.5f, 0f), new Vector2(0f, 3.5f), new Vector2(-2.5f, 0f) };
+        _manaStone.DrawColoredPolygon(outer, _stoneFacet);
+        _manaStone.DrawPolyline([.. outer, outer[0]], _stoneEdge, 1.2f, true);
+        _manaStone.DrawColoredPolygon(inner, _stoneCore);
+        for (int ability = 0; ability < 6; ability++)
+        {
+            bool equipped = (_equippedRuneMask & (1 << ability)) != 0;
+            var pip = Vector2.FromAngle(-MathF.PI / 2f + ability * MathF.Tau / 6f) * 10f;
+            _manaStone.DrawCircle(pip, 1.4f, equipped ? _stoneCore : new Color(_stoneEdge, 0.6f));
+        }
     }
 
     private void BuildRig()
@@ -135,6 +196,10 @@ public partial class CharacterVisual : Node2D
         _lid = CreatePart("Lid", CharacterPartRegions.LidFront);
         _lid.ZIndex = 13;
         _rigRoot.AddChild(_lid);
+
+        _manaStone = new Node2D { Name = "ManaStone", Position = new Vector2(0f, 2f), ZIndex = 20 };
+        _manaStone.Draw += DrawManaStone;
+        AddChild(_manaStone);
     }
 
     private (Node2D shoulder, Node2D elbow) CreateArm(string side)
@@ -390,7 +455,7 @@ public partial class CharacterVisual : Node2D
         _upwardProjectionBlend = Mathf.Lerp(_upwardProjectionBlend, targetBlend, blend);
         _contentRoot.Scale = new Vector2(
             0.454f * (1f - 0.01f * _upwardProjectionBlend),
-            0.454f * (1f - 0.05f * _upwardProjectionBlend));
+            0.454f * (1f - 0.05f * _upwardProjectionBlend)) * (1f + 0.05f * _castPulse);
         _contentRoot.Position = new Vector2(0f, 1.6f * _upwardProjectionBlend);
     }
 

@@ -14,6 +14,7 @@ public partial class ClientWorld : Node2D
     const int MaxEstimatedLocalCombatEffects = 80;
 
     readonly bool _botMode;
+    readonly bool _interactive;
     Node2D _simulationRoot;
     Node2D _actors;
     readonly Dictionary<long, Node2D> _players = new();
@@ -64,7 +65,7 @@ public partial class ClientWorld : Node2D
     readonly EditorCommandFence _editorFence = new();
     readonly Queue<DungeonEditorMutation> _pendingEditorMutations = [];
     bool _editorCommandPending => _editorFence.IsPending;
-    DungeonStateMessage _dungeonState = new(0, default, 210, 0, 210, 0, default, DungeonAttemptKind.Normal, default, 1, default, 0, 0, 0);
+    DungeonStateMessage _dungeonState = new(0, default, 210, 0, 210, 0, default, DungeonAttemptKind.Progression, default, 1, default, 0, 0, 0);
     readonly InventoryAudioTracker _inventoryAudio = new();
     EquippedRune[] _localEquippedRunes = new EquippedRune[6];
     TopDownCameraRig _camera;
@@ -126,9 +127,11 @@ public partial class ClientWorld : Node2D
     NetVector2? _agentMove;
     NetVector2? _agentAim;
 
-    public ClientWorld(bool botMode)
+    /// <param name="interactive">False for a world shown in a probe viewport: it takes no player input.</param>
+    public ClientWorld(bool botMode = false, bool interactive = true)
     {
         _botMode = botMode;
+        _interactive = interactive;
         ProcessPriority = 100;
     }
 
@@ -225,7 +228,7 @@ public partial class ClientWorld : Node2D
     public void ApplyPvpPhase(PvpPhase phase)
     {
         _pvpPhase = phase;
-        if (phase == PvpPhase.Waiting)
+        if (phase == PvpPhase.Closed)
         {
             _pvpPlayerCount = 0;
             foreach (TopDownActorView actorView in _actorViews.Values)
@@ -233,11 +236,11 @@ public partial class ClientWorld : Node2D
                 actorView.Modulate = Colors.White;
             }
         }
-        if (_dungeonState.DungeonKind != DungeonKind.PvpArena)
+        if (_dungeonState.DungeonKind != DungeonKind.Pvp)
         {
             return;
         }
-        bool combatBlocked = phase != PvpPhase.Battle;
+        bool combatBlocked = phase != PvpPhase.Active;
         SetGameplayInputBlocked(combatBlocked);
         SetCombatActionInputBlocked(combatBlocked);
     }
@@ -278,6 +281,7 @@ public partial class ClientWorld : Node2D
     }
     public override void _Ready()
     {
+        SetProcessUnhandledInput(_interactive);
         AddChild(new NetworkRenderClockDriver(_renderClock) { Name = "RenderClock" });
         _combatAudio = new CombatAudioDirector { Name = "CombatAudio" };
         AddChild(_combatAudio);
@@ -315,11 +319,11 @@ public partial class ClientWorld : Node2D
         _editorPanel = new DungeonEditorPanel { Name = "DungeonEditor" };
         _editorPanel.CloseRequested += () => SetGameplayInputBlocked(_externalInputBlocked);
         _editorPanel.TestRequested += () => SendEditor(DungeonEditorCommandKind.StartTest);
-        _editorPanel.CommitRequested += () => SendEditor(DungeonEditorCommandKind.Commit);
-        _editorPanel.StartRequested += () => SendEditor(DungeonEditorCommandKind.StartRun);
-        _editorPanel.ResetRequested += () => SendEditor(DungeonEditorCommandKind.Reset);
+        _editorPanel.CommitRequested += () => SendEditor(DungeonEditorCommandKind.SubmitDraft);
+        _editorPanel.StartRequested += () => SendEditor(DungeonEditorCommandKind.StartProgression);
+        _editorPanel.ResetRequested += () => SendEditor(DungeonEditorCommandKind.ResetProgression);
         _editorPanel.RestorePreviousRequested += RestorePreviousEditorSettings;
-        _editorPanel.CheckpointRequested += level => SendEditor(DungeonEditorCommandKind.EnableCheckpoint, new DungeonEditorValue(default, 0, default, default, level - 1));
+        _editorPanel.CheckpointRequested += level => SendEditor(DungeonEditorCommandKind.StartCheckpointReplay, new DungeonEditorValue(default, 0, default, default, level - 1));
         _editorPanel.MutationRequested += QueueEditorMutation;
         AddChild(_editorPanel);
         BuildTitlePresentation();

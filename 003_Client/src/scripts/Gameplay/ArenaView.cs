@@ -31,7 +31,7 @@ public partial class ArenaView : Node2D
         new(28, 19), new(39, 21), new(20, 28), new(45, 28)
     ];
     CanvasModulate? _ambientLight;
-    Color _targetAmbient = StageAmbient(TorlaRia.Shared.Protocol.DungeonStageSlot.Entry);
+    Color _targetAmbient = StageAmbient(TorlaRia.Shared.Protocol.DungeonStageSlot.Base);
     TorlaRia.Shared.Protocol.DungeonKind _dungeonKind;
 
     public void ApplyDungeon(TorlaRia.Shared.Protocol.DungeonKind kind, TorlaRia.Shared.Protocol.DungeonStageSlot stage)
@@ -40,8 +40,8 @@ public partial class ArenaView : Node2D
         _dungeonKind = kind;
         _targetAmbient = kind switch
         {
-            TorlaRia.Shared.Protocol.DungeonKind.Eclipse => TargetDungeonAmbient(stage),
-            TorlaRia.Shared.Protocol.DungeonKind.Arena => new Color("b7c2c1"),
+            TorlaRia.Shared.Protocol.DungeonKind.Target => TargetDungeonAmbient(stage),
+            TorlaRia.Shared.Protocol.DungeonKind.Pvp => new Color("b7c2c1"),
             _ => StageAmbient(stage)
         };
         if (changedDungeon && IsInsideTree()) BuildGeometryPresentation();
@@ -49,16 +49,16 @@ public partial class ArenaView : Node2D
 
     static Color StageAmbient(TorlaRia.Shared.Protocol.DungeonStageSlot stage) => stage switch
     {
-        TorlaRia.Shared.Protocol.DungeonStageSlot.FirstIncursion => new Color("c4a37f"),
-        TorlaRia.Shared.Protocol.DungeonStageSlot.DeepHalls => new Color("9298c6"),
-        TorlaRia.Shared.Protocol.DungeonStageSlot.BossChamber => new Color("c67f6b"),
+        TorlaRia.Shared.Protocol.DungeonStageSlot.StageOne => new Color("c4a37f"),
+        TorlaRia.Shared.Protocol.DungeonStageSlot.StageTwo => new Color("9298c6"),
+        TorlaRia.Shared.Protocol.DungeonStageSlot.Inferno => new Color("c67f6b"),
         _ => new Color("aab8c4")
     };
     static Color TargetDungeonAmbient(TorlaRia.Shared.Protocol.DungeonStageSlot stage) => stage switch
     {
-        TorlaRia.Shared.Protocol.DungeonStageSlot.FirstIncursion => new Color("8799b9"),
-        TorlaRia.Shared.Protocol.DungeonStageSlot.DeepHalls => new Color("777aa7"),
-        TorlaRia.Shared.Protocol.DungeonStageSlot.BossChamber => new Color("6f668d"),
+        TorlaRia.Shared.Protocol.DungeonStageSlot.StageOne => new Color("8799b9"),
+        TorlaRia.Shared.Protocol.DungeonStageSlot.StageTwo => new Color("777aa7"),
+        TorlaRia.Shared.Protocol.DungeonStageSlot.Inferno => new Color("6f668d"),
         _ => new Color("8d96b2")
     };
     public override void _Process(double delta)
@@ -86,7 +86,7 @@ public partial class ArenaView : Node2D
         foreach (Node child in GetChildren()) child.QueueFree();
         _ambientLight = new CanvasModulate { Name = "DungeonAmbientLight", Color = _targetAmbient };
         AddChild(_ambientLight);
-        var eclipse = _dungeonKind == TorlaRia.Shared.Protocol.DungeonKind.Eclipse;
+        var eclipse = _dungeonKind == TorlaRia.Shared.Protocol.DungeonKind.Target;
         AddChild(new DungeonFloorView(
             _geometry.Grid,
             eclipse
@@ -103,13 +103,13 @@ public partial class ArenaView : Node2D
             AddEclipseDecoration("RitualBrazierA", "res://Assets/Environment/EclipseTempleV1/dekor_rituel_mangali_v1.png", new GridCell(14, 11), 92, 0);
             AddEclipseDecoration("RitualBrazierB", "res://Assets/Environment/EclipseTempleV1/dekor_rituel_mangali_v1.png", new GridCell(52, 35), 92, 0);
         }
-        else if (_dungeonKind == TorlaRia.Shared.Protocol.DungeonKind.Arena)
+        else if (_dungeonKind == TorlaRia.Shared.Protocol.DungeonKind.Pvp)
         {
             for (var i = 0; i < 2; i++)
                 AddChild(new DungeonWornInlayView(i) { Name = $"ArenaInlay_{i}", Position = new Vector2(_geometry.Grid.Origin.X + _geometry.Grid.Width * (i == 0 ? 0.28f : 0.72f), _geometry.Grid.Origin.Y + _geometry.Grid.Height * 0.5f), ZIndex = -1 });
         }
         var campfireTexture = eclipse ? null : LoadTexture("res://Assets/Environment/TopDownV2/campfire_v2.png");
-        var torchCells = _dungeonKind == TorlaRia.Shared.Protocol.DungeonKind.Arena
+        var torchCells = _dungeonKind == TorlaRia.Shared.Protocol.DungeonKind.Pvp
             ? new[] { new GridCell(5, 3), new GridCell(_geometry.Grid.Columns - 6, 3), new GridCell(5, _geometry.Grid.Rows - 4), new GridCell(_geometry.Grid.Columns - 6, _geometry.Grid.Rows - 4) }
             : TorchCells;
         for (var index = 0; !eclipse && index < torchCells.Length; index++)
@@ -122,7 +122,7 @@ public partial class ArenaView : Node2D
                 ZIndex = 1
             });
         }
-        for (var index = 0; _dungeonKind == TorlaRia.Shared.Protocol.DungeonKind.Campaign && index < CampfireCells.Length; index++)
+        for (var index = 0; _dungeonKind == TorlaRia.Shared.Protocol.DungeonKind.Evolving && index < CampfireCells.Length; index++)
         {
             if (_geometry.IsBlocked(CampfireCells[index])) continue;
             AddChild(new DungeonCampfireView(campfireTexture, index)
@@ -165,7 +165,7 @@ public partial class ArenaView : Node2D
 
     public override void _Draw()
     {
-        if (_dungeonKind != TorlaRia.Shared.Protocol.DungeonKind.Eclipse) DrawWallFooting();
+        if (_dungeonKind != TorlaRia.Shared.Protocol.DungeonKind.Target) DrawWallFooting();
         foreach (var cell in RubbleCells)
             if (_geometry.Grid.Contains(cell)) DrawRubbleCell(cell);
         foreach (var cell in _geometry.BlockedCells) DrawWallCell(cell);

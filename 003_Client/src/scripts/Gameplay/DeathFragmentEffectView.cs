@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TorlaRia.Shared.Protocol;
-using EvreLor.Infrastructure;
 using Godot;
 
 namespace EvreLor.Gameplay;
@@ -44,28 +43,28 @@ public partial class DeathFragmentEffectView : Node2D
         _playerStone = request.Player && !request.Partial;
         _impactPower = request.Partial ? 0.35f : request.Profile switch
         {
-            DeathImpactProfile.Common => 0.65f,
-            DeathImpactProfile.Rare => 0.9f,
-            DeathImpactProfile.Epic => 1.1f,
+            DeathImpactProfile.Standard => 0.65f,
+            DeathImpactProfile.Directional => 0.9f,
+            DeathImpactProfile.Explosive => 1.1f,
             _ => 1.3f
         };
         _effectScale = Math.Clamp(request.Size.Length() / 68f, 0.7f, 1.8f);
         _screenUp = Vector2.Up.Rotated(-request.TextureRotation);
         (_bloodDark, _bloodBright) = BloodPalette(request.VisualId, request.Player);
-        _compression = request.Profile == DeathImpactProfile.Boss && !request.Partial ? 0.075f : 0.025f;
+        _compression = request.Profile == DeathImpactProfile.Crushing && !request.Partial ? 0.075f : 0.025f;
         _duration = request.Partial ? 1.65f : request.Profile switch
         {
-            DeathImpactProfile.Common => 3.1f,
-            DeathImpactProfile.Rare => 3.45f,
-            DeathImpactProfile.Epic => 3.9f,
+            DeathImpactProfile.Standard => 3.1f,
+            DeathImpactProfile.Directional => 3.45f,
+            DeathImpactProfile.Explosive => 3.9f,
             _ => 4.35f
         };
 
         int fragmentCount = request.Partial ? 3 : request.Profile switch
         {
-            DeathImpactProfile.Common => 6,
-            DeathImpactProfile.Rare => 8,
-            DeathImpactProfile.Epic => 10,
+            DeathImpactProfile.Standard => 6,
+            DeathImpactProfile.Directional => 8,
+            DeathImpactProfile.Explosive => 10,
             _ => 12
         };
         if (request.Boss) fragmentCount = Math.Min(fragmentCount, 10);
@@ -240,14 +239,14 @@ public partial class DeathFragmentEffectView : Node2D
             if (polygon.Count < 3) continue;
             var (origin, area) = PolygonCentroidAndArea(polygon);
             Vector2 outward = origin.LengthSquared() > 0.001f ? origin.Normalized() : radial;
-            Vector2 burst = request.Profile == DeathImpactProfile.Rare
+            Vector2 burst = request.Profile == DeathImpactProfile.Directional
                 ? (radial * 0.8f + outward * 0.2f).Normalized()
                 : (outward + radial.Rotated((random.NextFloat() - 0.5f) * 1.4f) * 0.12f).Normalized();
             float force = request.Partial ? 34f : request.Profile switch
             {
-                DeathImpactProfile.Common => 62f,
-                DeathImpactProfile.Rare => 98f,
-                DeathImpactProfile.Epic => 126f,
+                DeathImpactProfile.Standard => 62f,
+                DeathImpactProfile.Directional => 98f,
+                DeathImpactProfile.Explosive => 126f,
                 _ => 158f
             };
             float sizeFactor = Math.Clamp(area / texturePixels, 0.025f, 0.35f);
@@ -368,9 +367,9 @@ public partial class DeathFragmentEffectView : Node2D
         var random = new DeterministicRandom(request.Seed ^ 0xC8013EA4u);
         int count = request.Partial ? 7 : request.Profile switch
         {
-            DeathImpactProfile.Common => 8,
-            DeathImpactProfile.Rare => 12,
-            DeathImpactProfile.Epic => 17,
+            DeathImpactProfile.Standard => 8,
+            DeathImpactProfile.Directional => 12,
+            DeathImpactProfile.Explosive => 17,
             _ => 22
         };
         count = Math.Clamp((int)MathF.Round(count * BloodAmountScale(request.VisualId)), 1, 22);
@@ -380,10 +379,10 @@ public partial class DeathFragmentEffectView : Node2D
             ? localDirection.Normalized() : Vector2.Right;
         for (int i = 0; i < count; i++)
         {
-            Vector2 dir = request.Profile == DeathImpactProfile.Rare
+            Vector2 dir = request.Profile == DeathImpactProfile.Directional
                 ? radial.Rotated((random.NextFloat() - 0.5f) * 1.05f)
                 : Vector2.FromAngle(random.NextFloat() * MathF.PI * 2f);
-            bool spatter = request.Profile is DeathImpactProfile.Epic or DeathImpactProfile.Boss;
+            bool spatter = request.Profile is DeathImpactProfile.Explosive or DeathImpactProfile.Crushing;
             spatter = spatter && i >= count * 2 / 3;
             _droplets.Add(new Droplet(Vector2.Zero, dir * (36f + random.NextFloat() * 105f)
                 * (0.7f + _impactPower * 0.38f), (0.9f + random.NextFloat() * 1.65f)

@@ -19,9 +19,9 @@ public partial class TownDungeonPortalView : Node2D
 
     public override void _Ready()
     {
-        Color lightColor = _kind == TownDungeonPortalKind.Return ? new Color("65dfe4") : new Color("b36a45");
-        float sizePixels = _kind == TownDungeonPortalKind.Return ? 158f : 146f;
-        float energy = _kind == TownDungeonPortalKind.Return ? 0.24f : 0.14f;
+        Color lightColor = _kind == TownDungeonPortalKind.Evolving ? new Color("65dfe4") : new Color("b36a45");
+        float sizePixels = _kind == TownDungeonPortalKind.Evolving ? 158f : 146f;
+        float energy = _kind == TownDungeonPortalKind.Evolving ? 0.24f : 0.14f;
         AddChild(new LightweightEnvironmentLight2D(
             lightColor,
             sizePixels,
@@ -52,8 +52,8 @@ public partial class TownDungeonPortalView : Node2D
             DrawTargetPortal(time);
             return;
         }
-        Color primary = _kind == TownDungeonPortalKind.Return ? new Color("67dce0") : new Color("ef795d");
-        Color secondary = _kind == TownDungeonPortalKind.Return ? new Color("9cf2d2") : new Color("f2bd58");
+        Color primary = _kind == TownDungeonPortalKind.Evolving ? new Color("67dce0") : new Color("ef795d");
+        Color secondary = _kind == TownDungeonPortalKind.Evolving ? new Color("9cf2d2") : new Color("f2bd58");
         float pulse = 1f + Mathf.Sin(time * 2.1f) * 0.035f;
         DrawCircle(Vector2.Zero, 40f, new Color(0.02f, 0.04f, 0.05f, 0.38f));
         for (int index = 0; index < 8; index++)
@@ -65,7 +65,7 @@ public partial class TownDungeonPortalView : Node2D
         DrawArc(Vector2.Zero, 30f * pulse, time * 0.22f, time * 0.22f + Mathf.Tau * 0.72f, 30, new Color(primary, 0.72f), 2f, true);
         DrawArc(Vector2.Zero, 23f, -time * 0.28f, -time * 0.28f + Mathf.Tau * 0.54f, 24, new Color(secondary, 0.58f), 1.35f, true);
         DrawCircle(Vector2.Zero, 9f + Mathf.Sin(time * 2.7f) * 1.2f, new Color(primary, 0.18f));
-        if (_kind == TownDungeonPortalKind.Return)
+        if (_kind == TownDungeonPortalKind.Evolving)
         {
             for (int index = 0; index < 3; index++)
             {

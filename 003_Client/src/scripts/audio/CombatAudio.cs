@@ -158,21 +158,21 @@ public sealed class CombatAudioPolicy
 /// <summary>Classifies observations without gameplay request events.</summary>
 public static class CombatAudioRouting
 {
-    public static CombatAudioCue? Terminal(ushort abilityId, EntityExitReason reason) => reason != EntityExitReason.Died ? null
-        : abilityId == 3 ? CombatAudioCue.MonsterClawDeath : abilityId == 4 ? CombatAudioCue.MonsterBiteDeath : null;
+    public static CombatAudioCue? Terminal(ushort abilityId, EntityExitReason reason) => reason != EntityExitReason.Detonated ? null
+        : abilityId == 3 ? CombatAudioCue.PlayerNova : abilityId == 4 ? CombatAudioCue.PlayerMeteor : null;
 
     public static CombatAudioCue? GroundResolve(ushort visualId) => visualId switch
     {
-        1016 => CombatAudioCue.AbilityMeteorImpact,
-        1021 => CombatAudioCue.EnemyHammerImpact,
+        1016 => CombatAudioCue.BossMeteor,
+        1021 => CombatAudioCue.HealResolve,
         _ => null
     };
 
     public static CombatAudioCue? Hit(ushort abilityId, DamageKind kind, bool localTarget, bool knownCreature, bool ranked)
     {
-        if (!localTarget || abilityId == 1016 || kind is DamageKind.Periodic or DamageKind.Reflected) return null;
-        if (ranked || abilityId is 1014 or 1015) return CombatAudioCue.AbilityHitImpact;
-        return knownCreature && kind == DamageKind.Normal ? CombatAudioCue.MeleeHitFeedback : null;
+        if (!localTarget || abilityId == 1016 || kind is DamageKind.DamageOverTime) return null;
+        if (ranked || abilityId is 1014 or 1015) return CombatAudioCue.CreatureRanged;
+        return knownCreature && kind == DamageKind.Normal ? CombatAudioCue.CreatureMelee : null;
     }
 }
 
@@ -234,7 +234,7 @@ public sealed class InventoryAudioTracker
     public void Command(InventoryCommand command, double now)
     {
         if (_current is null || _count == _pending.Length) return;
-        if (command.Kind is not (InventoryCommandKind.MoveBag or InventoryCommandKind.EquipRune or InventoryCommandKind.UnequipRune)) { _count = 0; return; }
+        if (command.Kind is not (InventoryCommandKind.Move or InventoryCommandKind.Equip or InventoryCommandKind.Unequip)) { _count = 0; return; }
         _pending[_count++] = new Pending(command, _current, now + 2);
     }
 
@@ -258,7 +258,7 @@ public sealed class InventoryAudioTracker
     private static bool Matches(InventoryCommand command, PlayerInventorySnapshot before, PlayerInventorySnapshot after)
     {
         if (before.Revision == after.Revision) return false;
-        if (command.Kind == InventoryCommandKind.MoveBag)
+        if (command.Kind == InventoryCommandKind.Move)
         {
             byte a = command.BagSlot, b = command.TargetSlot;
             if (a == b || a >= before.Bag.Count || b >= before.Bag.Count || a >= after.Bag.Count || b >= after.Bag.Count) return false;
@@ -282,7 +282,7 @@ public sealed class InventoryAudioTracker
         int index = AbilityCatalog.ToIndex(command.AbilityId);
         if (index >= before.EquippedRunes.Count || index >= after.EquippedRunes.Count) return false;
         var oldEquipped = before.EquippedRunes[index]; var newEquipped = after.EquippedRunes[index];
-        if (command.Kind == InventoryCommandKind.UnequipRune) return !oldEquipped.IsEmpty && newEquipped.IsEmpty;
+        if (command.Kind == InventoryCommandKind.Unequip) return !oldEquipped.IsEmpty && newEquipped.IsEmpty;
         if (!oldEquipped.IsEmpty || newEquipped.IsEmpty || command.BagSlot >= before.Bag.Count || command.BagSlot >= after.Bag.Count) return false;
         var source = before.Bag[command.BagSlot];
         if (!source.IsEmpty && newEquipped == new EquippedRune(source.Kind, source.SecondaryKind, source.Level))

@@ -192,7 +192,7 @@ public partial class LocalPlayerController : Node2D
 
         InputProduced?.Invoke(command);
 
-        if (!StatusFlags.HasFlag(PlayerStatusFlags.PendingRespawn)
+        if (!StatusFlags.HasFlag(PlayerStatusFlags.Downed)
             && !SimulatePredictedDash(command.ClientTick))
         {
             SimulateCommand(command, (float)delta);
@@ -322,7 +322,7 @@ public partial class LocalPlayerController : Node2D
                 _predictedBeamActive = false;
                 StatusFlags &= ~PlayerStatusFlags.ChannelingBeam;
                 ActiveBeamEntityId = 0;
-                if (message.Result is AbilityResult.Success or AbilityResult.NotChanneling or AbilityResult.Dead or AbilityResult.NotActive)
+                if (message.Result is AbilityResult.Accepted or AbilityResult.NotActive or AbilityResult.Dead)
                 {
                     _beamReleasePending = false;
                 }
@@ -331,7 +331,7 @@ public partial class LocalPlayerController : Node2D
                     _nextBeamReleaseRetryClientTick = _clientTick + 6u;
                 }
             }
-            else if (message.Result != AbilityResult.Success)
+            else if (message.Result != AbilityResult.Accepted)
             {
                 _predictedBeamActive = false;
                 StatusFlags &= ~PlayerStatusFlags.ChannelingBeam;
@@ -346,20 +346,20 @@ public partial class LocalPlayerController : Node2D
         }
 
 
-        if (message.Result == AbilityResult.Success
+        if (message.Result == AbilityResult.Accepted
             && message.Phase == AbilityCommandPhase.Press)
         {
-            if (message.AbilityId == AbilityCatalog.SecondaryId)
+            if (message.AbilityId == AbilityCatalog.ShieldId)
             {
                 StatusFlags |= PlayerStatusFlags.Shielded;
                 ShieldEndsAtTick = message.ResolvedAtServerTick + 300u;
             }
-            else if (message.AbilityId == AbilityCatalog.UltimateId)
+            else if (message.AbilityId == AbilityCatalog.InfernoVolleyId)
             {
-                StatusFlags |= PlayerStatusFlags.Ultimate;
+                StatusFlags |= PlayerStatusFlags.InfernoVolley;
                 UltimateEndsAtTick = message.ResolvedAtServerTick + 360u;
             }
-            else if (message.AbilityId == AbilityCatalog.DashId)
+            else if (message.AbilityId == AbilityCatalog.FlameDashId)
             {
                 StatusFlags |= PlayerStatusFlags.Dashing;
                 DashEndsAtTick = message.ResolvedAtServerTick + 9u;
@@ -367,8 +367,8 @@ public partial class LocalPlayerController : Node2D
             }
         }
 
-        if (message.AbilityId == AbilityCatalog.DashId
-            && message.Result != AbilityResult.Success)
+        if (message.AbilityId == AbilityCatalog.FlameDashId
+            && message.Result != AbilityResult.Accepted)
         {
             RejectPredictedDash(message.PlayerPosition);
             StatusFlags &= ~PlayerStatusFlags.Dashing;
@@ -426,7 +426,7 @@ public partial class LocalPlayerController : Node2D
     {
         if (!CombatEnabled
             || (_combatActionInputBlocked && phase != AbilityCommandPhase.Release)
-            || (StatusFlags.HasFlag(PlayerStatusFlags.Stunned) && phase != AbilityCommandPhase.Release))
+            || (StatusFlags.HasFlag(PlayerStatusFlags.Pulled) && phase != AbilityCommandPhase.Release))
         {
             return false;
         }
@@ -494,7 +494,7 @@ public partial class LocalPlayerController : Node2D
             {
                 _predictedBeamActive = true;
             }
-            if (abilityId == AbilityCatalog.DashId)
+            if (abilityId == AbilityCatalog.FlameDashId)
             {
                 _dashPrediction = new LocalDashPredictionState(
                     command.Sequence,
@@ -539,7 +539,7 @@ public partial class LocalPlayerController : Node2D
             "ULTİ",
             RemainingServerTicks(UltimateEndsAtTick),
             360u,
-            StatusFlags.HasFlag(PlayerStatusFlags.Ultimate));
+            StatusFlags.HasFlag(PlayerStatusFlags.InfernoVolley));
         FillHud(
             destination,
             AbilityCatalog.FlameDash,
@@ -643,7 +643,7 @@ public partial class LocalPlayerController : Node2D
         }
 
         _inputHistory.RemoveAll(command => !SequenceMath.IsNewer(command.Sequence, LastAck));
-        var deathSnapshot = StatusFlags.HasFlag(PlayerStatusFlags.PendingRespawn);
+        var deathSnapshot = StatusFlags.HasFlag(PlayerStatusFlags.Downed);
         if (deathSnapshot)
         {
             _inputHistory.Clear();
@@ -752,7 +752,7 @@ public partial class LocalPlayerController : Node2D
     private NetVector2 ResolveTargetPosition(SharedAbilityDefinition definition, NetVector2 direction)
     {
         var origin = WorldPosition;
-        if (definition.TargetMode != AbilityTargetMode.MousePosition)
+        if (definition.TargetMode != AbilityTargetMode.GroundPoint)
         {
             return origin + direction;
         }
@@ -821,7 +821,7 @@ public partial class LocalPlayerController : Node2D
         }
 
         if (_combatActionInputBlocked
-            || StatusFlags.HasFlag(PlayerStatusFlags.Stunned)
+            || StatusFlags.HasFlag(PlayerStatusFlags.Pulled)
             || !CombatEnabled
             || !IsAlive)
         {

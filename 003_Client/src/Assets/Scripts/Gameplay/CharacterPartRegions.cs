@@ -15,3 +15,6 @@ public static class CharacterPartRegions
     public static readonly CharacterPart LowerLeg = new(new Rect2(1014, 825, 53, 139), new Vector2(27f, 20f), 0.22f);
     public static readonly CharacterPart Shoe = new(new Rect2(1165, 902, 115, 70), new Vector2(31f, 17f), 0.31f);
 }
+
+/// <summary>One atlas region of the character sheet, its pivot inside the region and its draw scale.</summary>
+public readonly record struct CharacterPart(Rect2 Region, Vector2 Pivot, float Scale);

@@ -130,7 +130,7 @@ public partial class CombatAudioDirector : Node
         }
         for (int i = 0; i < 2; i++)
         {
-            if (_uiFade[i] > 0) { _uiFade[i] = Mathf.Max(0, _uiFade[i] - dt); _ui[i].VolumeLinear = _uiFadeGain[i] * _uiFade[i] / .015f; if (_uiFade[i] <= 0) { _ui[i].Stop(); _ui[i].VolumeLinear = 1f; _ui[i].Play(); StartedCount++; _started[(byte)CombatAudioCue.SystemLocked]++; } }
+            if (_uiFade[i] > 0) { _uiFade[i] = Mathf.Max(0, _uiFade[i] - dt); _ui[i].VolumeLinear = _uiFadeGain[i] * _uiFade[i] / .015f; if (_uiFade[i] <= 0) { _ui[i].Stop(); _ui[i].VolumeLinear = 1f; _ui[i].Play(); StartedCount++; _started[(byte)CombatAudioCue.RuneMove]++; } }
             FadeLocal(i, dt);
             if (_remoteFade[i] > 0) { _remoteFade[i] = Mathf.Max(0, _remoteFade[i] - dt); _remote[i].VolumeLinear *= _remoteFade[i] / Mathf.Max(.00001f, _remoteFade[i] + dt); if (_remoteFade[i] <= 0) _remote[i].Stop(); }
             else if (_remoteIds[i] != 0)
@@ -167,7 +167,7 @@ public partial class CombatAudioDirector : Node
     private void StartVoice(WorldVoice voice)
     {
         var r = voice.Request; voice.Player.Position = r.LocalCentered ? _listener : new Vector2(r.X, r.Y);
-        voice.Player.Bus = r.Family == CombatAudioFamily.LocalIntent || r.Family == CombatAudioFamily.LocalFeedback ? _localBus : _worldBus;
+        voice.Player.Bus = r.Family == CombatAudioFamily.LocalPrimary || r.Family == CombatAudioFamily.LocalAbility ? _localBus : _worldBus;
         voice.Player.PanningStrength = r.LocalCentered ? 0 : .65f; voice.Player.VolumeDb = voice.Gain; voice.Player.Stream = _streams[(byte)r.Cue]; voice.Player.Play(); StartedCount++; _started[(byte)r.Cue]++;
     }
     public bool StartLocalBeam(CombatAudioKey key, Vector2 position, double now)

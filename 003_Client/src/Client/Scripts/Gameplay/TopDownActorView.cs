@@ -9,9 +9,9 @@ public partial class TopDownActorView : Node2D
 {
     private const PlayerStatusFlags AnimatedVisualFlags =
         PlayerStatusFlags.Shielded |
-        PlayerStatusFlags.UltimateCharging |
-        PlayerStatusFlags.DashActive |
-        PlayerStatusFlags.FreedomActive;
+        PlayerStatusFlags.InfernoVolley |
+        PlayerStatusFlags.Dashing |
+        PlayerStatusFlags.SpawnProtected;
 
     private readonly CharacterVisualFacade _visual;
     private readonly PlayerOverheadPlate _overheadPlate;
@@ -104,7 +104,7 @@ public partial class TopDownActorView : Node2D
         _lastPresentationPosition = position;
         _hasPresentationPosition = true;
         Position = position;
-        _visual.SetCorrectionOffset(new Vector2(correctionWorldOffset.X, correctionWorldOffset.Y));
+        _visual.SetCorrectionOffset(new Vector2(correctionWorldOffset.X, correctionWorldOffset.Y), false);
         _presentationFacing = MovementModel.ResolveFacing(_presentationFacing, worldAim, 10f);
         _visual.SetMotion(worldVelocity, worldAim, _presentationFacing, cumulativeDisplacement);
         _worldVelocity = new Vector2(worldVelocity.X, worldVelocity.Y);
@@ -125,7 +125,7 @@ public partial class TopDownActorView : Node2D
         _ultimateEndsAtTick = ultimateEndsAtTick;
         _dashEndsAtTick = dashEndsAtTick;
         _displayTick = displayTick;
-        _visual.SetDashPresentation(statusFlags.HasFlag(PlayerStatusFlags.DashActive) && !Reached(displayTick, dashEndsAtTick));
+        _visual.SetDashPresentation(statusFlags.HasFlag(PlayerStatusFlags.Dashing) && !Reached(displayTick, dashEndsAtTick));
         if (stateChanged) QueueRedraw();
     }
 
@@ -149,7 +149,7 @@ public partial class TopDownActorView : Node2D
     private void DrawAbilityEffects()
     {
         if (_downedPresentation || _fullDeathPresentation) return;
-        if (_statusFlags.HasFlag(PlayerStatusFlags.DashActive) && !Reached(_displayTick, _dashEndsAtTick))
+        if (_statusFlags.HasFlag(PlayerStatusFlags.Dashing) && !Reached(_displayTick, _dashEndsAtTick))
         {
             var direction = _worldVelocity.LengthSquared() > 1f ? _worldVelocity.Normalized() : _worldAim;
             DrawSetTransform(Vector2.Zero, direction.Angle());
@@ -186,7 +186,7 @@ public partial class TopDownActorView : Node2D
                 DrawSetTransform(Vector2.Zero, 0f);
             }
         }
-        if (_statusFlags.HasFlag(PlayerStatusFlags.UltimateCharging) && !Reached(_displayTick, _ultimateEndsAtTick))
+        if (_statusFlags.HasFlag(PlayerStatusFlags.InfernoVolley) && !Reached(_displayTick, _ultimateEndsAtTick))
         {
             float spin = _effectAge * 0.9f;
             var dot = Vector2.FromAngle(spin) * 34f;
@@ -200,7 +200,7 @@ public partial class TopDownActorView : Node2D
                 DrawCircle(Vector2.FromAngle(spin - 0.42f) * 34f, 1f, new Color(1f, 0.52f, 0.18f, 0.47f));
             }
         }
-        if (_statusFlags.HasFlag(PlayerStatusFlags.FreedomActive))
+        if (_statusFlags.HasFlag(PlayerStatusFlags.SpawnProtected))
         {
             float alpha = 0.42f + Mathf.Sin(_effectAge * 3.8f) * 0.07f;
             DrawArc(Vector2.Zero, 33f, 0, Mathf.Tau, 42, new Color(0.82f, 0.96f, 1f, alpha), 2.4f, true);
@@ -222,7 +222,7 @@ public partial class TopDownActorView : Node2D
         if (_downedPresentation == downed && !_fullDeathPresentation) return;
         _downedPresentation = downed;
         _fullDeathPresentation = false;
-        _visual.SetDeathPresentation(downed);
+        _visual.SetDeathPresentation(downed, false);
         if (downed)
         {
             _statusFlags = PlayerStatusFlags.Downed;

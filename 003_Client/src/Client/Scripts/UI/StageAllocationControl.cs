@@ -126,7 +126,7 @@ public partial class StageAllocationControl : PanelContainer
         button.AddThemeColorOverride("font_disabled_color", new Color("46586a"));
         if (!_locked && enabled)
         {
-            button.Pressed += () => _emit(new DungeonEditorMutation(kind, _stageIndex, amount: System.Math.Clamp(current + delta, baseline, maximum)));
+            button.Pressed += () => _emit(new DungeonEditorMutation(kind, _stageIndex, AbsoluteValue: System.Math.Clamp(current + delta, baseline, maximum)));
         }
         return button;
     }
@@ -333,13 +333,13 @@ public partial class StageAllocationControl : PanelContainer
         }
         if (leftCount < left.Total)
         {
-            _emit(new DungeonEditorMutation(left.Kind, _stageIndex, amount: leftCount));
-            _emit(new DungeonEditorMutation(right.Kind, _stageIndex, amount: rightCount));
+            _emit(new DungeonEditorMutation(left.Kind, _stageIndex, AbsoluteValue: leftCount));
+            _emit(new DungeonEditorMutation(right.Kind, _stageIndex, AbsoluteValue: rightCount));
         }
         else
         {
-            _emit(new DungeonEditorMutation(right.Kind, _stageIndex, amount: rightCount));
-            _emit(new DungeonEditorMutation(left.Kind, _stageIndex, amount: leftCount));
+            _emit(new DungeonEditorMutation(right.Kind, _stageIndex, AbsoluteValue: rightCount));
+            _emit(new DungeonEditorMutation(left.Kind, _stageIndex, AbsoluteValue: leftCount));
         }
     }
 

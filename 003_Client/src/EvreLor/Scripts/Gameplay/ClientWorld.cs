@@ -1,9 +1,7 @@
 using TorlaRia.Shared;
-using TorlaRia.Shared.Data;
 using TorlaRia.Shared.Protocol;
 using TorlaRia.Shared.Simulation;
 using EvreLor.Audio;
-using EvreLor.Network;
 using EvreLor.Presentation;
 using EvreLor.UI;
 using Godot;
@@ -28,21 +26,21 @@ public partial class ClientWorld : Node2D
         if (phase == 0) return null;
         var (kind, cost) = text switch
         {
-            _ when text.Contains("Hız Baskısı", StringComparison.Ordinal) => (DungeonEditorMutationKind.SpeedPressure, 20),
-            _ when text.Contains("Dayanıklılık Zırhı", StringComparison.Ordinal) => (DungeonEditorMutationKind.DurabilityArmor, 30),
-            _ when text.Contains("Hasar Çılgınlığı", StringComparison.Ordinal) => (DungeonEditorMutationKind.DamageFrenzy, 30),
-            _ when text.Contains("Agresif Saldırı", StringComparison.Ordinal) => (DungeonEditorMutationKind.AggressiveAttack, 20),
+            _ when text.Contains("Hız Baskısı", StringComparison.Ordinal) => (DungeonEditorMutationKind.Haste, 20),
+            _ when text.Contains("Dayanıklılık Zırhı", StringComparison.Ordinal) => (DungeonEditorMutationKind.Fortify, 30),
+            _ when text.Contains("Hasar Çılgınlığı", StringComparison.Ordinal) => (DungeonEditorMutationKind.Frenzy, 30),
+            _ when text.Contains("Agresif Saldırı", StringComparison.Ordinal) => (DungeonEditorMutationKind.Aggression, 20),
             _ when text.Contains("Tehlike sıklığı", StringComparison.Ordinal) => (DungeonEditorMutationKind.HazardFrequency, 15),
             _ when text.Contains("hasarı", StringComparison.Ordinal) => (DungeonEditorMutationKind.HazardDamage, 15),
-            _ when text.Contains("Hızlı avcı", StringComparison.OrdinalIgnoreCase) => (DungeonEditorMutationKind.FastHunter, 36),
+            _ when text.Contains("Hızlı avcı", StringComparison.OrdinalIgnoreCase) => (DungeonEditorMutationKind.FastCreature, 36),
             _ when text.Contains("Ağır yaratık", StringComparison.Ordinal) => (DungeonEditorMutationKind.HeavyCreature, text.Contains("30", StringComparison.Ordinal) ? 30 : 24),
             _ when text.Contains("Menzilli", StringComparison.Ordinal) => (DungeonEditorMutationKind.RangedCreature, 14),
             _ when text.Contains("Büyücü", StringComparison.Ordinal) => (DungeonEditorMutationKind.MageCreature, text.Contains("14", StringComparison.Ordinal) ? 14 : 12),
             _ when text.Contains("Şaman", StringComparison.Ordinal) => (DungeonEditorMutationKind.ShamanCreature, 10),
-            _ when text.Contains("Elit oranı", StringComparison.Ordinal) => (DungeonEditorMutationKind.EliteRate, 10),
+            _ when text.Contains("Elit oranı", StringComparison.Ordinal) => (DungeonEditorMutationKind.Elite, 10),
             _ when text.Contains("Yan skill", StringComparison.Ordinal) => (DungeonEditorMutationKind.SideSkill, 20),
-            _ when text.Contains("İyileşme azalt", StringComparison.Ordinal) => (DungeonEditorMutationKind.HealingReduction, 20),
-            _ => (DungeonEditorMutationKind.FastHunter, -1)
+            _ when text.Contains("İyileşme azalt", StringComparison.Ordinal) => (DungeonEditorMutationKind.HealDropReduction, 20),
+            _ => (DungeonEditorMutationKind.FastCreature, -1)
         };
         return cost < 0 ? null : new DungeonEditorMutation(kind, phase, 0, cost);
     }

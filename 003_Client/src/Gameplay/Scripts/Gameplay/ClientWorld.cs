@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using TorlaRia.Shared.Protocol;
 using EvreLor.Audio;
-using EvreLor.Game;
 using EvreLor.Networking;
 using EvreLor.UI;
 using Godot;
@@ -48,7 +47,7 @@ public partial class ClientWorld : Node2D
 
     private void QueueCombatAudio(CombatEventMessage message)
     {
-        if (message.TargetEntityId != PlayerEntityId(_localPeerId) || message.DamageKind is DamageKind.BlockedDirect or DamageKind.BlockedProjectile || message.AbilityId == 1016) return;
+        if (message.TargetEntityId != PlayerEntityId(_localPeerId) || message.Flags.HasFlag(CombatEventFlags.ShieldMitigated) || message.AbilityId == 1016) return;
         if (_audioImpactCount < _audioImpacts.Length) _audioImpacts[_audioImpactCount++] = message;
     }
 

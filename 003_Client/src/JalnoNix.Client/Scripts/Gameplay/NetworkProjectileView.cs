@@ -39,7 +39,7 @@ public partial class NetworkProjectileView : Node2D
     private EntityExit? _pendingExit;
     private Node2D _impactTarget;
     private Vector2 _impactTargetOffset;
-    private EntityExitReason _terminalReason = EntityExitReason.None;
+    private EntityExitReason _terminalReason = EntityExitReason.InterestLeave;
     private Vector2 _impactNormal;
     private float _terminalDuration = 0.1f;
     private Texture2D _bodyTexture;
@@ -180,7 +180,7 @@ public partial class NetworkProjectileView : Node2D
         _smoothAuthoritativeHandoff = true;
         PushSnapshot(serverTick, new EntitySnapshot(
             baseline.EntityId,
-            EntityKind.Transient,
+            EntityKind.Projectile,
             baseline.Position,
             velocity,
             0,
@@ -284,7 +284,7 @@ public partial class NetworkProjectileView : Node2D
             _terminalReason = exit.Reason;
             _impactNormal = new Vector2(
                 exit.ImpactNormal.X, exit.ImpactNormal.Y);
-            if (exit.Reason == EntityExitReason.Collision
+            if (exit.Reason == EntityExitReason.HitEntity
                 && GodotObject.IsInstanceValid(_impactTarget))
             {
                 var outward = _impactNormal.LengthSquared() > .0001f
@@ -325,7 +325,7 @@ public partial class NetworkProjectileView : Node2D
         else if (_samples.Count > 0) EvaluateRemote((float)delta, false);
         if (_life > _maxLife && !_bound)
         {
-            _terminalReason = EntityExitReason.Expired;
+            _terminalReason = EntityExitReason.Cancelled;
             _terminal = true; _terminalDuration = _terminalLife = TerminalDurationFor(_terminalReason);
         }
         RequestAnimatedRedraw((float)delta);
@@ -387,7 +387,7 @@ public partial class NetworkProjectileView : Node2D
 
     private void ResetForActivation()
     {
-        Deactivate(); _life = 0; _terminalLife = 0; _terminalDuration = .1f; _terminalReason = EntityExitReason.None; _maxLife = 1.2586207f; _visualId = 100; _abilityId = 1; _radius = 12; _finishRaised = false; Visible = true; ProcessMode = ProcessModeEnum.Inherit;
+        Deactivate(); _life = 0; _terminalLife = 0; _terminalDuration = .1f; _terminalReason = EntityExitReason.InterestLeave; _maxLife = 1.2586207f; _visualId = 100; _abilityId = 1; _radius = 12; _finishRaised = false; Visible = true; ProcessMode = ProcessModeEnum.Inherit;
     }
 
     private void EvaluateRemote(float delta, bool smooth)
@@ -459,7 +459,7 @@ public partial class NetworkProjectileView : Node2D
                 DrawPrimaryTerminal(color);
                 return;
             }
-            if (_terminalReason is EntityExitReason.Collision or EntityExitReason.MaximumRange)
+            if (_terminalReason is EntityExitReason.HitEntity or EntityExitReason.HitWall or EntityExitReason.RangeExpired)
             {
                 var progress = 1f - Math.Clamp(
                     _terminalLife / MathF.Max(.01f, _terminalDuration),
@@ -771,7 +771,7 @@ public partial class NetworkProjectileView : Node2D
         var faintHalo = new Color(color.R, color.G, color.B, .35f * fade);
         switch (_terminalReason)
         {
-            case EntityExitReason.Collision:
+            case EntityExitReason.HitEntity or EntityExitReason.HitWall:
                 var radius = 6f + progress * 19f;
                 DrawArc(
                     Vector2.Zero,
@@ -785,7 +785,7 @@ public partial class NetworkProjectileView : Node2D
                 DrawImpactChips(normal, progress, 28f, color, visual.SecondaryColor,
                     _visualId == 228);
                 break;
-            case EntityExitReason.MaximumRange:
+            case EntityExitReason.RangeExpired:
                 var tangent = new Vector2(-normal.Y, normal.X);
                 var center = normal * 3f;
                 DrawArc(
@@ -802,7 +802,7 @@ public partial class NetworkProjectileView : Node2D
                 DrawImpactChips(normal, progress, 21f, color, visual.SecondaryColor,
                     _visualId == 228);
                 break;
-            case EntityExitReason.Expired:
+            case EntityExitReason.Cancelled:
                 DrawCircle(
                     Vector2.Zero,
                     4f + progress * 4f,
@@ -820,9 +820,9 @@ public partial class NetworkProjectileView : Node2D
 
     private static float TerminalDurationFor(EntityExitReason reason) => reason switch
     {
-        EntityExitReason.Collision => .18f,
-        EntityExitReason.MaximumRange => .16f,
-        EntityExitReason.Expired => .14f,
+        EntityExitReason.HitEntity or EntityExitReason.HitWall => .18f,
+        EntityExitReason.RangeExpired => .16f,
+        EntityExitReason.Cancelled => .14f,
         _ => .1f,
     };
 
@@ -838,4 +838,10 @@ public partial class NetworkProjectileView : Node2D
         _impactTexture = VisualCatalog.TryLoadImpactTexture(
             _visualId);
     }
+}
+
+/// <summary>Action byte of a transient's snapshot; a travelling projectile is sent in the attack state (4).</summary>
+public enum TransientPhase : byte
+{
+    Travel = 4,
 }

@@ -32,11 +32,11 @@ public partial class RuneInventoryPanel : CanvasLayer
 
   private static readonly (ushort AbilityId, string Name, string Input)[] SocketOrder =
   {
-    (AbilityCatalog.BasicAttackId, "TEMEL ATIŞ", "SOL TIK"),
-    (AbilityCatalog.LaserStreamId, "ARKAN LAZER", "SAĞ TIK"),
-    (AbilityCatalog.FlameShieldId, "ALEV KALKANI", "Q"),
-    (AbilityCatalog.NovaId, "NOVA", "E"),
-    (AbilityCatalog.FlameRainId, "ALEV YAĞMURU", "R"),
+    (AbilityCatalog.PrimaryId, "TEMEL ATIŞ", "SOL TIK"),
+    (AbilityCatalog.ArcaneBeamId, "ARKAN LAZER", "SAĞ TIK"),
+    (AbilityCatalog.ShieldId, "ALEV KALKANI", "Q"),
+    (AbilityCatalog.FireNovaId, "NOVA", "E"),
+    (AbilityCatalog.InfernoVolleyId, "ALEV YAĞMURU", "R"),
     (AbilityCatalog.FlameDashId, "ALEV ATILIMI", "SPACE"),
   };
 
@@ -446,14 +446,14 @@ public partial class RuneInventoryPanel : CanvasLayer
     var outcome = RuneCrafting.Classify(first, second);
     _combineStrip.Visible = true;
     var defined = (
-      outcome == RuneCrafting.Outcome.Empower ? $"Seviye 2 {RuneDefinition.For(first.Kind).DisplayName} · aynı etki, %35 daha güçlü{(sameStack ? " (aynı yığından iki taş)" : string.Empty)}" :
+      outcome == RuneCrafting.Outcome.TierUp ? $"Seviye 2 {RuneDefinition.For(first.Kind).DisplayName} · aynı etki, %35 daha güçlü{(sameStack ? " (aynı yığından iki taş)" : string.Empty)}" :
       outcome == RuneCrafting.Outcome.Hybrid ? $"Hibrit: {RuneDefinition.For(first.Kind).DisplayName} + {RuneDefinition.For(second.Kind).DisplayName} · iki etki, her biri %80 güçte" :
-      outcome == RuneCrafting.Outcome.RandomThird ? "Farklı yeteneklerin taşları · rastgele yeni bir Seviye 1 taş çıkar" :
+      outcome == RuneCrafting.Outcome.Reroll ? "Farklı yeteneklerin taşları · rastgele yeni bir Seviye 1 taş çıkar" :
       "Bu ikili birleşmez: yalnız saf Seviye 1 taşlar birleştirilebilir",
-      outcome == RuneCrafting.Outcome.Empower || outcome == RuneCrafting.Outcome.Hybrid || outcome == RuneCrafting.Outcome.RandomThird ? !_inTown : true);
+      outcome == RuneCrafting.Outcome.TierUp || outcome == RuneCrafting.Outcome.Hybrid || outcome == RuneCrafting.Outcome.Reroll ? !_inTown : true);
     _combinePreview.Text = defined.Item1;
     _combineButton.Disabled = defined.Item2;
-    if (!_inTown && outcome != RuneCrafting.Outcome.Invalid) _combinePreview.Text += " · yalnız şehirde";
+    if (!_inTown && outcome != RuneCrafting.Outcome.Refused) _combinePreview.Text += " · yalnız şehirde";
   }
 
   private void OnBagDropped(byte source, byte target)
@@ -461,7 +461,7 @@ public partial class RuneInventoryPanel : CanvasLayer
     if (source >= _inventory.Bag.Count || target >= _inventory.Bag.Count || source == target || _inventory.Bag[source].IsEmpty)
       return;
     _selectedSlot = -1;
-    EmitCommand(InventoryCommandKind.ReorderBag, 0, source, target);
+    EmitCommand(InventoryCommandKind.Move, 0, source, target);
   }
 
   private void SocketSelected(ushort abilityId)
@@ -622,38 +622,38 @@ public partial class RuneInventoryPanel : CanvasLayer
   {
     return kind switch
     {
-      RuneKind.Shield => new Color("72dfff"),
-      RuneKind.ShieldReflect => new Color("84baff"),
-      RuneKind.ShieldWave => new Color("ba80ff"),
-      RuneKind.Blast => new Color("59e5ee"),
-      RuneKind.BlastShield => new Color("ff8a58"),
-      RuneKind.BlastBounce => new Color("f6ce70"),
-      RuneKind.Volley => new Color("75e9ff"),
-      RuneKind.VolleyRings => new Color("d081ff"),
-      RuneKind.VolleyBlast => new Color("6ee8c9"),
-      RuneKind.Dash => new Color("ff7846"),
-      RuneKind.DashSecondary => new Color("ffd668"),
-      RuneKind.DashAreaField => new Color("ff9b43"),
-      RuneKind.Burn => new Color("ffae67"),
-      RuneKind.BurnFirst => new Color("728aff"),
-      RuneKind.BurnBounce => new Color("65d7b7"),
-      RuneKind.Frost => new Color("9f80ff"),
-      RuneKind.FrostBlast => new Color("e9706d"),
-      RuneKind.FrostBounce => new Color("91cf68"),
-      RuneKind.Stream => new Color("5fc9ff"),
-      RuneKind.StreamBounce => new Color("7ee0a8"),
-      RuneKind.StreamBlast => new Color("ffb347"),
-      RuneKind.ChannelBurst => new Color("d1552f"),
-      RuneKind.ChannelShield => new Color("8fd7ff"),
-      RuneKind.ChannelPulse => new Color("b972ff"),
-      RuneKind.Surge => new Color("ffd166"),
-      RuneKind.SurgeShield => new Color("9be8d8"),
-      RuneKind.SurgeVoid => new Color("7a5cff"),
-      RuneKind.Decay => new Color("8fdf6a"),
-      RuneKind.DecayBlast => new Color("ff9d3b"),
-      RuneKind.DecayBounce => new Color("b96bff"),
-      RuneKind.Focus => new Color("f5cf6e"),
-      RuneKind.FocusShield => new Color("7ec6ff"),
+      RuneKind.IceNova => new Color("72dfff"),
+      RuneKind.Aegis => new Color("84baff"),
+      RuneKind.Beam => new Color("ba80ff"),
+      RuneKind.Primary => new Color("59e5ee"),
+      RuneKind.Inferno => new Color("ff8a58"),
+      RuneKind.Dash => new Color("f6ce70"),
+      RuneKind.PiercingSpark => new Color("75e9ff"),
+      RuneKind.PrismBeam => new Color("d081ff"),
+      RuneKind.PulseWard => new Color("6ee8c9"),
+      RuneKind.VolcanicNova => new Color("ff7846"),
+      RuneKind.SunLance => new Color("ffd668"),
+      RuneKind.EmberTrail => new Color("ff9b43"),
+      RuneKind.Markstone => new Color("ffae67"),
+      RuneKind.FocusPrism => new Color("728aff"),
+      RuneKind.RetaliationCore => new Color("65d7b7"),
+      RuneKind.SparkNova => new Color("9f80ff"),
+      RuneKind.HunterStar => new Color("e9706d"),
+      RuneKind.RiftStone => new Color("91cf68"),
+      RuneKind.FrostBolt => new Color("5fc9ff"),
+      RuneKind.WardBloom => new Color("7ee0a8"),
+      RuneKind.ChainNova => new Color("ffb347"),
+      RuneKind.MeteorFall => new Color("d1552f"),
+      RuneKind.TempestDash => new Color("8fd7ff"),
+      RuneKind.SiphonBeam => new Color("b972ff"),
+      RuneKind.SeekerBolt => new Color("ffd166"),
+      RuneKind.ZephyrStep => new Color("9be8d8"),
+      RuneKind.VortexNova => new Color("7a5cff"),
+      RuneKind.Contagion => new Color("8fdf6a"),
+      RuneKind.EmberStorm => new Color("ff9d3b"),
+      RuneKind.TridentBeam => new Color("b96bff"),
+      RuneKind.Bulwark => new Color("f5cf6e"),
+      RuneKind.BlinkStep => new Color("7ec6ff"),
       _ => new Color("62798f"),
     };
   }
@@ -680,7 +680,7 @@ public partial class RuneInventoryPanel : CanvasLayer
     MouseFilter = Control.MouseFilterEnum.Ignore,
   };
 
-  internal static StyleBoxFlat CreateSurface(Color background, Color border, int radius, int borderWidth, int shadow = 0) => new()
+  internal static StyleBoxFlat CreateSurface(Color background, Color border, int radius, int borderWidth = 1, int shadow = 0, int padding = -1) => new()
   {
     BgColor = background,
     BorderColor = border,
@@ -695,5 +695,19 @@ public partial class RuneInventoryPanel : CanvasLayer
     CornerDetail = 8,
     ShadowColor = new Color(0.01f, 0.02f, 0.04f, shadow > 0 ? 0.62f : 0f),
     ShadowSize = shadow,
+    ContentMarginLeft = padding,
+    ContentMarginTop = padding,
+    ContentMarginRight = padding,
+    ContentMarginBottom = padding,
   };
+}
+
+/// <summary>Sizes of the character rune bag and the ability sockets shown by the panel.</summary>
+public static class RuneInventoryRules
+{
+  public const int BagSlotsPerPage = ProtocolConstants.RuneInventorySlotsPerPage;
+  public const int CharacterBagPageCount = ProtocolConstants.RuneInventoryPageCount;
+  public const int CharacterBagSlots = ProtocolConstants.RuneInventorySlotCount;
+  public const int AbilityCount = AbilityCatalog.AbilityCount;
+  public const int BagColumns = 4;
 }

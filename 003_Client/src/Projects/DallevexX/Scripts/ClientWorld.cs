@@ -29,46 +29,46 @@ namespace EvreLor.Gameplay
             switch (abilityId)
             {
                 case 2:
-                    if (HasLocalRune(RuneKind.AutumnLeaves)) return 202;
-                    if (HasLocalRune(RuneKind.WindPiercer)) return 209;
-                    if (HasLocalRune(RuneKind.FrostLance)) return 215;
-                    if (HasLocalRune(RuneKind.VoidRay)) return 220;
-                    if (HasLocalRune(RuneKind.TempestCone)) return 231;
+                    if (HasLocalRune(RuneKind.Aegis)) return 202;
+                    if (HasLocalRune(RuneKind.PulseWard)) return 209;
+                    if (HasLocalRune(RuneKind.RetaliationCore)) return 215;
+                    if (HasLocalRune(RuneKind.WardBloom)) return 220;
+                    if (HasLocalRune(RuneKind.Bulwark)) return 231;
                     break;
                 case 3:
-                    if (HasLocalRune(RuneKind.FerventEdge)) return 201;
-                    if (HasLocalRune(RuneKind.ShatterLash)) return 210;
-                    if (HasLocalRune(RuneKind.BurstKnots)) return 216;
-                    if (HasLocalRune(RuneKind.MawSwallow)) return 227;
+                    if (HasLocalRune(RuneKind.IceNova)) return 201;
+                    if (HasLocalRune(RuneKind.VolcanicNova)) return 210;
+                    if (HasLocalRune(RuneKind.SparkNova)) return 216;
+                    if (HasLocalRune(RuneKind.VortexNova)) return 227;
                     break;
                 case 4:
-                    if (HasLocalRune(RuneKind.ThornwardGuard)) return 205;
-                    if (HasLocalRune(RuneKind.MireBulwark)) return 211;
-                    if (HasLocalRune(RuneKind.CinderAegis)) return 217;
-                    if (HasLocalRune(RuneKind.CrystalWard)) return 229;
+                    if (HasLocalRune(RuneKind.Inferno)) return 205;
+                    if (HasLocalRune(RuneKind.SunLance)) return 211;
+                    if (HasLocalRune(RuneKind.HunterStar)) return 217;
+                    if (HasLocalRune(RuneKind.EmberStorm)) return 229;
                     break;
                 case 5:
-                    if (HasLocalRune(RuneKind.VerdantBloom)) return 206;
-                    if (HasLocalRune(RuneKind.BasiliskGaze)) return 212;
-                    if (HasLocalRune(RuneKind.BlizzardVolley)) return 218;
-                    if (HasLocalRune(RuneKind.RavenInstinct)) return 223;
-                    if (HasLocalRune(RuneKind.FalconMark)) return 226;
-                    if (HasLocalRune(RuneKind.ThunderArc)) return 232;
+                    if (HasLocalRune(RuneKind.Dash)) return 206;
+                    if (HasLocalRune(RuneKind.EmberTrail)) return 212;
+                    if (HasLocalRune(RuneKind.RiftStone)) return 218;
+                    if (HasLocalRune(RuneKind.TempestDash)) return 223;
+                    if (HasLocalRune(RuneKind.ZephyrStep)) return 226;
+                    if (HasLocalRune(RuneKind.BlinkStep)) return 232;
                     break;
                 case 6:
-                    if (HasLocalRune(RuneKind.GaleFeet)) return 203;
-                    if (HasLocalRune(RuneKind.EmberRush)) return 208;
-                    if (HasLocalRune(RuneKind.LongstridePath)) return 214;
-                    if (HasLocalRune(RuneKind.ReaperSweep)) return 224;
-                    if (HasLocalRune(RuneKind.VoidStep)) return 230;
+                    if (HasLocalRune(RuneKind.Beam)) return 203;
+                    if (HasLocalRune(RuneKind.PrismBeam)) return 208;
+                    if (HasLocalRune(RuneKind.FocusPrism)) return 214;
+                    if (HasLocalRune(RuneKind.SiphonBeam)) return 224;
+                    if (HasLocalRune(RuneKind.TridentBeam)) return 230;
                     break;
                 case 1:
-                    if (HasLocalRune(RuneKind.QuickdrawStance)) return 204;
-                    if (HasLocalRune(RuneKind.HuntersFocus)) return 207;
-                    if (HasLocalRune(RuneKind.IronResolve)) return 213;
-                    if (HasLocalRune(RuneKind.MoonlitVeil)) return 225;
-                    if (HasLocalRune(RuneKind.SerpentCoil)) return 219;
-                    if (HasLocalRune(RuneKind.StormHeart)) return 228;
+                    if (HasLocalRune(RuneKind.Primary)) return 204;
+                    if (HasLocalRune(RuneKind.PiercingSpark)) return 207;
+                    if (HasLocalRune(RuneKind.Markstone)) return 213;
+                    if (HasLocalRune(RuneKind.SeekerBolt)) return 225;
+                    if (HasLocalRune(RuneKind.FrostBolt)) return 219;
+                    if (HasLocalRune(RuneKind.Contagion)) return 228;
                     break;
             }
             return null;
@@ -178,14 +178,14 @@ namespace EvreLor.Gameplay
                     texture,
                     view.Position,
                     view.DeathTextureSize,
-                    DeathImpactProfile.None,
+                    DeathImpactProfile.Standard,
                     view.EntityId,
                     Vector2.Zero,
-                    allowFragments: false,
-                    isBoss: view.IsBoss,
+                    Partial: false,
+                    Boss: view.IsBoss,
                     false,
-                    textureRotation: view.DeathTextureRotation,
-                    visualId: view.VisualId));
+                    TextureRotation: view.DeathTextureRotation,
+                    VisualId: view.VisualId));
             }
             view.BeginFragmentDeath();
         }
@@ -296,7 +296,7 @@ namespace EvreLor.Gameplay
             DungeonGeometryDefinition simulationGeometry = town
                 ? TownDefinition.Default.Geometry
                 : ActiveDungeonGeometry();
-            _localPlayer?.SetRegion(simulationGeometry, !town && phase == DungeonPhase.Room);
+            _localPlayer?.SetRegion(simulationGeometry, !town && phase == DungeonPhase.Active);
             if (_simulationRoot is not null)
             {
                 _collisionMirror?.QueueFree();
@@ -402,8 +402,8 @@ namespace EvreLor.Gameplay
                 }
                 if (player is LocalPlayerController local)
                 {
-                    bool frodanHolding = local.StatusFlags.HasFlag(PlayerStatusFlags.DownedHolding)
-                        && _dungeonState.Phase != DungeonPhase.Defeat;
+                    bool frodanHolding = local.StatusFlags.HasFlag(PlayerStatusFlags.Downed)
+                        && _dungeonState.Phase != DungeonPhase.Failed;
                     SynchronizeActorDeathPresentation(peerId, actor, local.IsAlive, frodanHolding);
                     actor.Visible = local.IsAlive || frodanHolding;
                     // Render the locally held deterministic position, not the newest spatial segment.
@@ -426,8 +426,8 @@ namespace EvreLor.Gameplay
                 }
                 else if (player is RemotePlayerController remote && remote.HasState)
                 {
-                    bool frodanHolding = remote.StatusFlags.HasFlag(PlayerStatusFlags.DownedHolding)
-                        && _dungeonState.Phase != DungeonPhase.Defeat;
+                    bool frodanHolding = remote.StatusFlags.HasFlag(PlayerStatusFlags.Downed)
+                        && _dungeonState.Phase != DungeonPhase.Failed;
                     SynchronizeActorDeathPresentation(peerId, actor, remote.Alive, frodanHolding);
                     actor.Visible = remote.Alive || frodanHolding;
                     actor.ApplyWorldState(
@@ -464,10 +464,11 @@ namespace EvreLor.Gameplay
                         0,
                         PlayerEntityId(peerId),
                         1,
-                        DamageKind.Internal,
+                        DamageKind.Normal,
                         new NetVector2(actor.Position.X, actor.Position.Y),
                         0,
-                        true);
+                        true,
+                        CombatEventFlags.None);
                     _playerLethalEvents[peerId] = lethal;
                     Texture2D? texture = VisualCatalog.TryLoadPlayerTexture();
                     if (texture is not null)
@@ -477,11 +478,11 @@ namespace EvreLor.Gameplay
                             texture,
                             actor.Position,
                             new Vector2(50, 48),
-                            DeathImpactProfile.None,
+                            DeathImpactProfile.Standard,
                             downedEventId,
                             Vector2.Zero,
-                            allowFragments: true,
-                            textureRotation: actor.DeathTextureRotation));
+                            Partial: true,
+                            TextureRotation: actor.DeathTextureRotation));
                     }
                 }
                 actor.SetDownedPresentation(true);
@@ -521,8 +522,8 @@ namespace EvreLor.Gameplay
                         CombatEventFlagExtensions.DeathImpact(lethalEvent.Flags),
                         lethalEvent.EventId ^ 0xD1E5,
                         Vector2.Zero,
-                        allowFragments: false,
-                        textureRotation: actor.DeathTextureRotation));
+                        Partial: false,
+                        TextureRotation: actor.DeathTextureRotation));
             }
             actor.BeginFullDeathPresentation();
         }
@@ -579,12 +580,12 @@ namespace EvreLor.Gameplay
                 _runeEffectHistory.Enqueue(effect.EventId);
                 while (_runeEffectHistory.Count > 4096)
                     _seenRuneEffects.Remove(_runeEffectHistory.Dequeue());
-                if (effect.Kind == RuneEffectKind.FrostArea)
+                if (effect.Kind == RuneEffectKind.Dash)
                     continue; // Authoritative sprite, fade, and cue already own this presentation.
-                if (effect.Kind == RuneEffectKind.Vulnerability
+                if (effect.Kind == RuneEffectKind.Push
                     && effect.AbilityId is 3 or 4
-                    && effect.PrimaryRune != RuneKind.ActiveWind
-                    && effect.SecondaryRune != RuneKind.ActiveWind)
+                    && effect.PrimaryRune != RuneKind.TempestDash
+                    && effect.SecondaryRune != RuneKind.TempestDash)
                     continue; // Fixed active-wind presentation owns this predicted Primary/Secondary read.
                 // Keep bounded catch-up and expire reaction views on the authoritative clock.
                 // A remote fast-forward frame can be hundreds of milliseconds long, but valid
@@ -596,7 +597,7 @@ namespace EvreLor.Gameplay
                 if (_activeRuneEffects.Count >= 96)
                 {
                     RuneReactionView? expendable = _activeRuneEffects.FirstOrDefault(
-                        view => view.Effect.Kind == RuneEffectKind.FrostArea);
+                        view => view.Effect?.Kind == RuneEffectKind.Dash);
                     if (expendable is null)
                         continue;
                     FinishRuneEffect(expendable);

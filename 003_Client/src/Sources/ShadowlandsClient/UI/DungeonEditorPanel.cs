@@ -1,6 +1,7 @@
 using TorlaRia.Shared.Gameplay;
 using EvreLor.Gameplay;
 using Godot;
+using static Godot.Control;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -659,22 +660,22 @@ public partial class DungeonEditorPanel : CanvasLayer
 
     private static string RuneSummary(RuneKind kind) => kind switch
     {
-        RuneKind.Frost => "alanı yavaşlatır", RuneKind.CrystalGuard => "hasarı keser, mermiyi sektirir",
-        RuneKind.Focus => "isabette güç biriktirir", RuneKind.ExecutionerInstinct => "garanti kritik ve itiş",
-        RuneKind.Ignition => "çoklu yanma yağmuru", RuneKind.MagicBarrier => "bitişte koruyucu kalkan",
-        RuneKind.Penetration => "ek hedefleri deler", RuneKind.TripleRafale => "iki ek lazer kolu",
-        RuneKind.Tsunami => "savar ve yavaşlatır", RuneKind.Earthquake => "patlar, savurur, yakar",
-        RuneKind.Spears => "uzun menzilli mızraklar", RuneKind.BurningGround => "yerde yakıcı iz bırakır",
-        RuneKind.BrandingShot => "combo için hedefi işaretler", RuneKind.MarkExplosion => "combo yükü kurar",
-        RuneKind.Counterattack => "engellenen vuruşları patlatır", RuneKind.InescapableDestiny => "sonraki vuruşa kritik verir",
-        RuneKind.ExecutionersRage => "kritikle ultiyi büyütür", RuneKind.IronSpike => "geçilen hedefi savunmasız yapar",
-        RuneKind.DeathGrip => "hedefi yavaşlatır", RuneKind.DeathShield => "kalkan bitince iyileştirir",
-        RuneKind.ChainLightning => "yakındaki hedeflere sıçrar", RuneKind.Meteors => "savuran göktaşları yağdırır",
-        RuneKind.TransportationWave => "yolu açacak şekilde savurur", RuneKind.Ordo => "isabette can çeker",
-        RuneKind.Orbit => "hedefe doğru kıvrılır", RuneKind.LaserCharge => "mana harcamaz, yavaşı siler",
-        RuneKind.Supremacy => "sürüyü merkeze toplar", RuneKind.NuclearFission => "etkileri yakına bulaştırır",
-        RuneKind.Cenzontle => "daha sıcak yanma kurar", RuneKind.DeathRafale => "üç uçlu lazer tarar",
-        RuneKind.DragonSlayer => "ağır kalkanla sürüyü iter", RuneKind.ChainLightningRafale => "iki kat mesafeye sıçrar",
+        RuneKind.IceNova => "alanı yavaşlatır", RuneKind.Aegis => "hasarı keser, mermiyi sektirir",
+        RuneKind.Beam => "isabette güç biriktirir", RuneKind.Primary => "garanti kritik ve itiş",
+        RuneKind.Inferno => "çoklu yanma yağmuru", RuneKind.Dash => "bitişte koruyucu kalkan",
+        RuneKind.PiercingSpark => "ek hedefleri deler", RuneKind.PrismBeam => "iki ek lazer kolu",
+        RuneKind.PulseWard => "savar ve yavaşlatır", RuneKind.VolcanicNova => "patlar, savurur, yakar",
+        RuneKind.SunLance => "uzun menzilli mızraklar", RuneKind.EmberTrail => "yerde yakıcı iz bırakır",
+        RuneKind.Markstone => "combo için hedefi işaretler", RuneKind.FocusPrism => "combo yükü kurar",
+        RuneKind.RetaliationCore => "engellenen vuruşları patlatır", RuneKind.SparkNova => "sonraki vuruşa kritik verir",
+        RuneKind.HunterStar => "kritikle ultiyi büyütür", RuneKind.RiftStone => "geçilen hedefi savunmasız yapar",
+        RuneKind.FrostBolt => "hedefi yavaşlatır", RuneKind.WardBloom => "kalkan bitince iyileştirir",
+        RuneKind.ChainNova => "yakındaki hedeflere sıçrar", RuneKind.MeteorFall => "savuran göktaşları yağdırır",
+        RuneKind.TempestDash => "yolu açacak şekilde savurur", RuneKind.SiphonBeam => "isabette can çeker",
+        RuneKind.SeekerBolt => "hedefe doğru kıvrılır", RuneKind.ZephyrStep => "mana harcamaz, yavaşı siler",
+        RuneKind.VortexNova => "sürüyü merkeze toplar", RuneKind.Contagion => "etkileri yakına bulaştırır",
+        RuneKind.EmberStorm => "daha sıcak yanma kurar", RuneKind.TridentBeam => "üç uçlu lazer tarar",
+        RuneKind.Bulwark => "ağır kalkanla sürüyü iter", RuneKind.BlinkStep => "iki kat mesafeye sıçrar",
         _ => "etkisini güçlendirir",
     };
 
@@ -741,7 +742,7 @@ public partial class DungeonEditorPanel : CanvasLayer
         // .godot metadata was generated before the .import file existed.
         Texture2D atlas = null;
         if (ResourceLoader.Exists(RuneAtlasPath, "Texture2D")) atlas = GD.Load<Texture2D>(RuneAtlasPath);
-        else if (FileAccess.FileExists(RuneAtlasPath))
+        else if (Godot.FileAccess.FileExists(RuneAtlasPath))
         {
             using var image = Image.LoadFromFile(RuneAtlasPath);
             if (image != null && !image.IsEmpty()) atlas = ImageTexture.CreateFromImage(image);

@@ -34,7 +34,7 @@ public partial class RuneReactionView : Node2D
         _effect = effect; _clock = clock; _elapsed = 0; _redrawElapsed = 0; _started = false;
         Position = ToGodot(effect.SourcePosition);
         _end = ToGodot(effect.TargetPosition) - Position;
-        _texture = effect.Kind == RuneEffectKind.Focus || (effect.Kind == RuneEffectKind.Artillery && (effect.PrimaryRune == RuneKind.Ember || effect.SecondaryRune == RuneKind.Ember)) ? LoadTexture(TextureName(effect)) : null;
+        _texture = effect.Kind == RuneEffectKind.ComboConsume || (effect.Kind == RuneEffectKind.Explosion && (effect.PrimaryRune == RuneKind.Inferno || effect.SecondaryRune == RuneKind.Inferno)) ? LoadTexture(TextureName(effect)) : null;
         Visible = false; ZIndex = 18; SetProcess(true); // scheduled start, not early preview
     }
 
@@ -42,7 +42,7 @@ public partial class RuneReactionView : Node2D
     {
         if (!_started)
         {
-            if (_clock is null || _clock.RenderTick < _clock.Unwrap(_effect!.ServerTick)) return;
+            if (_clock is null || _clock.RenderTick < _clock.Unwrap(_effect!.Value.ServerTick)) return;
             _started = true; Visible = true;
         }
         _elapsed += (float)delta;
@@ -60,11 +60,11 @@ public partial class RuneReactionView : Node2D
 
     public override void _Draw()
     {
-        if (!_started || _effect is not { } effect || effect.Kind == RuneEffectKind.Seal) return;
+        if (!_started || _effect is not { } effect || effect.Kind == RuneEffectKind.Cast) return;
         const float duration = 0.66f; float p = Math.Clamp(_elapsed / duration, 0, 1); float alpha = MathF.Pow(1 - p, 1.4f);
         Color color = EffectColor(effect), bright = color.Lerp(Colors.White, 0.78f);
-        bool beam = effect.Kind is RuneEffectKind.Strike or RuneEffectKind.Pierce or RuneEffectKind.Chain;
-        bool target = effect.Kind is RuneEffectKind.Strike or RuneEffectKind.Pierce or RuneEffectKind.Chain or RuneEffectKind.Focus or RuneEffectKind.Garrote or RuneEffectKind.Anchor or RuneEffectKind.Barrier or RuneEffectKind.Execute or RuneEffectKind.Trap;
+        bool beam = effect.Kind is RuneEffectKind.PrismBranch or RuneEffectKind.ProjectilePierce or RuneEffectKind.ChainNova;
+        bool target = effect.Kind is RuneEffectKind.PrismBranch or RuneEffectKind.ProjectilePierce or RuneEffectKind.ChainNova or RuneEffectKind.ComboConsume or RuneEffectKind.ContagionBurn or RuneEffectKind.ContagionMark or RuneEffectKind.ShieldRelease or RuneEffectKind.HealReturn or RuneEffectKind.ContagionSpark;
 
         if (target && _end.LengthSquared() > 1f)
         {
@@ -109,11 +109,11 @@ public partial class RuneReactionView : Node2D
         }
         float radius = effect.Radius > 0 ? Math.Clamp(effect.Radius, 16f, 230f) : 30f;
         if (target) radius = 29;
-        if (effect.Kind == RuneEffectKind.Seal) radius = Math.Min(radius, 54f);
+        if (effect.Kind == RuneEffectKind.Cast) radius = Math.Min(radius, 54f);
         float scale = 0.32f + MathF.Sin(MathF.Min(p * 1.6f, 1) * MathF.PI * .5f) * .68f;
         if (_texture is not null)
         {
-            float quad = radius * scale * 1.4f; Color aim = effect.Kind is RuneEffectKind.Pierce or RuneEffectKind.Chain ? color : Colors.White;
+            float quad = radius * scale * 1.4f; Color aim = effect.Kind is RuneEffectKind.ProjectilePierce or RuneEffectKind.ChainNova ? color : Colors.White;
             DrawTextureRect(_texture, new Rect2(center - Vector2.One * quad, Vector2.One * quad * 2), false, new Color(aim, alpha * .94f));
         }
         DrawArc(center, radius * scale, 0, MathF.Tau, 48, new Color(color, alpha * .88f), 2.4f, true);
@@ -123,20 +123,20 @@ public partial class RuneReactionView : Node2D
 
     private static Color EffectColor(RuneEffectEvent effect) => effect.Kind switch
     {
-        RuneEffectKind.Strike => new Color("ff8942"),
-        RuneEffectKind.Pierce => new Color("ffc269"),
-        RuneEffectKind.Chain => new Color("c69aff"),
-        RuneEffectKind.Focus => new Color("ffc66c"),
-        RuneEffectKind.Barrier => new Color("6ae9b2"),
+        RuneEffectKind.PrismBranch => new Color("ff8942"),
+        RuneEffectKind.ProjectilePierce => new Color("ffc269"),
+        RuneEffectKind.ChainNova => new Color("c69aff"),
+        RuneEffectKind.ComboConsume => new Color("ffc66c"),
+        RuneEffectKind.ShieldRelease => new Color("6ae9b2"),
         _ => VisualCatalog.Ability(RuneDefinition.For(effect.PrimaryRune).VisualId).PrimaryColor,
     };
     private static string TextureName(RuneEffectEvent effect) => effect.Kind switch
     {
-        RuneEffectKind.Strike or RuneEffectKind.Artillery => "ember-impact.png",
-        RuneEffectKind.Pierce or RuneEffectKind.Chain => "contagion-spore.png",
-        RuneEffectKind.Focus or RuneEffectKind.Garrote or RuneEffectKind.Trap => "arc-impact.png",
-        RuneEffectKind.Barrier or RuneEffectKind.Anchor or RuneEffectKind.Pull => "ward-impact.png",
-        _ when effect.PrimaryRune is RuneKind.Focus or RuneKind.Prism => "crystal-impact.png",
+        RuneEffectKind.PrismBranch or RuneEffectKind.Explosion => "ember-impact.png",
+        RuneEffectKind.ProjectilePierce or RuneEffectKind.ChainNova => "contagion-spore.png",
+        RuneEffectKind.ComboConsume or RuneEffectKind.ContagionBurn or RuneEffectKind.ContagionSpark => "arc-impact.png",
+        RuneEffectKind.ShieldRelease or RuneEffectKind.ContagionMark or RuneEffectKind.Pull => "ward-impact.png",
+        _ when effect.PrimaryRune is RuneKind.FocusPrism or RuneKind.PrismBeam => "crystal-impact.png",
         _ => "arcane-impact.png",
     };
     internal static Texture2D? LoadTexture(string name)

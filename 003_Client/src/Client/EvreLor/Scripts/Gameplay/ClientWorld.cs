@@ -19,7 +19,7 @@ public partial class ClientWorld : Node2D
         for (byte slotValue = 1; slotValue <= 3; slotValue++)
         {
             var slot = (DungeonStageSlot)slotValue;
-            var flags = (DungeonStageModifier)effective(slot, DungeonEditorProperty.Modifiers, DungeonCreatureKind.None);
+            var flags = (DungeonStageModifier)effective(slot, DungeonEditorProperty.StageModifiers, DungeonCreatureKind.None);
             string label = slotValue switch
             {
                 1 => "00:00–01:29",
@@ -30,11 +30,11 @@ public partial class ClientWorld : Node2D
             int totalPopulation = state.TotalCreatures;
             var allocation = new DungeonStageAllocationView(new DungeonStageAllocationEntryView[]
             {
-                entry(DungeonEditorMutationKind.FastCreature, "Hızlı avcı", "Çevik · geçici kalkan", "5adbc6", DungeonCreatureKind.Fast, 120, 1),
-                entry(DungeonEditorMutationKind.HeavyCreature, "Ağır yaratık", "Dayanıklı · ip ile çeker", "efaa69", DungeonCreatureKind.Heavy, 120, 3),
-                entry(DungeonEditorMutationKind.RangedCreature, "Menzilli", "Uzaktan · asit havuzu", "bb86ee", DungeonCreatureKind.Ranged, 100, 2),
-                entry(DungeonEditorMutationKind.MageCreature, "Büyücü", "Alan yavaşlatma", "72c9ff", DungeonCreatureKind.Mage, 100, 3),
-                entry(DungeonEditorMutationKind.ShamanCreature, "Şaman", "İyileştirme · güçlendirme", "78d6a0", DungeonCreatureKind.Shaman, 100, 3)
+                entry(DungeonEditorMutationKind.FastCreature, "Hızlı avcı", "Çevik · geçici kalkan", "5adbc6", DungeonCreatureKind.FastHunter, 120, 1),
+                entry(DungeonEditorMutationKind.HeavyCreature, "Ağır yaratık", "Dayanıklı · ip ile çeker", "efaa69", DungeonCreatureKind.HeavyBrute, 120, 3),
+                entry(DungeonEditorMutationKind.RangedCreature, "Menzilli", "Uzaktan · asit havuzu", "bb86ee", DungeonCreatureKind.RangedSpitter, 100, 2),
+                entry(DungeonEditorMutationKind.MageCreature, "Büyücü", "Alan yavaşlatma", "72c9ff", DungeonCreatureKind.ArcaneMage, 100, 3),
+                entry(DungeonEditorMutationKind.ShamanCreature, "Şaman", "İyileştirme · güçlendirme", "78d6a0", DungeonCreatureKind.SupportShaman, 100, 3)
             }, stagePopulation, StageCreatureCapacity, totalPopulation, RunCreatureCapacity);
             stages.Add(new DungeonEditorStageView(
                 slotValue,
@@ -42,37 +42,37 @@ public partial class ClientWorld : Node2D
                 slotValue == 1 ? "Başlangıç koşulları · özel saldırılar etkin" : "Önceki aşamaların koşullarını devralır",
                 new DungeonEditorModifierView[]
                 {
-                    modifier(DungeonEditorMutationKind.Speed, "Hareket hızı", effective(slot, DungeonEditorProperty.EnemySpeed, DungeonCreatureKind.None), 40, 10, 2, 2, "Tüm yaratıklar daha hızlı hareket eder; kovalama ve kaçış penceresi daralır."),
-                    modifier(DungeonEditorMutationKind.AttackFrequency, "Saldırı temposu", effective(slot, DungeonEditorProperty.EnemyAttackHaste, DungeonCreatureKind.None), 40, 10, 2, 2, "Yaratıkların saldırı beklemesini azaltır. %20'de Agresif Saldırı da açılır."),
-                    modifier(DungeonEditorMutationKind.Vitality, "Can ve savunma", effective(slot, DungeonEditorProperty.EnemyVitality, DungeonCreatureKind.None), 60, 15, 2, 2, "Tüm yaratıkların canını artırır. %30'da Dayanıklılık Zırhı da eklenir."),
-                    modifier(DungeonEditorMutationKind.Damage, "Vuruş gücü", effective(slot, DungeonEditorProperty.EnemyDamage, DungeonCreatureKind.None), 45, 15, 3, 2, "Yaratıkların her vuruşunu güçlendirir. %30'da Hasar Çılgınlığı da eklenir."),
-                    modifier(DungeonEditorMutationKind.HazardFrequency, "Final zemin tehlikesi", effective(slot, DungeonEditorProperty.HazardFrequency, DungeonCreatureKind.None), 45, 15, 2, 0, "Sadece otomatik finalde: işaretli zemin tehlikelerinin çıkma aralığını kısaltır."),
-                    modifier(DungeonEditorMutationKind.HazardDamage, "Final zemin tehlikesi hasarı", effective(slot, DungeonEditorProperty.HazardDamage, DungeonCreatureKind.None), 45, 15, 2, 0, "Sadece otomatik finalde: patlama ve zemin tehlikelerinin verdiği hasarı artırır."),
-                    modifier(DungeonEditorMutationKind.Elite, "Elit payı", effective(slot, DungeonEditorProperty.EliteShare, DungeonCreatureKind.None), 40, 5, 2, 0, "Bu aşamadaki yaratıkların bu oranı elit olur; elitler daha güçlü ve daha dayanıklıdır."),
-                    modifier(DungeonEditorMutationKind.SideSkill, "Özel yetenek kullanımı", effective(slot, DungeonEditorProperty.SkillUse, DungeonCreatureKind.None), 100, 20, 2, 0, "Yaratıkların imza yeteneğini kullanma oranını ve kullanım temposunu artırır."),
-                    modifier(DungeonEditorMutationKind.HealDropReduction, "İyileştirme küresi azalması", effective(slot, DungeonEditorProperty.HealDropErrorReduction, DungeonCreatureKind.None), 100, 20, 2, 0, "Bu aşamada iyileştirme küresi düşme ihtimalini azaltır; hata payını doğrudan düşürür."),
+                    modifier(DungeonEditorMutationKind.Speed, "Hareket hızı", effective(slot, DungeonEditorProperty.SpeedPercent, DungeonCreatureKind.None), 40, 10, 2, 2, "Tüm yaratıklar daha hızlı hareket eder; kovalama ve kaçış penceresi daralır."),
+                    modifier(DungeonEditorMutationKind.AttackFrequency, "Saldırı temposu", effective(slot, DungeonEditorProperty.AttackFrequencyPercent, DungeonCreatureKind.None), 40, 10, 2, 2, "Yaratıkların saldırı beklemesini azaltır. %20'de Agresif Saldırı da açılır."),
+                    modifier(DungeonEditorMutationKind.Vitality, "Can ve savunma", effective(slot, DungeonEditorProperty.MaxHealthPercent, DungeonCreatureKind.None), 60, 15, 2, 2, "Tüm yaratıkların canını artırır. %30'da Dayanıklılık Zırhı da eklenir."),
+                    modifier(DungeonEditorMutationKind.Damage, "Vuruş gücü", effective(slot, DungeonEditorProperty.DamagePercent, DungeonCreatureKind.None), 45, 15, 3, 2, "Yaratıkların her vuruşunu güçlendirir. %30'da Hasar Çılgınlığı da eklenir."),
+                    modifier(DungeonEditorMutationKind.HazardFrequency, "Final zemin tehlikesi", effective(slot, DungeonEditorProperty.HazardFrequencyPercent, DungeonCreatureKind.None), 45, 15, 2, 0, "Sadece otomatik finalde: işaretli zemin tehlikelerinin çıkma aralığını kısaltır."),
+                    modifier(DungeonEditorMutationKind.HazardDamage, "Final zemin tehlikesi hasarı", effective(slot, DungeonEditorProperty.HazardDamagePercent, DungeonCreatureKind.None), 45, 15, 2, 0, "Sadece otomatik finalde: patlama ve zemin tehlikelerinin verdiği hasarı artırır."),
+                    modifier(DungeonEditorMutationKind.Elite, "Elit payı", effective(slot, DungeonEditorProperty.ElitePercent, DungeonCreatureKind.None), 40, 5, 2, 0, "Bu aşamadaki yaratıkların bu oranı elit olur; elitler daha güçlü ve daha dayanıklıdır."),
+                    modifier(DungeonEditorMutationKind.SideSkill, "Özel yetenek kullanımı", effective(slot, DungeonEditorProperty.SpecialSkillPercent, DungeonCreatureKind.None), 100, 20, 2, 0, "Yaratıkların imza yeteneğini kullanma oranını ve kullanım temposunu artırır."),
+                    modifier(DungeonEditorMutationKind.HealDropReduction, "İyileştirme küresi azalması", effective(slot, DungeonEditorProperty.HealDropReductionPercent, DungeonCreatureKind.None), 100, 20, 2, 0, "Bu aşamada iyileştirme küresi düşme ihtimalini azaltır; hata payını doğrudan düşürür."),
                     flag(DungeonEditorMutationKind.Haste, "Hız baskısı", DungeonStageModifier.Haste),
-                    flag(DungeonEditorMutationKind.Fortify, "Dayanıklılık zırhı", DungeonStageModifier.Fortified),
+                    flag(DungeonEditorMutationKind.Fortify, "Dayanıklılık zırhı", DungeonStageModifier.Fortify),
                     flag(DungeonEditorMutationKind.Frenzy, "Hasar çılgınlığı", DungeonStageModifier.Frenzy),
-                    flag(DungeonEditorMutationKind.Aggression, "Agresif saldırı", DungeonStageModifier.SwarmOrder)
+                    flag(DungeonEditorMutationKind.Aggression, "Agresif saldırı", DungeonStageModifier.AggressiveAttacks)
                 }, allocation, false));
 
             int effective(DungeonStageSlot fieldSlot, DungeonEditorProperty property, DungeonCreatureKind kind) =>
                 state.Values.Single(value => value.Stage == fieldSlot && value.Property == property && value.CreatureKind == kind).Value;
             int inherited(DungeonStageSlot fieldSlot, DungeonEditorProperty property, DungeonCreatureKind kind)
             {
-                if (usesLevelOneFallback && fieldSlot == DungeonStageSlot.One)
+                if (usesLevelOneFallback && fieldSlot == DungeonStageSlot.StageOne)
                 {
                     return property switch
                     {
                         DungeonEditorProperty.CreatureCount => kind switch
                         {
-                            DungeonCreatureKind.Fast => 120,
-                            DungeonCreatureKind.Ranged => 40,
-                            DungeonCreatureKind.Heavy or DungeonCreatureKind.Mage or DungeonCreatureKind.Shaman => 30,
+                            DungeonCreatureKind.FastHunter => 120,
+                            DungeonCreatureKind.RangedSpitter => 40,
+                            DungeonCreatureKind.HeavyBrute or DungeonCreatureKind.ArcaneMage or DungeonCreatureKind.SupportShaman => 30,
                             _ => 260
                         },
-                        DungeonEditorProperty.EliteShare => 5,
+                        DungeonEditorProperty.ElitePercent => 5,
                         _ => 0
                     };
                 }
@@ -81,35 +81,35 @@ public partial class ClientWorld : Node2D
             DungeonStageAllocationEntryView entry(DungeonEditorMutationKind kind, string label, string detail, string color, DungeonCreatureKind creatureKind, int maximum, int weight)
             {
                 int value = effective(slot, DungeonEditorProperty.CreatureCount, creatureKind);
-                return new DungeonStageAllocationEntryView(slotValue, label, detail, color, value, inherited(slot, DungeonEditorProperty.CreatureCount, creatureKind), maximum, kind, weight);
+                return new DungeonStageAllocationEntryView(kind, label, detail, color, value, EditorBaseline(slot, creatureKind), inherited(slot, DungeonEditorProperty.CreatureCount, creatureKind), maximum, weight, value < maximum && stagePopulation < StageCreatureCapacity && totalPopulation < RunCreatureCapacity, value > EditorBaseline(slot, creatureKind), (ushort)creatureKind);
             }
             DungeonEditorModifierView modifier(DungeonEditorMutationKind kind, string label, int value, int maximum, int upgradeStep, int points, int bonusPoints, string detail) =>
-                new(kind, label, value, inherited(slot, MutationProperty(kind), DungeonCreatureKind.None), maximum, upgradeStep, points, bonusPoints, (flags & DungeonStageModifier.SelfDestructFinale) != 0, detail);
+                new(kind, label, $"+%{value}", $"{points} puan / %{upgradeStep}", false, value / upgradeStep, (maximum - value) / upgradeStep, maximum / upgradeStep, inherited(slot, MutationProperty(kind), DungeonCreatureKind.None) / upgradeStep, bonusPoints, detail);
             DungeonEditorModifierView flag(DungeonEditorMutationKind kind, string label, DungeonStageModifier flag)
             {
                 bool value = (flags & flag) != 0;
-                return new(kind, label, value ? 1 : 0, 1, 1, flag == DungeonStageModifier.SwarmOrder ? 3 : 2, value, (flags & DungeonStageModifier.SelfDestructFinale) != 0, flag switch
+                return new(kind, label, value ? "Aktif" : "Kapalı", $"{(flag == DungeonStageModifier.AggressiveAttacks ? 3 : 2)} puan", true, value ? 1 : 0, value ? 0 : 1, 1, 0, 0, flag switch
                 {
                     DungeonStageModifier.Haste => "Çok sayıda ve tehlikeli yaratığın yan yana bulunmasını engeller.",
-                    DungeonStageModifier.Fortified => "Yaratıkların aldığı her vuruş belirlenen miktarda azalır.",
+                    DungeonStageModifier.Fortify => "Yaratıkların aldığı her vuruş belirlenen miktarda azalır.",
                     DungeonStageModifier.Frenzy => "Agresifleşen yaratıkların vuruşlarındaki hasar daha da artar.",
                     _ => "Menzilli yaratıklar ve şaman istemeyen hedeflere yetenek atamaz."
                 });
             }
             DungeonEditorProperty MutationProperty(DungeonEditorMutationKind kind) => kind switch
             {
-                DungeonEditorMutationKind.Speed => DungeonEditorProperty.EnemySpeed,
-                DungeonEditorMutationKind.AttackFrequency => DungeonEditorProperty.EnemyAttackHaste,
-                DungeonEditorMutationKind.Vitality => DungeonEditorProperty.EnemyVitality,
-                DungeonEditorMutationKind.Damage => DungeonEditorProperty.EnemyDamage,
-                DungeonEditorMutationKind.HazardFrequency => DungeonEditorProperty.HazardFrequency,
-                DungeonEditorMutationKind.HazardDamage => DungeonEditorProperty.HazardDamage,
-                DungeonEditorMutationKind.Elite => DungeonEditorProperty.EliteShare,
-                DungeonEditorMutationKind.SideSkill => DungeonEditorProperty.SkillUse,
-                _ => DungeonEditorProperty.HealDropErrorReduction
+                DungeonEditorMutationKind.Speed => DungeonEditorProperty.SpeedPercent,
+                DungeonEditorMutationKind.AttackFrequency => DungeonEditorProperty.AttackFrequencyPercent,
+                DungeonEditorMutationKind.Vitality => DungeonEditorProperty.MaxHealthPercent,
+                DungeonEditorMutationKind.Damage => DungeonEditorProperty.DamagePercent,
+                DungeonEditorMutationKind.HazardFrequency => DungeonEditorProperty.HazardFrequencyPercent,
+                DungeonEditorMutationKind.HazardDamage => DungeonEditorProperty.HazardDamagePercent,
+                DungeonEditorMutationKind.Elite => DungeonEditorProperty.ElitePercent,
+                DungeonEditorMutationKind.SideSkill => DungeonEditorProperty.SpecialSkillPercent,
+                _ => DungeonEditorProperty.HealDropReductionPercent
             };
         }
-        var conditions = state.RuneEligibility.Select(value => new DungeonRuneConditionView(value.AbilityId, value.AbilityName, value.Satisfied, $"{value.LaneLabel} · {value.RequirementText}")).ToArray();
+        var conditions = state.RuneEligibility.Select(new DungeonRuneConditions(state).ToDungeonRuneCondition).ToArray();
         var checkpoints = Enumerable.Range(1, state.HighestCheckpoint)
             .Select(level => new DungeonCheckpointView((byte)level, "Kaydedilmiş zindan düzeni · ödül sınırıyla tekrar oynanabilir", false, true))
             .ToArray();
@@ -118,7 +118,6 @@ public partial class ClientWorld : Node2D
             Level = state.DungeonLevel,
             RequiredDifficultyPercent = state.RequiredDifficultyPercentTenths / 10f,
             SpentDifficultyPercent = state.SpentDifficultyPercentTenths / 10f,
-            SpentDifficultyPoints = state.SpentDifficultyPoints,
             SpendBreakdown = BuildSpendBreakdown(state),
             CreatureTotal = state.TotalCreatures,
             CreatureCapacity = RunCreatureCapacity,
@@ -127,7 +126,7 @@ public partial class ClientWorld : Node2D
             IsLocked = state.Status == DungeonBlueprintStatus.Locked,
             CanCommit = state.SpentDifficultyPoints >= state.RequiredDifficultyPoints,
             CanStart = state.Status == DungeonBlueprintStatus.Locked,
-            CanRestorePreviousSettings = state.Status == DungeonBlueprintStatus.Configuring && (state.EffectivePreviousValues.Count > 0 || usesLevelOneFallback),
+            CanRestorePreviousSettings = state.Status == DungeonBlueprintStatus.Draft && (state.EffectivePreviousValues.Count > 0 || usesLevelOneFallback),
             MatchesPreviousSettings = usesLevelOneFallback
                 ? state.SpentDifficultyPoints == 0 && state.TotalCreatures == DefaultCreaturePool
                 : state.EffectivePreviousValues.Count > 0 && state.Values.SequenceEqual(state.EffectivePreviousValues),
@@ -135,9 +134,7 @@ public partial class ClientWorld : Node2D
             Stages = stages,
             RuneConditions = conditions,
             Checkpoints = checkpoints,
-            DropSlotOnePercent = state.DropSlotOneChanceTenths / 10f,
-            DropSlotTwoPercent = state.DropSlotTwoChanceTenths / 10f,
-            DropSlotChancesTenths = state.EffectiveDropSlotChances
+            EffectiveDropSlots = state.EffectiveDropSlotChances
         };
     }
 
@@ -150,41 +147,41 @@ public partial class ClientWorld : Node2D
             {
                 case DungeonEditorProperty.CreatureCount:
                     int raised = Math.Max(0, value.Value - EditorBaseline(value.Stage, value.CreatureKind));
-                    creatures += raised * (value.CreatureKind == DungeonCreatureKind.Fast ? 1 : value.CreatureKind == DungeonCreatureKind.Ranged ? 2 : 3);
+                    creatures += raised * (value.CreatureKind == DungeonCreatureKind.FastHunter ? 1 : value.CreatureKind == DungeonCreatureKind.RangedSpitter ? 2 : 3);
                     break;
-                case DungeonEditorProperty.EnemySpeed:
+                case DungeonEditorProperty.SpeedPercent:
                     stats += value.Value / 10 * 2;
                     break;
-                case DungeonEditorProperty.EnemyAttackHaste:
+                case DungeonEditorProperty.AttackFrequencyPercent:
                     stats += value.Value / 10 * 2;
                     break;
-                case DungeonEditorProperty.EnemyVitality:
+                case DungeonEditorProperty.MaxHealthPercent:
                     stats += value.Value / 15 * 2;
                     break;
-                case DungeonEditorProperty.EnemyDamage:
+                case DungeonEditorProperty.DamagePercent:
                     stats += value.Value / 15 * 3;
                     break;
-                case DungeonEditorProperty.HazardFrequency:
+                case DungeonEditorProperty.HazardFrequencyPercent:
                     pressure += value.Value / 15 * 2;
                     break;
-                case DungeonEditorProperty.HazardDamage:
+                case DungeonEditorProperty.HazardDamagePercent:
                     pressure += value.Value / 15 * 2;
                     break;
-                case DungeonEditorProperty.EliteShare:
+                case DungeonEditorProperty.ElitePercent:
                     elites += Math.Max(0, value.Value - EditorEliteBaseline(value.Stage)) / 5 * 2;
                     break;
-                case DungeonEditorProperty.SkillUse:
+                case DungeonEditorProperty.SpecialSkillPercent:
                     skills += value.Value / 20 * 2;
                     break;
-                case DungeonEditorProperty.HealDropErrorReduction:
+                case DungeonEditorProperty.HealDropReductionPercent:
                     healing += value.Value / 20 * 2;
                     break;
-                case DungeonEditorProperty.Modifiers:
+                case DungeonEditorProperty.StageModifiers:
                     var modifiers = (DungeonStageModifier)value.Value;
                     if (modifiers.HasFlag(DungeonStageModifier.Haste)) modifierPressure += 2;
-                    if (modifiers.HasFlag(DungeonStageModifier.Fortified)) modifierPressure += 2;
+                    if (modifiers.HasFlag(DungeonStageModifier.Fortify)) modifierPressure += 2;
                     if (modifiers.HasFlag(DungeonStageModifier.Frenzy)) modifierPressure += 2;
-                    if (modifiers.HasFlag(DungeonStageModifier.SwarmOrder)) modifierPressure += 3;
+                    if (modifiers.HasFlag(DungeonStageModifier.AggressiveAttacks)) modifierPressure += 3;
                     break;
             }
         }
@@ -200,7 +197,7 @@ public partial class ClientWorld : Node2D
         };
     }
 
-    private static int EditorEliteBaseline(DungeonStageSlot stage) => stage is DungeonStageSlot.One or DungeonStageSlot.Two or DungeonStageSlot.Three ? 5 : 0;
+    private static int EditorEliteBaseline(DungeonStageSlot stage) => stage is DungeonStageSlot.StageOne or DungeonStageSlot.StageTwo or DungeonStageSlot.StageThree ? 5 : 0;
 
     public void ApplyInventory(InventoryStateMessage state)
     {
@@ -297,7 +294,7 @@ public partial class ClientWorld : Node2D
         _hasWorldSnapshot = false;
         _estimatedOneWayTicks = 0;
         _renderClock.Reset(0);
-        _dungeonState = new DungeonStateMessage(0, DungeonPhase.Intermission, 210, 0, 210, 0, DungeonKind.Preliminary, DungeonAttemptKind.Preliminary, DungeonStageSlot.None, 1, DungeonCompletionReason.None, 0, 0, 0);
+        _dungeonState = new DungeonStateMessage(0, DungeonPhase.Waiting, 210, 0, 210, 0, DungeonKind.Evolving, DungeonAttemptKind.PreparationTest, DungeonStageSlot.Base, 1, DungeonCompletionReason.None, 0, 0, 0);
         _pendingRunState = null;
         _pendingRunBaselines.Clear();
         _hud?.UpdateDungeon(_dungeonState);
@@ -340,7 +337,7 @@ public partial class ClientWorld : Node2D
             if (ps.PeerId == _localPeerId)
             {
                 _localPlayer?.ApplySnapshot(snapshot.ServerTick, ps);
-                _combatAudio?.ObserveLocalBeam(ps.ResolvedAbilitySequence, ps.ActiveBeamEntityId, (ps.StatusFlags & (byte)PlayerStatusFlags.Dashing) != 0, ps.IsAlive);
+                _combatAudio?.ObserveLocalBeam(ps.ResolvedAbilitySequence, ps.ActiveBeamEntityId, (ps.StatusFlags & PlayerStatusFlags.ChannelingBeam) != 0, ps.IsAlive);
                 continue;
             }
             if (!_players.TryGetValue(ps.PeerId, out var node))

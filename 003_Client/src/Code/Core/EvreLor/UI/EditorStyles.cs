@@ -4,7 +4,7 @@ namespace EvreLor.UI;
 
 internal static class EditorStyles
 {
-    public static Label Label(string text, int size, Color color, bool autowrap = false)
+    public static Label Label(string text, int size, Color color, bool wrap = false)
     {
         Label label = new()
         {
@@ -13,14 +13,14 @@ internal static class EditorStyles
         };
         label.AddThemeFontSizeOverride("font_size", size);
         label.AddThemeColorOverride("font_color", color);
-        if (autowrap)
+        if (wrap)
         {
             label.AutowrapMode = TextServer.AutowrapMode.WordSmart;
         }
         return label;
     }
 
-    public static StyleBoxFlat Surface(Color background, Color border, int radius, int borderWidth, int shadow = 0) => new()
+    public static StyleBoxFlat Surface(Color background, Color border, int radius = 10, int borderWidth = 1, int shadow = 0) => new()
     {
         BgColor = background,
         BorderColor = border,
@@ -41,7 +41,7 @@ internal static class EditorStyles
         ShadowSize = shadow
     };
 
-    public static StyleBoxFlat CompactSurface(Color background, Color border, int radius, int borderWidth) => new()
+    public static StyleBoxFlat CompactSurface(Color background, Color border, int radius, int borderWidth = 1) => new()
     {
         BgColor = background,
         BorderColor = border,

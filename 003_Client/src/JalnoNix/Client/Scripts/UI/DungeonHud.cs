@@ -290,7 +290,7 @@ public partial class DungeonHud : CanvasLayer
 
     public void UpdateDungeon(DungeonStateMessage state)
     {
-        var town = state.Phase == DungeonPhase.InTown;
+        var town = state.Phase == DungeonPhase.Town;
         var arena = state.DungeonKind == DungeonKind.Pvp;
         if (_remaining is not null)
             _remaining.Text = town ? "GÜVENLİ ŞEHİR · YARATIK YOK" : arena ? "PVP ARENASI · YARATIK YOK" : $"KALAN YARATIK: {state.Remaining}  ·  AKTİF: {state.Alive}";
@@ -300,15 +300,15 @@ public partial class DungeonHud : CanvasLayer
             _ability.Visible = !town;
         LayoutVitals();
         if (_runClockPanel is not null)
-            _runClockPanel.Visible = !arena && state.Phase == DungeonPhase.InDungeon && state.EndsAtTick != 0;
+            _runClockPanel.Visible = !arena && state.Phase == DungeonPhase.Active && state.EndsAtTick != 0;
         if (_result is null || _resultText is null)
             return;
-        _result.Visible = !arena && state.Phase is DungeonPhase.Victory or DungeonPhase.Defeated;
-        _resultText.Text = state.Phase == DungeonPhase.Victory
-            ? state.DungeonKind == DungeonKind.Boss ? "DALLEVEX YENİLDİ\nTüm taş türleri ve Dallevex Slayer unvanı" : "ZİNDAN TAMAMLANDI"
+        _result.Visible = !arena && state.Phase is DungeonPhase.Completed or DungeonPhase.Failed;
+        _resultText.Text = state.Phase == DungeonPhase.Completed
+            ? state.DungeonKind == DungeonKind.Target ? "DALLEVEX YENİLDİ\nTüm taş türleri ve Dallevex Slayer unvanı" : "ZİNDAN TAMAMLANDI"
             : _soloRun ? "YENİLDİN" : "EKİP YENİLDİ";
         if (_resultButton is not null)
-            _resultButton.Visible = state.Phase is DungeonPhase.Victory or DungeonPhase.Defeated;
+            _resultButton.Visible = state.Phase is DungeonPhase.Completed or DungeonPhase.Failed;
     }
 
     public void UpdateRunClock(DungeonStateMessage state, uint estimatedServerTick)
@@ -316,7 +316,7 @@ public partial class DungeonHud : CanvasLayer
         if (_runClockPanel is null || _runClock is null || _runStage is null || _runProgress is null)
             return;
         var active = state.DungeonKind != DungeonKind.Pvp &&
-            state.Phase == DungeonPhase.InDungeon &&
+            state.Phase == DungeonPhase.Active &&
             state.StartedAtTick != 0 &&
             state.EndsAtTick != 0;
         if (_lastRunClockVisible != active)
@@ -337,10 +337,10 @@ public partial class DungeonHud : CanvasLayer
         var elapsed = Math.Min(total, estimatedServerTick - state.StartedAtTick);
         var remainingSeconds = (uint)Math.Ceiling(remaining / 60d);
         _runClock.Text = $"{remainingSeconds / 60:00}:{remainingSeconds % 60:00}";
-        _runStage.Text = state.DungeonKind == DungeonKind.Boss
-            ? state.Stage == DungeonStageSlot.BossFight ? "ZAFER İÇİN BOSSU YEN" : StageText(state.Stage)
+        _runStage.Text = state.DungeonKind == DungeonKind.Target
+            ? state.Stage == DungeonStageSlot.Inferno ? "ZAFER İÇİN BOSSU YEN" : StageText(state.Stage)
             : StageText(state.Stage);
-        if (state.DungeonKind == DungeonKind.Boss && state.Stage == DungeonStageSlot.BossFight)
+        if (state.DungeonKind == DungeonKind.Target && state.Stage == DungeonStageSlot.Inferno)
         {
             var bossElapsedSeconds = (estimatedServerTick - state.StartedAtTick) / 60u;
             _runClock.Text = $"{bossElapsedSeconds / 60:00}:{bossElapsedSeconds % 60:00}";
@@ -469,10 +469,10 @@ public partial class DungeonHud : CanvasLayer
 
     private static string StageText(DungeonStageSlot stage) => stage switch
     {
-        DungeonStageSlot.Preparation => "AŞAMA 1 · HAZIRLIK",
-        DungeonStageSlot.Pressure => "AŞAMA 2 · BASKI",
-        DungeonStageSlot.Summit => "AŞAMA 3 · ZİRVE",
-        DungeonStageSlot.BossFight => "SON AŞAMA · CEHENNEM",
+        DungeonStageSlot.StageOne => "AŞAMA 1 · HAZIRLIK",
+        DungeonStageSlot.StageTwo => "AŞAMA 2 · BASKI",
+        DungeonStageSlot.StageThree => "AŞAMA 3 · ZİRVE",
+        DungeonStageSlot.Inferno => "SON AŞAMA · CEHENNEM",
         _ => "ZİNDAN BAŞLIYOR"
     };
 }

@@ -41,7 +41,7 @@ public partial class ClientWorld : Node2D
         if (!_botDungeonStartPending || _editorState == null || _editorCommandPending) return;
         _botDungeonStartPending = false;
         _externalInputBlocked = false;
-        SendEditor(DungeonEditorCommandKind.StartDungeon);
+        SendEditor(DungeonEditorCommandKind.StartProgression);
         GD.Print($"BOT_DUNGEON_START_SENT revision={_editorState.Revision}");
     }
 
@@ -50,14 +50,14 @@ public partial class ClientWorld : Node2D
         if (_editorState == null) return;
         if (_editorCommandPending)
         {
-            if (kind != DungeonEditorCommandKind.SetStageValue && _editorPendingKind == DungeonEditorCommandKind.SetStageValue)
+            if (kind != DungeonEditorCommandKind.SetValue && _editorPendingKind == DungeonEditorCommandKind.SetValue)
             {
                 // While a value change is in flight, another command is held and
                 // sent once that change resolves.
                 _queuedEditorAction ??= (kind, value);
                 _editorPanel?.ShowNotice("Ayarlar uygulanıyor; isteğin ardından işlenecek.");
             }
-            else if (kind != DungeonEditorCommandKind.SetStageValue)
+            else if (kind != DungeonEditorCommandKind.SetValue)
             {
                 _editorPanel?.ShowNotice("İstek işleniyor; sunucu yanıtı bekleniyor.");
             }
@@ -74,7 +74,7 @@ public partial class ClientWorld : Node2D
     {
         if (_editorState == null) return;
         var kind = _editorState.DungeonLevel == 1 && _editorState.EffectivePreviousValues.Count == 0
-            ? DungeonEditorCommandKind.ResetDefaults : DungeonEditorCommandKind.ResetPrevious;
+            ? DungeonEditorCommandKind.RestorePreviousSettings : DungeonEditorCommandKind.RestorePreviousSettings;
         SendEditor(kind);
     }
 
@@ -104,7 +104,7 @@ public partial class ClientWorld : Node2D
         if (TryMidpointShortcut(mutation.Kind, out var midpointProperty,
             out var midpoint, out var belowMidpoint))
         {
-            SendEditor(DungeonEditorCommandKind.SetStageValue,
+            SendEditor(DungeonEditorCommandKind.SetValue,
                 new DungeonEditorValue(stage, 0, default, midpointProperty,
                     mutation.Delta < 0 ? belowMidpoint : midpoint));
             return;
@@ -112,71 +112,71 @@ public partial class ClientWorld : Node2D
         var (property, creature) = mutation.Kind switch
         {
             DungeonEditorMutationKind.FastCreature =>
-                (DungeonEditorProperty.Count, DungeonCreatureKind.FastSkirmisher),
+                (DungeonEditorProperty.CreatureCount, DungeonCreatureKind.FastHunter),
             DungeonEditorMutationKind.HeavyCreature =>
-                (DungeonEditorProperty.Count, DungeonCreatureKind.HeavyAttacker),
+                (DungeonEditorProperty.CreatureCount, DungeonCreatureKind.HeavyBrute),
             DungeonEditorMutationKind.RangedCreature =>
-                (DungeonEditorProperty.Count, DungeonCreatureKind.RangedShooter),
+                (DungeonEditorProperty.CreatureCount, DungeonCreatureKind.RangedSpitter),
             DungeonEditorMutationKind.MageCreature =>
-                (DungeonEditorProperty.Count, DungeonCreatureKind.Mage),
+                (DungeonEditorProperty.CreatureCount, DungeonCreatureKind.ArcaneMage),
             DungeonEditorMutationKind.ShamanCreature =>
-                (DungeonEditorProperty.Count, DungeonCreatureKind.Shaman),
+                (DungeonEditorProperty.CreatureCount, DungeonCreatureKind.SupportShaman),
             DungeonEditorMutationKind.Speed =>
-                (DungeonEditorProperty.MovementSpeed, DungeonCreatureKind.CommonAttacker),
+                (DungeonEditorProperty.SpeedPercent, DungeonCreatureKind.None),
             DungeonEditorMutationKind.Vitality =>
-                (DungeonEditorProperty.Health, DungeonCreatureKind.CommonAttacker),
+                (DungeonEditorProperty.MaxHealthPercent, DungeonCreatureKind.None),
             DungeonEditorMutationKind.Damage =>
-                (DungeonEditorProperty.AttackDamage, DungeonCreatureKind.CommonAttacker),
+                (DungeonEditorProperty.DamagePercent, DungeonCreatureKind.None),
             DungeonEditorMutationKind.AttackFrequency =>
-                (DungeonEditorProperty.AttackFrequency, DungeonCreatureKind.CommonAttacker),
+                (DungeonEditorProperty.AttackFrequencyPercent, DungeonCreatureKind.None),
             DungeonEditorMutationKind.HazardFrequency =>
-                (DungeonEditorProperty.HazardFrequency, DungeonCreatureKind.CommonAttacker),
+                (DungeonEditorProperty.HazardFrequencyPercent, DungeonCreatureKind.None),
             DungeonEditorMutationKind.HazardDamage =>
-                (DungeonEditorProperty.HazardDamage, DungeonCreatureKind.CommonAttacker),
+                (DungeonEditorProperty.HazardDamagePercent, DungeonCreatureKind.None),
             DungeonEditorMutationKind.Elite =>
-                (DungeonEditorProperty.EliteOffense, DungeonCreatureKind.CommonAttacker),
+                (DungeonEditorProperty.ElitePercent, DungeonCreatureKind.None),
             DungeonEditorMutationKind.SideSkill =>
-                (DungeonEditorProperty.SideSkillMultiplier, DungeonCreatureKind.CommonAttacker),
+                (DungeonEditorProperty.SpecialSkillPercent, DungeonCreatureKind.None),
             DungeonEditorMutationKind.HealDropReduction =>
-                (DungeonEditorProperty.HealDropReduction, DungeonCreatureKind.CommonAttacker),
-            _ => (DungeonEditorProperty.None, DungeonCreatureKind.CommonAttacker)
+                (DungeonEditorProperty.HealDropReductionPercent, DungeonCreatureKind.None),
+            _ => (DungeonEditorProperty.None, DungeonCreatureKind.None)
         };
         if (property == DungeonEditorProperty.None) return;
         var current = _editorState.Values.FirstOrDefault(value => value.Stage == stage &&
             value.Property == property && value.CreatureKind == creature);
         var step = property switch
         {
-            DungeonEditorProperty.Count => 1,
-            DungeonEditorProperty.MovementSpeed or DungeonEditorProperty.AttackFrequency or
-            DungeonEditorProperty.EliteOffense => 5,
-            DungeonEditorProperty.HazardFrequency or DungeonEditorProperty.HazardDamage => 15,
-            DungeonEditorProperty.SideSkillMultiplier or DungeonEditorProperty.HealDropReduction => 20,
+            DungeonEditorProperty.CreatureCount => 1,
+            DungeonEditorProperty.SpeedPercent or DungeonEditorProperty.AttackFrequencyPercent or
+            DungeonEditorProperty.ElitePercent => 5,
+            DungeonEditorProperty.HazardFrequencyPercent or DungeonEditorProperty.HazardDamagePercent => 15,
+            DungeonEditorProperty.SpecialSkillPercent or DungeonEditorProperty.HealDropReductionPercent => 20,
             _ => 10
         };
         var maximum = property switch
         {
-            DungeonEditorProperty.Count => creature is DungeonCreatureKind.RangedShooter or
-                DungeonCreatureKind.Mage or DungeonCreatureKind.Shaman ? 100 : 120,
-            DungeonEditorProperty.MovementSpeed or DungeonEditorProperty.AttackFrequency or
-            DungeonEditorProperty.EliteOffense => 40,
-            DungeonEditorProperty.Health => 60,
-            DungeonEditorProperty.AttackDamage => 45,
-            DungeonEditorProperty.HazardFrequency or DungeonEditorProperty.HazardDamage => 45,
-            DungeonEditorProperty.SideSkillMultiplier or DungeonEditorProperty.HealDropReduction => 100,
+            DungeonEditorProperty.CreatureCount => creature is DungeonCreatureKind.RangedSpitter or
+                DungeonCreatureKind.ArcaneMage or DungeonCreatureKind.SupportShaman ? 100 : 120,
+            DungeonEditorProperty.SpeedPercent or DungeonEditorProperty.AttackFrequencyPercent or
+            DungeonEditorProperty.ElitePercent => 40,
+            DungeonEditorProperty.MaxHealthPercent => 60,
+            DungeonEditorProperty.DamagePercent => 45,
+            DungeonEditorProperty.HazardFrequencyPercent or DungeonEditorProperty.HazardDamagePercent => 45,
+            DungeonEditorProperty.SpecialSkillPercent or DungeonEditorProperty.HealDropReductionPercent => 100,
             _ => 0
         };
-        var minimum = property == DungeonEditorProperty.Count ? EditorBaseline(stage, creature) : 0;
+        var minimum = property == DungeonEditorProperty.CreatureCount ? EditorBaseline(stage, creature) : 0;
         var desired = Math.Clamp(mutation.AbsoluteValue ?? current.Value + mutation.Delta * step,
             minimum, maximum);
         if (desired == current.Value) return;
-        if (property == DungeonEditorProperty.Count)
+        if (property == DungeonEditorProperty.CreatureCount)
         {
             if (_editorState.Values.Where(value => value.Stage == stage &&
-                value.Property == DungeonEditorProperty.Count).Sum(value => value.Value) -
+                value.Property == DungeonEditorProperty.CreatureCount).Sum(value => value.Value) -
                 current.Value + desired > StageCreatureCapacity) return;
             if (_editorState.TotalCreatures - current.Value + desired > RunCreatureCapacity) return;
         }
-        SendEditor(DungeonEditorCommandKind.SetStageValue, new DungeonEditorValue(stage, 0,
+        SendEditor(DungeonEditorCommandKind.SetValue, new DungeonEditorValue(stage, 0,
             creature, property, desired));
     }
 
@@ -189,10 +189,10 @@ public partial class ClientWorld : Node2D
     {
         (property, midpoint, belowMidpoint) = kind switch
         {
-            DungeonEditorMutationKind.Haste => (DungeonEditorProperty.MovementSpeed, 20, 10),
-            DungeonEditorMutationKind.Fortify => (DungeonEditorProperty.Health, 30, 15),
-            DungeonEditorMutationKind.Frenzy => (DungeonEditorProperty.AttackDamage, 30, 15),
-            DungeonEditorMutationKind.Aggression => (DungeonEditorProperty.AttackFrequency, 20, 10),
+            DungeonEditorMutationKind.Haste => (DungeonEditorProperty.SpeedPercent, 20, 10),
+            DungeonEditorMutationKind.Fortify => (DungeonEditorProperty.MaxHealthPercent, 30, 15),
+            DungeonEditorMutationKind.Frenzy => (DungeonEditorProperty.DamagePercent, 30, 15),
+            DungeonEditorMutationKind.Aggression => (DungeonEditorProperty.AttackFrequencyPercent, 20, 10),
             _ => (DungeonEditorProperty.None, 0, 0)
         };
         return property != DungeonEditorProperty.None;
@@ -204,21 +204,21 @@ public partial class ClientWorld : Node2D
     private static int EditorBaseline(DungeonStageSlot stage, DungeonCreatureKind creature) =>
         (stage, creature) switch
         {
-            (DungeonStageSlot.First, DungeonCreatureKind.FastSkirmisher) => 30,
-            (DungeonStageSlot.First, DungeonCreatureKind.HeavyAttacker) => 20,
-            (DungeonStageSlot.First, DungeonCreatureKind.RangedShooter) => 10,
-            (DungeonStageSlot.Second, DungeonCreatureKind.FastSkirmisher) => 30,
-            (DungeonStageSlot.Second, DungeonCreatureKind.HeavyAttacker) => 20,
-            (DungeonStageSlot.Second, DungeonCreatureKind.RangedShooter) => 10,
-            (DungeonStageSlot.Third, DungeonCreatureKind.FastSkirmisher) => 42,
-            (DungeonStageSlot.Third, DungeonCreatureKind.HeavyAttacker) => 26,
-            (DungeonStageSlot.Third, DungeonCreatureKind.RangedShooter) => 22,
-            (DungeonStageSlot.First, DungeonCreatureKind.Mage) => 8,
-            (DungeonStageSlot.First, DungeonCreatureKind.Shaman) => 6,
-            (DungeonStageSlot.Second, DungeonCreatureKind.Mage) => 8,
-            (DungeonStageSlot.Second, DungeonCreatureKind.Shaman) => 6,
-            (DungeonStageSlot.Third, DungeonCreatureKind.Mage) => 12,
-            (DungeonStageSlot.Third, DungeonCreatureKind.Shaman) => 10,
+            (DungeonStageSlot.StageOne, DungeonCreatureKind.FastHunter) => 30,
+            (DungeonStageSlot.StageOne, DungeonCreatureKind.HeavyBrute) => 20,
+            (DungeonStageSlot.StageOne, DungeonCreatureKind.RangedSpitter) => 10,
+            (DungeonStageSlot.StageTwo, DungeonCreatureKind.FastHunter) => 30,
+            (DungeonStageSlot.StageTwo, DungeonCreatureKind.HeavyBrute) => 20,
+            (DungeonStageSlot.StageTwo, DungeonCreatureKind.RangedSpitter) => 10,
+            (DungeonStageSlot.StageThree, DungeonCreatureKind.FastHunter) => 42,
+            (DungeonStageSlot.StageThree, DungeonCreatureKind.HeavyBrute) => 26,
+            (DungeonStageSlot.StageThree, DungeonCreatureKind.RangedSpitter) => 22,
+            (DungeonStageSlot.StageOne, DungeonCreatureKind.ArcaneMage) => 8,
+            (DungeonStageSlot.StageOne, DungeonCreatureKind.SupportShaman) => 6,
+            (DungeonStageSlot.StageTwo, DungeonCreatureKind.ArcaneMage) => 8,
+            (DungeonStageSlot.StageTwo, DungeonCreatureKind.SupportShaman) => 6,
+            (DungeonStageSlot.StageThree, DungeonCreatureKind.ArcaneMage) => 12,
+            (DungeonStageSlot.StageThree, DungeonCreatureKind.SupportShaman) => 10,
             _ => 0
         };
 

@@ -39,3 +39,25 @@ public enum CombatAudioFamily : byte
     Ranged = 8,
     UI = 9,
 }
+
+/// <summary>Logical identity of one combat sound: run, cue and the event that caused it.</summary>
+public readonly record struct CombatAudioKey(uint RunId, CombatAudioCue Cue, ulong Identity);
+
+/// <summary>One queued world sound request.</summary>
+public readonly record struct CombatAudioRequest(
+    CombatAudioKey Key,
+    CombatAudioCue Cue,
+    CombatAudioFamily Family,
+    float X,
+    float Y,
+    int Priority,
+    bool NormalCreature,
+    float CohortRadius,
+    bool LocalCentered,
+    float AdditionalGainDb);
+
+/// <summary>Result of the voice policy; <c>default</c> means rejected.</summary>
+public readonly record struct CombatAudioAdmission(bool Accepted, CombatAudioKey Replaced, float GainDb, int Slot);
+
+/// <summary>Asset path and voice budget of one cue.</summary>
+public readonly record struct CombatAudioDefinition(string Path, CombatAudioFamily Family, int Priority, int FamilyLimit, bool Ui);

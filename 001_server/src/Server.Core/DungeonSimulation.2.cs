@@ -76,7 +76,7 @@ public sealed partial class DungeonSimulation
         if (creature.PendingAttack == CreaturePendingAttack.TargetBossBlink)
         {
             SpawnCreatureAreaEffect(
-                EnvironmentalHazardKind.TargetBossBlink,
+                EnvironmentalHazardKind.MageNova,
                 creature.Position,
                 100f,
                 0,

@@ -99,7 +99,7 @@ public sealed partial class DungeonSimulation
         List<SpawnSlotDefinition> slots,
         ref ushort slotId)
     {
-        _stageByGroup[TargetBossGroupId] = DungeonStageSlot.Final;
+        _stageByGroup[TargetBossGroupId] = DungeonStageSlot.Inferno;
         int[] counts =
         {
             finalStage.SwiftCount,
@@ -214,7 +214,7 @@ public sealed partial class DungeonSimulation
             groupCursor += groupCount;
         }
 
-        _stageByGroup[TargetBossGroupId] = DungeonStageSlot.Final;
+        _stageByGroup[TargetBossGroupId] = DungeonStageSlot.Inferno;
         slots.Add(new SpawnSlotDefinition(
             slotId++,
             TargetBossGroupId,
@@ -355,7 +355,7 @@ public sealed partial class DungeonSimulation
     private EvolvingDungeonBlueprint _evolvingBlueprint = EvolvingDungeonBlueprint.CreateInitial();
     private readonly List<EvolvingDungeonBlueprint> _checkpoints = new();
     private DungeonKind _dungeonKind;
-    private DungeonAttemptKind _attemptKind = DungeonAttemptKind.PlayNow;
+    private DungeonAttemptKind _attemptKind = DungeonAttemptKind.PreparationTest;
     private EvolvingDungeonBlueprint? _blueprintBeforeReplay;
     private DungeonCompletionReason _completionReason;
     private DungeonStageSlot _currentStage;

@@ -23,7 +23,7 @@ public sealed partial class DungeonSimulation
             _slotStates[creature.Slot.SlotId] = SpawnSlotState.Dead;
             _aliveCreatureCount--;
             _combatEvents.Enqueue(new CombatEvent(NextCombatEventId(), serverTick, 0, creature.EntityId,
-                1016, DamageKind.Direct, creature.Position, prior, true, CombatEventFlags.None));
+                1016, DamageKind.Normal, creature.Position, prior, true, CombatEventFlags.None));
         }
         foreach (SpawnSlotDefinition slot in _encounter.Slots)
         {
@@ -72,7 +72,7 @@ public sealed partial class DungeonSimulation
                     id,
                     OwnerPeerId: 0,
                     serverTick,
-                    EntityExitReason.Expired,
+                    EntityExitReason.AbilityEnded,
                     hazard.Position,
                     NetVector2.Zero,
                     0u));
@@ -138,7 +138,7 @@ public sealed partial class DungeonSimulation
                         {
                             if (hazard.TrackedPeerId != 0 && player.PeerId != hazard.TrackedPeerId)
                                 continue;
-                            if (hazard.Kind is EnvironmentalHazardKind.TargetBall or EnvironmentalHazardKind.TargetConeShot)
+                            if (hazard.Kind is EnvironmentalHazardKind.ShamanHeal or EnvironmentalHazardKind.ShamanBuff)
                                 break;
                             NetVector2 delta = player.Position - hazard.Position;
                             if (delta.LengthSquared > hazard.Radius * hazard.Radius)
@@ -151,13 +151,13 @@ public sealed partial class DungeonSimulation
                                     IsAtOrAfter(serverTick, player.NextBossTrailDamageTick))
                                 {
                                     DamagePlayer(player, hazard.EntityId, hazard.Damage, serverTick, hazard.AbilityId,
-                                        hazard.Kind == EnvironmentalHazardKind.BurningGround ? DamageKind.DamageOverTime : DamageKind.Direct,
-                                        magicDamage: null, triggerBehavior: false,
-                                        deathImpact: hazard.Kind is EnvironmentalHazardKind.MageLingeringMagic or EnvironmentalHazardKind.MageArcaneOverload
-                                            ? DeathImpactProfile.ArcaneOverload
+                                        hazard.Kind == EnvironmentalHazardKind.BurningGround ? DamageKind.DamageOverTime : DamageKind.Normal,
+                                        magicRequest: null, suppressRuneTriggers: true,
+                                        deathImpact: hazard.Kind is EnvironmentalHazardKind.MageNova
+                                            ? DeathImpactProfile.Explosive
                                             : hazard.Kind is EnvironmentalHazardKind.Explosion or EnvironmentalHazardKind.MageNova
-                                                or EnvironmentalHazardKind.BossDeathBlast ? DeathImpactProfile.Explosion
-                                            : DeathImpactProfile.Normal);
+                                                or EnvironmentalHazardKind.BossDeathBlast ? DeathImpactProfile.Explosive
+                                            : DeathImpactProfile.Standard);
                                     if (passThroughBossTrail)
                                         player.NextBossTrailDamageTick = serverTick + SpawnStaggerPercent;
                                     if (hazard.SlowTicks > 0 && player.IsAlive)
@@ -191,13 +191,13 @@ public sealed partial class DungeonSimulation
         {
             if (_environmentalHazards.Remove(orbId, out EnvironmentalHazardState hazard))
                 _projectileTerminals.Enqueue(new ProjectileTerminalEvent(orbId, 0L, serverTick,
-                    EntityExitReason.Collected, hazard.Position, NetVector2.Zero, 0u));
+                    EntityExitReason.AbilityEnded, hazard.Position, NetVector2.Zero, 0u));
         }
         _collectedHealthOrbIds.Clear();
 
         bool wantsAmbientHazards = _dungeonKind == DungeonKind.Target
-            ? _currentStage is >= DungeonStageSlot.Stage1 and <= DungeonStageSlot.Stage4
-            : _currentStage is >= DungeonStageSlot.Stage2 and <= DungeonStageSlot.Stage4;
+            ? _currentStage is >= DungeonStageSlot.StageOne and <= DungeonStageSlot.Inferno
+            : _currentStage is >= DungeonStageSlot.StageTwo and <= DungeonStageSlot.Inferno;
         int ambientCount = _dungeonKind == DungeonKind.Target
             ? _environmentalHazards.Values.Count(hazard => hazard.IsAmbient)
             : _environmentalHazards.Count;
@@ -225,7 +225,7 @@ public sealed partial class DungeonSimulation
             return;
         int normalMinions = _creatures.Values.Count(c =>
             c.State != CreatureAiState.Dead && !IsFinalTargetBoss(c.Slot.Archetype));
-        if (_currentStage == DungeonStageSlot.Stage4 || normalMinions < 45)
+        if (_currentStage == DungeonStageSlot.Inferno || normalMinions < 45)
         {
             _pressureStartedTick = 0;
             _nextPressureTick = 0;
@@ -257,7 +257,7 @@ public sealed partial class DungeonSimulation
                 id, EnvironmentalHazardKind.Explosion, player.Position, 110f,
                 (ushort)(LagHistoryFrameCount + capacity * 8), serverTick,
                 serverTick + 36u, serverTick + 36u + 18u,
-                sourceKey: 0, visualId: 1115, isAmbient: false, trackedPeerId: player.PeerId));
+                visualId: 1115, isAmbient: false, trackedPeerId: player.PeerId));
         }
         _nextPressureTick = serverTick + RangedRepositionJitterTicks - (uint)(capacity * 45);
     }
@@ -301,7 +301,7 @@ public sealed partial class DungeonSimulation
         _environmentalHazards.Add(entityId, new EnvironmentalHazardState(
             entityId, kind, position, radius, damage, serverTick,
             serverTick + windup, serverTick + windup + lifetime,
-            sourceKey: 0, visualId: _dungeonKind == DungeonKind.Target ? TargetHazardVisual(kind) : (ushort)0,
+            visualId: _dungeonKind == DungeonKind.Target ? TargetHazardVisual(kind) : (ushort)0,
             isAmbient: true));
     }
 
@@ -371,18 +371,18 @@ public sealed partial class DungeonSimulation
                 direction * 590f, 430f, 8f,
                 (ushort)Math.Clamp(MathF.Round(2f * HazardDamageMultiplier(_currentStage)), 1f, ushort.MaxValue),
                 1007, 1007, serverTick,
-                magicCategory: default,
-                followsHome: false, maximumTravelTicks: 36));
+                damageCategory: default, canCrit: false,
+                homingStrength: 0f, slowTicks: 36));
             _projectileOrderDirty = true;
         }
     }
 
     private static int TargetHazardBurstCount(DungeonStageSlot stage) => stage switch
     {
-        DungeonStageSlot.Stage1 => 2,
-        DungeonStageSlot.Stage2 => 3,
-        DungeonStageSlot.Stage3 => 4,
-        DungeonStageSlot.Stage4 => 5,
+        DungeonStageSlot.StageOne => 2,
+        DungeonStageSlot.StageTwo => 3,
+        DungeonStageSlot.StageThree => 4,
+        DungeonStageSlot.Inferno => 5,
         _ => 0
     };
 
@@ -398,9 +398,9 @@ public sealed partial class DungeonSimulation
             }
             : stage switch
         {
-            DungeonStageSlot.Stage2 => EnvironmentalHazardKind.BurningGround,
-            DungeonStageSlot.Stage3 => EnvironmentalHazardKind.VenomFissure,
-            DungeonStageSlot.Stage4 => (sequence % 3u) switch
+            DungeonStageSlot.StageTwo => EnvironmentalHazardKind.BurningGround,
+            DungeonStageSlot.StageThree => EnvironmentalHazardKind.VenomFissure,
+            DungeonStageSlot.Inferno => (sequence % 3u) switch
             {
                 0 => EnvironmentalHazardKind.VenomFissure,
                 1 => EnvironmentalHazardKind.BurningGround,
@@ -416,9 +416,9 @@ public sealed partial class DungeonSimulation
         {
             return stage switch
             {
-                DungeonStageSlot.Stage1 => 108u,
-                DungeonStageSlot.Stage2 => 96u,
-                DungeonStageSlot.Stage3 => 84u,
+                DungeonStageSlot.StageOne => 108u,
+                DungeonStageSlot.StageTwo => 96u,
+                DungeonStageSlot.StageThree => 84u,
                 _ => 78u
             };
         }
@@ -433,9 +433,9 @@ public sealed partial class DungeonSimulation
         {
             return stage switch
             {
-                DungeonStageSlot.Stage1 => 1.10f,
-                DungeonStageSlot.Stage2 => 1.30f,
-                DungeonStageSlot.Stage3 => 1.50f,
+                DungeonStageSlot.StageOne => 1.10f,
+                DungeonStageSlot.StageTwo => 1.30f,
+                DungeonStageSlot.StageThree => 1.50f,
                 _ => 1.60f
             };
         }
@@ -446,7 +446,7 @@ public sealed partial class DungeonSimulation
 
     private (int IntervalSteps, int DamageSteps) CumulativeHazardSteps(DungeonStageSlot stage)
     {
-        if (_dungeonKind != DungeonKind.Evolving || stage < DungeonStageSlot.Stage1 || stage > DungeonStageSlot.Stage4)
+        if (_dungeonKind != DungeonKind.Evolving || stage < DungeonStageSlot.StageOne || stage > DungeonStageSlot.Inferno)
             return (0, 0);
 
         int throughStage = Math.Min((int)stage, _evolvingBlueprint.Stages.Count);
@@ -464,10 +464,10 @@ public sealed partial class DungeonSimulation
     {
         if (Phase != DungeonRunPhase.Active)
             return;
-        if (_dungeonKind == DungeonKind.Target && reason != DungeonCompletionReason.BossDefeated)
+        if (_dungeonKind == DungeonKind.Target && reason != DungeonCompletionReason.FinalBossKilled)
             return;
 
-        if (_dungeonKind != DungeonKind.Target && _attemptKind != DungeonAttemptKind.Replay)
+        if (_dungeonKind != DungeonKind.Target && _attemptKind != DungeonAttemptKind.CheckpointReplay)
         {
             // Roll and make item entitlements durable before the client can observe
             // the cleared stage. Persistence failure is not fatal to the active
@@ -498,7 +498,7 @@ public sealed partial class DungeonSimulation
         RestoreBlueprintAfterReplay();
 
         if (_dungeonKind == DungeonKind.Evolving &&
-            _attemptKind == DungeonAttemptKind.LiveProgression &&
+            _attemptKind == DungeonAttemptKind.Progression &&
             _evolvingBlueprint.Level <= 10)
         {
             if (_checkpoints.Count < 10)

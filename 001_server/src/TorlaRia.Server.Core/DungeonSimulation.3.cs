@@ -15,7 +15,7 @@ public sealed partial class DungeonSimulation
     {
         const int maximumBranches = 2;
         ushort branchDamage = (ushort)Math.Max(1, MathF.Round(pulseDamage * 0.5f));
-        if (_dungeonKind == DungeonKind.Arena)
+        if (_dungeonKind == DungeonKind.Pvp)
         {
             foreach (PlayerState target in _players.Values
                 .Where(candidate =>
@@ -28,7 +28,7 @@ public sealed partial class DungeonSimulation
                 .Take(maximumBranches)
                 .ToArray())
             {
-                if (player.HasRune(RuneKind.PriorityLens))
+                if (player.HasRune(RuneKind.FocusPrism))
                 {
                     target.ApplyFocus(player.PeerId, tick, player.SocketPotency(6));
                 }
@@ -42,7 +42,7 @@ public sealed partial class DungeonSimulation
                     player.PeerId,
                     new MagicDamageRequest(
                         branchDamage,
-                        MagicDamageCategory.Siphon,
+                        MagicDamageCategory.Normal,
                         true,
                         false,
                         false,
@@ -50,7 +50,7 @@ public sealed partial class DungeonSimulation
                 EmitRuneEffect(
                     player,
                     6,
-                    RuneEffectKind.PrismBranchCrackle,
+                    RuneEffectKind.PrismBranch,
                     anchorId,
                     PlayerEntityId(target.PeerId),
                     origin,
@@ -71,7 +71,7 @@ public sealed partial class DungeonSimulation
             .Take(maximumBranches)
             .ToArray())
         {
-            if (player.HasRune(RuneKind.PriorityLens))
+            if (player.HasRune(RuneKind.FocusPrism))
             {
                 target.ApplyFocus(player.PeerId, tick, player.SocketPotency(6));
             }
@@ -87,7 +87,7 @@ public sealed partial class DungeonSimulation
                 player,
                 new MagicDamageRequest(
                     branchDamage,
-                    burning ? MagicDamageCategory.Ignite : MagicDamageCategory.Siphon,
+                    burning ? MagicDamageCategory.DamageOverTime : MagicDamageCategory.Normal,
                     true,
                     burning,
                     false,
@@ -95,7 +95,7 @@ public sealed partial class DungeonSimulation
             EmitRuneEffect(
                 player,
                 6,
-                RuneEffectKind.PrismBranchCrackle,
+                RuneEffectKind.PrismBranch,
                 anchorId,
                 target.EntityId,
                 origin,
@@ -151,14 +151,14 @@ public sealed partial class DungeonSimulation
         EmitRuneEffect(
             player,
             2,
-            RuneEffectKind.RetaliationDischarge,
+            RuneEffectKind.ShieldRelease,
             PlayerEntityId(player.PeerId),
             0,
             player.Position,
             player.Position,
             serverTick,
             radius);
-        if (_dungeonKind == DungeonKind.Arena)
+        if (_dungeonKind == DungeonKind.Pvp)
         {
             foreach (PlayerState target in _players.Values)
             {
@@ -178,7 +178,7 @@ public sealed partial class DungeonSimulation
                     player.PeerId,
                     new MagicDamageRequest(
                         damage,
-                        MagicDamageCategory.Retaliation,
+                        MagicDamageCategory.TemporaryEffect,
                         true,
                         false,
                         false,
@@ -208,7 +208,7 @@ public sealed partial class DungeonSimulation
                 player,
                 new MagicDamageRequest(
                     damage,
-                    MagicDamageCategory.Retaliation,
+                    MagicDamageCategory.TemporaryEffect,
                     true,
                     false,
                     false,
@@ -222,7 +222,7 @@ public sealed partial class DungeonSimulation
         {
             if (player.ShieldEndsAtTick != 0 && IsAtOrAfter(serverTick, player.ShieldEndsAtTick))
             {
-                if ((player.HasRune(RuneKind.RetaliationForge) || player.ShieldBulwarkActive)
+                if ((player.HasRune(RuneKind.RetaliationCore) || player.ShieldBulwarkActive)
                     && player.RetaliationStacks > 0)
                 {
                     ReleaseRetaliation(player, serverTick);
@@ -232,7 +232,7 @@ public sealed partial class DungeonSimulation
                     float radius = RuneCrafting.ScaleLength(190f, player.SocketPotency(2));
                     float force = RuneCrafting.ScaleLength(150f, player.SocketPotency(2));
                     ApplyRadialImpulse(player.Position, radius, force * 6.5f, false, serverTick);
-                    if (_dungeonKind == DungeonKind.Arena)
+                    if (_dungeonKind == DungeonKind.Pvp)
                     {
                         float radiusSquared = radius * radius;
                         float arenaForce = force * 0.7f * 6.5f;
@@ -250,7 +250,7 @@ public sealed partial class DungeonSimulation
                         }
                     }
                 }
-                if (player.HasRune(RuneKind.Lifebark) && player.IsAlive)
+                if (player.HasRune(RuneKind.WardBloom) && player.IsAlive)
                 {
                     int heal = Math.Max(1, (int)MathF.Round(
                         player.MaxHealthValue * 15 / 100f * player.SocketPotency(2)));
@@ -259,7 +259,7 @@ public sealed partial class DungeonSimulation
                         EmitRuneEffect(
                             player,
                             2,
-                            RuneEffectKind.LifebarkSurge,
+                            RuneEffectKind.HealReturn,
                             PlayerEntityId(player.PeerId),
                             PlayerEntityId(player.PeerId),
                             player.Position,
@@ -316,7 +316,7 @@ public sealed partial class DungeonSimulation
 
     private void ActivateGroups(uint serverTick)
     {
-        PreparePlayerOrder(_alivePlayerOrder, respectTeams: true);
+        PreparePlayerOrder(_alivePlayerOrder, aliveOnly: true);
         if (_alivePlayerOrder.Count == 0)
         {
             return;
@@ -401,7 +401,7 @@ public sealed partial class DungeonSimulation
         }
         definition.Radius = definition.Radius
             * CreatureVarianceProfile.RadiusScale(variance)
-            * (_dungeonKind == DungeonKind.Main && _targetEliteSlots.Contains(slot.SlotId)
+            * (_dungeonKind == DungeonKind.Target && _targetEliteSlots.Contains(slot.SlotId)
                 ? 1.15f
                 : CreatureRankPolicy.RadiusMultiplier(rank));
         definition.Speed *= CreatureVarianceProfile.SpeedScale(variance);
@@ -418,7 +418,7 @@ public sealed partial class DungeonSimulation
         float damageMultiplier = (1f + 0.12f * Math.Max(0, _runPartySize - 1))
             * rankDamageScale
             * CreatureVarianceProfile.DamageScale(variance);
-        uint entityId = slot.SlotId + 1;
+        uint entityId = slot.SlotId + 1u;
         (bool hasSignatureSkill, uint signatureWindowTicks) = ResolveSignatureSkill(slot, rank);
         var state = new CreatureState(
             entityId,
@@ -474,7 +474,7 @@ public sealed partial class DungeonSimulation
     {
         if (!IsAuthoredTimedRun
             || !_stageByGroup.TryGetValue(slot.GroupId, out DungeonStageSlot stage)
-            || stage is < DungeonStageSlot.First or > DungeonStageSlot.Third)
+            || stage is < DungeonStageSlot.StageOne or > DungeonStageSlot.StageThree)
         {
             return (true, 0);
         }
@@ -492,11 +492,11 @@ public sealed partial class DungeonSimulation
 
     private CreatureRank ResolveRank(SpawnSlotDefinition slot)
     {
-        if (_dungeonKind == DungeonKind.Main && IsFinalTargetBoss(slot.Archetype))
+        if (_dungeonKind == DungeonKind.Target && IsFinalTargetBoss(slot.Archetype))
         {
             return CreatureRank.Boss;
         }
-        if (_dungeonKind == DungeonKind.Main)
+        if (_dungeonKind == DungeonKind.Target)
         {
             return slot.Archetype == CreatureArchetype.ThresholdWarden || _targetEliteSlots.Contains(slot.SlotId)
                 ? CreatureRank.Elite
@@ -504,12 +504,12 @@ public sealed partial class DungeonSimulation
         }
         if (_dungeonKind != DungeonKind.Evolving || _runStartedAtTick == 0
             || !_stageByGroup.TryGetValue(slot.GroupId, out DungeonStageSlot stage)
-            || stage is < DungeonStageSlot.First or > DungeonStageSlot.Finale)
+            || stage is < DungeonStageSlot.StageOne or > DungeonStageSlot.Inferno)
         {
             return CreatureRank.Normal; // Arena and grandfathered non-authored creatures stay Normal.
         }
 
-        if (stage == DungeonStageSlot.Finale)
+        if (stage == DungeonStageSlot.Inferno)
         {
             // Selected Stage 4 target is Boss; all other spawnable Stage 4 creatures are Elite.
             return slot.SlotId == _finaleBossSlotId ? CreatureRank.Boss : CreatureRank.Elite;
@@ -524,10 +524,10 @@ public sealed partial class DungeonSimulation
         {
             return definition; // Authored encounter contract owns Stage 4 Boss stats.
         }
-        if (_dungeonKind == DungeonKind.Main)
+        if (_dungeonKind == DungeonKind.Target)
         {
             DungeonStageSlot stage = _stageByGroup.GetValueOrDefault(groupId);
-            float stageMultiplier = stage == DungeonStageSlot.Second ? 2.8f : stage is DungeonStageSlot.Third or DungeonStageSlot.Finale ? 2.9f : 3f;
+            float stageMultiplier = stage == DungeonStageSlot.StageTwo ? 2.8f : stage is DungeonStageSlot.StageThree or DungeonStageSlot.Inferno ? 2.9f : 3f;
             definition = definition with
             {
                 MaxHealth = (ushort)Math.Max(1f, MathF.Round(definition.MaxHealth * stageMultiplier)),
@@ -545,9 +545,9 @@ public sealed partial class DungeonSimulation
                 _stageByGroup.TryGetValue(groupId, out DungeonStageSlot scaledStage)
                     ? scaledStage switch
                     {
-                        DungeonStageSlot.First => (1.16f, 1.55f, 1.18f, 0.9f),
-                        DungeonStageSlot.Second => (1.28f, 1.9f, 1.32f, 0.8f),
-                        DungeonStageSlot.Third => (1.38f, 2.35f, 1.48f, 0.72f),
+                        DungeonStageSlot.StageOne => (1.16f, 1.55f, 1.18f, 0.9f),
+                        DungeonStageSlot.StageTwo => (1.28f, 1.9f, 1.32f, 0.8f),
+                        DungeonStageSlot.StageThree => (1.38f, 2.35f, 1.48f, 0.72f),
                         _ => (1.38f, 2.7f, 1.48f, 0.72f)
                     }
                     : (1f, 1f, 1f, 1f);
@@ -575,7 +575,7 @@ public sealed partial class DungeonSimulation
                     1,
                     ushort.MaxValue),
                 Speed = definition.Speed * speed * (definition.Archetype
-                    is CreatureArchetype.Runner or CreatureArchetype.VeilRunner
+                    is CreatureArchetype.SwiftHunter or CreatureArchetype.CrescentHunter
                     ? 1.18f
                     : 1f),
                 Damage = (ushort)Math.Clamp(MathF.Round(definition.Damage * damage * damageProfile), 1, ushort.MaxValue),
@@ -583,7 +583,7 @@ public sealed partial class DungeonSimulation
             };
         }
         if (!_stageByGroup.TryGetValue(groupId, out DungeonStageSlot stageSlot)
-            || stageSlot < DungeonStageSlot.First)
+            || stageSlot < DungeonStageSlot.StageOne)
         {
             return definition;
         }
@@ -655,7 +655,7 @@ public sealed partial class DungeonSimulation
                 | EditableModifierFlags.ChillingSpores;
         }
         if (!_stageByGroup.TryGetValue(groupId, out DungeonStageSlot stageSlot)
-            || stageSlot is < DungeonStageSlot.First or > DungeonStageSlot.Third)
+            || stageSlot is < DungeonStageSlot.StageOne or > DungeonStageSlot.StageThree)
         {
             return EditableModifierFlags.HunterDash
                 | EditableModifierFlags.HeavyShockwave

@@ -12,12 +12,12 @@ public sealed partial class DungeonSimulation
     {
         if (shaman.NextHealTick == 0 && shaman.NextBuffTick == 0)
         {
-            bool final = _dungeonKind == DungeonKind.OneShotFinalJudge;
+            bool final = _dungeonKind == DungeonKind.Target;
             shaman.NextHealTick = serverTick + (uint)(final ? 420 : 180) + shaman.EntityId % RangedRepositionJitterTicks;
             shaman.NextBuffTick = serverTick + (uint)(final ? 780 : 360) + shaman.EntityId % RangedRepositionTicks;
             return false;
         }
-        if (shaman.State is CreatureAiState.Windup or CreatureAiState.Active
+        if (shaman.State is CreatureAiState.Windup or CreatureAiState.Attack
             || !IsAtOrAfter(serverTick, shaman.SupportRecoveryEndsAtTick))
             return false;
 
@@ -62,12 +62,12 @@ public sealed partial class DungeonSimulation
         }
         if (!supportedAny)
             return false;
-        shaman.NextBuffTick = serverTick + (uint)(_dungeonKind == DungeonKind.OneShotFinalJudge ? 1320 : 720);
+        shaman.NextBuffTick = serverTick + (uint)(_dungeonKind == DungeonKind.Target ? 1320 : 720);
         shaman.SupportRecoveryEndsAtTick = serverTick
             + 24u;
         shaman.State = CreatureAiState.Recovery;
         shaman.ActionTick = shaman.SupportRecoveryEndsAtTick;
-        SpawnCreatureAreaEffect(EnvironmentalHazardKind.HolyGround, shaman.Position, 700f, 0, serverTick,
+        SpawnCreatureAreaEffect(EnvironmentalHazardKind.ShamanBuff, shaman.Position, 700f, 0, serverTick,
             0, 42, 0,
             shaman.Slot.Archetype == CreatureArchetype.TwilightCantor ? (ushort)1106 : (ushort)0);
         return true;
@@ -83,18 +83,18 @@ public sealed partial class DungeonSimulation
             NetVector2 offset = target.Position - shaman.Position;
             if (offset.LengthSquared > radius)
                 continue;
-            float ratio = _dungeonKind == DungeonKind.OneShotFinalJudge ? 0.03f : 0.10f;
-            int healing = System.Math.Max(_dungeonKind == DungeonKind.OneShotFinalJudge ? 2 : 4,
+            float ratio = _dungeonKind == DungeonKind.Target ? 0.03f : 0.10f;
+            int healing = System.Math.Max(_dungeonKind == DungeonKind.Target ? 2 : 4,
                 (int)System.MathF.Round(target.MaxHealth * ratio));
             target.Health = (ushort)System.Math.Min(target.MaxHealth, target.Health + healing);
         }
         shaman.PendingAttack = CreaturePendingAttack.Basic;
-        shaman.NextHealTick = serverTick + (uint)(_dungeonKind == DungeonKind.OneShotFinalJudge ? 1200 : 480);
+        shaman.NextHealTick = serverTick + (uint)(_dungeonKind == DungeonKind.Target ? 1200 : 480);
         shaman.SupportRecoveryEndsAtTick = serverTick
             + 24u;
         shaman.State = CreatureAiState.Recovery;
         shaman.ActionTick = shaman.SupportRecoveryEndsAtTick;
-        SpawnCreatureAreaEffect(EnvironmentalHazardKind.Revival, shaman.Position,
+        SpawnCreatureAreaEffect(EnvironmentalHazardKind.ShamanHeal, shaman.Position,
             650f, 0, serverTick, 0,
             36, 0,
             shaman.Slot.Archetype == CreatureArchetype.TwilightCantor ? (ushort)1105 : (ushort)0);
@@ -108,7 +108,7 @@ public sealed partial class DungeonSimulation
         {
             if (!candidate.IsAlive || candidate.PeerId == source.PeerId)
                 continue;
-            if (_dungeonKind == DungeonKind.PvpDuel && candidate.Team != source.Team)
+            if (_dungeonKind == DungeonKind.Pvp && candidate.Team != source.Team)
                 continue;
             if ((candidate.Position - source.Position).LengthSquared > radius2)
                 continue;
@@ -147,9 +147,9 @@ public sealed partial class DungeonSimulation
 
     private int HealDropReductionSteps(DungeonStageSlot stage)
     {
-        if (_dungeonKind != DungeonKind.RandomizedDungeon)
+        if (_dungeonKind != DungeonKind.Evolving)
             return 0;
-        int completed = stage == DungeonStageSlot.BossFinal
+        int completed = stage == DungeonStageSlot.Inferno
             ? _evolvingBlueprint.Stages.Count
             : System.Math.Min((int)stage, _evolvingBlueprint.Stages.Count);
         int reduction = 0;
@@ -177,7 +177,7 @@ public sealed partial class DungeonSimulation
             float angle = MathF.PI * 2f * index / 5 + creature.EntityId % 5 * 0.19f;
             float distance = index == 0 ? 0f : 155f;
             var target = new NetVector2(MathF.Cos(angle), MathF.Sin(angle)) * distance;
-            SpawnCreatureAreaEffect(EnvironmentalHazardKind.BossMeteorTarget, center + target, 100f,
+            SpawnCreatureAreaEffect(EnvironmentalHazardKind.TargetBossMeteor, center + target, 100f,
                 EffectiveSpecialDamage(creature, 26), serverTick, 78,
                 PlayerImpulseTicks, visualId: 1108);
         }
@@ -190,7 +190,7 @@ public sealed partial class DungeonSimulation
             if (!_environmentalHazards.Remove(id, out EnvironmentalHazardState hazard))
                 continue;
             _projectileTerminals.Enqueue(new ProjectileTerminalEvent(id, 0, serverTick,
-                EntityExitReason.Consumed, hazard.Position));
+                EntityExitReason.AbilityEnded, hazard.Position));
         }
         creature.BossDashWarningIds.Clear();
     }
@@ -205,7 +205,7 @@ public sealed partial class DungeonSimulation
             NetVector2 attempted = GridCollision.MoveCircle(CurrentGeometry, start, desired, creature.Radius);
             uint id = NextAbilityEntityId();
             _environmentalHazards.Add(id, new EnvironmentalHazardState(id,
-                EnvironmentalHazardKind.BossDashTarget, attempted,
+                EnvironmentalHazardKind.BurningGround, attempted,
                 creature.Radius + 21f, 0, serverTick,
                 serverTick + windup, serverTick + windup + 1, visualId: rage
                     ? (ushort)1110
@@ -225,10 +225,10 @@ public sealed partial class DungeonSimulation
             foreach (PlayerState candidate in _alivePlayerOrder)
             {
                 if (!GridCollision.SegmentHitsCircle(previous, creature.Position, candidate.Position,
-                    creature.Radius + 21f + 2f, ref hitFraction))
+                    creature.Radius + 21f + 2f, out hitFraction))
                     continue;
                 DamagePlayer(candidate, creature.EntityId, EffectiveSpecialDamage(creature, 26),
-                    serverTick, 1100, DamageKind.Special);
+                    serverTick, 1100, DamageKind.Normal);
                 creature.LineDashHasHit = true;
                 RunTelegraphsHit++;
                 break;
@@ -239,7 +239,7 @@ public sealed partial class DungeonSimulation
             int activeTrail = _environmentalHazards.Values.Count(h => h.VisualId is 1111 or 1112);
             if (activeTrail < 24)
             {
-                SpawnCreatureAreaEffect(EnvironmentalHazardKind.BossDashTarget, creature.Position, 48f,
+                SpawnCreatureAreaEffect(EnvironmentalHazardKind.BurningGround, creature.Position, 48f,
                     EffectiveSpecialDamage(creature, 4), serverTick, 24,
                     HunterDashCooldownTicks,
                     visualId: creature.RageDashCount % 2 == 0 ? (ushort)1112 : (ushort)1111,
@@ -274,7 +274,7 @@ public sealed partial class DungeonSimulation
         {
             var creature = _creatureOrder[index];
             bool controlSuppressed = creature.State == CreatureAiState.Windup
-                || creature.State == CreatureAiState.Active
+                || creature.State == CreatureAiState.Attack
                 || creature.State == CreatureAiState.Recovery || creature.State == CreatureAiState.Hibernating;
             bool frozen = controlSuppressed || (CreatureRankPolicy.IsCrowdAnchor(creature.Rank)
                 && creature.DesiredVelocity.LengthSquared <= 0.0001f);
@@ -294,7 +294,7 @@ public sealed partial class DungeonSimulation
             float obstacleSpeed = movementVelocity.Length;
             creature.SolverIndex = _separation.Add(new SeparationBody(creature.EntityId, creature.Position,
                 movementVelocity, creature.Radius, MathF.Max(desiredMovementSpeed, obstacleSpeed), frozen,
-                _dungeonKind == DungeonKind.OneShotFinalJudge
+                _dungeonKind == DungeonKind.Target
                     ? creature.Definition.IsRanged ? 2.7f
                         : 1.15f
                     : creature.Definition.IsRanged ? 2f
@@ -433,7 +433,7 @@ public sealed partial class DungeonSimulation
             return;
         var direction = projectile.Velocity / speed;
 
-        if (_dungeonKind == DungeonKind.PvpDuel)
+        if (_dungeonKind == DungeonKind.Pvp)
         {
             PlayerState? owner = _players.GetValueOrDefault(projectile.OwnerId);
             float bestPvpDistanceSquared = float.MaxValue;

@@ -7,20 +7,20 @@ namespace TorlaRia.Server.Core;
 
 public sealed partial class DungeonSimulation
 {
-    private void DamagePlayer(PlayerState player, uint sourceEntityId, ushort damage, uint serverTick, ushort abilityId, DamageKind damageKind, long creditedPlayerId = 0, MagicDamageRequest? magicRequest = null, bool suppressRuneTriggers = false, DeathImpactProfile deathImpact = DeathImpactProfile.Normal)
+    private void DamagePlayer(PlayerState player, uint sourceEntityId, ushort damage, uint serverTick, ushort abilityId, DamageKind damageKind, long creditedPlayerId = 0, MagicDamageRequest? magicRequest = null, bool suppressRuneTriggers = false, DeathImpactProfile deathImpact = DeathImpactProfile.Standard)
     {
         var source = creditedPlayerId != 0 ? _players.GetValueOrDefault(creditedPlayerId) : ResolvePlayerSource(sourceEntityId);
         var contagion = suppressRuneTriggers || abilityId != 1
-            || source?.HasRune(RuneKind.BloodContagion) != true
+            || source?.HasRune(RuneKind.Contagion) != true
                 ? default
                 : player.CaptureContagion(serverTick, source.PeerId);
-        bool startedContagionLocally = contagion.Kind == RuneEffectKind.None
+        bool startedContagionLocally = contagion.Kind == default(RuneEffectKind)
             && !suppressRuneTriggers
             && abilityId == 1
-            && source?.HasRune(RuneKind.BloodContagion) == true;
+            && source?.HasRune(RuneKind.Contagion) == true;
         if (startedContagionLocally) contagion = CreateContagionSeed(source!, sourceEntityId, serverTick);
         var flags = CombatEventFlags.None;
-        if (_dungeonKind == DungeonKind.PlayerVersusPlayer)
+        if (_dungeonKind == DungeonKind.Pvp)
         {
             if (!_pvpCombatActive || source is null || source.PeerId == player.PeerId || source.Team == player.Team ||
                 !source.IsAlive || !IsAtOrAfter(serverTick, source.InvulnerableUntilTick)) return;
@@ -46,12 +46,12 @@ public sealed partial class DungeonSimulation
         var storedDamage = damage;
         if (player.IsShieldedAt(serverTick))
         {
-            if (player.HasRune(RuneKind.Retaliation) || player.ShieldBulwarkActive)
+            if (player.HasRune(RuneKind.RetaliationCore) || player.ShieldBulwarkActive)
                 player.RetaliationStacks = (byte)Math.Min(4, player.RetaliationStacks + 1);
             storedDamage = checked((ushort)Math.Max(
                 1,
                 MathF.Round(damage * (player.ShieldBulwarkActive ? 0.35f : player.ShieldRuneActive ? 0.55f : player.ShieldPulseWardActive ? 0.75f : player.ShieldFromAlly ? 0.8f : 0.65f), MidpointRounding.AwayFromZero)));
-            storedFlags |= CombatEventFlags.Blocked;
+            storedFlags |= CombatEventFlags.ShieldMitigated;
         }
 
         ushort actualDamage = Math.Min(player.Health, storedDamage);
@@ -68,9 +68,9 @@ public sealed partial class DungeonSimulation
         _combatEvents.Enqueue(new CombatEvent(
             NextCombatEventId(), serverTick, sourceEntityId, PlayerEntityId(player.PeerId),
             abilityId, damageKind, player.Position, actualDamage, defeated,
-            storedFlags, creditedPlayerId, magicRequest?.Category ?? MagicDamageCategory.Unspecified));
+            storedFlags, creditedPlayerId, magicRequest?.Category ?? MagicDamageCategory.Normal));
 
-        if (contagion.Kind != RuneEffectKind.None && source is not null)
+        if (contagion.Kind != default(RuneEffectKind) && source is not null)
         {
             if (startedContagionLocally && !defeated)
             {
@@ -84,7 +84,7 @@ public sealed partial class DungeonSimulation
 
         if (!suppressRuneTriggers && abilityId == 4
             && source is not null && source.UltimateHunterActive
-            && storedFlags.HasFlag(CombatEventFlags.Critical))
+            && storedFlags.HasFlag(CombatEventFlags.CriticalHit))
         {
             source.HunterCriticalStacks = (byte)Math.Min(
                 6, source.HunterCriticalStacks + 1);
@@ -94,7 +94,7 @@ public sealed partial class DungeonSimulation
         {
             if (!suppressRuneTriggers && source is not null)
             {
-                if (abilityId == 1 && source.HasRune(RuneKind.ArcaneMark))
+                if (abilityId == 1 && source.HasRune(RuneKind.Markstone))
                     player.ApplyMark(source.PeerId, serverTick, source.SocketPotency(1));
                 bool wasFocused = abilityId is 3 or 4 &&
                     player.HasFocus(source.PeerId, serverTick);
@@ -105,21 +105,21 @@ public sealed partial class DungeonSimulation
                         actualDamage * 0.35000002f * player.FocusPotency));
                     var spilloverRequest = new MagicDamageRequest(
                         spillover,
-                        MagicDamageCategory.Utility, false, true, false, 0);
+                        MagicDamageCategory.Combo, false, true, false, 0);
                     DamagePlayer(
-                        player, sourceEntityId, spillover, serverTick, abilityId, DamageKind.Magic,
+                        player, sourceEntityId, spillover, serverTick, abilityId, DamageKind.Normal,
                         source.PeerId, spilloverRequest, suppressRuneTriggers: true);
                 }
                 bool markWasApplied = abilityId != 1 &&
                     player.IsMarkedFor(source.PeerId, serverTick);
                 if (markWasApplied)
                 {
-                    if (!storedFlags.HasFlag(CombatEventFlags.Critical)) player.ClearMark();
+                    if (!storedFlags.HasFlag(CombatEventFlags.CriticalHit)) player.ClearMark();
                     ushort markDamage = RuneCrafting.Scale(18, player.MarkPotency);
                     var markRequest = new MagicDamageRequest(
-                        markDamage, MagicDamageCategory.Utility, false, true, false, 0);
+                        markDamage, MagicDamageCategory.Combo, false, true, false, 0);
                     DamagePlayer(
-                        player, sourceEntityId, markDamage, serverTick, abilityId, DamageKind.Magic,
+                        player, sourceEntityId, markDamage, serverTick, abilityId, DamageKind.Normal,
                         source.PeerId, markRequest, suppressRuneTriggers: true);
                 }
             }
@@ -128,7 +128,7 @@ public sealed partial class DungeonSimulation
         }
 
         player.IsAlive = false;
-        if (_dungeonKind == DungeonKind.PlayerVersusPlayer)
+        if (_dungeonKind == DungeonKind.Pvp)
         {
             // PvP has no downed/revive state.
             player.IsDowned = false;
@@ -141,22 +141,22 @@ public sealed partial class DungeonSimulation
             player.DownedUntilTick = serverTick + DownedDurationTicks;
             player.RespawnAtTick = player.DownedUntilTick + RespawnDelayTicks;
         }
-        StopBeam(player, serverTick, EntityExitReason.OwnerInvalid);
+        StopBeam(player, serverTick, EntityExitReason.Cancelled);
         player.ClearTransientAbilities();
-        if (_dungeonKind == DungeonKind.PlayerVersusPlayer)
+        if (_dungeonKind == DungeonKind.Pvp)
             TerminateOwnedAbilityEntities(player.PeerId, serverTick);
-        if (_dungeonKind == DungeonKind.PlayerVersusPlayer) return;
+        if (_dungeonKind == DungeonKind.Pvp) return;
         if (!_players.Values.Any(candidate => candidate.IsAlive)) Fail(serverTick);
     }
 
     private void RestoreBlueprintAfterReplay()
     {
-        if (_attemptKind != DungeonAttemptKind.Replay || _blueprintBeforeReplay is null) return;
+        if (_attemptKind != DungeonAttemptKind.CheckpointReplay || _blueprintBeforeReplay is null) return;
         _evolvingBlueprint = _blueprintBeforeReplay;
         _blueprintBeforeReplay = null;
     }
 
-    private void Fail(uint serverTick, DungeonCompletionReason reason = DungeonCompletionReason.Defeat)
+    private void Fail(uint serverTick, DungeonCompletionReason reason = DungeonCompletionReason.PartyDefeated)
     {
         if (Phase != DungeonRunPhase.Active) return;
         _completionReason = reason;
@@ -172,7 +172,7 @@ public sealed partial class DungeonSimulation
         {
             if (!player.IsConnected || player.IsAlive || player.IsDowned ||
                 !IsAtOrAfter(serverTick, player.RespawnAtTick)) continue;
-            if (_dungeonKind == DungeonKind.PlayerVersusPlayer)
+            if (_dungeonKind == DungeonKind.Pvp)
             {
                 player.SpawnPosition = SelectPvpRespawn(player);
                 player.Restore(serverTick, true, true);
@@ -202,8 +202,8 @@ public sealed partial class DungeonSimulation
                 _reviveAttempts.Remove(actorPeerId);
                 _coopActionResults.Enqueue(new CoopActionResolution(actorPeerId,
                     new CoopActionResultMessage(
-                        attempt.Sequence, CoopActionKind.Revive,
-                        CoopActionResultCode.Cancelled, PlayerEntityId(attempt.TargetPeerId), 0)));
+                        attempt.Sequence, CoopActionKind.BeginRevive,
+                        CoopActionResultCode.Interrupted, PlayerEntityId(attempt.TargetPeerId), 0)));
             }
             else if (Elapsed(attempt.StartedAtTick, serverTick) >= 120u)
             {
@@ -211,7 +211,7 @@ public sealed partial class DungeonSimulation
                 _reviveAttempts.Remove(actorPeerId);
                 _coopActionResults.Enqueue(new CoopActionResolution(actorPeerId,
                     new CoopActionResultMessage(
-                        attempt.Sequence, CoopActionKind.Revive,
+                        attempt.Sequence, CoopActionKind.BeginRevive,
                         CoopActionResultCode.Completed, PlayerEntityId(attempt.TargetPeerId), 120u)));
             }
         }

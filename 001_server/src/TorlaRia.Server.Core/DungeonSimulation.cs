@@ -12,7 +12,7 @@ public sealed partial class DungeonSimulation
             return false;
         }
 
-        if (Phase is not (DungeonRunPhase.Idle or DungeonRunPhase.Town))
+        if (Phase is not (DungeonRunPhase.Waiting or DungeonRunPhase.Town))
         {
             return false;
         }
@@ -109,7 +109,7 @@ public sealed partial class DungeonSimulation
     {
         if (!_players.ContainsKey(peerId))
         {
-            return EditorResult(command, DungeonEditorResultCode.Unauthorized);
+            return EditorResult(command, DungeonEditorResultCode.NotOwner);
         }
 
         if (Phase != DungeonRunPhase.Town)
@@ -124,45 +124,46 @@ public sealed partial class DungeonSimulation
             return EditorResult(command, DungeonEditorResultCode.StaleRevision);
         }
 
-        if (_evolvingBlueprint.IsCommitted && command.Kind is DungeonEditorCommandKind.SetProperty or DungeonEditorCommandKind.Commit)
+        if (_evolvingBlueprint.IsCommitted && command.Kind is DungeonEditorCommandKind.SetValue or DungeonEditorCommandKind.SubmitDraft)
         {
-            return EditorResult(command, DungeonEditorResultCode.BlueprintLocked);
+            return EditorResult(command, DungeonEditorResultCode.DraftLocked);
         }
 
         switch (command.Kind)
         {
-            case DungeonEditorCommandKind.SetProperty:
+            case DungeonEditorCommandKind.SetValue:
                 if (!TryApplyEditorValue(command.Value))
                 {
-                    return EditorResult(command, DungeonEditorResultCode.InvalidModification);
+                    return EditorResult(command, DungeonEditorResultCode.InvalidValue);
                 }
 
-                return EditorResult(command, DungeonEditorResultCode.Ok);
-            case DungeonEditorCommandKind.Commit:
+                return EditorResult(command, DungeonEditorResultCode.Accepted);
+            case DungeonEditorCommandKind.SubmitDraft:
                 if (_evolvingBlueprint.SpentDifficulty < EvolvingDungeonCatalog.RequiredDifficultyPointsForLevel(_evolvingBlueprint.Level))
                 {
-                    return EditorResult(command, DungeonEditorResultCode.InsufficientDifficulty);
+                    return EditorResult(command, DungeonEditorResultCode.PointBudgetMismatch);
                 }
 
                 _evolvingBlueprint = _evolvingBlueprint with { IsCommitted = true, Revision = _evolvingBlueprint.Revision + 1 };
                 RecalculateRuneWeights();
-                return EditorResult(command, DungeonEditorResultCode.Ok);
-            case DungeonEditorCommandKind.StartEvolving:
-                return TryStartEvolvingAttempt(serverTick, DungeonAttemptKind.Evolving)
-                    ? EditorResult(command, DungeonEditorResultCode.Ok, DungeonAttemptKind.Evolving)
-                    : EditorResult(command, DungeonEditorResultCode.EnterClosed);
-            case DungeonEditorCommandKind.Replay:
-                if (!_evolvingBlueprint.IsCommitted || !TryStartEvolvingAttempt(serverTick, DungeonAttemptKind.Replay))
+                return EditorResult(command, DungeonEditorResultCode.Accepted);
+            // A test run plays the current draft; the progression run (below) needs the submitted, locked draft.
+            case DungeonEditorCommandKind.StartTest:
+                return TryStartEvolvingAttempt(serverTick, DungeonAttemptKind.PreparationTest)
+                    ? EditorResult(command, DungeonEditorResultCode.Accepted, DungeonAttemptKind.PreparationTest)
+                    : EditorResult(command, DungeonEditorResultCode.NotInTown);
+            case DungeonEditorCommandKind.StartProgression:
+                if (!_evolvingBlueprint.IsCommitted || !TryStartEvolvingAttempt(serverTick, DungeonAttemptKind.Progression))
                 {
-                    return EditorResult(command, _evolvingBlueprint.IsCommitted ? DungeonEditorResultCode.EnterClosed : DungeonEditorResultCode.InsufficientDifficulty);
+                    return EditorResult(command, _evolvingBlueprint.IsCommitted ? DungeonEditorResultCode.NotInTown : DungeonEditorResultCode.PointBudgetMismatch);
                 }
 
-                return EditorResult(command, DungeonEditorResultCode.Ok, DungeonAttemptKind.Replay);
-            case DungeonEditorCommandKind.ViewCheckpoint:
+                return EditorResult(command, DungeonEditorResultCode.Accepted, DungeonAttemptKind.Progression);
+            case DungeonEditorCommandKind.StartCheckpointReplay:
                 var checkpointIndex = command.Value.Value;
                 if (checkpointIndex < 0 || checkpointIndex >= _checkpoints.Count)
                 {
-                    return EditorResult(command, DungeonEditorResultCode.InvalidModification);
+                    return EditorResult(command, DungeonEditorResultCode.InvalidValue);
                 }
 
                 var previousBlueprint = _evolvingBlueprint;
@@ -177,15 +178,15 @@ public sealed partial class DungeonSimulation
                     _evolvingBlueprint = previousBlueprint;
                 }
 
-                return EditorResult(command, replayStarted ? DungeonEditorResultCode.Ok : DungeonEditorResultCode.EnterClosed, DungeonAttemptKind.CheckpointReplay);
-            case DungeonEditorCommandKind.Reset:
+                return EditorResult(command, replayStarted ? DungeonEditorResultCode.Accepted : DungeonEditorResultCode.NotInTown, DungeonAttemptKind.CheckpointReplay);
+            case DungeonEditorCommandKind.ResetProgression:
                 ResetProgression();
                 RecalculateRuneWeights();
-                return EditorResult(command, DungeonEditorResultCode.Ok);
-            case DungeonEditorCommandKind.Undo:
+                return EditorResult(command, DungeonEditorResultCode.Accepted);
+            case DungeonEditorCommandKind.RestorePreviousSettings:
                 if (_evolvingBlueprint.IsCommitted)
                 {
-                    return EditorResult(command, DungeonEditorResultCode.BlueprintLocked);
+                    return EditorResult(command, DungeonEditorResultCode.DraftLocked);
                 }
 
                 var restoredStages = (_checkpoints.Count == 0
@@ -198,7 +199,7 @@ public sealed partial class DungeonSimulation
                     Revision = _evolvingBlueprint.Revision + 1
                 };
                 RecalculateRuneWeights();
-                return EditorResult(command, DungeonEditorResultCode.Ok);
+                return EditorResult(command, DungeonEditorResultCode.Accepted);
             default:
                 return EditorResult(command, DungeonEditorResultCode.InvalidCommand);
         }
@@ -207,7 +208,7 @@ public sealed partial class DungeonSimulation
     private DungeonEditorResultMessage EditorResult(
         DungeonEditorCommandMessage command,
         DungeonEditorResultCode result,
-        DungeonAttemptKind attempt = DungeonAttemptKind.Evolving)
+        DungeonAttemptKind attempt = DungeonAttemptKind.PreparationTest)
     {
         return new DungeonEditorResultMessage(
             command.Sequence,
@@ -220,7 +221,7 @@ public sealed partial class DungeonSimulation
 
     private bool TryApplyEditorValue(DungeonEditorValue value)
     {
-        if (value.Stage is < DungeonStageSlot.First or > DungeonStageSlot.Third)
+        if (value.Stage is < DungeonStageSlot.StageOne or > DungeonStageSlot.StageThree)
         {
             return false;
         }
@@ -231,20 +232,20 @@ public sealed partial class DungeonSimulation
         var baseline = EvolvingDungeonCatalog.DefaultStages[stageIndex];
         var updated = value.Property switch
         {
-            DungeonEditorProperty.Quantity when value.CreatureKind == DungeonCreatureKind.Swift && value.Value >= baseline.SwiftCount && value.Value <= 120 => existing with { SwiftCount = checked((byte)value.Value) },
-            DungeonEditorProperty.Quantity when value.CreatureKind == DungeonCreatureKind.Brute && value.Value >= baseline.BruteCount && value.Value <= 120 => existing with { BruteCount = checked((byte)value.Value) },
-            DungeonEditorProperty.Quantity when value.CreatureKind == DungeonCreatureKind.Spitter && value.Value >= baseline.SpitterCount && value.Value <= 100 => existing with { SpitterCount = checked((byte)value.Value) },
-            DungeonEditorProperty.Quantity when value.CreatureKind == DungeonCreatureKind.Mage && value.Value >= baseline.MageCount && value.Value <= 100 => existing with { MageCount = checked((byte)value.Value) },
-            DungeonEditorProperty.Quantity when value.CreatureKind == DungeonCreatureKind.Shaman && value.Value >= baseline.ShamanCount && value.Value <= 100 => existing with { ShamanCount = checked((byte)value.Value) },
-            DungeonEditorProperty.Speed when value.Value is >= 0 and <= 40 && value.Value % 10 == 0 => existing with { SpeedSteps = checked((byte)(value.Value / 10)) },
-            DungeonEditorProperty.Health when value.Value is >= 0 and <= 60 && value.Value % 15 == 0 => existing with { HealthSteps = checked((byte)(value.Value / 15)) },
-            DungeonEditorProperty.Damage when value.Value is >= 0 and <= 45 && value.Value % 15 == 0 => existing with { DamageSteps = checked((byte)(value.Value / 15)) },
-            DungeonEditorProperty.AttackFrequency when value.Value is >= 0 and <= 40 && value.Value % 10 == 0 => existing with { AttackFrequencySteps = checked((byte)(value.Value / 10)) },
-            DungeonEditorProperty.HazardFrequency when value.Value is >= 0 and <= 45 && value.Value % 15 == 0 => existing with { HazardFrequencySteps = checked((byte)(value.Value / 15)) },
-            DungeonEditorProperty.HazardDamage when value.Value is >= 0 and <= 45 && value.Value % 15 == 0 => existing with { HazardDamageSteps = checked((byte)(value.Value / 15)) },
-            DungeonEditorProperty.Elite when value.Value is >= 0 and <= 40 && value.Value % 5 == 0 => existing with { ElitePercent = checked((byte)value.Value) },
-            DungeonEditorProperty.SpecialSkill when value.Value is >= 0 and <= 100 && value.Value % 20 == 0 => existing with { SpecialSkillSteps = checked((byte)(value.Value / 20)) },
-            DungeonEditorProperty.HealDropReduction when value.Value is >= 0 and <= 100 && value.Value % 20 == 0 => existing with { HealDropReductionSteps = checked((byte)(value.Value / 20)) },
+            DungeonEditorProperty.CreatureCount when value.CreatureKind == DungeonCreatureKind.FastHunter && value.Value >= baseline.SwiftCount && value.Value <= 120 => existing with { SwiftCount = checked((byte)value.Value) },
+            DungeonEditorProperty.CreatureCount when value.CreatureKind == DungeonCreatureKind.HeavyBrute && value.Value >= baseline.BruteCount && value.Value <= 120 => existing with { BruteCount = checked((byte)value.Value) },
+            DungeonEditorProperty.CreatureCount when value.CreatureKind == DungeonCreatureKind.RangedSpitter && value.Value >= baseline.SpitterCount && value.Value <= 100 => existing with { SpitterCount = checked((byte)value.Value) },
+            DungeonEditorProperty.CreatureCount when value.CreatureKind == DungeonCreatureKind.ArcaneMage && value.Value >= baseline.MageCount && value.Value <= 100 => existing with { MageCount = checked((byte)value.Value) },
+            DungeonEditorProperty.CreatureCount when value.CreatureKind == DungeonCreatureKind.SupportShaman && value.Value >= baseline.ShamanCount && value.Value <= 100 => existing with { ShamanCount = checked((byte)value.Value) },
+            DungeonEditorProperty.SpeedPercent when value.Value is >= 0 and <= 40 && value.Value % 10 == 0 => existing with { SpeedSteps = checked((byte)(value.Value / 10)) },
+            DungeonEditorProperty.MaxHealthPercent when value.Value is >= 0 and <= 60 && value.Value % 15 == 0 => existing with { HealthSteps = checked((byte)(value.Value / 15)) },
+            DungeonEditorProperty.DamagePercent when value.Value is >= 0 and <= 45 && value.Value % 15 == 0 => existing with { DamageSteps = checked((byte)(value.Value / 15)) },
+            DungeonEditorProperty.AttackFrequencyPercent when value.Value is >= 0 and <= 40 && value.Value % 10 == 0 => existing with { AttackFrequencySteps = checked((byte)(value.Value / 10)) },
+            DungeonEditorProperty.HazardFrequencyPercent when value.Value is >= 0 and <= 45 && value.Value % 15 == 0 => existing with { HazardFrequencySteps = checked((byte)(value.Value / 15)) },
+            DungeonEditorProperty.HazardDamagePercent when value.Value is >= 0 and <= 45 && value.Value % 15 == 0 => existing with { HazardDamageSteps = checked((byte)(value.Value / 15)) },
+            DungeonEditorProperty.ElitePercent when value.Value is >= 0 and <= 40 && value.Value % 5 == 0 => existing with { ElitePercent = checked((byte)value.Value) },
+            DungeonEditorProperty.SpecialSkillPercent when value.Value is >= 0 and <= 100 && value.Value % 20 == 0 => existing with { SpecialSkillSteps = checked((byte)(value.Value / 20)) },
+            DungeonEditorProperty.HealDropReductionPercent when value.Value is >= 0 and <= 100 && value.Value % 20 == 0 => existing with { HealDropReductionSteps = checked((byte)(value.Value / 20)) },
             _ => (EditableStageDefinition?)null
         };
 
@@ -392,14 +393,14 @@ public sealed partial class DungeonSimulation
     {
         if (!_players.TryGetValue(peerId, out var player))
         {
-            RejectAbility(peerId, command.Sequence, command.AbilityId, command.Phase, AbilityResolutionCode.UnknownAbility, receivedAtServerTick);
+            RejectAbility(peerId, command.Sequence, command.AbilityId, command.Phase, AbilityResult.InvalidAbility, receivedAtServerTick);
             return;
         }
 
         var releaseMayOverflow = command.AbilityId == 6 && command.Phase == AbilityCommandPhase.Release;
         if (player.PendingAbilities.Count >= 32 + (releaseMayOverflow ? 1 : 0))
         {
-            RejectAbility(peerId, command.Sequence, command.AbilityId, command.Phase, AbilityResolutionCode.QueueFull, receivedAtServerTick);
+            RejectAbility(peerId, command.Sequence, command.AbilityId, command.Phase, AbilityResult.QueueFull, receivedAtServerTick);
             return;
         }
 

@@ -15,31 +15,31 @@ public bool TryTravel(TravelDestination destination, uint serverTick)
 
     if (destination == TravelDestination.Town)
     {
-        if (Phase is not (DungeonRunPhase.Active or DungeonRunPhase.ResultsReset or DungeonRunPhase.PlayerDefeated))
+        if (Phase is not (DungeonRunPhase.Active or DungeonRunPhase.Completed or DungeonRunPhase.Failed))
         {
             return false;
         }
 
         var town = TownDefinition.Default;
         AssignPlayerSpawns(town.SpawnPosition);
-        ResetRun(serverTick, resetWorld: true,
-            phase: DungeonRunPhase.Town);
+        ResetRun(serverTick, keepPlayers: true,
+            nextPhase: DungeonRunPhase.Town);
         _pvpCombatActive = false;
         _pvpTeams.Clear();
         _pvpGeometry = null;
-        _dungeonKind = DungeonKind.RandomKeys;
-        _attemptKind = DungeonAttemptKind.Standard;
+        _dungeonKind = DungeonKind.Evolving;
+        _attemptKind = DungeonAttemptKind.PreparationTest;
         foreach (var player in _players.Values)
         {
             player.ConfigurePve();
-            player.Restore(serverTick, preserveAbsolutePosition: false);
+            player.Restore(serverTick, protect: false);
             _playerMotionUpdates.Enqueue(new PlayerMotionUpdate(
-                player.PeerId, player.Position, warp: false));
+                player.PeerId, player.Position, Warp: false));
         }
         return true;
     }
 
-    if (destination == TravelDestination.TrainingArena)
+    if (destination == TravelDestination.Dungeon)
     {
         if (Phase != DungeonRunPhase.Town)
         {
@@ -49,29 +49,29 @@ public bool TryTravel(TravelDestination destination, uint serverTick)
         if (_encounter.Slots.Count == 260)
         {
             ConfigureEncounter(DungeonEncounterDefinition.CreateDefault(_geometry),
-                preserveRun: true);
+                clearStageMap: true);
         }
         AssignPlayerSpawns(ArenaConfig.Default.SpawnPosition);
-        ResetRun(serverTick, resetWorld: true, phase: DungeonRunPhase.Active);
-        _dungeonKind = DungeonKind.RandomKeys;
-        _attemptKind = DungeonAttemptKind.Standard;
+        ResetRun(serverTick, keepPlayers: true, nextPhase: DungeonRunPhase.Active);
+        _dungeonKind = DungeonKind.Evolving;
+        _attemptKind = DungeonAttemptKind.PreparationTest;
         _completionReason = DungeonCompletionReason.None;
         _runStartedAtTick = 0;
         _runEndsAtTick = 0;
         return true;
     }
 
-    if (destination == TravelDestination.TargetMaze)
+    if (destination == TravelDestination.TargetDungeon)
     {
         if (Phase != DungeonRunPhase.Town)
         {
             return false;
         }
 
-        ConfigureEncounter(CreateTargetEncounter(), preserveRun: false);
+        ConfigureEncounter(CreateTargetEncounter(), clearStageMap: false);
         AssignPlayerSpawns(ArenaConfig.Default.SpawnPosition);
-        ResetRun(serverTick, resetWorld: true, phase: DungeonRunPhase.Active);
-        BeginTimedRun(DungeonKind.TargetMaze, DungeonAttemptKind.TargetSoloSmall, serverTick);
+        ResetRun(serverTick, keepPlayers: true, nextPhase: DungeonRunPhase.Active);
+        BeginTimedRun(DungeonKind.Target, DungeonAttemptKind.Target, serverTick);
         return true;
     }
 
@@ -80,7 +80,7 @@ public bool TryTravel(TravelDestination destination, uint serverTick)
 
 public bool TryStartNewRun(uint serverTick)
 {
-    return TryTravel(TravelDestination.TrainingArena, serverTick);
+    return TryTravel(TravelDestination.Dungeon, serverTick);
 }
 
 private void BeginTimedRun(DungeonKind kind, DungeonAttemptKind attempt, uint serverTick)
@@ -242,7 +242,7 @@ public DungeonRunSnapshot Snapshot() => Phase == DungeonRunPhase.Town
         ResultEndsAtTick: 0,
         _dungeonKind,
         _attemptKind,
-        DungeonStageSlot.None,
+        DungeonStageSlot.Base,
         _evolvingBlueprint.Level,
         _completionReason,
         RunStartedAtTick: 0,
@@ -266,7 +266,7 @@ public DungeonRunSnapshot Snapshot() => Phase == DungeonRunPhase.Town
 
 private void ProcessAbilityCommands(uint serverTick)
 {
-    PreparePlayerOrder(_playerOrder, includeDead: false);
+    PreparePlayerOrder(_playerOrder, aliveOnly: true);
     foreach (var player in _playerOrder)
     {
         while (player.PendingAbilities.Count > 0)
@@ -456,7 +456,7 @@ private bool CatchUpPrimaryProjectile(
                     segmentEnd,
                     candidate.Position,
                     projectile.Radius + candidate.Radius,
-                    ref t))
+                    out t))
                 {
                     continue;
                 }
@@ -482,7 +482,7 @@ private bool CatchUpPrimaryProjectile(
                     projectile.EntityId,
                     projectile.OwnerId,
                     currentTick,
-                    EntityExitReason.Impact,
+                    EntityExitReason.HitEntity,
                     point,
                     Normal: (point - creatureHit.Position).Normalized(),
                     creatureHit.EntityId));
@@ -508,7 +508,7 @@ private bool CatchUpPrimaryProjectile(
                 projectile.EntityId,
                 projectile.OwnerId,
                 currentTick,
-                EntityExitReason.Wall,
+                EntityExitReason.HitWall,
                 point,
                 Normal: projectile.Velocity.Normalized() * -1f,
                 HitEntityId: 0));
@@ -528,7 +528,7 @@ private bool CatchUpPrimaryProjectile(
         projectile.EntityId,
         projectile.OwnerId,
         currentTick,
-        EntityExitReason.Range,
+        EntityExitReason.RangeExpired,
         projectile.Position,
         NetVector2.Zero,
         0u));
@@ -544,15 +544,15 @@ private void ApplyHistoricalPrimaryHit(
     var proximity = Math.Clamp(projectile.RemainingRange / 1100f, 0f, 1f);
     var damage = (ushort)Math.Max(1, MathF.Round(projectile.Damage * (1f + (0.5f * proximity))));
     var dot = creature.IsDamageOverTimeAt(serverTick);
-    DamageCreature(creature, projectile.EntityId, damage, serverTick, damageType: (ushort)CombatStatusTypeId.Physical,
-        damageKind: DamageKind.Projectile, damageFlags: dot ? CombatEventFlags.DamageOverTime : CombatEventFlags.None, source: owner,
-        magicDamage: new MagicDamageRequest(damage, dot ? MagicDamageCategory.Channel : MagicDamageCategory.Projectile, projectile.CanCrit, dot,
-            owner?.HasRune(RuneKind.Marked) ?? false));
+    DamageCreature(creature, projectile.EntityId, damage, serverTick, abilityId: projectile.AbilityId,
+        damageKind: DamageKind.Normal, damageFlags: dot ? CombatEventFlags.AppliedDamageOverTime : CombatEventFlags.None, source: owner,
+        magicDamage: new MagicDamageRequest(damage, dot ? MagicDamageCategory.DamageOverTime : MagicDamageCategory.Normal, projectile.CanCrit, dot,
+            owner?.HasRune(RuneKind.Primary) ?? false));
     if (creature.State == CreatureAiState.Dead)
     {
         return;
     }
-    if (owner?.HasRune(RuneKind.Heavy) == true)
+    if (owner?.HasRune(RuneKind.FrostBolt) == true)
     {
         creature.SlowEndsAtTick = serverTick + RuneCrafting.ScaleTicks(72, owner.SocketPotency(1));
     }
@@ -568,7 +568,7 @@ private void ApplyPrimaryCreaturePush(
     }
 
     var push = 18f * proximity;
-    if (owner?.HasRune(RuneKind.Marked) == true)
+    if (owner?.HasRune(RuneKind.Primary) == true)
     {
         push += RuneCrafting.ScaleLength(30f, owner.SocketPotency(1));
     }

@@ -1,10 +1,6 @@
 using System.Text.Json;
-using TorlaRia.Shared.Economy;
 using TorlaRia.Server.Core;
-using TorlaRia.Shared.Combat;
-using TorlaRia.Shared.Generation;
 using TorlaRia.Shared.Gameplay;
-using TorlaRia.Shared.Network;
 using TorlaRia.Shared.Protocol;
 using Godot;
 
@@ -33,7 +29,7 @@ public partial class ServerNetworkService : Node
 	// Core reward grants are made durable before reliable notifications are sent.
 	private void ProcessCompletedTargetJournal(TargetRunJournal journal, string? onlyExternalPlayerId = null)
 	{
-		if (!TargetRunJournalStore.IsValid(journal) || journal.Kind != DungeonKind.TargetTraining ||
+		if (!TargetRunJournalStore.IsValid(journal) || journal.Kind != DungeonKind.Target ||
 			journal.Phase != TargetRunJournalPhase.Completed) return;
 		TargetRunJournalParticipant[] participants = journal.Participants.ToArray();
 		for (int i = 0; i < participants.Length; i++)

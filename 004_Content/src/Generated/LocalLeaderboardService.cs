@@ -14,7 +14,7 @@ public sealed class LocalLeaderboardService : IDisposable
         TimeSpan.FromSeconds(300),
     ];
 
-    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(4) };
+    private static readonly System.Net.Http.HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(4) };
     private readonly string _endpoint;
     private readonly string _progressPath;
     private readonly Dictionary<string, LocalLeaderboardCredential> _credentials = new(StringComparer.Ordinal);

@@ -130,7 +130,7 @@ public partial class ServerNetworkService : Node
     }
     private DungeonPhase _lastPartyDungeonPhase
     {
-        get => _contextRoom?.LastPartyDungeonPhase ?? DungeonPhase.Exploration;
+        get => _contextRoom?.LastPartyDungeonPhase ?? DungeonPhase.Active;
         set
         {
             if (_contextRoom != null) _contextRoom.LastPartyDungeonPhase = value;
@@ -278,7 +278,7 @@ public partial class ServerNetworkService : Node
                 .Max(world => world?.PhysicsIntervalMeanMsec ?? 0d);
             var intervalP99 = worlds.DefaultIfEmpty(null)
                 .Max(world => world?.PhysicsIntervalP99Msec ?? 0d);
-            var physicsIntervalMetrics = FormattableString.Invariant(
+            var physicsIntervalMetrics = string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"physics_interval_mean_ms={intervalMean:0.###}" +
                 $" physics_interval_p99_ms={intervalP99:0.###}" +
                 $" physics_rate_min_hz={minEffectiveRate:0.###}" +
@@ -291,9 +291,9 @@ public partial class ServerNetworkService : Node
             var normalPeers = _acceptedPeers.Values.Count(state =>
                 state.NetworkMode == NetworkQualityMode.Normal);
             var reducedPeers = _acceptedPeers.Values.Count(state =>
-                state.NetworkMode == NetworkQualityMode.Reduced);
+                state.NetworkMode == NetworkQualityMode.Recovery);
             var survivalPeers = _acceptedPeers.Values.Count(state =>
-                state.NetworkMode == NetworkQualityMode.Survival);
+                state.NetworkMode == NetworkQualityMode.Constrained);
             var snapshotDroppedDelta = totalSnapshotDrops >= _reportedSnapshotDrops
                 ? totalSnapshotDrops - _reportedSnapshotDrops
                 : totalSnapshotDrops;
@@ -338,7 +338,7 @@ public partial class ServerNetworkService : Node
         }
         foreach (var peerId in _peerIdScratch)
         {
-            RejectPeer(peerId, RejectReason.HandshakeTimeout);
+            RejectPeer(peerId, RejectReason.ProtocolMismatch);
             _pendingPeers.Remove(peerId);
         }
         _peerIdScratch.Clear();
@@ -352,7 +352,7 @@ public partial class ServerNetworkService : Node
         }
         foreach (var peerId in _peerIdScratch)
         {
-            RemoveAcceptedPeer(peerId, closePeer: true);
+            RemoveAcceptedPeer(peerId, preserveReconnect: true);
             _peer?.DisconnectPeer((int)peerId);
         }
         _expiredReconnectTokenScratch.Clear();
@@ -388,11 +388,7 @@ public partial class ServerNetworkService : Node
         }
         foreach (var room in _emptyRoomScratch)
         {
-            InRoom(room, () =>
-            {
-                AbandonTargetRun();
-                PersistProgression();
-            });
+            InRoom(room, ReportPresentationDebt);
             _rooms.Remove(room.Code);
             _reportedWorldTiming.Remove(room.Code);
             room.Viewport.QueueFree();

@@ -40,10 +40,10 @@ public partial class ServerNetworkService
             return;
         }
         if (!PacketCodec.TryDecodeAbility(payload, out var command)) { RegisterInvalidPacket(senderId, RejectReason.ProtocolMismatch); return; }
-        var controlCancel = command.AbilityId == 6 && command.Phase == AbilityCommandPhase.Cancel;
+        var controlCancel = command.AbilityId == 6 && command.Phase == AbilityCommandPhase.Release;
         if (!controlCancel && !abilityPeer.AllowAbilityPacket(Godot.Time.GetTicksMsec()))
         {
-            _world.RejectAbility(abilityPeer.PlayerId, command, AbilityResolutionCode.Cooldown);
+            _world.RejectAbility(abilityPeer.PlayerId, command, AbilityResult.Cooldown);
             return;
         }
         _world.SubmitAbility(abilityPeer.PlayerId, command);
@@ -65,10 +65,10 @@ public partial class ServerNetworkService
             return;
         }
         if (!peer.TryBeginAbility(command.Sequence)) return;
-        var controlCancel = command.AbilityId == 6 && command.Phase == AbilityCommandPhase.Cancel;
+        var controlCancel = command.AbilityId == 6 && command.Phase == AbilityCommandPhase.Release;
         if (!controlCancel && !peer.AllowAbilityPacket(Godot.Time.GetTicksMsec()))
         {
-            _world.RejectAbility(peer.PlayerId, command, AbilityResolutionCode.Cooldown);
+            _world.RejectAbility(peer.PlayerId, command, AbilityResult.Cooldown);
             return;
         }
         _world.SubmitAbility(peer.PlayerId, command);
@@ -89,12 +89,12 @@ public partial class ServerNetworkService
         if (_acceptedPeers.ContainsKey(peerId)) return;
         if (_settings.AuthMode == ServerAuthMode.Local && !IsLoopbackPeer(peerId))
         {
-            RejectPeer(peerId, RejectReason.Unauthorized);
+            RejectPeer(peerId, RejectReason.AuthenticationFailed);
             return;
         }
         if (!string.Equals(hello.GeometryHash, BuildIdentity.GameplayHash, System.StringComparison.Ordinal))
         {
-            RejectPeer(peerId, RejectReason.VersionMismatch);
+            RejectPeer(peerId, RejectReason.ContentMismatch);
             return;
         }
         if (!TryAuthenticate(peerId, hello, out var identity, out var authenticationFailure))
@@ -109,12 +109,12 @@ public partial class ServerNetworkService
             reservation = storedReservation;
         if (reservation is not null && !string.Equals(reservation.Identity.ExternalPlayerId, identity.ExternalPlayerId, System.StringComparison.Ordinal))
         {
-            RejectPeer(peerId, RejectReason.Unauthorized);
+            RejectPeer(peerId, RejectReason.AuthenticationFailed);
             return;
         }
         if (_acceptedPeers.Values.Any(peer => string.Equals(peer.Identity.ExternalPlayerId, identity.ExternalPlayerId, System.StringComparison.Ordinal)))
         {
-            RejectPeer(peerId, RejectReason.Unauthorized);
+            RejectPeer(peerId, RejectReason.AuthenticationFailed);
             return;
         }
         RoomRuntime aliasRoom = null;
@@ -123,12 +123,12 @@ public partial class ServerNetworkService
         {
             if (string.IsNullOrWhiteSpace(hello.RoomCode))
                 aliasRoom = CreateRoom();
-            else if (!CanAttemptRoomJoin(peerId) || !_rooms.TryGetValue(hello.RoomCode, out aliasRoom)) { RegisterRoomJoinFailure(peerId); RejectPeer(peerId, RejectReason.RoomUnavailable); return; }
+            else if (!CanAttemptRoomJoin(peerId) || !_rooms.TryGetValue(hello.RoomCode, out aliasRoom)) { RegisterRoomJoinFailure(peerId); RejectPeer(peerId, RejectReason.InvalidPartyCode); return; }
         }
         _contextRoom = aliasRoom;
         var progress = PersonalProgressFor(identity.ExternalPlayerId);
         AdoptProgressionOwner(identity, progress);
-        if (reservation is null && (_partySession.Phase is PartySessionPhase.Preparing or PartySessionPhase.LoadFailed || _pvp.Phase is PvpPhase.LobbyReady or PvpPhase.Countdown or PvpPhase.Live or PvpPhase.Closing))
+        if (reservation is null && (_partySession.Phase is PartySessionPhase.Preparing or PartySessionPhase.LoadFailed || _pvp.Phase is PvpPhase.Preparing or PvpPhase.Countdown or PvpPhase.Active or PvpPhase.Result))
         {
             RejectPeer(peerId, RejectReason.RunInProgress);
             return;
@@ -159,7 +159,7 @@ public partial class ServerNetworkService
             PlayerId = playerId,
             PlayerSessionId = playerSessionId,
             JoinOrdinal = reservation?.JoinOrdinal ?? Godot.Time.GetTicksMsec(),
-            IsPartyReady = reservation?.IsPartyReady ?? _world.Phase != DungeonRunPhase.Playing,
+            IsPartyReady = reservation?.IsPartyReady ?? _world.Phase != DungeonRunPhase.Town,
             Room = aliasRoom
         });
         var intendedEvolvingSlots = identity.LocalLeaderboard;
@@ -173,7 +173,7 @@ public partial class ServerNetworkService
             RejectPeer(peerId, RejectReason.ServerFull);
             return;
         }
-        if (reservation is null && _pvp.Phase == PvpPhase.LobbyTeams)
+        if (reservation is null && _pvp.Phase == PvpPhase.Lobby)
             _pvp.SynchronizeRoster(CurrentRoomPeers().Select(pair => pair.Value.PlayerSessionId));
         EnsureFirstLoginLeaderboardReset(identity);
         if (reservation is null && _partySession.MemberCount > 1)
@@ -182,7 +182,7 @@ public partial class ServerNetworkService
             if (aliasRoom.RunStatsOpen) aliasRoom.RunStatsMode = PlayerStatsMode.Team;
             SynchronizePartyReadyFlags();
         }
-        if (_world.Phase == DungeonRunPhase.Town && _world.DungeonKind != DungeonKind.Editor)
+        if (_world.Phase == DungeonRunPhase.Town && _world.DungeonKind != DungeonKind.Evolving)
             EnsureRunParticipant(identity);
         if (reservation is not null)
         {
@@ -231,7 +231,7 @@ public partial class ServerNetworkService
     {
         if (!_acceptedPeers.TryGetValue(peerId, out var peer)) return;
         if (_partySession?.Phase is PartySessionPhase.Preparing or PartySessionPhase.LoadFailed) return;
-        if (destination is TravelDestination.Shop or TravelDestination.ColorRelay or TravelDestination.Boss)
+        if (destination is TravelDestination.TownDungeonPortal or TravelDestination.TownPvpPortal or TravelDestination.TownTargetPortal)
         {
             var now = Godot.Time.GetTicksMsec();
             if (peer.LastTownTravelMsec != 0 && now - peer.LastTownTravelMsec < 500) return;
@@ -240,44 +240,44 @@ public partial class ServerNetworkService
         }
         if (peer.PlayerId != _partyLeaderPeerId)
         {
-            if (destination == TravelDestination.Editor && _world.CanTravel(peer.PlayerId, destination) && _partySession?.Phase == PartySessionPhase.Hub && _pvp.Phase == PvpPhase.Closed)
+            if (destination == TravelDestination.Dungeon && _world.CanTravel(peer.PlayerId, destination) && _partySession?.Phase == PartySessionPhase.Hub && _pvp.Phase == PvpPhase.Closed)
             {
-                NotifyActivityRequest(peer, PartyActivityKind.Editor);
+                NotifyActivityRequest(peer, PartyActivityKind.TestRun);
                 return;
             }
             SendTravelFailure(peerId, PartyCommandResultCode.NotLeader);
             return;
         }
-        if (destination is TravelDestination.Editor or TravelDestination.Arena && _pvp.Phase != PvpPhase.Closed)
+        if (destination is TravelDestination.Dungeon or TravelDestination.TargetDungeon && _pvp.Phase != PvpPhase.Closed)
         {
-            SendTravelFailure(peerId, PartyCommandResultCode.NotFound);
+            SendTravelFailure(peerId, PartyCommandResultCode.PhaseLocked);
             return;
         }
-        if (destination is TravelDestination.Editor or TravelDestination.Arena && !CanStartPartyRun(peerId))
+        if (destination is TravelDestination.Dungeon or TravelDestination.TargetDungeon && !CanStartPartyRun(peerId))
         {
-            SendTravelFailure(peerId, PartyCommandResultCode.PartyNotReady);
+            SendTravelFailure(peerId, PartyCommandResultCode.NotReady);
             return;
         }
-        if (destination is TravelDestination.Editor or TravelDestination.Arena)
+        if (destination is TravelDestination.Dungeon or TravelDestination.TargetDungeon)
         {
             if (!_world.CanTravel(peer.PlayerId, destination)) return;
             EnsurePartySession();
             var runId = _world.RunId + 1u;
             if (runId == 0) runId = 1;
-            if (_partySession.BeginPreparing(peer.PlayerSessionId, runId, _world.ServerTick) != PartyCommandResultCode.Ok) return;
+            if (_partySession.BeginPreparing(peer.PlayerSessionId, runId, _world.ServerTick) != PartyCommandResultCode.Accepted) return;
             _preparedEditorCommand = null;
             _preparedTravelDestination = destination;
             _preparedEditorLeaderPeerId = peer.PlayerId;
             _preparedRunId = runId;
             _world.ClearAllPlayerMovementInputs();
             BroadcastReliable(PacketCodec.EncodeRunPrepare(new RunPrepareMessage(
-                _partySession.PartyId, runId, _partySession.LoadDeadlineTick, BuildIdentity.GameplayHash, _partySession.FrozenRoster)));
+                _partySession.PartyId, runId, _partySession.LoadDeadlineTick, BuildIdentity.GameplayHash, _partySession.FrozenRoster.Select(id => (long)id).ToArray())));
             BroadcastPartyState();
             GD.Print($"DUNGEON_PREPARING_TRAVEL peer={peerId} players={_partySession.FrozenPartySize} run={runId}");
             return;
         }
         if (!_world.TryTravel(peer.PlayerId, destination)) return;
-        if (destination == TravelDestination.DungeonEntrance && _pvp.Phase != PvpPhase.Closed) _pvp.Close();
+        if (destination == TravelDestination.Dungeon && _pvp.Phase != PvpPhase.Closed) _pvp.Close();
         foreach (var member in CurrentRoomPeers().Select(pair => pair.Value)) member.IsPartyReady = false;
         BroadcastPartyState();
         BroadcastPvpState();
@@ -285,7 +285,7 @@ public partial class ServerNetworkService
     private void SendTravelFailure(long transportId, PartyCommandResultCode reason)
     {
         TrySendReliable(transportId, PacketCodec.EncodePartyCommandResult(new PartyCommandResultMessage(
-            0, PartyCommandKind.AssignClasses, reason, _partySession?.PartyId ?? 0, _world.RunId)));
+            0, PartyCommandKind.AbandonRun, reason, _partySession?.PartyId ?? 0, _world.RunId)));
     }
     private void NotifyActivityRequest(PeerInputState peer, PartyActivityKind activity, byte checkpointLevel = 0)
     {
@@ -298,48 +298,48 @@ public partial class ServerNetworkService
     private PartyCommandResultCode HandlePartyCommand(PeerInputState peer, PartyCommandMessage command)
     {
         EnsurePartySession();
-        if (command.Kind == PartyCommandKind.JoinParty)
+        if (command.Kind == PartyCommandKind.JoinByCode)
         {
             if (!string.Equals(command.RoomCode, _partySession.RoomCode, System.StringComparison.OrdinalIgnoreCase))
-                return PartyCommandResultCode.PartyNotFound;
-            return PartyCommandResultCode.Ok;
+                return PartyCommandResultCode.InvalidCode;
+            return PartyCommandResultCode.Accepted;
         }
 
         if (!_partySession.IsConnected(peer.PlayerSessionId))
-            return PartyCommandResultCode.NotFound;
+            return PartyCommandResultCode.InvalidRun;
 
         return command.Kind switch
         {
-            PartyCommandKind.SetClass when _partySession.Phase == PartySessionPhase.Hub && _world.Phase == DungeonRunPhase.Playing => SetPartyReady(peer, command.Ready),
-            PartyCommandKind.AssignClasses => PartyCommandResultCode.NotFound,
+            PartyCommandKind.SetReady when _partySession.Phase == PartySessionPhase.Hub && _world.Phase == DungeonRunPhase.Town => SetPartyReady(peer, command.Ready),
+            PartyCommandKind.AbandonRun => PartyCommandResultCode.InvalidRun,
             PartyCommandKind.StartRun when peer.PlayerId != _partyLeaderPeerId => PartyCommandResultCode.NotLeader,
             PartyCommandKind.StartRun when _partySession.Phase == PartySessionPhase.Ready && _world.Phase == DungeonRunPhase.Town
-                && _world.TryTravel(peer.PlayerId, TravelDestination.DungeonEntrance) => PartyCommandResultCode.Ok,
-            _ => PartyCommandResultCode.NotFound
+                && _world.TryTravel(peer.PlayerId, TravelDestination.Dungeon) => PartyCommandResultCode.Accepted,
+            _ => PartyCommandResultCode.InvalidRun
         };
     }
 
     private PvpCommandResultCode HandlePvpCommand(PeerInputState peer, PvpCommandMessage command)
     {
-        if (_world.Phase != DungeonRunPhase.Playing && _pvp.Phase is PvpPhase.Closed or PvpPhase.LobbyTeams)
-            return PvpCommandResultCode.InvalidPhase;
+        if (_world.Phase != DungeonRunPhase.Town && _pvp.Phase is PvpPhase.Closed or PvpPhase.Lobby)
+            return PvpCommandResultCode.PhaseLocked;
         switch (command.Kind)
         {
-            case PvpCommandKind.RequestAdmission:
-                if (!_world.IsNearPvpPortal(peer.PlayerId)) return PvpCommandResultCode.NotAtArena;
-                if (_partySession is not { Phase: PartySessionPhase.Hub }) return PvpCommandResultCode.InvalidPhase;
-                if (_pvp.Phase == PvpPhase.LobbyTeams) return PvpCommandResultCode.Ok;
-                if (!_pvp.Open(CurrentRoomPeers().Select(pair => pair.Value.PlayerSessionId))) return PvpCommandResultCode.InvalidPhase;
+            case PvpCommandKind.OpenLobby:
+                if (!_world.IsNearPvpPortal(peer.PlayerId)) return PvpCommandResultCode.NotNearPortal;
+                if (_partySession is not { Phase: PartySessionPhase.Hub }) return PvpCommandResultCode.PhaseLocked;
+                if (_pvp.Phase == PvpPhase.Lobby) return PvpCommandResultCode.Accepted;
+                if (!_pvp.Open(CurrentRoomPeers().Select(pair => pair.Value.PlayerSessionId))) return PvpCommandResultCode.PhaseLocked;
                 _partySession.NotifyConfigurationChanged();
                 SynchronizePartyReadyFlags();
-                return PvpCommandResultCode.Ok;
+                return PvpCommandResultCode.Accepted;
             case PvpCommandKind.SelectTeam:
                 _partySession?.NotifyConfigurationChanged();
                 SynchronizePartyReadyFlags();
                 return _pvp.SelectTeam(peer.PlayerSessionId, command.Team);
             case PvpCommandKind.SetReady:
                 var result = _pvp.SetReady(peer.PlayerSessionId, command.Ready);
-                if (result == PvpCommandResultCode.Ok && _partySession is not null)
+                if (result == PvpCommandResultCode.Accepted && _partySession is not null)
                 {
                     if (_partySession.IsReady(peer.PlayerSessionId) != command.Ready)
                         _partySession.SetReady(peer.PlayerSessionId, command.Ready);
@@ -347,15 +347,15 @@ public partial class ServerNetworkService
                     BroadcastPartyState();
                 }
                 return result;
-            case PvpCommandKind.Close:
+            case PvpCommandKind.CloseLobby:
                 if (peer.PlayerId != _partyLeaderPeerId) return PvpCommandResultCode.NotLeader;
-                if (_pvp.Phase != PvpPhase.LobbyTeams) return PvpCommandResultCode.InvalidPhase;
+                if (_pvp.Phase != PvpPhase.Lobby) return PvpCommandResultCode.PhaseLocked;
                 _pvp.Close();
                 _partySession?.NotifyConfigurationChanged();
                 SynchronizePartyReadyFlags();
-                return PvpCommandResultCode.Ok;
+                return PvpCommandResultCode.Accepted;
             default:
-                return PvpCommandResultCode.InvalidPhase;
+                return PvpCommandResultCode.PhaseLocked;
         }
     }
 }

@@ -14,10 +14,10 @@ namespace TorlaRia.Server
     {
         private void TryBeginPvpPreparation()
         {
-            if (!_pvp.CanPrepare || _partySession is null || _partySession.Phase != PartySessionPhase.Village) return;
+            if (!_pvp.CanPrepare || _partySession is null || _partySession.Phase is not (PartySessionPhase.Hub or PartySessionPhase.Ready)) return;
             uint nextRunId = _world.RunId + 1; if (nextRunId == 0) nextRunId = 1;
             PeerInputState? leader = CurrentRoomPeers().Select(pair => pair.Value).FirstOrDefault(value => value.PlayerId == _partyLeaderPeerId);
-            if (leader is null || !_pvp.BeginPreparing(nextRunId) || _partySession.BeginPreparing(leader.PlayerSessionId, nextRunId, _world.ServerTick) != PartyCommandResultCode.Applied)
+            if (leader is null || !_pvp.BeginPreparing(nextRunId) || _partySession.BeginPreparing(leader.PlayerSessionId, nextRunId, _world.ServerTick) != PartyCommandResultCode.Accepted)
             {
                 _pvp.CancelToLobby();
                 return;
@@ -27,13 +27,13 @@ namespace TorlaRia.Server
             _preparedEditorLeaderPeerId = leader.PlayerId;
             _preparedRunId = nextRunId;
             _world.ClearAllPlayerMovementInputs();
-            BroadcastReliable(PacketCodec.EncodeRunPrepare(new RunPrepareMessage(_partySession.PartyId, nextRunId, _partySession.LoadDeadlineTick, BuildIdentity.GameplayHash, _partySession.FrozenRoster)));
+            BroadcastReliable(PacketCodec.EncodeRunPrepare(new RunPrepareMessage(_partySession.PartyId, nextRunId, _partySession.LoadDeadlineTick, BuildIdentity.GameplayHash, _partySession.FrozenRoster.Select(id => (long)id).ToArray())));
             BroadcastPartyState(); BroadcastPvpState();
         }
 
         private void BroadcastPvpState()
         {
-            if (_pvp.Phase == PvpPhase.None && !CurrentRoomPeers().Any()) return;
+            if (_pvp.Phase == PvpPhase.Closed && !CurrentRoomPeers().Any()) return;
             IReadOnlyList<PvpMemberState> members = _pvp.Snapshot(sessionId =>
             {
                 PeerInputState? peer = CurrentRoomPeers().Select(pair => pair.Value).FirstOrDefault(peer => peer.PlayerSessionId == sessionId);
@@ -41,7 +41,7 @@ namespace TorlaRia.Server
                 ReconnectReservation? reservation = _reconnectReservations.Values.FirstOrDefault(item => item.PlayerSessionId == sessionId && string.Equals(item.RoomCode, RequireRoom().Code, StringComparison.OrdinalIgnoreCase));
                 return reservation is not null ? (reservation.PlayerId, reservation.DisplayName) : (0L, "Oyuncu");
             });
-            byte[] payload = _pvp.Phase is PvpPhase.None or PvpPhase.Lobby
+            byte[] payload = _pvp.Phase is PvpPhase.Closed or PvpPhase.Lobby
                 ? PacketCodec.EncodePvpLobbyState(new PvpLobbyStateMessage(_pvp.Revision, _pvp.Phase, _partyLeaderPeerId, members))
                 : PacketCodec.EncodePvpMatchState(new PvpMatchStateMessage(_pvp.Revision, _pvp.RunId, _pvp.Phase, _pvp.StartAtTick, _pvp.EndsAtTick, _pvp.ResultEndsAtTick, _pvp.RedScore, _pvp.BlueScore, _pvp.Winner, members));
             foreach (long peerId in CurrentRoomPeers().Select(pair => pair.Key)) TrySendReliable(peerId, payload);
@@ -49,14 +49,14 @@ namespace TorlaRia.Server
 
         private PartyCommandResultCode SetPartyReady(PeerInputState peer, bool ready)
         {
-            if (_partySession is null) return PartyCommandResultCode.InvalidPhase;
-            if (_partySession.IsReady(peer.PlayerSessionId) == ready) { peer.IsPartyReady = ready; return PartyCommandResultCode.Applied; }
+            if (_partySession is null) return PartyCommandResultCode.PhaseLocked;
+            if (_partySession.IsReady(peer.PlayerSessionId) == ready) { peer.IsPartyReady = ready; return PartyCommandResultCode.Accepted; }
             if (!_partySession.SetReady(peer.PlayerSessionId, ready))
-                return PartyCommandResultCode.InvalidPhase;
+                return PartyCommandResultCode.PhaseLocked;
             peer.IsPartyReady = ready;
             long peerId = _acceptedPeers.FirstOrDefault(pair => ReferenceEquals(pair.Value, peer)).Key;
             GD.Print($"PARTY_READY peer={peerId} ready={ready} room={RequireRoom().Code}");
-            return PartyCommandResultCode.Applied;
+            return PartyCommandResultCode.Accepted;
         }
 
         private bool CanStartPartyRun(long peerId)
@@ -209,22 +209,11 @@ namespace TorlaRia.Server
             _partyRevision++;
             var liveMembers = CurrentRoomPeers()
                 .OrderBy(pair => pair.Value.JoinOrdinal)
-                .Select(pair => new PartyMemberState(
-                    pair.Value.PlayerId,
-                    pair.Value.DisplayName,
-                    pair.Value.IsPartyReady,
-                    pair.Value.PlayerId == _partyLeaderPeerId,
-                    pair.Value.PlayerSessionId,
-                    PlayerEntityId(pair.Value.PlayerId),
-                    PartyMemberFlags.Connected
-                        | (pair.Value.IsPartyReady ? PartyMemberFlags.Ready : PartyMemberFlags.None)
-                        | (_partySession?.IsLoaded(pair.Value.PlayerSessionId) == true ? PartyMemberFlags.ResourcesLoaded : PartyMemberFlags.None)
-                        | (pair.Value.PlayerId == _partyLeaderPeerId ? PartyMemberFlags.Leader : PartyMemberFlags.None),
-                    PersonalProgressFor(pair.Value.Identity.ExternalPlayerId).HasDallevexSlayerTitle))
+                .Select(PartyMemberForPeer)
                 .ToList();
 
             foreach (ReconnectReservation reservation in _reconnectReservations.Values
-                .Where(value => string.Equals(value.RoomCode, RequireRoom().Code, StringComparison.OrdinalIgnoreCase))
+                .Where(ReservationBelongsHere)
                 .OrderBy(value => value.JoinOrdinal))
             {
                 if (!liveMembers.Any(member => member.PlayerSessionId == reservation.PlayerSessionId))
@@ -241,14 +230,14 @@ namespace TorlaRia.Server
                 }
             }
 
-            PartyMemberState[] members = liveMembers.OrderBy(value => value.JoinOrdinal).ToArray();
+            PartyMemberState[] members = liveMembers.OrderBy(CanonicalOrdinalForMember).ToArray();
 
             byte[] payload = PacketCodec.EncodePartyState(new PartyStateMessage(
                 _partyRevision,
                 _partyLeaderPeerId,
                 members,
                 _partySession?.PartyId ?? 0,
-                _partySession?.ProtocolPhase ?? PartyPhase.Village,
+                _partySession?.ProtocolPhase ?? PartyPhase.Town,
                 _partySession?.RoomCode ?? string.Empty));
             foreach (long peerId in CurrentRoomPeers().Select(pair => pair.Key))
                 TrySendReliable(peerId, payload);
@@ -374,11 +363,11 @@ namespace TorlaRia.Server
                 TrySendCritical(
                     transportPeerId,
                     PacketCodec.EncodeDungeonState(message));
-            if ((message.Phase == DungeonPhase.Victory || message.Phase == DungeonPhase.Defeat) &&
+            if ((message.Phase == DungeonPhase.Completed || message.Phase == DungeonPhase.Failed) &&
                 _lastRunSummaryRunId != message.RunId)
             {
                 _lastRunSummaryRunId = message.RunId;
-                if (message.Phase == DungeonPhase.Defeat)
+                if (message.Phase == DungeonPhase.Failed)
                     CommitRunStats();
                 SaveDirtyStats();
                 GD.Print(
@@ -388,7 +377,7 @@ namespace TorlaRia.Server
                     $"dmg_normal={_world.RunDamageToPlayersNormal} dmg_elite={_world.RunDamageToPlayersElite} dmg_boss={_world.RunDamageToPlayersBoss} " +
                     $"telegraphs_resolved={_world.RunTelegraphsResolved} telegraphs_hit={_world.RunTelegraphsHit}");
             }
-            if (message.Phase == DungeonPhase.Defeat) AbandonTargetRun();
+            if (message.Phase == DungeonPhase.Failed) AbandonTargetRun();
             if (_partySession is null)
                 return;
             if (_lastPartyDungeonRunId == message.RunId &&
@@ -398,14 +387,14 @@ namespace TorlaRia.Server
             _lastPartyDungeonPhase = message.Phase;
             switch (message.Phase)
             {
-                case DungeonPhase.Victory:
+                case DungeonPhase.Completed:
                     _partySession.Complete(true);
                     break;
-                case DungeonPhase.Defeat:
+                case DungeonPhase.Failed:
                     _partySession.Complete(false);
                     break;
-                case DungeonPhase.Returning:
-                    if (_partySession.Phase is PartySessionPhase.OperationRoom or PartySessionPhase.PvpPlaying or PartySessionPhase.PvpResult)
+                case DungeonPhase.Town:
+                    if (_partySession.Phase is PartySessionPhase.InRun or PartySessionPhase.Completed or PartySessionPhase.Failed)
                     {
                         CommitRunStats();
                         _partySession.ReturnTown();

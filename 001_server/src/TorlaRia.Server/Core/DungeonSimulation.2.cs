@@ -67,7 +67,7 @@ public sealed partial class DungeonSimulation
                             endPosition,
                             candidate.Position,
                             projectile.Radius + 21.0f,
-                            ref candidateDistance))
+                            out candidateDistance))
                         {
                             continue;
                         }
@@ -101,7 +101,7 @@ public sealed partial class DungeonSimulation
                             endPosition,
                             creature.Position,
                             projectile.Radius + creature.Radius,
-                            ref creatureDistance))
+                            out creatureDistance))
                         {
                             continue;
                         }
@@ -126,7 +126,7 @@ public sealed partial class DungeonSimulation
                         endPosition,
                         player.Position,
                         projectile.Radius + 21.0f,
-                        ref playerDistance))
+                        out playerDistance))
                     {
                         continue;
                     }
@@ -148,7 +148,7 @@ public sealed partial class DungeonSimulation
                     TerminateProjectile(
                         projectile,
                         serverTick,
-                        EntityExitReason.Blocked,
+                        EntityExitReason.HitWall,
                         impact,
                         projectile.Velocity.Normalized() * -1.0f,
                         0);
@@ -177,7 +177,7 @@ public sealed partial class DungeonSimulation
                 TerminateProjectile(
                     projectile,
                     serverTick,
-                    EntityExitReason.Blocked,
+                    EntityExitReason.HitWall,
                     impact,
                     projectile.Velocity.Normalized() * -1.0f,
                     0);
@@ -197,7 +197,7 @@ public sealed partial class DungeonSimulation
                 TerminateProjectile(
                     projectile,
                     serverTick,
-                    EntityExitReason.Hit,
+                    EntityExitReason.HitEntity,
                     impactPosition,
                     impactNormal,
                     targetEntity);
@@ -206,7 +206,7 @@ public sealed partial class DungeonSimulation
             if (targetCreature is not null)
             {
                 var poison = targetCreature.IsDamageOverTimeAt(serverTick);
-                var poisonSourced = poison && (projectile.IsPlayerOwned || projectile.DamageCategory == MagicDamageCategory.ComboReaction);
+                var poisonSourced = poison && (projectile.IsPlayerOwned || projectile.DamageCategory == MagicDamageCategory.Combo);
                 var baseDamage = projectile.AbilityId == 4 && poison
                     ? projectile.AppliesRuneTimedDamage ? (ushort)62 : (ushort)63
                     : projectile.Damage;
@@ -227,16 +227,16 @@ public sealed partial class DungeonSimulation
                     baseDamage,
                     serverTick,
                     projectile.AbilityId,
-                    DamageKind.Direct,
-                    poisonSourced ? CombatEventFlags.ComboReaction : CombatEventFlags.None,
+                    DamageKind.Normal,
+                    poisonSourced ? CombatEventFlags.ComboBonus : CombatEventFlags.None,
                     ownerState,
                     new MagicDamageRequest(
                         baseDamage,
-                        poisonSourced ? MagicDamageCategory.ComboReaction : projectile.DamageCategory,
+                        poisonSourced ? MagicDamageCategory.Combo : projectile.DamageCategory,
                         projectile.CanCrit,
                         poisonSourced,
                         projectile.AbilityId == 1 &&
-                            (ownerState?.HasRune(RuneKind.StarfireSword) ?? false),
+                            (ownerState?.HasRune(RuneKind.Primary) ?? false),
                         projectile.CriticalChanceBonus));
                 if (projectile.VisualId == 217 && ownerState is not null)
                 {
@@ -264,7 +264,7 @@ public sealed partial class DungeonSimulation
                         RuneCrafting.Scale(5,
                             ownerState?.SocketPotency(4) ?? 1.0f));
                 }
-                if (projectile.AbilityId == 1 && (ownerState?.HasRune(RuneKind.FrostShard) ?? false) &&
+                if (projectile.AbilityId == 1 && (ownerState?.HasRune(RuneKind.FrostBolt) ?? false) &&
                     targetCreature.State != CreatureAiState.Dead)
                 {
                     targetCreature.SlowEndsAtTick = serverTick +
@@ -282,7 +282,7 @@ public sealed partial class DungeonSimulation
                     EmitRuneEffect(
                         ownerState,
                         1,
-                        RuneEffectKind.SigilTriggered,
+                        RuneEffectKind.ProjectilePierce,
                         projectile.EntityId,
                         targetCreature.EntityId,
                         startPosition,
@@ -307,7 +307,7 @@ public sealed partial class DungeonSimulation
                                 TerminateProjectile(
                                     projectile,
                                     serverTick,
-                                    EntityExitReason.Hit,
+                                    EntityExitReason.HitEntity,
                                     impactPosition,
                                     impactNormal,
                                     targetEntity);
@@ -351,7 +351,7 @@ public sealed partial class DungeonSimulation
                                 });
                             _entityRunes[entityIdReflected] = targetPlayer.Socket(2);
                             // Each reflection builds +1 Retaliation stack (max 4).
-                            if (targetPlayer.HasRune(RuneKind.RetaliationEdge) ||
+                            if (targetPlayer.HasRune(RuneKind.RetaliationCore) ||
                                 targetPlayer.ShieldBulwarkActive)
                             {
                                 targetPlayer.RetaliationStacks = (byte)Math.Min(4, targetPlayer.RetaliationStacks + 1);
@@ -359,7 +359,7 @@ public sealed partial class DungeonSimulation
                             EmitRuneEffect(
                                 targetPlayer,
                                 2,
-                                RuneEffectKind.ProjectileReflected,
+                                RuneEffectKind.ShieldReflect,
                                 PlayerEntityId(targetPlayer.PeerId),
                                 entityIdReflected,
                                 impactPosition,
@@ -387,8 +387,8 @@ public sealed partial class DungeonSimulation
                     baseDamage,
                     serverTick,
                     projectile.AbilityId,
-                    source: projectile.IsPlayerOwned ? projectile.OwnerId : 0,
-                    magicDamage: ownerState is null
+                    damageKind: DamageKind.Normal, creditedPlayerId: projectile.IsPlayerOwned ? projectile.OwnerId : 0,
+                    magicRequest: ownerState is null
                         ? null
                         : new MagicDamageRequest(
                             baseDamage,
@@ -396,14 +396,14 @@ public sealed partial class DungeonSimulation
                             projectile.CanCrit,
                             false,
                             projectile.AbilityId == 1 &&
-                                ownerState.HasRune(RuneKind.StarfireSword),
+                                ownerState.HasRune(RuneKind.Primary),
                             projectile.CriticalChanceBonus));
                 if (pierces)
                 {
                     EmitRuneEffect(
                         ownerState,
                         1,
-                        RuneEffectKind.SigilTriggered,
+                        RuneEffectKind.ProjectilePierce,
                         projectile.EntityId,
                         PlayerEntityId(targetPlayer.PeerId),
                         startPosition,
@@ -431,7 +431,7 @@ public sealed partial class DungeonSimulation
                 {
                     var pvpPushRatio = Math.Clamp(projectile.RemainingRange / 1100.0f, 0.0f, 1.0f);
                     var energyKnockback = 18.0f * pvpPushRatio;
-                    var magicKnockback = ownerState.HasRune(RuneKind.StarfireSword)
+                    var magicKnockback = ownerState.HasRune(RuneKind.Primary)
                         ? RuneCrafting.ScaleLength(30.0f, ownerState.SocketPotency(1))
                         : 0.0f;
                     var knockback = (energyKnockback + magicKnockback) *
@@ -511,7 +511,7 @@ public sealed partial class DungeonSimulation
             TerminateProjectile(
                 projectile,
                 serverTick,
-                EntityExitReason.RoomCleared,
+                EntityExitReason.RunEnded,
                 projectile.Position,
                 NetVector2.Zero,
                 0);
@@ -531,7 +531,7 @@ public sealed partial class DungeonSimulation
                     area.EntityId,
                     area.OwnerPeerId,
                     serverTick,
-                    EntityExitReason.RoomCleared,
+                    EntityExitReason.RunEnded,
                     area.Position,
                     NetVector2.Zero,
                     0));
@@ -543,7 +543,7 @@ public sealed partial class DungeonSimulation
                 hazard.EntityId,
                 0,
                 serverTick,
-                EntityExitReason.RoomCleared,
+                EntityExitReason.RunEnded,
                 hazard.Position,
                 NetVector2.Zero,
                 0));
@@ -555,7 +555,7 @@ public sealed partial class DungeonSimulation
                 strike.EntityId,
                 strike.OwnerPeerId,
                 serverTick,
-                EntityExitReason.RoomCleared,
+                EntityExitReason.RunEnded,
                 strike.Position,
                 NetVector2.Zero,
                 0));
@@ -563,7 +563,7 @@ public sealed partial class DungeonSimulation
         _meteorStrikes.Clear();
         foreach (var player in _players.Values)
         {
-            StopBeam(player, serverTick, EntityExitReason.RoomCleared);
+            StopBeam(player, serverTick, EntityExitReason.RunEnded);
             player.ClearUltimate();
             player.DashRemaining = 0.0f;
             player.ShieldEndsAtTick = 0;
@@ -584,14 +584,14 @@ public sealed partial class DungeonSimulation
         {
             MagicDamageCategory.DamageOverTime => ApplyPercent(value, stats.DamageOverTimePercent),
             MagicDamageCategory.TemporaryEffect => ApplyPercent(value, stats.TemporaryEffectDamagePercent),
-            MagicDamageCategory.ComboReaction => ApplyPercent(value, stats.ComboDamagePercent),
+            MagicDamageCategory.Combo => ApplyPercent(value, stats.ComboDamagePercent),
             _ => value
         };
 
         var flags = CombatEventFlags.None;
         if (request.IsCombo)
         {
-            flags |= CombatEventFlags.ComboReaction;
+            flags |= CombatEventFlags.ComboBonus;
         }
         if (request.CanCrit && (request.ForceCritical || IsCriticalHit(
             stats.CriticalHitChancePercent + request.CriticalChanceBonusPercent,
@@ -601,7 +601,7 @@ public sealed partial class DungeonSimulation
             serverTick)))
         {
             value = ApplyPercent(value, 50 + stats.CriticalDamagePercent);
-            flags |= CombatEventFlags.Critical;
+            flags |= CombatEventFlags.CriticalHit;
         }
 
         return new ResolvedMagicDamage((ushort)Math.Clamp(value, 1, ushort.MaxValue), flags);

@@ -19,7 +19,7 @@ public sealed partial class DungeonSimulation
             if (creature.GuardTelegraphEndsAtTick != 0 && IsAtOrAfter(serverTick, creature.GuardTelegraphEndsAtTick)) creature.GuardTelegraphEndsAtTick = 0;
         }
 
-        PreparePlayerOrder(_alivePlayerOrder, filterDead: true);
+        PreparePlayerOrder(_alivePlayerOrder, aliveOnly: true);
         var farAwayLimit = _runStartedAtTick == 0 ? 1280f * 1280f : float.PositiveInfinity;
         PrepareCreatureOrder();
         // Clear previous tick's steering before any blocker reads it so simultaneous updates
@@ -43,7 +43,7 @@ public sealed partial class DungeonSimulation
             if (replan)
             {
                 if (creature.State is CreatureAiState.Idle or CreatureAiState.Hibernating) creature.State = CreatureAiState.Acquire;
-                if (target is null || !(IsFinalTargetBoss(creature.Slot.Archetype) && (creature.State == CreatureAiState.Windup || creature.LineDashDirection.LengthSquared >= 0.0001f))) target = _dungeonKind == DungeonKind.Variant && _alivePlayerOrder.Count > 1 ? FindTacticalTarget(creature) : FindNearestPlayer(_alivePlayerOrder, creature.Position);
+                if (target is null || !(IsFinalTargetBoss(creature.Slot.Archetype) && (creature.State == CreatureAiState.Windup || creature.LineDashDirection.LengthSquared >= 0.0001f))) target = _dungeonKind == DungeonKind.Target && _alivePlayerOrder.Count > 1 ? FindTacticalTarget(creature) : FindNearestPlayer(_alivePlayerOrder, creature.Position);
                 creature.TargetPeerId = target?.PeerId ?? 0;
                 creature.NextThinkTick = serverTick + 6;
             }
@@ -88,7 +88,7 @@ public sealed partial class DungeonSimulation
             var distance = offset.Length;
             var direction = distance > 0.001f ? offset / distance : NetVector2.Zero;
             if (!(creature.State == CreatureAiState.Windup
-                && creature.PendingAttack is CreaturePendingAttack.HunterDash or CreaturePendingAttack.WardenDash or CreaturePendingAttack.BruteGrapple or CreaturePendingAttack.BossGrapple or CreaturePendingAttack.BossDash or CreaturePendingAttack.BossRage))
+                && creature.PendingAttack is CreaturePendingAttack.HunterLineDash or CreaturePendingAttack.HunterLineDash or CreaturePendingAttack.BruteGrapple or CreaturePendingAttack.TargetBossPull or CreaturePendingAttack.TargetBossDash or CreaturePendingAttack.TargetBossRageDash))
             {
                 if (creature.LineDashDirection.LengthSquared < 0.0001f)
                 {
@@ -202,7 +202,7 @@ public sealed partial class DungeonSimulation
             UpdateRangedFormation(creature, target, serverTick);
             return;
         }
-        if (creature.Rank != CreatureRank.Basic)
+        if (creature.Rank != CreatureRank.Normal)
         {
             return;
         }
@@ -220,7 +220,7 @@ public sealed partial class DungeonSimulation
         {
             return;
         }
-        creature.EncircleDirection = _dungeonKind == DungeonKind.Variant
+        creature.EncircleDirection = _dungeonKind == DungeonKind.Target
             ? _encircleSolvers[targetIndex].ReserveApproachDirection(creature.EntityId, creature.Position)
             : _encircleSolvers[targetIndex].ResolveApproachDirection(creature.EntityId, creature.Position);
     }
@@ -243,7 +243,7 @@ public sealed partial class DungeonSimulation
                 creature.Definition.PreferredMinRange,
                 creature.Definition.PreferredMaxRange);
         }
-        creature.StandDirection = _dungeonKind == DungeonKind.Variant
+        creature.StandDirection = _dungeonKind == DungeonKind.Target
             ? _rangedSolvers[targetIndex].ReserveStandDirection(creature.EntityId, creature.Position, creature.FormationSeed)
             : _rangedSolvers[targetIndex].ResolveStandDirection(creature.EntityId, creature.Position, creature.FormationSeed);
     }
@@ -308,7 +308,7 @@ public sealed partial class DungeonSimulation
                         if (delta2.LengthSquared <= hit * hit)
                         {
                             DamagePlayer(player, creature.EntityId, EffectiveSpecialDamage(creature, boss ? (ushort)26 : creature.Slot.Archetype == CreatureArchetype.ThresholdWarden ? (ushort)18 : (ushort)7), serverTick,
-                                boss || creature.Slot.Archetype == CreatureArchetype.CrescentHunter ? (ushort)StatusIcon.Impaired : (ushort)StatusIcon.Staggered,
+                                boss || creature.Slot.Archetype == CreatureArchetype.CrescentHunter ? (ushort)1100 : (ushort)1030,
                                 DamageKind.Melee);
                             creature.LineDashHasHit = true;
                             RunTelegraphsHit++;
@@ -343,12 +343,12 @@ public sealed partial class DungeonSimulation
         }
         if (creature.Slot.Archetype == CreatureArchetype.ThresholdWarden && distance >= 155f && distance <= 270f && creature.CachedHasLineOfSight && IsAtOrAfter(serverTick, creature.NextDashTick) && IsAtOrAfter(serverTick, creature.NextAttackTick))
         {
-            BeginWindup(creature, target, serverTick, CreaturePendingAttack.WardenDash);
+            BeginWindup(creature, target, serverTick, CreaturePendingAttack.HunterLineDash);
             return;
         }
         if (IsFinalTargetBoss(creature.Slot.Archetype) && !creature.BossNeedsRotationAttack && creature.CachedHasLineOfSight && distance >= 360f && distance <= 1800f && IsAtOrAfter(serverTick, creature.NextBlinkTick) && IsAtOrAfter(serverTick, creature.NextAttackTick))
         {
-            BeginWindup(creature, target, serverTick, CreaturePendingAttack.BossBlink);
+            BeginWindup(creature, target, serverTick, CreaturePendingAttack.TargetBossBlink);
             return;
         }
         if (creature.BlinkMeleeEndsAtTick != 0 && !IsAtOrAfter(serverTick, creature.BlinkMeleeEndsAtTick))
@@ -363,19 +363,19 @@ public sealed partial class DungeonSimulation
         if (creature.Slot.Archetype == CreatureArchetype.HollowSunSovereign && !creature.BossNeedsRotationAttack && creature.CachedHasLineOfSight && distance >= 350f && distance <= 1500f
             && IsAtOrAfter(serverTick, creature.NextRageTick) && IsAtOrAfter(serverTick, creature.NextAttackTick))
         {
-            BeginWindup(creature, target, serverTick, CreaturePendingAttack.BossRage);
+            BeginWindup(creature, target, serverTick, CreaturePendingAttack.TargetBossRageDash);
             return;
         }
         if (IsFinalTargetBoss(creature.Slot.Archetype) && creature.CachedHasLineOfSight && !creature.BossNeedsRotationAttack && distance >= 180f && distance <= RangedOccupancyRadius
             && IsAtOrAfter(serverTick, creature.NextDashTick) && IsAtOrAfter(serverTick, creature.NextAttackTick))
         {
-            BeginWindup(creature, target, serverTick, CreaturePendingAttack.BossDash);
+            BeginWindup(creature, target, serverTick, CreaturePendingAttack.TargetBossDash);
             return;
         }
         if (IsFinalTargetBoss(creature.Slot.Archetype) && creature.CachedHasLineOfSight && !creature.BossNeedsRotationAttack && distance >= 230f && distance <= 880f
             && IsAtOrAfter(serverTick, creature.NextGrappleTick) && IsAtOrAfter(serverTick, creature.NextAttackTick))
         {
-            BeginWindup(creature, target, serverTick, CreaturePendingAttack.BossGrapple);
+            BeginWindup(creature, target, serverTick, CreaturePendingAttack.TargetBossPull);
             return;
         }
         if (IsFinalTargetBoss(creature.Slot.Archetype) && creature.CachedHasLineOfSight
@@ -437,7 +437,7 @@ public sealed partial class DungeonSimulation
         if (creature.LineDashDirection.LengthSquared > 0.0001f || !IsAtOrAfter(serverTick, creature.NextWardenDodgeTick) || creature.SlowEndsAtTick != 0) return false;
         foreach (var missile in _projectiles.Values)
         {
-            if (!missile.IsPlayerOwned || missile.HasHit(creature.EntityId) || !WardenEvasion.TryDirection(creature.Position, creature.Radius, missile.Position, missile.Velocity, missile.Radius, missile.RemainingRange, out var direction) || !CurrentGeometry.HasLineOfSight(creature.Position, missile.Position)) continue;
+            if (!missile.IsPlayerOwned || missile.HasHit(creature.EntityId) || !TryWardenDodge(creature.Position, creature.Radius, missile.Position, missile.Velocity, missile.Radius, missile.RemainingRange, out var direction) || !CurrentGeometry.HasLineOfSight(creature.Position, missile.Position)) continue;
             var dodgeDistance = creature.Definition.Speed * 2.4f * 12f / 60f;
             var desired = creature.Position + direction * dodgeDistance;
             if ((CurrentGeometry.FindNearestWalkable(desired, creature.Radius) - desired).LengthSquared > 1f || !CurrentGeometry.HasLineOfSight(creature.Position, desired))
@@ -506,7 +506,7 @@ public sealed partial class DungeonSimulation
             var phaseJitter = phaseJitterLimit == 0 ? 0u : creature.EntityId % (phaseJitterLimit * 2u + 1u);
             creature.MovePhaseEndsAtTick = serverTick + Math.Max(1u, phaseTicks + phaseJitter - phaseJitterLimit);
             snapShot = creature.MoveHolding
-                && (creature.Rank != CreatureRank.Basic
+                && (creature.Rank != CreatureRank.Normal
                     || Mix32(RunId ^ creature.EntityId * 0x27D4EB2Fu ^ serverTick ^ MageSnapShotSalt) % 100u < 50u);
         }
         return creature.MoveHolding;

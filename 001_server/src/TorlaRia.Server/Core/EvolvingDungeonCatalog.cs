@@ -120,9 +120,9 @@ public static class EvolvingDungeonCatalog
 
     public static int DefaultHazardBurstCount(DungeonStageSlot stage) => stage switch
     {
-        DungeonStageSlot.Stage2 => 1,
-        DungeonStageSlot.Stage3 => 2,
-        DungeonStageSlot.EndBoss => 7,
+        DungeonStageSlot.StageTwo => 1,
+        DungeonStageSlot.StageThree => 2,
+        DungeonStageSlot.Inferno => 7,
         _ => 0,
     };
 

@@ -42,12 +42,12 @@ public sealed partial class DungeonSimulation
             {
                 player.DashRemaining = 0f;
                 player.DashEndsAtTick = serverTick;
-                if (player.HasRune(RuneKind.Aegis))
+                if (player.HasRune(RuneKind.Dash))
                 {
                     player.ActivateDashRuneShield(serverTick);
                 }
 
-                if (player.HasRune(RuneKind.Unbound))
+                if (player.HasRune(RuneKind.ZephyrStep))
                 {
                     player.SlowEndsAtTick = 0;
                     player.HeavySlowEndsAtTick = 0;
@@ -57,7 +57,7 @@ public sealed partial class DungeonSimulation
                 player.DashSpeedMultiplier = 1f;
             }
 
-            if (player.HasRune(RuneKind.Contagion))
+            if (player.HasRune(RuneKind.EmberTrail))
             {
                 if (_dungeonKind == DungeonKind.Pvp)
                 {
@@ -70,7 +70,7 @@ public sealed partial class DungeonSimulation
                         }
 
                         var ignoredContactTime = 0f;
-                        if (!GridCollision.SegmentHitsCircle(before, player.Position, enemy.Position, 59f, ref ignoredContactTime))
+                        if (!GridCollision.SegmentHitsCircle(before, player.Position, enemy.Position, 59f, out ignoredContactTime))
                         {
                             continue;
                         }
@@ -99,7 +99,7 @@ public sealed partial class DungeonSimulation
                     }
 
                     var ignoredContactTime = 0f;
-                    if (!GridCollision.SegmentHitsCircle(before, player.Position, creature.Position, creature.Radius + 38f, ref ignoredContactTime))
+                    if (!GridCollision.SegmentHitsCircle(before, player.Position, creature.Position, creature.Radius + 38f, out ignoredContactTime))
                     {
                         continue;
                     }
@@ -117,7 +117,7 @@ public sealed partial class DungeonSimulation
                     if (travelDelta.LengthSquared > 1f)
                     {
                         SpawnCreatureAreaEffect(
-                            EnvironmentalHazardKind.VolcanicGround,
+                            EnvironmentalHazardKind.BurningGround,
                             before + (player.Position - before) * 0.5f,
                             76f,
                             0,
@@ -125,9 +125,9 @@ public sealed partial class DungeonSimulation
                             0,
                             240,
                             0,
-                            RuneDefinition.For(RuneKind.Contagion).VisualId);
+                            RuneDefinition.For(RuneKind.EmberTrail).VisualId);
                         SpawnCreatureAreaEffect(
-                            EnvironmentalHazardKind.VolcanicGround,
+                            EnvironmentalHazardKind.BurningGround,
                             player.Position,
                             76f,
                             0,
@@ -135,7 +135,7 @@ public sealed partial class DungeonSimulation
                             0,
                             240,
                             0,
-                            RuneDefinition.For(RuneKind.Contagion).VisualId);
+                            RuneDefinition.For(RuneKind.EmberTrail).VisualId);
                     }
                 }
             }
@@ -145,14 +145,14 @@ public sealed partial class DungeonSimulation
                 if (target.IsDowned && target.PeerId != player.PeerId && target.IsConnected)
                 {
                     var hitTime = 0f;
-                    if (GridCollision.SegmentHitsCircle(before, player.Position, target.Position, 21f + MovementConfig.Default.CollisionRadius, ref hitTime))
+                    if (GridCollision.SegmentHitsCircle(before, player.Position, target.Position, 21f + MovementConfig.Default.CollisionRadius, out hitTime))
                     {
                         ReviveDownedPlayer(target, serverTick);
                     }
                 }
             }
 
-            if (player.HasRune(RuneKind.Kinetic))
+            if (player.HasRune(RuneKind.TempestDash))
             {
                 var pushDirection = player.Position - before;
                 if (pushDirection.LengthSquared > 0.0001f)
@@ -162,7 +162,7 @@ public sealed partial class DungeonSimulation
                         player.Position,
                         RuneCrafting.ScaleLength(96f, pushPotency),
                         RuneCrafting.ScaleLength(120f, pushPotency) * 6.5f,
-                        preserveFriendlyTargets: false,
+                        includePlayers: false,
                         serverTick);
                     if (_dungeonKind == DungeonKind.Pvp)
                     {
@@ -181,7 +181,7 @@ public sealed partial class DungeonSimulation
                 }
             }
 
-            if (player.HasRune(RuneKind.Hunter))
+            if (player.HasRune(RuneKind.RiftStone))
             {
                 if (_dungeonKind == DungeonKind.Pvp)
                 {
@@ -193,7 +193,7 @@ public sealed partial class DungeonSimulation
                         }
 
                         var ignoredContactTime = 0f;
-                        if (!GridCollision.SegmentHitsCircle(before, player.Position, target.Position, 59f, ref ignoredContactTime))
+                        if (!GridCollision.SegmentHitsCircle(before, player.Position, target.Position, 59f, out ignoredContactTime))
                         {
                             continue;
                         }
@@ -212,7 +212,7 @@ public sealed partial class DungeonSimulation
                     }
 
                     var ignoredContactTime = 0f;
-                    if (!GridCollision.SegmentHitsCircle(before, player.Position, creature.Position, creature.Radius + 38f, ref ignoredContactTime))
+                    if (!GridCollision.SegmentHitsCircle(before, player.Position, creature.Position, creature.Radius + 38f, out ignoredContactTime))
                     {
                         continue;
                     }
@@ -316,13 +316,13 @@ public sealed partial class DungeonSimulation
                 if (_groundAreas.Remove(area.EntityId))
                 {
                     _groundAreaOrderDirty = true;
-                    _projectileTerminals.Enqueue(new ProjectileTerminalEvent(area.EntityId, area.OwnerPeerId, serverTick, EntityExitReason.Resolved, area.Position, NetVector2.Zero, 0));
+                    _projectileTerminals.Enqueue(new ProjectileTerminalEvent(area.EntityId, area.OwnerPeerId, serverTick, EntityExitReason.Detonated, area.Position, NetVector2.Zero, 0));
                 }
 
                 var potency = area.Potency;
                 var radius = NovaRadius(area);
                 var initialDamage = NovaInitialDamage(area);
-                EmitRuneEffect(_players.GetValueOrDefault(area.OwnerPeerId), 3, area.IsVortexRune ? RuneEffectKind.VortexNova : RuneEffectKind.ContagionBurst, area.EntityId, 0, area.Position, area.Position, serverTick, radius);
+                EmitRuneEffect(_players.GetValueOrDefault(area.OwnerPeerId), 3, area.IsVortexRune ? RuneEffectKind.Pull : RuneEffectKind.Explosion, area.EntityId, 0, area.Position, area.Position, serverTick, radius);
                 if (_dungeonKind == DungeonKind.Pvp)
                 {
                     var owner = _players.GetValueOrDefault(area.OwnerPeerId);
@@ -345,9 +345,9 @@ public sealed partial class DungeonSimulation
                             continue;
                         }
 
-                        DamagePlayer(target, area.EntityId, initialDamage, serverTick, 3, DamageKind.Magic, owner.PeerId,
-                            new MagicDamageRequest(initialDamage, MagicDamageCategory.AreaOfEffect, MagicAreaOfEffect: true),
-                            impactProfile: (area.IsVolcanicRune && delta.LengthSquared <= MathF.Pow(radius * 0.4f + 21f, 2f)) ? DeathImpactProfile.HighDiagonalBurst : DeathImpactProfile.Standard);
+                        DamagePlayer(target, area.EntityId, initialDamage, serverTick, 3, DamageKind.Normal, owner.PeerId,
+                            new MagicDamageRequest(initialDamage, MagicDamageCategory.Normal, MagicAreaOfEffect: true),
+                            deathImpact: (area.IsVolcanicRune && delta.LengthSquared <= MathF.Pow(radius * 0.4f + 21f, 2f)) ? DeathImpactProfile.Directional : DeathImpactProfile.Standard);
                         if (!target.IsAlive)
                         {
                             continue;
@@ -406,15 +406,15 @@ public sealed partial class DungeonSimulation
                         initialDamage,
                         serverTick,
                         3,
-                        DamageKind.Magic,
-                        CombatEventFlags.AreaOfEffect | (slowedAtStrike ? CombatEventFlags.Chained : CombatEventFlags.None),
+                        DamageKind.Normal,
+                        CombatEventFlags.None | (slowedAtStrike ? CombatEventFlags.ComboBonus : CombatEventFlags.None),
                         _players.GetValueOrDefault(area.OwnerPeerId),
                         new MagicDamageRequest(
                             initialDamage,
-                            slowedAtStrike ? MagicDamageCategory.ChainAfflicted : MagicDamageCategory.AreaOfEffect,
+                            slowedAtStrike ? MagicDamageCategory.Combo : MagicDamageCategory.Normal,
                             MagicAreaOfEffect: true,
                             MagicChained: slowedAtStrike),
-                        impactProfile: area.IsVolcanicRune && (creature.Position - area.Position).LengthSquared <= MathF.Pow(radius * 0.4f + creature.Radius, 2f) ? DeathImpactProfile.HighDiagonalBurst : DeathImpactProfile.Standard);
+                        deathImpact: area.IsVolcanicRune && (creature.Position - area.Position).LengthSquared <= MathF.Pow(radius * 0.4f + creature.Radius, 2f) ? DeathImpactProfile.Directional : DeathImpactProfile.Standard);
                     if (creature.State == CreatureAiState.Dead)
                     {
                         continue;
@@ -438,14 +438,14 @@ public sealed partial class DungeonSimulation
 
                 if (area.IsVortexRune)
                 {
-                    ApplyRadialImpulse(area.Position, radius, -RuneCrafting.ScaleLength(90f, potency) * 6.5f, preserveFriendlyTargets: false, serverTick);
+                    ApplyRadialImpulse(area.Position, radius, -RuneCrafting.ScaleLength(90f, potency) * 6.5f, includePlayers: false, serverTick);
                 }
                 else
                 {
                     var impulsePerTick = area.IsVolcanicRune ? RuneCrafting.ScaleLength(150f, potency) : area.IsIceRune ? 0f : 110f;
                     if (impulsePerTick > 0f)
                     {
-                        ApplyRadialImpulse(area.Position, radius, impulsePerTick * 6.5f, preserveFriendlyTargets: false, serverTick);
+                        ApplyRadialImpulse(area.Position, radius, impulsePerTick * 6.5f, includePlayers: false, serverTick);
                     }
                 }
 
@@ -458,11 +458,11 @@ public sealed partial class DungeonSimulation
     }
 
     private static TimedRunePayload CreateContagionSeed(PlayerState source, uint sourceEntityId, uint tick) =>
-        new TimedRunePayload(RuneEffectKind.Contagion, tick + (uint)RangedRepositionJitterTicks, tick + (uint)SpawnStaggerPercent, RuneCrafting.Scale(6, source.SocketPotency(1)), sourceEntityId, source.PeerId, 1f);
+        new TimedRunePayload(RuneEffectKind.ContagionBurn, tick + (uint)RangedRepositionJitterTicks, tick + (uint)SpawnStaggerPercent, RuneCrafting.Scale(6, source.SocketPotency(1)), sourceEntityId, source.PeerId, 1f);
 
     private void SpreadContagion(CreatureState struck, PlayerState source, uint serverTick, TimedRunePayload payload)
     {
-        if (payload.Kind == RuneEffectKind.None)
+        if (payload.Kind == default(RuneEffectKind))
         {
             return;
         }
@@ -486,12 +486,12 @@ public sealed partial class DungeonSimulation
                 damage,
                 serverTick,
                 1,
-                DamageKind.Magic,
-                CombatEventFlags.Chained,
+                DamageKind.Normal,
+                CombatEventFlags.ComboBonus,
                 source,
                 new MagicDamageRequest(
                     damage,
-                    MagicDamageCategory.ChainAfflicted,
+                    MagicDamageCategory.Combo,
                     MagicChained: true),
                 true);
             EmitRuneEffect(source, 1, payload.Kind, struck.EntityId, next!.EntityId, struck.Position, next.Position, serverTick, 0, payload.EndsAtTick - serverTick);
@@ -500,7 +500,7 @@ public sealed partial class DungeonSimulation
 
     private void SpreadPvpContagion(PlayerState struck, PlayerState source, uint serverTick, TimedRunePayload payload)
     {
-        if (payload.Kind == RuneEffectKind.None)
+        if (payload.Kind == default(RuneEffectKind))
         {
             return;
         }
@@ -515,8 +515,8 @@ public sealed partial class DungeonSimulation
         {
             next.ReceiveContagion(payload, source.PeerId);
             var damage = RuneCrafting.Scale(8, source.SocketPotency(1));
-            DamagePlayer(next, PlayerEntityId(struck.PeerId), damage, serverTick, 1, DamageKind.Magic, source.PeerId,
-                new MagicDamageRequest(damage, MagicDamageCategory.ChainAfflicted, MagicChained: true), true);
+            DamagePlayer(next, PlayerEntityId(struck.PeerId), damage, serverTick, 1, DamageKind.Normal, source.PeerId,
+                new MagicDamageRequest(damage, MagicDamageCategory.Combo, MagicChained: true), true);
             EmitRuneEffect(source, 1, payload.Kind, PlayerEntityId(struck.PeerId), PlayerEntityId(next.PeerId), struck.Position, next.Position, serverTick, 0, payload.EndsAtTick - serverTick);
         }
     }
@@ -546,15 +546,15 @@ public sealed partial class DungeonSimulation
                 arcDamage,
                 serverTick,
                 3,
-                DamageKind.Magic,
-                CombatEventFlags.Chained,
+                DamageKind.Normal,
+                CombatEventFlags.ComboBonus,
                 sourcePeerId,
                 new MagicDamageRequest(
                     arcDamage,
-                    MagicDamageCategory.ChainAfflicted,
+                    MagicDamageCategory.Combo,
                     MagicAreaOfEffect: true,
                     MagicChained: true));
-            EmitRuneEffect(sourcePeerId, 3, RuneEffectKind.ChainLightningNova, area.EntityId, target.EntityId, area.Position, target.Position, serverTick);
+            EmitRuneEffect(sourcePeerId, 3, RuneEffectKind.ChainNova, area.EntityId, target.EntityId, area.Position, target.Position, serverTick);
         }
     }
 

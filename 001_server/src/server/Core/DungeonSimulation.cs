@@ -12,7 +12,7 @@ public sealed partial class DungeonSimulation
     {
         if (slotId >= _encounter.Slots.Count || _encounter.Slots[slotId].SlotId != slotId)
         {
-            return DungeonStageSlot.None;
+            return DungeonStageSlot.Base;
         }
         return _stageByGroup.GetValueOrDefault(_encounter.Slots[slotId].GroupId);
     }
@@ -45,9 +45,9 @@ public sealed partial class DungeonSimulation
         if (Phase != DungeonRunPhase.Town) { return false; }
         if ((teams.Count != 2 && teams.Count != 4)
             || teams.Keys.Any(id => !_players.ContainsKey(id))
-            || teams.Values.Any(team => team is not (PvpTeam.Alpha or PvpTeam.Bravo))
-            || teams.Values.Count(team => team == PvpTeam.Alpha) != teams.Count / 2
-            || teams.Values.Count(team => team == PvpTeam.Bravo) != teams.Count / 2)
+            || teams.Values.Any(team => team is not (PvpTeam.Red or PvpTeam.Blue))
+            || teams.Values.Count(team => team == PvpTeam.Red) != teams.Count / 2
+            || teams.Values.Count(team => team == PvpTeam.Blue) != teams.Count / 2)
         { return false; }
 
         _pvpTeams.Clear();
@@ -98,7 +98,8 @@ public sealed partial class DungeonSimulation
         _players[peerId] = new PlayerState(peerId, safeSpawn);
         _emptySinceTick = 0;
         _hasEmptySinceTick = false;
-        if (Phase == DungeonRunPhase.Town)
+        // The first arrival starts a waiting room's run; joining a town keeps it a town.
+        if (Phase == DungeonRunPhase.Waiting)
         {
             Phase = DungeonRunPhase.Active;
         }
@@ -114,7 +115,7 @@ public sealed partial class DungeonSimulation
     {
         if (_players.TryGetValue(peerId, out PlayerState? player))
         {
-            StopBeam(player, serverTick, EntityExitReason.Evicted);
+            StopBeam(player, serverTick, EntityExitReason.Cancelled);
             player.ClearTransientAbilities();
         }
         _players.Remove(peerId);
@@ -152,7 +153,7 @@ public sealed partial class DungeonSimulation
         if (!connected)
         {
             // Hold the disconnected player harmlessly in place for the protection window.
-            StopBeam(player, serverTick, EntityExitReason.Evicted);
+            StopBeam(player, serverTick, EntityExitReason.Cancelled);
             player.ClearTransientAbilities();
             player.DisconnectedAtTick = serverTick;
             unchecked
@@ -165,8 +166,8 @@ public sealed partial class DungeonSimulation
             player.DisconnectedAtTick = 0;
             if (!player.IsAlive && IsAtOrAfter(serverTick, player.RespawnAtTick))
             {
-                player.Restore(serverTick, initialRunSpawn: true,
-                    pointOnDeath: _dungeonKind == DungeonKind.Pvp);
+                player.Restore(serverTick, protect: true,
+                    preserveCooldowns: _dungeonKind == DungeonKind.Pvp);
             }
         }
         return true;
@@ -177,19 +178,19 @@ public sealed partial class DungeonSimulation
         CoopActionMessage command,
         uint serverTick)
     {
-        CoopActionResultCode result = CoopActionResultCode.InvalidCommand;
+        CoopActionResultCode result = CoopActionResultCode.InvalidTarget;
         if (Phase != DungeonRunPhase.Active)
         {
-            result = CoopActionResultCode.WrongState;
+            result = CoopActionResultCode.PhaseLocked;
         }
         else if (!_players.TryGetValue(actorPeerId, out PlayerState? actor) || !actor.IsAlive || !actor.IsConnected)
         {
-            result = CoopActionResultCode.InvalidCommand;
+            result = CoopActionResultCode.InvalidTarget;
         }
         else if (command.Kind == CoopActionKind.CancelRevive)
         {
             _reviveAttempts.Remove(actorPeerId);
-            result = CoopActionResultCode.Cancelled;
+            result = CoopActionResultCode.Interrupted;
         }
         else
         {
@@ -198,7 +199,7 @@ public sealed partial class DungeonSimulation
                 || !_players.TryGetValue(targetPeerId, out PlayerState? target)
                 || !target.IsDowned || !target.IsConnected)
             {
-                result = CoopActionResultCode.InvalidCommand;
+                result = CoopActionResultCode.InvalidTarget;
             }
             else if ((actor.Position - target.Position).Length > ReviveRange)
             {
@@ -307,18 +308,18 @@ public sealed partial class DungeonSimulation
         _evolvingBlueprint.Revision,
         _evolvingBlueprint.Level,
         (byte)_checkpoints.Count,
-        _evolvingBlueprint.IsCommitted ? DungeonBlueprintStatus.Committed : DungeonBlueprintStatus.Draft);
+        _evolvingBlueprint.IsCommitted ? DungeonBlueprintStatus.Locked : DungeonBlueprintStatus.Draft);
     public bool TryChangeRuneEquipment(long peerId, InventoryCommand command)
     {
         if (!_players.TryGetValue(peerId, out PlayerState? player))
         {
             return false;
         }
-        if (command.Kind == InventoryCommandKind.MoveRune)
+        if (command.Kind == InventoryCommandKind.Move)
         {
             return player.MoveRune(command.BagSlot, command.TargetSlot);
         }
-        if (command.Kind == InventoryCommandKind.CombineRunes)
+        if (command.Kind == InventoryCommandKind.Combine)
         {
             return Phase == DungeonRunPhase.Town
                 && player.CombineRunes(
@@ -399,7 +400,7 @@ public sealed partial class DungeonSimulation
             _evolvingBlueprint.Revision,
             _evolvingBlueprint.Level,
             (byte)_checkpoints.Count,
-            _evolvingBlueprint.IsCommitted ? DungeonBlueprintStatus.Committed : DungeonBlueprintStatus.Draft,
+            _evolvingBlueprint.IsCommitted ? DungeonBlueprintStatus.Locked : DungeonBlueprintStatus.Draft,
             EvolvingDungeonCatalog.RequiredDifficultyPointsForLevel(_evolvingBlueprint.Level),
             _evolvingBlueprint.SpentDifficulty,
             (ushort)_evolvingBlueprint.Stages.Sum(stage => stage.CreatureCount),
@@ -424,52 +425,52 @@ public sealed partial class DungeonSimulation
         {
             EditableStageDefinition stage = stages[slot];
             DungeonStageSlot stageSlot = (DungeonStageSlot)(byte)(slot + 1);
-            values.Add(new(stageSlot, 0, DungeonCreatureKind.Swift, DungeonEditorProperty.Count, stage.SwiftCount));
-            values.Add(new(stageSlot, 0, DungeonCreatureKind.Brute, DungeonEditorProperty.Count, stage.BruteCount));
-            values.Add(new(stageSlot, 0, DungeonCreatureKind.Spitter, DungeonEditorProperty.Count, stage.SpitterCount));
-            values.Add(new(stageSlot, 0, DungeonCreatureKind.Mage, DungeonEditorProperty.Count, stage.MageCount));
-            values.Add(new(stageSlot, 0, DungeonCreatureKind.Shaman, DungeonEditorProperty.Count, stage.ShamanCount));
+            values.Add(new(stageSlot, 0, DungeonCreatureKind.FastHunter, DungeonEditorProperty.CreatureCount, stage.SwiftCount));
+            values.Add(new(stageSlot, 0, DungeonCreatureKind.HeavyBrute, DungeonEditorProperty.CreatureCount, stage.BruteCount));
+            values.Add(new(stageSlot, 0, DungeonCreatureKind.RangedSpitter, DungeonEditorProperty.CreatureCount, stage.SpitterCount));
+            values.Add(new(stageSlot, 0, DungeonCreatureKind.ArcaneMage, DungeonEditorProperty.CreatureCount, stage.MageCount));
+            values.Add(new(stageSlot, 0, DungeonCreatureKind.SupportShaman, DungeonEditorProperty.CreatureCount, stage.ShamanCount));
             values.Add(new(
                 stageSlot,
                 0,
                 DungeonCreatureKind.None,
-                DungeonEditorProperty.SpeedPercentTenths,
+                DungeonEditorProperty.SpeedPercent,
                 stage.SpeedSteps * 10));
             values.Add(new(
                 stageSlot,
                 0,
                 DungeonCreatureKind.None,
-                DungeonEditorProperty.HealthPercentTenths,
+                DungeonEditorProperty.MaxHealthPercent,
                 stage.HealthSteps * 15));
             values.Add(new(
                 stageSlot,
                 0,
                 DungeonCreatureKind.None,
-                DungeonEditorProperty.AttackDamagePercentTenths,
+                DungeonEditorProperty.DamagePercent,
                 stage.DamageSteps * 15));
             values.Add(new(
                 stageSlot,
                 0,
                 DungeonCreatureKind.None,
-                DungeonEditorProperty.AttackFrequencyPercentTenths,
+                DungeonEditorProperty.AttackFrequencyPercent,
                 stage.AttackFrequencySteps * 10));
             values.Add(new(
                 stageSlot,
                 0,
                 DungeonCreatureKind.None,
-                DungeonEditorProperty.HazardFrequencyPercentTenths,
+                DungeonEditorProperty.HazardFrequencyPercent,
                 stage.HazardFrequencySteps * 15));
             values.Add(new(
                 stageSlot,
                 0,
                 DungeonCreatureKind.None,
-                DungeonEditorProperty.HazardDamagePercentTenths,
+                DungeonEditorProperty.HazardDamagePercent,
                 stage.HazardDamageSteps * 15));
             values.Add(new(
                 stageSlot,
                 0,
                 DungeonCreatureKind.None,
-                DungeonEditorProperty.OffensiveModifiers,
+                DungeonEditorProperty.StageModifiers,
                 (ushort)stage.Modifiers));
             values.Add(new(stageSlot, 0, DungeonCreatureKind.None, DungeonEditorProperty.ElitePercent,
                 stage.ElitePercent));
@@ -477,13 +478,13 @@ public sealed partial class DungeonSimulation
                 stageSlot,
                 0,
                 DungeonCreatureKind.None,
-                DungeonEditorProperty.SpecialSkillPercentTenths,
+                DungeonEditorProperty.SpecialSkillPercent,
                 stage.SpecialSkillSteps * 20));
             values.Add(new(
                 stageSlot,
                 0,
                 DungeonCreatureKind.None,
-                DungeonEditorProperty.HealDropPercentTenths,
+                DungeonEditorProperty.HealDropReductionPercent,
                 stage.HealDropReductionSteps * 20));
         }
         return values.ToArray();

@@ -14,14 +14,14 @@ public sealed partial class DungeonSimulation
             var target = _runeBag[targetSlot];
             if (sourceSlot == targetSlot && source.Count < 2) return false;
             var outcome = RuneCrafting.Classify(source, target);
-            if (outcome == RuneCrafting.Outcome.Invalid) return false;
+            if (outcome == RuneCrafting.Outcome.Refused) return false;
             var result = outcome switch
             {
-                RuneCrafting.Outcome.Detonation => new RuneStack(source.Kind, 2),
-                RuneCrafting.Outcome.PairComposition => new RuneStack(
+                RuneCrafting.Outcome.TierUp => new RuneStack(source.Kind, 2),
+                RuneCrafting.Outcome.Hybrid => new RuneStack(
                     (RuneKind)Math.Min((byte)source.Kind, (byte)target.Kind), 1,
-                    secondaryKind: (RuneKind)Math.Max((byte)source.Kind, (byte)target.Kind)),
-                _ => new RuneStack((RuneKind)((byte)(Mix32(rerollSeed) % (uint)Enum.GetValues<RuneKind>().Length + 1))),
+                    SecondaryKind: (RuneKind)Math.Max((byte)source.Kind, (byte)target.Kind)),
+                _ => new RuneStack((RuneKind)((byte)(Mix32(rerollSeed) % (uint)(Enum.GetValues<RuneKind>().Length - 1) + 1))),
             };
             var projected = (RuneStack[])_runeBag.Clone();
             Consume(projected, sourceSlot);
@@ -119,11 +119,11 @@ public sealed partial class DungeonSimulation
         }
 
         public PlayerStatusFlags StatusFlags => (ShieldEndsAtTick == 0 ? 0 : PlayerStatusFlags.Shielded) |
-            (UltimateCastEntityId == 0 ? 0 : PlayerStatusFlags.Ultimate) | (IsDashing ? PlayerStatusFlags.Dashing : 0) |
-            (ActiveBeamEntityId == 0 ? 0 : PlayerStatusFlags.Channeling) | (SlowEndsAtTick == 0 ? 0 : PlayerStatusFlags.Slowed) |
+            (UltimateCastEntityId == 0 ? 0 : PlayerStatusFlags.InfernoVolley) | (IsDashing ? PlayerStatusFlags.Dashing : 0) |
+            (ActiveBeamEntityId == 0 ? 0 : PlayerStatusFlags.ChannelingBeam) | (SlowEndsAtTick == 0 ? 0 : PlayerStatusFlags.Slowed) |
             (HeavySlowEndsAtTick == 0 ? 0 : PlayerStatusFlags.HeavySlowed) | (IsDowned ? PlayerStatusFlags.Downed : 0) |
             (PulledUntilTick == 0 ? 0 : PlayerStatusFlags.Pulled) |
-            (InvulnerableUntilTick == 0 ? 0 : PlayerStatusFlags.Invulnerable);
+            (InvulnerableUntilTick == 0 ? 0 : PlayerStatusFlags.SpawnProtected);
 
         public bool IsShieldedAt(uint serverTick) => ShieldEndsAtTick != 0 && !IsAtOrAfter(serverTick, ShieldEndsAtTick);
 
@@ -215,20 +215,20 @@ public sealed partial class DungeonSimulation
             if (!IsDamageOverTimeAt(tick) || IsAtOrAfter(tick, DamageOverTimeEndsAtTick))
             {
                 if (IsSparkedFor(ownerPeerId, tick))
-                    return new(RuneEffectKind.Spark, SparkEndsAtTick, 0, 0, 0, 0, SparkPotency);
+                    return new(RuneEffectKind.ContagionSpark, SparkEndsAtTick, 0, 0, 0, 0, SparkPotency);
                 return IsMarkedFor(ownerPeerId, tick)
-                    ? new(RuneEffectKind.Mark, MarkEndsAtTick, 0, 0, 0, 0, MarkPotency)
+                    ? new(RuneEffectKind.ContagionMark, MarkEndsAtTick, 0, 0, 0, 0, MarkPotency)
                     : new();
             }
-            return new(RuneEffectKind.Damage, DamageOverTimeEndsAtTick, NextDamageOverTimeTick,
+            return new(RuneEffectKind.ContagionBurn, DamageOverTimeEndsAtTick, NextDamageOverTimeTick,
                 DamageOverTimeDamage, DamageOverTimeSourceEntityId, DamageOverTimeSourcePeerId);
         }
 
         public bool Carries(RuneEffectKind kind, long ownerPeerId, uint tick) => kind switch
         {
-            RuneEffectKind.Damage => IsDamageOverTimeAt(tick),
-            RuneEffectKind.Spark => IsSparkedFor(ownerPeerId, tick),
-            RuneEffectKind.Mark => IsMarkedFor(ownerPeerId, tick),
+            RuneEffectKind.ContagionBurn => IsDamageOverTimeAt(tick),
+            RuneEffectKind.ContagionSpark => IsSparkedFor(ownerPeerId, tick),
+            RuneEffectKind.ContagionMark => IsMarkedFor(ownerPeerId, tick),
             _ => false,
         };
 
@@ -236,19 +236,19 @@ public sealed partial class DungeonSimulation
         {
             switch (payload.Kind)
             {
-                case RuneEffectKind.Damage:
+                case RuneEffectKind.ContagionBurn:
                     DamageOverTimeEndsAtTick = payload.EndsAtTick;
                     NextDamageOverTimeTick = payload.NextTick;
                     DamageOverTimeDamage = payload.Damage;
                     DamageOverTimeSourceEntityId = payload.SourceEntityId;
                     DamageOverTimeSourcePeerId = payload.SourcePeerId;
                     break;
-                case RuneEffectKind.Spark:
+                case RuneEffectKind.ContagionSpark:
                     SparkEndsAtTick = payload.EndsAtTick;
                     SparkPotency = payload.Potency;
                     SparkOwnerPeerId = spreadingPeerId;
                     break;
-                case RuneEffectKind.Mark:
+                case RuneEffectKind.ContagionMark:
                     MarkEndsAtTick = payload.EndsAtTick;
                     MarkPotency = payload.Potency;
                     MarkOwnerPeerId = spreadingPeerId;

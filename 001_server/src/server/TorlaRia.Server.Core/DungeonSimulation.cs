@@ -101,7 +101,7 @@ public sealed partial class DungeonSimulation
                         96,
                         EffectiveSpecialDamage(creature, 18),
                         serverTick,
-                        60 + impactIndex * 10,
+                        (uint)(60 + impactIndex * 10),
                         18,
                         0,
                         1114);
@@ -155,7 +155,7 @@ public sealed partial class DungeonSimulation
                     break;
                 }
                 SpawnCreatureAreaEffect(
-                    EnvironmentalHazardKind.SpitterBurst,
+                    EnvironmentalHazardKind.SpitterAcidPool,
                     creature.PendingAttackGroundTarget,
                     95,
                     EffectiveSpecialDamage(creature, 6),
@@ -192,7 +192,7 @@ public sealed partial class DungeonSimulation
                     NetVector2 playerDirection = toPlayer / playerDistance;
                     if (playerDirection.X * creature.PendingAttackDirection.X + playerDirection.Y * creature.PendingAttackDirection.Y >= 0.766f)
                     {
-                        DamagePlayer(player, creature.EntityId, EffectiveSpecialDamage(creature, 8), serverTick, creature.Slot.Archetype is CreatureArchetype.NightBulwark or CreatureArchetype.ThresholdWarden ? (ushort)1101 : (ushort)1031);
+                        DamagePlayer(player, creature.EntityId, EffectiveSpecialDamage(creature, 8), serverTick, creature.Slot.Archetype is CreatureArchetype.NightBulwark or CreatureArchetype.ThresholdWarden ? (ushort)1101 : (ushort)1031, DamageKind.Melee);
                         hit = true;
                     }
                 }
@@ -236,7 +236,7 @@ public sealed partial class DungeonSimulation
                 }
                 else if (distance <= creature.Definition.AttackRange + 6f)
                 {
-                    DamagePlayer(target, creature.EntityId, EffectiveCreatureDamage(creature, creature.Damage), serverTick, 1000, DamageKind.CreatureMelee);
+                    DamagePlayer(target, creature.EntityId, EffectiveCreatureDamage(creature, creature.Damage), serverTick, 1000, DamageKind.Melee);
                 }
                 break;
         }
@@ -251,7 +251,7 @@ public sealed partial class DungeonSimulation
         float speed = projectileSpeed > 0 ? projectileSpeed : slowTicks > 0 ? 760f : creature.Definition.ProjectileSpeed;
         if (disperse && IsAuthoredTimedRun)
         {
-            (direction, speed) = ProjectileDispersion.Apply(direction, speed, RunId, creature.EntityId, creature.AttackCount);
+            (direction, speed) = ProjectileDispersion.Apply(direction, speed, RunId, creature.EntityId, creature.AttackCount, false);
         }
         else
         {
@@ -269,7 +269,7 @@ public sealed partial class DungeonSimulation
             visualId > 0 ? visualId : slowTicks > 0 ? (ushort)1003 : (ushort)101,
             abilityId > 0 ? abilityId : slowTicks > 0 ? (ushort)1003 : (ushort)1001,
             serverTick,
-            MagicDamageCategory.None,
+            MagicDamageCategory.Normal,
             false,
             slowTicks,
             false,
@@ -391,7 +391,7 @@ public sealed partial class DungeonSimulation
     private ushort EffectiveSpecialDamage(CreatureState creature, ushort baseDamage)
     {
         int archetypeDamage = Math.Max(
-            1, CreatureDefinition.For(creature.Slot.Archetype).Damage);
+            1, (int)CreatureDefinition.For(creature.Slot.Archetype).Damage);
         float damageRatio = creature.Damage / (float)archetypeDamage;
         return EffectiveCreatureDamage(
             creature,

@@ -14,7 +14,7 @@ public static class FinalDungeonRewardSettlement
         var stones = singles.Select(kind => new RuneStack(kind, 1, 1)).ToList();
         for (int first = 0; first < singles.Length; first++)
             for (int second = first + 1; second < singles.Length; second++)
-                if (RuneCrafting.Classify(new RuneStack(singles[first], 1, 1), new RuneStack(singles[second], 1, 1)) == RuneCrafting.Outcome.Combine)
+                if (RuneCrafting.Classify(new RuneStack(singles[first], 1, 1), new RuneStack(singles[second], 1, 1)) == RuneCrafting.Outcome.Hybrid)
                     stones.Add(new RuneStack(singles[first], 1, 1, singles[second]));
         return stones.ToArray();
     }
@@ -180,7 +180,7 @@ public static class FinalDungeonRewardSettlement
             (rune.Kind < rune.SecondaryKind && Enum.IsDefined(rune.SecondaryKind) &&
              RuneCrafting.Classify(new RuneStack(rune.Kind, 1, 1),
                 new RuneStack(rune.SecondaryKind, 1, 1)) ==
-                RuneCrafting.Outcome.Combine));
+                RuneCrafting.Outcome.Hybrid));
 
     internal static bool TryAddRune(PlayerInventorySnapshot inventory, RuneStack rune,
         out PlayerInventorySnapshot granted)

@@ -25,7 +25,7 @@ public partial class ServerNetworkService : Node
             Viewport = viewport;
             World = world;
             Pvp = new PvpMatchSession();
-            LastPartyDungeonPhase = DungeonPhase.Victory;
+            LastPartyDungeonPhase = DungeonPhase.Completed;
             ProgressionOwnerId = string.Empty;
             StatsMode = new PartyStatsModeLatch();
             RunStats = new(StringComparer.Ordinal);
@@ -212,8 +212,8 @@ public partial class ServerNetworkService : Node
             pair.Value.PlayerSessionId,
             PlayerEntityId(pair.Value.PlayerId),
             (pair.Value.IsPartyReady ? PartyMemberFlags.Ready : 0) |
-            (_partySession?.IsLoaded(pair.Value.PlayerSessionId) ?? false ? PartyMemberFlags.WorldLoaded : 0) |
-            (pair.Value.PlayerId == _partyLeaderPeerId ? PartyMemberFlags.Host : 0) | PartyMemberFlags.Alive,
+            (_partySession?.IsLoaded(pair.Value.PlayerSessionId) ?? false ? PartyMemberFlags.Loaded : 0) |
+            (pair.Value.PlayerId == _partyLeaderPeerId ? PartyMemberFlags.Leader : 0) | PartyMemberFlags.Connected,
             PersonalProgressFor(pair.Value.Identity.ExternalPlayerId).HasDallevexSlayerTitle);
 
     private bool ReservationBelongsHere(ReconnectReservation value)

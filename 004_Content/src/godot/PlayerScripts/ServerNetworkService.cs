@@ -293,7 +293,7 @@ public partial class ServerNetworkService : Node
                                     connectedPeer.Room.World.ServerTick,
                                     (byte)notified,
                                     durableReceipt.Runes[notified],
-                                    RuneKind.Void))))
+                                    RuneKind.None))))
                             break;
                         notified++;
                     }
@@ -366,7 +366,7 @@ public partial class ServerNetworkService : Node
                 false,
                 false,
                 0,
-                RuneKind.Void,
+                RuneKind.None,
                 false,
                 FinalDungeonRewardSettlement.AllObtainableStones(),
                 0));
@@ -375,10 +375,10 @@ public partial class ServerNetworkService : Node
             Guid.NewGuid(),
             RequireRoom().Code,
             runId,
-            TargetRunJournalPhase.EntryCommitted,
+            TargetRunJournalPhase.Active,
             DateTimeOffset.UtcNow,
             participants,
-            DungeonKind.ThirdTarget,
+            DungeonKind.Target,
             false,
             6);
         if (!_targetRunJournalStore.Save(journal))
@@ -397,7 +397,7 @@ public partial class ServerNetworkService : Node
     {
         foreach (var journal in _targetRunJournalStore.LoadAll())
         {
-            if (journal.Kind != DungeonKind.ThirdTarget)
+            if (journal.Kind != DungeonKind.Target)
             {
                 _targetRunJournalStore.Delete(journal.AttemptId);
                 continue;
@@ -407,7 +407,7 @@ public partial class ServerNetworkService : Node
                 ProcessCompletedTargetJournal(journal);
                 continue;
             }
-            if (journal.Phase != TargetRunJournalPhase.OfferingPrepared ||
+            if (journal.Phase != TargetRunJournalPhase.Prepared ||
                 journal.RewardVersion != 0 ||
                 RecoverLegacyPreparedOffering(journal))
                 _targetRunJournalStore.Delete(journal.AttemptId);
@@ -470,7 +470,7 @@ public partial class ServerNetworkService : Node
         foreach (var stored in _targetRunJournalStore.LoadAll())
         {
             if (stored.Phase == TargetRunJournalPhase.Completed &&
-                stored.Kind == DungeonKind.ThirdTarget)
+                stored.Kind == DungeonKind.Target)
                 ProcessCompletedTargetJournal(stored, onlyExternalPlayerId);
         }
         foreach (var id in onlyExternalPlayerId is null

@@ -98,17 +98,17 @@ public sealed partial class DungeonSimulation
         public TimedRunePayload CaptureContagion(uint tick, long ownerPeerId)
         {
             if (IsDamageOverTimeAt(tick) && !IsAtOrAfter(tick, DamageOverTimeEndsAtTick))
-                return new TimedRunePayload(RuneEffectKind.Flame, DamageOverTimeEndsAtTick, NextDamageOverTimeTick, DamageOverTimeDamage, DamageOverTimeSourceEntityId, DamageOverTimeSourcePeerId, 1f);
+                return new TimedRunePayload(RuneEffectKind.ContagionBurn, DamageOverTimeEndsAtTick, NextDamageOverTimeTick, DamageOverTimeDamage, DamageOverTimeSourceEntityId, DamageOverTimeSourcePeerId, 1f);
             if (IsSparkedFor(ownerPeerId, tick))
-                return new TimedRunePayload(RuneEffectKind.Spark, SparkEndsAtTick, 0u, 0, 0u, 0L, SparkPotency);
-            return IsMarkedFor(ownerPeerId, tick) ? new TimedRunePayload(RuneEffectKind.Mark, MarkEndsAtTick, 0u, 0, 0u, 0L, MarkPotency) : default;
+                return new TimedRunePayload(RuneEffectKind.ContagionSpark, SparkEndsAtTick, 0u, 0, 0u, 0L, SparkPotency);
+            return IsMarkedFor(ownerPeerId, tick) ? new TimedRunePayload(RuneEffectKind.ContagionMark, MarkEndsAtTick, 0u, 0, 0u, 0L, MarkPotency) : default;
         }
 
         public bool Carries(RuneEffectKind kind, long ownerPeerId, uint tick) => kind switch
         {
-            RuneEffectKind.Flame => IsDamageOverTimeAt(tick),
-            RuneEffectKind.Spark => IsSparkedFor(ownerPeerId, tick),
-            RuneEffectKind.Mark => IsMarkedFor(ownerPeerId, tick),
+            RuneEffectKind.ContagionBurn => IsDamageOverTimeAt(tick),
+            RuneEffectKind.ContagionSpark => IsSparkedFor(ownerPeerId, tick),
+            RuneEffectKind.ContagionMark => IsMarkedFor(ownerPeerId, tick),
             _ => false,
         };
 
@@ -116,19 +116,19 @@ public sealed partial class DungeonSimulation
         {
             switch (payload.Kind)
             {
-                case RuneEffectKind.Flame:
+                case RuneEffectKind.ContagionBurn:
                     DamageOverTimeEndsAtTick = payload.EndsAtTick;
                     NextDamageOverTimeTick = payload.NextTick;
                     DamageOverTimeDamage = payload.Damage;
                     DamageOverTimeSourceEntityId = payload.SourceEntityId;
                     DamageOverTimeSourcePeerId = payload.SourcePeerId;
                     return;
-                case RuneEffectKind.Spark:
+                case RuneEffectKind.ContagionSpark:
                     SparkEndsAtTick = payload.EndsAtTick;
                     SparkPotency = payload.Potency;
                     SparkOwnerPeerId = spreadingPeerId;
                     return;
-                case RuneEffectKind.Mark:
+                case RuneEffectKind.ContagionMark:
                     MarkEndsAtTick = payload.EndsAtTick;
                     MarkPotency = payload.Potency;
                     MarkOwnerPeerId = spreadingPeerId;
@@ -199,7 +199,7 @@ public sealed partial class DungeonSimulation
         {
             return new SimulationEntitySnapshot(
                 EntityId,
-                SimulationEntityKind.Creature,
+                EntityKind.Creature,
                 Slot.Archetype,
                 Definition.VisualId,
                 Position,
@@ -222,16 +222,16 @@ public sealed partial class DungeonSimulation
                 0u,
                 (Rank == CreatureRank.Elite ? EntityStatusFlags.Elite : EntityStatusFlags.None) |
                 (Rank == CreatureRank.Boss ? EntityStatusFlags.Boss : EntityStatusFlags.None) |
-                (DamageOverTimeEndsAtTick == 0u ? EntityStatusFlags.None : EntityStatusFlags.Flame) |
-                (SlowEndsAtTick == 0u ? EntityStatusFlags.None : EntityStatusFlags.Slow) |
-                (StunEndsAtTick == 0u ? EntityStatusFlags.None : EntityStatusFlags.Stun) |
-                (MarkEndsAtTick == 0u ? EntityStatusFlags.None : EntityStatusFlags.Mark) |
+                (DamageOverTimeEndsAtTick == 0u ? EntityStatusFlags.None : EntityStatusFlags.DamageOverTime) |
+                (SlowEndsAtTick == 0u ? EntityStatusFlags.None : EntityStatusFlags.Slowed) |
+                (StunEndsAtTick == 0u ? EntityStatusFlags.None : EntityStatusFlags.Stunned) |
+                (MarkEndsAtTick == 0u ? EntityStatusFlags.None : EntityStatusFlags.Marked) |
                 (VulnerableEndsAtTick == 0u ? EntityStatusFlags.None : EntityStatusFlags.Vulnerable) |
-                (FocusEndsAtTick == 0u ? EntityStatusFlags.None : EntityStatusFlags.Focus) |
-                (SparkEndsAtTick == 0u ? EntityStatusFlags.None : EntityStatusFlags.Spark) |
+                (FocusEndsAtTick == 0u ? EntityStatusFlags.None : EntityStatusFlags.Focused) |
+                (SparkEndsAtTick == 0u ? EntityStatusFlags.None : EntityStatusFlags.Sparked) |
                 (EmpoweredEndsAtTick == 0u ? EntityStatusFlags.None : EntityStatusFlags.Empowered) |
                 (GuardTelegraphEndsAtTick == 0u ? EntityStatusFlags.None : EntityStatusFlags.GuardTelegraph) |
-                (GuardEndsAtTick == 0u ? EntityStatusFlags.None : EntityStatusFlags.Guarded),
+                (GuardEndsAtTick == 0u ? EntityStatusFlags.None : EntityStatusFlags.Guarding),
                 DamageOverTimeEndsAtTick != 0u
                     ? DamageOverTimeEndsAtTick
                     : FocusEndsAtTick != 0u ? FocusEndsAtTick
@@ -295,7 +295,7 @@ public sealed partial class DungeonSimulation
         public uint PulseIntervalTicks =>
             VisualId is 1111 or 1112 ? SpawnStaggerPercent : Kind == EnvironmentalHazardKind.BurningGround ? SpawnStaggerPercent : uint.MaxValue;
 
-        public ushort VisualId => VisualIdOverride != 0 ? VisualIdOverride : Kind switch
+        public ushort VisualId => VisualIdOverride != 0 ? VisualIdOverride : (ushort)(Kind switch
         {
             EnvironmentalHazardKind.HealthOrb => 1040,
             EnvironmentalHazardKind.Explosion => 1004,
@@ -308,7 +308,7 @@ public sealed partial class DungeonSimulation
             EnvironmentalHazardKind.BossRingSlam => 1015,
             EnvironmentalHazardKind.TargetBossMeteor => 1016,
             _ => 1022,
-        };
+        });
 
         public ushort AbilityId => VisualId;
 
@@ -316,7 +316,7 @@ public sealed partial class DungeonSimulation
         {
             return new SimulationEntitySnapshot(
                 EntityId,
-                SimulationEntityKind.GroundArea,
+                EntityKind.GroundArea,
                 default,
                 VisualId,
                 Position,
@@ -424,7 +424,7 @@ public sealed partial class DungeonSimulation
         {
             return new SimulationEntitySnapshot(
                 EntityId,
-                SimulationEntityKind.Projectile,
+                EntityKind.Projectile,
                 default,
                 VisualId,
                 Position,
@@ -433,7 +433,7 @@ public sealed partial class DungeonSimulation
                 0,
                 CreatureAiState.Attack,
                 Radius,
-                Facing8Math.FromDirection(Velocity, Facing8.East),
+                Facing8Math.FromDirection(Velocity, Facing8.Right),
                 OwnerEntityId,
                 AbilityId,
                 SpawnTick,
@@ -482,7 +482,7 @@ public sealed partial class DungeonSimulation
         {
             return new SimulationEntitySnapshot(
                 EntityId,
-                SimulationEntityKind.GroundArea,
+                EntityKind.GroundArea,
                 default,
                 VisualId,
                 Position,
@@ -491,7 +491,7 @@ public sealed partial class DungeonSimulation
                 0,
                 CreatureAiState.Windup,
                 Radius,
-                Facing8.East,
+                Facing8.Right,
                 PlayerEntityId(OwnerPeerId),
                 4,
                 SpawnTick,
@@ -540,10 +540,10 @@ public sealed partial class DungeonSimulation
         public float Potency { get; }
         public SimulationEntitySnapshot Snapshot()
         {
-            return new SimulationEntitySnapshot(EntityId, SimulationEntityKind.GroundArea, default,
+            return new SimulationEntitySnapshot(EntityId, EntityKind.GroundArea, default,
                 IsVortexRune ? (ushort)227 : IsIceRune ? (ushort)201 : IsVolcanicRune ? (ushort)210 : IsSparkRune ? (ushort)216 : IsChainRune ? (ushort)221 : AbilityCatalog.FireNova.VisualId,
                 Position, NetVector2.Zero, 0, 0, CreatureAiState.Windup, NovaRadius(this),
-                Facing8.East, PlayerEntityId(OwnerPeerId), 3, SpawnTick, ResolveAtTick);
+                Facing8.Right, PlayerEntityId(OwnerPeerId), 3, SpawnTick, ResolveAtTick);
         }
     }
 
@@ -588,7 +588,7 @@ public sealed partial class DungeonSimulation
         {
             return new SimulationEntitySnapshot(
                 EntityId,
-                SimulationEntityKind.Beam,
+                EntityKind.Beam,
                 default,
                 RuneActive
                     ? (ushort)203
@@ -607,7 +607,7 @@ public sealed partial class DungeonSimulation
                 0,
                 (CreatureAiState)RuneStacks,
                 8f,
-                Facing8Math.FromDirection(Direction, Facing8.East),
+                Facing8Math.FromDirection(Direction, Facing8.Right),
                 PlayerEntityId(OwnerPeerId),
                 6,
                 SpawnTick,

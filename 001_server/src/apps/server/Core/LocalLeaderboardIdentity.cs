@@ -39,7 +39,7 @@ public static class LocalLeaderboardIdentity
         }
     }
 
-    private static bool TryDecodeBase64Url(string value, out byte[] bytes)
+    internal static bool TryDecodeBase64Url(string value, out byte[] bytes)
     {
         bytes = Array.Empty<byte>();
         if (value.Any(character => !char.IsAsciiLetterOrDigit(character) && character != '-' && character != '_'))

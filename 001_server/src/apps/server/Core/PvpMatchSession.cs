@@ -28,7 +28,7 @@ public sealed partial class PvpMatchSession
 
     public bool Open(IEnumerable<ulong> connectedRoster)
     {
-        if (Phase != PvpPhase.Idle) return false;
+        if (Phase != PvpPhase.Closed) return false;
         var roster = connectedRoster
             .Where(id => id != 0)
             .Distinct()
@@ -67,13 +67,13 @@ public sealed partial class PvpMatchSession
 
     public PvpCommandResultCode SelectTeam(ulong sessionId, PvpTeam team)
     {
-        if (Phase != PvpPhase.Lobby) return PvpCommandResultCode.WrongPhase;
+        if (Phase != PvpPhase.Lobby) return PvpCommandResultCode.PhaseLocked;
         if ((team is not (PvpTeam.Red or PvpTeam.Blue)) || !_members.TryGetValue(sessionId, out var member))
         {
-            return PvpCommandResultCode.InvalidTarget;
+            return PvpCommandResultCode.InvalidTeam;
         }
 
-        if (member.Team == team) return PvpCommandResultCode.None;
+        if (member.Team == team) return PvpCommandResultCode.Accepted;
         var teamSize = _members.Count switch
         {
             2 => 1,
@@ -86,21 +86,21 @@ public sealed partial class PvpMatchSession
 
         member.Team = team;
         Touch(resetReady: true);
-        return PvpCommandResultCode.None;
+        return PvpCommandResultCode.Accepted;
     }
 
     public PvpCommandResultCode SetReady(ulong sessionId, bool ready)
     {
-        if (Phase != PvpPhase.Lobby) return PvpCommandResultCode.WrongPhase;
+        if (Phase != PvpPhase.Lobby) return PvpCommandResultCode.PhaseLocked;
         if (!_members.TryGetValue(sessionId, out var member) || member.Team == PvpTeam.None)
         {
             return PvpCommandResultCode.TeamRequired;
         }
 
-        if (member.Ready == ready) return PvpCommandResultCode.None;
+        if (member.Ready == ready) return PvpCommandResultCode.Accepted;
         member.Ready = ready;
         Touch(resetReady: false);
-        return PvpCommandResultCode.None;
+        return PvpCommandResultCode.Accepted;
     }
 
     public void NotifyEquipmentChanged()
@@ -138,12 +138,12 @@ public sealed partial class PvpMatchSession
     {
         if (Phase == PvpPhase.Countdown && Reached(nowTick, StartAtTick))
         {
-            Phase = PvpPhase.Playing;
+            Phase = PvpPhase.Active;
             Touch(resetReady: false);
             return PvpTickResult.Started;
         }
 
-        if (Phase == PvpPhase.Playing)
+        if (Phase == PvpPhase.Active)
         {
             if (TrackForfeit(nowTick, PvpTeam.Red) || TrackForfeit(nowTick, PvpTeam.Blue))
             {
@@ -161,14 +161,14 @@ public sealed partial class PvpMatchSession
             }
         }
 
-        return Phase == PvpPhase.Finished && Reached(nowTick, ResultEndsAtTick)
+        return Phase == PvpPhase.Result && Reached(nowTick, ResultEndsAtTick)
             ? PvpTickResult.ReturnTown
             : PvpTickResult.None;
     }
 
     public bool RecordKill(ulong killerSessionId, ulong victimSessionId)
     {
-        if (Phase != PvpPhase.Playing ||
+        if (Phase != PvpPhase.Active ||
             killerSessionId == victimSessionId ||
             !_members.TryGetValue(killerSessionId, out var killer) ||
             !_members.TryGetValue(victimSessionId, out var victim) ||
@@ -227,7 +227,7 @@ public sealed partial class PvpMatchSession
     public void Close()
     {
         _members.Clear();
-        Phase = PvpPhase.Idle;
+        Phase = PvpPhase.Closed;
         StartAtTick = EndsAtTick = ResultEndsAtTick = RunId = 0;
         RedScore = BlueScore = 0;
         Winner = PvpTeam.None;
@@ -238,7 +238,7 @@ public sealed partial class PvpMatchSession
     {
         Winner = winner;
         ResultEndsAtTick = nowTick + ResultDurationTicks;
-        Phase = PvpPhase.Finished;
+        Phase = PvpPhase.Result;
         Touch(resetReady: false);
     }
 

@@ -10,29 +10,29 @@ public sealed partial class DungeonSimulation
         var command = AbilityValidator.Sanitize(rawCommand);
         if (!_players.TryGetValue(peerId, out var player))
         {
-            return Resolve(AbilityResolutionCode.PlayerUnavailable, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
+            return Resolve(AbilityResult.Dead, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
         }
 
         if (player.HasAbilitySequence && !SequenceMath.IsNewer(command.Sequence, player.ResolvedAbilitySequence))
         {
-            return Resolve(AbilityResolutionCode.StaleSequence, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
+            return Resolve(AbilityResult.StaleSequence, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
         }
 
         player.HasAbilitySequence = true;
         player.ResolvedAbilitySequence = command.Sequence;
 
         SharedAbilityDefinition definition = default;
-        if (!AbilityCatalog.TryGet(command.AbilityId, ref definition))
+        if (!AbilityCatalog.TryGet(command.AbilityId, out definition))
         {
-            return Resolve(AbilityResolutionCode.UnknownAbility, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
+            return Resolve(AbilityResult.InvalidAbility, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
         }
 
         if (command.Phase == AbilityCommandPhase.Release)
         {
-            if (command.AbilityId != 6) { return Resolve(AbilityResolutionCode.UnsupportedPhase, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero); }
+            if (command.AbilityId != 6) { return Resolve(AbilityResult.InvalidPhase, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero); }
             var releasedId = player.ActiveBeamEntityId;
             StopBeam(player, serverTick, EntityExitReason.Cancelled);
-            return Resolve(AbilityResolutionCode.Accepted, releasedId, player.Position, player.Aim, player.Position);
+            return Resolve(AbilityResult.Accepted, releasedId, player.Position, player.Aim, player.Position);
         }
 
         if (command.AbilityId != 6 && player.ActiveBeamEntityId != 0)
@@ -42,53 +42,53 @@ public sealed partial class DungeonSimulation
 
         if (Phase != DungeonRunPhase.Active)
         {
-            return Resolve(AbilityResolutionCode.PhaseBlocked, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
+            return Resolve(AbilityResult.RunNotActive, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
         }
 
         if (!player.IsAlive)
         {
-            return Resolve(AbilityResolutionCode.PlayerUnavailable, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
+            return Resolve(AbilityResult.Dead, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
         }
 
         if (_dungeonKind == DungeonKind.Pvp && !_pvpCombatActive)
         {
-            return Resolve(AbilityResolutionCode.CombatInactive, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
+            return Resolve(AbilityResult.MatchLocked, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
         }
 
         if (_dungeonKind == DungeonKind.Pvp && !IsAtOrAfter(serverTick, player.InvulnerableUntilTick))
         {
-            return Resolve(AbilityResolutionCode.SpawnProtected, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
+            return Resolve(AbilityResult.SpawnProtected, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
         }
 
-        if ((definition.TargetMode == AbilityTargetMode.Directed || definition.TargetMode == AbilityTargetMode.GroundArea) &&
+        if ((definition.TargetMode == AbilityTargetMode.Direction || definition.TargetMode == AbilityTargetMode.GroundPoint) &&
             !AbilityValidator.HasValidDirection(rawCommand))
         {
-            return Resolve(AbilityResolutionCode.MalformedCommand, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
+            return Resolve(AbilityResult.InvalidAim, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
         }
 
         if (!IsAtOrAfter(serverTick, player.CooldownFor(command.AbilityId)))
         {
-            return Resolve(AbilityResolutionCode.Cooling, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
+            return Resolve(AbilityResult.Cooldown, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
         }
 
         if (command.AbilityId == 6 && player.ActiveBeamEntityId != 0)
         {
-            return Resolve(AbilityResolutionCode.AlreadyActive, player.ActiveBeamEntityId, player.Position, player.Aim, player.Position);
+            return Resolve(AbilityResult.AlreadyActive, player.ActiveBeamEntityId, player.Position, player.Aim, player.Position);
         }
 
         var manaCost = definition.ManaCost * 600;
-        if (command.AbilityId == 5 && player.HasRune(RuneKind.Blink)) { manaCost = 0; }
+        if (command.AbilityId == 5 && player.HasRune(RuneKind.ZephyrStep)) { manaCost = 0; }
         if (command.AbilityId == 6)
         {
-            if (player.ManaFixed <= 0) { return Resolve(AbilityResolutionCode.InsufficientMana, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero); }
+            if (player.ManaFixed <= 0) { return Resolve(AbilityResult.InsufficientMana, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero); }
         }
         else if (player.ManaFixed < manaCost)
         {
-            return Resolve(AbilityResolutionCode.InsufficientMana, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
+            return Resolve(AbilityResult.InsufficientMana, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
         }
 
         player.ManaFixed -= manaCost;
-        var cooldownTicks = command.AbilityId == 5 && player.HasRune(RuneKind.Hyperdash) ? 360u : definition.CooldownTicks;
+        var cooldownTicks = command.AbilityId == 5 && player.HasRune(RuneKind.BlinkStep) ? 360u : definition.CooldownTicks;
         player.SetCooldown(command.AbilityId, serverTick + cooldownTicks);
         var direction = command.Aim.LengthSquared >= 0.25f
             ? command.Aim.Normalized()
@@ -118,23 +118,23 @@ public sealed partial class DungeonSimulation
                     1_135f,
                     12f,
                     22,
-                    player.HasRune(RuneKind.Blight) ? (ushort)204 :
-                        player.HasRune(RuneKind.Singularity) ? (ushort)207 :
-                        player.HasRune(RuneKind.Meteor) ? (ushort)213 :
-                        player.HasRune(RuneKind.Gravity) ? (ushort)225 :
-                        player.HasRune(RuneKind.Celestial) ? (ushort)219 :
-                        player.HasRune(RuneKind.Comet) ? (ushort)228 :
+                    player.HasRune(RuneKind.Primary) ? (ushort)204 :
+                        player.HasRune(RuneKind.PiercingSpark) ? (ushort)207 :
+                        player.HasRune(RuneKind.Markstone) ? (ushort)213 :
+                        player.HasRune(RuneKind.SeekerBolt) ? (ushort)225 :
+                        player.HasRune(RuneKind.FrostBolt) ? (ushort)219 :
+                        player.HasRune(RuneKind.Contagion) ? (ushort)228 :
                         (ushort)100,
                     1,
                     serverTick,
-                    MagicDamageCategory.Physical,
+                    MagicDamageCategory.Normal,
                     true,
-                    player.HasRune(RuneKind.Celestial) ? RuneCrafting.ScaleTicks(72, player.SocketPotency(1)) : 0,
+                    player.HasRune(RuneKind.FrostBolt) ? RuneCrafting.ScaleTicks(72, player.SocketPotency(1)) : 0,
                     false,
-                    player.HasRune(RuneKind.Singularity) ? 2 : 0,
+                    player.HasRune(RuneKind.PiercingSpark) ? 2 : 0,
                     0,
                     0f,
-                    player.HasRune(RuneKind.Gravity) ? player.SocketPotency(1) : 0f);
+                    player.HasRune(RuneKind.SeekerBolt) ? player.SocketPotency(1) : 0f);
                 if (!CatchUpPrimaryProjectile(primaryProjectile, player, command.ViewServerTick, serverTick, rewindTicks))
                 {
                     _projectiles.Add(spawnedEntityId, primaryProjectile);
@@ -143,8 +143,8 @@ public sealed partial class DungeonSimulation
                 clientTarget = origin + direction * 1_135f;
                 break;
             case 2:
-                player.ShieldRuneActive = player.HasRune(RuneKind.Womb);
-                player.ShieldPulseWardActive = player.HasRune(RuneKind.Corona);
+                player.ShieldRuneActive = player.HasRune(RuneKind.Aegis);
+                player.ShieldPulseWardActive = player.HasRune(RuneKind.PulseWard);
                 player.ShieldBulwarkActive = player.HasRune(RuneKind.Bulwark);
                 player.ShieldFromAlly = false;
                 var shieldPotency = player.SocketPotency(2);
@@ -188,7 +188,7 @@ public sealed partial class DungeonSimulation
             case 3:
                 clientTarget = ClipGroundTarget(castOrigin, command.TargetPosition, direction);
                 spawnedEntityId = NextAbilityEntityId();
-                _groundAreas.Add(spawnedEntityId, new GroundAreaState(spawnedEntityId, player.PeerId, clientTarget, serverTick, serverTick + 18, player.HasRune(RuneKind.Aegis), player.HasRune(RuneKind.Catalyst), player.HasRune(RuneKind.Wildfire), player.HasRune(RuneKind.Tempest), player.HasRune(RuneKind.Venom), player.SocketPotency(3)));
+                _groundAreas.Add(spawnedEntityId, new GroundAreaState(spawnedEntityId, player.PeerId, clientTarget, serverTick, serverTick + 18, player.HasRune(RuneKind.IceNova), player.HasRune(RuneKind.VolcanicNova), player.HasRune(RuneKind.SparkNova), player.HasRune(RuneKind.ChainNova), player.HasRune(RuneKind.VortexNova), player.SocketPotency(3)));
                 _groundAreaOrderDirty = true;
                 origin = clientTarget;
                 break;
@@ -210,15 +210,15 @@ public sealed partial class DungeonSimulation
                     player.UltimateInitialTargetEntityId = 0;
                     player.UltimateInitialTargetPosition = NetVector2.Zero;
                 }
-                player.UltimateRuneActive = player.HasRune(RuneKind.Ascendance) || player.HasRune(RuneKind.Cataclysm) || player.HasRune(RuneKind.Annihilation);
-                player.UltimateHunterActive = player.HasRune(RuneKind.Annihilation);
-                if (player.HasRune(RuneKind.Ascendance))
+                player.UltimateRuneActive = player.HasRune(RuneKind.Inferno) || player.HasRune(RuneKind.SunLance) || player.HasRune(RuneKind.HunterStar);
+                player.UltimateHunterActive = player.HasRune(RuneKind.HunterStar);
+                if (player.HasRune(RuneKind.Inferno))
                 {
                     player.UltimateEndsAtTick = serverTick + RuneCrafting.ScaleTicks(420, player.SocketPotency(4));
                     player.NextUltimateShotTick = serverTick;
                 }
-                var ultimateEffectiveTotalShots = player.HasRune(RuneKind.Dominion) ? (byte)5 : player.HasRune(RuneKind.Cataclysm) ? (byte)7 : player.HasRune(RuneKind.Ascendance) ? (byte)13 : (byte)10;
-                var ultimateEffectiveFireIntervalTicks = player.HasRune(RuneKind.Dominion) ? 72u : player.HasRune(RuneKind.Cataclysm) ? 60u : player.HasRune(RuneKind.Ascendance) ? 32u : 36u;
+                var ultimateEffectiveTotalShots = player.HasRune(RuneKind.MeteorFall) ? (byte)5 : player.HasRune(RuneKind.SunLance) ? (byte)7 : player.HasRune(RuneKind.Inferno) ? (byte)13 : (byte)10;
+                var ultimateEffectiveFireIntervalTicks = player.HasRune(RuneKind.MeteorFall) ? 72u : player.HasRune(RuneKind.SunLance) ? 60u : player.HasRune(RuneKind.Inferno) ? 32u : 36u;
                 var ultimateEffectiveDurationTicks = (uint)((ultimateEffectiveTotalShots - 1u) * ultimateEffectiveFireIntervalTicks) + 1u;
                 var ultimateShotsEnd = serverTick + ultimateEffectiveDurationTicks;
                 if (IsAtOrAfter(ultimateShotsEnd, player.UltimateEndsAtTick))
@@ -229,8 +229,8 @@ public sealed partial class DungeonSimulation
                 break;
             case 5:
                 player.DashDirection = direction;
-                var blinkDistance = player.HasRune(RuneKind.Wormhole) ? 600f : 300f;
-                player.DashSpeedMultiplier = player.HasRune(RuneKind.Wormhole) ? 2f : 1f;
+                var blinkDistance = player.HasRune(RuneKind.BlinkStep) ? 600f : 300f;
+                player.DashSpeedMultiplier = player.HasRune(RuneKind.BlinkStep) ? 2f : 1f;
                 player.DashRemaining = blinkDistance;
                 player.DashEndsAtTick = serverTick + 9;
                 clientTarget = player.Position + direction * blinkDistance;
@@ -243,7 +243,7 @@ public sealed partial class DungeonSimulation
                 player.NextBeamPulseTick = serverTick + Math.Max(1u, 5u - rewindTicks);
                 var actualEnd = castOrigin + direction * 35f;
                 origin = actualEnd;
-                _beams.Add(spawnedEntityId, new BeamState(spawnedEntityId, player.PeerId, actualEnd, direction, serverTick, player.HasRune(RuneKind.Arc), player.HasRune(RuneKind.Stasis), player.HasRune(RuneKind.Torrent), player.HasRune(RuneKind.Shatter), player.HasRune(RuneKind.Kinetic), rewindTicks > 0 ? command.ViewServerTick : 0));
+                _beams.Add(spawnedEntityId, new BeamState(spawnedEntityId, player.PeerId, actualEnd, direction, serverTick, player.HasRune(RuneKind.Beam), player.HasRune(RuneKind.PrismBeam), player.HasRune(RuneKind.FocusPrism), player.HasRune(RuneKind.SiphonBeam), player.HasRune(RuneKind.TridentBeam), rewindTicks > 0 ? command.ViewServerTick : 0));
                 clientTarget = actualEnd + direction * 440f;
                 break;
         }
@@ -252,10 +252,10 @@ public sealed partial class DungeonSimulation
         {
             _entityRunes[spawnedEntityId] = player.Socket(command.AbilityId);
         }
-        EmitRuneEffect(player, command.AbilityId, RuneEffectKind.ActivationBurst, PlayerEntityId(peerId), spawnedEntityId, origin, clientTarget, serverTick);
-        return Resolve(AbilityResolutionCode.Accepted, spawnedEntityId, origin, direction, clientTarget);
+        EmitRuneEffect(player, command.AbilityId, RuneEffectKind.Cast, PlayerEntityId(peerId), spawnedEntityId, origin, clientTarget, serverTick);
+        return Resolve(AbilityResult.Accepted, spawnedEntityId, origin, direction, clientTarget);
 
-        AbilityResolution Resolve(AbilityResolutionCode code, uint entityId, NetVector2 resolvedOrigin, NetVector2 resolvedDirection, NetVector2 resolvedTarget)
+        AbilityResolution Resolve(AbilityResult code, uint entityId, NetVector2 resolvedOrigin, NetVector2 resolvedDirection, NetVector2 resolvedTarget)
         {
             _players.TryGetValue(peerId, out var owner);
             var resolution = new AbilityResolution(
@@ -277,10 +277,10 @@ public sealed partial class DungeonSimulation
         }
     }
 
-    public AbilityResolution RejectAbility(long peerId, uint sequence, AbilityResolutionCode code, uint serverTick = 0)
-        => RejectAbility(peerId, sequence, 1, AbilityCommandPhase.Activate, code, serverTick);
+    public AbilityResolution RejectAbility(long peerId, uint sequence, AbilityResult code, uint serverTick = 0)
+        => RejectAbility(peerId, sequence, 1, AbilityCommandPhase.Press, code, serverTick);
 
-    public AbilityResolution RejectAbility(long peerId, uint sequence, ushort abilityId, AbilityCommandPhase phase, AbilityResolutionCode code, uint serverTick = 0)
+    public AbilityResolution RejectAbility(long peerId, uint sequence, ushort abilityId, AbilityCommandPhase phase, AbilityResult code, uint serverTick = 0)
     {
         if (_players.TryGetValue(peerId, out var player) &&
             (!player.HasAbilitySequence || SequenceMath.IsNewer(sequence, player.ResolvedAbilitySequence)))
@@ -397,21 +397,22 @@ public sealed partial class DungeonSimulation
         if (_runStartedAtTick == 0) { return; }
         var elapsed = serverTick - _runStartedAtTick;
         DungeonStageSlot target =
-            elapsed >= 16_200 ? DungeonStageSlot.Boss :
-            elapsed >= 10_800 ? DungeonStageSlot.SlotThree :
-            elapsed >= 5_400 ? DungeonStageSlot.SlotTwo :
-            DungeonStageSlot.SlotOne;
+            elapsed >= 16_200 ? DungeonStageSlot.Inferno :
+            elapsed >= 10_800 ? DungeonStageSlot.StageThree :
+            elapsed >= 5_400 ? DungeonStageSlot.StageTwo :
+            DungeonStageSlot.StageOne;
         if (_dungeonKind != DungeonKind.Target && target > _currentStage) { BeginTimedStage(target, serverTick); }
         PullNextWaveForward(serverTick);
-        if (_currentStage is DungeonStageSlot.SlotOne or DungeonStageSlot.SlotTwo && IsStageCleared(_currentStage))
+        if (_currentStage is DungeonStageSlot.StageOne or DungeonStageSlot.StageTwo && IsStageCleared(_currentStage))
         {
             BeginTimedStage((DungeonStageSlot)((byte)_currentStage + 1), serverTick);
         }
-        else if (_currentStage == DungeonStageSlot.SlotThree && IsStageCleared(DungeonStageSlot.SlotThree))
+        else if (_currentStage == DungeonStageSlot.StageThree && IsStageCleared(DungeonStageSlot.StageThree))
         {
-            BeginTimedStage(DungeonStageSlot.Boss, serverTick);
+            BeginTimedStage(DungeonStageSlot.Inferno, serverTick);
         }
-        if (_dungeonKind == DungeonKind.LegacyFiveMinute && IsAtOrAfter(serverTick, _runEndsAtTick)) { Fail(serverTick, DungeonCompletionReason.Expired); }
+        // The timed evolving run fails when its run timer elapses.
+        if (_dungeonKind == DungeonKind.Evolving && IsAtOrAfter(serverTick, _runEndsAtTick)) { Fail(serverTick, DungeonCompletionReason.SurvivalTimerElapsed); }
     }
 
     private void PullNextWaveForward(uint serverTick)
@@ -440,8 +441,8 @@ public sealed partial class DungeonSimulation
     {
         if (stage <= _currentStage) { return; }
         _currentStage = stage;
-        if (_dungeonKind == DungeonKind.Target && stage == DungeonStageSlot.Boss) { DissolveTargetDungeonMinionsForBoss(serverTick); }
+        if (_dungeonKind == DungeonKind.Target && stage == DungeonStageSlot.Inferno) { DissolveTargetDungeonMinionsForBoss(serverTick); }
         _nextHazardTick = serverTick + SpawnStaggerPercent;
-        if (stage is DungeonStageSlot.SlotTwo or DungeonStageSlot.SlotThree or DungeonStageSlot.Boss) { ScheduleStage(stage, serverTick); }
+        if (stage is DungeonStageSlot.StageTwo or DungeonStageSlot.StageThree or DungeonStageSlot.Inferno) { ScheduleStage(stage, serverTick); }
     }
 }

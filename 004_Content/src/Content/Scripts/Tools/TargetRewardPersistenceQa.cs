@@ -12,6 +12,7 @@ using TorlaRia.Server.Core;
 using TorlaRia.Shared.Gameplay;
 using TorlaRia.Shared.Protocol;
 using Godot;
+using Environment = System.Environment;
 
 namespace TorlaRia.Server.Tools;
 
@@ -42,7 +43,7 @@ public partial class TargetRewardPersistenceQa : Node
             Check(progress.Save("qa:winner", personal), "seed winner");
             PlayerInventorySnapshot fullBag = bag with
             {
-                Bag = Enumerable.Repeat(new RuneStack(RuneKind.Promotion, 2, byte.MaxValue), 120).ToArray(),
+                Bag = Enumerable.Repeat(new RuneStack(RuneKind.IceNova, 2, byte.MaxValue), 120).ToArray(),
             };
             Check(progress.Save("qa:full", personal with { OwnerInventory = fullBag }), "seed full bag");
 
@@ -51,11 +52,11 @@ public partial class TargetRewardPersistenceQa : Node
                 attempt, "ABC234", 7, TargetRunJournalPhase.Active, DateTimeOffset.UtcNow,
                 new[]
                 {
-                    new TargetRunJournalParticipant("qa:winner", 1, 1, FinalRewardKind.Victory, true,
-                        byte.MaxValue, 1, bag, false, false, 0, RuneKind.Vagt, false, all, 0),
-                    new TargetRunJournalParticipant("qa:full", 2, 2, FinalRewardKind.Victory, true,
-                        byte.MaxValue, 1, fullBag, false, false, 0, RuneKind.Vagt, false, all, 0),
-                }, DungeonKind.TheBylt, false, 6);
+                    new TargetRunJournalParticipant("qa:winner", 1, 1, FinalRewardKind.NormalDamage, true,
+                        byte.MaxValue, 1, bag, false, false, 0, RuneKind.Aegis, false, all, 0),
+                    new TargetRunJournalParticipant("qa:full", 2, 2, FinalRewardKind.NormalDamage, true,
+                        byte.MaxValue, 1, fullBag, false, false, 0, RuneKind.Aegis, false, all, 0),
+                }, DungeonKind.Target, false, 6);
             WithService(service => Invoke(service, "ProcessCompletedTargetJournal", journal, null));
             Check(Load(progress, "qa:winner").FinalRewardReceipts is null, "active run pays nothing");
 
@@ -98,8 +99,8 @@ public partial class TargetRewardPersistenceQa : Node
                 AttemptId = Guid.NewGuid(),
                 Participants = new[]
                 {
-                    new TargetRunJournalParticipant(failedId, 9, 9, FinalRewardKind.Victory, true,
-                        byte.MaxValue, 1, bag, false, false, 0, RuneKind.Vagt, false, all, 0),
+                    new TargetRunJournalParticipant(failedId, 9, 9, FinalRewardKind.NormalDamage, true,
+                        byte.MaxValue, 1, bag, false, false, 0, RuneKind.Aegis, false, all, 0),
                 },
             };
             Check(journals.Save(failedJournal), "save blocked journal");
@@ -119,7 +120,7 @@ public partial class TargetRewardPersistenceQa : Node
                 PermanentRewards = new FinalRewardStacks(5, 4, 3, 2, 1, 5),
                 FinalRewardReceipts = new[]
                 {
-                    new FinalRewardReceipt(legacyAttempt, RuneKind.Promotion, false, 1),
+                    new FinalRewardReceipt(legacyAttempt, RuneKind.IceNova, false, 1),
                 },
             };
             Check(progress.Save("qa:legacy", legacy), "seed legacy");
@@ -133,13 +134,13 @@ public partial class TargetRewardPersistenceQa : Node
                 TargetRunJournalPhase.Completed, DateTimeOffset.UtcNow,
                 new[]
                 {
-                    new TargetRunJournalParticipant("qa:legacy", 1, 1, FinalRewardKind.Participant, false,
-                        0, 1, bag, false, false, 0, RuneKind.Promotion, false, null, 0),
-                }, DungeonKind.TheBylt, false, 0);
+                    new TargetRunJournalParticipant("qa:legacy", 1, 1, FinalRewardKind.None, false,
+                        0, 1, bag, false, false, 0, RuneKind.IceNova, false, null, 0),
+                }, DungeonKind.Target, false, 0);
             Check(journals.Save(oldJournal), "save old pending journal");
             WithService(service => Invoke(service, "RecoverTargetRunJournals"));
             EvolvingProgressSnapshot migrated = Load(progress, "qa:legacy");
-            Check(migrated.SchemaVersion == 6 &&
+            Check(migrated.SchemaVersion == 7 &&
                   migrated.HasDallevexSlayerTitle &&
                   migrated.PermanentRewards == default,
                 "v5 migration preserves earned title and removes buffs");
@@ -153,8 +154,8 @@ public partial class TargetRewardPersistenceQa : Node
                 oldJournal with { AttemptId = Guid.NewGuid(),
                     Participants = new[]
                     {
-                        new TargetRunJournalParticipant("qa:untitled-old", 1, 1, FinalRewardKind.Victory, true,
-                            byte.MaxValue, 1, bag, false, false, 0, RuneKind.Kamp, false, null, 0),
+                        new TargetRunJournalParticipant("qa:untitled-old", 1, 1, FinalRewardKind.NormalDamage, true,
+                            byte.MaxValue, 1, bag, false, false, 0, RuneKind.Inferno, false, null, 0),
                     }}, null));
             Check(!Load(progress, "qa:untitled-old").HasDallevexSlayerTitle,
                 "old completed journal never grants retroactive title");
@@ -177,7 +178,7 @@ public partial class TargetRewardPersistenceQa : Node
                 "same-version v6 legacy bag expansion is also durable");
 
             VerifyCorruptDataIsolation(root, progress, journals, personal, journal);
-            GD.Print("TARGET_REWARD_PERSISTENCE_QA_PASSED catalog=102 schema=6");
+            GD.Print("TARGET_REWARD_PERSISTENCE_QA_PASSED catalog=102 schema=7");
             GetTree().Quit(0);
         }
         catch (Exception exception)
@@ -229,8 +230,8 @@ public partial class TargetRewardPersistenceQa : Node
             {
                 raw["FinalRewardReceipts"] = JsonSerializer.SerializeToNode(new[]
                 {
-                    new FinalRewardReceipt(attempt, RuneKind.Vagt, true, 0,
-                        new[] { new RuneStack(RuneKind.Promotion, 1, 1) }, -1),
+                    new FinalRewardReceipt(attempt, RuneKind.Aegis, true, 0,
+                        new[] { new RuneStack(RuneKind.IceNova, 1, 1) }, -1),
                 });
             }
             string content = mode == "raw-json" ? "{not-json" : raw.ToJsonString();

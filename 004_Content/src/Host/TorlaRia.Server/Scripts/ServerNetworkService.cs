@@ -25,7 +25,7 @@ public partial class ServerNetworkService : Node
                     _world!.RejectDungeonEditor(
                         _preparedEditorLeaderPeerId,
                         _preparedEditorCommand.Value,
-                        DungeonEditorResultCode.ActiveRunBusy);
+                        DungeonEditorResultCode.RunAlreadyActive);
                 _preparedEditorCommand = null;
                 _preparedTravelDestination = null;
                 _preparedEditorLeaderPeerId = 0;
@@ -61,7 +61,7 @@ public partial class ServerNetworkService : Node
                 _preparedEditorLeaderPeerId = 0;
                 _preparedRunId = 0;
                 DungeonRunPhase phaseBeforeCommit = _world!.Phase;
-                if (preparedTravel == TravelDestination.TargetEntry)
+                if (preparedTravel == TravelDestination.TargetDungeon)
                 {
                     // Recovery state is durable before the phase command. A crash between
                     // these two writes can otherwise disagree with the active generation.
@@ -72,7 +72,7 @@ public partial class ServerNetworkService : Node
                             new RunPrepareCancelledMessage(
                                 _partySession.PartyId,
                                 committedRunId,
-                                PartyCommandResultCode.TargetPreparationFailed)));
+                                PartyCommandResultCode.InvalidRun)));
                         SynchronizePartyReadyFlags();
                         BroadcastPartyState();
                         GD.PushWarning($"TARGET_ENTRY_ABORTED run={committedRunId} reason=journal_unavailable");
@@ -81,23 +81,23 @@ public partial class ServerNetworkService : Node
                 }
 
                 bool applied = atomicCommand.HasValue
-                    ? _world.SubmitDungeonEditor(acceptedPeerId, atomicCommand.Value).Result == DungeonEditorResultCode.Success
+                    ? _world.SubmitDungeonEditor(acceptedPeerId, atomicCommand.Value).Result == DungeonEditorResultCode.Accepted
                     : preparedTravel.HasValue && _world.TryTravel(acceptedPeerId, preparedTravel.Value);
                 if (!applied)
                 {
                     // Keep recovery tracking aligned with the persisted commit. A failed
                     // phase command must not leave this room polling a non-active run.
-                    if (preparedTravel == TravelDestination.TargetEntry) RollBackCommittedTargetEntry();
+                    if (preparedTravel == TravelDestination.TargetDungeon) RollBackCommittedTargetEntry();
                     _partySession.AbortStartedRun();
                     BroadcastReliable(PacketCodec.EncodeRunPrepareCancelled(new RunPrepareCancelledMessage(_partySession.PartyId,
                         _world.RunId,
-                        PartyCommandResultCode.SimulationRollbackFailed)));
+                        PartyCommandResultCode.InvalidRun)));
                     SynchronizePartyReadyFlags();
                     BroadcastPartyState();
                     GD.PushWarning($"DUNGEON_START_ABORTED peer={acceptedPeerId} run={_world.RunId}");
                     return;
                 }
-                if (phaseBeforeCommit == DungeonRunPhase.Preview && _world.Phase != DungeonRunPhase.Preview)
+                if (phaseBeforeCommit == DungeonRunPhase.Town && _world.Phase != DungeonRunPhase.Town)
                 {
                     StartRunStats();
                     foreach (PeerInputState member in CurrentRoomPeers().Select(pair => pair.Value)) member.IsPartyReady = false;
@@ -107,14 +107,14 @@ public partial class ServerNetworkService : Node
             }
         }
         var pvpResult = _pvp.Tick(_world!.ServerTick);
-        if (pvpResult == PvpTickResult.MatchFinished)
+        if (pvpResult == PvpTickResult.Completed)
         {
             _world.FinishPvpCombat();
             BroadcastPvpState();
         }
-        else if (pvpResult == PvpTickResult.ReturnedToLobby)
+        else if (pvpResult == PvpTickResult.ReturnTown)
         {
-            _world.TryTravel(TravelDestination.Sanctum);
+            _world.TryTravel(TravelDestination.Town);
             _partySession?.ReturnTown();
             _pvp.Close();
             SynchronizePartyReadyFlags();
@@ -131,7 +131,7 @@ public partial class ServerNetworkService : Node
 
     private void OnPeerDisconnected(long peerId)
     {
-        RemoveAcceptedPeer(peerId, notifyPeer: true);
+        RemoveAcceptedPeer(peerId, preserveReconnect: true);
     }
 
     private void OnReliableReceived(long senderId, byte[] payload)
@@ -141,7 +141,7 @@ public partial class ServerNetworkService : Node
 
         _rxWindowBytes += payload.Length;
         _rxWindowPackets += 1;
-        TrackRxLane(laneIndex: 0, payload.Length);
+        TrackRxLane(lane: 0, payload.Length);
 
         ControlMessage control = default;
         if (PacketCodec.TryDecodeControl(payload, out control))
@@ -161,7 +161,7 @@ public partial class ServerNetworkService : Node
                     GD.Print($"CLIENT_READY peer={senderId}");
                     return;
                 case PacketKind.Disconnect when _acceptedPeers.ContainsKey(senderId):
-                    RemoveAcceptedPeer(senderId, notifyPeer: false);
+                    RemoveAcceptedPeer(senderId, preserveReconnect: false);
                     // ENet must not be reentered synchronously from this callback.
                     Callable.From(() =>
                     {
@@ -182,7 +182,7 @@ public partial class ServerNetworkService : Node
                 TrySendReliable(senderId, PacketCodec.EncodePvpCommandResult(new PvpCommandResultMessage(
                     pvpCommand.Sequence,
                     pvpCommand.Kind,
-                    PvpCommandResultCode.Duplicate)));
+                    PvpCommandResultCode.PhaseLocked)));
                 return;
             }
             pvpState.HasPvpCommandSequence = true;
@@ -214,7 +214,7 @@ public partial class ServerNetworkService : Node
                 TrySendReliable(senderId, PacketCodec.EncodePartyCommandResult(new PartyCommandResultMessage(
                     partyCommand.Sequence,
                     partyCommand.Kind,
-                    PartyCommandResultCode.Duplicate,
+                    PartyCommandResultCode.StaleSequence,
                     _partySession?.PartyId ?? 0,
                     _world!.RunId)));
                 return;
@@ -235,8 +235,8 @@ public partial class ServerNetworkService : Node
         if (_acceptedPeers.TryGetValue(senderId, out var readyState) &&
             PacketCodec.TryDecodePartyReady(payload, out var readiness))
         {
-            if (_world!.Phase != DungeonRunPhase.Preview ||
-                _partySession is not { Phase: PartySessionPhase.Running })
+            if (_world!.Phase != DungeonRunPhase.Town ||
+                _partySession is not { Phase: PartySessionPhase.Hub or PartySessionPhase.Ready })
                 return;
             if (readyState.IsPartyReady == readiness.Ready) return;
             readyState.IsPartyReady = readiness.Ready;
@@ -286,7 +286,7 @@ public partial class ServerNetworkService : Node
             if (state.HasInventorySequence && !SequenceMath.IsNewer(invCommand.Sequence, state.LastInventorySequence)) return;
             state.HasInventorySequence = true;
             state.LastInventorySequence = invCommand.Sequence;
-            if (invCommand.Kind == InventoryCommandKind.DebugGrantRune)
+            if (invCommand.Kind == InventoryCommandKind.DeveloperGrant)
             {
                 if (CanUseLocalDeveloperTools(senderId)) _world.GrantDeveloperRunes(state.PlayerId, invCommand.AbilityId);
                 else GD.PushWarning($"Rejected non-local developer inventory request from peer {senderId}.");
@@ -310,39 +310,39 @@ public partial class ServerNetworkService : Node
             state.HasEditorSequence = true;
             state.LastEditorSequence = editorCommand.Sequence;
             bool startsRun = editorCommand.Kind is
-                DungeonEditorCommandKind.RequestStartRun or
-                DungeonEditorCommandKind.ConfirmTrialFromPortal or
-                DungeonEditorCommandKind.ConfirmTargetFromPortal;
+                DungeonEditorCommandKind.StartProgression or
+                DungeonEditorCommandKind.StartCheckpointReplay or
+                DungeonEditorCommandKind.StartTest;
             if (startsRun && state.PlayerId != _partyLeaderPeerId &&
-                _world!.Phase == DungeonRunPhase.Preview &&
-                _partySession is { Phase: PartySessionPhase.Running } && _pvp.Phase == PvpPhase.Idle)
+                _world!.Phase == DungeonRunPhase.Town &&
+                _partySession is { Phase: PartySessionPhase.Hub or PartySessionPhase.Ready } && _pvp.Phase == PvpPhase.Closed)
             {
                 PartyActivityKind kind = editorCommand.Kind switch
                 {
-                    DungeonEditorCommandKind.ConfirmTargetFromPortal => PartyActivityKind.TargetTransfer,
-                    DungeonEditorCommandKind.ConfirmTrialFromPortal => PartyActivityKind.TrialTransfer,
-                    _ => PartyActivityKind.GeneralContent,
+                    DungeonEditorCommandKind.StartTest => PartyActivityKind.TargetRun,
+                    DungeonEditorCommandKind.StartCheckpointReplay => PartyActivityKind.CheckpointRun,
+                    _ => PartyActivityKind.ProgressionRun,
                 };
                 NotifyActivityRequest(state, kind,
-                    editorCommand.Kind == DungeonEditorCommandKind.ConfirmTrialFromPortal
+                    editorCommand.Kind == DungeonEditorCommandKind.StartCheckpointReplay
                         ? (byte)Math.Clamp(editorCommand.Value.Value + 1, 1, 255) : (byte)0);
-                _world.RejectDungeonEditor(state.PlayerId, editorCommand, DungeonEditorResultCode.Success);
+                _world.RejectDungeonEditor(state.PlayerId, editorCommand, DungeonEditorResultCode.Accepted);
                 return;
             }
             if (_partySession?.Phase is PartySessionPhase.Preparing or PartySessionPhase.Starting)
             {
-                _world.RejectDungeonEditor(state.PlayerId, editorCommand, DungeonEditorResultCode.ActiveRunBusy);
+                _world.RejectDungeonEditor(state.PlayerId, editorCommand, DungeonEditorResultCode.RunAlreadyActive);
                 return;
             }
-            if (startsRun && (!CanStartPartyRun(senderId) || _pvp.Phase != PvpPhase.Idle))
+            if (startsRun && (!CanStartPartyRun(senderId) || _pvp.Phase != PvpPhase.Closed))
             {
-                _world.RejectDungeonEditor(state.PlayerId, editorCommand, DungeonEditorResultCode.ActiveRunBusy);
+                _world.RejectDungeonEditor(state.PlayerId, editorCommand, DungeonEditorResultCode.RunAlreadyActive);
                 GD.Print($"DUNGEON_START_REJECTED peer={senderId} leader={_partyLeaderPeerId} members={CurrentRoomPeers().Count()} all_ready={AreAllPartyMembersReady()}");
                 return;
             }
-            if (!startsRun && editorCommand.Kind != DungeonEditorCommandKind.ResetContent && state.PlayerId != _partyLeaderPeerId)
+            if (!startsRun && editorCommand.Kind != DungeonEditorCommandKind.ResetProgression && state.PlayerId != _partyLeaderPeerId)
             {
-                _world.RejectDungeonEditor(state.PlayerId, editorCommand, DungeonEditorResultCode.ActiveRunBusy);
+                _world.RejectDungeonEditor(state.PlayerId, editorCommand, DungeonEditorResultCode.RunAlreadyActive);
                 return;
             }
 
@@ -356,7 +356,7 @@ public partial class ServerNetworkService : Node
                     committedRunId,
                     _world.ServerTick) != PartyCommandResultCode.Accepted)
                 {
-                    _world.RejectDungeonEditor(state.PlayerId, editorCommand, DungeonEditorResultCode.ActiveRunBusy);
+                    _world.RejectDungeonEditor(state.PlayerId, editorCommand, DungeonEditorResultCode.RunAlreadyActive);
                     return;
                 }
                 _preparedEditorCommand = editorCommand;
@@ -368,16 +368,16 @@ public partial class ServerNetworkService : Node
                     committedRunId,
                     _partySession.LoadDeadlineTick,
                     BuildIdentity.GameplayHash,
-                    _partySession.FrozenRoster)));
+                    _partySession.FrozenRoster.Select(id => (long)id).ToArray())));
                 BroadcastPartyState();
                 GD.Print($"DUNGEON_PREPARING peer={senderId} players={_partySession.FrozenPartySize} run={committedRunId}");
             }
             else
             {
                 var editorResult = _world.SubmitDungeonEditor(_acceptedPeers[senderId].PlayerId, editorCommand);
-                if (editorResult.Result == DungeonEditorResultCode.Success)
+                if (editorResult.Result == DungeonEditorResultCode.Accepted)
                 {
-                    if (editorCommand.Kind == DungeonEditorCommandKind.ResetContent)
+                    if (editorCommand.Kind == DungeonEditorCommandKind.ResetProgression)
                         ResetPlayerForDungeonProgression(state);
                     _partySession?.NotifyConfigurationChanged();
                     SynchronizePartyReadyFlags();
@@ -389,8 +389,8 @@ public partial class ServerNetworkService : Node
 
         var versionRejected = PacketCodec.TryReadVersion(payload, out var rejectedVersion) && rejectedVersion != 32;
         RejectReason rejectReason = versionRejected
-            ? RejectReason.UnsupportedVersion
-            : RejectReason.Malformed;
+            ? RejectReason.ProtocolMismatch
+            : RejectReason.InvalidPacket;
         RegisterInvalidPacket(senderId, rejectReason);
     }
 
@@ -401,7 +401,7 @@ public partial class ServerNetworkService : Node
 
         _rxWindowBytes += payload.Length;
         _rxWindowPackets += 1;
-        TrackRxLane(laneIndex: 1, payload.Length);
+        TrackRxLane(lane: 1, payload.Length);
 
         if (!_acceptedPeers.TryGetValue(senderId, out var peerState)) return;
         if (!peerState.IsReady) return;
@@ -447,7 +447,7 @@ public partial class ServerNetworkService : Node
         if (!peerState.AllowInputPacket(Time.GetTicksMsec())) return;
         if (!PacketCodec.TryDecodeLatestInput(payload, out var command))
         {
-            RegisterInvalidPacket(senderId, RejectReason.Malformed);
+            RegisterInvalidPacket(senderId, RejectReason.InvalidPacket);
             return;
         }
 

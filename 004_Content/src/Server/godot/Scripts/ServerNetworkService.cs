@@ -9,6 +9,7 @@ using System.Globalization;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using RandomNumberGenerator = System.Security.Cryptography.RandomNumberGenerator;
 
 namespace TorlaRia.Server;
 
@@ -17,7 +18,7 @@ public partial class ServerNetworkService : Node {
 	{
 		if (!combatEvent.TargetDied)
 			return;
-		if (_world.DungeonKind == DungeonKind.PvpArena && (combatEvent.TargetEntityId & 0x80000000) != 0) {
+		if (_world.DungeonKind == DungeonKind.Pvp && (combatEvent.TargetEntityId & 0x80000000) != 0) {
 			long victimPlayerId = combatEvent.TargetEntityId & 0x7fffffff;
 			var victim = CurrentRoomPeers().Select(pair => pair.Value).FirstOrDefault(value =>
 				value.PlayerId == victimPlayerId);
@@ -109,14 +110,14 @@ public partial class ServerNetworkService : Node {
 
 	private void OnRunCompleted(RunCompletionRecord record)
 	{
-		if (record.Kind == DungeonKind.TargetGolgufus &&
+		if (record.Kind == DungeonKind.Target &&
 			record.Attempt == DungeonAttemptKind.Target) {
 			GrantTargetRunRewards();
 			CommitRunStats();
 			return;
 		}
 		if (record.Kind != DungeonKind.Evolving ||
-			record.Attempt != DungeonAttemptKind.Ranked || !record.Timed)
+			record.Attempt != DungeonAttemptKind.Progression || !record.Timed)
 			return;
 		var progress = _world.ExportProgression(OwnerPlayerId());
 		ulong difficulty = (ulong)Math.Max(0,
@@ -133,8 +134,8 @@ public partial class ServerNetworkService : Node {
 	private void GrantTargetRunRewards()
 	{
 		var room = RequireRoom();
-		if (_world.Phase != DungeonRunPhase.Finished ||
-			_world.CompletionReason != DungeonCompletionReason.TargetBossDefeated)
+		if (_world.Phase != DungeonRunPhase.Completed ||
+			_world.CompletionReason != DungeonCompletionReason.FinalBossKilled)
 			return;
 		var ledger = room.TargetRun;
 		if (ledger is null || ledger.Journal.RunId != _world.RunId ||
@@ -353,21 +354,7 @@ public partial class ServerNetworkService : Node {
 			}));
 		// Every character has its own bag; the progression owner also
 		// persists its room progression.
-		if (id == _progressionOwnerId) {
-			var existing = PersonalProgressFor(id);
-			SavePersonalProgress(id, _world.ExportProgression(playerId) with {
-				OwnerInventory = state.Inventory,
-				PermanentRewards = existing.PermanentRewards,
-				LastFinalRewardAttemptId = existing.LastFinalRewardAttemptId,
-				FinalRewardReceipts = existing.FinalRewardReceipts,
-				EvolvingRuneRewardReceipts = existing.EvolvingRuneRewardReceipts,
-				HasDallevexSlayerTitle = existing.HasDallevexSlayerTitle,
-			});
-			return;
-		}
-
-		var guest = PersonalProgressFor(id);
-		SavePersonalProgress(id, guest with { OwnerInventory = state.Inventory });
+		SaveInventoryForIdentity(id, playerId, state.Inventory);
 	}
 
 	private void OnCoopActionResultReady(long playerId, CoopActionResultMessage result)

@@ -12,14 +12,14 @@ public sealed partial class DungeonSimulation
 		ushort damage = (ushort)System.Math.Max(1f, System.MathF.Round(NovaInitialDamage(area) * 0.6f));
 		foreach (DungeonSimulation.PlayerState target in System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Take(System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(_players.Values, (DungeonSimulation.PlayerState value) => value.IsAlive && value.Team != owner.Team && (value.Position - area.Position).LengthSquared <= (areaRadius + 21f) * (areaRadius + 21f)), (DungeonSimulation.PlayerState value) => (value.Position - area.Position).LengthSquared), (DungeonSimulation.PlayerState value) => value.PeerId), 4)))
 		{
-			DamagePlayer(target, area.EntityId, damage, serverTick, 3, DamageKind.Explosion, owner.PeerId, new TorlaRia.Shared.Gameplay.MagicDamageRequest(damage, TorlaRia.Shared.Gameplay.MagicDamageCategory.SpellDamageOverTime, true, true, false));
-			EmitRuneEffect(owner, (ushort)3, RuneEffectKind.DirectionalImpact, area.EntityId, PlayerEntityId(target.PeerId), area.Position, target.Position, serverTick);
+			DamagePlayer(target, area.EntityId, damage, serverTick, 3, DamageKind.Normal, owner.PeerId, new TorlaRia.Shared.Gameplay.MagicDamageRequest(damage, TorlaRia.Shared.Gameplay.MagicDamageCategory.DamageOverTime, true, true, false));
+			EmitRuneEffect(owner, (ushort)3, RuneEffectKind.Push, area.EntityId, PlayerEntityId(target.PeerId), area.Position, target.Position, serverTick);
 		}
 	}
 
 	private void SimulateUltimateVolleys(uint serverTick)
 	{
-		PreparePlayerOrder(_playerOrder);
+		PreparePlayerOrder(_playerOrder, false);
 		foreach (DungeonSimulation.PlayerState player in _playerOrder)
 		{
 			if (!player.IsAlive || player.UltimateCastEntityId == 0)
@@ -31,11 +31,11 @@ public sealed partial class DungeonSimulation
 				player.ClearUltimate();
 				continue;
 			}
-			bool empoweredMeteor = player.HasRune(RuneKind.EmpoweredMeteor);
-			bool usesThreadedPath = player.HasRune(RuneKind.ControlledMeteorThread);
-			bool hunterCritical = player.HasRune(RuneKind.HunterCriticalCombo);
-			bool thousandHitRune = player.HasRune(RuneKind.ThousandStrike);
-			bool intenseCombustion = player.HasRune(RuneKind.IntenseCombustion);
+			bool empoweredMeteor = player.HasRune(RuneKind.SunLance);
+			bool usesThreadedPath = player.HasRune(RuneKind.Inferno);
+			bool hunterCritical = player.HasRune(RuneKind.HunterStar);
+			bool thousandHitRune = player.HasRune(RuneKind.MeteorFall);
+			bool intenseCombustion = player.HasRune(RuneKind.EmberStorm);
 			byte shotCount = (byte)(thousandHitRune ? 5 : (empoweredMeteor ? 7 : (usesThreadedPath ? 13 : 10)));
 			uint interval = (uint)(thousandHitRune ? 72 : (empoweredMeteor ? 60 : (usesThreadedPath ? 32 : 36)));
 			if (player.UltimateShotsFired >= shotCount || !IsAtOrAfter(serverTick, player.NextUltimateShotTick))
@@ -86,9 +86,9 @@ public sealed partial class DungeonSimulation
 					damage = (ushort)System.MathF.Round(damage * (1f + (float)player.HunterCriticalStacks * 0.12f * socketPotency));
 				}
 				uint meteorId = NextAbilityEntityId();
-				_meteorStrikes.Add(meteorId, new DungeonSimulation.MeteorStrikeState(meteorId, player.PeerId, impactPosition, impactRadius, damage, thousandHitRune ? (ushort)222 : (empoweredMeteor ? (ushort)211 : (usesThreadedPath ? (ushort)205 : (hunterCritical ? (ushort)217 : (intenseCombustion ? (ushort)229 : AbilityCatalog.InfernoVolley.VisualId)))), serverTick, serverTick + 24, player.HasRune(RuneKind.ControlledMeteorThread), hunterCritical ? ((int)System.MathF.Round(30f * socketPotency)) : 0));
+				_meteorStrikes.Add(meteorId, new DungeonSimulation.MeteorStrikeState(meteorId, player.PeerId, impactPosition, impactRadius, damage, thousandHitRune ? (ushort)222 : (empoweredMeteor ? (ushort)211 : (usesThreadedPath ? (ushort)205 : (hunterCritical ? (ushort)217 : (intenseCombustion ? (ushort)229 : AbilityCatalog.InfernoVolley.VisualId)))), serverTick, serverTick + 24, player.HasRune(RuneKind.Inferno), hunterCritical ? ((int)System.MathF.Round(30f * socketPotency)) : 0));
 				_entityRunes[meteorId] = player.Socket(4);
-				EmitRuneEffect(player, (ushort)4, RuneEffectKind.MeteorMarker, PlayerEntityId(player.PeerId), meteorId, player.Position, impactPosition, serverTick, impactRadius, 24u);
+				EmitRuneEffect(player, (ushort)4, RuneEffectKind.Cast, PlayerEntityId(player.PeerId), meteorId, player.Position, impactPosition, serverTick, impactRadius, 24u);
 			}
 		}
 	}
@@ -111,7 +111,7 @@ public sealed partial class DungeonSimulation
 		{
 			if (_meteorStrikes.Remove(meteorId, out var removed))
 			{
-				_projectileTerminals.Enqueue(new ProjectileTerminalEvent(removed.EntityId, removed.OwnerPeerId, serverTick, EntityExitReason.Impacted, removed.Position, NetVector2.Zero, 0u));
+				_projectileTerminals.Enqueue(new ProjectileTerminalEvent(removed.EntityId, removed.OwnerPeerId, serverTick, EntityExitReason.Detonated, removed.Position, NetVector2.Zero, 0u));
 				ApplyUltimateBlast(removed, serverTick);
 			}
 		}
@@ -121,7 +121,7 @@ public sealed partial class DungeonSimulation
 	private void ApplyUltimateBlast(DungeonSimulation.MeteorStrikeState meteor, uint serverTick)
 	{
 		DungeonSimulation.PlayerState owner = _players.GetValueOrDefault(meteor.OwnerPeerId);
-		EmitRuneEffect(owner, (ushort)4, RuneEffectKind.MeteorImpact, meteor.EntityId, 0u, meteor.Position, meteor.Position, serverTick, meteor.Radius);
+		EmitRuneEffect(owner, (ushort)4, RuneEffectKind.Explosion, meteor.EntityId, 0u, meteor.Position, meteor.Position, serverTick, meteor.Radius);
 		float socketPotency = owner?.SocketPotency(4) ?? 1f;
 		uint stunEndsAtTick = serverTick + 90;
 		float coreRadius = meteor.Radius * 0.45f;
@@ -141,7 +141,7 @@ public sealed partial class DungeonSimulation
 					bool inCore = offset.LengthSquared <= (coreRadius + 21f) * (coreRadius + 21f);
 					bool burning = inCore && target.IsDamageOverTimeAt(serverTick);
 					ushort damage = (inCore ? (burning ? System.Math.Max(meteor.Damage, meteor.AppliesRuneTimedDamage ? RuneCrafting.Scale(62, socketPotency) : (ushort)63) : meteor.Damage) : edgeDamage);
-					DamagePlayer(target, meteor.EntityId, damage, serverTick, 4, DamageKind.Explosion, owner.PeerId, new TorlaRia.Shared.Gameplay.MagicDamageRequest(damage, burning ? TorlaRia.Shared.Gameplay.MagicDamageCategory.SpellDamageOverTime : TorlaRia.Shared.Gameplay.MagicDamageCategory.SpellDamage, true, burning, false, meteor.CriticalChanceBonus), requestPlayerAnimation: false, inCore ? DeathImpactProfile.PlayerExit : DeathImpactProfile.Normal);
+					DamagePlayer(target, meteor.EntityId, damage, serverTick, 4, DamageKind.Normal, owner.PeerId, new TorlaRia.Shared.Gameplay.MagicDamageRequest(damage, burning ? TorlaRia.Shared.Gameplay.MagicDamageCategory.DamageOverTime : TorlaRia.Shared.Gameplay.MagicDamageCategory.Normal, true, burning, false, meteor.CriticalChanceBonus), suppressRuneTriggers: false, inCore ? DeathImpactProfile.Crushing : DeathImpactProfile.Standard);
 					if (!target.IsAlive)
 					{
 						continue;
@@ -150,7 +150,7 @@ public sealed partial class DungeonSimulation
 					{
 						target.ApplyDamageOverTime(meteor.EntityId, meteor.OwnerPeerId, serverTick, RuneCrafting.Scale(5, socketPotency));
 					}
-					if (owner.HasRune(RuneKind.IntenseCombustion))
+					if (owner.HasRune(RuneKind.EmberStorm))
 					{
 						target.ApplyDamageOverTime(meteor.EntityId, meteor.OwnerPeerId, serverTick, RuneCrafting.Scale(8, socketPotency));
 						target.ApplyVulnerability(owner.PeerId, serverTick, socketPotency, 150u);
@@ -181,7 +181,7 @@ public sealed partial class DungeonSimulation
 			bool inCore = distanceSquared <= (coreRadius + creature.Radius) * (coreRadius + creature.Radius);
 			bool burning = creature.IsDamageOverTimeAt(serverTick);
 			ushort amount = (inCore ? (burning ? System.Math.Max(meteor.Damage, meteor.AppliesRuneTimedDamage ? RuneCrafting.Scale(62, socketPotency) : (ushort)63) : meteor.Damage) : edgeDamage);
-			DamageCreature(creature, meteor.EntityId, amount, serverTick, 4, DamageKind.Explosion, (inCore && burning) ? CombatEventFlags.DamageOverTime : CombatEventFlags.None, owner, new TorlaRia.Shared.Gameplay.MagicDamageRequest(amount, (inCore && burning) ? TorlaRia.Shared.Gameplay.MagicDamageCategory.SpellDamageOverTime : TorlaRia.Shared.Gameplay.MagicDamageCategory.SpellDamage, true, inCore && burning, false, meteor.CriticalChanceBonus), requestPlayerAnimation: false, inCore ? DeathImpactProfile.PlayerExit : DeathImpactProfile.Normal);
+			DamageCreature(creature, meteor.EntityId, amount, serverTick, 4, DamageKind.Normal, (inCore && burning) ? CombatEventFlags.AppliedDamageOverTime : CombatEventFlags.None, owner, new TorlaRia.Shared.Gameplay.MagicDamageRequest(amount, (inCore && burning) ? TorlaRia.Shared.Gameplay.MagicDamageCategory.DamageOverTime : TorlaRia.Shared.Gameplay.MagicDamageCategory.Normal, true, inCore && burning, false, meteor.CriticalChanceBonus), suppressRuneTriggers: false, inCore ? DeathImpactProfile.Crushing : DeathImpactProfile.Standard);
 			if (creature.State == CreatureAiState.Dead)
 			{
 				continue;
@@ -191,13 +191,13 @@ public sealed partial class DungeonSimulation
 			{
 				creature.ApplyDamageOverTime(meteor.EntityId, meteor.OwnerPeerId, serverTick, RuneCrafting.Scale(5, socketPotency));
 			}
-			if (owner?.HasRune(RuneKind.IntenseCombustion) == true)
+			if (owner?.HasRune(RuneKind.EmberStorm) == true)
 			{
 				creature.ApplyDamageOverTime(meteor.EntityId, meteor.OwnerPeerId, serverTick, RuneCrafting.Scale(8, socketPotency));
 				creature.ApplyVulnerability(meteor.OwnerPeerId, serverTick, socketPotency, 150u);
 			}
 		}
-		ApplyRadialImpulse(meteor.Position, meteor.Radius, 390f, allowPlayers: false, serverTick);
+		ApplyRadialImpulse(meteor.Position, meteor.Radius, 390f, includePlayers: false, serverTick);
 	}
 
 	private DungeonSimulation.CreatureState FindUltimateTarget(NetVector2 origin)
@@ -246,7 +246,7 @@ public sealed partial class DungeonSimulation
 	{
 		float hitFraction = 0f;
 		float creatureHitFraction = 0f;
-		PreparePlayerOrder(_playerOrder);
+		PreparePlayerOrder(_playerOrder, false);
 		for (int i = 0; i < _playerOrder.Count; i++)
 		{
 			DungeonSimulation.PlayerState caster = _playerOrder[i];
@@ -256,13 +256,13 @@ public sealed partial class DungeonSimulation
 			}
 			if (!caster.IsAlive || Elapsed(caster.LastAimInputTick, serverTick) >= 15)
 			{
-				StopBeam(caster, serverTick, EntityExitReason.Released);
+				StopBeam(caster, serverTick, EntityExitReason.Cancelled);
 				continue;
 			}
 			if (caster.ManaFixed < 80)
 			{
 				caster.ManaFixed = 0;
-				StopBeam(caster, serverTick, EntityExitReason.Depleted);
+				StopBeam(caster, serverTick, EntityExitReason.ManaDepleted);
 				continue;
 			}
 			caster.ManaFixed -= 80;
@@ -281,9 +281,9 @@ public sealed partial class DungeonSimulation
 			{
 				continue;
 			}
-			bool rapidStacking = caster.HasRune(RuneKind.FocusedBeamStack);
-			bool usesPrism = caster.HasRune(RuneKind.BeamPrism);
-			bool appliesFocus = caster.HasRune(RuneKind.BeamFocus);
+			bool rapidStacking = caster.HasRune(RuneKind.Beam);
+			bool usesPrism = caster.HasRune(RuneKind.PrismBeam);
+			bool appliesFocus = caster.HasRune(RuneKind.FocusPrism);
 			bool hitTarget = false;
 			CreatureState closestCreature = null;
 			float closestFraction = float.MaxValue;
@@ -291,7 +291,7 @@ public sealed partial class DungeonSimulation
 			ushort pulseDamage = (rapidStacking ? ((ushort)(2 + (int)System.MathF.Round(caster.BeamRuneStacks / 3 * socketPotency))) : ((ushort)2));
 			if (_dungeonKind == DungeonKind.Pvp)
 			{
-				NetVector2[] directions = (caster.HasRune(RuneKind.WideFocusedBeam) ? new NetVector2[3]
+				NetVector2[] directions = (caster.HasRune(RuneKind.TridentBeam) ? new NetVector2[3]
 				{
 					beam.Direction,
 					Rotate(beam.Direction, -0.28f),
@@ -303,12 +303,12 @@ public sealed partial class DungeonSimulation
 					NetVector2 branchEnd = ClippedBeamEnd(beam.Position, directions[j]);
 					if (j > 0)
 					{
-						EmitRuneEffect(caster, (ushort)6, RuneEffectKind.BeamBranch, beam.EntityId, 0u, beam.Position, branchEnd, serverTick, 8f);
+						EmitRuneEffect(caster, (ushort)6, RuneEffectKind.PrismBranch, beam.EntityId, 0u, beam.Position, branchEnd, serverTick, 8f);
 					}
 					ushort branchDamage = ((j == 0) ? pulseDamage : RuneCrafting.Scale((int)System.MathF.Round((float)(int)pulseDamage * 0.55f), socketPotency));
 					foreach (DungeonSimulation.PlayerState target in _players.Values.OrderBy((DungeonSimulation.PlayerState value) => (value.Position - beam.Position).LengthSquared).ThenBy((DungeonSimulation.PlayerState value) => value.PeerId))
 					{
-						if (target.IsAlive && target.Team != caster.Team && IsAtOrAfter(serverTick, target.InvulnerableUntilTick) && TorlaRia.Shared.Gameplay.GridCollision.SegmentHitsCircle(beam.Position, branchEnd, target.Position, 29f, ref hitFraction))
+						if (target.IsAlive && target.Team != caster.Team && IsAtOrAfter(serverTick, target.InvulnerableUntilTick) && TorlaRia.Shared.Gameplay.GridCollision.SegmentHitsCircle(beam.Position, branchEnd, target.Position, 29f, out hitFraction))
 						{
 							hitTarget = true;
 							firstPlayerHit = firstPlayerHit ?? target;
@@ -316,7 +316,7 @@ public sealed partial class DungeonSimulation
 							{
 								target.ApplyFocus(caster.PeerId, serverTick, socketPotency);
 							}
-							DamagePlayer(target, beam.EntityId, branchDamage, serverTick, 6, DamageKind.Magic, caster.PeerId, new TorlaRia.Shared.Gameplay.MagicDamageRequest(branchDamage, TorlaRia.Shared.Gameplay.MagicDamageCategory.SpellDamage, true, false, false));
+							DamagePlayer(target, beam.EntityId, branchDamage, serverTick, 6, DamageKind.Beam, caster.PeerId, new TorlaRia.Shared.Gameplay.MagicDamageRequest(branchDamage, TorlaRia.Shared.Gameplay.MagicDamageCategory.Normal, true, false, false));
 						}
 					}
 				}
@@ -324,7 +324,7 @@ public sealed partial class DungeonSimulation
 				{
 					ApplyPrismBranches(caster, beam, PlayerEntityId(firstPlayerHit.PeerId), firstPlayerHit.Position, pulseDamage, serverTick);
 				}
-				if (caster.HasRune(RuneKind.BeamDrain))
+				if (caster.HasRune(RuneKind.SiphonBeam))
 				{
 					caster.SiphonPulses = (byte)(hitTarget ? (caster.SiphonPulses + 1) : 0);
 					if (caster.SiphonPulses >= 4)
@@ -332,7 +332,7 @@ public sealed partial class DungeonSimulation
 						caster.SiphonPulses = 0;
 						if (caster.Health < caster.MaxHealthValue)
 						{
-							EmitRuneEffect(caster, (ushort)6, RuneEffectKind.BeamSiphon, beam.EntityId, PlayerEntityId(caster.PeerId), beam.Position + beam.Direction * beam.Extent, caster.Position, serverTick);
+							EmitRuneEffect(caster, (ushort)6, RuneEffectKind.HealReturn, beam.EntityId, PlayerEntityId(caster.PeerId), beam.Position + beam.Direction * beam.Extent, caster.Position, serverTick);
 						}
 						HealPlayer(caster, RuneCrafting.Scale(2, socketPotency));
 					}
@@ -382,7 +382,7 @@ public sealed partial class DungeonSimulation
 					creaturePosition = historicalCreaturePose.Position;
 					radius = historicalCreaturePose.Radius;
 				}
-				if (creature.State != CreatureAiState.Dead && TorlaRia.Shared.Gameplay.GridCollision.SegmentHitsCircle(traceStart, traceEnd, creaturePosition, 8f + radius, ref creatureHitFraction) && (!(creatureHitFraction > traceLimit + 1E-05f)))
+				if (creature.State != CreatureAiState.Dead && TorlaRia.Shared.Gameplay.GridCollision.SegmentHitsCircle(traceStart, traceEnd, creaturePosition, 8f + radius, out creatureHitFraction) && (!(creatureHitFraction > traceLimit + 1E-05f)))
 				{
 					bool burning = creature.IsDamageOverTimeAt(serverTick);
 					hitTarget = true;
@@ -395,10 +395,10 @@ public sealed partial class DungeonSimulation
 					{
 						creature.ApplyFocus(caster.PeerId, serverTick, socketPotency);
 					}
-					DamageCreature(creature, beam.EntityId, pulseDamage, serverTick, 6, DamageKind.Magic, burning ? CombatEventFlags.DamageOverTime : CombatEventFlags.None, caster, new TorlaRia.Shared.Gameplay.MagicDamageRequest(pulseDamage, burning ? TorlaRia.Shared.Gameplay.MagicDamageCategory.SpellDamageOverTime : TorlaRia.Shared.Gameplay.MagicDamageCategory.SpellDamage, true, burning, false));
+					DamageCreature(creature, beam.EntityId, pulseDamage, serverTick, 6, DamageKind.Beam, burning ? CombatEventFlags.AppliedDamageOverTime : CombatEventFlags.None, caster, new TorlaRia.Shared.Gameplay.MagicDamageRequest(pulseDamage, burning ? TorlaRia.Shared.Gameplay.MagicDamageCategory.DamageOverTime : TorlaRia.Shared.Gameplay.MagicDamageCategory.Normal, true, burning, false));
 				}
 			}
-			if (caster.HasRune(RuneKind.WideFocusedBeam))
+			if (caster.HasRune(RuneKind.TridentBeam))
 			{
 				ushort branchDamage = RuneCrafting.Scale((int)System.MathF.Round((float)(int)pulseDamage * 0.55f), socketPotency);
 				if ((beamEnd - beam.Position).Length > 1f)
@@ -410,12 +410,12 @@ public sealed partial class DungeonSimulation
 						float sin = System.MathF.Sin(angle);
 						NetVector2 branchDirection = new NetVector2(beam.Direction.X * cos - beam.Direction.Y * sin, beam.Direction.X * sin + beam.Direction.Y * cos);
 						NetVector2 branchEnd = ClippedBeamEnd(beam.Position, branchDirection);
-						EmitRuneEffect(caster, (ushort)6, RuneEffectKind.BeamBranch, beam.EntityId, 0u, beam.Position, branchEnd, serverTick, 8f);
+						EmitRuneEffect(caster, (ushort)6, RuneEffectKind.PrismBranch, beam.EntityId, 0u, beam.Position, branchEnd, serverTick, 8f);
 						EnsureCreatureSpatialIndex();
 						_creatureSpatial.QuerySweptSegment(beam.Position, branchEnd, 8f, _creatureSpatialCandidates);
 						foreach (uint branchCandidateId in _creatureSpatialCandidates)
 						{
-							if (_creatures.TryGetValue(branchCandidateId, out var branchCreature) && branchCreature.State != CreatureAiState.Dead && TorlaRia.Shared.Gameplay.GridCollision.SegmentHitsCircle(beam.Position, branchEnd, branchCreature.Position, 8f + branchCreature.Radius, ref hitFraction))
+							if (_creatures.TryGetValue(branchCandidateId, out var branchCreature) && branchCreature.State != CreatureAiState.Dead && TorlaRia.Shared.Gameplay.GridCollision.SegmentHitsCircle(beam.Position, branchEnd, branchCreature.Position, 8f + branchCreature.Radius, out hitFraction))
 							{
 								hitTarget = true;
 								closestCreature = closestCreature ?? branchCreature;
@@ -424,7 +424,7 @@ public sealed partial class DungeonSimulation
 									branchCreature.ApplyFocus(caster.PeerId, serverTick, socketPotency);
 								}
 								bool branchBurning = branchCreature.IsDamageOverTimeAt(serverTick);
-								DamageCreature(branchCreature, beam.EntityId, branchDamage, serverTick, 6, DamageKind.Magic, branchBurning ? CombatEventFlags.DamageOverTime : CombatEventFlags.None, caster, new TorlaRia.Shared.Gameplay.MagicDamageRequest(branchDamage, branchBurning ? TorlaRia.Shared.Gameplay.MagicDamageCategory.SpellDamageOverTime : TorlaRia.Shared.Gameplay.MagicDamageCategory.SpellDamage, true, branchBurning, false));
+								DamageCreature(branchCreature, beam.EntityId, branchDamage, serverTick, 6, DamageKind.Beam, branchBurning ? CombatEventFlags.AppliedDamageOverTime : CombatEventFlags.None, caster, new TorlaRia.Shared.Gameplay.MagicDamageRequest(branchDamage, branchBurning ? TorlaRia.Shared.Gameplay.MagicDamageCategory.DamageOverTime : TorlaRia.Shared.Gameplay.MagicDamageCategory.Normal, true, branchBurning, false));
 							}
 						}
 					}
@@ -434,7 +434,7 @@ public sealed partial class DungeonSimulation
 			{
 				ApplyPrismBranches(caster, beam, closestCreature.EntityId, closestCreature.Position, pulseDamage, serverTick);
 			}
-			if (caster.HasRune(RuneKind.BeamDrain))
+			if (caster.HasRune(RuneKind.SiphonBeam))
 			{
 				caster.SiphonPulses = (byte)(hitTarget ? (caster.SiphonPulses + 1) : 0);
 				if (caster.SiphonPulses >= 4)
@@ -442,7 +442,7 @@ public sealed partial class DungeonSimulation
 					caster.SiphonPulses = 0;
 					if (caster.Health < caster.MaxHealthValue)
 					{
-						EmitRuneEffect(caster, (ushort)6, RuneEffectKind.BeamSiphon, beam.EntityId, PlayerEntityId(caster.PeerId), closestCreature?.Position ?? beam.Position, caster.Position, serverTick);
+						EmitRuneEffect(caster, (ushort)6, RuneEffectKind.HealReturn, beam.EntityId, PlayerEntityId(caster.PeerId), closestCreature?.Position ?? beam.Position, caster.Position, serverTick);
 					}
 					HealPlayer(caster, RuneCrafting.Scale(2, socketPotency));
 				}

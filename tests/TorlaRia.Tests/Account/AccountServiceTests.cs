@@ -3,6 +3,8 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using EvreLor.Networking;
+using TorlaRia.Server.Core;
+using TorlaRia.Tests.Persistence;
 
 namespace TorlaRia.Tests.Account;
 
@@ -10,6 +12,7 @@ public sealed class AccountServiceTests : IDisposable
 {
     private const string Code = "K7M2P9QX";
     private const string DeviceToken = "header.eyJzdWIiOiJhY2MtMSJ9.signature";
+    private static readonly string GameTicket = SignInAndStatsTests.Ticket(SignInAndStatsTests.Secret, SignInAndStatsTests.InOneHour);
     private readonly string _root = Directory.CreateTempSubdirectory("torlaria-account-").FullName;
 
     public void Dispose() => Directory.Delete(_root, true);
@@ -43,7 +46,7 @@ public sealed class AccountServiceTests : IDisposable
                 "/api/device/exchange" when body.Contains(Code) =>
                     (200, $"{{\"accountId\":\"acc-1\",\"displayName\":\"Ayla\",\"token\":\"{DeviceToken}\"}}"),
                 "/api/game-ticket" when context.Request.Headers["Authorization"] == "Bearer " + DeviceToken =>
-                    (200, "{\"ticket\":\"game.ticket.jwt\"}"),
+                    (200, $"{{\"ticket\":\"{GameTicket}\"}}"),
                 "/api/game-ticket" => (401, "{\"error\":\"invalid_token\"}"),
                 _ => (404, "{\"error\":\"invalid_code\"}")
             };
@@ -66,7 +69,9 @@ public sealed class AccountServiceTests : IDisposable
         Assert.True(stored.IsSignedIn);
         Assert.Equal(("Ayla", guest.GuestId), (stored.DisplayName, stored.GuestId));
         Assert.Equal(DeviceToken, TalnodorAccountService.LocalAccountLabel(stored));
-        Assert.Equal("game.ticket.jwt", await WithPortal(url => TalnodorAccountService.GetGameTicketAsync(stored, url)));
+        var ticket = await WithPortal(url => TalnodorAccountService.GetGameTicketAsync(stored, url));
+        Assert.True(new TalnodorJwtValidator(SignInAndStatsTests.Secret).TryValidate(ticket!, out var subject, out _, out _));
+        Assert.Equal("acc-42", subject);
 
         var signedOut = TalnodorAccountService.SignOut(stored, AccountPath);
         Assert.Equal(guest, signedOut);

@@ -145,6 +145,8 @@ public class ProtocolTests
         Assert.Equal(cancelled, RoundTrip<RunPrepareCancelledMessage>(PacketCodec.EncodeRunPrepareCancelled(cancelled), PacketCodec.TryDecodeRunPrepareCancelled));
         var revive = new CoopActionMessage(2, CoopActionKind.BeginRevive, 5, 3, 12);
         Assert.Equal(revive, RoundTrip<CoopActionMessage>(PacketCodec.EncodeCoopAction(revive), PacketCodec.TryDecodeCoopAction));
+        var notice = new PartyActivityNoticeMessage(7, PartyActivityKind.TargetRun, 0);
+        Assert.Equal(notice, RoundTrip<PartyActivityNoticeMessage>(PacketCodec.EncodePartyActivityNotice(notice), PacketCodec.TryDecodePartyActivityNotice));
         var ping = new PartyPingMessage(3, 5, 3, Here);
         Assert.Equal(ping, RoundTrip<PartyPingMessage>(PacketCodec.EncodePartyPing(ping), PacketCodec.TryDecodePartyPing));
     }

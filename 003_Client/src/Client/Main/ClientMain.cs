@@ -253,7 +253,7 @@ public partial class ClientMain : Node, IAgentGameHost
             notice => _runeDropToast?.Show(
                 notice,
                 _world?.DungeonState.DungeonKind ==
-                    DungeonKind.DallevexDungeon);
+                    DungeonKind.Target);
         _network.DungeonEditorStateReceived +=
             state => _world.ApplyDungeonEditorState(state);
         _network.DungeonEditorResultReceived +=
@@ -294,7 +294,7 @@ public partial class ClientMain : Node, IAgentGameHost
         if (_botMode)
         {
             _talnodorAccount = new TalnodorAccount(
-                Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant());
+                Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)).ToLowerInvariant());
         }
         _mainMenu.SetAccount(_talnodorAccount);
 
@@ -323,7 +323,7 @@ public partial class ClientMain : Node, IAgentGameHost
             if (_pvpOverlay?.HasLobby == true)
             {
                 _network?.SendPvpCommand(PvpCommandKind.SetReady,
-                    PvpTeam.Spectator, ready);
+                    PvpTeam.None, ready);
             }
             else
             {
@@ -334,9 +334,9 @@ public partial class ClientMain : Node, IAgentGameHost
             _network?.SendTravel(destination);
         _partyHud.ReviewActivityRequested += activity =>
         {
-            if (activity.Activity == PartyActivityKind.PvpMatch)
+            if (activity.Activity == PartyActivityKind.TargetRun)
             {
-                _network?.SendTravel(TravelDestination.PvpWaitingRoom);
+                _network?.SendTravel(TravelDestination.TownTargetPortal);
                 _partyHud.ShowNotice(
                     "Portalın yanında F ile hazırlık panelini aç. Her oyuncu adağını seçip Hazır Ol demeli.");
             }
@@ -359,12 +359,12 @@ public partial class ClientMain : Node, IAgentGameHost
         _pvpOverlay.ReadyChanged += ready =>
             _network?.SendPvpCommand(
                 PvpCommandKind.SetReady,
-                PvpTeam.Spectator,
+                PvpTeam.None,
                 ready);
         _pvpOverlay.CloseRequested += () =>
             _network?.SendPvpCommand(
                 PvpCommandKind.CloseLobby,
-                PvpTeam.Spectator,
+                PvpTeam.None,
                 false);
         _pvpOverlay.DismissRequested +=
             RefreshGameplayInputLock;
@@ -482,7 +482,7 @@ public partial class ClientMain : Node, IAgentGameHost
                 _network?.SendCoopAction(
                     new CoopActionMessage(
                         ++_coopSequence,
-                        CoopActionKind.RecoverStart,
+                        CoopActionKind.BeginRevive,
                         _lastPartyState.PartyId,
                         _world.DungeonState.RunId,
                         targetPlayerEntityId));
@@ -498,7 +498,7 @@ public partial class ClientMain : Node, IAgentGameHost
             _network?.SendCoopAction(
                 new CoopActionMessage(
                     ++_coopSequence,
-                    CoopActionKind.RecoverCancel,
+                    CoopActionKind.CancelRevive,
                     _lastPartyState.PartyId,
                     (uint)(_world?.DungeonState.RunId ?? 0),
                     _activeReviveTarget));
@@ -591,8 +591,7 @@ public partial class ClientMain : Node, IAgentGameHost
                 // Local development/bot loop can authenticate without network.
                 ticket = TalnodorAccountService.LocalAccountLabel(account);
             }
-            else if (address.Equals("game.portal.example", StringComparison.OrdinalIgnoreCase)
-                || address == "203.0.113.10")
+            else if (TalnodorAccountService.IsOfficialServer(address))
             {
                 ticket = await TalnodorAccountService.GetGameTicketAsync(
                         account)
@@ -674,13 +673,13 @@ public partial class ClientMain : Node, IAgentGameHost
 
     private void OpenTalnodorSignIn()
     {
-        OS.ShellOpen("https://portal.example/account/device-code");
+        OS.ShellOpen(TalnodorAccountService.PortalUrl.TrimEnd('/') + "/account/device-code");
         _mainMenu?.SetStatus("Tarayıcıda giriş yapın, ardından 6 haneli kodu buraya girin.");
     }
 
     private void OpenTalnodorLeaderboard()
     {
-        OS.ShellOpen("https://portal.example/leaderboard/dallevex");
+        OS.ShellOpen(TalnodorAccountService.PortalUrl.TrimEnd('/') + "/leaderboard/dallevex");
         _mainMenu?.SetStatus("Liderlik tablosu tarayıcıda açıldı.");
     }
 
@@ -851,7 +850,7 @@ public partial class ClientMain : Node, IAgentGameHost
 
         if (_botMode
             && !_botSkipReady
-            && state.Phase == PartyPhase.Waiting
+            && state.Phase == PartyPhase.Town
             && _pvpOverlay?.HasLobby != true)
         {
             PartyMemberState localMember = state.Members.FirstOrDefault(
@@ -877,13 +876,13 @@ public partial class ClientMain : Node, IAgentGameHost
             {
                 PartyCommandResultCode.NotLeader =>
                     "Koşuyu yalnız oda lideri başlatabilir.",
-                PartyCommandResultCode.PlayersNotReady =>
+                PartyCommandResultCode.NotReady =>
                     "Önce bütün oyuncular hazırlığını tamamlamalı.",
-                PartyCommandResultCode.WrongPhase =>
+                PartyCommandResultCode.PhaseLocked =>
                     "Bu koşu şu anda başlatılamıyor. Açık PvP lobisini kapatıp tekrar dene.",
-                PartyCommandResultCode.RunPreparationTimedOut =>
+                PartyCommandResultCode.LoadTimeout =>
                     "Bir oyuncu zindanı zamanında yükleyemedi; hazırlık iptal edildi.",
-                PartyCommandResultCode.InvalidRoomCode =>
+                PartyCommandResultCode.InvalidCode =>
                     "Oda kodu geçersiz.",
                 _ => "Bu işlem şu anda yapılamıyor."
             };
@@ -927,12 +926,12 @@ public partial class ClientMain : Node, IAgentGameHost
                         false);
                 }
                 else if (members.All(
-                             member => member.Team != PvpTeam.Spectator)
+                             member => member.Team != PvpTeam.None)
                     && !local.Ready)
                 {
                     _network.SendPvpCommand(
                         PvpCommandKind.SetReady,
-                        PvpTeam.Spectator,
+                        PvpTeam.None,
                         true);
                 }
             }
@@ -959,9 +958,9 @@ public partial class ClientMain : Node, IAgentGameHost
         {
             PvpCommandResultCode.NotLeader =>
                 "Lobiyi yalnız oda lideri kapatabilir.",
-            PvpCommandResultCode.OutsidePortal =>
+            PvpCommandResultCode.NotNearPortal =>
                 "PvP portalının yanında olmalısın.",
-            PvpCommandResultCode.LobbyUnavailable =>
+            PvpCommandResultCode.InvalidRoster =>
                 "PvP yalnız dengeli 1v1 veya 2v2 ile başlayabilir.",
             PvpCommandResultCode.TeamFull =>
                 "Bu takım dolu.",
@@ -978,7 +977,7 @@ public partial class ClientMain : Node, IAgentGameHost
         _pvpOpenRequested = true;
         _network?.SendPvpCommand(
             PvpCommandKind.OpenLobby,
-            PvpTeam.Spectator,
+            PvpTeam.None,
             false);
     }
 
@@ -990,7 +989,7 @@ public partial class ClientMain : Node, IAgentGameHost
         // while the party is preparing or transferring to a run.
         bool authorityUnconfirmed = _network?.IsReady != true
             || _lastPartyState?.Phase is
-                PartyPhase.Preparing or PartyPhase.AwaitingTransfer;
+                PartyPhase.Preparing or PartyPhase.Countdown;
         bool gameMenuOpen = _gameMenu?.Visible == true;
         _world.SetGameplayInputBlocked(
             authorityUnconfirmed
@@ -1003,7 +1002,7 @@ public partial class ClientMain : Node, IAgentGameHost
         _runPrepareGeneration++;
         _world?.CancelPendingDungeonPreparation();
         _partyHud?.ShowNotice(
-            message.Reason == PartyCommandResultCode.RunPreparationTimedOut
+            message.Reason == PartyCommandResultCode.LoadTimeout
                 ? "Zindan yükleme süresi doldu; herkes hazır olduğunda tekrar deneyin."
                 : "Zindan başlangıcı sunucu tarafından iptal edildi.");
     }
@@ -1070,7 +1069,7 @@ public partial class ClientMain : Node, IAgentGameHost
         _botPvpLobbyRequested = true;
         _network.SendPvpCommand(
             PvpCommandKind.OpenLobby,
-            PvpTeam.Spectator,
+            PvpTeam.None,
             false);
         GD.Print("BOT_PVP_LOBBY_REQUESTED");
     }
@@ -1400,6 +1399,8 @@ public partial class ClientMain : Node, IAgentGameHost
 
     private void ToggleDeveloperMode()
     {
+        _developerMode = !_developerMode;
+        _world?.SetDeveloperMode(_developerMode);
     }
 
     bool IAgentGameHost.AgentConnected => _network?.IsReady == true;
@@ -1446,8 +1447,8 @@ public partial class ClientMain : Node, IAgentGameHost
             TravelDestination parsed = destination.ToLowerInvariant() switch
             {
                 "town" => TravelDestination.Town,
-                "editor" or "plaza" => TravelDestination.DungeonEditor,
-                _ => TravelDestination.DallevexDungeon
+                "editor" or "plaza" => TravelDestination.Dungeon,
+                _ => TravelDestination.TargetDungeon
             };
             _network.SendTravel(parsed);
         }

@@ -47,9 +47,9 @@ public partial class DungeonVisualQa : Node2D
         if (_pvp)
         {
             dungeon.SetGeometry(geometry);
-            dungeon.ApplyDungeon(DungeonKind.Pvp, DungeonStageSlot.Normal);
+            dungeon.ApplyDungeon(DungeonKind.Pvp, DungeonStageSlot.Base);
         }
-        else if (_target) dungeon.ApplyDungeon(DungeonKind.Raid, DungeonStageSlot.Boss);
+        else if (_target) dungeon.ApplyDungeon(DungeonKind.Target, DungeonStageSlot.Inferno);
         AddChild(dungeon);
         AddChild(new Camera2D { Name = "DungeonQaCamera", Enabled = true, Position = camera, Zoom = Vector2.One * 0.7f });
         if (_target) BuildEclipseShowcase();
@@ -59,7 +59,7 @@ public partial class DungeonVisualQa : Node2D
     private void BuildActorShowcase(DungeonGeometryDefinition geometry, NetVector2 center)
     {
         NetVector2 playerPosition = geometry.FindNearestWalkable(center + new NetVector2(-320, 20), TorlaRia.Shared.Simulation.MovementConfig.Default.CollisionRadius);
-        var player = new EvreLor.Gameplay.TopDownActorView(1, new Color("80cbbb"), local: true) { Name = "QaLocalPlayer" };
+        var player = new EvreLor.Gameplay.TopDownActorView(1, new Color("80cbbb"), isLocal: true) { Name = "QaLocalPlayer" };
         AddChild(player);
         player.ApplyWorldState(playerPosition, NetVector2.Zero, new NetVector2(1f, 0.3f).Normalized(), NetVector2.Zero);
         player.SetDisplayName("Yolcu"); player.SetVitals(100, 100);
@@ -70,10 +70,10 @@ public partial class DungeonVisualQa : Node2D
         {
             int i = id - 1;
             NetVector2 position = geometry.FindNearestWalkable(center + offsets[i], radii[i]);
-            var baseline = new EntityBaseline((uint)(8000 + id), TorlaRia.Shared.Protocol.EntityKind.Monster, (byte)id, id, position, 100, radii[i], 0, 0, 1, 0, NetVector2.Zero);
+            var baseline = new EntityBaseline((uint)(8000 + id), TorlaRia.Shared.Protocol.EntityKind.Creature, (byte)id, id, position, 100, radii[i], 0, 0, 1, 0, NetVector2.Zero);
             EvreLor.Gameplay.NetworkEntityView view = new(baseline, 1, clock) { Name = $"QaOrdinaryCreature_{id}" };
             AddChild(view);
-            view.PushSnapshot(1, new EntitySnapshot(baseline.EntityId, TorlaRia.Shared.Protocol.EntityKind.Monster, position, NetVector2.Zero, 100, 0, Facing8.Down, 0, 0, 0));
+            view.PushSnapshot(1, new EntitySnapshot(baseline.EntityId, TorlaRia.Shared.Protocol.EntityKind.Creature, position, NetVector2.Zero, 100, 0, Facing8.Down, 0, 0, 0));
         }
     }
     private void BuildEclipseShowcase()
@@ -85,22 +85,22 @@ public partial class DungeonVisualQa : Node2D
         {
             int index = i - 7;
             NetVector2 position = center + new NetVector2((index - 3) * 125, 0);
-            EntityBaseline baseline = new((uint)(9000 + i), TorlaRia.Shared.Protocol.EntityKind.Monster, (byte)i, i, position,
+            EntityBaseline baseline = new((uint)(9000 + i), TorlaRia.Shared.Protocol.EntityKind.Creature, (byte)i, i, position,
                 100, radii[index], 0, 0, 1, 0, NetVector2.Zero);
             EvreLor.Gameplay.NetworkEntityView view = new(baseline, 1, clock) { Name = $"Creature_{i}" };
             AddChild(view);
-            EntityStatusFlags flags = i == 13 ? EntityStatusFlags.PlayerEnemy : i == 12 ? EntityStatusFlags.Target : 0;
-            view.PushSnapshot(1, new EntitySnapshot(baseline.EntityId, TorlaRia.Shared.Protocol.EntityKind.Monster, position, NetVector2.Zero, 100, 0, Facing8.Right, flags, 0, 0));
+            EntityStatusFlags flags = i == 13 ? EntityStatusFlags.Boss : i == 12 ? EntityStatusFlags.Elite : 0;
+            view.PushSnapshot(1, new EntitySnapshot(baseline.EntityId, TorlaRia.Shared.Protocol.EntityKind.Creature, position, NetVector2.Zero, 100, 0, Facing8.Right, flags, 0, 0));
         }
         for (ushort i = 1100; i <= 1109; i++)
         {
             int index = i - 1100;
             NetVector2 position = center + new NetVector2((index - 4.5f) * 90f, 205);
-            EntityBaseline baseline = new((uint)(10000 + i), TorlaRia.Shared.Protocol.EntityKind.AbilityEffect, 0, i, position,
+            EntityBaseline baseline = new((uint)(10000 + i), TorlaRia.Shared.Protocol.EntityKind.GroundArea, 0, i, position,
                 0, 42, 0, i, 1, 600u, NetVector2.Zero);
             EvreLor.Gameplay.NetworkAbilityEffectView view = new(baseline, 1, clock) { Name = $"Vfx_{i}" };
             AddChild(view);
-            view.PushSnapshot(1, new EntitySnapshot(baseline.EntityId, TorlaRia.Shared.Protocol.EntityKind.AbilityEffect,
+            view.PushSnapshot(1, new EntitySnapshot(baseline.EntityId, TorlaRia.Shared.Protocol.EntityKind.GroundArea,
                 position, NetVector2.Zero, 0, 3, Facing8.Right, 0, 60, 42));
         }
     }
@@ -110,8 +110,8 @@ public partial class DungeonVisualQa : Node2D
         var panel = new RuneInventoryPanel { Name = "RuneInventoryQa" };
         AddChild(panel);
         var slots = new RuneStack[120];
-        slots[0] = new RuneStack(RuneKind.FireA, 1, 3); slots[1] = new RuneStack(RuneKind.FireH, 3, 1); slots[2] = new RuneStack(RuneKind.MagicA, 2, 2);
-        panel.Apply(new InventoryStateMessage(1, new PlayerInventorySnapshot(4, slots, 0, new EquippedRune[6])), full: true);
+        slots[0] = new RuneStack(RuneKind.Inferno, 1, 3); slots[1] = new RuneStack(RuneKind.EmberStorm, 3, 1); slots[2] = new RuneStack(RuneKind.Beam, 2, 2);
+        panel.Apply(new InventoryStateMessage(1, new PlayerInventorySnapshot(4, slots, 0, new EquippedRune[6])), inTown: true);
         panel.Toggle();
     }
 

@@ -291,9 +291,9 @@ public partial class DallevexNetworkQa : Node
             {
                 _editorLevel = state.DungeonLevel;
                 _editorFirstStageHunters = state.Values.Single(item =>
-                    item.Stage == DungeonStageSlot.First
-                    && item.CreatureKind == DungeonCreatureKind.Hunter
-                    && item.Property == DungeonEditorProperty.HunterCount).Value;
+                    item.Stage == DungeonStageSlot.StageOne
+                    && item.CreatureKind == DungeonCreatureKind.FastHunter
+                    && item.Property == DungeonEditorProperty.CreatureCount).Value;
             };
             _fullWorldProbe = arguments.GetValueOrDefault(
                 "--qa-full-world") == "true";
@@ -363,7 +363,7 @@ public partial class DallevexNetworkQa : Node
     {
         try
         {
-            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read,
+            using var stream = new FileStream(path, FileMode.Open, System.IO.FileAccess.Read,
                 FileShare.ReadWrite | FileShare.Delete);
             using var reader = new StreamReader(stream);
             return reader.ReadToEnd();
@@ -400,10 +400,10 @@ public partial class DallevexNetworkQa : Node
                     await ExerciseSessionTimeoutProbe();
                     break;
                 case "rune-cast":
-                    SendRuneProbeCast(AbilityCommandPhase.Pressed);
+                    SendRuneProbeCast(AbilityCommandPhase.Press);
                     break;
                 case "rune-release":
-                    SendRuneProbeCast(AbilityCommandPhase.Released);
+                    SendRuneProbeCast(AbilityCommandPhase.Release);
                     break;
                 case "rune-arm":
                     ArmRuneProbe();
@@ -445,7 +445,7 @@ public partial class DallevexNetworkQa : Node
                     _network.SendPartyReady(true);
                     break;
                 case "portal":
-                    _network.SendTravel(TravelDestination.Portal);
+                    _network.SendTravel(TravelDestination.TownDungeonPortal);
                     break;
                 case "enter":
                     _network.SendTravel(TravelDestination.Dungeon);
@@ -546,7 +546,7 @@ public partial class DallevexNetworkQa : Node
             _effectScene = new Node2D(); AddChild(_effectScene);
             var arena = new ArenaView();
             arena.SetGeometry(DungeonGeometryDefinition.Default);
-            arena.ApplyDungeon(DungeonKind.Arena, default(DungeonStageSlot));
+            arena.ApplyDungeon(DungeonKind.Evolving, default(DungeonStageSlot));
             _effectScene.AddChild(arena);
             _effectCamera = new TopDownCameraRig(); _effectScene.AddChild(_effectCamera);
             _effectCamera.SetPresentationArena(DungeonGeometryDefinition.Default.Arena, false);
@@ -585,7 +585,7 @@ public partial class DallevexNetworkQa : Node
         {
             foreach (var entity in batch.Entities)
             {
-                if (entity.Kind == EntityKind.AbilityEffect
+                if (entity.Kind == EntityKind.GroundArea
                     && entity.VisualId == FlameDashTrailVisual
                     && !_trailBaselines.ContainsKey(entity.EntityId))
                 {
@@ -610,8 +610,8 @@ public partial class DallevexNetworkQa : Node
                         }
                         continue;
                     }
-                    if (entity.Kind == EntityKind.ActorAttachment
-                        || entity.Kind == EntityKind.AbilityEffect)
+                    if (entity.Kind == EntityKind.Beam
+                        || entity.Kind == EntityKind.GroundArea)
                     {
                         if (!_abilityEffectViews.ContainsKey(entity.EntityId))
                         {
@@ -670,7 +670,7 @@ public partial class DallevexNetworkQa : Node
                 if (_trailBaselines.TryGetValue(exit.EntityId, out var baseline))
                 {
                     _liveTrails.Remove(exit.EntityId);
-                    if (exit.Reason == EntityExitReason.Expired)
+                    if (exit.Reason == EntityExitReason.AbilityEnded)
                         _expiredTrails.Add(exit.EntityId);
                     RecordEffect(exit.Reason.ToString(), exit.EntityId, exit.ServerTick,
                         baseline.SpawnTick, baseline.EndTick, exit.FinalPosition);
@@ -685,13 +685,13 @@ public partial class DallevexNetworkQa : Node
         GD.Print($"QA_DASH_SEND ready={_network.IsReady} next={_effectsAbilitySequence + 1} tick={_network.LastServerTick}");
         _network.SendAbility(new AbilityCommand(++_effectsAbilitySequence,
             _network.LastServerTick, FlameDashAbility,
-            AbilityCommandPhase.Pressed, aim,
+            AbilityCommandPhase.Press, aim,
             _effectPlayer.Value.Position + aim * 300f));
     }
     private void TickEffectsProbe(double delta)
     {
         if (_orbitEffects && _network.IsReady
-            && _dungeon is { DungeonKind: DungeonKind.Arena,
+            && _dungeon is { DungeonKind: DungeonKind.Evolving,
                             Phase: DungeonPhase.Active }
             && _effectPlayer is { IsAlive: true })
         {
@@ -831,7 +831,7 @@ public partial class DallevexNetworkQa : Node
         var crossing = _lastRuneEvidence.Value;
         crossing.EventId = _runeStressEventId++;
         crossing.ServerTick = _network.LastServerTick;
-        crossing.Kind = RuneEffectKind.Pulse;
+        crossing.Kind = RuneEffectKind.ChainNova;
         crossing.Radius = 0;
         crossing.SourcePosition = new NetVector2(source.X, source.Y);
         crossing.TargetPosition = new NetVector2(target.X, target.Y);
@@ -898,7 +898,7 @@ public partial class DallevexNetworkQa : Node
             if (_runeCaseIndex < 0) return;
             _lastRuneResult = result.Result.ToString();
             if (result.Result == AbilityResult.Accepted
-                && result.Phase == AbilityCommandPhase.Pressed) ++_runeAccepted;
+                && result.Phase == AbilityCommandPhase.Press) ++_runeAccepted;
             File.AppendAllText(Path.Combine(_directory, $"{_label}.rune-casts.jsonl"),
                 JsonSerializer.Serialize(new { scenario = _runeCaseIndex, result })
                 + "\n");
@@ -947,8 +947,8 @@ public partial class DallevexNetworkQa : Node
                         }) + "\n");
                     if (_renderEffects && _runeCapturedKinds.Add(name))
                     {
-                        if (_recordRuneMotion && (effect.Kind is > RuneEffectKind.None
-                                and <= RuneEffectKind.Pulse
+                        if (_recordRuneMotion && (effect.Kind is > (RuneEffectKind)0
+                                and <= RuneEffectKind.ChainNova
                             || (_runeEmptyAir && effect.Kind == RuneEffectKind.Cast)))
                             CaptureRuneMotion(_runeCaseIndex, name);
                         else CaptureRuneSequence(_runeCaseIndex, name);
@@ -1027,7 +1027,7 @@ public partial class DallevexNetworkQa : Node
     {
         var batch = Enumerable.Range(0, 256).Select(_ => evidence with {
             EventId = _runeStressEventId++, ServerTick = _network.LastServerTick,
-            Kind = RuneEffectKind.Pulse }).ToArray();
+            Kind = RuneEffectKind.ChainNova }).ToArray();
         _runeProductionWorld.ApplyRuneEffects(new RuneEffectBatch(
             _dungeon.Value.RunId, batch));
         if (_runeProductionWorld.ActiveRuneReactionCount > 96)
@@ -1077,11 +1077,11 @@ public partial class DallevexNetworkQa : Node
             || rune.SecondaryKind == RuneKind.Contagion))
         {
             var carrier = _runeObservedEntities.Values
-                .Where(entity => entity.Kind == EntityKind.Monster
+                .Where(entity => entity.Kind == EntityKind.Creature
                     && entity.Health > 0 && (entity.StatusFlags
-                        & (MonsterStatusFlags.Slowed
-                           | MonsterStatusFlags.Afflicted
-                           | MonsterStatusFlags.Bleeding)) != 0)
+                        & (EntityStatusFlags.Slowed
+                           | EntityStatusFlags.Marked
+                           | EntityStatusFlags.DamageOverTime)) != 0)
                 .OrderBy(entity => (entity.Position - player.Position).LengthSquared)
                 .FirstOrDefault();
             if (carrier.EntityId == 0)
@@ -1363,12 +1363,12 @@ public partial class DallevexNetworkQa : Node
         if (_sessionEditorState == null)
             throw new System.InvalidOperationException("Editor initial state missing.");
         int value = _sessionEditorState.Values.Single(item =>
-            item.Stage == DungeonStageSlot.First
-            && item.Property == DungeonEditorProperty.HunterCount
-            && item.CreatureKind == DungeonCreatureKind.Hunter).Value + 1;
+            item.Stage == DungeonStageSlot.StageOne
+            && item.Property == DungeonEditorProperty.CreatureCount
+            && item.CreatureKind == DungeonCreatureKind.FastHunter).Value + 1;
         InvokeConnectionProbeMethod(world, "SendEditor", DungeonEditorCommandKind.SetValue,
-            new DungeonEditorValue(DungeonStageSlot.First, 0,
-                DungeonCreatureKind.Hunter, DungeonEditorProperty.HunterCount,
+            new DungeonEditorValue(DungeonStageSlot.StageOne, 0,
+                DungeonCreatureKind.FastHunter, DungeonEditorProperty.CreatureCount,
                 value));
         return value;
     }
@@ -1412,7 +1412,7 @@ public partial class DallevexNetworkQa : Node
         {
             SendSessionStart(world);
             await AwaitConnectionProbe(() => _party?.Phase
-                == PartyPhase.LoadingRun,
+                == PartyPhase.Preparing,
                 "Server did not enter the real loading barrier.");
             // The production readiness boundary is eight seconds. Waiting for
             // its authoritative cancellation also holds the server back so the

@@ -1692,7 +1692,7 @@ public static partial class PacketCodec
 
     public static byte[] EncodePartyActivityNotice(PartyActivityNoticeMessage message)
     {
-        if (message.RequesterPlayerId <= 0 || message.Activity is < PartyActivityKind.TestRun or > PartyActivityKind.CheckpointRun ||
+        if (message.RequesterPlayerId <= 0 || message.Activity is < PartyActivityKind.TestRun or > PartyActivityKind.TargetRun ||
             (message.Activity != PartyActivityKind.CheckpointRun && message.CheckpointLevel != 0))
             throw new ArgumentOutOfRangeException(nameof(message));
         var body = CreatePacket(PacketKind.PartyActivityNotice, 10);
@@ -1709,7 +1709,7 @@ public static partial class PacketCodec
             return false;
         var player = BinaryPrimitives.ReadInt64LittleEndian(body);
         var activity = (PartyActivityKind)body[8];
-        if (player <= 0 || activity is < PartyActivityKind.TestRun or > PartyActivityKind.CheckpointRun ||
+        if (player <= 0 || activity is < PartyActivityKind.TestRun or > PartyActivityKind.TargetRun ||
             (activity != PartyActivityKind.CheckpointRun && body[9] != 0)) return false;
         message = new(player, activity, body[9]);
         return true;

@@ -136,7 +136,7 @@ public partial class AgentBridge : Node
 		string text;
 		try
 		{
-			using var stream = new FileStream(_commandPath, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite);
+			using var stream = new FileStream(_commandPath, FileMode.OpenOrCreate, System.IO.FileAccess.Read, FileShare.ReadWrite);
 			if (stream.Length < _commandOffset)
 			{
 				_commandOffset = 0;
@@ -498,7 +498,7 @@ public partial class AgentBridge : Node
 				body(writer);
 				writer.WriteEndObject();
 			}
-			File.AppendAllText(_eventPath, Encoding.UTF8.GetString(buffer.ToArray()) + Environment.NewLine);
+			File.AppendAllText(_eventPath, Encoding.UTF8.GetString(buffer.ToArray()) + System.Environment.NewLine);
 		}
 		catch (IOException error)
 		{

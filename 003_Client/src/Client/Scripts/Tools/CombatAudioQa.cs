@@ -159,14 +159,14 @@ public partial class CombatAudioQa : Node2D
             clock.Advance(0);
         }
         Advance(147);
-        EntityBaseline bossBaseline = new(7001, EntityKind.Boss, 0, 1016,
+        EntityBaseline bossBaseline = new(7001, EntityKind.GroundArea, 0, 1016,
             NetVector2.Zero, 0, 60, 0, 1016, 100, 190, NetVector2.Zero,
             RuneKind.None, RuneKind.None);
         var bossEffect = new NetworkAbilityEffectView(bossBaseline, 150, clock);
         AddChild(bossEffect);
         int resolves = 0;
         bossEffect.Resolved += _ => resolves++;
-        bossEffect.PushSnapshot(150, new EntitySnapshot(7001, EntityKind.Boss, NetVector2.Zero,
+        bossEffect.PushSnapshot(150, new EntitySnapshot(7001, EntityKind.GroundArea, NetVector2.Zero,
             NetVector2.Zero, 0, 3, 0, EntityStatusFlags.None, 154, 60));
         bossEffect.PresentAudioResolution();
         Check(resolves == 0, "boss windup is silent");
@@ -174,7 +174,7 @@ public partial class CombatAudioQa : Node2D
         bossEffect.PresentAudioResolution();
         bossEffect.PresentAudioResolution();
         Check(resolves == 1, "boss resolve follows render tick exactly once");
-        bossEffect.ScheduleExit(new EntityExit(7001, 180, EntityExitReason.Expired, NetVector2.Zero, NetVector2.Zero, 0));
+        bossEffect.ScheduleExit(new EntityExit(7001, 180, EntityExitReason.RangeExpired, NetVector2.Zero, NetVector2.Zero, 0));
         Advance(180);
         bossEffect.AdvancePresentation(0);
         bossEffect.PresentAudioResolution();

@@ -95,22 +95,22 @@ public partial class TownVisualQa : Node2D
                     1,
                     [new PartyMemberState(1, "Dallevex", false, true, 0, 0, PartyMemberFlags.Leader, false)],
                     0,
-                    PartyPhase.PublicEntry,
+                    PartyPhase.Town,
                     string.Empty),
                 1);
 
             var dungeonHud = new DungeonHud { Name = "DungeonHudQa" };
             AddChild(dungeonHud);
-            dungeonHud.UpdatePlayer(130, 130, 100, 100, 0);
+            dungeonHud.UpdatePlayer(130, 130, 100, 100, 0, 0);
             dungeonHud.UpdateDungeon(new DungeonStateMessage(
                 1,
-                DungeonPhase.Running,
+                DungeonPhase.Active,
                 0,
                 0,
                 0,
                 0,
                 default(DungeonKind),
-                DungeonAttemptKind.Standard,
+                DungeonAttemptKind.Progression,
                 default(DungeonStageSlot),
                 1,
                 DungeonCompletionReason.None,
@@ -132,12 +132,12 @@ public partial class TownVisualQa : Node2D
                 stacks,
                 63,
                 [
-                    new EquippedRune(RuneKind.FlowStream, RuneKind.None, 1),
-                    new EquippedRune(RuneKind.Burst, RuneKind.None, 1),
-                    new EquippedRune(RuneKind.Shard, RuneKind.None, 1),
-                    new EquippedRune(RuneKind.Bolt, RuneKind.None, 1),
-                    new EquippedRune(RuneKind.CombatArcDefense, RuneKind.None, 1),
-                    new EquippedRune(RuneKind.CombatArcOffense, RuneKind.None, 1)
+                    new EquippedRune(RuneKind.Primary, RuneKind.None, 1),
+                    new EquippedRune(RuneKind.Aegis, RuneKind.None, 1),
+                    new EquippedRune(RuneKind.IceNova, RuneKind.None, 1),
+                    new EquippedRune(RuneKind.Inferno, RuneKind.None, 1),
+                    new EquippedRune(RuneKind.Dash, RuneKind.None, 1),
+                    new EquippedRune(RuneKind.Beam, RuneKind.None, 1)
                 ])), true);
             runes.SetDeveloperMode(true);
             runes.Toggle();
@@ -149,11 +149,11 @@ public partial class TownVisualQa : Node2D
             var equippedRunes = new EquippedRune[6];
             if (!_showEmptyCharacter)
             {
-                equippedRunes[AbilityCatalog.ToIndex(1)] = new EquippedRune(RuneKind.FlowStream, RuneKind.None, 1);
-                equippedRunes[AbilityCatalog.ToIndex(6)] = new EquippedRune(RuneKind.ConcentratedWhistle, RuneKind.VelocityId, 1);
-                equippedRunes[AbilityCatalog.ToIndex(2)] = new EquippedRune(RuneKind.JumpSpring, RuneKind.None, 2);
-                equippedRunes[AbilityCatalog.ToIndex(3)] = new EquippedRune(RuneKind.AimPointer, RuneKind.None, 1);
-                equippedRunes[AbilityCatalog.ToIndex(4)] = new EquippedRune(RuneKind.Projection, RuneKind.None, 1);
+                equippedRunes[AbilityCatalog.ToIndex(1)] = new EquippedRune(RuneKind.Primary, RuneKind.None, 1);
+                equippedRunes[AbilityCatalog.ToIndex(6)] = new EquippedRune(RuneKind.PrismBeam, RuneKind.SiphonBeam, 1);
+                equippedRunes[AbilityCatalog.ToIndex(2)] = new EquippedRune(RuneKind.PulseWard, RuneKind.None, 2);
+                equippedRunes[AbilityCatalog.ToIndex(3)] = new EquippedRune(RuneKind.SparkNova, RuneKind.None, 1);
+                equippedRunes[AbilityCatalog.ToIndex(4)] = new EquippedRune(RuneKind.SunLance, RuneKind.None, 1);
             }
             character.Apply(new PlayerInventorySnapshot(1, [], 31, equippedRunes));
             character.UpdateVitals(118, 130, 74, 100);

@@ -15,7 +15,7 @@ public partial class MainMenu : CanvasLayer
     // Decorative brand lockup only (DallevexX logo). No environment/concept/model
     // textures are ever loaded at runtime from asset folders.
     private const string BrandLogoPath = "res://Assets/Brand/DallevexX/wordmark.png";
-	private const string DefaultServerAddress = "play.gameserver.example";
+	private static readonly string DefaultServerAddress = TalnodorAccountService.OfficialServerHost is { Length: > 0 } host ? host : "127.0.0.1";
 	private const int DefaultServerPort = 7778;
 
 	// Page state: exactly one page is shown at any moment.
@@ -74,7 +74,7 @@ public partial class MainMenu : CanvasLayer
 		// Portrait cellphone-window shell: product brand/logo first, then the
 		// widget menu, compact status, and action buttons within the content flow.
 
-		var outer = new MarginContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill, SizeFlagsVertical = SizeFlags.ExpandFill };
+		var outer = new MarginContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, SizeFlagsVertical = Control.SizeFlags.ExpandFill };
 		_outerMargin = outer;
 		outer.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
 		foreach (var side in new[] { "left", "right" })
@@ -93,8 +93,8 @@ public partial class MainMenu : CanvasLayer
         var window = new VBoxContainer
         {
             CustomMinimumSize = new Vector2(408, 0),
-            SizeFlagsVertical = SizeFlags.ShrinkCenter,
-            SizeFlagsHorizontal = SizeFlags.ShrinkBegin,
+            SizeFlagsVertical = Control.SizeFlags.ShrinkCenter,
+            SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin,
         };
 
         window.AddThemeConstantOverride("separation", 12);
@@ -102,7 +102,7 @@ public partial class MainMenu : CanvasLayer
 
         // Art-first backdrop space. Purposely no environment/concept/model
         // textures are loaded here; only the DallevexX logo appears as brand.
-        _artSpace = new Control { SizeFlagsHorizontal = SizeFlags.ExpandFill, SizeFlagsStretchRatio = 1.65f };
+        _artSpace = new Control { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, SizeFlagsStretchRatio = 1.65f };
         row.AddChild(_artSpace);
 		window.AddChild(BuildBrand());
 
@@ -243,7 +243,7 @@ public partial class MainMenu : CanvasLayer
 	private void Register(Page page, Control content, Control host)
 	{
 		content.Visible = false;
-		content.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+		content.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
 		host.AddChild(content);
 		_pages[page] = content;
 	}
@@ -328,23 +328,23 @@ public partial class MainMenu : CanvasLayer
 		var actions = new HBoxContainer();
 		actions.AddThemeConstantOverride("separation", 6);
 		_accountEntry = MenuTheme.Ghost("GİRİŞ YAP");
-		_accountEntry.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+		_accountEntry.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
 		_accountEntry.Pressed += () => ShowPage(Page.Account);
 		actions.AddChild(_accountEntry);
 
 		var leaderboard = MenuTheme.Ghost("LİDERLİK");
-		leaderboard.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+		leaderboard.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
 		leaderboard.TooltipText = "TorlaRia liderlik tablosunu tarayıcıda açar.";
 		leaderboard.Pressed += () => LeaderboardRequested?.Invoke();
 		actions.AddChild(leaderboard);
 
 		var settings = MenuTheme.Ghost("AYARLAR");
-		settings.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+		settings.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
 		settings.Pressed += () => ShowPage(Page.Settings);
 		actions.AddChild(settings);
 
 		var quit = MenuTheme.Ghost("ÇIKIŞ", MenuTheme.Danger);
-		quit.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+		quit.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
 		quit.Pressed += () => QuitRequested?.Invoke();
 		actions.AddChild(quit);
 		root.AddChild(actions);
@@ -384,7 +384,7 @@ public partial class MainMenu : CanvasLayer
 		var joinRow = new HBoxContainer();
 		joinRow.AddThemeConstantOverride("separation", 8);
 		_roomCode = MenuTheme.Field("ABC123", 6, "");
-		_roomCode.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+		_roomCode.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
 		_roomCode.Alignment = HorizontalAlignment.Center;
 		_roomCode.AddThemeFontSizeOverride("font_size", 18);
 		_roomCode.TextChanged += text =>
@@ -420,7 +420,7 @@ public partial class MainMenu : CanvasLayer
 		var addressRow = new HBoxContainer();
 		addressRow.AddThemeConstantOverride("separation", 8);
 		_address = MenuTheme.Field(DefaultServerAddress, 64, DefaultServerAddress);
-		_address.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+		_address.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
 		addressRow.AddChild(_address);
 		_port = MenuTheme.Field($"{DefaultServerPort}", 5, $"{DefaultServerPort}");
 		_port.CustomMinimumSize = new Vector2(84, 42);
@@ -464,7 +464,7 @@ public partial class MainMenu : CanvasLayer
 		var pairRow = new HBoxContainer();
 		pairRow.AddThemeConstantOverride("separation", 8);
 		_pairingCode = MenuTheme.Field("--------", 8, "");
-		_pairingCode.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+		_pairingCode.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
 		_pairingCode.Alignment = HorizontalAlignment.Center;
 		_pairingCode.AddThemeFontSizeOverride("font_size", 18);
 		pairRow.AddChild(_pairingCode);

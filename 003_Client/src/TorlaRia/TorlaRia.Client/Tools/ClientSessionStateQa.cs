@@ -30,19 +30,19 @@ public partial class ClientSessionStateQa:Node {
       _world!.StartSession(1,100);
       _world.ApplyInventory(Inventory());
       Check(!InventoryInTown,$"session-{session}: inventory initially reflects Waiting");
-      _world.ApplyDungeonState(new(0,DungeonPhase.Winning,0,0,0,0,DungeonKind.Town,DungeonAttemptKind.PrototypeIndependent,DungeonStageSlot.None,1,DungeonCompletionReason.None,0,0,0));
+      _world.ApplyDungeonState(new(0,DungeonPhase.Town,0,0,0,0,DungeonKind.Evolving,DungeonAttemptKind.PreparationTest,DungeonStageSlot.Base,1,DungeonCompletionReason.None,0,0,0));
       Check(InventoryInTown,$"session-{session}: first Town run-zero makes inventory editable");
-      _world.ApplyDungeonState(new(0,DungeonPhase.Active,3,3,0,0,DungeonKind.Town,DungeonAttemptKind.PrototypeIndependent,DungeonStageSlot.None,1,DungeonCompletionReason.None,0,0,0));
+      _world.ApplyDungeonState(new(0,DungeonPhase.Active,3,3,0,0,DungeonKind.Evolving,DungeonAttemptKind.PreparationTest,DungeonStageSlot.Base,1,DungeonCompletionReason.None,0,0,0));
       Check(!InventoryInTown,$"session-{session}: Active locks inventory");
       _world.StopSession();
     }
-    _world!.StartSession(1,100); _world.ApplyInventory(Inventory()); _world.ApplyDungeonState(new(0,DungeonPhase.Winning,0,0,0,0,DungeonKind.Town,DungeonAttemptKind.PrototypeIndependent,DungeonStageSlot.None,1,DungeonCompletionReason.None,0,0,0)); Check(InventoryInTown,"new session restores Town editing after active disconnect");
+    _world!.StartSession(1,100); _world.ApplyInventory(Inventory()); _world.ApplyDungeonState(new(0,DungeonPhase.Town,0,0,0,0,DungeonKind.Evolving,DungeonAttemptKind.PreparationTest,DungeonStageSlot.Base,1,DungeonCompletionReason.None,0,0,0)); Check(InventoryInTown,"new session restores Town editing after active disconnect");
   }
   private void VerifyQueuedStart(bool stateBeforeResult){
     var revision=stateBeforeResult?10u:20u;
     ResetEditor(revision);
     RaiseMutation(new(DungeonEditorMutationKind.FastCreature,1,1,31)); RaiseStart(); RaiseStart();
-    Check(_commands.Count==1&&_commands[0].Kind==DungeonEditorCommandKind.Mutation&&_commands[0].ExpectedRevision==revision&&_commands[0].Value==31&&QueuedAction,"pending edit retains one start request, including repeated UI clicks");
+    Check(_commands.Count==1&&_commands[0].Kind==DungeonEditorCommandKind.SetValue&&_commands[0].ExpectedRevision==revision&&_commands[0].Value.Value==31&&QueuedAction,"pending edit retains one start request, including repeated UI clicks");
     var first=_commands[0]; _world!.ApplyDungeonEditorResult(Result(first.Sequence+100,revision+1)); Check(_commands.Count==1&&Fence.IsPending,"unrelated result cannot release editor queue");
     if(stateBeforeResult){_world.ApplyDungeonEditorState(EditorState(revision+1,31)); Check(_commands.Count==1&&Fence.IsPending,"canonical state alone does not release queued start"); _world.ApplyDungeonEditorResult(Result(first.Sequence,revision+1));}
     else{_world.ApplyDungeonEditorResult(Result(first.Sequence,revision+1)); Check(_commands.Count==1&&Fence.IsPending,"matching result alone does not release queued start");_world.ApplyDungeonEditorState(EditorState(revision+1,31));}
@@ -53,7 +53,7 @@ public partial class ClientSessionStateQa:Node {
     ResetEditor(30);
     RaiseMutation(new(DungeonEditorMutationKind.FastCreature,1,1,31)); RaiseMutation(new(DungeonEditorMutationKind.HeavyCreature,1,1,9)); RaiseStart();
     Check(MutationCount==1&&QueuedAction,"rejection fixture has a queued edit and final action");
-    _world!.ApplyDungeonEditorResult(Result(_commands[0].Sequence,31,DungeonEditorResultCode.InvalidRulesetValue));
+    _world!.ApplyDungeonEditorResult(Result(_commands[0].Sequence,31,DungeonEditorResultCode.InvalidValue));
     Check(MutationCount==0&&!QueuedAction,"rejected edit clears queued edits and final action");
     _world.ApplyDungeonEditorState(EditorState(31,30));
     Check(_commands.Count==1&&!Fence.IsPending,"canonical rejection state releases fence without stale replay");
@@ -82,7 +82,7 @@ public partial class ClientSessionStateQa:Node {
   private static object Field(object instance,string name)=>instance.GetType().GetField(name,System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic)!.GetValue(instance)!;
   private void Check(bool condition,string description){_observations.Add(new{description,passed=condition,inventoryInTown=InventoryInTown,phase=_world!.DungeonState.Phase,pending=Fence.IsPending,mutationCount=MutationCount,queuedAction=QueuedAction,commands=_commands.ToArray()});if(!condition)throw new System.InvalidOperationException(description);}    
   private void WriteResult(bool passed,string? failure)=>System.IO.File.WriteAllText(_output,JsonSerializer.Serialize(new{passed,failure,observations=_observations},new JsonSerializerOptions{WriteIndented=true,Converters={new JsonStringEnumConverter()}}));
-  private static InventoryStateMessage Inventory(){var stacks=new RuneStack[120];stacks[0]=new RuneStack(RuneKind.AddSecond,1,1,default);return new InventoryStateMessage(0,new PlayerInventorySnapshot(1,stacks,0,new EquippedRune[6]),0);}
-  private static DungeonEditorStateMessage EditorState(uint revision,int fastCount=30)=>new(revision,1,0,DungeonBlueprintStatus.CurrentValid,0,0,(ushort)(fastCount+8),new[]{new DungeonEditorValue(DungeonStageSlot.Fast,0,DungeonCreatureKind.Fast,DungeonEditorProperty.Count,fastCount),new DungeonEditorValue(DungeonStageSlot.Fast,0,DungeonCreatureKind.Heavy,DungeonEditorProperty.Count,8)},System.Array.Empty<DungeonRuneEligibility>(),0,0,0,0,new ushort[3],null,0,0);
-  private static DungeonEditorResultMessage Result(uint sequence,uint revision,DungeonEditorResultCode result=DungeonEditorResultCode.Success)=>new(sequence,revision,result,0,0,default);
+  private static InventoryStateMessage Inventory(){var stacks=new RuneStack[120];stacks[0]=new RuneStack(RuneKind.Primary,1,1,default);return new InventoryStateMessage(0,new PlayerInventorySnapshot(1,stacks,0,new EquippedRune[6]),0);}
+  private static DungeonEditorStateMessage EditorState(uint revision,int fastCount=30)=>new(revision,1,0,DungeonBlueprintStatus.Draft,0,0,(ushort)(fastCount+8),new[]{new DungeonEditorValue(DungeonStageSlot.StageOne,0,DungeonCreatureKind.FastHunter,DungeonEditorProperty.CreatureCount,fastCount),new DungeonEditorValue(DungeonStageSlot.StageOne,0,DungeonCreatureKind.HeavyBrute,DungeonEditorProperty.CreatureCount,8)},System.Array.Empty<DungeonRuneEligibility>(),0,0,0,0,new ushort[3],null,0,0);
+  private static DungeonEditorResultMessage Result(uint sequence,uint revision,DungeonEditorResultCode result=DungeonEditorResultCode.Accepted)=>new(sequence,revision,result,0,0,default);
 }

@@ -46,7 +46,7 @@ public partial class VisualPolishQa : Node2D
         Label(new(566, 157), "Dört yön · oyun boyutu / 2×");
         AddActor(new(630, 505), PlayerStatusFlags.Shielded, 1.6f);
         AddActor(new(855, 505), PlayerStatusFlags.Dashing, 1.6f);
-        AddActor(new(1080, 505), PlayerStatusFlags.OnFire, 1.6f);
+        AddActor(new(1080, 505), PlayerStatusFlags.InfernoVolley, 1.6f);
         Label(new(589, 584), "Kalkan");
         Label(new(820, 584), "Atılma");
         Label(new(1028, 584), "Kor");
@@ -106,21 +106,21 @@ public partial class VisualPolishQa : Node2D
         if (selfTarget)
         {
             if (column == 2) AddActor(position, PlayerStatusFlags.Shielded, 0.88f, id != 110);
-            var command = new AbilityCommand(++_nextId, 1, visual.AbilityId, AbilityCommandPhase.Cast, new(1, 0), NetVector2.Zero);
-            var predicted = new PredictedAbilityView(command, NetVector2.Zero, predictedAbilityId: id);
+            var command = new AbilityCommand(++_nextId, 1, visual.AbilityId, AbilityCommandPhase.Press, new(1, 0), NetVector2.Zero);
+            var predicted = new PredictedAbilityView(command, NetVector2.Zero, visualIdOverride: id);
             var stage = new Node2D { Position = position, ProcessMode = ProcessModeEnum.Disabled };
             AddChild(stage); stage.AddChild(predicted);
             predicted._Process(0.13);
             return;
         }
         var meteor = column == 1;
-        var baseline = new EntityBaseline(++_nextId, meteor ? EntityKind.WorldEffect : EntityKind.AbilityEffect,
+        var baseline = new EntityBaseline(++_nextId, meteor ? EntityKind.Beam : EntityKind.GroundArea,
             0, id, NetVector2.Zero, 0, 36, 1, visual.AbilityId,
             1, column == 4 ? 44u : 65u, new(1, 0));
         var effect = new NetworkAbilityEffectView(baseline, 1, _clock) { ZIndex = 0 };
         var stage2 = new Node2D { Position = position + (meteor ? new Vector2(-70, 0) : Vector2.Zero), ProcessMode = ProcessModeEnum.Disabled };
         AddChild(stage2); stage2.AddChild(effect);
-        effect.PushSnapshot(1, new(baseline.EntityId, baseline.Kind, NetVector2.Zero, new(1, 0), 0, 3, Facing8.West,
+        effect.PushSnapshot(1, new(baseline.EntityId, baseline.Kind, NetVector2.Zero, new(1, 0), 0, 3, Facing8.Left,
             EntityStatusFlags.None, 0, meteor ? 138 : 36));
         effect.AdvancePresentation(0.18);
         if (_impact && !meteor)
@@ -143,7 +143,7 @@ public partial class VisualPolishQa : Node2D
         view.Position = Vector2.Zero;
         if (_impact)
         {
-            view.ScheduleExit(new(baseline.EntityId, 1, EntityExitReason.Collision, NetVector2.Zero, new(-1, 0)));
+            view.ScheduleExit(new(baseline.EntityId, 1, EntityExitReason.HitEntity, NetVector2.Zero, new(-1, 0)));
             view.AdvancePresentation(0);
             view.AdvancePresentation(0.06);
         }
@@ -167,14 +167,14 @@ public partial class VisualPolishQa : Node2D
         AddChild(stage);
         var visual = new TopDownCharacterVisual(new Color("70dabf")) { IsLocalActor = true };
         stage.AddChild(visual);
-        visual.SetMotion(NetVector2.Zero, new(aim.X, aim.Y), Facing4.North, 0);
+        visual.SetMotion(NetVector2.Zero, new(aim.X, aim.Y), Facing4.Up, 0);
         visual._Process(1); // one bounded pose update
     }
 
     void AddCreature(Vector2 position, ushort id, float scale)
     {
         var view = new NetworkEntityView(new(++_nextId, EntityKind.Creature, (byte)id, id,
-            new(position.X, position.Y), 100, VisualCatalog.Creature(id).BaseRadius, 0, 0, 1),
+            new(position.X, position.Y), 100, VisualCatalog.Creature(id).BaseRadius, 0, 0, 1, 0, NetVector2.Zero),
             1, _clock) { Scale = Vector2.One * scale, ProcessMode = ProcessModeEnum.Disabled };
         AddChild(view);
     }

@@ -42,7 +42,6 @@ public partial class PartyHud : CanvasLayer
     private float _noticeRemaining;
     private float _requestRemaining;
     private double _refreshElapsed;
-    private Vector2 _layoutSize;
 
     public event Action<bool>? ReadyChanged;
     public event Action<TravelDestination>? PortalRequested;
@@ -138,12 +137,8 @@ public partial class PartyHud : CanvasLayer
                 _request.Visible = false;
         }
 
-        Vector2 size = GetViewport().GetVisibleRect().Size;
-        if (_guide != null && size != _layoutSize)
-        {
-            _layoutSize = size;
-            _guide.FitHeight(size.Y - _guide.GlobalPosition.Y - 16f);
-        }
+        if (_guide?.Visible == true)
+            _guide.FitHeight(GetViewport().GetVisibleRect().Size.Y - _guide.GlobalPosition.Y - 16f);
 
         _refreshElapsed += delta;
         if (_refreshElapsed < RefreshSeconds || _panel?.Visible != true)

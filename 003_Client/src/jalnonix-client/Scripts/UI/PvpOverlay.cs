@@ -242,7 +242,7 @@ public partial class PvpOverlay : CanvasLayer
     private void ToggleReady()
     {
         var local = _lobbyState?.Members.FirstOrDefault(member => member.PlayerId == _localPlayerId);
-        if (local == null || local.Value.Team == PvpTeam.Spectator)
+        if (local == null || local.Value.Team == PvpTeam.None)
             return;
         ReadyChanged?.Invoke(!local.Value.Ready);
     }
@@ -270,7 +270,7 @@ public partial class PvpOverlay : CanvasLayer
         _blue.Disabled = perTeam == 0 || (local.Team != PvpTeam.Blue && state.Members.Count(m => m.Team == PvpTeam.Blue) >= perTeam);
         _red.Text = local.Team == PvpTeam.Red ? "✓  KIRMIZI TAKIM" : "KIRMIZI TAKIM";
         _blue.Text = local.Team == PvpTeam.Blue ? "✓  MAVİ TAKIM" : "MAVİ TAKIM";
-        _ready.Disabled = local.Team == PvpTeam.Spectator || perTeam == 0;
+        _ready.Disabled = local.Team == PvpTeam.None || perTeam == 0;
         _ready.Text = local.Ready ? "HAZIRLIĞI KALDIR" : "HAZIR";
         _close.Visible = true;
         _close.Text = state.LeaderPlayerId == _localPlayerId ? "LOBİYİ KAPAT" : "PANELİ KAPAT";
@@ -309,7 +309,7 @@ public partial class PvpOverlay : CanvasLayer
             ? state.EndsAtServerTick - now
             : 0;
         _score.Text = $"KIRMIZI  {state.RedScore}   ·   {left / 60 / 60:00}:{left / 60 % 60:00}   ·   {state.BlueScore}  MAVİ";
-        _center.Visible = state.Phase is PvpPhase.Countdown or PvpPhase.Ended;
+        _center.Visible = state.Phase is PvpPhase.Countdown or PvpPhase.Result;
         if (state.Phase == PvpPhase.Countdown)
         {
             uint wait = SequenceMath.IsNewer(now, state.StartAtServerTick) ? 0 : state.StartAtServerTick - now;
@@ -317,7 +317,7 @@ public partial class PvpOverlay : CanvasLayer
             _center.Text = wait == 0 ? "BAŞLA" : Math.Clamp((int)Math.Ceiling(wait / 60.0), 1, 3).ToString();
             return;
         }
-        if (state.Phase == PvpPhase.Ended)
+        if (state.Phase == PvpPhase.Result)
         {
             _builder.Clear();
             _builder.Append(state.Winner == PvpTeam.Red ? "KIRMIZI TAKIM KAZANDI" : state.Winner == PvpTeam.Blue ? "MAVİ TAKIM KAZANDI" : "BERABERE");

@@ -107,7 +107,7 @@ public partial class RemoteMotionQa : Node
 
     private void CreatureCreationBuffer()
     {
-        var world = new ClientWorld(attachToTree: true);
+        var world = new ClientWorld(interactive: true);
         AddChild(world);
         var start = Time.GetTicksMsec() + 60000UL;
         world.ApplyEntitySnapshot(new(0, 100, new[] { Snapshot(100) }, 0, 1, 0), start);

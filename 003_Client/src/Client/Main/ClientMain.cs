@@ -12,6 +12,8 @@ using EvreLor.Gameplay;
 using EvreLor.Presentation;
 using EvreLor.Tools;
 using EvreLor.UI;
+using TorlaRia.Server;
+using TorlaRia.Server.Tools;
 
 namespace EvreLor.Main;
 
@@ -192,6 +194,12 @@ public partial class ClientMain : Node, IAgentGameHost
 
     public override void _Ready()
     {
+        if (ServerLaunch.TryStart(this) || TryHandOverToQa())
+        {
+            SetProcess(false);
+            SetProcessUnhandledInput(false);
+            return;
+        }
         ClientWindowPresentation.Configure(GetWindow());
         EnsureInputActions();
         ReadBotArguments(out string botAddress, out int botPort);
@@ -405,6 +413,36 @@ public partial class ClientMain : Node, IAgentGameHost
             GetTree().CreateTimer(0.1).Timeout += () =>
                 Connect(botAddress, botPort, "Oyuncu", _botRoomCode);
         }
+    }
+
+    // --qa=<Tool> runs that QA node in this node's place and under its name, so NetBridge keeps the server's path.
+    private bool TryHandOverToQa()
+    {
+        string? tool = OS.GetCmdlineUserArgs()
+            .FirstOrDefault(argument => argument.StartsWith("--qa=", StringComparison.Ordinal))?["--qa=".Length..];
+        if (tool is null) return false;
+        Node? qa = tool switch
+        {
+            nameof(DallevexNetworkQa) => new DallevexNetworkQa(),
+            nameof(CombatAudioQa) => new CombatAudioQa(),
+            nameof(TownVisualQa) => new TownVisualQa(),
+            nameof(DungeonVisualQa) => new DungeonVisualQa(),
+            nameof(VisualPolishQa) => new VisualPolishQa(),
+            nameof(RemoteMotionQa) => new RemoteMotionQa(),
+            nameof(ClientSessionStateQa) => new ClientSessionStateQa(),
+            nameof(TargetRewardPersistenceQa) => new TargetRewardPersistenceQa(),
+            nameof(EvolvingRewardPersistenceQa) => new EvolvingRewardPersistenceQa(),
+            _ => null,
+        };
+        if (qa is null)
+        {
+            GD.PushError("QA_TOOL_UNKNOWN " + tool);
+            GetTree().Quit(2);
+            return true;
+        }
+        qa.Name = Name;
+        Callable.From(() => { ReplaceBy(qa); QueueFree(); }).CallDeferred();
+        return true;
     }
 
     public override void _ExitTree()

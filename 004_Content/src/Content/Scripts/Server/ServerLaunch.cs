@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using Godot;
 using TorlaRia.Networking;
-using TorlaRia.Server.Tools;
 using TorlaRia.Shared.Protocol;
 using Environment = System.Environment;
 
@@ -17,6 +17,7 @@ namespace TorlaRia.Server;
 public static class ServerLaunch
 {
     public const int DefaultPort = 7777;
+    private static PosixSignalRegistration? _terminate;
 
     private static readonly (string Variable, string Folder)[] StoreFolders =
     {
@@ -25,18 +26,11 @@ public static class ServerLaunch
         ("DALLEVEX_TARGET_RUN_LEDGER_DIR", "journals"),
     };
 
-    // True when this process is the dedicated server (or one of the server's QA runs) and the caller must
+    // True when this process is the dedicated server and the caller must
     // not start the client.
     public static bool TryStart(Node host)
     {
         var arguments = OS.GetCmdlineUserArgs();
-        if (arguments.Contains("--target-reward-qa") || arguments.Contains("--evolving-reward-qa"))
-        {
-            host.AddChild(arguments.Contains("--target-reward-qa")
-                ? new TargetRewardPersistenceQa()
-                : new EvolvingRewardPersistenceQa());
-            return true;
-        }
         if (!arguments.Contains("--dedicated-server"))
             return false;
 
@@ -72,6 +66,12 @@ public static class ServerLaunch
         }
         // Progress, stats and the leaderboard outboxes are saved while the service is still in the tree.
         service.TreeExiting += service.Stop;
+        // LocalServerHost ends a solo server with SIGTERM: quit through the tree so Stop() saves first.
+        _terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, signal =>
+        {
+            signal.Cancel = true;
+            Callable.From(() => host.GetTree().Quit()).CallDeferred();
+        });
         GD.Print($"SERVER_LISTENING port={settings.Port} auth={settings.AuthMode.ToString().ToLowerInvariant()} " +
             $"max_players={settings.MaxPlayers} data={dataDirectory}");
         return true;

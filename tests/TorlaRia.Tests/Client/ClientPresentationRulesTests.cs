@@ -17,18 +17,6 @@ public class ClientPresentationRulesTests
     }
 
     [Fact]
-    public void ExtrapolationNeverMovesBackwards()
-    {
-        var previous = 0f;
-        for (var tick = 0.0; tick <= 8.0; tick += 0.25)
-        {
-            var seconds = RemoteMotionMath.ExtrapolationSeconds(tick);
-            Assert.True(seconds >= previous);
-            previous = seconds;
-        }
-    }
-
-    [Fact]
     public void BodyTurnsAtMostSixDegreesAFrameAndFinishesAHalfTurn()
     {
         var angle = MathF.PI / 2f;

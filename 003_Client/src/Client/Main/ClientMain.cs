@@ -712,7 +712,7 @@ public partial class ClientMain : Node, IAgentGameHost
     private void OpenTalnodorSignIn()
     {
         OS.ShellOpen(TalnodorAccountService.PortalUrl.TrimEnd('/') + "/account/device-code");
-        _mainMenu?.SetStatus("Tarayıcıda giriş yapın, ardından 6 haneli kodu buraya girin.");
+        _mainMenu?.SetStatus("Tarayıcıda giriş yapın, ardından 8 haneli kodu buraya girin.");
     }
 
     private void OpenTalnodorLeaderboard()
@@ -756,6 +756,7 @@ public partial class ClientMain : Node, IAgentGameHost
         _botDungeonStartRequested = false;
         _activeReviveTarget = 0;
         _world?.SetDeveloperMode(false);
+        _network?.RequestGracefulDisconnect();
         _network?.Disconnect();
         _world?.StopSession();
         _partyHud?.Clear();

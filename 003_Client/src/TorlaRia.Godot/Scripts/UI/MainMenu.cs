@@ -16,7 +16,7 @@ public partial class MainMenu : CanvasLayer
     // textures are ever loaded at runtime from asset folders.
     private const string BrandLogoPath = "res://Assets/Brand/DallevexX/wordmark.png";
 	private static readonly string DefaultServerAddress = TalnodorAccountService.OfficialServerHost is { Length: > 0 } host ? host : "127.0.0.1";
-	private const int DefaultServerPort = 7778;
+	private const int DefaultServerPort = 7777;
 
 	// Page state: exactly one page is shown at any moment.
 	private enum Page { Root, Coop, Account, Settings, Busy }

@@ -9,7 +9,7 @@ using EvreLor.UI;
 
 namespace EvreLor.Gameplay;
 
-[global::Godot.ScriptPath("res://Scripts/Gameplay/ClientWorld.cs")]
+[global::Godot.ScriptPath("res://003_Client/src/godot/JalnoNix/Gameplay/ClientWorld.cs")]
 public partial class ClientWorld : Node2D
 {
     private sealed partial class DungeonRuneConditions

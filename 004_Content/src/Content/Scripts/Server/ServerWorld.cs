@@ -215,6 +215,8 @@ public partial class ServerWorld : Node2D
         var tickStarted = BeginTick();
         ServerTick = unchecked(ServerTick + 1);
         var step = (float)delta;
+        // Travel and arena starts requested between ticks move the players before their poses are read.
+        ApplyPlayerMotion();
         foreach (var (playerId, player) in _players)
         {
             var alive = _simulation.TryGetPlayer(playerId, out var combat) && combat.IsAlive;
@@ -295,7 +297,7 @@ public partial class ServerWorld : Node2D
             SendInChunks(_runeEffects.Where(value => IsVisibleTo(playerId, value.SourceEntityId, value.TargetEntityId)),
                 PacketCodec.MaxRuneEffectsPerPacket,
                 chunk => RuneEffectsReady?.Invoke(playerId, new RuneEffectBatch(runId, chunk)));
-            SendInChunks(_terminals.Where(value => _interest.IsRelevant(playerId, value.EntityId))
+            SendInChunks(_terminals.Where(value => value.OwnerPeerId == playerId || _interest.IsRelevant(playerId, value.EntityId))
                     .Select(value => new EntityExit(value.EntityId, value.ServerTick, value.Reason, value.Position,
                         value.Normal, value.HitEntityId)),
                 ProtocolConstants.MaxEntityExitsPerPacket,

@@ -19,7 +19,7 @@ namespace TorlaRia.Server.Tools;
 // QA harness: settles the complete 32 pure + 70 hybrid catalog through the
 // production target journal, proves inventory-full duplicate limits, retry and
 // v5 migration.
-[ScriptPath("res://Scripts/Tools/TargetRewardPersistenceQa.cs")]
+[ScriptPath("res://004_Content/src/Content/Scripts/Tools/TargetRewardPersistenceQa.cs")]
 public partial class TargetRewardPersistenceQa : Node
 {
     public override void _Ready()

@@ -319,7 +319,7 @@ public partial class ServerNetworkService : Node
             {
                 PartyActivityKind kind = editorCommand.Kind switch
                 {
-                    DungeonEditorCommandKind.StartTest => PartyActivityKind.TargetRun,
+                    DungeonEditorCommandKind.StartTest => PartyActivityKind.TestRun,
                     DungeonEditorCommandKind.StartCheckpointReplay => PartyActivityKind.CheckpointRun,
                     _ => PartyActivityKind.ProgressionRun,
                 };

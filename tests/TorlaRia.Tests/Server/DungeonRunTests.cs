@@ -110,6 +110,37 @@ public class DungeonRunTests
     }
 
     [Fact]
+    public void EditorRestoresResetsAndReplaysACheckpointThroughTheCodec()
+    {
+        var sim = new DungeonSimulation(initialPhase: DungeonRunPhase.Town);
+        sim.AddPlayer(1, TownDefinition.Default.SpawnPosition(0));
+        var stages = EvolvingDungeonCatalog.DefaultStages;
+        var progress = sim.ExportProgress() with { Level = 3, Checkpoints = [new(1, stages), new(2, stages)] };
+        Assert.True(sim.ImportProgress(progress));
+        DungeonEditorResultMessage Send(DungeonEditorCommandKind kind, DungeonEditorValue value = default)
+        {
+            var packet = PacketCodec.EncodeDungeonEditorCommand(new(1, sim.GetEditorStateStamp().Revision, kind, value));
+            Assert.True(PacketCodec.TryDecodeDungeonEditorCommand(packet, out var command));
+            return sim.ApplyEditorCommand(1, command, 10);
+        }
+        int Speed() => sim.GetEditorState().Values.First(v => v.Stage == DungeonStageSlot.StageOne && v.Property == DungeonEditorProperty.SpeedPercent).Value;
+
+        Send(DungeonEditorCommandKind.SetValue, new(DungeonStageSlot.StageOne, 0, DungeonCreatureKind.None, DungeonEditorProperty.SpeedPercent, 20));
+        Assert.Equal(20, Speed());
+        Assert.Equal(DungeonEditorResultCode.Accepted, Send(DungeonEditorCommandKind.RestorePreviousSettings).Result);
+        Assert.Equal(0, Speed());
+        Assert.Equal(DungeonEditorResultCode.Accepted, Send(DungeonEditorCommandKind.ResetProgression).Result);
+        Assert.Equal(new DungeonEditorStateStamp(sim.GetEditorStateStamp().Revision, 1, 0, DungeonBlueprintStatus.Draft), sim.GetEditorStateStamp());
+
+        // A replay of level 1 reports no checkpoint beyond the level it plays, which the codec accepts.
+        Assert.True(sim.ImportProgress(progress));
+        Assert.Equal(DungeonAttemptKind.CheckpointReplay, Send(DungeonEditorCommandKind.StartCheckpointReplay,
+            new(DungeonStageSlot.Base, 0, DungeonCreatureKind.None, DungeonEditorProperty.None, 0)).StartedAttempt);
+        Assert.True(PacketCodec.TryDecodeDungeonEditorState(PacketCodec.EncodeDungeonEditorState(sim.GetEditorState()), out var replay));
+        Assert.Equal((1, 1), ((int)replay.DungeonLevel, (int)replay.HighestCheckpoint));
+    }
+
+    [Fact]
     public void ExportedProgressSurvivesJsonAndImportsIntoAFreshRoom()
     {
         var sim = new DungeonSimulation(initialPhase: DungeonRunPhase.Town);

@@ -399,7 +399,8 @@ public sealed partial class DungeonSimulation
         return new(
             _evolvingBlueprint.Revision,
             _evolvingBlueprint.Level,
-            (byte)_checkpoints.Count,
+            // A checkpoint replay plays an earlier level's blueprint.
+            (byte)Math.Min(_checkpoints.Count, _evolvingBlueprint.Level),
             _evolvingBlueprint.IsCommitted ? DungeonBlueprintStatus.Locked : DungeonBlueprintStatus.Draft,
             EvolvingDungeonCatalog.RequiredDifficultyPointsForLevel(_evolvingBlueprint.Level),
             _evolvingBlueprint.SpentDifficulty,

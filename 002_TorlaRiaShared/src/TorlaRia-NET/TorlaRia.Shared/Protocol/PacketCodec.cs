@@ -2184,7 +2184,7 @@ public static partial class PacketCodec
     private static bool IsDungeonEditorCommandValid(DungeonEditorCommandMessage message)
     {
         if (message.Sequence == 0 || message.Kind is < DungeonEditorCommandKind.SetValue
-            or > DungeonEditorCommandKind.StartCheckpointReplay) return false;
+            or > DungeonEditorCommandKind.RestorePreviousSettings) return false;
         if (message.Kind == DungeonEditorCommandKind.SetValue)
             return IsDungeonEditorValueValid(message.Value);
         return message.Kind == DungeonEditorCommandKind.StartCheckpointReplay

@@ -14,7 +14,7 @@ public partial class ClientWorld : Node2D
 {
     internal static DungeonRuneRequirementView Rune(string text, bool met)
     {
-        return new(text, met, RuneVentureText(text));
+        return new(text, met, met ? null : RuneVentureText(text));
     }
 
     internal static DungeonEditorMutation? RuneVentureText(string text)

@@ -163,6 +163,8 @@ public partial class ServerWorld : Node2D
     {
         var result = _simulation.ApplyEditorCommand(playerId, command, ServerTick);
         DungeonEditorResultReady?.Invoke(playerId, result);
+        // The requester's editor fence waits for a state after its result.
+        DungeonEditorStateReady?.Invoke(playerId, _simulation.GetEditorState());
         return result;
     }
 
@@ -171,6 +173,7 @@ public partial class ServerWorld : Node2D
         var state = _simulation.GetEditorState();
         DungeonEditorResultReady?.Invoke(playerId, new DungeonEditorResultMessage(
             command.Sequence, state.Revision, code, state.RequiredDifficultyPoints, state.SpentDifficultyPoints, default));
+        DungeonEditorStateReady?.Invoke(playerId, state);
     }
 
     public DungeonEditorStateMessage CurrentDungeonEditorState() => _simulation.GetEditorState();

@@ -58,7 +58,7 @@ public partial class ClientWorld : Node2D
                 }, allocation, false));
 
             int effective(DungeonStageSlot fieldSlot, DungeonEditorProperty property, DungeonCreatureKind kind) =>
-                state.Values.Single(value => value.Stage == fieldSlot && value.Property == property && value.CreatureKind == kind).Value;
+                state.Values.FirstOrDefault(value => value.Stage == fieldSlot && value.Property == property && value.CreatureKind == kind).Value;
             int inherited(DungeonStageSlot fieldSlot, DungeonEditorProperty property, DungeonCreatureKind kind)
             {
                 if (usesLevelOneFallback && fieldSlot == DungeonStageSlot.StageOne)
@@ -76,7 +76,7 @@ public partial class ClientWorld : Node2D
                         _ => 0
                     };
                 }
-                return state.EffectivePreviousValues.Single(value => value.Stage == fieldSlot && value.Property == property && value.CreatureKind == kind).Value;
+                return state.EffectivePreviousValues.FirstOrDefault(value => value.Stage == fieldSlot && value.Property == property && value.CreatureKind == kind).Value;
             }
             DungeonStageAllocationEntryView entry(DungeonEditorMutationKind kind, string label, string detail, string color, DungeonCreatureKind creatureKind, int maximum, int weight)
             {
@@ -205,7 +205,7 @@ public partial class ClientWorld : Node2D
             PlayAudio(CombatAudioCue.RuneMove, state.Inventory.Revision, Vector2.Zero, Time.GetTicksMsec() / 1000.0, false, false, false);
         _localEquippedRuneMask = state.Inventory.EquippedRuneMask;
         _localEquippedRunes = state.Inventory.EquippedRunes.ToArray();
-        _inventoryPanel?.Apply(state, _dungeonState.Phase == DungeonPhase.Completed);
+        _inventoryPanel?.Apply(state, _dungeonState.Phase == DungeonPhase.Town);
         _characterStatsPanel?.Apply(state.Inventory);
         if (_actorViews.TryGetValue(_localPeerId, out var localActor)) localActor.SetEquippedRuneMask(state.Inventory.EquippedRuneMask);
     }

@@ -41,7 +41,7 @@ public partial class ClientWorld : Node2D
         if (!_botDungeonStartPending || _editorState == null || _editorCommandPending) return;
         _botDungeonStartPending = false;
         _externalInputBlocked = false;
-        SendEditor(DungeonEditorCommandKind.StartProgression);
+        SendEditor(DungeonEditorCommandKind.StartTest);
         GD.Print($"BOT_DUNGEON_START_SENT revision={_editorState.Revision}");
     }
 
@@ -147,8 +147,9 @@ public partial class ClientWorld : Node2D
         var step = property switch
         {
             DungeonEditorProperty.CreatureCount => 1,
-            DungeonEditorProperty.SpeedPercent or DungeonEditorProperty.AttackFrequencyPercent or
             DungeonEditorProperty.ElitePercent => 5,
+            DungeonEditorProperty.SpeedPercent or DungeonEditorProperty.AttackFrequencyPercent => 10,
+            DungeonEditorProperty.MaxHealthPercent or DungeonEditorProperty.DamagePercent or
             DungeonEditorProperty.HazardFrequencyPercent or DungeonEditorProperty.HazardDamagePercent => 15,
             DungeonEditorProperty.SpecialSkillPercent or DungeonEditorProperty.HealDropReductionPercent => 20,
             _ => 10

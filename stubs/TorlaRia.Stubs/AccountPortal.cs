@@ -1,7 +1,8 @@
 // Stand-in for the Talnodor account portal (the sign-in service behind the game's "GİRİŞ YAP" page),
 // which cannot be had here. It plays three parts of it:
-//   GET  /account/device-code?name=<display name>  the browser page: signs in the account of that name and shows
-//                                                   a one-time 8-character pairing code (valid 10 minutes);
+//   GET  /account/device-code?name=<display name>  the browser page: signs in the account of that name (without a
+//                                                   name, a new account "Oyuncu" for each code, as the game opens it)
+//                                                   and shows a one-time 8-character pairing code (valid 10 minutes);
 //   POST /api/device/exchange {"code"}              the game trades that code for the account: id, display name
 //                                                   and a long-lived device token (a JWT whose subject is the id);
 //   POST /api/game-ticket  (Authorization: Bearer <device token>)
@@ -38,8 +39,11 @@ static class AccountPortal
         var now = DateTimeOffset.UtcNow;
         if (path == "/account/device-code")
         {
-            var name = context.Request.QueryString["name"] is { Length: > 0 and <= 24 } given ? given : "Oyuncu";
-            var accountId = "acc-" + Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(name)))[..16];
+            var given = context.Request.QueryString["name"] is { Length: > 0 and <= 24 } named ? named : null;
+            var name = given ?? "Oyuncu";
+            var accountId = "acc-" + (given is null
+                ? Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(8))
+                : Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(given)))[..16]);
             var code = new string(RandomNumberGenerator.GetItems<char>(CodeAlphabet, 8));
             Codes[code] = (accountId, name, now.AddMinutes(10));
             Console.WriteLine($"PORTAL_CODE_ISSUED account={accountId}");

@@ -1,4 +1,5 @@
-// Stand-in for both leaderboards: checks what the dedicated server signs or forwards, keeps the latest scores per player.
+// Stand-in for both leaderboards: checks what the dedicated server signs or forwards, keeps the latest scores per player,
+// and lists them as plain text at GET /leaderboard/dallevex (the page the main menu opens).
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -13,6 +14,18 @@ static class Leaderboards
     public static bool TryHandle(HttpListenerContext context, StubOptions options)
     {
         var request = context.Request;
+        if (request.HttpMethod == "GET" && request.Url!.AbsolutePath == "/leaderboard/dallevex")
+        {
+            var page = new StringBuilder("Dallevex liderlik tablosu\n\n");
+            foreach (var (player, entry) in Load(options))
+            {
+                page.AppendLine(((string?)entry!["displayName"] ?? player) + "\t"
+                    + string.Join("  ", entry["scores"]!.AsObject().Select(score => $"{score.Key}={score.Value}")));
+            }
+            context.Response.ContentType = "text/plain; charset=utf-8";
+            context.Response.OutputStream.Write(Encoding.UTF8.GetBytes(page.ToString()));
+            return true;
+        }
         if (request.HttpMethod != "POST")
         {
             return false;
@@ -58,9 +71,7 @@ static class Leaderboards
 
     private static void Record(StubOptions options, string player, string? displayName, JsonNode scores)
     {
-        var all = File.Exists(options.ScoresPath)
-            ? JsonNode.Parse(File.ReadAllText(options.ScoresPath))!.AsObject()
-            : new JsonObject();
+        var all = Load(options);
         var entry = all[player]?.AsObject() ?? new JsonObject { ["scores"] = new JsonObject() };
         foreach (var (name, value) in scores.AsObject())
         {
@@ -77,4 +88,9 @@ static class Leaderboards
         File.Move(temp, options.ScoresPath, true);
         Console.WriteLine($"SCORES_RECORDED player={player} count={scores.AsObject().Count}");
     }
+
+    private static JsonObject Load(StubOptions options)
+        => File.Exists(options.ScoresPath)
+            ? JsonNode.Parse(File.ReadAllText(options.ScoresPath))!.AsObject()
+            : new JsonObject();
 }

@@ -1,6 +1,7 @@
 // TorlaRia.Stubs: a local stand-in for the HTTP services the game talks to, for runs and tests on this machine.
 // It listens on loopback only and stands in for:
-//   * the remote (Aldeto) leaderboard: signed score submissions from the dedicated server (Leaderboards.cs);
+//   * the remote (Aldeto) leaderboard: signed score submissions from the dedicated server, and the scores page
+//     GET /leaderboard/dallevex (Leaderboards.cs);
 //   * the local leaderboard: POST <endpoint>/leaderboard with the X-DallevexX-Local-Leaderboard token (Leaderboards.cs);
 //   * the Talnodor account portal: device pairing and game tickets signed with --jwt-secret (AccountPortal.cs).
 // Start:  dotnet run --project stubs/TorlaRia.Stubs -- --port=8787 --leaderboard-secret=<secret> [--jwt-secret=<secret>] [--scores=<file>]

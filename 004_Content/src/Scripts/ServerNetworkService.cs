@@ -363,6 +363,9 @@ public partial class ServerNetworkService : Node
         }
         foreach (var token in _expiredReconnectTokenScratch)
         {
+            // Saved while the reservation still names the room's progression owner.
+            if (_reconnectReservations.TryGetValue(token, out var held) && _rooms.TryGetValue(held.RoomCode, out var heldRoom))
+                InRoom(heldRoom, PersistProgression);
             if (_reconnectReservations.Remove(token, out var expired) &&
                 _rooms.TryGetValue(expired.RoomCode, out var room))
             {

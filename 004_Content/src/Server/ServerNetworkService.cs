@@ -240,7 +240,7 @@ public partial class ServerNetworkService
         }
         if (peer.PlayerId != _partyLeaderPeerId)
         {
-            if (destination == TravelDestination.Dungeon && _world.CanTravel(peer.PlayerId, destination) && _partySession?.Phase == PartySessionPhase.Hub && _pvp.Phase == PvpPhase.Closed)
+            if (destination == TravelDestination.Dungeon && _world.CanTravel(peer.PlayerId, destination) && _partySession?.Phase is PartySessionPhase.Hub or PartySessionPhase.Ready && _pvp.Phase == PvpPhase.Closed)
             {
                 NotifyActivityRequest(peer, PartyActivityKind.TestRun);
                 return;
@@ -310,7 +310,7 @@ public partial class ServerNetworkService
 
         return command.Kind switch
         {
-            PartyCommandKind.SetReady when _partySession.Phase == PartySessionPhase.Hub && _world.Phase == DungeonRunPhase.Town => SetPartyReady(peer, command.Ready),
+            PartyCommandKind.SetReady when _partySession.Phase is PartySessionPhase.Hub or PartySessionPhase.Ready && _world.Phase == DungeonRunPhase.Town => SetPartyReady(peer, command.Ready),
             PartyCommandKind.AbandonRun => PartyCommandResultCode.InvalidRun,
             PartyCommandKind.StartRun when peer.PlayerId != _partyLeaderPeerId => PartyCommandResultCode.NotLeader,
             PartyCommandKind.StartRun when _partySession.Phase == PartySessionPhase.Ready && _world.Phase == DungeonRunPhase.Town
@@ -327,7 +327,7 @@ public partial class ServerNetworkService
         {
             case PvpCommandKind.OpenLobby:
                 if (!_world.IsNearPvpPortal(peer.PlayerId)) return PvpCommandResultCode.NotNearPortal;
-                if (_partySession is not { Phase: PartySessionPhase.Hub }) return PvpCommandResultCode.PhaseLocked;
+                if (_partySession is not { Phase: PartySessionPhase.Hub or PartySessionPhase.Ready }) return PvpCommandResultCode.PhaseLocked;
                 if (_pvp.Phase == PvpPhase.Lobby) return PvpCommandResultCode.Accepted;
                 if (!_pvp.Open(CurrentRoomPeers().Select(pair => pair.Value.PlayerSessionId))) return PvpCommandResultCode.PhaseLocked;
                 _partySession.NotifyConfigurationChanged();

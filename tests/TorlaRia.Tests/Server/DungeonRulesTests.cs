@@ -50,6 +50,22 @@ public class DungeonRulesTests
     }
 
     [Fact]
+    public void AResumedPlayerNumbersItsAbilitiesFromOneAgain()
+    {
+        var host = SimHost.Encounter((CreatureArchetype.SwiftHunter, 50, 30));
+        host.Join(1, 3, 8);
+        var ahead = host.Cell(8, 8);
+        host.Cast(1, AbilityCatalog.PrimaryId, ahead);
+        host.Step(60);
+        host.Sim.SetPlayerConnected(1, false, host.Tick);
+        host.Sim.SetPlayerConnected(1, true, host.Tick);
+        host.Sim.EnqueueAbility(1, new AbilityCommand(1, host.Tick, AbilityCatalog.PrimaryId, AbilityCommandPhase.Press,
+            new NetVector2(1f, 0f), ahead, host.Tick), host.Tick);
+        host.Step(1);
+        Assert.Equal(new[] { AbilityResult.Accepted, AbilityResult.Accepted }, host.Resolutions.Select(r => r.Code));
+    }
+
+    [Fact]
     public void InterestEntersInsideTheEnterRadiusAndLeavesOnlyBeyondTheExitRadius()
     {
         var interest = new InterestManager();

@@ -164,6 +164,9 @@ public sealed partial class DungeonSimulation
         else
         {
             player.DisconnectedAtTick = 0;
+            // A resumed client numbers its abilities from 1 again.
+            player.HasAbilitySequence = false;
+            player.ResolvedAbilitySequence = 0;
             if (!player.IsAlive && IsAtOrAfter(serverTick, player.RespawnAtTick))
             {
                 player.Restore(serverTick, protect: true,

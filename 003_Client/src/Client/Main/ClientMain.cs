@@ -620,6 +620,7 @@ public partial class ClientMain : Node, IAgentGameHost
             ? account.GuestId
             : guestIdentity;
         string ticket = string.Empty;
+        bool officialTicket = false;
         if (signedIn)
         {
             if (address == "localhost"
@@ -643,6 +644,7 @@ public partial class ClientMain : Node, IAgentGameHost
                         "Oyun oturumu alınamadı. İnternet bağlantını kontrol et veya hesabını yeni kodla eşleştir.");
                     return;
                 }
+                officialTicket = true;
             }
             else
             {
@@ -651,6 +653,9 @@ public partial class ClientMain : Node, IAgentGameHost
             }
         }
 
+        // A reconnect to the official server presents a current ticket, fetched the same way.
+        if (_network is not null)
+            _network.TicketRefresh = officialTicket ? () => TalnodorAccountService.GetGameTicketAsync(account) : null;
         _network?.ConnectToServer(address, port,
             signedIn ? account.DisplayName : displayName, ticket,
             effectiveGuestIdentity, roomCode);
@@ -756,8 +761,21 @@ public partial class ClientMain : Node, IAgentGameHost
         _botDungeonStartRequested = false;
         _activeReviveTarget = 0;
         _world?.SetDeveloperMode(false);
-        _network?.RequestGracefulDisconnect();
-        _network?.Disconnect();
+        if (_network?.CanSend == true)
+        {
+            // The leave reaches the server before the transport closes: the server closes the link, else this timer.
+            _network.RequestGracefulDisconnect();
+            uint generation = _runPrepareGeneration;
+            GetTree().CreateTimer(1.5).Timeout += () =>
+            {
+                if (generation == _runPrepareGeneration)
+                    _network?.Disconnect();
+            };
+        }
+        else
+        {
+            _network?.Disconnect();
+        }
         _world?.StopSession();
         _partyHud?.Clear();
         _pvpOverlay?.Clear();

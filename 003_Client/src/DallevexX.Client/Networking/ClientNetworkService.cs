@@ -116,6 +116,8 @@ public partial class ClientNetworkService : Node
 
     public bool IsReady => _phase == ClientConnectionPhase.Ready;
     public ClientConnectionPhase ConnectionPhase => _phase;
+    /// <summary>Fetches a current game ticket for a reconnect, where the connect used a signed one.</summary>
+    public Func<System.Threading.Tasks.Task<string?>>? TicketRefresh { get; set; }
     public string Status { get; private set; } = "Bağlantı bekleniyor...";
     public long LocalPeerId { get; private set; }
     public uint LastServerTick { get; private set; }
@@ -290,7 +292,7 @@ public partial class ClientNetworkService : Node
         return dropped;
     }
 
-    private bool CanSend => _peer?.GetConnectionStatus() == MultiplayerPeer.ConnectionStatus.Connected;
+    public bool CanSend => _peer?.GetConnectionStatus() == MultiplayerPeer.ConnectionStatus.Connected;
 
     private void Send(int lane, byte[] payload)
     {
@@ -338,6 +340,7 @@ public partial class ClientNetworkService : Node
         _lastBaselineSequence = 0;
         _hasWorldSnapshotTick = false;
         _lastWorldSnapshotArrivalMsec = 0;
+        _lastSnapshotDecodeMsec = 0;
         _pingElapsed = 0;
         _probeElapsed = 0;
     }
@@ -408,7 +411,8 @@ public partial class ClientNetworkService : Node
         _generation++;
         long[] players = _knownPlayers.ToArray();
         ClearSession();
-        foreach (long player in players)
+        // The local player is kept for the resume.
+        foreach (long player in players.Where(player => player != LocalPeerId))
             PlayerLeft?.Invoke(player);
         SetStatus("Bağlantı kesildi; yeniden bağlanılacak...");
         SetPhase(ClientConnectionPhase.Reconnecting);
@@ -418,7 +422,7 @@ public partial class ClientNetworkService : Node
     private void ScheduleReconnect()
     {
         uint generation = _generation;
-        GetTree().CreateTimer(ReconnectDelaySeconds).Timeout += () =>
+        GetTree().CreateTimer(ReconnectDelaySeconds).Timeout += async () =>
         {
             if (generation != _generation || _phase != ClientConnectionPhase.Reconnecting)
                 return;
@@ -426,6 +430,13 @@ public partial class ClientNetworkService : Node
             {
                 FailConnection("Sunucuyla bağlantı yeniden kurulamadı.");
                 return;
+            }
+            // A signed ticket expires; the server checks it again on every Hello.
+            if (TicketRefresh is { } refresh)
+            {
+                _ticket = await refresh() ?? _ticket;
+                if (generation != _generation || _phase != ClientConnectionPhase.Reconnecting)
+                    return;
             }
             if (!OpenTransport())
                 ScheduleReconnect();

@@ -48,6 +48,8 @@ public partial class ServerPlayer : Node2D
 		TransportConnected = connected;
 		if (connected)
 		{
+			// A resumed client numbers its inputs from 1 again.
+			LastProcessedInputSequence = 0;
 			return;
 		}
 

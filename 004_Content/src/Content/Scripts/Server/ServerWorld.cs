@@ -223,7 +223,9 @@ public partial class ServerWorld : Node2D
         foreach (var (playerId, player) in _players)
         {
             var alive = _simulation.TryGetPlayer(playerId, out var combat) && combat.IsAlive;
-            player.Simulate(step, alive, ServerTick, _simulation.IsMovementAllowed(playerId));
+            // Slows move the player as the client predicts them.
+            player.Simulate(step, alive, ServerTick, _simulation.IsMovementAllowed(playerId),
+                MovementStatusConfig.SpeedMultiplier(combat.StatusFlags));
             _simulation.UpdatePlayerPose(playerId, ToNet(player.GlobalPosition), player.Aim, player.LastAimInputTick);
         }
         var simulationStarted = Stamp();

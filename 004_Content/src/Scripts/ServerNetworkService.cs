@@ -373,7 +373,7 @@ public partial class ServerNetworkService : Node
                 {
                     _world.RemovePlayer(expired.PlayerId);
                     _partySession?.RemoveMember(expired.PlayerSessionId);
-                if (_pvp.Phase == PvpPhase.Active)
+                if (_pvp.Phase == PvpPhase.Lobby)
                     _pvp.SynchronizeRoster(CurrentRoomPeers().Select(pair =>
                         pair.Value.PlayerSessionId));
                 _partyLeaderPeerId = ResolveLeaderPlayerId();

@@ -132,12 +132,17 @@ public class DungeonRunTests
         Assert.Equal(DungeonEditorResultCode.Accepted, Send(DungeonEditorCommandKind.ResetProgression).Result);
         Assert.Equal(new DungeonEditorStateStamp(sim.GetEditorStateStamp().Revision, 1, 0, DungeonBlueprintStatus.Draft), sim.GetEditorStateStamp());
 
-        // A replay of level 1 reports no checkpoint beyond the level it plays, which the codec accepts.
+        // A replay of level 1 reports no checkpoint beyond the level it plays, which the codec accepts,
+        // and a save taken during it keeps the room's own level and stages.
         Assert.True(sim.ImportProgress(progress));
+        Send(DungeonEditorCommandKind.SetValue, new(DungeonStageSlot.StageOne, 0, DungeonCreatureKind.None, DungeonEditorProperty.SpeedPercent, 20));
+        var own = sim.ExportProgress();
         Assert.Equal(DungeonAttemptKind.CheckpointReplay, Send(DungeonEditorCommandKind.StartCheckpointReplay,
             new(DungeonStageSlot.Base, 0, DungeonCreatureKind.None, DungeonEditorProperty.None, 0)).StartedAttempt);
         Assert.True(PacketCodec.TryDecodeDungeonEditorState(PacketCodec.EncodeDungeonEditorState(sim.GetEditorState()), out var replay));
         Assert.Equal((1, 1), ((int)replay.DungeonLevel, (int)replay.HighestCheckpoint));
+        var saved = sim.ExportProgress();
+        Assert.Equal((3, 2, true), ((int)saved.Level, saved.Checkpoints.Count, saved.Stages.SequenceEqual(own.Stages)));
     }
 
     [Fact]

@@ -510,11 +510,12 @@ public sealed partial class DungeonSimulation
         PlayerInventorySnapshot? inventory = ownerPeerId != 0
             && TryGetInventory(ownerPeerId, out PlayerInventorySnapshot exported)
             ? exported : null;
+        EvolvingDungeonBlueprint blueprint = _blueprintBeforeReplay ?? _evolvingBlueprint;
         return new(
             7,
-            _evolvingBlueprint.Level,
-            _evolvingBlueprint.IsCommitted,
-            [.._evolvingBlueprint.Stages],
+            blueprint.Level,
+            blueprint.IsCommitted,
+            [..blueprint.Stages],
             [.._checkpoints.Select(checkpoint => new EvolvingCheckpointSnapshot(
                 checkpoint.Level,
                 [..checkpoint.Stages]))], inventory, default, Guid.Empty, null, false, null);

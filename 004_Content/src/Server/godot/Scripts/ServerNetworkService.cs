@@ -397,7 +397,7 @@ public partial class ServerNetworkService : Node {
 			_pvp.SetConnected(earlyPeer.PlayerSessionId, false);
 			_world.RemovePlayer(earlyPeer.PlayerId);
 			_partySession?.RemoveMember(earlyPeer.PlayerSessionId);
-			if (_pvp.Phase == PvpPhase.Active)
+			if (_pvp.Phase == PvpPhase.Lobby)
 				_pvp.SynchronizeRoster(CurrentRoomPeers().Select(pair => pair.Value.PlayerSessionId));
 		}
 		_partyLeaderPeerId = ResolveLeaderPlayerId();

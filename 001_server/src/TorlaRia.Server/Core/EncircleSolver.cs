@@ -59,7 +59,7 @@ public sealed class EncircleSolver
             : leftCount < rightCount ? left
             : rightCount < leftCount ? right
             : SplitsLeft(entityId, current) ? left : right;
-        if (reserve) ++_reservations[chosen];
+        if (reserve) { if (_occupancy[current] > 0) --_occupancy[current]; ++_reservations[chosen]; }
         return DirectionOf(chosen);
     }
 

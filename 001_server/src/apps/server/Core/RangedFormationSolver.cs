@@ -54,7 +54,7 @@ public sealed class RangedFormationSolver
             : leftLoad < rightLoad ? leftSector
             : rightLoad < leftLoad ? rightSector
             : SplitsLeft(entityId, shooterSector, rotationSeed) ? leftSector : rightSector;
-        if (reserve) _reservations[chosen]++;
+        if (reserve) { if (_occupancy[shooterSector] > 0) _occupancy[shooterSector]--; _reservations[chosen]++; }
         return EncircleSolver.DirectionOf(chosen);
     }
 

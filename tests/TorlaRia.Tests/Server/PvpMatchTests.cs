@@ -20,6 +20,10 @@ public class PvpMatchTests
         var host = new SimHost(new DungeonSimulation(initialPhase: DungeonRunPhase.Town));
         host.Join(1, 3, 8);
         host.Join(2, 4, 8);
+        host.Join(3, 5, 8);
+        Assert.False(host.Sim.BeginPvpCountdown(new Dictionary<long, PvpTeam> { [1] = PvpTeam.Red, [2] = PvpTeam.Blue }, 60, host.Tick));
+        Assert.Equal(DungeonRunPhase.Town, host.Sim.Phase);
+        host.Sim.RemovePlayer(3, host.Tick);
         Assert.True(pvp.BeginPreparing(2));
         Assert.True(pvp.BeginCountdown(host.Tick));
         Assert.True(host.Sim.BeginPvpCountdown(new Dictionary<long, PvpTeam> { [1] = PvpTeam.Red, [2] = PvpTeam.Blue }, pvp.StartAtTick, host.Tick));

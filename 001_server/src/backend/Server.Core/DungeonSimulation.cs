@@ -471,7 +471,7 @@ public sealed partial class DungeonSimulation
         _creatureSpatial.QueryCircle(struck.Position, 280f, _creatureSpatialCandidates);
         var nextTarget = _creatureSpatialCandidates
             .Select(value => _creatures.TryGetValue(value, out var creature) ? creature : null)
-            .Where(value => value is not null && value.State != CreatureAiState.Dead)
+            .Where(value => value is not null && value.State != CreatureAiState.Dead && value.EntityId != struck.EntityId)
             .OrderBy(value => (value!.Position - struck.Position).LengthSquared)
             .ThenBy(value => value!.EntityId)
             .Take(4)

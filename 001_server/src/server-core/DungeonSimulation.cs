@@ -46,7 +46,7 @@ public bool TryTravel(TravelDestination destination, uint serverTick)
             return false;
         }
 
-        if (_encounter.Slots.Count == 260)
+        if (_encounter.Slots.Count == 0 || _stageByGroup.Count > 0)
         {
             ConfigureEncounter(DungeonEncounterDefinition.CreateDefault(_geometry),
                 clearStageMap: true);

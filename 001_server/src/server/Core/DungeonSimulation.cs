@@ -45,6 +45,7 @@ public sealed partial class DungeonSimulation
         if (Phase != DungeonRunPhase.Town) { return false; }
         if ((teams.Count != 2 && teams.Count != 4)
             || teams.Keys.Any(id => !_players.ContainsKey(id))
+            || _players.Keys.Any(id => !teams.ContainsKey(id))
             || teams.Values.Any(team => team is not (PvpTeam.Red or PvpTeam.Blue))
             || teams.Values.Count(team => team == PvpTeam.Red) != teams.Count / 2
             || teams.Values.Count(team => team == PvpTeam.Blue) != teams.Count / 2)

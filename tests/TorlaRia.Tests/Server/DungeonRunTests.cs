@@ -161,6 +161,8 @@ public class DungeonRunTests
         var fresh = new DungeonSimulation(initialPhase: DungeonRunPhase.Town);
         Assert.True(fresh.ImportProgress(restored));
         Assert.Equal(sim.GetEditorState().Values, fresh.GetEditorState().Values);
+        fresh.AddPlayer(1, TownDefinition.Default.SpawnPosition(0));
+        Assert.True(fresh.RestoreInventory(1, restored.OwnerInventory!));
     }
 
     [Fact]

@@ -130,7 +130,7 @@ public static class FinalDungeonRewardSettlement
         if (inventory is null) return true;
         if (inventory.Bag is not { Count: 120 } ||
             inventory.EquippedRunes is not { Count: 6 } ||
-            inventory.Bag.Any(value => !IsValidStoredStone(value)))
+            inventory.Bag.Any(value => value != default && !IsValidStoredStone(value)))
             return false;
 
         ushort mask = 0;

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using TorlaRia.Shared.Protocol;
@@ -112,14 +113,16 @@ public sealed class DungeonGeometryDefinition
     {
         var builder = new StringBuilder()
             .Append(Id).Append('|').Append(Version).Append('|')
-            .Append(Grid.Origin.X).Append('|').Append(Grid.Origin.Y).Append('|')
-            .Append(Grid.CellSize).Append('|')
+            .Append(Grid.Origin.X.ToString(CultureInfo.InvariantCulture)).Append('|')
+            .Append(Grid.Origin.Y.ToString(CultureInfo.InvariantCulture)).Append('|')
+            .Append(Grid.CellSize.ToString(CultureInfo.InvariantCulture)).Append('|')
             .Append(Grid.Columns).Append('|').Append(Grid.Rows);
         foreach (var cell in _blockedCells.OrderBy(value => value.Y).ThenBy(value => value.X))
             builder.Append('|').Append(cell.X).Append(',').Append(cell.Y);
         foreach (var obstacle in _circleObstacles)
-            builder.Append("|c:").Append(obstacle.Center.X).Append(',')
-                .Append(obstacle.Center.Y).Append(',').Append(obstacle.Radius);
+            builder.Append("|c:").Append(obstacle.Center.X.ToString(CultureInfo.InvariantCulture)).Append(',')
+                .Append(obstacle.Center.Y.ToString(CultureInfo.InvariantCulture)).Append(',')
+                .Append(obstacle.Radius.ToString(CultureInfo.InvariantCulture));
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(builder.ToString()))).ToLowerInvariant();
     }
 

@@ -172,7 +172,7 @@ public static partial class PacketCodec
             message = new PartyCommandMessage(sequence, commandKind, roomCode, ready, runId);
             return true;
         }
-        catch (Exception exception) when (exception is EndOfStreamException or IOException) { }
+        catch (Exception exception) when (exception is EndOfStreamException or IOException or FormatException) { }
         return false;
     }
 
@@ -404,7 +404,7 @@ public static partial class PacketCodec
             message = new(accepted, session, entity, party, run, token);
             return true;
         }
-        catch (Exception exception) when (exception is EndOfStreamException or IOException) { return false; }
+        catch (Exception exception) when (exception is EndOfStreamException or IOException or FormatException) { return false; }
     }
 
     public static byte[] EncodeNetworkQualityReport(NetworkQualityReportMessage message)
@@ -1111,7 +1111,7 @@ public static partial class PacketCodec
                 message.GuestIdentity.Length <= 64 &&
                 message.RoomCode.Length <= 6;
         }
-        catch (Exception exception) when (exception is EndOfStreamException or IOException) { return false; }
+        catch (Exception exception) when (exception is EndOfStreamException or IOException or FormatException) { return false; }
     }
 
     public static bool TryDecodeInput(ReadOnlySpan<byte> packet, out InputCommand command)
@@ -2072,7 +2072,7 @@ public static partial class PacketCodec
             members = decoded;
             return reader.BaseStream.Position == reader.BaseStream.Length;
         }
-        catch (Exception exception) when (exception is EndOfStreamException or IOException) { return false; }
+        catch (Exception exception) when (exception is EndOfStreamException or IOException or FormatException) { return false; }
     }
 
     public static bool TryDecodePartyState(ReadOnlySpan<byte> packet, out PartyStateMessage message)
@@ -2100,7 +2100,7 @@ public static partial class PacketCodec
             message = new(revision, leader, members, partyId, phase, roomCode);
             return true;
         }
-        catch (Exception exception) when (exception is EndOfStreamException or IOException) { return false; }
+        catch (Exception exception) when (exception is EndOfStreamException or IOException or FormatException) { return false; }
     }
 
     public static bool TryDecodeRunPrepare(ReadOnlySpan<byte> packet, out RunPrepareMessage message)
@@ -2122,7 +2122,7 @@ public static partial class PacketCodec
             message = new(partyId, runId, deadline, hash, roster);
             return true;
         }
-        catch (Exception exception) when (exception is EndOfStreamException or IOException) { return false; }
+        catch (Exception exception) when (exception is EndOfStreamException or IOException or FormatException) { return false; }
     }
 
     private static void WriteDungeonEditorValue(

@@ -14,6 +14,7 @@ public partial class DungeonFloorView : Node2D
     private readonly WorldGridConfig _grid;
     private readonly Texture2D? _microTexture;
     private readonly DungeonKind _kind;
+    private bool _chunksBuilt;
 
     public DungeonFloorView(WorldGridConfig grid, Texture2D? microTexture = null, DungeonKind kind = DungeonKind.Evolving)
     {
@@ -28,6 +29,8 @@ public partial class DungeonFloorView : Node2D
 
     public override void _Draw()
     {
+        if (_chunksBuilt) return;
+        _chunksBuilt = true;
         var chunkColumns = CeilDiv(_grid.Columns, ChunkCells);
         var chunkRows = CeilDiv(_grid.Rows, ChunkCells);
         for (var chunkY = 0; chunkY < chunkRows; chunkY++)
@@ -38,8 +41,7 @@ public partial class DungeonFloorView : Node2D
                 var startY = chunkY * ChunkCells;
                 var columns = Mathf.Min(ChunkCells, _grid.Columns - startX);
                 var rows = Mathf.Min(ChunkCells, _grid.Rows - startY);
-                var origin = _grid.GridToWorld(Vector2.Zero) +
-                             _grid.GridToWorld(new Vector2(startX, startY) + new Vector2(columns, rows) * 0.5f);
+                var origin = _grid.GridToWorld(new Vector2(startX, startY) + new Vector2(columns, rows) * 0.5f);
                 var chunk = new DungeonFloorChunkView(_grid, startX, startY, columns, rows, _kind)
                 {
                     Name = $"MicroChunk_{chunkX}_{chunkY}",

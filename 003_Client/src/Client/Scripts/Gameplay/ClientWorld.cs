@@ -32,7 +32,7 @@ public partial class ClientWorld : Node2D
     public float LocalCorrectionMagnitude => _localPlayer?.CorrectionMagnitude ?? 0;
     public int LocalPendingInputCount => _localPlayer?.PendingInputCount ?? 0;
     public float LocalMoveMagnitude => _localPlayer?.MoveMagnitude ?? 0;
-    public float LocalArenaEdgeDistance => _dungeonArena?.Visible == true ? _dungeonArena.DistanceToNearestBoundary(_localPlayer.RenderPosition) : float.MaxValue;
+    public float LocalArenaEdgeDistance => _dungeonArena?.Visible == true && _localPlayer != null ? _dungeonArena.DistanceToNearestBoundary(_localPlayer.RenderPosition) : float.MaxValue;
     public uint LocalAckAgeTicks => _snapshots == null || _localPlayer?.HasAcknowledgement != true ? uint.MaxValue : _snapshots.Snapshot.ServerTick - _localPlayer.LastAcknowledgedTick;
     public double LocalAckAgeSeconds => LocalAckAgeTicks == uint.MaxValue ? double.MaxValue : LocalAckAgeTicks * Tick.Seconds;
     public int LocalHealth => _localPlayer?.Health ?? 0;
@@ -245,6 +245,7 @@ public partial class ClientWorld : Node2D
                 case HarvestNodeActorView harvestNode:
                     harvestNode.Queue();
                     OnHarvestNodeActionChanged(harvestNode.Snapshot);
+                    _removedEntityScratch.Add(harvestNode.EntityId);
                     break;
             }
         }
@@ -894,7 +895,6 @@ public partial class ClientWorld : Node2D
                 if (sourceEntityId == _localPlayer?.EntityId)
                 {
                     var requester = _client.PlayerAttackingStyles.FirstOrDefault(request => request.PlayerId == _client.LocalPlayerSessionId);
-                    _client.PlayerAttackingStyles.Clear();
                     shapeMask = sourceEntityId == requester?.EntityId ? requester.ShapeMask : (ushort)0;
                     if (shapeMask != 0) _localPlayer!.UseAttackingStyle(requester!.StyleId);
                     serverAttackStartedThisTick |= shapeMask != 0;
@@ -915,6 +915,8 @@ public partial class ClientWorld : Node2D
                         serverAttackStartedThisTick = true;
                     }
                 }
+                if (sourceEntityId == _localPlayer?.EntityId)
+                    _client.PlayerAttackingStyles.Clear();
                 if (ability == AbilityId.CarionCorpseHarvestWindSlash
                     && effect.EffectId == (ulong)clientWindSlashShieldAnchorEffect
                     && clientWindSlashShieldAnchor != Vector2.Zero)
@@ -1121,7 +1123,7 @@ public partial class ClientWorld : Node2D
         if (_redPortal != null) _redPortal.Visible = !_world.IsTown;
         if (_world.IsTown)
         {
-            _actors.SetBotPosition(player!.RenderPosition);
+            if (player != null) _actors.SetBotPosition(player.RenderPosition);
             if (_hud != null) _hud.LocalSpeechAnchor = _playerMotion.TownGuideSpeechAnchor();
             _hud?.PresentSpeechBubbles();
         }

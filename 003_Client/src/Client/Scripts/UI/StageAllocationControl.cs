@@ -126,7 +126,7 @@ public partial class StageAllocationControl : PanelContainer
         button.AddThemeColorOverride("font_disabled_color", new Color("46586a"));
         if (!_locked && enabled)
         {
-            button.Pressed += () => _emit(new DungeonEditorMutation(kind, _stageIndex, AbsoluteValue: System.Math.Clamp(current + delta, baseline, maximum)));
+            button.Pressed += () => _emit(new DungeonEditorMutation(kind, _stageIndex, AbsoluteValue: System.Math.Clamp(current + delta, baseline, maximum > 0 ? maximum : int.MaxValue)));
         }
         return button;
     }

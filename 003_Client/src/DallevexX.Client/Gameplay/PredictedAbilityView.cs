@@ -356,8 +356,10 @@ public partial class PredictedAbilityView : Node2D
             else
             {
                 // Prediction keeps its ground baseline while retaining the blend timing.
+                int frames = Math.Max(1, sourceFrames);
+                Vector2 cellOrigin = new(texture.GetSize().X / frames * Math.Min(cell, frames - 1), 0f);
                 GnAnimationClock.DrawMechanism(this, _visual, texture,
-                    new Vector2(0f, -groundLift), new Rect2(Vector2.Zero, texture.GetSize()),
+                    new Vector2(0f, -groundLift), new Rect2(cellOrigin, texture.GetSize()),
                     renderScale, _visual.PrimaryColor, _fade, loop: false, sourceFrames);
             }
         }
@@ -383,7 +385,7 @@ public partial class PredictedAbilityView : Node2D
             case 114:
                 DrawArc(Vector2.Zero, 24f, 0, Mathf.Tau * progress, 48,
                     _visual.PrimaryColor.Lerp(_visual.SecondaryColor, progress), 7f * _fade);
-                DrawLine(Vector2.Zero, Vector2.FromAngle(_command.Aim.X == 0 ? 0 : Mathf.Atan2(_command.Aim.Y, _command.Aim.X)) * 280f,
+                DrawLine(Vector2.Zero, Vector2.FromAngle(Mathf.Atan2(_command.Aim.Y, _command.Aim.X)) * 280f,
                     AbilityPresentationDrawing.Ink(_visual.PrimaryColor, _fade), 12f, true);
                 break;
             case 111:

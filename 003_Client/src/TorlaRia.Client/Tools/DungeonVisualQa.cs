@@ -121,7 +121,7 @@ public partial class DungeonVisualQa : Node2D
         if (string.IsNullOrWhiteSpace(_screenshotPath)) { GetTree().Quit(); return; }
         using Image? image = GetViewport().GetTexture()?.GetImage();
         if (image is null) { GD.PushError("DUNGEON_QA_CAPTURE_FAILED viewport texture is unavailable."); GetTree().Quit(1); return; }
-        string? parent = System.IO.Path.GetDirectoryName(_screenshotPath);
+        string? parent = System.IO.Path.GetDirectoryName(ProjectSettings.GlobalizePath(_screenshotPath));
         if (!string.IsNullOrWhiteSpace(parent)) System.IO.Directory.CreateDirectory(parent);
         Error error = image.SavePng(_screenshotPath);
         if (error != Error.Ok) GD.PushError($"DUNGEON_QA_CAPTURE_FAILED path={_screenshotPath} error={error}");

@@ -177,7 +177,7 @@ public partial class TownVisualQa : Node2D
             return;
         }
 
-        string folder = System.IO.Path.GetDirectoryName(_screenshotPath);
+        string folder = System.IO.Path.GetDirectoryName(ProjectSettings.GlobalizePath(_screenshotPath));
         if (!string.IsNullOrWhiteSpace(folder))
         {
             System.IO.Directory.CreateDirectory(folder);

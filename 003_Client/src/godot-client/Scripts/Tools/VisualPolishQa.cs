@@ -190,7 +190,7 @@ public partial class VisualPolishQa : Node2D
     {
         if (++_frames < 8 || string.IsNullOrWhiteSpace(_screenshot)) return;
         using var image = GetViewport().GetTexture().GetImage();
-        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(_screenshot))!);
+        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(ProjectSettings.GlobalizePath(_screenshot)))!);
         var result = image.SavePng(_screenshot);
         GD.Print($"VISUAL_POLISH_QA mode={_mode} impact={_impact} path={_screenshot} error={result}");
         GetTree().Quit(result == Error.Ok ? 0 : 1);

@@ -461,6 +461,7 @@ public partial class RuneInventoryPanel : CanvasLayer
     if (source >= _inventory.Bag.Count || target >= _inventory.Bag.Count || source == target || _inventory.Bag[source].IsEmpty)
       return;
     _selectedSlot = -1;
+    _combineTarget = -1;
     EmitCommand(InventoryCommandKind.Move, 0, source, target);
   }
 
@@ -495,6 +496,7 @@ public partial class RuneInventoryPanel : CanvasLayer
       return;
     }
     _selectedSlot = -1;
+    _combineTarget = -1;
     EmitCommand(InventoryCommandKind.Equip, abilityId, bagSlot);
     ShowHint($"{AbilityName(abilityId)} taşı kuşanılıyor", new Color("91e6c4"));
   }

@@ -175,7 +175,11 @@ public sealed class LocalLeaderboardService : IDisposable
             {
                 return response.IsSuccessStatusCode
                     ? LocalSubmissionResult.Accepted
-                    : LocalSubmissionResult.Rejected;
+                    : (int)response.StatusCode >= 500
+                        || response.StatusCode is System.Net.HttpStatusCode.TooManyRequests
+                            or System.Net.HttpStatusCode.RequestTimeout
+                        ? LocalSubmissionResult.Retry
+                        : LocalSubmissionResult.Rejected;
             }
         }
         catch (Exception)

@@ -162,7 +162,7 @@ public sealed class LeaderboardService : IDisposable
             {
                 return SubmissionResult.Accepted;
             }
-            return (int)response.StatusCode is >= 400 and < 500 ? SubmissionResult.Rejected : SubmissionResult.Retry;
+            return (int)response.StatusCode is >= 400 and < 500 and not (408 or 429) ? SubmissionResult.Rejected : SubmissionResult.Retry;
         }
         catch (Exception)
         {

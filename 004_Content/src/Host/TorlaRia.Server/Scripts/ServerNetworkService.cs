@@ -90,7 +90,7 @@ public partial class ServerNetworkService : Node
                     if (preparedTravel == TravelDestination.TargetDungeon) RollBackCommittedTargetEntry();
                     _partySession.AbortStartedRun();
                     BroadcastReliable(PacketCodec.EncodeRunPrepareCancelled(new RunPrepareCancelledMessage(_partySession.PartyId,
-                        _world.RunId,
+                        committedRunId,
                         PartyCommandResultCode.InvalidRun)));
                     SynchronizePartyReadyFlags();
                     BroadcastPartyState();
@@ -264,6 +264,9 @@ public partial class ServerNetworkService : Node
                         {
                             _pvp.CancelToLobby();
                             _partySession.AbortStartedRun();
+                            BroadcastPvpState();
+                            BroadcastPartyState();
+                            return;
                         }
                         BroadcastPvpState();
                     }

@@ -1,409 +1,493 @@
+using TorlaRia.Shared.Gameplay;
 using TorlaRia.Shared.Protocol;
 using TorlaRia.Shared.Simulation;
+using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace TorlaRia.Server.Core;
 
 public sealed partial class DungeonSimulation
 {
-    public bool ImportProgress(EvolvingProgressSnapshot snapshot)
+    private const byte TargetBossGroupId = 21;
+    private int _runPartySize = 1;
+    public int RunPartySize => _runPartySize;
+    public uint RunId { get; private set; } = 1;
+    public DungeonSimulation(
+        DungeonGeometryDefinition? geometry = null,
+        DungeonEncounterDefinition? encounter = null,
+        DungeonRunPhase initialPhase = DungeonRunPhase.Waiting,
+        uint initialRunId = 1)
     {
-        if (snapshot is null || snapshot.SchemaVersion is < 1 or > 7)
-        {
-            return false;
-        }
-
-        if (Phase is not (DungeonRunPhase.Waiting or DungeonRunPhase.Town))
-        {
-            return false;
-        }
-
-        if (snapshot.Level is < 1 or > 10)
-        {
-            return false;
-        }
-
-        if (!TrySanitizeStages(snapshot.Stages, out var stages))
-        {
-            return false;
-        }
-
-        if (snapshot.Checkpoints is null || snapshot.Checkpoints.Count > 10)
-        {
-            return false;
-        }
-
-        var checkpoints = new List<EvolvingDungeonBlueprint>(snapshot.Checkpoints.Count);
-        foreach (var checkpoint in snapshot.Checkpoints)
-        {
-            if (checkpoint is null || checkpoint.Level is < 1 or > 10 || !TrySanitizeStages(checkpoint.Stages, out var checkpointStages))
-            {
-                return false;
-            }
-
-            checkpoints.Add(new EvolvingDungeonBlueprint(
-                checkpoint.Level,
-                checkpointStages,
-                checked((ushort)CalculateDifficulty(checkpointStages)),
-                true,
-                1));
-        }
-
-        _checkpoints.Clear();
-        _checkpoints.AddRange(checkpoints);
-        _evolvingBlueprint = new EvolvingDungeonBlueprint(
-            snapshot.Level,
-            stages,
-            checked((ushort)CalculateDifficulty(stages)),
-            snapshot.IsCommitted,
-            _evolvingBlueprint.Revision + 1);
+        RunId = initialRunId;
+        _geometry = geometry ?? DungeonGeometryDefinition.Default;
+        _encounter = encounter ?? DungeonEncounterDefinition.CreateDefault(_geometry);
+        _slotStates = new Dictionary<ushort, SpawnSlotState>();
+        _slotsByGroup = new Dictionary<byte, List<SpawnSlotDefinition>>();
+        _groupOrder = new List<byte>();
+        ConfigureEncounter(_encounter, clearStageMap: true);
         RecalculateRuneWeights();
-        return true;
+        Phase = initialPhase;
     }
 
-    private static bool TrySanitizeStages(IReadOnlyList<EditableStageDefinition> source, out EditableStageDefinition[] sanitized)
+    private void ConfigureEncounter(DungeonEncounterDefinition encounter, bool clearStageMap)
     {
-        sanitized = [];
-        if (source is null || source.Count != EvolvingDungeonCatalog.DefaultStages.Length)
+        _encounter = encounter;
+        _slotStates = encounter.Slots.ToDictionary(slot => slot.SlotId, _ => SpawnSlotState.Dormant);
+        _dormantCount = encounter.Slots.Count;
+        _aliveCreatureCount = 0;
+        _slotsByGroup = new Dictionary<byte, List<SpawnSlotDefinition>>();
+        foreach (var slot in encounter.Slots)
         {
-            return false;
-        }
-
-        var stages = new EditableStageDefinition[source.Count];
-        for (var index = 0; index < source.Count; index++)
-        {
-            var stage = WithDerivedModifiers(source[index]);
-            var baseline = EvolvingDungeonCatalog.DefaultStages[index];
-            if (stage.SwiftCount < baseline.SwiftCount ||
-                stage.BruteCount < baseline.BruteCount ||
-                stage.SpitterCount < baseline.SpitterCount ||
-                stage.MageCount < baseline.MageCount ||
-                stage.ShamanCount < baseline.ShamanCount ||
-                !stage.IsValid)
+            if (!_slotsByGroup.TryGetValue(slot.GroupId, out var slots))
             {
-                return false;
+                slots = new List<SpawnSlotDefinition>();
+                _slotsByGroup.Add(slot.GroupId, slots);
             }
 
-            stages[index] = stage;
+            slots.Add(slot);
         }
 
-        if (stages.Sum(stage => stage.CreatureCount) > 600)
+        foreach (var slots in _slotsByGroup.Values)
         {
-            return false;
+            slots.Sort((left, right) => left.SlotId.CompareTo(right.SlotId));
         }
 
-        sanitized = stages;
-
-        return true;
-    }
-
-    public void ResetProgression()
-    {
-        _evolvingBlueprint = EvolvingDungeonBlueprint.CreateInitial();
-        _checkpoints.Clear();
-    }
-
-    public DungeonEditorResultMessage ApplyEditorCommand(
-        long peerId,
-        DungeonEditorCommandMessage command,
-        uint serverTick)
-    {
-        if (!_players.ContainsKey(peerId))
+        _groupOrder = encounter.GroupCenters.Keys.OrderBy(static value => value).ToList();
+        if (clearStageMap)
         {
-            return EditorResult(command, DungeonEditorResultCode.NotOwner);
-        }
-
-        if (Phase != DungeonRunPhase.Town)
-        {
-            return EditorResult(command, DungeonEditorResultCode.NotInTown);
-        }
-
-        // Varje löpande kommando skickas med aktuell revision. Om svaret på detta arbete inte hinner fram
-        // kan klienten inte råka redigera ett nytt blueprint med ett gammalt ord eller åberopa fel replay.
-        if (command.ExpectedRevision != _evolvingBlueprint.Revision)
-        {
-            return EditorResult(command, DungeonEditorResultCode.StaleRevision);
-        }
-
-        if (_evolvingBlueprint.IsCommitted && command.Kind is DungeonEditorCommandKind.SetValue or DungeonEditorCommandKind.SubmitDraft)
-        {
-            return EditorResult(command, DungeonEditorResultCode.DraftLocked);
-        }
-
-        switch (command.Kind)
-        {
-            case DungeonEditorCommandKind.SetValue:
-                if (!TryApplyEditorValue(command.Value))
-                {
-                    return EditorResult(command, DungeonEditorResultCode.InvalidValue);
-                }
-
-                return EditorResult(command, DungeonEditorResultCode.Accepted);
-            case DungeonEditorCommandKind.SubmitDraft:
-                if (_evolvingBlueprint.SpentDifficulty < EvolvingDungeonCatalog.RequiredDifficultyPointsForLevel(_evolvingBlueprint.Level))
-                {
-                    return EditorResult(command, DungeonEditorResultCode.PointBudgetMismatch);
-                }
-
-                _evolvingBlueprint = _evolvingBlueprint with { IsCommitted = true, Revision = _evolvingBlueprint.Revision + 1 };
-                RecalculateRuneWeights();
-                return EditorResult(command, DungeonEditorResultCode.Accepted);
-            // A test run plays the current draft; the progression run (below) needs the submitted, locked draft.
-            case DungeonEditorCommandKind.StartTest:
-                return TryStartEvolvingAttempt(serverTick, DungeonAttemptKind.PreparationTest)
-                    ? EditorResult(command, DungeonEditorResultCode.Accepted, DungeonAttemptKind.PreparationTest)
-                    : EditorResult(command, DungeonEditorResultCode.NotInTown);
-            case DungeonEditorCommandKind.StartProgression:
-                if (!_evolvingBlueprint.IsCommitted || !TryStartEvolvingAttempt(serverTick, DungeonAttemptKind.Progression))
-                {
-                    return EditorResult(command, _evolvingBlueprint.IsCommitted ? DungeonEditorResultCode.NotInTown : DungeonEditorResultCode.PointBudgetMismatch);
-                }
-
-                return EditorResult(command, DungeonEditorResultCode.Accepted, DungeonAttemptKind.Progression);
-            case DungeonEditorCommandKind.StartCheckpointReplay:
-                var checkpointIndex = command.Value.Value;
-                if (checkpointIndex < 0 || checkpointIndex >= _checkpoints.Count)
-                {
-                    return EditorResult(command, DungeonEditorResultCode.InvalidValue);
-                }
-
-                var previousBlueprint = _evolvingBlueprint;
-                _evolvingBlueprint = _checkpoints[checkpointIndex];
-                var replayStarted = TryStartEvolvingAttempt(serverTick, DungeonAttemptKind.CheckpointReplay);
-                if (replayStarted)
-                {
-                    _blueprintBeforeReplay = previousBlueprint;
-                }
-                else
-                {
-                    _evolvingBlueprint = previousBlueprint;
-                }
-
-                return EditorResult(command, replayStarted ? DungeonEditorResultCode.Accepted : DungeonEditorResultCode.NotInTown, DungeonAttemptKind.CheckpointReplay);
-            case DungeonEditorCommandKind.ResetProgression:
-                ResetProgression();
-                RecalculateRuneWeights();
-                return EditorResult(command, DungeonEditorResultCode.Accepted);
-            case DungeonEditorCommandKind.RestorePreviousSettings:
-                if (_evolvingBlueprint.IsCommitted)
-                {
-                    return EditorResult(command, DungeonEditorResultCode.DraftLocked);
-                }
-
-                var restoredStages = (_checkpoints.Count == 0
-                    ? EvolvingDungeonCatalog.DefaultStages
-                    : _checkpoints[^1].Stages).ToArray();
-                _evolvingBlueprint = _evolvingBlueprint with
-                {
-                    Stages = restoredStages,
-                    SpentDifficulty = checked((ushort)CalculateDifficulty(restoredStages)),
-                    Revision = _evolvingBlueprint.Revision + 1
-                };
-                RecalculateRuneWeights();
-                return EditorResult(command, DungeonEditorResultCode.Accepted);
-            default:
-                return EditorResult(command, DungeonEditorResultCode.InvalidCommand);
+            _stageByGroup.Clear();
         }
     }
 
-    private DungeonEditorResultMessage EditorResult(
-        DungeonEditorCommandMessage command,
-        DungeonEditorResultCode result,
-        DungeonAttemptKind attempt = DungeonAttemptKind.PreparationTest)
+    private DungeonEncounterDefinition CreateEvolvingEncounter(EvolvingDungeonBlueprint blueprint)
     {
-        return new DungeonEditorResultMessage(
-            command.Sequence,
-            _evolvingBlueprint.Revision,
-            result,
-            EvolvingDungeonCatalog.RequiredDifficultyPointsForLevel(_evolvingBlueprint.Level),
-            _evolvingBlueprint.SpentDifficulty,
-            attempt);
-    }
-
-    private bool TryApplyEditorValue(DungeonEditorValue value)
-    {
-        if (value.Stage is < DungeonStageSlot.StageOne or > DungeonStageSlot.StageThree)
+        var centers = DungeonEncounterDefinition.CreateDefault(_geometry).GroupCenters.ToDictionary(
+            pair => pair.Key,
+            pair => pair.Value);
+        EnsureEvolvingGroupCenters(centers, TargetBossGroupId + 1);
+        centers[TargetBossGroupId] = _geometry.Grid.CellCenter(new GridCell(28, 28));
+        var slots = new List<SpawnSlotDefinition>(600);
+        _stageByGroup.Clear();
+        _finaleBossSlotId = ushort.MaxValue;
+        ushort slotId = 0;
+        var groupStart = 0;
+        for (byte stage = 0; stage < 3; stage++)
         {
-            return false;
+            var source = blueprint.Stages[stage];
+            var groupCount = (source.CreatureCount + 30 - 1) / 30;
+            for (var i = 0; i < groupCount; i++)
+            {
+                _stageByGroup[(byte)(groupStart + i)] = (DungeonStageSlot)(stage + 1);
+            }
+
+            AddStageSlots(source.SwiftCount, CreatureArchetype.SwiftHunter, groupStart, groupCount, centers, slots, ref slotId);
+            AddStageSlots(source.BruteCount, CreatureArchetype.Brute, groupStart, groupCount, centers, slots, ref slotId);
+            AddStageSlots(source.SpitterCount, CreatureArchetype.Spitter, groupStart, groupCount, centers, slots, ref slotId);
+            AddStageSlots(source.MageCount, CreatureArchetype.ArcaneMage, groupStart, groupCount, centers, slots, ref slotId);
+            AddStageSlots(source.ShamanCount, CreatureArchetype.SupportShaman, groupStart, groupCount, centers, slots, ref slotId);
+            groupStart += groupCount;
         }
 
-        var stageIndex = (int)value.Stage - 1;
-        var stages = _evolvingBlueprint.Stages.ToArray();
-        var existing = stages[stageIndex];
-        var baseline = EvolvingDungeonCatalog.DefaultStages[stageIndex];
-        var updated = value.Property switch
+        AddEvolvingFinale(blueprint.Stages[2], centers, slots, ref slotId);
+        return new DungeonEncounterDefinition(slots, centers);
+    }
+
+    private void AddEvolvingFinale(
+        EditableStageDefinition finalStage,
+        IReadOnlyDictionary<byte, NetVector2> centers,
+        List<SpawnSlotDefinition> slots,
+        ref ushort slotId)
+    {
+        _stageByGroup[TargetBossGroupId] = DungeonStageSlot.Inferno;
+        int[] counts =
         {
-            DungeonEditorProperty.CreatureCount when value.CreatureKind == DungeonCreatureKind.FastHunter && value.Value >= baseline.SwiftCount && value.Value <= 120 => existing with { SwiftCount = checked((byte)value.Value) },
-            DungeonEditorProperty.CreatureCount when value.CreatureKind == DungeonCreatureKind.HeavyBrute && value.Value >= baseline.BruteCount && value.Value <= 120 => existing with { BruteCount = checked((byte)value.Value) },
-            DungeonEditorProperty.CreatureCount when value.CreatureKind == DungeonCreatureKind.RangedSpitter && value.Value >= baseline.SpitterCount && value.Value <= 100 => existing with { SpitterCount = checked((byte)value.Value) },
-            DungeonEditorProperty.CreatureCount when value.CreatureKind == DungeonCreatureKind.ArcaneMage && value.Value >= baseline.MageCount && value.Value <= 100 => existing with { MageCount = checked((byte)value.Value) },
-            DungeonEditorProperty.CreatureCount when value.CreatureKind == DungeonCreatureKind.SupportShaman && value.Value >= baseline.ShamanCount && value.Value <= 100 => existing with { ShamanCount = checked((byte)value.Value) },
-            DungeonEditorProperty.SpeedPercent when value.Value is >= 0 and <= 40 && value.Value % 10 == 0 => existing with { SpeedSteps = checked((byte)(value.Value / 10)) },
-            DungeonEditorProperty.MaxHealthPercent when value.Value is >= 0 and <= 60 && value.Value % 15 == 0 => existing with { HealthSteps = checked((byte)(value.Value / 15)) },
-            DungeonEditorProperty.DamagePercent when value.Value is >= 0 and <= 45 && value.Value % 15 == 0 => existing with { DamageSteps = checked((byte)(value.Value / 15)) },
-            DungeonEditorProperty.AttackFrequencyPercent when value.Value is >= 0 and <= 40 && value.Value % 10 == 0 => existing with { AttackFrequencySteps = checked((byte)(value.Value / 10)) },
-            DungeonEditorProperty.HazardFrequencyPercent when value.Value is >= 0 and <= 45 && value.Value % 15 == 0 => existing with { HazardFrequencySteps = checked((byte)(value.Value / 15)) },
-            DungeonEditorProperty.HazardDamagePercent when value.Value is >= 0 and <= 45 && value.Value % 15 == 0 => existing with { HazardDamageSteps = checked((byte)(value.Value / 15)) },
-            DungeonEditorProperty.ElitePercent when value.Value is >= 0 and <= 40 && value.Value % 5 == 0 => existing with { ElitePercent = checked((byte)value.Value) },
-            DungeonEditorProperty.SpecialSkillPercent when value.Value is >= 0 and <= 100 && value.Value % 20 == 0 => existing with { SpecialSkillSteps = checked((byte)(value.Value / 20)) },
-            DungeonEditorProperty.HealDropReductionPercent when value.Value is >= 0 and <= 100 && value.Value % 20 == 0 => existing with { HealDropReductionSteps = checked((byte)(value.Value / 20)) },
-            _ => (EditableStageDefinition?)null
+            finalStage.SwiftCount,
+            finalStage.BruteCount,
+            finalStage.SpitterCount,
+            finalStage.MageCount,
+            finalStage.ShamanCount
         };
-
-        if (updated is null)
+        var totalGuards = finalStage.CreatureCount;
+        var dominantArchetype = CreatureArchetype.Brute;
+        var dominantCount = 0;
+        for (var i = 0; i < counts.Length; i++)
         {
-            return false;
-        }
-
-        var stage = WithDerivedModifiers(updated.Value);
-        if (!stage.IsValid)
-        {
-            return false;
-        }
-
-        stages[stageIndex] = stage;
-        if (stages.Sum(entry => entry.CreatureCount) > 600)
-        {
-            return false;
-        }
-
-        var spentDifficulty = checked((ushort)CalculateDifficulty(stages));
-        _evolvingBlueprint = _evolvingBlueprint with { Stages = stages, SpentDifficulty = spentDifficulty, Revision = _evolvingBlueprint.Revision + 1 };
-        RecalculateRuneWeights();
-        return true;
-    }
-
-    private static EditableStageDefinition WithDerivedModifiers(EditableStageDefinition stage)
-    {
-        const EditableModifierFlags ManualModifierMask = (EditableModifierFlags)0xFFF0;
-
-        return stage with
-        {
-            Modifiers = (stage.Modifiers & ManualModifierMask) | EvolvingDungeonCatalog.DeriveAutomaticModifiers(stage)
-        };
-    }
-
-    public static int ComputeSpentDifficulty(IReadOnlyList<EditableStageDefinition> stages)
-    {
-        return CalculateDifficulty(stages);
-    }
-
-    private static int CalculateDifficulty(IReadOnlyList<EditableStageDefinition> stages)
-    {
-        var total = 0;
-        for (var index = 0; index < stages.Count; index++)
-        {
-            var stage = stages[index];
-            var baseline = EvolvingDungeonCatalog.DefaultStages[index];
-            total += Math.Max(0, stage.SwiftCount - baseline.SwiftCount) * EvolvingDungeonCatalog.UnitCost(CreatureArchetype.SwiftHunter);
-            total += Math.Max(0, stage.BruteCount - baseline.BruteCount) * EvolvingDungeonCatalog.UnitCost(CreatureArchetype.Brute);
-            total += Math.Max(0, stage.SpitterCount - baseline.SpitterCount) * EvolvingDungeonCatalog.UnitCost(CreatureArchetype.Spitter);
-            total += Math.Max(0, stage.MageCount - baseline.MageCount) * EvolvingDungeonCatalog.UnitCost(CreatureArchetype.ArcaneMage);
-            total += Math.Max(0, stage.ShamanCount - baseline.ShamanCount) * EvolvingDungeonCatalog.UnitCost(CreatureArchetype.SupportShaman);
-            total += stage.SpeedSteps * 2 + stage.HealthSteps * 2 + stage.DamageSteps * 3 + stage.AttackFrequencySteps * 2 + stage.HazardFrequencySteps * 2 + stage.HazardDamageSteps * 2 + (Math.Max(0, stage.ElitePercent - baseline.ElitePercent) / 5) * 2 + stage.SpecialSkillSteps * 2 + stage.HealDropReductionSteps * 2;
-            foreach (var modifier in Enum.GetValues<EditableModifierFlags>())
+            if (counts[i] > dominantCount)
             {
-                if (modifier != EditableModifierFlags.None && stage.Modifiers.HasFlag(modifier))
+                dominantCount = counts[i];
+                dominantArchetype = FinaleMixOrder[i];
+            }
+        }
+
+        var bossCenter = centers[TargetBossGroupId];
+        _finaleBossSlotId = slotId;
+        slots.Add(new SpawnSlotDefinition(
+            slotId++,
+            TargetBossGroupId,
+            dominantArchetype,
+            _geometry.FindNearestWalkable(bossCenter, CreatureDefinition.For(dominantArchetype).Radius * 1.3f)));
+
+        var guardCount = EvolvingDungeonCatalog.FinaleGuardCount(finalStage);
+        for (var guard = 0; guard < guardCount; guard++)
+        {
+            var index = totalGuards * guard / guardCount;
+            var guardArchetype = FinaleMixOrder[^1];
+            var cursor = 0;
+            for (var type = 0; type < counts.Length; type++)
+            {
+                cursor += counts[type];
+                if (index < cursor)
                 {
-                    total += EvolvingDungeonCatalog.ModifierCost(modifier);
+                    guardArchetype = FinaleMixOrder[type];
+                    break;
                 }
             }
+
+            var angle = (2f * MathF.PI * guard) / guardCount;
+            var offset = new NetVector2(MathF.Cos(angle), MathF.Sin(angle)) * 210f;
+            slots.Add(new SpawnSlotDefinition(
+                slotId++,
+                TargetBossGroupId,
+                guardArchetype,
+                _geometry.FindNearestWalkable(bossCenter + offset, CreatureDefinition.For(guardArchetype).Radius)));
         }
-
-        return total;
     }
 
-    private bool TryStartEvolvingAttempt(uint serverTick, DungeonAttemptKind attempt)
+    private DungeonEncounterDefinition CreateTargetEncounter()
     {
-        if (Phase != DungeonRunPhase.Town)
+        _targetEliteSlots.Clear();
+        var centers = DungeonEncounterDefinition.CreateDefault(_geometry).GroupCenters.ToDictionary(
+            pair => pair.Key,
+            pair => pair.Value);
+        EnsureEvolvingGroupCenters(centers, TargetBossGroupId + 1);
+        centers[TargetBossGroupId] = _geometry.Grid.CellCenter(new GridCell(28, 28));
+        var slots = new List<SpawnSlotDefinition>(600);
+        _stageByGroup.Clear();
+        ushort slotId = 0;
+        (int Swift, int Brute, int Ranged, int Mage, int Shaman)[] stageCounts =
         {
-            return false;
-        }
-
-        var encounter = CreateEvolvingEncounter(_evolvingBlueprint);
-        ConfigureEncounter(encounter, false);
-        AssignPlayerSpawns(ArenaConfig.Default.SpawnPosition);
-        ResetRun(serverTick, true, DungeonRunPhase.Active);
-        BeginTimedRun(DungeonKind.Evolving, attempt, serverTick);
-        return true;
-    }
-
-    public IReadOnlyList<PlayerCombatSnapshot> PlayerSnapshots()
-    {
-        return _players.Values
-            .OrderBy(static player => player.PeerId)
-            .Select(static player => player.Snapshot())
-            .ToArray();
-    }
-
-    public IReadOnlyList<SimulationEntitySnapshot> EntitySnapshots()
-    {
-        _entitySnapshotBuffer.Clear();
-        foreach (var creature in _creatures.Values)
+            (66, 62, 22, 15, 5),
+            (75, 70, 27, 15, 6),
+            (81, 76, 29, 13, 6)
+        };
+        var groupCursor = 0;
+        for (var stage = 0; stage < stageCounts.Length; stage++)
         {
-            if (creature.State == CreatureAiState.Dead)
+            var firstGroup = slots.Count;
+            var groupCount = (stageCounts[stage].Swift + stageCounts[stage].Brute + stageCounts[stage].Ranged +
+                              stageCounts[stage].Mage + stageCounts[stage].Shaman + 30 - 1) / 30;
+            for (var slot = 0; slot < groupCount; slot++)
             {
-                continue;
+                _stageByGroup[(byte)(groupCursor + slot)] = (DungeonStageSlot)(stage + 1);
             }
 
-            _entitySnapshotBuffer.Add(creature.Snapshot());
+            AddStageSlots((byte)stageCounts[stage].Swift, CreatureArchetype.CrescentHunter, groupCursor, groupCount, centers, slots, ref slotId);
+            AddStageSlots((byte)stageCounts[stage].Brute, CreatureArchetype.NightBulwark, groupCursor, groupCount, centers, slots, ref slotId);
+            AddStageSlots((byte)stageCounts[stage].Ranged, CreatureArchetype.VeilSpitter, groupCursor, groupCount, centers, slots, ref slotId);
+            AddStageSlots((byte)stageCounts[stage].Mage, CreatureArchetype.EclipseWeaver, groupCursor, groupCount, centers, slots, ref slotId);
+            AddStageSlots((byte)stageCounts[stage].Shaman, CreatureArchetype.TwilightCantor, groupCursor, groupCount, centers, slots, ref slotId);
+
+            var eliteCount = stage switch { 0 => 10, 1 => 15, _ => 20 };
+            var stageSlotCount = slots.Count - firstGroup;
+            eliteCount = Math.Min(eliteCount, stageSlotCount);
+            for (var elite = 0; elite < eliteCount; elite++)
+            {
+                var index = firstGroup + (((2 * elite) + 1) * stageSlotCount) / (2 * eliteCount);
+                _targetEliteSlots.Add(slots[index].SlotId);
+            }
+
+            if (stage == 1)
+            {
+                var guardGroup = (byte)(groupCursor + groupCount - 1);
+                var doorNode = centers[guardGroup] + new NetVector2(0f, 110f);
+                var walkableDoor = _geometry.FindNearestWalkable(
+                    doorNode,
+                    CreatureDefinition.For(CreatureArchetype.ThresholdWarden).Radius);
+                slots.Add(new SpawnSlotDefinition(
+                    slotId++,
+                    guardGroup,
+                    CreatureArchetype.ThresholdWarden,
+                    walkableDoor));
+            }
+
+            groupCursor += groupCount;
         }
 
-        foreach (var projectile in _projectiles.Values)
-        {
-            _entitySnapshotBuffer.Add(projectile.Snapshot());
-        }
-
-        foreach (var area in _groundAreas.Values)
-        {
-            _entitySnapshotBuffer.Add(area.Snapshot());
-        }
-
-        foreach (var strike in _meteorStrikes.Values)
-        {
-            _entitySnapshotBuffer.Add(strike.Snapshot());
-        }
-
-        foreach (var beam in _beams.Values)
-        {
-            _entitySnapshotBuffer.Add(beam.Snapshot());
-        }
-
-        foreach (var hazard in _environmentalHazards.Values)
-        {
-            _entitySnapshotBuffer.Add(hazard.Snapshot());
-        }
-
-        _entitySnapshotBuffer.Sort(static (left, right) => left.EntityId.CompareTo(right.EntityId));
-        return _entitySnapshotBuffer;
+        _stageByGroup[TargetBossGroupId] = DungeonStageSlot.Inferno;
+        slots.Add(new SpawnSlotDefinition(
+            slotId++,
+            TargetBossGroupId,
+            CreatureArchetype.HollowSunSovereign,
+            _geometry.FindNearestWalkable(
+                centers[TargetBossGroupId],
+                CreatureDefinition.For(CreatureArchetype.HollowSunSovereign).Radius)));
+        return new DungeonEncounterDefinition(slots, centers);
     }
 
-    public AbilityResolution SubmitAbility(long peerId, uint sequence, ushort abilityId, NetVector2 aim, uint serverTick)
+    private void AddStageSlots(
+        byte count,
+        CreatureArchetype archetype,
+        int groupStart,
+        int groupCount,
+        IReadOnlyDictionary<byte, NetVector2> centers,
+        List<SpawnSlotDefinition> slots,
+        ref ushort slotId)
     {
-        var sameFrameAim = _players.TryGetValue(peerId, out var caster)
-            ? caster.Position + aim.Normalized() * 700f
-            : NetVector2.Zero;
-
-        return ResolveAbility(
-            peerId,
-            new AbilityCommand(sequence, serverTick, abilityId, AbilityCommandPhase.Press, aim, sameFrameAim, serverTick),
-            serverTick);
-    }
-
-    public void EnqueueAbility(long peerId, AbilityCommand command, uint receivedAtServerTick)
-    {
-        if (!_players.TryGetValue(peerId, out var player))
+        if (groupCount <= 0)
         {
-            RejectAbility(peerId, command.Sequence, command.AbilityId, command.Phase, AbilityResult.InvalidAbility, receivedAtServerTick);
             return;
         }
 
-        var releaseMayOverflow = command.AbilityId == 6 && command.Phase == AbilityCommandPhase.Release;
-        if (player.PendingAbilities.Count >= 32 + (releaseMayOverflow ? 1 : 0))
+        for (var slot = 0; slot < count; slot++)
         {
-            RejectAbility(peerId, command.Sequence, command.AbilityId, command.Phase, AbilityResult.QueueFull, receivedAtServerTick);
-            return;
-        }
+            var group = (byte)groupStart;
+            var groupPopulation = int.MaxValue;
+            for (var offset = 0; offset < groupCount; offset++)
+            {
+                var candidate = (byte)(groupStart + offset);
+                var candidatePopulation = slots.Count(value => value.GroupId == candidate);
+                if (candidatePopulation >= 30)
+                {
+                    continue;
+                }
 
-        player.PendingAbilities.Enqueue(command);
+                group = candidate;
+                groupPopulation = candidatePopulation;
+                break;
+            }
+
+            if (groupPopulation == int.MaxValue)
+            {
+                break;
+            }
+
+            const float border = 96f;
+            var rawOffset = new NetVector2(
+                ((groupPopulation % 5) - 2) * border,
+                ((groupPopulation / 5) - 0.5f) * 92f);
+            var createdPosition = _geometry.FindNearestWalkable(
+                centers[group] + rawOffset,
+                CreatureDefinition.For(archetype).Radius);
+            slots.Add(new SpawnSlotDefinition(slotId++, group, archetype, createdPosition));
+        }
     }
+
+    private void EnsureEvolvingGroupCenters(
+        Dictionary<byte, NetVector2> centers,
+        int requiredGroupCount)
+    {
+        var baseCells = new[]
+        {
+            new GridCell(7, 31),
+            new GridCell(16, 31), new GridCell(25, 31), new GridCell(34, 31),
+            new GridCell(43, 31), new GridCell(50, 31)
+        };
+        for (var group = centers.Count; group < requiredGroupCount; group++)
+        {
+            var sector = Math.Min(Math.Max(0, group - 9), baseCells.Length - 1);
+            var cell = baseCells[sector];
+            centers[(byte)group] = _geometry.Grid.CellCenter(cell);
+        }
+    }
+
+    public DungeonRunPhase Phase { get; private set; }
+    public uint ResultEndsAtTick { get; private set; }
+    public DungeonKind DungeonKind => _dungeonKind;
+    public DungeonAttemptKind AttemptKind => _attemptKind;
+    public DungeonCompletionReason CompletionReason => _completionReason;
+    public DungeonStageSlot CurrentStage => _currentStage;
+    public byte DungeonLevel => _evolvingBlueprint.Level;
+    public uint RunStartedAtTick => _runStartedAtTick;
+    public uint RunEndsAtTick => _runEndsAtTick;
+    public RunCompletionRecord? LastCompletion { get; private set; }
+    public uint BossEntityId => _bossEntityId;
+    public int PlayerCount => _players.Count;
+    public int DormantCount => _dormantCount;
+    public int AliveCreatureCount => _aliveCreatureCount;
+    public int RemainingCount => DormantCount + AliveCreatureCount;
+    public int RunEliteSpawns { get; private set; }
+    public int RunBossSpawns { get; private set; }
+    public int RunEliteKills { get; private set; }
+    public int RunBossKills { get; private set; }
+
+    public uint RunEliteAverageKillTicks => RunEliteKills <= 0
+        ? 0u
+        : (uint)(_runEliteKillTicksTotal / (ulong)RunEliteKills);
+    public uint RunBossAverageKillTicks => RunBossKills <= 0
+        ? 0u
+        : (uint)(_runBossKillTicksTotal / (ulong)RunBossKills);
+    public int RunHealthOrbsDropped { get; private set; }
+    public int RunHealthOrbsCollected { get; private set; }
+    public ulong RunDamageToPlayersNormal { get; private set; }
+    public ulong RunDamageToPlayersElite { get; private set; }
+    public ulong RunDamageToPlayersBoss { get; private set; }
+    public int RunTelegraphsResolved { get; private set; }
+    public int RunTelegraphsHit { get; private set; }
+    public IReadOnlyList<SpawnSlotDefinition> EncounterSlots => _encounter.Slots;
+    private readonly TorlaRia.Shared.Gameplay.DungeonGeometryDefinition _geometry;
+    private DungeonEncounterDefinition _encounter;
+    private TorlaRia.Shared.Gameplay.DungeonGeometryDefinition _pvpGeometry;
+    private bool _pvpCombatActive;
+    private readonly Dictionary<long, PlayerState> _players = new();
+    private readonly Dictionary<long, PvpTeam> _pvpTeams = new();
+    private readonly Dictionary<uint, CreatureState> _creatures = new();
+    private readonly Dictionary<uint, ProjectileState> _projectiles = new();
+    private readonly Dictionary<uint, GroundAreaState> _groundAreas = new();
+    private readonly Dictionary<uint, MeteorStrikeState> _meteorStrikes = new();
+    private readonly List<uint> _landedMeteorIds = new(16);
+    private readonly Dictionary<uint, BeamState> _beams = new();
+    private Dictionary<ushort, SpawnSlotState> _slotStates;
+    private Dictionary<byte, List<SpawnSlotDefinition>> _slotsByGroup;
+    private List<byte> _groupOrder;
+    private readonly HashSet<byte> _activatedGroups = new();
+    private readonly SortedSet<byte> _queuedActivationGroups = new();
+    private readonly Dictionary<byte, DungeonStageSlot> _stageByGroup = new();
+    private readonly HashSet<ushort> _targetEliteSlots = new();
+    private readonly HashSet<byte> _scheduledGroups = new();
+    private readonly Dictionary<byte, uint> _scheduledGroupReleaseTicks = new();
+    private readonly Dictionary<uint, EnvironmentalHazardState> _environmentalHazards = new();
+    private readonly List<uint> _expiredEnvironmentalHazardIds = new(12);
+    private readonly List<uint> _collectedHealthOrbIds = new(8);
+    private readonly ushort[] _runeWeights = new ushort[32];
+    private uint _pressureStartedTick;
+    private uint _nextPressureTick;
+    private EvolvingDungeonBlueprint _evolvingBlueprint = EvolvingDungeonBlueprint.CreateInitial();
+    private readonly List<EvolvingDungeonBlueprint> _checkpoints = new();
+    private DungeonKind _dungeonKind;
+    private DungeonAttemptKind _attemptKind = DungeonAttemptKind.PreparationTest;
+    private EvolvingDungeonBlueprint? _blueprintBeforeReplay;
+    private DungeonCompletionReason _completionReason;
+    private DungeonStageSlot _currentStage;
+    private uint _runStartedAtTick;
+    private uint _runEndsAtTick;
+    private uint _nextHazardTick;
+    private uint _hazardSequence;
+    private uint _bossEntityId;
+    public const uint RespawnDelayTicks = 900;
+    public const uint EmptyRunGraceTicks = 3600;
+    public const uint DisconnectProtectionTicks = 600;
+    public const uint SpawnProtectionTicks = 120;
+    public const uint DownedDurationTicks = 720;
+    public const uint ReviveHoldTicks = 120;
+    public const float ReviveRange = 72f;
+    private readonly EncircleSolver[] _encircleSolvers = Enumerable
+        .Range(0, 4)
+        .Select(_ => new EncircleSolver())
+        .ToArray();
+    private readonly RangedFormationSolver[] _rangedSolvers = Enumerable
+        .Range(0, 4)
+        .Select(_ => new RangedFormationSolver())
+        .ToArray();
+    private readonly int[] _targetPressure = new int[4];
+    private ushort _finaleBossSlotId = ushort.MaxValue;
+    private NetVector2 _alivePlayerCentroid;
+    private const float EncircleOccupancyRadius = 260f;
+    private const float RangedOccupancyRadius = 900f;
+    private const float RangedComfortGapScale = 2f;
+    public const float ActivationRadius = 1024f;
+    public const float HibernateRadius = 1280f;
+    public const int InitialSpawnBatchSize = 3;
+    public const int FollowupSpawnBatchSize = 2;
+    public const uint SpawnBatchIntervalTicks = 12;
+
+    private readonly Queue<AbilityResolution> _abilityResolutions = new();
+    private readonly Queue<CombatEvent> _combatEvents = new();
+    private readonly Queue<RuneEffectEvent> _runeEffectEvents = new();
+    private readonly Dictionary<uint, EquippedRune> _entityRunes = new();
+    private uint _nextRuneEffectId = 1;
+    private readonly Dictionary<RuneEffectKind, int> _runeProcCounts = new();
+    public IReadOnlyDictionary<RuneEffectKind, int> RuneProcCounts => _runeProcCounts;
+    public Func<IReadOnlyList<RuneDropAward>, bool>? PersistRuneRewardEntitlements { get; set; }
+    private readonly Queue<ProjectileTerminalEvent> _projectileTerminals = new();
+    private readonly Queue<PlayerMotionUpdate> _playerMotionUpdates = new();
+    private readonly Queue<CoopActionResolution> _coopActionResults = new();
+    private readonly Queue<RuneDropAward> _runeDropAwards = new();
+    private readonly Dictionary<long, ReviveAttempt> _reviveAttempts = new();
+    private ulong _runEliteKillTicksTotal;
+    private ulong _runBossKillTicksTotal;
+    private RuneDropAward[] _pendingRunDropAwards;
+    private uint _pendingRuneCompletionTick;
+    private uint _pendingRuneRetryAtTick;
+    private DungeonCompletionReason _pendingRuneCompletionReason;
+    private int _dormantCount;
+    private int _aliveCreatureCount;
+    private readonly CreatureSeparationSolver _separation = new();
+    private readonly CreatureSpatialIndex _creatureSpatial = new();
+    private readonly List<uint> _creatureSpatialCandidates = new(600);
+    private bool _creatureSpatialDirty = true;
+    private readonly TorlaRia.Shared.Gameplay.GridPathWorkspace _gridPathWorkspace = new();
+    private readonly List<CreatureState> _creatureOrder = new(600);
+    private readonly List<ProjectileState> _projectileOrder = new(512);
+    private readonly List<GroundAreaState> _groundAreaOrder = new(10);
+    private readonly List<PlayerState> _playerOrder = new(10);
+    private readonly List<PlayerState> _alivePlayerOrder = new(10);
+    private readonly LagHistoryFrame[] _lagHistory = CreateLagHistory();
+    private const int LagHistoryFrameCount = 12; // 200ms at 60 Hz.
+    private const uint MaxLagCompensationTicks = 9;
+    private bool _creatureOrderDirty = true;
+    private bool _projectileOrderDirty = true;
+    private bool _groundAreaOrderDirty = true;
+    private readonly List<SimulationEntitySnapshot> _entitySnapshotBuffer = new(640);
+    private readonly SeparationObstacle[] _playerObstacles = new SeparationObstacle[10];
+    private uint _nextAbilityEntityId = 100000;
+    private uint _nextCombatEventId = 1;
+    private const int WaveOverlapThreshold = 6;
+    private const uint SpawnStaggerPercent = 60;
+    private uint _nextSpawnBatchTick;
+    private byte? _spawningGroupId;
+    private int _nextSpawnSlotIndex;
+    private uint _emptySinceTick;
+    private bool _hasEmptySinceTick;
+    private const uint AttackStaggerSalt = 756759626;
+    private const uint CadenceStaggerSalt = 2124046099;
+    private const uint GrappleStaggerSalt = 1013904242;
+    private const uint DashStaggerSalt = 2773480762;
+    private const uint MaxSignatureCadence = 5;
+    private const uint HunterDashCooldownTicks = 210; // 3.5s response profile.
+    private const uint SignatureSalt = 461845907;
+    private const uint RangedRepositionTicks = 240; // 4.0s band maintenance.
+    private const uint RangedRepositionJitterTicks = 180; // 0–3.0s stagger.
+    private const uint MageSnapShotSalt = 1821285621;
+    private const float RangedArrivalRadius = 48f;
+    private const uint PlayerImpulseTicks = 15; // 0.25s tactile acceleration.
+    private const uint HealthOrbSalt = 1369948382;
+
+    private static bool IsControlImmune(CreatureArchetype archetype)
+    {
+        return IsFinalTargetBoss(archetype) ||
+               archetype == CreatureArchetype.ThresholdWarden;
+    }
+
+    private static bool IsFinalTargetBoss(CreatureArchetype archetype)
+    {
+        return archetype == CreatureArchetype.TargetBoss ||
+               archetype == CreatureArchetype.HollowSunSovereign;
+    }
+
+    private static bool IsSwiftFamily(CreatureArchetype archetype)
+    {
+        return archetype == CreatureArchetype.SwiftHunter ||
+               archetype == CreatureArchetype.CrescentHunter;
+    }
+
+    private static bool IsBruteFamily(CreatureArchetype archetype)
+    {
+        return archetype is CreatureArchetype.Brute or
+               CreatureArchetype.NightBulwark or
+               CreatureArchetype.ThresholdWarden;
+    }
+
+    private static bool IsMageFamily(CreatureArchetype archetype)
+    {
+        return archetype == CreatureArchetype.ArcaneMage ||
+               archetype == CreatureArchetype.EclipseWeaver;
+    }
+
+    private static bool IsSupportFamily(CreatureArchetype archetype)
+    {
+        return archetype == CreatureArchetype.SupportShaman ||
+               archetype == CreatureArchetype.TwilightCantor;
+    }
+
 }

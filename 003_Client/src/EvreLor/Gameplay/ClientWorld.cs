@@ -1,897 +1,385 @@
-using Godot;
-using System;
 using System.Collections.Generic;
-using System.Linq;
-using TorlaRia.Shared.Gameplay;
+using Godot;
 using TorlaRia.Shared.Protocol;
-using TorlaRia.Shared.Simulation;
 using EvreLor.Audio;
+using EvreLor.Presentation;
 using EvreLor.UI;
+using InventoryCommand = TorlaRia.Shared.Protocol.InventoryCommand;
 
 namespace EvreLor.Gameplay;
 
-public partial class ClientWorld
+public partial class ClientWorld : Node2D
 {
-	private void ApplyCurrentRunEntityBaseline(EntityBaselineBatch batch)
-	{
-		foreach (EntityBaseline baseline in batch.Entities)
-		{
-			if (_exitTombstones.TryGetValue(baseline.EntityId, out EntityExit tombstone)
-				&& tombstone.Reason == EntityExitReason.InterestLeave
-				&& SequenceMath.IsNewer(batch.ServerTick, tombstone.ServerTick))
-			{
-				_pendingEntityExits.Remove(baseline.EntityId);
-				_exitTombstones.Remove(baseline.EntityId);
-				_suppressedEntityIds.Remove(baseline.EntityId);
-				_suppressionExpiryMsec.Remove(baseline.EntityId);
-				if (_creatures.TryGetValue(baseline.EntityId, out NetworkEntityView creatureView))
-				{
-					creatureView.CancelExit();
-				}
-				if (_projectiles.TryGetValue(baseline.EntityId, out NetworkProjectileView projectileView))
-				{
-					projectileView.CancelExit();
-				}
-				if (_abilityEntities.TryGetValue(baseline.EntityId, out NetworkAbilityEffectView abilityView))
-				{
-					abilityView.CancelExit();
-				}
-			}
-			else if (_suppressedEntityIds.Contains(baseline.EntityId))
-			{
-				continue;
-			}
+    const int MaxRemoteCombatEffects = 64;
+    const int MaxEstimatedLocalCombatEffects = 80;
 
-			_baselines[baseline.EntityId] = baseline;
-			if (_actors is not null)
-			{
-				if (baseline.Kind == EntityKind.Creature
-					&& !_creatures.ContainsKey(baseline.EntityId))
-				{
-					if (_pendingCreatureViewIds.Add(baseline.EntityId))
-					{
-						_pendingCreatureViews.Enqueue(new PendingCreatureView(
-							baseline.EntityId,
-							batch.ServerTick));
-					}
-				}
-				else
-				{
-					if (baseline.Kind == EntityKind.Projectile
-						&& !_projectiles.ContainsKey(baseline.EntityId))
-					{
-						NetworkProjectileView view;
-						if (_predictedProjectiles.Remove(baseline.EntityId, out NetworkProjectileView predictedView))
-						{
-							view = predictedView;
-							view.AttachBaseline(baseline, batch.ServerTick, EstimatedAuthoritativeTimelineTick());
-						}
-						else
-						{
-							bool localPredictedSource = baseline.AbilityId == AbilityCatalog.PrimaryId
-								&& baseline.OwnerEntityId == PlayerEntityId(_localPeerId);
-							view = AcquireBaselineProjectile(
-								baseline,
-								batch.ServerTick,
-								localPredictedSource ? LocalPresentationOrigin() : null);
-						}
-						_projectiles.Add(baseline.EntityId, view);
-						QueueProjectileAudio(baseline, batch.ServerTick);
-					}
-					else if (baseline.Kind is EntityKind.GroundArea or EntityKind.Beam)
-					{
-						if (!_abilityEntities.ContainsKey(baseline.EntityId))
-						{
-							Func<NetworkAbilityEffectView.BeamMuzzlePose?> beamMuzzle = baseline.Kind == EntityKind.Beam
-								&& baseline.OwnerEntityId == PlayerEntityId(_localPeerId)
-									? LocalBeamMuzzle
-									: null;
-							NetworkAbilityEffectView view = new(
-								baseline,
-								batch.ServerTick,
-								_renderClock,
-								beamMuzzle)
-							{
-								Name = $"AbilityEffect_{baseline.EntityId}",
-							};
-							view.Finished += OnAbilityEffectFinished;
-							view.Resolved += OnAbilityEffectResolved;
-							_abilityEntities.Add(baseline.EntityId, view);
-							_abilityCullOrder.Add(view);
-							_actors.AddChild(view);
-							if (_predictedEffectEntities.Remove(baseline.EntityId, out PredictedAbilityView predictedView))
-							{
-								predictedView.DismissImmediately();
-							}
-						}
-					}
+    readonly bool _botMode;
+    readonly bool _interactive;
+    Node2D _simulationRoot;
+    Node2D _actors;
+    readonly Dictionary<long, Node2D> _players = new();
+    readonly Dictionary<long, TopDownActorView> _actorViews = new();
+    readonly Dictionary<long, string> _playerDisplayNames = new();
+    readonly Dictionary<uint, EntityBaseline> _baselines = new();
+    readonly List<EntityBaselineBatch> _pendingRunBaselines = [];
+    readonly Dictionary<uint, NetworkEntityView> _creatures = new();
+    readonly Dictionary<uint, NetworkProjectileView> _projectiles = new();
+    readonly Dictionary<uint, NetworkAbilityEffectView> _abilityEntities = new();
+    readonly Dictionary<uint, Queue<BufferedEntitySnapshot>> _unknownSnapshots = new();
+    readonly HashSet<uint> _suppressedEntityIds = [];
+    readonly Dictionary<uint, ulong> _suppressionExpiryMsec = [];
+    readonly Dictionary<uint, EntityExit> _pendingEntityExits = new();
+    readonly Dictionary<uint, EntityBaseline> _audioExitBaselines = new(2048);
+    readonly Dictionary<uint, EntityExit> _exitTombstones = new();
+    readonly Dictionary<uint, ulong> _localProjectileRouteTombstones = new();
+    readonly Dictionary<uint, NetworkProjectileView> _predictedAbilities = new();
+    readonly Dictionary<uint, NetworkProjectileView> _predictedProjectiles = new();
+    readonly Dictionary<uint, PredictedAbilityView> _predictedEffects = new();
+    readonly Dictionary<uint, PredictedAbilityView> _predictedEffectEntities = new();
+    readonly HashSet<PredictedAbilityView> _activePredictedEffects = new();
+    readonly Queue<PendingCreatureView> _pendingCreatureViews = new();
+    readonly HashSet<uint> _pendingCreatureViewIds = new();
+    readonly Queue<CombatEffectView> _combatEffectPool = new();
+    readonly HashSet<CombatEffectView> _activeCombatEffects = new();
+    readonly Queue<DeathFragmentEffectView> _deathEffectPool = new();
+    readonly HashSet<DeathFragmentEffectView> _activeDeathEffects = new();
+    readonly HashSet<uint> _presentedDeathEvents = new();
+    readonly HashSet<uint> _fragmentedEntityIds = new();
+    readonly Dictionary<long, CombatEventMessage> _playerLethalEvents = new();
+    readonly Queue<NetworkProjectileView> _projectilePool = new();
+    readonly HashSet<NetworkProjectileView> _activeProjectileViews = new();
+    readonly Queue<NetworkEntityView> _creaturePool = new();
+    readonly HashSet<NetworkEntityView> _activeCreatureViews = new();
+    readonly List<NetworkEntityView> _creatureCullOrder = new(128);
+    readonly List<NetworkProjectileView> _projectileCullOrder = new(192);
+    readonly List<NetworkAbilityEffectView> _abilityCullOrder = new(96);
+    readonly List<NetworkEntityView> _offscreenCreatureScratch = new(128);
+    readonly List<NetworkProjectileView> _offscreenProjectileScratch = new(192);
+    readonly List<NetworkAbilityEffectView> _offscreenAbilityScratch = new(96);
+    readonly AbilityHudState[] _abilityHudStates = new AbilityHudState[6];
+    readonly List<uint> _entityIdScratch = new(128);
+    readonly List<long> _peerIdScratch = new(10);
+    readonly HashSet<long> _snapshotPeerIds = new(10);
+    readonly NetworkRenderClock _renderClock = new();
+    IReadOnlyList<CanvasItem> _townDecorations = System.Array.Empty<CanvasItem>();
+    readonly EditorCommandFence _editorFence = new();
+    readonly Queue<DungeonEditorMutation> _pendingEditorMutations = [];
+    bool _editorCommandPending => _editorFence.IsPending;
+    DungeonStateMessage _dungeonState = new(0, default, 210, 0, 210, 0, default, DungeonAttemptKind.Progression, default, 1, default, 0, 0, 0);
+    readonly InventoryAudioTracker _inventoryAudio = new();
+    EquippedRune[] _localEquippedRunes = new EquippedRune[6];
+    TopDownCameraRig _camera;
+    CombatAudioDirector _combatAudio;
+    Vector2 _lastVisibilityCameraPosition = new(float.PositiveInfinity, float.PositiveInfinity);
+    int _combatEffectPrewarmRemaining = 64;
+    int _projectilePrewarmRemaining = 32;
+    int _creaturePrewarmRemaining = 32;
+    readonly HashSet<uint> _seenRuneEffects = [];
+    readonly Queue<uint> _runeEffectHistory = [];
+    readonly HashSet<RuneReactionView> _activeRuneEffects = [];
+    readonly Queue<RuneReactionView> _runeEffectPool = [];
+    readonly Dictionary<long, bool> _playerDallevexTitles = [];
+    string _presentationGeometryHash = string.Empty;
+    ArenaCollisionView _collisionMirror;
+    ArenaView _dungeonArena;
+    TownView _townView;
+    BloodDecalLayer _bloodDecals;
+    DungeonHud _hud;
+    RuneInventoryPanel _inventoryPanel;
+    CharacterStatsPanel _characterStatsPanel;
+    DungeonEditorPanel _editorPanel;
+    DungeonEditorStateMessage _editorState;
+    uint _editorSequence;
+    DungeonEditorCommandKind _editorPendingKind;
+    (DungeonEditorCommandKind Kind, DungeonEditorValue Value)? _queuedEditorAction;
+    bool _botDungeonStartPending;
+    LocalPlayerController _localPlayer;
+    long _localPeerId;
+    uint _runId;
+    uint _lastWorldSnapshotTick;
+    bool _hasWorldSnapshot;
+    uint _estimatedOneWayTicks;
+    double _networkRttMsec;
+    double _networkJitterMsec;
+    int _unknownSnapshotCount;
+    DungeonPhase? _presentationPhase;
+    DungeonStateMessage? _pendingRunState;
+    PvpPhase _pvpPhase;
+    int _pvpPlayerCount;
+    bool _externalInputBlocked;
+    ushort _localEquippedRuneMask;
+    double _visibilityRefreshRemaining;
+    double _offscreenPresentationElapsed;
+    int _visibleCreatureCount;
+    int _eliteCount;
+    bool _bossAlive;
+    int _eliteAccumulator;
+    bool _bossAliveAccumulator;
+    Rect2 _entityVisibilityRect;
+    int _creatureCullCursor;
+    int _projectileCullCursor;
+    int _abilityCullCursor;
+    int _visibleCreatureAccumulator;
+    const int StageCreatureCapacity = 200;
+    const int RunCreatureCapacity = 600;
+    const int DefaultCreaturePool = 260;
+    TitleUnlockToast _titleUnlockToast;
+    NetVector2? _agentMove;
+    NetVector2? _agentAim;
 
-					if (_unknownSnapshots.Remove(baseline.EntityId, out Queue<BufferedEntitySnapshot> snapshots))
-					{
-						_unknownSnapshotCount -= snapshots.Count;
-						foreach (BufferedEntitySnapshot snapshot in snapshots)
-						{
-							PushKnownSnapshot(snapshot.ServerTick, snapshot.Snapshot);
-						}
-					}
-				}
-			}
-		}
-	}
-	private void PresentCreatureProjectileLaunch(EntityBaseline baseline, uint receivedAtServerTick)
-	{
-		AudioSourceInfo source = AudioSource(baseline.OwnerEntityId);
-		if (_localPlayer is null
-			|| source.Kind != EntityKind.Creature
-			|| !source.RankKnown
-			|| source.Ranked
-			|| baseline.InitialVelocity.LengthSquared < 0.001f)
-		{
-			return;
-		}
-		if (SequenceMath.IsNewer(receivedAtServerTick, baseline.SpawnTick)
-			&& receivedAtServerTick - baseline.SpawnTick > 15)
-		{
-			return;
-		}
-		Vector2 launchPosition = ToGodot(baseline.Position);
-		if (!IsCombatEffectVisible(baseline.Position))
-		{
-			return;
-		}
-		Vector2 launchDirection = ToGodot(baseline.InitialVelocity).Normalized();
-		const float launchRange = 950f;
-		Vector2 launchEndpoint = launchPosition + launchDirection * launchRange;
-		Vector2 listenerPosition = ToGodot(_localPlayer.PresentationWorldPosition);
-		const float corridorWidth = 160f;
-		if (!CombatAudioPolicy.CorridorThreatens(
-			launchPosition.X,
-			launchPosition.Y,
-			launchEndpoint.X,
-			launchEndpoint.Y,
-			listenerPosition.X,
-			listenerPosition.Y,
-			corridorWidth))
-		{
-			return;
-		}
-		ulong sourceId = ((ulong)baseline.OwnerEntityId << 32) | baseline.SpawnTick;
-		PlayAudio(
-			CombatAudioCue.CreatureRanged,
-			sourceId,
-			launchPosition,
-			Godot.Time.GetTicksMsec() / 1000.0,
-			normalCreature: true,
-			remotePlayer: false,
-			ranked: false);
-	}
+    /// <param name="interactive">False for a world shown in a probe viewport: it takes no player input.</param>
+    public ClientWorld(bool botMode = false, bool interactive = true)
+    {
+        _botMode = botMode;
+        _interactive = interactive;
+        ProcessPriority = 100;
+    }
 
-	public void ApplyEntitySnapshot(
-		EntitySnapshotBatch batch,
-		ulong receivedAtMsec)
-	{
-		if (batch.RunId != _runId)
-		{
-			return;
-		}
-		_renderClock.Observe(batch.ServerTick, receivedAtMsec);
-		foreach (EntitySnapshot snapshot in batch.Entities)
-		{
-			if (_suppressedEntityIds.Contains(snapshot.EntityId)
-				&& (!_pendingEntityExits.TryGetValue(snapshot.EntityId, out EntityExit exit)
-					|| SequenceMath.IsNewer(batch.ServerTick, exit.ServerTick)))
-			{
-				continue;
-			}
-			if (PushKnownSnapshot(batch.ServerTick, snapshot))
-			{
-				continue;
-			}
-			if (!_unknownSnapshots.TryGetValue(snapshot.EntityId, out Queue<BufferedEntitySnapshot> snapshots))
-			{
-				snapshots = new Queue<BufferedEntitySnapshot>();
-				_unknownSnapshots.Add(snapshot.EntityId, snapshots);
-			}
-			while (snapshots.Count >= 8
-				&& snapshots.TryDequeue(out _))
-			{
-				_unknownSnapshotCount--;
-			}
-			while (_unknownSnapshotCount >= 512 && TryDropOldestUnknownSnapshot())
-			{
-			}
-			ulong expiresAt = (ulong)Math.Clamp(
-				(4.0 * _networkRttMsec) + (2.0 * _networkJitterMsec),
-				1000.0,
-				2500.0);
-			snapshots.Enqueue(new BufferedEntitySnapshot(
-				Godot.Time.GetTicksMsec() + expiresAt,
-				batch.ServerTick,
-				snapshot));
-			_unknownSnapshotCount++;
-		}
-	}
+    public event System.Action<InputCommand> InputProduced;
+    public event System.Action<AbilityCommand> AbilityProduced;
+    public event System.Action<TravelDestination> TravelRequested;
+    public event System.Action PvpLobbyRequested;
+    public event System.Action<InventoryCommand> InventoryCommandProduced;
+    public event System.Action<DungeonEditorCommandMessage> DungeonEditorCommandProduced;
+    public int PlayerCount => _players.Count;
+    public int EntityCount => _creatures.Count + _projectiles.Count + _abilityEntities.Count;
+    public int VisibleCreatureCount => _visibleCreatureCount;
+    public int EliteCount => _eliteCount;
+    public bool BossAlive => _bossAlive;
+    public int ActiveCombatEffectCount => _activeCombatEffects.Count;
+    public int PooledCombatEffectCount => _combatEffectPool.Count;
+    public int ActiveProjectileViewCount => _activeProjectileViews.Count;
+    public int PooledProjectileViewCount => _projectilePool.Count;
+    public int PooledCreatureViewCount => _creaturePool.Count;
+    public int SnapshotDelayTicks => _renderClock.DelayTicks;
+    public double SnapshotExtrapolationPercent => _renderClock.ExtrapolationPercent;
+    public double RenderClockErrorTicks => _renderClock.ClockErrorTicks;
+    public uint LocalLastAck => _localPlayer?.LastAck ?? 0;
+    public float LocalCorrectionMagnitude => _localPlayer?.LastCorrectionMagnitude ?? 0f;
+    public int LocalPendingInputCount => _localPlayer?.PendingInputCount ?? 0;
+    public float LocalMoveMagnitude => _localPlayer?.LastMoveMagnitude ?? 0f;
+    public NetVector2 LocalWorldPosition => _localPlayer?.WorldPosition ?? NetVector2.Zero;
+    public NetVector2 LocalRawScreenInput => _localPlayer?.LastRawScreenInput ?? NetVector2.Zero;
+    public NetVector2 LocalMappedMove => _localPlayer?.LastMappedMove ?? NetVector2.Zero;
+    public float LocalArenaEdgeDistance => _localPlayer?.ArenaEdgeDistance ?? 0f;
+    public NetVector2 LocalLastSlideCollisionNormal => _localPlayer?.LastSlideCollisionNormal ?? NetVector2.Zero;
+    public uint LocalAckAgeTicks => _localPlayer?.AckAgeTicks ?? 0;
+    public float LocalAckAgeSeconds => _localPlayer?.AckAgeSeconds ?? 0f;
+    public ushort LocalHealth => _localPlayer?.Health ?? 0;
+    public ushort LocalMana => _localPlayer?.DisplayMana ?? 0;
+    public uint LocalCooldownTicks => _localPlayer?.CooldownRemainingTicks ?? 0;
+    public DungeonStateMessage DungeonState => _dungeonState;
+    public bool InventoryVisible => _inventoryPanel?.Visible ?? false;
+    public bool CharacterStatsVisible => _characterStatsPanel?.Visible ?? false;
+    public bool EditorVisible => _editorPanel?.IsOpen ?? false;
+    public bool CombatInputEnabled => _dungeonState.Phase == DungeonPhase.Active && (_localPlayer?.CombatEnabled ?? false);
+    public PartyMemberVitals GetPartyVitals(long peerId)
+    {
+        if (!_players.TryGetValue(peerId, out Node2D player))
+        {
+            return default;
+        }
+        return player switch
+        {
+            LocalPlayerController local => new PartyMemberVitals(
+                local.Health,
+                local.MaxHealth,
+                local.IsAlive,
+                local.StatusFlags.HasFlag(PlayerStatusFlags.Downed),
+                (local.RespawnRemainingTicks + 59u) / 60u),
+            RemotePlayerController remote => new PartyMemberVitals(
+                remote.Health,
+                remote.MaxHealth,
+                remote.Alive,
+                remote.StatusFlags.HasFlag(PlayerStatusFlags.Downed),
+                0),
+            _ => default
+        };
+    }
+    public Vector2? GetPlayerPresentationPosition(long peerId)
+    {
+        if (!_players.TryGetValue(peerId, out Node2D player))
+        {
+            return null;
+        }
+        return player switch
+        {
+            LocalPlayerController local => ToGodot(local.PresentationWorldPosition),
+            RemotePlayerController remote when remote.HasState => ToGodot(remote.WorldPosition),
+            _ => null
+        };
+    }
+    public void SetGameplayInputBlocked(bool blocked)
+    {
+        _externalInputBlocked = blocked;
+        bool editorOpen = blocked || EditorVisible;
+        _localPlayer?.SetGameplayInputBlocked(editorOpen);
+        _localPlayer?.SetCombatActionInputBlocked(editorOpen);
+    }
+    public void SetSoloRun(bool solo)
+    {
+        _hud?.SetSoloRun(solo);
+    }
+    public float VitalsHudBottom => _hud?.VitalsBottom ?? 20f;
+    public void SetCombatActionInputBlocked(bool blocked)
+    {
+        _localPlayer?.SetCombatActionInputBlocked(blocked);
+    }
+    public void ApplyPvpPhase(PvpPhase phase)
+    {
+        _pvpPhase = phase;
+        if (phase == PvpPhase.Closed)
+        {
+            _pvpPlayerCount = 0;
+            foreach (TopDownActorView actorView in _actorViews.Values)
+            {
+                actorView.Modulate = Colors.White;
+            }
+        }
+        if (_dungeonState.DungeonKind != DungeonKind.Pvp)
+        {
+            return;
+        }
+        bool combatBlocked = phase != PvpPhase.Active;
+        SetGameplayInputBlocked(combatBlocked);
+        SetCombatActionInputBlocked(combatBlocked);
+    }
+    public bool RequestPrimaryPress()
+    {
+        return !InventoryVisible
+               && !CharacterStatsVisible
+               && (_localPlayer?.RequestPrimaryPress() ?? false);
+    }
+    public void SetPrimaryHeld(bool held)
+    {
+        _localPlayer?.SetPrimaryHeld(held && !InventoryVisible && !CharacterStatsVisible);
+    }
+    public uint FindNearestDownedPlayerEntityId(float maxDistance = 72f)
+    {
+        if (_localPlayer == null)
+        {
+            return 0;
+        }
+        float closest = maxDistance * maxDistance;
+        uint target = 0;
+        foreach (KeyValuePair<long, Node2D> entry in _players)
+        {
+            if (entry.Key == _localPeerId
+                || entry.Value is not RemotePlayerController remote
+                || !remote.StatusFlags.HasFlag(PlayerStatusFlags.Downed))
+            {
+                continue;
+            }
+            float distance = (remote.WorldPosition - _localPlayer.WorldPosition).LengthSquared;
+            if (distance < closest)
+            {
+                closest = distance;
+                target = PlayerEntityId(entry.Key);
+            }
+        }
+        return target;
+    }
+    public override void _Ready()
+    {
+        SetProcessUnhandledInput(_interactive);
+        AddChild(new NetworkRenderClockDriver(_renderClock) { Name = "RenderClock" });
+        _combatAudio = new CombatAudioDirector { Name = "CombatAudio" };
+        AddChild(_combatAudio);
+        _simulationRoot = new Node2D { Name = "SimulationRoot" };
+        AddChild(_simulationRoot);
+        var presentationRoot = new Node2D { Name = "PresentationRoot" };
+        AddChild(presentationRoot);
+        _dungeonArena = new ArenaView { Name = "DungeonArena" };
+        presentationRoot.AddChild(_dungeonArena);
+        _townView = new TownView { Name = "SafeTown" };
+        presentationRoot.AddChild(_townView);
+        _bloodDecals = new BloodDecalLayer { Name = "BloodDecals" };
+        presentationRoot.AddChild(_bloodDecals);
+        _actors = new Node2D { Name = "Actors", YSortEnabled = true };
+        presentationRoot.AddChild(_actors);
+        _townDecorations = _townView.AttachAnimatedDecorations(_actors);
+        _camera = new TopDownCameraRig();
+        presentationRoot.AddChild(_camera);
+        _hud = new DungeonHud { Name = "DungeonHud" };
+        _hud.ReturnToTownRequested += () => TravelRequested?.Invoke(TravelDestination.Town);
+        AddChild(_hud);
+        _inventoryPanel = new RuneInventoryPanel { Name = "RuneInventory" };
+        _inventoryPanel.CommandRequested += command =>
+        {
+            _inventoryAudio.Command(command, Time.GetTicksMsec() / 1000.0);
+            InventoryCommandProduced?.Invoke(command);
+        };
+        AddChild(_inventoryPanel);
+        _characterStatsPanel = new CharacterStatsPanel { Name = "CharacterStats" };
+        _characterStatsPanel.OpenChanged += open =>
+        {
+            _hud?.SetCharacterHintVisible(!open);
+        };
+        AddChild(_characterStatsPanel);
+        _editorPanel = new DungeonEditorPanel { Name = "DungeonEditor" };
+        _editorPanel.CloseRequested += () => SetGameplayInputBlocked(_externalInputBlocked);
+        _editorPanel.TestRequested += () => SendEditor(DungeonEditorCommandKind.StartTest);
+        _editorPanel.CommitRequested += () => SendEditor(DungeonEditorCommandKind.SubmitDraft);
+        _editorPanel.StartRequested += () => SendEditor(DungeonEditorCommandKind.StartProgression);
+        _editorPanel.ResetRequested += () => SendEditor(DungeonEditorCommandKind.ResetProgression);
+        _editorPanel.RestorePreviousRequested += RestorePreviousEditorSettings;
+        _editorPanel.CheckpointRequested += level => SendEditor(DungeonEditorCommandKind.StartCheckpointReplay, new DungeonEditorValue(default, 0, default, default, level - 1));
+        _editorPanel.MutationRequested += QueueEditorMutation;
+        AddChild(_editorPanel);
+        BuildTitlePresentation();
+        SwitchRegion(DungeonPhase.Town);
+    }
 
-	public void ApplyEntityExit(EntityExitBatch batch)
-	{
-		if (batch.RunId != _runId)
-		{
-			return;
-		}
-		foreach (EntityExit exit in batch.Exits)
-		{
-			if (_exitTombstones.TryGetValue(exit.EntityId, out EntityExit previous)
-				&& !SequenceMath.IsNewer(exit.ServerTick, previous.ServerTick))
-			{
-				continue;
-			}
-			RememberAudioSource(exit.EntityId);
-			if (_baselines.Remove(exit.EntityId, out EntityBaseline removedBaseline)
-				&& _audioExitBaselines.Count < 2048)
-			{
-				_audioExitBaselines[exit.EntityId] = removedBaseline;
-			}
-			_pendingCreatureViewIds.Remove(exit.EntityId);
-			if (_unknownSnapshots.Remove(exit.EntityId, out Queue<BufferedEntitySnapshot> snapshots))
-			{
-				_unknownSnapshotCount -= snapshots.Count;
-			}
-			_suppressedEntityIds.Add(exit.EntityId);
-			_suppressionExpiryMsec[exit.EntityId] = ulong.MaxValue;
-			_pendingEntityExits[exit.EntityId] = exit;
-			_exitTombstones[exit.EntityId] = exit;
-			Node2D impactTarget = ResolveImpactTarget(exit.TargetEntityId);
-			if ((_projectiles.TryGetValue(exit.EntityId, out NetworkProjectileView exitingProjectile)
-					&& exitingProjectile.UsesEstimatedTimeline)
-				|| _predictedProjectiles.ContainsKey(exit.EntityId))
-			{
-				_localProjectileRouteTombstones[exit.EntityId] = Godot.Time.GetTicksMsec() + 500;
-			}
-			if (_creatures.TryGetValue(exit.EntityId, out NetworkEntityView creatureView))
-			{
-				creatureView.ScheduleExit(exit);
-			}
-			if (_projectiles.TryGetValue(exit.EntityId, out NetworkProjectileView projectileView))
-			{
-				projectileView.ScheduleExit(exit, impactTarget);
-			}
-			if (_predictedProjectiles.TryGetValue(exit.EntityId, out NetworkProjectileView predictedProjectileView))
-			{
-				predictedProjectileView.ScheduleExit(exit, impactTarget);
-			}
-			if (_abilityEntities.TryGetValue(exit.EntityId, out NetworkAbilityEffectView abilityView))
-			{
-				abilityView.ScheduleExit(exit);
-			}
-		}
-	}
-	public void ApplyAbilityResolved(
-		AbilityResolvedMessage message,
-		double estimatedRttMsec)
-	{
-		if (message.RunId != _runId)
-		{
-			return;
-		}
-		UpdateNetworkTiming(estimatedRttMsec, 0);
-		uint receivedEstimatedTick = EstimatedAuthoritativeServerTick();
-		uint estimatedResolutionTick = receivedEstimatedTick;
-		if (SequenceMath.IsNewer(message.ResolvedAtServerTick, receivedEstimatedTick))
-		{
-			estimatedResolutionTick = message.ResolvedAtServerTick;
-		}
-		_localPlayer?.ApplyAbilityResolved(message, estimatedResolutionTick);
-		if (message.AbilityId == AbilityCatalog.ArcaneBeamId
-			&& message.Phase == AbilityCommandPhase.Press)
-		{
-			_combatAudio?.ResolveLocalBeam(
-				message.Sequence,
-				message.CastEntityId,
-				message.Result == AbilityResult.Accepted);
-			if (_exitTombstones.TryGetValue(message.CastEntityId, out EntityExit beamExit)
-				&& _renderClock.RenderReached(beamExit.ServerTick))
-			{
-				_combatAudio?.EndLocalBeamEntity(message.CastEntityId);
-			}
-		}
-		if (_predictedAbilities.Remove(message.Sequence, out NetworkProjectileView predictedProjectile))
-		{
-			if (message.Result == AbilityResult.Accepted
-				&& message.CastEntityId != 0)
-			{
-				if (_projectiles.ContainsKey(message.CastEntityId))
-				{
-					predictedProjectile.DismissImmediately();
-				}
-				else
-				{
-					predictedProjectile.Bind(
-						message,
-						EstimatedAuthoritativeTimelineTick());
-					_predictedProjectiles[message.CastEntityId] = predictedProjectile;
-					if (_pendingEntityExits.TryGetValue(
-							message.CastEntityId,
-							out EntityExit exit))
-					{
-						predictedProjectile.ScheduleExit(
-							exit,
-							ResolveImpactTarget(exit.TargetEntityId));
-					}
-				}
-			}
-			else
-			{
-				predictedProjectile.Reject();
-			}
-		}
-		if (_predictedEffects.Remove(message.Sequence, out PredictedAbilityView predictedEffect))
-		{
-			if (message.Result == AbilityResult.Accepted
-				&& message.CastEntityId != 0)
-			{
-				if (_abilityEntities.ContainsKey(message.CastEntityId))
-				{
-					predictedEffect.DismissImmediately();
-					return;
-				}
-				predictedEffect.BindEntity(message.CastEntityId);
-				_predictedEffectEntities[message.CastEntityId] = predictedEffect;
-			}
-			else
-			{
-				predictedEffect.Resolve(
-					message.Result == AbilityResult.Accepted);
-			}
-		}
-	}
-	public void ApplyDungeonState(DungeonStateMessage state)
-	{
-		if (_pendingRunState is DungeonStateMessage pending)
-		{
-			if (state.RunId == pending.RunId)
-			{
-				_pendingRunState = state;
-				return;
-			}
-			if (!SequenceMath.IsNewer(state.RunId, pending.RunId))
-			{
-				return;
-			}
-		}
-		else if (_runId != 0
-			&& state.RunId != _runId
-			&& !SequenceMath.IsNewer(state.RunId, _runId))
-		{
-			return;
-		}
-		if (state.RunId != _runId)
-		{
-			_pendingRunBaselines.Clear();
-			_pendingRunState = state;
-			SetGameplayInputBlocked(true);
-			SetCombatActionInputBlocked(true);
-			return;
-		}
-		ApplyCurrentRunDungeonState(state);
-	}
+    int _audioImpactCount;
+    int _audioLaunchCount;
+    int _audioSourceCursor;
+    readonly CombatEventMessage[] _audioImpacts = new CombatEventMessage[128];
+    readonly EntityBaseline[] _audioLaunches = new EntityBaseline[256];
+    readonly AudioSourceInfo[] _audioSources = new AudioSourceInfo[2048];
 
-	private void ApplyRunTransition(DungeonStateMessage state)
-	{
-		EnsureRun(state.RunId);
-		_pendingRunState = null;
-		ApplyCurrentRunDungeonState(state);
-		foreach (EntityBaselineBatch batch in _pendingRunBaselines)
-		{
-			if (batch.RunId == state.RunId)
-			{
-				ApplyCurrentRunEntityBaseline(batch);
-			}
-		}
-		_pendingRunBaselines.Clear();
-	}
+    public override void _Process(double delta)
+    {
+        _localPlayer?.AdvanceServerTick(EstimatedAuthoritativeServerTick());
+        ActivatePendingCreatureViews(16);
+        PrewarmCombatEffects(8);
+        PrewarmProjectiles(4);
+        PrewarmCreatures(4);
+        UpdateEntityVisibility(delta);
+        AdvanceOffscreenPresentation(delta);
+        SynchronizePresentation();
+        AdvanceCombatAudio();
+        if (_localPlayer != null) _combatAudio?.UpdateLocalBeam(ToGodot(_localPlayer.PresentationWorldPosition));
+        foreach (KeyValuePair<uint, NetworkAbilityEffectView> e in _abilityEntities) e.Value.PresentAudioResolution();
+        UpdateRemoteCombatAudio();
+        FinalizeDueEntityExits();
+        ExpireUnknownSnapshots();
+        _hud?.UpdateRunClock(_dungeonState, EstimatedAuthoritativeServerTick());
+        if (_localPlayer != null)
+        {
+            _hud?.UpdatePlayer(_localPlayer.Health, _localPlayer.MaxHealth, _localPlayer.DisplayMana, _localPlayer.MaxMana, _localPlayer.CooldownRemainingTicks, _localPlayer.RespawnRemainingTicks);
+            _characterStatsPanel?.UpdateVitals(_localPlayer.Health, _localPlayer.MaxHealth, _localPlayer.DisplayMana, _localPlayer.MaxMana);
+            _localPlayer.FillAbilityHudStates(_abilityHudStates);
+            _hud?.UpdateAbilities(_abilityHudStates);
+        }
+    }
 
-	private void ApplyCurrentRunDungeonState(DungeonStateMessage state)
-	{
-		_dungeonState = state;
-		_dungeonArena?.SetGeometry(ActiveDungeonGeometry());
-		if (state.Phase == DungeonPhase.Active
-			&& (_editorPanel?.IsOpen ?? false))
-		{
-			_editorPanel.Close();
-		}
-		if (state.Phase == DungeonPhase.Active)
-		{
-			bool pvpDuel = state.DungeonKind == DungeonKind.Pvp
-				&& _pvpPhase != PvpPhase.Result;
-			SetGameplayInputBlocked(pvpDuel);
-		}
-		else if (state.Phase == DungeonPhase.Completed)
-		{
-			SetGameplayInputBlocked(false);
-		}
-		SwitchRegion(state.Phase);
-		SetCombatActionInputBlocked(
-			state.Phase != DungeonPhase.Active
-			|| (state.DungeonKind == DungeonKind.Pvp
-				&& _pvpPhase != PvpPhase.Result));
-		_dungeonArena?.ApplyDungeon(state.DungeonKind, state.Stage);
-		_hud?.UpdateDungeon(state);
-	}
-	public void ApplyCombatEvents(CombatEventBatch batch)
-	{
-		if (batch.RunId != _runId)
-		{
-			return;
-		}
-		if (_actors is null)
-		{
-			return;
-		}
-		foreach (CombatEventMessage message in batch.Events)
-		{
-			PresentationTimeline timeline = IsLocalProjectileSource(
-					message.SourceEntityId)
-				? PresentationTimeline.EstimatedLocal
-				: PresentationTimeline.BufferedRemote;
-			if (_creatures.TryGetValue(message.TargetEntityId, out NetworkEntityView creature))
-			{
-				creature.ScheduleCombatEvent(message, timeline);
-			}
-			AcquireCombatEffect(message, timeline);
-			QueueCombatAudio(message);
-			if (message.TargetDied)
-			{
-				PresentLethalCombatEvent(message);
-			}
-		}
-	}
-
-	private void PresentLethalCombatEvent(CombatEventMessage message)
-	{
-		if (!_presentedDeathEvents.Add(message.EventId))
-		{
-			return;
-		}
-		Vector2 target = new(
-			message.TargetPosition.X,
-			message.TargetPosition.Y);
-		Node2D impactSource = ResolveImpactTarget(message.SourceEntityId);
-		Vector2 impactDirection = impactSource is null
-			? Vector2.Zero
-			: target - impactSource.Position;
-		if ((message.TargetEntityId & 0x80000000u) != 0)
-		{
-			long peerId = message.TargetEntityId & 0x7FFFFFFFu;
-			_playerLethalEvents[peerId] = message;
-			if (!_actorViews.TryGetValue(peerId, out TopDownActorView actorView))
-			{
-				return;
-			}
-			Texture2D texture = VisualCatalog.TryLoadPlayerTexture();
-			if (texture is null)
-			{
-				return;
-			}
-			bool shardRecovery = _dungeonState.DungeonKind
-				!= DungeonKind.Pvp;
-			actorView.SetDownedPresentation(shardRecovery);
-			if (!shardRecovery)
-			{
-				actorView.BeginFullDeathPresentation();
-			}
-			ShowDeathEffect(new DeathPresentationRequest(
-				texture,
-				actorView.Position,
-				new Vector2(50f, 48f),
-				message.Flags.DeathImpact(),
-				message.EventId,
-				impactDirection,
-				Partial: shardRecovery,
-				Boss: false,
-				Player: true,
-				actorView.DeathTextureRotation));
-			return;
-		}
-		if (!_creatures.TryGetValue(message.TargetEntityId, out NetworkEntityView creatureView)
-			|| creatureView.DeathTexture is not Texture2D deathTexture)
-		{
-			return;
-		}
-		_fragmentedEntityIds.Add(message.TargetEntityId);
-		ShowDeathEffect(new DeathPresentationRequest(
-			deathTexture,
-			creatureView.Position,
-			creatureView.DeathTextureSize,
-			message.Flags.DeathImpact(),
-			message.EventId,
-			impactDirection,
-			Partial: false,
-			Boss: creatureView.IsBoss,
-			Player: false,
-			creatureView.DeathTextureRotation,
-			VisualId: creatureView.VisualId));
-		creatureView.BeginFragmentDeath();
-	}
-	public bool TryPrimaryAbility()
-	{
-		return _localPlayer?.TryPrimaryAbility() ?? false;
-	}
-
-	public bool TryAbility(ushort abilityId)
-	{
-		return !InventoryVisible
-			&& !CharacterStatsVisible
-			&& (_localPlayer?.TryAbility(abilityId, AbilityCommandPhase.Press) ?? false);
-	}
-
-	public bool TryAbility(
-		ushort abilityId,
-		AbilityCommandPhase phase)
-	{
-		return !InventoryVisible
-			&& !CharacterStatsVisible
-			&& (_localPlayer?.TryAbility(abilityId, phase) ?? false);
-	}
-
-	public void ToggleInventory()
-	{
-		_characterStatsPanel?.Close();
-		_inventoryPanel?.Toggle();
-	}
-
-	public bool CloseTransientPanel()
-	{
-		if (_characterStatsPanel?.Close() == true)
-		{
-			return true;
-		}
-		return _inventoryPanel?.Close() ?? false;
-	}
-
-	public void SetAgentMove(NetVector2? move)
-	{
-		_agentMove = move;
-		if (_localPlayer is not null)
-		{
-			_localPlayer.AgentMoveOverride = move;
-		}
-	}
-
-	public void SetAgentAim(NetVector2? worldTarget)
-	{
-		_agentAim = worldTarget;
-		if (_localPlayer is not null)
-		{
-			_localPlayer.AgentAimTarget = worldTarget;
-		}
-	}
-
-	private void EnsureRun(uint runId)
-	{
-		if (_runId == runId)
-		{
-			return;
-		}
-		ReleaseAllCreatures();
-		ReleaseAllProjectiles();
-		ClearAbilityEffects();
-		ClearActiveCombatEffects();
-		_creatures.Clear();
-		_pendingCreatureViews.Clear();
-		_pendingCreatureViewIds.Clear();
-		_projectiles.Clear();
-		ResetEntityPresentationTracking();
-		_baselines.Clear();
-		_unknownSnapshots.Clear();
-		_unknownSnapshotCount = 0;
-		_suppressedEntityIds.Clear();
-		_suppressionExpiryMsec.Clear();
-		_pendingEntityExits.Clear();
-		_audioExitBaselines.Clear();
-		ResetAudioPresentation();
-		_exitTombstones.Clear();
-		_localProjectileRouteTombstones.Clear();
-		foreach (DeathFragmentEffectView effect in _activeDeathEffects.ToArray())
-		{
-			OnDeathEffectFinished(effect);
-		}
-		_presentedDeathEvents.Clear();
-		_fragmentedEntityIds.Clear();
-		_playerLethalEvents.Clear();
-		_bloodDecals?.Clear();
-		foreach (PredictedAbilityView predicted in _predictedEffects.Values
-			.Concat(_predictedEffectEntities.Values)
-			.Distinct())
-		{
-			predicted.QueueFree();
-		}
-		_predictedAbilities.Clear();
-		_predictedProjectiles.Clear();
-		_predictedEffects.Clear();
-		_predictedEffectEntities.Clear();
-		_activePredictedEffects.Clear();
-		_peerIdScratch.Clear();
-		foreach (long peerId in _players.Keys)
-		{
-			if (peerId != _localPeerId)
-			{
-				_peerIdScratch.Add(peerId);
-			}
-		}
-		foreach (long peerId in _peerIdScratch)
-		{
-			RemovePlayer(peerId);
-		}
-		_runId = runId;
-		_combatAudio?.Reset(runId);
-		_hasWorldSnapshot = false;
-		_lastWorldSnapshotTick = 0;
-		_renderClock.Reset(0);
-		_localPlayer?.ResetForRun();
-	}
-
-	private bool PushKnownSnapshot(
-		uint serverTick,
-		EntitySnapshot snapshot)
-	{
-		if (snapshot.Kind == EntityKind.Creature
-			&& _creatures.TryGetValue(snapshot.EntityId, out NetworkEntityView creatureView))
-		{
-			creatureView.PushSnapshot(serverTick, snapshot);
-			return true;
-		}
-		if (snapshot.Kind == EntityKind.Projectile
-			&& _projectiles.TryGetValue(snapshot.EntityId, out NetworkProjectileView projectileView))
-		{
-			projectileView.PushSnapshot(
-				serverTick,
-				snapshot,
-				EstimatedAuthoritativeTimelineTick());
-			return true;
-		}
-		if (snapshot.Kind == EntityKind.Projectile
-			&& _predictedProjectiles.TryGetValue(
-				snapshot.EntityId,
-				out NetworkProjectileView predictedView))
-		{
-			predictedView.PushSnapshot(
-				serverTick,
-				snapshot,
-				EstimatedAuthoritativeTimelineTick());
-			return true;
-		}
-		if ((snapshot.Kind == EntityKind.GroundArea
-			 || snapshot.Kind == EntityKind.Beam)
-			&& _abilityEntities.TryGetValue(snapshot.EntityId, out NetworkAbilityEffectView abilityView))
-		{
-			abilityView.PushSnapshot(serverTick, snapshot);
-			return true;
-		}
-		return false;
-	}
-
-	private void ExpireUnknownSnapshots()
-	{
-		ulong nowMsec = Godot.Time.GetTicksMsec();
-		_entityIdScratch.Clear();
-		foreach (KeyValuePair<uint, Queue<BufferedEntitySnapshot>> item in _unknownSnapshots)
-		{
-			uint entityId = item.Key;
-			Queue<BufferedEntitySnapshot> snapshots = item.Value;
-			while (snapshots.TryPeek(out BufferedEntitySnapshot pending)
-				&& pending.ExpiresAtMsec <= nowMsec)
-			{
-				snapshots.Dequeue();
-				_unknownSnapshotCount--;
-			}
-			if (snapshots.Count == 0)
-			{
-				_entityIdScratch.Add(entityId);
-			}
-		}
-		foreach (uint entityId in _entityIdScratch)
-		{
-			_unknownSnapshots.Remove(entityId);
-		}
-		_entityIdScratch.Clear();
-		foreach (KeyValuePair<uint, ulong> item in _suppressionExpiryMsec)
-		{
-			if (item.Value != ulong.MaxValue && item.Value <= nowMsec)
-			{
-				_entityIdScratch.Add(item.Key);
-			}
-		}
-		foreach (uint entityId in _entityIdScratch)
-		{
-			_suppressionExpiryMsec.Remove(entityId);
-			_suppressedEntityIds.Remove(entityId);
-			_exitTombstones.Remove(entityId);
-		}
-		_entityIdScratch.Clear();
-		foreach (KeyValuePair<uint, ulong> item in _localProjectileRouteTombstones)
-		{
-			if (item.Value <= nowMsec)
-			{
-				_entityIdScratch.Add(item.Key);
-			}
-		}
-		foreach (uint entityId in _entityIdScratch)
-		{
-			_localProjectileRouteTombstones.Remove(entityId);
-		}
-	}
-
-	private void FinalizeDueEntityExits()
-	{
-		if (_pendingEntityExits.Count == 0)
-		{
-			return;
-		}
-		_entityIdScratch.Clear();
-		foreach (KeyValuePair<uint, EntityExit> item in _pendingEntityExits)
-		{
-			bool ready = _predictedProjectiles.ContainsKey(item.Key)
-				|| (_projectiles.TryGetValue(item.Key, out NetworkProjectileView projectileView)
-					&& projectileView.UsesEstimatedTimeline)
-					? _renderClock.EstimatedReached(item.Value.ServerTick)
-					: _renderClock.RenderReached(item.Value.ServerTick);
-			if (ready)
-			{
-				_entityIdScratch.Add(item.Key);
-			}
-		}
-		ulong hideFromMsec = Godot.Time.GetTicksMsec() + 500;
-		foreach (uint entityId in _entityIdScratch)
-		{
-			if (_pendingEntityExits.Remove(entityId, out EntityExit exit))
-			{
-				if (_audioExitBaselines.Remove(
-					entityId,
-					out EntityBaseline exitedBaseline))
-				{
-					PresentEntityExitAudio(exitedBaseline, exit);
-				}
-				_suppressionExpiryMsec[entityId] = hideFromMsec;
-				_creatures.Remove(entityId);
-				_projectiles.Remove(entityId);
-				_predictedProjectiles.Remove(entityId);
-				_abilityEntities.Remove(entityId);
-				if (_predictedEffectEntities.Remove(
-					entityId,
-					out PredictedAbilityView predicted))
-				{
-					predicted.Resolve(true);
-				}
-			}
-		}
-	}
-
-	private void ShowPredictedAbility(AbilityCommand command)
-	{
-		if (_actors is null || _localPlayer is null)
-		{
-			return;
-		}
-		NetVector2 origin = _localPlayer.PresentationWorldPosition
-			+ _localPlayer.PresentationCorrectionWorldOffset;
-		Vector2 predictedSourcePosition = ToGodot(origin);
-		double predictedStartedSeconds = Godot.Time.GetTicksMsec() / 1000.0;
-		if (command.Phase == AbilityCommandPhase.Press
-			&& command.AbilityId != AbilityCatalog.ArcaneBeamId)
-		{
-			_combatAudio?.StopLocalBeam(false);
-		}
-		if (command.Phase == AbilityCommandPhase.Press
-			&& command.AbilityId == AbilityCatalog.PrimaryId)
-		{
-			PlayAudio(
-				CombatAudioCue.PlayerPrimary,
-				command.Sequence,
-				predictedSourcePosition,
-				predictedStartedSeconds,
-				normalCreature: false,
-				remotePlayer: false,
-				ranked: false);
-		}
-		else if (command.Phase == AbilityCommandPhase.Press
-				 && command.AbilityId == AbilityCatalog.FlameDashId)
-		{
-			PlayAudio(
-				CombatAudioCue.PlayerDash,
-				command.Sequence,
-				predictedSourcePosition,
-				predictedStartedSeconds,
-				normalCreature: false,
-				remotePlayer: false,
-				ranked: false);
-		}
-		else if (command.Phase == AbilityCommandPhase.Press
-				 && command.AbilityId == AbilityCatalog.ArcaneBeamId)
-		{
-			_combatAudio?.StartLocalBeam(new CombatAudioKey(
-				_runId,
-				CombatAudioCue.PlayerBeam,
-				command.Sequence), predictedSourcePosition, predictedStartedSeconds);
-		}
-		else if (command.AbilityId == AbilityCatalog.ArcaneBeamId
-				 && command.Phase == AbilityCommandPhase.Release)
-		{
-			_combatAudio?.StopLocalBeam(false);
-		}
-		if (command.Phase == AbilityCommandPhase.Press
-			&& command.AbilityId != AbilityCatalog.ArcaneBeamId)
-		{
-			ResolvePredictedBeamEffects();
-		}
-		if (command.AbilityId == AbilityCatalog.PrimaryId
-			&& command.Phase == AbilityCommandPhase.Press)
-		{
-			if (_actorViews.TryGetValue(_localPeerId, out TopDownActorView actorView))
-			{
-				actorView.NotifyPrimaryCast();
-			}
-			if (_activeProjectileViews.Count >= 192)
-			{
-				return;
-			}
-			ushort visual = RuneVisualFor(command.AbilityId) ?? 100;
-			NetworkProjectileView predicted = AcquirePredictedProjectile(
-				origin,
-				command.Aim,
-				command.AbilityId,
-				visual,
-				command.Sequence);
-			_predictedAbilities[command.Sequence] = predicted;
-			return;
-		}
-		if (command.AbilityId == AbilityCatalog.ArcaneBeamId
-			&& command.Phase == AbilityCommandPhase.Release)
-		{
-			ResolvePredictedBeamEffects();
-			return;
-		}
-		if (command.Phase != AbilityCommandPhase.Press)
-		{
-			return;
-		}
-		if (_activePredictedEffects.Count >= 24)
-		{
-			return;
-		}
-		PredictedAbilityView predictedEffect = new(
-			command,
-			origin,
-			command.AbilityId == AbilityCatalog.ArcaneBeamId
-				? LocalBeamMuzzle
-				: null,
-			command.AbilityId == AbilityCatalog.FlameDashId
-				? LocalPresentationOrigin
-				: null,
-			RuneVisualFor(command.AbilityId))
-		{
-			Name = $"PredictedAbility_{command.AbilityId}_{command.Sequence}",
-		};
-		predictedEffect.Finished += OnPredictedEffectFinished;
-		_predictedEffects[command.Sequence] = predictedEffect;
-		_activePredictedEffects.Add(predictedEffect);
-		_actors.AddChild(predictedEffect);
-	}
-
-	private void ResolvePredictedBeamEffects()
-	{
-		foreach (PredictedAbilityView view in _predictedEffects.Values)
-		{
-			if (view.AbilityId == AbilityCatalog.ArcaneBeamId)
-			{
-				view.Resolve(true);
-			}
-		}
-		foreach (PredictedAbilityView view in _predictedEffectEntities.Values)
-		{
-			if (view.AbilityId == AbilityCatalog.ArcaneBeamId)
-			{
-				view.Resolve(true);
-			}
-		}
-	}
+    public async System.Threading.Tasks.Task PreloadRunResourcesAsync()
+    {
+        VisualCatalog.TryLoadPlayerTexture();
+        VisualCatalog.TryLoadBurnTexture();
+        for (ushort creatureVisualId = 1; creatureVisualId <= 13; creatureVisualId++)
+        {
+            VisualCatalog.TryLoadCreatureTexture(creatureVisualId);
+            if (creatureVisualId <= 6 || creatureVisualId == 13)
+            {
+                VisualCatalog.TryLoadBossCreatureTexture(creatureVisualId);
+            }
+            await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
+        }
+        foreach (ushort visualId in VisualCatalog.GameplayPreloadVisualIds)
+        {
+            VisualCatalog.PreloadVisual(visualId);
+            await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
+        }
+    }
 }

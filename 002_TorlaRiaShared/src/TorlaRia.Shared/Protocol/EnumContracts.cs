@@ -1,1 +1,0 @@
-namespace TorlaRia.Shared.Protocol;

@@ -402,10 +402,10 @@ namespace EvreLor.Gameplay
                 }
                 if (player is LocalPlayerController local)
                 {
-                    bool frodanHolding = local.StatusFlags.HasFlag(PlayerStatusFlags.Downed)
+                    bool downed = local.StatusFlags.HasFlag(PlayerStatusFlags.Downed)
                         && _dungeonState.Phase != DungeonPhase.Failed;
-                    SynchronizeActorDeathPresentation(peerId, actor, local.IsAlive, frodanHolding);
-                    actor.Visible = local.IsAlive || frodanHolding;
+                    SynchronizeActorDeathPresentation(peerId, actor, local.IsAlive, downed);
+                    actor.Visible = local.IsAlive || downed;
                     // Render the locally held deterministic position, not the newest spatial segment.
                     // Remote snapshots may intentionally be a few ticks behind on the receiving client.
                     NetVector2 actorPosition = local.PresentationWorldPosition;
@@ -426,10 +426,10 @@ namespace EvreLor.Gameplay
                 }
                 else if (player is RemotePlayerController remote && remote.HasState)
                 {
-                    bool frodanHolding = remote.StatusFlags.HasFlag(PlayerStatusFlags.Downed)
+                    bool downed = remote.StatusFlags.HasFlag(PlayerStatusFlags.Downed)
                         && _dungeonState.Phase != DungeonPhase.Failed;
-                    SynchronizeActorDeathPresentation(peerId, actor, remote.Alive, frodanHolding);
-                    actor.Visible = remote.Alive || frodanHolding;
+                    SynchronizeActorDeathPresentation(peerId, actor, remote.Alive, downed);
+                    actor.Visible = remote.Alive || downed;
                     actor.ApplyWorldState(
                         remote.WorldPosition,
                         remote.WorldVelocity,

@@ -20,7 +20,7 @@ public sealed partial class DungeonSimulation
         }
 
         PreparePlayerOrder(_alivePlayerOrder, aliveOnly: true);
-        var farAwayLimit = _runStartedAtTick == 0 ? 1280f * 1280f : float.PositiveInfinity;
+        var farAwayLimit = _runStartedAtTick == 0 ? HibernateRadius * HibernateRadius : float.PositiveInfinity;
         PrepareCreatureOrder();
         // Clear previous tick's steering before any blocker reads it so simultaneous updates
         // stay deterministic regardless of entity-id ordering.
@@ -308,7 +308,7 @@ public sealed partial class DungeonSimulation
                         if (delta2.LengthSquared <= hit * hit)
                         {
                             DamagePlayer(player, creature.EntityId, EffectiveSpecialDamage(creature, boss ? (ushort)26 : creature.Slot.Archetype == CreatureArchetype.ThresholdWarden ? (ushort)18 : (ushort)7), serverTick,
-                                boss || creature.Slot.Archetype == CreatureArchetype.CrescentHunter ? (ushort)1100 : (ushort)1030,
+                                boss || creature.Slot.Archetype == CreatureArchetype.CrescentHunter ? EclipseTempleContentCatalog.CrescentTrailVisualId : (ushort)1030,
                                 DamageKind.Melee);
                             creature.LineDashHasHit = true;
                             RunTelegraphsHit++;

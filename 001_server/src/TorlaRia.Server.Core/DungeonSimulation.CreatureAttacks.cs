@@ -14,7 +14,7 @@ public sealed partial class DungeonSimulation
                 if (CurrentGeometry.HasLineOfSight(creature.Position, target.Position))
                 {
                     float scale = CreatureRankPolicy.SpecialScale(creature.Rank);
-                    SpawnCreatureAreaEffect(EnvironmentalHazardKind.MageNova, target.Position, 160 * scale, EffectiveSpecialDamage(creature, 5), serverTick, 42, 18, (uint)MathF.Round(90 * scale), creature.Slot.Archetype == CreatureArchetype.EclipseWeaver ? (ushort)1104 : (ushort)0);
+                    SpawnCreatureAreaEffect(EnvironmentalHazardKind.MageNova, target.Position, 160 * scale, EffectiveSpecialDamage(creature, 5), serverTick, 42, 18, (uint)MathF.Round(90 * scale), creature.Slot.Archetype == CreatureArchetype.EclipseWeaver ? EclipseTempleContentCatalog.DoubleRingVisualId : (ushort)0);
                 }
                 break;
             case CreaturePendingAttack.SwiftGuard:
@@ -30,12 +30,12 @@ public sealed partial class DungeonSimulation
                 if (CurrentGeometry.HasLineOfSight(creature.Position, target.Position))
                 {
                     NetVector2 ropeDirection = creature.PendingAttackDirection.LengthSquared > 0.0001f ? creature.PendingAttackDirection : direction;
-                    SpawnCreatureProjectile(creature, ropeDirection, serverTick, EffectiveSpecialDamage(creature, 5), 12f, 0, creature.Slot.Archetype == CreatureArchetype.ThresholdWarden ? (ushort)1107 : (ushort)1032, creature.Slot.Archetype == CreatureArchetype.ThresholdWarden ? (ushort)1107 : (ushort)1032, RangedOccupancyRadius, 520 * gripScale, 760 * gripScale, false);
+                    SpawnCreatureProjectile(creature, ropeDirection, serverTick, EffectiveSpecialDamage(creature, 5), 12f, 0, creature.Slot.Archetype == CreatureArchetype.ThresholdWarden ? EclipseTempleContentCatalog.PullLaneVisualId : (ushort)1032, creature.Slot.Archetype == CreatureArchetype.ThresholdWarden ? EclipseTempleContentCatalog.PullLaneVisualId : (ushort)1032, RangedOccupancyRadius, 520 * gripScale, 760 * gripScale, false);
                 }
                 RunTelegraphsResolved++;
                 break;
             case CreaturePendingAttack.BossRingSlam:
-                SpawnCreatureAreaEffect(EnvironmentalHazardKind.BossRingSlam, creature.Position, 300f, EffectiveSpecialDamage(creature, (ushort)LagHistoryFrameCount), serverTick, 54, 14, 0, creature.Slot.Archetype == CreatureArchetype.ThresholdWarden ? (ushort)1104 : (ushort)0);
+                SpawnCreatureAreaEffect(EnvironmentalHazardKind.BossRingSlam, creature.Position, 300f, EffectiveSpecialDamage(creature, (ushort)LagHistoryFrameCount), serverTick, 54, 14, 0, creature.Slot.Archetype == CreatureArchetype.ThresholdWarden ? EclipseTempleContentCatalog.DoubleRingVisualId : (ushort)0);
                 RunTelegraphsResolved++;
                 break;
             case CreaturePendingAttack.TargetBossBlink:
@@ -55,8 +55,8 @@ public sealed partial class DungeonSimulation
                     creature.DesiredVelocity = NetVector2.Zero;
                     creature.NextPathTick = 0;
                     target.ApplyHeavySlow(serverTick, 120);
-                    SpawnCreatureAreaEffect(EnvironmentalHazardKind.BossRingSlam, landing, 180f, EffectiveSpecialDamage(creature, 18), serverTick, 36, 18, 0, 1114);
-                    SpawnCreatureAreaEffect(EnvironmentalHazardKind.BossRingSlam, oldPosition, 100, 0, serverTick, 0, 18, 0, 1116);
+                    SpawnCreatureAreaEffect(EnvironmentalHazardKind.BossRingSlam, landing, 180f, EffectiveSpecialDamage(creature, 18), serverTick, 36, 18, 0, EclipseTempleContentCatalog.BossNovaVisualId);
+                    SpawnCreatureAreaEffect(EnvironmentalHazardKind.BossRingSlam, oldPosition, 100, 0, serverTick, 0, 18, 0, EclipseTempleContentCatalog.BlinkVisualId);
                     creature.BlinkMeleeEndsAtTick = serverTick + 120;
                     break;
                 }
@@ -67,9 +67,9 @@ public sealed partial class DungeonSimulation
                 if (CurrentGeometry.HasLineOfSight(creature.Position, target.Position))
                 {
                     NetVector2 side = new NetVector2(-direction.Y, direction.X) * 0.2f;
-                    SpawnCreatureProjectile(creature, direction, serverTick, EffectiveSpecialDamage(creature, 18), 15, 0, 1102, 1102, 820, 760, 0, false);
-                    SpawnCreatureProjectile(creature, (direction + side).Normalized(), serverTick, EffectiveSpecialDamage(creature, 18), 15, 0, 1102, 1102, 820, 760, 0, false);
-                    SpawnCreatureProjectile(creature, (direction - side).Normalized(), serverTick, EffectiveSpecialDamage(creature, 18), 15, 0, 1102, 1102, 820, 760, 0, false);
+                    SpawnCreatureProjectile(creature, direction, serverTick, EffectiveSpecialDamage(creature, 18), 15, 0, EclipseTempleContentCatalog.VeilOrbVisualId, EclipseTempleContentCatalog.VeilOrbVisualId, 820, 760, 0, false);
+                    SpawnCreatureProjectile(creature, (direction + side).Normalized(), serverTick, EffectiveSpecialDamage(creature, 18), 15, 0, EclipseTempleContentCatalog.VeilOrbVisualId, EclipseTempleContentCatalog.VeilOrbVisualId, 820, 760, 0, false);
+                    SpawnCreatureProjectile(creature, (direction - side).Normalized(), serverTick, EffectiveSpecialDamage(creature, 18), 15, 0, EclipseTempleContentCatalog.VeilOrbVisualId, EclipseTempleContentCatalog.VeilOrbVisualId, 820, 760, 0, false);
                 }
                 RunTelegraphsResolved++;
                 break;
@@ -83,7 +83,7 @@ public sealed partial class DungeonSimulation
                     54,
                     180,
                     0,
-                    1103);
+                    EclipseTempleContentCatalog.ShadowPoolVisualId);
                 RunTelegraphsResolved++;
                 break;
             case CreaturePendingAttack.TargetBossMeteorRain:
@@ -104,12 +104,12 @@ public sealed partial class DungeonSimulation
                         (uint)(60 + impactIndex * 10),
                         18,
                         0,
-                        1114);
+                        EclipseTempleContentCatalog.BossNovaVisualId);
                 }
                 RunTelegraphsResolved++;
                 break;
             case CreaturePendingAttack.TargetBossRing:
-                SpawnCreatureAreaEffect(EnvironmentalHazardKind.BossRingSlam, creature.Position, 270, EffectiveSpecialDamage(creature, 24), serverTick, 78, 14, 0, 1104);
+                SpawnCreatureAreaEffect(EnvironmentalHazardKind.BossRingSlam, creature.Position, 270, EffectiveSpecialDamage(creature, 24), serverTick, 78, 14, 0, EclipseTempleContentCatalog.DoubleRingVisualId);
                 RunTelegraphsResolved++;
                 break;
             case CreaturePendingAttack.TargetBossPull:
@@ -117,7 +117,7 @@ public sealed partial class DungeonSimulation
                 creature.NextGrappleTick = serverTick + RangedRepositionTicks;
                 if (CurrentGeometry.HasLineOfSight(creature.Position, target.Position))
                 {
-                    SpawnCreatureProjectile(creature, creature.PendingAttackDirection, serverTick, EffectiveSpecialDamage(creature, 6), 16, 0, 1107, 1107, 980, 920, 800, false);
+                    SpawnCreatureProjectile(creature, creature.PendingAttackDirection, serverTick, EffectiveSpecialDamage(creature, 6), 16, 0, EclipseTempleContentCatalog.PullLaneVisualId, EclipseTempleContentCatalog.PullLaneVisualId, 980, 920, 800, false);
                 }
                 RunTelegraphsResolved++;
                 break;
@@ -147,7 +147,7 @@ public sealed partial class DungeonSimulation
                     break;
                 }
                 bool chill = creature.PendingAttack == CreaturePendingAttack.MageIce;
-                SpawnCreatureProjectile(creature, direction, serverTick, EffectiveSpecialDamage(creature, chill ? (ushort)4 : (ushort)5), chill ? 12f : 10f, chill ? 60u : 0u, creature.Slot.Archetype == CreatureArchetype.EclipseWeaver ? (ushort)1102 : chill ? (ushort)1011 : (ushort)1010, creature.Slot.Archetype == CreatureArchetype.EclipseWeaver ? (ushort)1102 : chill ? (ushort)1011 : (ushort)1010, chill ? 800 : 840, chill ? 675 : 710, 0, true);
+                SpawnCreatureProjectile(creature, direction, serverTick, EffectiveSpecialDamage(creature, chill ? (ushort)4 : (ushort)5), chill ? 12f : 10f, chill ? 60u : 0u, creature.Slot.Archetype == CreatureArchetype.EclipseWeaver ? EclipseTempleContentCatalog.VeilOrbVisualId : chill ? (ushort)1011 : (ushort)1010, creature.Slot.Archetype == CreatureArchetype.EclipseWeaver ? EclipseTempleContentCatalog.VeilOrbVisualId : chill ? (ushort)1011 : (ushort)1010, chill ? 800 : 840, chill ? 675 : 710, 0, true);
                 break;
             case CreaturePendingAttack.SpitterGroundBurst:
                 if (!CurrentGeometry.HasLineOfSight(creature.Position, target.Position))
@@ -163,7 +163,7 @@ public sealed partial class DungeonSimulation
                     30,
                     15,
                     0,
-                    creature.Slot.Archetype == CreatureArchetype.VeilSpitter ? (ushort)1103 : (ushort)0);
+                    creature.Slot.Archetype == CreatureArchetype.VeilSpitter ? EclipseTempleContentCatalog.ShadowPoolVisualId : (ushort)0);
                 if (creature.StageModifiers.HasFlag(EditableModifierFlags.ChillingSpores))
                 {
                     SpawnCreatureProjectile(creature, direction, serverTick, 3, 15f, 90u, 0, 0, 0, 0, 0, true);
@@ -192,7 +192,7 @@ public sealed partial class DungeonSimulation
                     NetVector2 playerDirection = toPlayer / playerDistance;
                     if (playerDirection.X * creature.PendingAttackDirection.X + playerDirection.Y * creature.PendingAttackDirection.Y >= 0.766f)
                     {
-                        DamagePlayer(player, creature.EntityId, EffectiveSpecialDamage(creature, 8), serverTick, creature.Slot.Archetype is CreatureArchetype.NightBulwark or CreatureArchetype.ThresholdWarden ? (ushort)1101 : (ushort)1031, DamageKind.Melee);
+                        DamagePlayer(player, creature.EntityId, EffectiveSpecialDamage(creature, 8), serverTick, creature.Slot.Archetype is CreatureArchetype.NightBulwark or CreatureArchetype.ThresholdWarden ? EclipseTempleContentCatalog.ConeShockVisualId : (ushort)1031, DamageKind.Melee);
                         hit = true;
                     }
                 }
@@ -222,11 +222,11 @@ public sealed partial class DungeonSimulation
                     {
                         if (IsSupportFamily(creature.Slot.Archetype))
                         {
-                            SpawnCreatureProjectile(creature, direction, serverTick, EffectiveCreatureDamage(creature, creature.Damage), 10, 0, creature.Slot.Archetype == CreatureArchetype.TwilightCantor ? (ushort)1102 : (ushort)1020, creature.Slot.Archetype == CreatureArchetype.TwilightCantor ? (ushort)1102 : (ushort)1020, 760, 850, 0, true);
+                            SpawnCreatureProjectile(creature, direction, serverTick, EffectiveCreatureDamage(creature, creature.Damage), 10, 0, creature.Slot.Archetype == CreatureArchetype.TwilightCantor ? EclipseTempleContentCatalog.VeilOrbVisualId : (ushort)1020, creature.Slot.Archetype == CreatureArchetype.TwilightCantor ? EclipseTempleContentCatalog.VeilOrbVisualId : (ushort)1020, 760, 850, 0, true);
                         }
                         else if (creature.Slot.Archetype == CreatureArchetype.VeilSpitter)
                         {
-                            SpawnCreatureProjectile(creature, direction, serverTick, EffectiveCreatureDamage(creature, creature.Damage), 11, 0, 1102, 1102, 0, 0, 0, true);
+                            SpawnCreatureProjectile(creature, direction, serverTick, EffectiveCreatureDamage(creature, creature.Damage), 11, 0, EclipseTempleContentCatalog.VeilOrbVisualId, EclipseTempleContentCatalog.VeilOrbVisualId, 0, 0, 0, true);
                         }
                         else
                         {

@@ -69,7 +69,7 @@ public sealed partial class DungeonSimulation
         shaman.ActionTick = shaman.SupportRecoveryEndsAtTick;
         SpawnCreatureAreaEffect(EnvironmentalHazardKind.ShamanBuff, shaman.Position, 700f, 0, serverTick,
             0, 42, 0,
-            shaman.Slot.Archetype == CreatureArchetype.TwilightCantor ? (ushort)1106 : (ushort)0);
+            shaman.Slot.Archetype == CreatureArchetype.TwilightCantor ? EclipseTempleContentCatalog.EmpowerVeilVisualId : (ushort)0);
         return true;
     }
 
@@ -97,7 +97,7 @@ public sealed partial class DungeonSimulation
         SpawnCreatureAreaEffect(EnvironmentalHazardKind.ShamanHeal, shaman.Position,
             650f, 0, serverTick, 0,
             36, 0,
-            shaman.Slot.Archetype == CreatureArchetype.TwilightCantor ? (ushort)1105 : (ushort)0);
+            shaman.Slot.Archetype == CreatureArchetype.TwilightCantor ? EclipseTempleContentCatalog.HealingSealVisualId : (ushort)0);
     }
 
     private PlayerState? MostWoundedWithin(PlayerState source, float radius)
@@ -179,7 +179,7 @@ public sealed partial class DungeonSimulation
             var target = new NetVector2(MathF.Cos(angle), MathF.Sin(angle)) * distance;
             SpawnCreatureAreaEffect(EnvironmentalHazardKind.TargetBossMeteor, center + target, 100f,
                 EffectiveSpecialDamage(creature, 26), serverTick, 78,
-                PlayerImpulseTicks, visualId: 1108);
+                PlayerImpulseTicks, visualId: EclipseTempleContentCatalog.MeteorCoreVisualId);
         }
     }
 
@@ -208,8 +208,8 @@ public sealed partial class DungeonSimulation
                 EnvironmentalHazardKind.BurningGround, attempted,
                 creature.Radius + 21f, 0, serverTick,
                 serverTick + windup, serverTick + windup + 1, visualId: rage
-                    ? (ushort)1110
-                    : (ushort)1113, direction: creature.PendingAttackDirection));
+                    ? EclipseTempleContentCatalog.RageDashWarningVisualId
+                    : EclipseTempleContentCatalog.DashWarningVisualId, direction: creature.PendingAttackDirection));
             creature.BossDashWarningIds.Add(id);
             if ((attempted - desired).LengthSquared > 1f)
                 break;
@@ -228,7 +228,7 @@ public sealed partial class DungeonSimulation
                     creature.Radius + 21f + 2f, out hitFraction))
                     continue;
                 DamagePlayer(candidate, creature.EntityId, EffectiveSpecialDamage(creature, 26),
-                    serverTick, 1100, DamageKind.Normal);
+                    serverTick, EclipseTempleContentCatalog.CrescentTrailVisualId, DamageKind.Normal);
                 creature.LineDashHasHit = true;
                 RunTelegraphsHit++;
                 break;
@@ -236,13 +236,13 @@ public sealed partial class DungeonSimulation
         }
         if (creature.IsRageDash && (creature.Position - creature.LastRageTrailPosition).Length >= 90f)
         {
-            int activeTrail = _environmentalHazards.Values.Count(h => h.VisualId is 1111 or 1112);
+            int activeTrail = _environmentalHazards.Values.Count(h => h.VisualId is EclipseTempleContentCatalog.RageFlameTrailVisualId or EclipseTempleContentCatalog.RageVenomTrailVisualId);
             if (activeTrail < 24)
             {
                 SpawnCreatureAreaEffect(EnvironmentalHazardKind.BurningGround, creature.Position, 48f,
                     EffectiveSpecialDamage(creature, 4), serverTick, 24,
                     HunterDashCooldownTicks,
-                    visualId: creature.RageDashCount % 2 == 0 ? (ushort)1112 : (ushort)1111,
+                    visualId: creature.RageDashCount % 2 == 0 ? EclipseTempleContentCatalog.RageVenomTrailVisualId : EclipseTempleContentCatalog.RageFlameTrailVisualId,
                     direction: creature.LineDashDirection);
             }
             creature.LastRageTrailPosition = creature.Position;

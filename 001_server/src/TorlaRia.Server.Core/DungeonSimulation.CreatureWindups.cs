@@ -84,7 +84,7 @@ public sealed partial class DungeonSimulation
                 windup,
                 18,
                 0,
-                1116,
+                EclipseTempleContentCatalog.BlinkVisualId,
                 NetVector2.Zero);
         }
         if (creature.PendingAttack is CreaturePendingAttack.TargetBossDash or CreaturePendingAttack.TargetBossRageDash)

@@ -293,7 +293,7 @@ public sealed partial class DungeonSimulation
         public bool HasAppliedOneShot { get; set; }
         public uint NextPulseTick { get; set; }
         public uint PulseIntervalTicks =>
-            VisualId is 1111 or 1112 ? SpawnStaggerPercent : Kind == EnvironmentalHazardKind.BurningGround ? SpawnStaggerPercent : uint.MaxValue;
+            VisualId is EclipseTempleContentCatalog.RageFlameTrailVisualId or EclipseTempleContentCatalog.RageVenomTrailVisualId ? SpawnStaggerPercent : Kind == EnvironmentalHazardKind.BurningGround ? SpawnStaggerPercent : uint.MaxValue;
 
         public ushort VisualId => VisualIdOverride != 0 ? VisualIdOverride : (ushort)(Kind switch
         {

@@ -146,7 +146,7 @@ public sealed partial class DungeonSimulation
 
                             if (hazard.Damage != 0)
                             {
-                                bool passThroughBossTrail = hazard.VisualId is 1111 or 1112;
+                                bool passThroughBossTrail = hazard.VisualId is EclipseTempleContentCatalog.RageFlameTrailVisualId or EclipseTempleContentCatalog.RageVenomTrailVisualId;
                                 if (!passThroughBossTrail || player.NextBossTrailDamageTick == 0 ||
                                     IsAtOrAfter(serverTick, player.NextBossTrailDamageTick))
                                 {
@@ -162,7 +162,7 @@ public sealed partial class DungeonSimulation
                                         player.NextBossTrailDamageTick = serverTick + SpawnStaggerPercent;
                                     if (hazard.SlowTicks > 0 && player.IsAlive)
                                         player.ApplySlow(serverTick, hazard.SlowTicks);
-                                    if (hazard.VisualId == 1115 && player.IsAlive)
+                                    if (hazard.VisualId == EclipseTempleContentCatalog.PressureVisualId && player.IsAlive)
                                         player.ApplyHeavySlow(serverTick, 120);
                                     hit = true;
                                 }
@@ -230,7 +230,7 @@ public sealed partial class DungeonSimulation
             _pressureStartedTick = 0;
             _nextPressureTick = 0;
             foreach (uint id in _environmentalHazards.Values
-                .Where(h => h.VisualId == 1115 && !h.HasResolved)
+                .Where(h => h.VisualId == EclipseTempleContentCatalog.PressureVisualId && !h.HasResolved)
                 .Select(h => h.EntityId).ToArray())
             {
                 EnvironmentalHazardState removed = _environmentalHazards[id];
@@ -257,7 +257,7 @@ public sealed partial class DungeonSimulation
                 id, EnvironmentalHazardKind.Explosion, player.Position, 110f,
                 (ushort)(LagHistoryFrameCount + capacity * 8), serverTick,
                 serverTick + 36u, serverTick + 36u + 18u,
-                visualId: 1115, isAmbient: false, trackedPeerId: player.PeerId));
+                visualId: EclipseTempleContentCatalog.PressureVisualId, isAmbient: false, trackedPeerId: player.PeerId));
         }
         _nextPressureTick = serverTick + RangedRepositionJitterTicks - (uint)(capacity * 45);
     }
@@ -307,9 +307,9 @@ public sealed partial class DungeonSimulation
 
     private static ushort TargetHazardVisual(EnvironmentalHazardKind kind) => kind switch
     {
-        EnvironmentalHazardKind.Explosion or EnvironmentalHazardKind.BurningGround => 1103,
-        EnvironmentalHazardKind.TargetBossMeteor => 1108,
-        _ => 1104
+        EnvironmentalHazardKind.Explosion or EnvironmentalHazardKind.BurningGround => EclipseTempleContentCatalog.ShadowPoolVisualId,
+        EnvironmentalHazardKind.TargetBossMeteor => EclipseTempleContentCatalog.MeteorCoreVisualId,
+        _ => EclipseTempleContentCatalog.DoubleRingVisualId
     };
 
     private NetVector2 ChooseAmbientHazardPosition(uint serverTick, uint castIndex, float radius)

@@ -64,7 +64,7 @@ public sealed partial class DungeonSimulation
         _dormantCount = 0;
         _aliveCreatureCount = 0;
         _runStartedAtTick = startAtTick;
-        _runEndsAtTick = startAtTick + 14400u;
+        _runEndsAtTick = startAtTick + PvpMatchSession.MatchDurationTicks;
         foreach (PlayerState player in _players.Values)
         {
             player.ConfigurePvp(_pvpTeams[player.PeerId]);

@@ -102,7 +102,7 @@ public static partial class PacketCodec
     {
         if (message.Members.Count > 4 ||
             (byte)message.Phase > (byte)PartyPhase.Failed ||
-            message.RoomCode.Length is not (0 or 6))
+            message.RoomCode.Length is not (0 or ProtocolConstants.PartyRoomCodeLength))
             throw new ArgumentOutOfRangeException(nameof(message));
         var stream = new MemoryStream();
         try
@@ -135,7 +135,7 @@ public static partial class PacketCodec
     public static byte[] EncodePartyCommand(PartyCommandMessage message)
     {
         if (message.Kind is < PartyCommandKind.JoinByCode or > PartyCommandKind.AbandonRun ||
-            message.RoomCode.Length > 6)
+            message.RoomCode.Length > ProtocolConstants.PartyRoomCodeLength)
             throw new ArgumentOutOfRangeException(nameof(message));
         var stream = new MemoryStream();
         try
@@ -166,7 +166,7 @@ public static partial class PacketCodec
             var ready = reader.ReadBoolean();
             var runId = reader.ReadUInt32();
             if (commandKind is < PartyCommandKind.JoinByCode or > PartyCommandKind.AbandonRun ||
-                roomCode.Length > 6 ||
+                roomCode.Length > ProtocolConstants.PartyRoomCodeLength ||
                 reader.BaseStream.Position != reader.BaseStream.Length)
                 return false;
             message = new PartyCommandMessage(sequence, commandKind, roomCode, ready, runId);
@@ -371,7 +371,7 @@ public static partial class PacketCodec
 
     public static byte[] EncodeResumeResult(ResumeResultMessage message)
     {
-        if (message.RotatedToken.Length > 64)
+        if (message.RotatedToken.Length > ProtocolConstants.MaxSessionTokenLength)
             throw new ArgumentOutOfRangeException(nameof(message));
         using var stream = new MemoryStream();
         using (var writer = new BinaryWriter(stream, Encoding.UTF8, true))
@@ -399,7 +399,7 @@ public static partial class PacketCodec
             var party = reader.ReadUInt64();
             var run = reader.ReadUInt32();
             var token = reader.ReadString();
-            if (token.Length > 64 || reader.BaseStream.Position != reader.BaseStream.Length)
+            if (token.Length > ProtocolConstants.MaxSessionTokenLength || reader.BaseStream.Position != reader.BaseStream.Length)
                 return false;
             message = new(accepted, session, entity, party, run, token);
             return true;
@@ -1105,11 +1105,11 @@ public static partial class PacketCodec
             return message.Kind == kind &&
                 stream.Position == stream.Length &&
                 message.GeometryHash.Length <= 128 &&
-                message.DisplayName.Length <= 24 &&
-                message.SessionToken.Length <= 64 &&
-                message.AuthenticationToken.Length <= 1536 &&
-                message.GuestIdentity.Length <= 64 &&
-                message.RoomCode.Length <= 6;
+                message.DisplayName.Length <= ProtocolConstants.MaxDisplayNameLength &&
+                message.SessionToken.Length <= ProtocolConstants.MaxSessionTokenLength &&
+                message.AuthenticationToken.Length <= ProtocolConstants.MaxAuthenticationTokenLength &&
+                message.GuestIdentity.Length <= ProtocolConstants.MaxGuestIdentityLength &&
+                message.RoomCode.Length <= ProtocolConstants.PartyRoomCodeLength;
         }
         catch (Exception exception) when (exception is EndOfStreamException or IOException or FormatException) { return false; }
     }
@@ -1475,7 +1475,7 @@ public static partial class PacketCodec
 
     private static byte[] CreatePacket(PacketKind kind, int bodyLength)
     {
-        if (bodyLength < 0 || HeaderSize + bodyLength > 2048)
+        if (bodyLength < 0 || HeaderSize + bodyLength > ProtocolConstants.MaxPacketBytes)
             throw new InvalidOperationException("Packet exceeds the protocol size limit.");
         var packet = new byte[HeaderSize + bodyLength];
         BinaryPrimitives.WriteUInt16LittleEndian(packet, 0xF20D);
@@ -1901,7 +1901,7 @@ public static partial class PacketCodec
 
     private static byte[] Wrap(PacketKind kind, byte[] body)
     {
-        if (HeaderSize + body.Length > 2048)
+        if (HeaderSize + body.Length > ProtocolConstants.MaxPacketBytes)
             throw new InvalidOperationException("Packet exceeds the protocol size limit.");
         var packet = new byte[HeaderSize + body.Length];
         BinaryPrimitives.WriteUInt16LittleEndian(packet, 0xF20D);
@@ -1919,7 +1919,7 @@ public static partial class PacketCodec
     {
         kind = 0;
         body = default;
-        if (packet.Length < HeaderSize || packet.Length > 2048) return false;
+        if (packet.Length < HeaderSize || packet.Length > ProtocolConstants.MaxPacketBytes) return false;
         if (BinaryPrimitives.ReadUInt16LittleEndian(packet) != 0xF20D ||
             BinaryPrimitives.ReadUInt16LittleEndian(packet[2..]) != 32)
             return false;
@@ -1938,7 +1938,7 @@ public static partial class PacketCodec
     private static string SanitizeDisplayName(string value)
     {
         var trimmed = string.IsNullOrWhiteSpace(value) ? "Oyuncu" : value.Trim();
-        return trimmed.Length <= 24 ? trimmed : trimmed[..24];
+        return trimmed.Length <= ProtocolConstants.MaxDisplayNameLength ? trimmed : trimmed[..ProtocolConstants.MaxDisplayNameLength];
     }
 
     private static BinaryReader Reader(ReadOnlySpan<byte> body)
@@ -2067,7 +2067,7 @@ public static partial class PacketCodec
                 decoded[index] = new(reader.ReadInt64(), reader.ReadUInt64(), reader.ReadString(),
                     (PvpTeam)reader.ReadByte(), reader.ReadBoolean(), reader.ReadBoolean(),
                     reader.ReadUInt16(), reader.ReadUInt16());
-                if ((byte)decoded[index].Team > (byte)PvpTeam.Blue || decoded[index].DisplayName.Length > 24) return false;
+                if ((byte)decoded[index].Team > (byte)PvpTeam.Blue || decoded[index].DisplayName.Length > ProtocolConstants.MaxDisplayNameLength) return false;
             }
             members = decoded;
             return reader.BaseStream.Position == reader.BaseStream.Length;
@@ -2088,13 +2088,13 @@ public static partial class PacketCodec
             var phase = (PartyPhase)reader.ReadByte();
             var roomCode = reader.ReadString();
             var count = reader.ReadByte();
-            if (phase > PartyPhase.Failed || roomCode.Length is not (0 or 6) || count > 4) return false;
+            if (phase > PartyPhase.Failed || roomCode.Length is not (0 or ProtocolConstants.PartyRoomCodeLength) || count > ProtocolConstants.MaxPartyMembers) return false;
             var members = new PartyMemberState[count];
             for (var index = 0; index < count; index++)
             {
                 members[index] = new(reader.ReadInt64(), reader.ReadString(), reader.ReadBoolean(), reader.ReadBoolean(),
                     reader.ReadUInt64(), reader.ReadUInt32(), (PartyMemberFlags)reader.ReadByte(), reader.ReadBoolean());
-                if (members[index].DisplayName.Length > 24) return false;
+                if (members[index].DisplayName.Length > ProtocolConstants.MaxDisplayNameLength) return false;
             }
             if (reader.BaseStream.Position != reader.BaseStream.Length) return false;
             message = new(revision, leader, members, partyId, phase, roomCode);

@@ -26,12 +26,12 @@ public static class CreatureRankPolicy
             return CreatureRank.Elite;
         }
 
-        return Roll(runId, slotId, BossSalt) >= 5 ? CreatureRank.Elite : CreatureRank.Boss;
+        return Roll(runId, slotId, BossSalt) >= EvolvingDungeonCatalog.BossShareOfElitesPercent ? CreatureRank.Elite : CreatureRank.Boss;
     }
 
-    public static float HealthMultiplier(CreatureRank rank) { return rank switch { CreatureRank.Elite => 2.6f, CreatureRank.Boss => 9f, _ => 1f }; }
-    public static float DamageMultiplier(CreatureRank rank) { return rank switch { CreatureRank.Elite => 1.35f, CreatureRank.Boss => 1.8f, _ => 1f }; }
-    public static float RadiusMultiplier(CreatureRank rank) { return rank switch { CreatureRank.Elite => 1.45f, CreatureRank.Boss => 1.3f, _ => 1f }; }
+    public static float HealthMultiplier(CreatureRank rank) { return rank switch { CreatureRank.Elite => EvolvingDungeonCatalog.EliteHealthMultiplier, CreatureRank.Boss => EvolvingDungeonCatalog.BossHealthMultiplier, _ => 1f }; }
+    public static float DamageMultiplier(CreatureRank rank) { return rank switch { CreatureRank.Elite => EvolvingDungeonCatalog.EliteDamageMultiplier, CreatureRank.Boss => EvolvingDungeonCatalog.BossDamageMultiplier, _ => 1f }; }
+    public static float RadiusMultiplier(CreatureRank rank) { return rank switch { CreatureRank.Elite => EvolvingDungeonCatalog.EliteRadiusMultiplier, CreatureRank.Boss => EvolvingDungeonCatalog.BossRadiusMultiplier, _ => 1f }; }
     public static float SpecialScale(CreatureRank rank) { return rank switch { CreatureRank.Elite => 1.25f, CreatureRank.Boss => 1.5f, _ => 1f }; }
     public static bool HasBossExtraSkill(CreatureRank rank) { return rank == CreatureRank.Boss; }
     public static bool IsCrowdAnchor(CreatureRank rank) { return rank != CreatureRank.Normal; }

@@ -50,12 +50,12 @@ public sealed class DungeonEncounterDefinition
             var groupSize = composition.Hunters + composition.Brutes + composition.Spitters + composition.Mages + composition.Shamans;
             for (var indexInGroup = 0; indexInGroup < groupSize; indexInGroup++)
             {
-                var assignedGroup = (byte)(groupId + indexInGroup / 30);
-                var cell = new Shared.Simulation.GridCell(columnStarts[indexInGroup / 30], rowStarts[groupIndex]);
+                var assignedGroup = (byte)(groupId + indexInGroup / EvolvingDungeonCatalog.MaxCreaturesPerGroup);
+                var cell = new Shared.Simulation.GridCell(columnStarts[indexInGroup / EvolvingDungeonCatalog.MaxCreaturesPerGroup], rowStarts[groupIndex]);
                 var center = geometry.Grid.CellCenter(cell);
                 centers[assignedGroup] = center;
 
-                var offsetIndex = indexInGroup % 30;
+                var offsetIndex = indexInGroup % EvolvingDungeonCatalog.MaxCreaturesPerGroup;
                 var offset = new Shared.Protocol.NetVector2((offsetIndex % 6 - 2.5f) * 72, (offsetIndex / 6 - 2f) * 72);
                 var archetype = indexInGroup < composition.Hunters
                     ? CreatureArchetype.SwiftHunter
@@ -70,7 +70,7 @@ public sealed class DungeonEncounterDefinition
                 slots.Add(new SpawnSlotDefinition(slotId++, assignedGroup, archetype, position));
             }
 
-            groupId = (byte)(groupId + (groupSize + 30 - 1) / 30);
+            groupId = (byte)(groupId + (groupSize + EvolvingDungeonCatalog.MaxCreaturesPerGroup - 1) / EvolvingDungeonCatalog.MaxCreaturesPerGroup);
         }
 
         return new DungeonEncounterDefinition(slots, centers);

@@ -37,7 +37,7 @@ public sealed partial class DungeonSimulation
                     beam.EntityId,
                     branchDamage,
                     tick,
-                    6,
+                    AbilityCatalog.ArcaneBeamId,
                     DamageKind.Beam,
                     player.PeerId,
                     new MagicDamageRequest(
@@ -49,7 +49,7 @@ public sealed partial class DungeonSimulation
                         0));
                 EmitRuneEffect(
                     player,
-                    6,
+                    AbilityCatalog.ArcaneBeamId,
                     RuneEffectKind.PrismBranch,
                     anchorId,
                     PlayerEntityId(target.PeerId),
@@ -81,7 +81,7 @@ public sealed partial class DungeonSimulation
                 beam.EntityId,
                 branchDamage,
                 tick,
-                6,
+                AbilityCatalog.ArcaneBeamId,
                 DamageKind.Beam,
                 CombatEventFlags.None,
                 player,
@@ -94,7 +94,7 @@ public sealed partial class DungeonSimulation
                     0));
             EmitRuneEffect(
                 player,
-                6,
+                AbilityCatalog.ArcaneBeamId,
                 RuneEffectKind.PrismBranch,
                 anchorId,
                 target.EntityId,
@@ -105,7 +105,7 @@ public sealed partial class DungeonSimulation
     }
 
     private static NetVector2 BeamMuzzlePosition(PlayerState player) =>
-        player.Position + player.Aim * 35f;
+        player.Position + player.Aim * ArcaneBeamAbilityConfig.MuzzleOffset;
 
     private static NetVector2 Rotate(NetVector2 direction, float radians)
     {
@@ -139,7 +139,7 @@ public sealed partial class DungeonSimulation
     {
         float shieldPotency = player.SocketPotency(2);
         ushort damage = (ushort)(player.RetaliationStacks * RuneCrafting.Scale(
-            12,
+            RuneLevelOneConfig.RetaliationDamagePerStack,
             shieldPotency));
         player.RetaliationStacks = 0;
         if (damage == 0)
@@ -147,10 +147,10 @@ public sealed partial class DungeonSimulation
             return;
         }
 
-        float radius = RuneCrafting.ScaleLength(150f, shieldPotency);
+        float radius = RuneCrafting.ScaleLength(RuneLevelOneConfig.RetaliationRadius, shieldPotency);
         EmitRuneEffect(
             player,
-            2,
+            AbilityCatalog.ShieldId,
             RuneEffectKind.ShieldRelease,
             PlayerEntityId(player.PeerId),
             0,
@@ -173,7 +173,7 @@ public sealed partial class DungeonSimulation
                     PlayerEntityId(player.PeerId),
                     damage,
                     serverTick,
-                    2,
+                    AbilityCatalog.ShieldId,
                     DamageKind.Normal,
                     player.PeerId,
                     new MagicDamageRequest(
@@ -202,7 +202,7 @@ public sealed partial class DungeonSimulation
                 PlayerEntityId(player.PeerId),
                 damage,
                 serverTick,
-                2,
+                AbilityCatalog.ShieldId,
                 DamageKind.Normal,
                 CombatEventFlags.None,
                 player,
@@ -229,13 +229,13 @@ public sealed partial class DungeonSimulation
                 }
                 if (player.ShieldBulwarkActive)
                 {
-                    float radius = RuneCrafting.ScaleLength(190f, player.SocketPotency(2));
-                    float force = RuneCrafting.ScaleLength(150f, player.SocketPotency(2));
-                    ApplyRadialImpulse(player.Position, radius, force * 6.5f, false, serverTick);
+                    float radius = RuneCrafting.ScaleLength(RuneLevelOneConfig.BulwarkReleaseRadius, player.SocketPotency(2));
+                    float force = RuneCrafting.ScaleLength(RuneLevelOneConfig.BulwarkReleasePushDistance, player.SocketPotency(2));
+                    ApplyRadialImpulse(player.Position, radius, force * RuneLevelOneConfig.PushSpeedPerPixel, false, serverTick);
                     if (_dungeonKind == DungeonKind.Pvp)
                     {
                         float radiusSquared = radius * radius;
-                        float arenaForce = force * 0.7f * 6.5f;
+                        float arenaForce = force * PvpBalanceConfig.DisplacementMultiplier * RuneLevelOneConfig.PushSpeedPerPixel;
                         foreach (PlayerState target in _players.Values)
                         {
                             NetVector2 delta = target.Position - player.Position;
@@ -253,12 +253,12 @@ public sealed partial class DungeonSimulation
                 if (player.HasRune(RuneKind.WardBloom) && player.IsAlive)
                 {
                     int heal = Math.Max(1, (int)MathF.Round(
-                        player.MaxHealthValue * 15 / 100f * player.SocketPotency(2)));
+                        player.MaxHealthValue * RuneLevelOneConfig.WardBloomHealPercent / 100f * player.SocketPotency(2)));
                     if (player.Health < player.MaxHealthValue)
                     {
                         EmitRuneEffect(
                             player,
-                            2,
+                            AbilityCatalog.ShieldId,
                             RuneEffectKind.HealReturn,
                             PlayerEntityId(player.PeerId),
                             PlayerEntityId(player.PeerId),
@@ -321,7 +321,7 @@ public sealed partial class DungeonSimulation
         {
             return;
         }
-        const float activationRadius = 1024f * 1024f;
+        const float activationRadius = ActivationRadius * ActivationRadius;
         foreach (byte groupId in _groupOrder)
         {
             if (!_slotsByGroup.ContainsKey(groupId)
@@ -363,8 +363,8 @@ public sealed partial class DungeonSimulation
         int batchSize = _runStartedAtTick != 0
             ? slots.Count
             : _nextSpawnSlotIndex == 0
-                ? 3
-                : 2;
+                ? InitialSpawnBatchSize
+                : FollowupSpawnBatchSize;
         int end = Math.Min(slots.Count, _nextSpawnSlotIndex + batchSize);
         while (_nextSpawnSlotIndex < end)
         {
@@ -402,7 +402,7 @@ public sealed partial class DungeonSimulation
         definition.Radius = definition.Radius
             * CreatureVarianceProfile.RadiusScale(variance)
             * (_dungeonKind == DungeonKind.Target && _targetEliteSlots.Contains(slot.SlotId)
-                ? 1.15f
+                ? EclipseTempleContentCatalog.MinionEliteRadiusMultiplier
                 : CreatureRankPolicy.RadiusMultiplier(rank));
         definition.Speed *= CreatureVarianceProfile.SpeedScale(variance);
         definition.AttackCooldownTicks = Math.Max(
@@ -412,7 +412,7 @@ public sealed partial class DungeonSimulation
         EditableModifierFlags modifiers = StageModifiersForGroup(slot.GroupId);
         float rankHealthScale = CreatureRankPolicy.HealthMultiplier(rank);
         float rankDamageScale = CreatureRankPolicy.DamageMultiplier(rank);
-        float healthMultiplier = 1.1f * (1f + 0.7f * Math.Max(0, _runPartySize - 1))
+        float healthMultiplier = EvolvingDungeonCatalog.GlobalCreatureHealthMultiplier * (1f + 0.7f * Math.Max(0, _runPartySize - 1))
             * rankHealthScale
             * CreatureVarianceProfile.HealthScale(variance);
         float damageMultiplier = (1f + 0.12f * Math.Max(0, _runPartySize - 1))
@@ -448,7 +448,7 @@ public sealed partial class DungeonSimulation
         {
             state.NextGrappleTick = serverTick + 120;
             state.NextDashTick = serverTick + 75;
-            state.NextRageTick = serverTick + 300;
+            state.NextRageTick = serverTick + EclipseTempleBossConfig.RageOpeningDelayTicks;
             state.NextBlinkTick = serverTick + 480;
         }
         state.PreferredStandDistance = RangedFormationSolver.PreferredDistance(
@@ -527,15 +527,15 @@ public sealed partial class DungeonSimulation
         if (_dungeonKind == DungeonKind.Target)
         {
             DungeonStageSlot stage = _stageByGroup.GetValueOrDefault(groupId);
-            float stageMultiplier = stage == DungeonStageSlot.StageTwo ? 2.8f : stage is DungeonStageSlot.StageThree or DungeonStageSlot.Inferno ? 2.9f : 3f;
+            float stageMultiplier = stage == DungeonStageSlot.StageTwo ? EclipseTempleContentCatalog.StageTwoMinionHealthScale : stage is DungeonStageSlot.StageThree or DungeonStageSlot.Inferno ? EclipseTempleContentCatalog.StageThreeMinionHealthScale : EclipseTempleContentCatalog.MinionHealthScale;
             definition = definition with
             {
                 MaxHealth = (ushort)Math.Max(1f, MathF.Round(definition.MaxHealth * stageMultiplier)),
-                Damage = (ushort)Math.Max(1f, MathF.Round(definition.Damage * 1f)),
-                Speed = definition.Speed * 0.94f,
+                Damage = (ushort)Math.Max(1f, MathF.Round(definition.Damage * EclipseTempleContentCatalog.MinionDamageScale)),
+                Speed = definition.Speed * EclipseTempleContentCatalog.MinionSpeedScale,
                 AttackCooldownTicks = (uint)Math.Max(
                     1f,
-                    MathF.Round(definition.AttackCooldownTicks * 1.05f))
+                    MathF.Round(definition.AttackCooldownTicks * EclipseTempleContentCatalog.MinionCooldownScale))
             };
             if (definition.Archetype == CreatureArchetype.ThresholdWarden)
             {
@@ -576,7 +576,7 @@ public sealed partial class DungeonSimulation
                     ushort.MaxValue),
                 Speed = definition.Speed * speed * (definition.Archetype
                     is CreatureArchetype.SwiftHunter or CreatureArchetype.CrescentHunter
-                    ? 1.18f
+                    ? EclipseTempleContentCatalog.MeleeSpeedMultiplier
                     : 1f),
                 Damage = (ushort)Math.Clamp(MathF.Round(definition.Damage * damage * damageProfile), 1, ushort.MaxValue),
                 AttackCooldownTicks = Math.Max(1, (uint)MathF.Round(definition.AttackCooldownTicks * cooldown))

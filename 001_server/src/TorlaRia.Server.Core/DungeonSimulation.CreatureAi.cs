@@ -138,7 +138,7 @@ public sealed partial class DungeonSimulation
                 else
                 {
                     creature.State = CreatureAiState.Recovery;
-                    creature.ActionTick = IsFinalTargetBoss(creature.Slot.Archetype) ? serverTick + 10 : creature.NextAttackTick;
+                    creature.ActionTick = IsFinalTargetBoss(creature.Slot.Archetype) ? serverTick + EclipseTempleBossConfig.RecoveryTicks : creature.NextAttackTick;
                 }
             }
             else if (creature.Definition.IsRanged)
@@ -297,8 +297,8 @@ public sealed partial class DungeonSimulation
                 creature.State = CreatureAiState.Chase;
                 var boss = IsFinalTargetBoss(creature.Slot.Archetype);
                 MoveCreature(creature, creature.LineDashDirection, delta, boss
-                    ? creature.IsRageDash ? 4.1f : 3.0f
-                    : creature.Slot.Archetype == CreatureArchetype.ThresholdWarden ? 3.1f : 3.1f);
+                    ? creature.IsRageDash ? EclipseTempleBossConfig.RageDashSpeedMultiplier : EclipseTempleBossConfig.DashSpeedMultiplier
+                    : creature.Slot.Archetype == CreatureArchetype.ThresholdWarden ? ThresholdWardenConfig.DashSpeedMultiplier : 3.1f);
                 if (!boss && !creature.LineDashHasHit)
                 {
                     foreach (var player in _alivePlayerOrder)
@@ -307,7 +307,7 @@ public sealed partial class DungeonSimulation
                         var hit = creature.Radius + 21f;
                         if (delta2.LengthSquared <= hit * hit)
                         {
-                            DamagePlayer(player, creature.EntityId, EffectiveSpecialDamage(creature, boss ? (ushort)26 : creature.Slot.Archetype == CreatureArchetype.ThresholdWarden ? (ushort)18 : (ushort)7), serverTick,
+                            DamagePlayer(player, creature.EntityId, EffectiveSpecialDamage(creature, boss ? EclipseTempleBossConfig.DashDamage : creature.Slot.Archetype == CreatureArchetype.ThresholdWarden ? ThresholdWardenConfig.DashDamage : (ushort)7), serverTick,
                                 boss || creature.Slot.Archetype == CreatureArchetype.CrescentHunter ? EclipseTempleContentCatalog.CrescentTrailVisualId : (ushort)1030,
                                 DamageKind.Melee);
                             creature.LineDashHasHit = true;
@@ -322,14 +322,14 @@ public sealed partial class DungeonSimulation
             if (creature.Slot.Archetype == CreatureArchetype.ThresholdWarden)
             {
                 creature.State = CreatureAiState.Recovery;
-                creature.ActionTick = serverTick + 20;
+                creature.ActionTick = serverTick + ThresholdWardenConfig.DashRecoveryTicks;
                 return;
             }
             if (IsFinalTargetBoss(creature.Slot.Archetype))
             {
                 creature.IsRageDash = false;
                 creature.State = CreatureAiState.Recovery;
-                creature.ActionTick = serverTick + 10;
+                creature.ActionTick = serverTick + EclipseTempleBossConfig.RecoveryTicks;
                 return;
             }
         }
@@ -341,12 +341,12 @@ public sealed partial class DungeonSimulation
             BeginWindup(creature, target, serverTick, CreaturePendingAttack.BruteGrapple);
             return;
         }
-        if (creature.Slot.Archetype == CreatureArchetype.ThresholdWarden && distance >= 155f && distance <= 270f && creature.CachedHasLineOfSight && IsAtOrAfter(serverTick, creature.NextDashTick) && IsAtOrAfter(serverTick, creature.NextAttackTick))
+        if (creature.Slot.Archetype == CreatureArchetype.ThresholdWarden && distance >= ThresholdWardenConfig.DashMinRange && distance <= ThresholdWardenConfig.DashMaxRange && creature.CachedHasLineOfSight && IsAtOrAfter(serverTick, creature.NextDashTick) && IsAtOrAfter(serverTick, creature.NextAttackTick))
         {
             BeginWindup(creature, target, serverTick, CreaturePendingAttack.HunterLineDash);
             return;
         }
-        if (IsFinalTargetBoss(creature.Slot.Archetype) && !creature.BossNeedsRotationAttack && creature.CachedHasLineOfSight && distance >= 360f && distance <= 1800f && IsAtOrAfter(serverTick, creature.NextBlinkTick) && IsAtOrAfter(serverTick, creature.NextAttackTick))
+        if (IsFinalTargetBoss(creature.Slot.Archetype) && !creature.BossNeedsRotationAttack && creature.CachedHasLineOfSight && distance >= EclipseTempleBossConfig.BlinkMinRange && distance <= EclipseTempleBossConfig.BlinkMaxRange && IsAtOrAfter(serverTick, creature.NextBlinkTick) && IsAtOrAfter(serverTick, creature.NextAttackTick))
         {
             BeginWindup(creature, target, serverTick, CreaturePendingAttack.TargetBossBlink);
             return;
@@ -360,26 +360,26 @@ public sealed partial class DungeonSimulation
                 return;
             }
         }
-        if (creature.Slot.Archetype == CreatureArchetype.HollowSunSovereign && !creature.BossNeedsRotationAttack && creature.CachedHasLineOfSight && distance >= 350f && distance <= 1500f
+        if (creature.Slot.Archetype == CreatureArchetype.HollowSunSovereign && !creature.BossNeedsRotationAttack && creature.CachedHasLineOfSight && distance >= EclipseTempleBossConfig.RageMinRange && distance <= EclipseTempleBossConfig.RageMaxRange
             && IsAtOrAfter(serverTick, creature.NextRageTick) && IsAtOrAfter(serverTick, creature.NextAttackTick))
         {
             BeginWindup(creature, target, serverTick, CreaturePendingAttack.TargetBossRageDash);
             return;
         }
-        if (IsFinalTargetBoss(creature.Slot.Archetype) && creature.CachedHasLineOfSight && !creature.BossNeedsRotationAttack && distance >= 180f && distance <= RangedOccupancyRadius
+        if (IsFinalTargetBoss(creature.Slot.Archetype) && creature.CachedHasLineOfSight && !creature.BossNeedsRotationAttack && distance >= EclipseTempleBossConfig.DashMinRange && distance <= EclipseTempleBossConfig.DashMaxRange
             && IsAtOrAfter(serverTick, creature.NextDashTick) && IsAtOrAfter(serverTick, creature.NextAttackTick))
         {
             BeginWindup(creature, target, serverTick, CreaturePendingAttack.TargetBossDash);
             return;
         }
-        if (IsFinalTargetBoss(creature.Slot.Archetype) && creature.CachedHasLineOfSight && !creature.BossNeedsRotationAttack && distance >= 230f && distance <= 880f
+        if (IsFinalTargetBoss(creature.Slot.Archetype) && creature.CachedHasLineOfSight && !creature.BossNeedsRotationAttack && distance >= EclipseTempleBossConfig.PullMinRange && distance <= EclipseTempleBossConfig.PullMaxRange
             && IsAtOrAfter(serverTick, creature.NextGrappleTick) && IsAtOrAfter(serverTick, creature.NextAttackTick))
         {
             BeginWindup(creature, target, serverTick, CreaturePendingAttack.TargetBossPull);
             return;
         }
         if (IsFinalTargetBoss(creature.Slot.Archetype) && creature.CachedHasLineOfSight
-            && distance <= 1100f && IsAtOrAfter(serverTick, creature.NextAttackTick))
+            && distance <= EclipseTempleBossConfig.RangedAttackRange && IsAtOrAfter(serverTick, creature.NextAttackTick))
         {
             BeginWindup(creature, target, serverTick, null);
             return;
@@ -426,7 +426,7 @@ public sealed partial class DungeonSimulation
             if (!IsAtOrAfter(serverTick, creature.DashEndsAtTick))
             {
                 creature.State = CreatureAiState.Chase;
-                MoveCreature(creature, creature.WardenDodgeDirection, delta, 2.4f);
+                MoveCreature(creature, creature.WardenDodgeDirection, delta, ThresholdWardenConfig.DodgeSpeedMultiplier);
                 return true;
             }
             creature.WardenDodgeDirection = NetVector2.Zero;
@@ -438,7 +438,7 @@ public sealed partial class DungeonSimulation
         foreach (var missile in _projectiles.Values)
         {
             if (!missile.IsPlayerOwned || missile.HasHit(creature.EntityId) || !TryWardenDodge(creature.Position, creature.Radius, missile.Position, missile.Velocity, missile.Radius, missile.RemainingRange, out var direction) || !CurrentGeometry.HasLineOfSight(creature.Position, missile.Position)) continue;
-            var dodgeDistance = creature.Definition.Speed * 2.4f * 12f / 60f;
+            var dodgeDistance = creature.Definition.Speed * ThresholdWardenConfig.DodgeSpeedMultiplier * ThresholdWardenConfig.DodgeDurationTicks / 60f;
             var desired = creature.Position + direction * dodgeDistance;
             if ((CurrentGeometry.FindNearestWalkable(desired, creature.Radius) - desired).LengthSquared > 1f || !CurrentGeometry.HasLineOfSight(creature.Position, desired))
             {
@@ -447,10 +447,10 @@ public sealed partial class DungeonSimulation
                 if ((CurrentGeometry.FindNearestWalkable(desired, creature.Radius) - desired).LengthSquared > 1f || !CurrentGeometry.HasLineOfSight(creature.Position, desired)) continue;
             }
             creature.WardenDodgeDirection = direction;
-            creature.DashEndsAtTick = serverTick + SpawnBatchIntervalTicks;
-            creature.NextWardenDodgeTick = serverTick + RangedRepositionJitterTicks;
+            creature.DashEndsAtTick = serverTick + ThresholdWardenConfig.DodgeDurationTicks;
+            creature.NextWardenDodgeTick = serverTick + ThresholdWardenConfig.DodgeCooldownTicks;
             creature.State = CreatureAiState.Chase;
-            MoveCreature(creature, direction, delta, 2.4f);
+            MoveCreature(creature, direction, delta, ThresholdWardenConfig.DodgeSpeedMultiplier);
             return true;
         }
         return false;
@@ -482,7 +482,7 @@ public sealed partial class DungeonSimulation
         if (hasLos && creature.StandDirection.LengthSquared > 0.0001f)
         {
             var formationOffset = target.Position + creature.StandDirection * creature.PreferredStandDistance - creature.Position;
-            steering = formationOffset.LengthSquared > 48f * 48f ? formationOffset.Normalized() : NetVector2.Zero;
+            steering = formationOffset.LengthSquared > RangedArrivalRadius * RangedArrivalRadius ? formationOffset.Normalized() : NetVector2.Zero;
         }
         else
         {

@@ -44,7 +44,7 @@ public sealed partial class DungeonSimulation
                 for (int rayIndex = 0; rayIndex < 8; rayIndex++)
                 {
                     float angle = MathF.Atan2(awayFromTarget.Y, awayFromTarget.X) + rayIndex * MathF.PI * 2 / 8;
-                    NetVector2 landing = target.Position - new NetVector2(MathF.Cos(angle), MathF.Sin(angle)) * 95;
+                    NetVector2 landing = target.Position - new NetVector2(MathF.Cos(angle), MathF.Sin(angle)) * EclipseTempleBossConfig.BlinkLandingDistance;
                     if (!CurrentGeometry.IsWalkable(landing, creature.Radius) || _alivePlayerOrder.Any(p => (p.Position - landing).Length < creature.Radius + 21f))
                     {
                         continue;
@@ -54,22 +54,22 @@ public sealed partial class DungeonSimulation
                     creature.MotionVelocity = NetVector2.Zero;
                     creature.DesiredVelocity = NetVector2.Zero;
                     creature.NextPathTick = 0;
-                    target.ApplyHeavySlow(serverTick, 120);
-                    SpawnCreatureAreaEffect(EnvironmentalHazardKind.BossRingSlam, landing, 180f, EffectiveSpecialDamage(creature, 18), serverTick, 36, 18, 0, EclipseTempleContentCatalog.BossNovaVisualId);
+                    target.ApplyHeavySlow(serverTick, EclipseTempleBossConfig.BlinkSlowTicks);
+                    SpawnCreatureAreaEffect(EnvironmentalHazardKind.BossRingSlam, landing, EclipseTempleBossConfig.BlinkNovaRadius, EffectiveSpecialDamage(creature, 18), serverTick, EclipseTempleBossConfig.BlinkNovaTelegraphTicks, 18, 0, EclipseTempleContentCatalog.BossNovaVisualId);
                     SpawnCreatureAreaEffect(EnvironmentalHazardKind.BossRingSlam, oldPosition, 100, 0, serverTick, 0, 18, 0, EclipseTempleContentCatalog.BlinkVisualId);
                     creature.BlinkMeleeEndsAtTick = serverTick + 120;
                     break;
                 }
-                creature.NextBlinkTick = serverTick + 480;
+                creature.NextBlinkTick = serverTick + EclipseTempleBossConfig.BlinkCooldownTicks;
                 creature.BossNeedsRotationAttack = true;
                 break;
             case CreaturePendingAttack.TargetBossFlameBarrage:
                 if (CurrentGeometry.HasLineOfSight(creature.Position, target.Position))
                 {
-                    NetVector2 side = new NetVector2(-direction.Y, direction.X) * 0.2f;
-                    SpawnCreatureProjectile(creature, direction, serverTick, EffectiveSpecialDamage(creature, 18), 15, 0, EclipseTempleContentCatalog.VeilOrbVisualId, EclipseTempleContentCatalog.VeilOrbVisualId, 820, 760, 0, false);
-                    SpawnCreatureProjectile(creature, (direction + side).Normalized(), serverTick, EffectiveSpecialDamage(creature, 18), 15, 0, EclipseTempleContentCatalog.VeilOrbVisualId, EclipseTempleContentCatalog.VeilOrbVisualId, 820, 760, 0, false);
-                    SpawnCreatureProjectile(creature, (direction - side).Normalized(), serverTick, EffectiveSpecialDamage(creature, 18), 15, 0, EclipseTempleContentCatalog.VeilOrbVisualId, EclipseTempleContentCatalog.VeilOrbVisualId, 820, 760, 0, false);
+                    NetVector2 side = new NetVector2(-direction.Y, direction.X) * EclipseTempleBossConfig.CrescentVolleySpread;
+                    SpawnCreatureProjectile(creature, direction, serverTick, EffectiveSpecialDamage(creature, EclipseTempleBossConfig.CrescentVolleyDamage), 15, 0, EclipseTempleContentCatalog.VeilOrbVisualId, EclipseTempleContentCatalog.VeilOrbVisualId, 820, 760, 0, false);
+                    SpawnCreatureProjectile(creature, (direction + side).Normalized(), serverTick, EffectiveSpecialDamage(creature, EclipseTempleBossConfig.CrescentVolleyDamage), 15, 0, EclipseTempleContentCatalog.VeilOrbVisualId, EclipseTempleContentCatalog.VeilOrbVisualId, 820, 760, 0, false);
+                    SpawnCreatureProjectile(creature, (direction - side).Normalized(), serverTick, EffectiveSpecialDamage(creature, EclipseTempleBossConfig.CrescentVolleyDamage), 15, 0, EclipseTempleContentCatalog.VeilOrbVisualId, EclipseTempleContentCatalog.VeilOrbVisualId, 820, 760, 0, false);
                 }
                 RunTelegraphsResolved++;
                 break;
@@ -77,11 +77,11 @@ public sealed partial class DungeonSimulation
                 SpawnCreatureAreaEffect(
                     EnvironmentalHazardKind.BurningGround,
                     creature.PendingAttackGroundTarget,
-                    110,
-                    EffectiveSpecialDamage(creature, 6),
+                    EclipseTempleBossConfig.ShadowPoolRadius,
+                    EffectiveSpecialDamage(creature, EclipseTempleBossConfig.ShadowPulseDamage),
                     serverTick,
                     54,
-                    180,
+                    EclipseTempleBossConfig.ShadowPoolLifetimeTicks,
                     0,
                     EclipseTempleContentCatalog.ShadowPoolVisualId);
                 RunTelegraphsResolved++;
@@ -94,14 +94,14 @@ public sealed partial class DungeonSimulation
                 for (int impactIndex = 0; impactIndex < 3; impactIndex++)
                 {
                     NetVector2 side = new(-creature.PendingAttackDirection.Y, creature.PendingAttackDirection.X);
-                    NetVector2 local = creature.PendingAttackGroundTarget + side * ((impactIndex - 1) * 220f);
+                    NetVector2 local = creature.PendingAttackGroundTarget + side * ((impactIndex - 1) * EclipseTempleBossConfig.NovaSpread);
                     SpawnCreatureAreaEffect(
                         EnvironmentalHazardKind.MageNova,
                         local,
-                        96,
-                        EffectiveSpecialDamage(creature, 18),
+                        EclipseTempleBossConfig.NovaRadius,
+                        EffectiveSpecialDamage(creature, EclipseTempleBossConfig.NovaDamage),
                         serverTick,
-                        (uint)(60 + impactIndex * 10),
+                        (uint)(EclipseTempleBossConfig.NovaTelegraphTicks + impactIndex * 10),
                         18,
                         0,
                         EclipseTempleContentCatalog.BossNovaVisualId);
@@ -109,15 +109,15 @@ public sealed partial class DungeonSimulation
                 RunTelegraphsResolved++;
                 break;
             case CreaturePendingAttack.TargetBossRing:
-                SpawnCreatureAreaEffect(EnvironmentalHazardKind.BossRingSlam, creature.Position, 270, EffectiveSpecialDamage(creature, 24), serverTick, 78, 14, 0, EclipseTempleContentCatalog.DoubleRingVisualId);
+                SpawnCreatureAreaEffect(EnvironmentalHazardKind.BossRingSlam, creature.Position, EclipseTempleBossConfig.RingRadius, EffectiveSpecialDamage(creature, EclipseTempleBossConfig.RingDamage), serverTick, 78, 14, 0, EclipseTempleContentCatalog.DoubleRingVisualId);
                 RunTelegraphsResolved++;
                 break;
             case CreaturePendingAttack.TargetBossPull:
                 creature.BossNeedsRotationAttack = true;
-                creature.NextGrappleTick = serverTick + RangedRepositionTicks;
+                creature.NextGrappleTick = serverTick + EclipseTempleBossConfig.PullCooldownTicks;
                 if (CurrentGeometry.HasLineOfSight(creature.Position, target.Position))
                 {
-                    SpawnCreatureProjectile(creature, creature.PendingAttackDirection, serverTick, EffectiveSpecialDamage(creature, 6), 16, 0, EclipseTempleContentCatalog.PullLaneVisualId, EclipseTempleContentCatalog.PullLaneVisualId, 980, 920, 800, false);
+                    SpawnCreatureProjectile(creature, creature.PendingAttackDirection, serverTick, EffectiveSpecialDamage(creature, EclipseTempleBossConfig.PullDamage), EclipseTempleBossConfig.PullRadius, 0, EclipseTempleContentCatalog.PullLaneVisualId, EclipseTempleContentCatalog.PullLaneVisualId, EclipseTempleBossConfig.PullSpeed, EclipseTempleBossConfig.PullRange, EclipseTempleBossConfig.PullForce, false);
                 }
                 RunTelegraphsResolved++;
                 break;
@@ -128,15 +128,15 @@ public sealed partial class DungeonSimulation
                 creature.BossNeedsRotationAttack = true;
                 creature.LineDashDirection = creature.PendingAttackDirection;
                 creature.LineDashHasHit = false;
-                float speed = creature.Definition.Speed * (creature.IsRageDash ? 4.1f : 3.0f);
+                float speed = creature.Definition.Speed * (creature.IsRageDash ? EclipseTempleBossConfig.RageDashSpeedMultiplier : EclipseTempleBossConfig.DashSpeedMultiplier);
                 creature.DashEndsAtTick = serverTick + (uint)MathF.Ceiling(creature.BossDashDistance / speed * 60f);
                 if (creature.IsRageDash)
                 {
-                    creature.NextRageTick = serverTick + DisconnectProtectionTicks;
+                    creature.NextRageTick = serverTick + EclipseTempleBossConfig.RageCooldownTicks;
                     creature.RageDashCount++;
                     creature.LastRageTrailPosition = creature.Position;
                 }
-                creature.NextDashTick = serverTick + 150;
+                creature.NextDashTick = serverTick + EclipseTempleBossConfig.DashCooldownTicks;
                 creature.NextAttackTick = serverTick + creature.Definition.AttackCooldownTicks;
                 RunTelegraphsResolved++;
                 return;
@@ -206,8 +206,8 @@ public sealed partial class DungeonSimulation
                 creature.State = CreatureAiState.Chase;
                 creature.LineDashDirection = creature.PendingAttackDirection;
                 creature.LineDashHasHit = false;
-                creature.DashEndsAtTick = serverTick + (uint)(creature.Slot.Archetype == CreatureArchetype.ThresholdWarden ? 18 : LagHistoryFrameCount);
-                creature.NextDashTick = serverTick + (uint)(creature.Slot.Archetype == CreatureArchetype.ThresholdWarden ? 150 : 210);
+                creature.DashEndsAtTick = serverTick + (uint)(creature.Slot.Archetype == CreatureArchetype.ThresholdWarden ? ThresholdWardenConfig.DashDurationTicks : LagHistoryFrameCount);
+                creature.NextDashTick = serverTick + (uint)(creature.Slot.Archetype == CreatureArchetype.ThresholdWarden ? ThresholdWardenConfig.DashCooldownTicks : HunterDashCooldownTicks);
                 creature.NextAttackTick = serverTick + creature.Definition.AttackCooldownTicks;
                 RunTelegraphsResolved++;
                 return;
@@ -370,7 +370,7 @@ public sealed partial class DungeonSimulation
             }
             else
             {
-                player.Impulse = ImpulseField.Step(player.Impulse, 4f, delta);
+                player.Impulse = ImpulseField.Step(player.Impulse, ImpulseField.PullFriction, delta);
             }
             if (player.Impulse.LengthSquared <= 0.0001f)
             {

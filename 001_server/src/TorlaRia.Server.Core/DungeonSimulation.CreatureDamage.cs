@@ -27,7 +27,7 @@ public sealed partial class DungeonSimulation
                 request = request with { BaseDamage = (ushort)Math.Max(1f, MathF.Round(request.BaseDamage * (1f + 0.22000003f * creature.VulnerabilityPotency))) };
             if (!suppressRuneTriggers && abilityId is 1 or 6 && creature.IsSparkedFor(source.PeerId, serverTick))
             {
-                request = request with { CriticalChanceBonusPercent = request.CriticalChanceBonusPercent + (int)MathF.Round(30f * creature.SparkPotency) };
+                request = request with { CriticalChanceBonusPercent = request.CriticalChanceBonusPercent + (int)MathF.Round(RuneLevelOneConfig.SparkCriticalChanceBonus * creature.SparkPotency) };
                 creature.ClearSpark();
             }
             var magic = ResolveMagicDamage(source, request, sourceEntityId, creature.EntityId, abilityId, serverTick);
@@ -90,7 +90,7 @@ public sealed partial class DungeonSimulation
         if (!suppressRuneTriggers && abilityId == 4 && source is not null && source.UltimateHunterActive
             && flags.HasFlag(CombatEventFlags.CriticalHit))
         {
-            source.HunterCriticalStacks = (byte)Math.Min(6, source.HunterCriticalStacks + 1);
+            source.HunterCriticalStacks = (byte)Math.Min(RuneLevelOneConfig.HunterMaxStacks, source.HunterCriticalStacks + 1);
         }
 
         if (!killed)
@@ -110,7 +110,7 @@ public sealed partial class DungeonSimulation
                 if (abilityId != 1 && creature.State != CreatureAiState.Dead && creature.IsMarkedFor(source.PeerId, serverTick))
                 {
                     if (!flags.HasFlag(CombatEventFlags.CriticalHit)) creature.ClearMark();
-                    ushort markDamage = RuneCrafting.Scale(18, creature.MarkPotency);
+                    ushort markDamage = RuneCrafting.Scale(RuneLevelOneConfig.MarkComboDamage, creature.MarkPotency);
                     DamageCreature(creature, sourceEntityId, markDamage, serverTick, abilityId, DamageKind.Normal,
                         CombatEventFlags.ComboBonus, source,
                         new MagicDamageRequest(markDamage, MagicDamageCategory.Combo, false, true, false, 0), true);

@@ -123,7 +123,7 @@ public sealed partial class DungeonSimulation
     {
         if (collector.Health >= collector.MaxHealthValue)
             return;
-        int healing = System.Math.Max(1, collector.MaxHealthValue * 20 / 100);
+        int healing = System.Math.Max(1, collector.MaxHealthValue * EvolvingDungeonCatalog.HealthOrbHealPercent / 100);
         HealPlayer(collector, healing);
         RunHealthOrbsCollected++;
         _collectedHealthOrbIds.Add(orb.EntityId);
@@ -141,8 +141,8 @@ public sealed partial class DungeonSimulation
         uint id = NextAbilityEntityId();
         RunHealthOrbsDropped++;
         _environmentalHazards.Add(id, new EnvironmentalHazardState(id, EnvironmentalHazardKind.HealthOrb,
-            CurrentGeometry.FindNearestWalkable(creature.Position, 40f), 40f, 0, serverTick, serverTick,
-            serverTick + 300u));
+            CurrentGeometry.FindNearestWalkable(creature.Position, 40f), EvolvingDungeonCatalog.HealthOrbRadius, 0, serverTick, serverTick,
+            serverTick + EvolvingDungeonCatalog.HealthOrbLifetimeTicks));
     }
 
     private int HealDropReductionSteps(DungeonStageSlot stage)
@@ -172,14 +172,14 @@ public sealed partial class DungeonSimulation
     private void SpawnTargetBossMeteorRain(CreatureState creature, uint serverTick)
     {
         NetVector2 center = creature.PendingAttackGroundTarget;
-        for (int index = 0; index < 5; index++)
+        for (int index = 0; index < EclipseTempleBossConfig.MeteorCount; index++)
         {
-            float angle = MathF.PI * 2f * index / 5 + creature.EntityId % 5 * 0.19f;
-            float distance = index == 0 ? 0f : 155f;
+            float angle = MathF.PI * 2f * index / EclipseTempleBossConfig.MeteorCount + creature.EntityId % 5 * 0.19f;
+            float distance = index == 0 ? 0f : EclipseTempleBossConfig.MeteorSpread;
             var target = new NetVector2(MathF.Cos(angle), MathF.Sin(angle)) * distance;
-            SpawnCreatureAreaEffect(EnvironmentalHazardKind.TargetBossMeteor, center + target, 100f,
-                EffectiveSpecialDamage(creature, 26), serverTick, 78,
-                PlayerImpulseTicks, visualId: EclipseTempleContentCatalog.MeteorCoreVisualId);
+            SpawnCreatureAreaEffect(EnvironmentalHazardKind.TargetBossMeteor, center + target, EclipseTempleBossConfig.MeteorRadius,
+                EffectiveSpecialDamage(creature, EclipseTempleBossConfig.MeteorDamage), serverTick, EclipseTempleBossConfig.MeteorTelegraphTicks,
+                EclipseTempleBossConfig.MeteorActiveTicks, visualId: EclipseTempleContentCatalog.MeteorCoreVisualId);
         }
     }
 
@@ -199,7 +199,7 @@ public sealed partial class DungeonSimulation
     {
         ClearBossDashWarning(creature, serverTick);
         NetVector2 start = creature.Position;
-        for (float distance = 0f; distance <= creature.BossDashDistance; distance += 90f)
+        for (float distance = 0f; distance <= creature.BossDashDistance; distance += EclipseTempleBossConfig.DashWarningSpacing)
         {
             NetVector2 desired = creature.Position + creature.PendingAttackDirection * distance;
             NetVector2 attempted = GridCollision.MoveCircle(CurrentGeometry, start, desired, creature.Radius);
@@ -227,21 +227,21 @@ public sealed partial class DungeonSimulation
                 if (!GridCollision.SegmentHitsCircle(previous, creature.Position, candidate.Position,
                     creature.Radius + 21f + 2f, out hitFraction))
                     continue;
-                DamagePlayer(candidate, creature.EntityId, EffectiveSpecialDamage(creature, 26),
+                DamagePlayer(candidate, creature.EntityId, EffectiveSpecialDamage(creature, EclipseTempleBossConfig.DashDamage),
                     serverTick, EclipseTempleContentCatalog.CrescentTrailVisualId, DamageKind.Normal);
                 creature.LineDashHasHit = true;
                 RunTelegraphsHit++;
                 break;
             }
         }
-        if (creature.IsRageDash && (creature.Position - creature.LastRageTrailPosition).Length >= 90f)
+        if (creature.IsRageDash && (creature.Position - creature.LastRageTrailPosition).Length >= EclipseTempleBossConfig.TrailSpacing)
         {
             int activeTrail = _environmentalHazards.Values.Count(h => h.VisualId is EclipseTempleContentCatalog.RageFlameTrailVisualId or EclipseTempleContentCatalog.RageVenomTrailVisualId);
-            if (activeTrail < 24)
+            if (activeTrail < EclipseTempleBossConfig.MaxTrailPatches)
             {
-                SpawnCreatureAreaEffect(EnvironmentalHazardKind.BurningGround, creature.Position, 48f,
-                    EffectiveSpecialDamage(creature, 4), serverTick, 24,
-                    HunterDashCooldownTicks,
+                SpawnCreatureAreaEffect(EnvironmentalHazardKind.BurningGround, creature.Position, EclipseTempleBossConfig.TrailRadius,
+                    EffectiveSpecialDamage(creature, EclipseTempleBossConfig.TrailPulseDamage), serverTick, EclipseTempleBossConfig.TrailTelegraphTicks,
+                    EclipseTempleBossConfig.TrailLifetimeTicks,
                     visualId: creature.RageDashCount % 2 == 0 ? EclipseTempleContentCatalog.RageVenomTrailVisualId : EclipseTempleContentCatalog.RageFlameTrailVisualId,
                     direction: creature.LineDashDirection);
             }
@@ -281,12 +281,12 @@ public sealed partial class DungeonSimulation
             bool dashing = creature.DashEndsAtTick != 0 && !IsAtOrAfter(serverTick, creature.DashEndsAtTick);
             if (IsControlImmune(creature.Slot.Archetype))
                 creature.Impulse = NetVector2.Zero;
-            if (!dashing && creature.Impulse.LengthSquared > 120f * 120f)
+            if (!dashing && creature.Impulse.LengthSquared > ImpulseField.StaggerSpeed * ImpulseField.StaggerSpeed)
                 creature.DesiredVelocity = NetVector2.Zero;
             creature.MotionVelocity = dashing
                 ? creature.DesiredVelocity
                 : ImpulseField.Approach(creature.MotionVelocity, creature.DesiredVelocity, delta);
-            creature.Impulse = ImpulseField.Step(creature.Impulse, 6.5f, delta);
+            creature.Impulse = ImpulseField.Step(creature.Impulse, ImpulseField.BlastFriction, delta);
             if (frozen && creature.Impulse.LengthSquared > 0.0001f)
                 frozen = false;
             var movementVelocity = creature.MotionVelocity + creature.Impulse;
@@ -296,8 +296,8 @@ public sealed partial class DungeonSimulation
                 movementVelocity, creature.Radius, MathF.Max(desiredMovementSpeed, obstacleSpeed), frozen,
                 _dungeonKind == DungeonKind.Target
                     ? creature.Definition.IsRanged ? 2.7f
-                        : 1.15f
-                    : creature.Definition.IsRanged ? 2f
+                        : EclipseTempleContentCatalog.NormalSeparationScale
+                    : creature.Definition.IsRanged ? RangedComfortGapScale
                         : 1f));
         }
 
@@ -446,7 +446,7 @@ public sealed partial class DungeonSimulation
                 var offset = player.Position - projectile.Position;
                 float distanceSquared = offset.LengthSquared;
                 if (distanceSquared >= bestPvpDistanceSquared || distanceSquared
-                    > 260f * 260f)
+                    > RuneLevelOneConfig.SeekerAcquireRange * RuneLevelOneConfig.SeekerAcquireRange)
                     continue;
                 if (offset.X * direction.X + offset.Y * direction.Y <= 0f)
                     continue;
@@ -460,7 +460,7 @@ public sealed partial class DungeonSimulation
         }
         EnsureCreatureSpatialIndex();
         _creatureSpatial.QueryCircle(projectile.Position,
-            260f, _creatureSpatialCandidates);
+            RuneLevelOneConfig.SeekerAcquireRange, _creatureSpatialCandidates);
         float bestDistanceSquared = float.MaxValue;
         var bestOffset = NetVector2.Zero;
         foreach (uint creatureId in _creatureSpatialCandidates)
@@ -471,7 +471,7 @@ public sealed partial class DungeonSimulation
                 var offset = creature.Position - projectile.Position;
                 float distanceSquared = offset.LengthSquared;
                 if (distanceSquared >= bestDistanceSquared || distanceSquared
-                    > 260f * 260f)
+                    > RuneLevelOneConfig.SeekerAcquireRange * RuneLevelOneConfig.SeekerAcquireRange)
                     continue;
                 if (offset.X * direction.X + offset.Y * direction.Y <= 0f)
                     continue;
@@ -487,8 +487,8 @@ public sealed partial class DungeonSimulation
     private static void ApplySeekerTurn(ProjectileState projectile, NetVector2 direction, float speed,
         NetVector2 bestOffset, float distance)
     {
-        float nearness = 1f - Math.Clamp(distance / 260f, 0f, 1f);
-        float maximumTurn = 0.035f * projectile.HomingStrength * (1f + nearness);
+        float nearness = 1f - Math.Clamp(distance / RuneLevelOneConfig.SeekerAcquireRange, 0f, 1f);
+        float maximumTurn = RuneLevelOneConfig.SeekerTurnRadiansPerTick * projectile.HomingStrength * (1f + nearness);
         var targetDirection = bestOffset / distance;
         float cross = direction.X * targetDirection.Y - direction.Y * targetDirection.X;
         float facing = Math.Clamp(direction.X * targetDirection.X + direction.Y * targetDirection.Y, -1f, 1f);

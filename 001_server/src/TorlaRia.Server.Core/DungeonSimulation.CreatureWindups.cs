@@ -36,16 +36,16 @@ public sealed partial class DungeonSimulation
         }
         if (IsFinalTargetBoss(creature.Slot.Archetype) &&
             creature.PendingAttack == CreaturePendingAttack.TargetBossRing &&
-            toTarget.Length > 270f)
+            toTarget.Length > EclipseTempleBossConfig.RingRadius)
         {
             creature.PendingAttack = CreaturePendingAttack.TargetBossMeteorRain;
         }
         if (creature.PendingAttack is CreaturePendingAttack.TargetBossDash or CreaturePendingAttack.TargetBossRageDash)
         {
-            var predicted = creature.BossTargetVelocity * 0.8f;
-            if (predicted.Length > 280f)
+            var predicted = creature.BossTargetVelocity * EclipseTempleBossConfig.DashLeadSeconds;
+            if (predicted.Length > EclipseTempleBossConfig.DashMaxLeadDistance)
             {
-                predicted = predicted.Normalized() * 280f;
+                predicted = predicted.Normalized() * EclipseTempleBossConfig.DashMaxLeadDistance;
             }
             var predictedTarget = CurrentGeometry.FindNearestWalkable(target.Position + predicted, 21f);
             toTarget = predictedTarget - creature.Position;
@@ -90,8 +90,8 @@ public sealed partial class DungeonSimulation
         if (creature.PendingAttack is CreaturePendingAttack.TargetBossDash or CreaturePendingAttack.TargetBossRageDash)
         {
             var rage = creature.PendingAttack == CreaturePendingAttack.TargetBossRageDash;
-            var maxDistance = creature.Definition.Speed * (rage ? 4.1f : 3f) *
-                (rage ? 60u : 30u) / 60f;
+            var maxDistance = creature.Definition.Speed * (rage ? EclipseTempleBossConfig.RageDashSpeedMultiplier : EclipseTempleBossConfig.DashSpeedMultiplier) *
+                (rage ? EclipseTempleBossConfig.RageDashDurationTicks : EclipseTempleBossConfig.DashDurationTicks) / 60f;
             var minimum = rage ? 600f : 140f;
             creature.BossDashDistance = Math.Clamp(toTarget.Length - 60f, minimum, maxDistance);
             SpawnBossDashWarning(creature, serverTick, windup, rage);
@@ -140,11 +140,11 @@ public sealed partial class DungeonSimulation
         var eliteAdvantage = creature.Rank == CreatureRank.Normal ? 0u : 1u;
         return creature.Slot.Archetype switch
         {
-            CreatureArchetype.EclipseWeaver when SignatureDue(4) =>
+            CreatureArchetype.EclipseWeaver when SignatureDue(EvolvingDungeonCatalog.MageFieldCadence) =>
                 CreaturePendingAttack.MageNova,
             CreatureArchetype.EclipseWeaver =>
                 creature.AttackCount % 2 == 0 ? CreaturePendingAttack.MageIce : CreaturePendingAttack.MageBolt,
-            CreatureArchetype.ArcaneMage when SignatureDue(4) =>
+            CreatureArchetype.ArcaneMage when SignatureDue(EvolvingDungeonCatalog.MageFieldCadence) =>
                 CreaturePendingAttack.MageNova,
             CreatureArchetype.ArcaneMage =>
                 creature.AttackCount % 2 == 0 ? CreaturePendingAttack.MageIce : CreaturePendingAttack.MageBolt,
@@ -153,21 +153,21 @@ public sealed partial class DungeonSimulation
                 CreaturePendingAttack.BruteConeSlam,
             CreatureArchetype.NightBulwark when phasedCount % (3 - eliteAdvantage) == 0 =>
                 CreaturePendingAttack.BruteConeSlam,
-            CreatureArchetype.CrescentHunter when creature.GuardEndsAtTick == 0 && SignatureDue(4) =>
+            CreatureArchetype.CrescentHunter when creature.GuardEndsAtTick == 0 && SignatureDue(EvolvingDungeonCatalog.SwiftGuardCadence) =>
                 CreaturePendingAttack.SwiftGuard,
             CreatureArchetype.CrescentHunter when phasedCount % (4 - eliteAdvantage) == 0 =>
                 CreaturePendingAttack.HunterLineDash,
             CreatureArchetype.SwiftHunter
-                when creature.GuardEndsAtTick == 0 && SignatureDue(4) =>
+                when creature.GuardEndsAtTick == 0 && SignatureDue(EvolvingDungeonCatalog.SwiftGuardCadence) =>
                 CreaturePendingAttack.SwiftGuard,
             CreatureArchetype.SwiftHunter when phasedCount % (4 - eliteAdvantage) == 0 &&
                 creature.StageModifiers.HasFlag(EditableModifierFlags.HunterDash) =>
                 CreaturePendingAttack.HunterLineDash,
-            CreatureArchetype.Spitter when SignatureDue(3) &&
+            CreatureArchetype.Spitter when SignatureDue(EvolvingDungeonCatalog.SpitterBurstCadence) &&
                 (creature.StageModifiers.HasFlag(EditableModifierFlags.SporeVolley) ||
                     creature.StageModifiers.HasFlag(EditableModifierFlags.ChillingSpores)) =>
                 CreaturePendingAttack.SpitterGroundBurst,
-            CreatureArchetype.VeilSpitter when SignatureDue(3) =>
+            CreatureArchetype.VeilSpitter when SignatureDue(EvolvingDungeonCatalog.SpitterBurstCadence) =>
                 CreaturePendingAttack.SpitterGroundBurst,
             _ => CreaturePendingAttack.Basic
         };
@@ -180,9 +180,9 @@ public sealed partial class DungeonSimulation
         creature.AttackCount + creature.CadencePhase;
 
     private static uint SignatureCadence(CreatureState creature, uint authoredCadence) =>
-        Math.Max(2u, authoredCadence > creature.SignatureCadenceShift
+        Math.Max(EvolvingDungeonCatalog.MinSpecialSkillCadence, authoredCadence > creature.SignatureCadenceShift
             ? authoredCadence - creature.SignatureCadenceShift
-            : 2);
+            : EvolvingDungeonCatalog.MinSpecialSkillCadence);
 
     private static uint WindupTicksFor(CreatureState creature) =>
         creature.PendingAttack switch
@@ -194,15 +194,15 @@ public sealed partial class DungeonSimulation
             CreaturePendingAttack.SwiftGuard => 30,
             CreaturePendingAttack.BruteGrapple => 40,
             CreaturePendingAttack.BossRingSlam => 54,
-            CreaturePendingAttack.TargetBossRageDash => 66,
-            CreaturePendingAttack.TargetBossBlink => 30,
+            CreaturePendingAttack.TargetBossRageDash => EclipseTempleBossConfig.RageTelegraphTicks,
+            CreaturePendingAttack.TargetBossBlink => EclipseTempleBossConfig.BlinkWindupTicks,
             CreaturePendingAttack.TargetBossFlameBarrage or
                 CreaturePendingAttack.TargetBossBurningGround or
                 CreaturePendingAttack.TargetBossMeteorRain or
                 CreaturePendingAttack.TargetBossRing or
                 CreaturePendingAttack.TargetBossPull or
                 CreaturePendingAttack.TargetBossDash or
-                CreaturePendingAttack.TargetBossNovaBarrage => 42,
+                CreaturePendingAttack.TargetBossNovaBarrage => EclipseTempleBossConfig.MinimumTelegraphTicks,
             _ => creature.Definition.WindupTicks
         };
 }

@@ -1,3 +1,4 @@
+using TorlaRia.Shared.Gameplay;
 using TorlaRia.Shared.Protocol;
 using TorlaRia.Shared.Simulation;
 
@@ -17,7 +18,7 @@ public sealed partial class DungeonSimulation
             return false;
         }
 
-        if (snapshot.Level is < 1 or > 10)
+        if (snapshot.Level is < 1 or > EvolvingDungeonCatalog.MaxLevel)
         {
             return false;
         }
@@ -35,7 +36,7 @@ public sealed partial class DungeonSimulation
         var checkpoints = new List<EvolvingDungeonBlueprint>(snapshot.Checkpoints.Count);
         foreach (var checkpoint in snapshot.Checkpoints)
         {
-            if (checkpoint is null || checkpoint.Level is < 1 or > 10 || !TrySanitizeStages(checkpoint.Stages, out var checkpointStages))
+            if (checkpoint is null || checkpoint.Level is < 1 or > EvolvingDungeonCatalog.MaxLevel || !TrySanitizeStages(checkpoint.Stages, out var checkpointStages))
             {
                 return false;
             }
@@ -86,7 +87,7 @@ public sealed partial class DungeonSimulation
             stages[index] = stage;
         }
 
-        if (stages.Sum(stage => stage.CreatureCount) > 600)
+        if (stages.Sum(stage => stage.CreatureCount) > EvolvingDungeonCatalog.MaxCreatures)
         {
             return false;
         }
@@ -232,20 +233,20 @@ public sealed partial class DungeonSimulation
         var baseline = EvolvingDungeonCatalog.DefaultStages[stageIndex];
         var updated = value.Property switch
         {
-            DungeonEditorProperty.CreatureCount when value.CreatureKind == DungeonCreatureKind.FastHunter && value.Value >= baseline.SwiftCount && value.Value <= 120 => existing with { SwiftCount = checked((byte)value.Value) },
-            DungeonEditorProperty.CreatureCount when value.CreatureKind == DungeonCreatureKind.HeavyBrute && value.Value >= baseline.BruteCount && value.Value <= 120 => existing with { BruteCount = checked((byte)value.Value) },
-            DungeonEditorProperty.CreatureCount when value.CreatureKind == DungeonCreatureKind.RangedSpitter && value.Value >= baseline.SpitterCount && value.Value <= 100 => existing with { SpitterCount = checked((byte)value.Value) },
-            DungeonEditorProperty.CreatureCount when value.CreatureKind == DungeonCreatureKind.ArcaneMage && value.Value >= baseline.MageCount && value.Value <= 100 => existing with { MageCount = checked((byte)value.Value) },
-            DungeonEditorProperty.CreatureCount when value.CreatureKind == DungeonCreatureKind.SupportShaman && value.Value >= baseline.ShamanCount && value.Value <= 100 => existing with { ShamanCount = checked((byte)value.Value) },
+            DungeonEditorProperty.CreatureCount when value.CreatureKind == DungeonCreatureKind.FastHunter && value.Value >= baseline.SwiftCount && value.Value <= EvolvingDungeonCatalog.MaxSwiftPerStage => existing with { SwiftCount = checked((byte)value.Value) },
+            DungeonEditorProperty.CreatureCount when value.CreatureKind == DungeonCreatureKind.HeavyBrute && value.Value >= baseline.BruteCount && value.Value <= EvolvingDungeonCatalog.MaxBrutePerStage => existing with { BruteCount = checked((byte)value.Value) },
+            DungeonEditorProperty.CreatureCount when value.CreatureKind == DungeonCreatureKind.RangedSpitter && value.Value >= baseline.SpitterCount && value.Value <= EvolvingDungeonCatalog.MaxSpitterPerStage => existing with { SpitterCount = checked((byte)value.Value) },
+            DungeonEditorProperty.CreatureCount when value.CreatureKind == DungeonCreatureKind.ArcaneMage && value.Value >= baseline.MageCount && value.Value <= EvolvingDungeonCatalog.MaxMagePerStage => existing with { MageCount = checked((byte)value.Value) },
+            DungeonEditorProperty.CreatureCount when value.CreatureKind == DungeonCreatureKind.SupportShaman && value.Value >= baseline.ShamanCount && value.Value <= EvolvingDungeonCatalog.MaxShamanPerStage => existing with { ShamanCount = checked((byte)value.Value) },
             DungeonEditorProperty.SpeedPercent when value.Value is >= 0 and <= 40 && value.Value % 10 == 0 => existing with { SpeedSteps = checked((byte)(value.Value / 10)) },
             DungeonEditorProperty.MaxHealthPercent when value.Value is >= 0 and <= 60 && value.Value % 15 == 0 => existing with { HealthSteps = checked((byte)(value.Value / 15)) },
             DungeonEditorProperty.DamagePercent when value.Value is >= 0 and <= 45 && value.Value % 15 == 0 => existing with { DamageSteps = checked((byte)(value.Value / 15)) },
             DungeonEditorProperty.AttackFrequencyPercent when value.Value is >= 0 and <= 40 && value.Value % 10 == 0 => existing with { AttackFrequencySteps = checked((byte)(value.Value / 10)) },
-            DungeonEditorProperty.HazardFrequencyPercent when value.Value is >= 0 and <= 45 && value.Value % 15 == 0 => existing with { HazardFrequencySteps = checked((byte)(value.Value / 15)) },
-            DungeonEditorProperty.HazardDamagePercent when value.Value is >= 0 and <= 45 && value.Value % 15 == 0 => existing with { HazardDamageSteps = checked((byte)(value.Value / 15)) },
-            DungeonEditorProperty.ElitePercent when value.Value is >= 0 and <= 40 && value.Value % 5 == 0 => existing with { ElitePercent = checked((byte)value.Value) },
-            DungeonEditorProperty.SpecialSkillPercent when value.Value is >= 0 and <= 100 && value.Value % 20 == 0 => existing with { SpecialSkillSteps = checked((byte)(value.Value / 20)) },
-            DungeonEditorProperty.HealDropReductionPercent when value.Value is >= 0 and <= 100 && value.Value % 20 == 0 => existing with { HealDropReductionSteps = checked((byte)(value.Value / 20)) },
+            DungeonEditorProperty.HazardFrequencyPercent when value.Value is >= 0 and <= 45 && value.Value % EvolvingDungeonCatalog.HazardFrequencyPercentPerStep == 0 => existing with { HazardFrequencySteps = checked((byte)(value.Value / EvolvingDungeonCatalog.HazardFrequencyPercentPerStep)) },
+            DungeonEditorProperty.HazardDamagePercent when value.Value is >= 0 and <= 45 && value.Value % EvolvingDungeonCatalog.HazardDamagePercentPerStep == 0 => existing with { HazardDamageSteps = checked((byte)(value.Value / EvolvingDungeonCatalog.HazardDamagePercentPerStep)) },
+            DungeonEditorProperty.ElitePercent when value.Value is >= 0 and <= EvolvingDungeonCatalog.MaxElitePercent && value.Value % EvolvingDungeonCatalog.ElitePercentStep == 0 => existing with { ElitePercent = checked((byte)value.Value) },
+            DungeonEditorProperty.SpecialSkillPercent when value.Value is >= 0 and <= 100 && value.Value % EvolvingDungeonCatalog.SpecialSkillPercentPerStep == 0 => existing with { SpecialSkillSteps = checked((byte)(value.Value / EvolvingDungeonCatalog.SpecialSkillPercentPerStep)) },
+            DungeonEditorProperty.HealDropReductionPercent when value.Value is >= 0 and <= 100 && value.Value % EvolvingDungeonCatalog.HealDropReductionPercentPerStep == 0 => existing with { HealDropReductionSteps = checked((byte)(value.Value / EvolvingDungeonCatalog.HealDropReductionPercentPerStep)) },
             _ => (EditableStageDefinition?)null
         };
 
@@ -261,7 +262,7 @@ public sealed partial class DungeonSimulation
         }
 
         stages[stageIndex] = stage;
-        if (stages.Sum(entry => entry.CreatureCount) > 600)
+        if (stages.Sum(entry => entry.CreatureCount) > EvolvingDungeonCatalog.MaxCreatures)
         {
             return false;
         }
@@ -299,7 +300,7 @@ public sealed partial class DungeonSimulation
             total += Math.Max(0, stage.SpitterCount - baseline.SpitterCount) * EvolvingDungeonCatalog.UnitCost(CreatureArchetype.Spitter);
             total += Math.Max(0, stage.MageCount - baseline.MageCount) * EvolvingDungeonCatalog.UnitCost(CreatureArchetype.ArcaneMage);
             total += Math.Max(0, stage.ShamanCount - baseline.ShamanCount) * EvolvingDungeonCatalog.UnitCost(CreatureArchetype.SupportShaman);
-            total += stage.SpeedSteps * 2 + stage.HealthSteps * 2 + stage.DamageSteps * 3 + stage.AttackFrequencySteps * 2 + stage.HazardFrequencySteps * 2 + stage.HazardDamageSteps * 2 + (Math.Max(0, stage.ElitePercent - baseline.ElitePercent) / 5) * 2 + stage.SpecialSkillSteps * 2 + stage.HealDropReductionSteps * 2;
+            total += stage.SpeedSteps * 2 + stage.HealthSteps * 2 + stage.DamageSteps * 3 + stage.AttackFrequencySteps * 2 + stage.HazardFrequencySteps * EvolvingDungeonCatalog.HazardFrequencyStepCost + stage.HazardDamageSteps * EvolvingDungeonCatalog.HazardDamageStepCost + (Math.Max(0, stage.ElitePercent - baseline.ElitePercent) / EvolvingDungeonCatalog.ElitePercentStep) * EvolvingDungeonCatalog.EliteCostPerStep + stage.SpecialSkillSteps * EvolvingDungeonCatalog.SpecialSkillStepCost + stage.HealDropReductionSteps * EvolvingDungeonCatalog.HealDropReductionStepCost;
             foreach (var modifier in Enum.GetValues<EditableModifierFlags>())
             {
                 if (modifier != EditableModifierFlags.None && stage.Modifiers.HasFlag(modifier))
@@ -397,7 +398,7 @@ public sealed partial class DungeonSimulation
             return;
         }
 
-        var releaseMayOverflow = command.AbilityId == 6 && command.Phase == AbilityCommandPhase.Release;
+        var releaseMayOverflow = command.AbilityId == AbilityCatalog.ArcaneBeamId && command.Phase == AbilityCommandPhase.Release;
         if (player.PendingAbilities.Count >= 32 + (releaseMayOverflow ? 1 : 0))
         {
             RejectAbility(peerId, command.Sequence, command.AbilityId, command.Phase, AbilityResult.QueueFull, receivedAtServerTick);

@@ -75,15 +75,15 @@ public sealed partial class DungeonSimulation
         public bool IsDamageOverTimeAt(uint serverTick) =>
             DamageOverTimeEndsAtTick != 0u && (int)(serverTick - DamageOverTimeEndsAtTick) <= 0;
 
-        public void ApplyDamageOverTime(uint sourceEntityId, long sourcePeerId, uint serverTick, ushort damage = 4)
+        public void ApplyDamageOverTime(uint sourceEntityId, long sourcePeerId, uint serverTick, ushort damage = FireNovaAbilityConfig.DamageOverTimeDamage)
         {
             if (DamageOverTimeEndsAtTick == 0u)
-                NextDamageOverTimeTick = serverTick + SpawnStaggerPercent;
+                NextDamageOverTimeTick = serverTick + FireNovaAbilityConfig.DamageOverTimeTickIntervalTicks;
 
             DamageOverTimeSourceEntityId = sourceEntityId;
             DamageOverTimeSourcePeerId = sourcePeerId;
             DamageOverTimeDamage = Math.Max(DamageOverTimeDamage, damage);
-            DamageOverTimeEndsAtTick = serverTick + RangedRepositionTicks;
+            DamageOverTimeEndsAtTick = serverTick + FireNovaAbilityConfig.DamageOverTimeDurationTicks;
         }
 
         public void ClearDamageOverTime()
@@ -92,7 +92,7 @@ public sealed partial class DungeonSimulation
             DamageOverTimeSourcePeerId = 0L;
             DamageOverTimeEndsAtTick = 0u;
             NextDamageOverTimeTick = 0u;
-            DamageOverTimeDamage = 4;
+            DamageOverTimeDamage = FireNovaAbilityConfig.DamageOverTimeDamage;
         }
 
         public TimedRunePayload CaptureContagion(uint tick, long ownerPeerId)
@@ -140,7 +140,7 @@ public sealed partial class DungeonSimulation
         {
             MarkOwnerPeerId = ownerPeerId;
             MarkPotency = potency;
-            MarkEndsAtTick = tick + RuneCrafting.ScaleTicks(270u, potency);
+            MarkEndsAtTick = tick + RuneCrafting.ScaleTicks(RuneLevelOneConfig.MarkDurationTicks, potency);
         }
 
         public bool IsMarkedFor(long ownerPeerId, uint tick) => MarkEndsAtTick != 0u && !IsAtOrAfter(tick, MarkEndsAtTick);
@@ -157,11 +157,11 @@ public sealed partial class DungeonSimulation
                 FocusStacks = 0;
             FocusOwnerPeerId = ownerPeerId;
             FocusPotency = potency;
-            FocusEndsAtTick = tick + RuneCrafting.ScaleTicks(300u, potency);
-            FocusStacks = (byte)Math.Min(4, FocusStacks + 1);
+            FocusEndsAtTick = tick + RuneCrafting.ScaleTicks(RuneLevelOneConfig.FocusDurationTicks, potency);
+            FocusStacks = (byte)Math.Min(RuneLevelOneConfig.FocusStacksRequired, FocusStacks + 1);
         }
 
-        public bool HasFocus(long ownerPeerId, uint tick) => FocusStacks >= 4 && !IsAtOrAfter(tick, FocusEndsAtTick);
+        public bool HasFocus(long ownerPeerId, uint tick) => FocusStacks >= RuneLevelOneConfig.FocusStacksRequired && !IsAtOrAfter(tick, FocusEndsAtTick);
 
         public void ClearFocus()
         {
@@ -174,7 +174,7 @@ public sealed partial class DungeonSimulation
         {
             SparkOwnerPeerId = ownerPeerId;
             SparkPotency = potency;
-            SparkEndsAtTick = tick + RuneCrafting.ScaleTicks(260u, potency);
+            SparkEndsAtTick = tick + RuneCrafting.ScaleTicks(RuneLevelOneConfig.SparkDurationTicks, potency);
         }
 
         public bool IsSparkedFor(long ownerPeerId, uint tick) => SparkEndsAtTick != 0u && !IsAtOrAfter(tick, SparkEndsAtTick);
@@ -293,7 +293,7 @@ public sealed partial class DungeonSimulation
         public bool HasAppliedOneShot { get; set; }
         public uint NextPulseTick { get; set; }
         public uint PulseIntervalTicks =>
-            VisualId is EclipseTempleContentCatalog.RageFlameTrailVisualId or EclipseTempleContentCatalog.RageVenomTrailVisualId ? SpawnStaggerPercent : Kind == EnvironmentalHazardKind.BurningGround ? SpawnStaggerPercent : uint.MaxValue;
+            VisualId is EclipseTempleContentCatalog.RageFlameTrailVisualId or EclipseTempleContentCatalog.RageVenomTrailVisualId ? EclipseTempleBossConfig.TrailHitIntervalTicks : Kind == EnvironmentalHazardKind.BurningGround ? EvolvingDungeonCatalog.BurningPulseIntervalTicks : uint.MaxValue;
 
         public ushort VisualId => VisualIdOverride != 0 ? VisualIdOverride : (ushort)(Kind switch
         {
@@ -493,7 +493,7 @@ public sealed partial class DungeonSimulation
                 Radius,
                 Facing8.Right,
                 PlayerEntityId(OwnerPeerId),
-                4,
+                AbilityCatalog.InfernoVolleyId,
                 SpawnTick,
                 ImpactTick);
         }
@@ -543,7 +543,7 @@ public sealed partial class DungeonSimulation
             return new SimulationEntitySnapshot(EntityId, EntityKind.GroundArea, default,
                 IsVortexRune ? (ushort)227 : IsIceRune ? (ushort)201 : IsVolcanicRune ? (ushort)210 : IsSparkRune ? (ushort)216 : IsChainRune ? (ushort)221 : AbilityCatalog.FireNova.VisualId,
                 Position, NetVector2.Zero, 0, 0, CreatureAiState.Windup, NovaRadius(this),
-                Facing8.Right, PlayerEntityId(OwnerPeerId), 3, SpawnTick, ResolveAtTick);
+                Facing8.Right, PlayerEntityId(OwnerPeerId), AbilityCatalog.FireNovaId, SpawnTick, ResolveAtTick);
         }
     }
 
@@ -561,7 +561,7 @@ public sealed partial class DungeonSimulation
             HistoricalDirection = direction;
             HistoricalAcquisitionTick = historicalAcquisitionTick;
             SpawnTick = spawnTick;
-            Extent = 440f;
+            Extent = ArcaneBeamAbilityConfig.Range;
             RuneActive = runeActive;
             PrismRuneActive = prismRuneActive;
             FocusRuneActive = focusRuneActive;
@@ -606,10 +606,10 @@ public sealed partial class DungeonSimulation
                 0,
                 0,
                 (CreatureAiState)RuneStacks,
-                8f,
+                ArcaneBeamAbilityConfig.Radius,
                 Facing8Math.FromDirection(Direction, Facing8.Right),
                 PlayerEntityId(OwnerPeerId),
-                6,
+                AbilityCatalog.ArcaneBeamId,
                 SpawnTick,
                 0u,
                 EntityStatusFlags.None,

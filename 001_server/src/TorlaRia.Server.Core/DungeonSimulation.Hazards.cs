@@ -159,11 +159,11 @@ public sealed partial class DungeonSimulation
                                                 or EnvironmentalHazardKind.BossDeathBlast ? DeathImpactProfile.Explosive
                                             : DeathImpactProfile.Standard);
                                     if (passThroughBossTrail)
-                                        player.NextBossTrailDamageTick = serverTick + SpawnStaggerPercent;
+                                        player.NextBossTrailDamageTick = serverTick + EclipseTempleBossConfig.TrailHitIntervalTicks;
                                     if (hazard.SlowTicks > 0 && player.IsAlive)
                                         player.ApplySlow(serverTick, hazard.SlowTicks);
                                     if (hazard.VisualId == EclipseTempleContentCatalog.PressureVisualId && player.IsAlive)
-                                        player.ApplyHeavySlow(serverTick, 120);
+                                        player.ApplyHeavySlow(serverTick, EclipseTempleContentCatalog.PressureSlowTicks);
                                     hit = true;
                                 }
                             }
@@ -201,7 +201,7 @@ public sealed partial class DungeonSimulation
         int ambientCount = _dungeonKind == DungeonKind.Target
             ? _environmentalHazards.Values.Count(hazard => hazard.IsAmbient)
             : _environmentalHazards.Count;
-        int ambientLimit = _dungeonKind == DungeonKind.Target ? 16 : LagHistoryFrameCount;
+        int ambientLimit = _dungeonKind == DungeonKind.Target ? EclipseTempleContentCatalog.MaxAmbientHazards : EvolvingDungeonCatalog.MaxConcurrentHazards;
         if (!wantsAmbientHazards ||
             !IsAtOrAfter(serverTick, _nextHazardTick) ||
             ambientCount >= ambientLimit ||
@@ -225,7 +225,7 @@ public sealed partial class DungeonSimulation
             return;
         int normalMinions = _creatures.Values.Count(c =>
             c.State != CreatureAiState.Dead && !IsFinalTargetBoss(c.Slot.Archetype));
-        if (_currentStage == DungeonStageSlot.Inferno || normalMinions < 45)
+        if (_currentStage == DungeonStageSlot.Inferno || normalMinions < EclipseTempleContentCatalog.PressureThreshold)
         {
             _pressureStartedTick = 0;
             _nextPressureTick = 0;
@@ -244,22 +244,22 @@ public sealed partial class DungeonSimulation
         if (_pressureStartedTick == 0)
         {
             _pressureStartedTick = serverTick;
-            _nextPressureTick = serverTick + RangedRepositionJitterTicks;
+            _nextPressureTick = serverTick + EclipseTempleContentCatalog.PressureGraceTicks;
         }
         if (!IsAtOrAfter(serverTick, _nextPressureTick))
             return;
 
-        int capacity = Math.Min(2, (normalMinions - 45) / 30);
+        int capacity = Math.Min(2, (normalMinions - EclipseTempleContentCatalog.PressureThreshold) / EclipseTempleContentCatalog.PressureTierStep);
         foreach (PlayerState player in _alivePlayerOrder)
         {
             uint id = NextAbilityEntityId();
             _environmentalHazards.Add(id, new EnvironmentalHazardState(
-                id, EnvironmentalHazardKind.Explosion, player.Position, 110f,
-                (ushort)(LagHistoryFrameCount + capacity * 8), serverTick,
-                serverTick + 36u, serverTick + 36u + 18u,
+                id, EnvironmentalHazardKind.Explosion, player.Position, EclipseTempleContentCatalog.PressureRadius,
+                (ushort)(EclipseTempleContentCatalog.PressureDamage + capacity * EclipseTempleContentCatalog.PressureDamagePerTier), serverTick,
+                serverTick + EclipseTempleContentCatalog.PressureTelegraphTicks, serverTick + EclipseTempleContentCatalog.PressureTelegraphTicks + 18u,
                 visualId: EclipseTempleContentCatalog.PressureVisualId, isAmbient: false, trackedPeerId: player.PeerId));
         }
-        _nextPressureTick = serverTick + RangedRepositionJitterTicks - (uint)(capacity * 45);
+        _nextPressureTick = serverTick + EclipseTempleContentCatalog.PressureIntervalTicks - (uint)(capacity * EclipseTempleContentCatalog.PressureIntervalReductionTicks);
     }
 
     private void SpawnEnvironmentalHazard(uint serverTick)
@@ -268,34 +268,34 @@ public sealed partial class DungeonSimulation
         EnvironmentalHazardKind kind = NextEnvironmentalHazardKind(_currentStage, castIndex - 1u, _dungeonKind == DungeonKind.Target);
         float radius = kind switch
         {
-            EnvironmentalHazardKind.Explosion => 132f,
-            EnvironmentalHazardKind.BurningGround => 76f,
-            EnvironmentalHazardKind.TargetBossMeteor => 100f,
-            _ => 92f
+            EnvironmentalHazardKind.Explosion => EvolvingDungeonCatalog.ExplosionRadius,
+            EnvironmentalHazardKind.BurningGround => EvolvingDungeonCatalog.BurningRadius,
+            EnvironmentalHazardKind.TargetBossMeteor => EclipseTempleBossConfig.MeteorRadius,
+            _ => EvolvingDungeonCatalog.FissureRadius
         };
         NetVector2 position = ChooseAmbientHazardPosition(serverTick, castIndex, radius);
         float damageMultiplier = HazardDamageMultiplier(_currentStage);
         ushort baseDamage = kind switch
         {
-            EnvironmentalHazardKind.Explosion => 11,
-            EnvironmentalHazardKind.BurningGround => 1,
-            EnvironmentalHazardKind.TargetBossMeteor => 26,
-            _ => 4
+            EnvironmentalHazardKind.Explosion => EvolvingDungeonCatalog.ExplosionDamage,
+            EnvironmentalHazardKind.BurningGround => EvolvingDungeonCatalog.BurningPulseDamage,
+            EnvironmentalHazardKind.TargetBossMeteor => EclipseTempleBossConfig.MeteorDamage,
+            _ => EvolvingDungeonCatalog.FissureDamage
         };
         ushort damage = (ushort)Math.Clamp(MathF.Round(baseDamage * damageMultiplier), 1f, ushort.MaxValue);
         uint windup = kind switch
         {
-            EnvironmentalHazardKind.Explosion => 66u,
-            EnvironmentalHazardKind.BurningGround => 54u,
-            EnvironmentalHazardKind.TargetBossMeteor => 78u,
-            _ => 54u
+            EnvironmentalHazardKind.Explosion => EvolvingDungeonCatalog.ExplosionTelegraphTicks,
+            EnvironmentalHazardKind.BurningGround => EvolvingDungeonCatalog.BurningTelegraphTicks,
+            EnvironmentalHazardKind.TargetBossMeteor => EclipseTempleBossConfig.MeteorTelegraphTicks,
+            _ => EvolvingDungeonCatalog.FissureTelegraphTicks
         };
         uint lifetime = kind switch
         {
-            EnvironmentalHazardKind.Explosion => PlayerImpulseTicks,
-            EnvironmentalHazardKind.BurningGround => RangedRepositionTicks,
-            EnvironmentalHazardKind.TargetBossMeteor => PlayerImpulseTicks,
-            _ => 45u
+            EnvironmentalHazardKind.Explosion => EvolvingDungeonCatalog.ExplosionVisibleTicks,
+            EnvironmentalHazardKind.BurningGround => EvolvingDungeonCatalog.BurningLifetimeTicks,
+            EnvironmentalHazardKind.TargetBossMeteor => EclipseTempleBossConfig.MeteorActiveTicks,
+            _ => EvolvingDungeonCatalog.FissureVisibleTicks
         };
         uint entityId = NextAbilityEntityId();
         _environmentalHazards.Add(entityId, new EnvironmentalHazardState(
@@ -319,14 +319,14 @@ public sealed partial class DungeonSimulation
         if (_dungeonKind == DungeonKind.Target && castIndex % 3 != 0 && _alivePlayerOrder.Count > 0)
         {
             PlayerState anchor = _alivePlayerOrder[(int)((castIndex - 1u) % (uint)_alivePlayerOrder.Count)];
-            for (int attempt = 0; attempt < 8; attempt++)
+            for (int attempt = 0; attempt < EvolvingDungeonCatalog.HazardPlacementAttempts; attempt++)
             {
                 uint roll = Mix32(serverTick ^ RunId ^ castIndex * 2654435769u ^ unchecked((uint)(attempt * -2048144789)));
                 float angle = (roll % 10000u) / 10000f * MathF.PI * 2f;
-                float distance = 240f + ((roll >> 13) % 10000u) / 10000f * 280f;
+                float distance = EclipseTempleContentCatalog.NearHazardMinDistance + ((roll >> 13) % 10000u) / 10000f * 280f;
                 NetVector2 candidate = _geometry.FindNearestWalkable(anchor.Position + new NetVector2(MathF.Cos(angle), MathF.Sin(angle)) * distance, radius);
-                if ((candidate - anchor.Position).Length <= 520f &&
-                    !_alivePlayerOrder.Any(player => (player.Position - candidate).Length < MathF.Max(210f, radius + 21f + 32f)) &&
+                if ((candidate - anchor.Position).Length <= EclipseTempleContentCatalog.NearHazardMaxDistance &&
+                    !_alivePlayerOrder.Any(player => (player.Position - candidate).Length < MathF.Max(EvolvingDungeonCatalog.MinHazardPlayerDistance, radius + 21f + 32f)) &&
                     !_environmentalHazards.Values.Any(hazard => hazard.IsAmbient && (hazard.Position - candidate).Length < hazard.Radius + radius + 32f))
                     return candidate;
             }
@@ -336,7 +336,7 @@ public sealed partial class DungeonSimulation
         float margin = MathF.Max(radius, 21f);
         NetVector2 fallback = NetVector2.Zero;
         float largestMinimum = -1f;
-        for (int attempt = 0; attempt < 8; attempt++)
+        for (int attempt = 0; attempt < EvolvingDungeonCatalog.HazardPlacementAttempts; attempt++)
         {
             uint roll = Mix32(serverTick ^ RunId ^ castIndex * 2654435769u ^ unchecked((uint)(attempt * -2048144789)));
             float usableWidth = MathF.Max(1f, arena.Width - margin * 2f);
@@ -347,7 +347,7 @@ public sealed partial class DungeonSimulation
             float minimumDistance = float.MaxValue;
             foreach (PlayerState player in _alivePlayerOrder)
                 minimumDistance = MathF.Min(minimumDistance, (player.Position - candidate).Length);
-            if (minimumDistance >= 210f)
+            if (minimumDistance >= EvolvingDungeonCatalog.MinHazardPlayerDistance)
                 return candidate;
             if (minimumDistance > largestMinimum)
             {
@@ -360,7 +360,7 @@ public sealed partial class DungeonSimulation
 
     private void SpawnEnvironmentalPoisonBurst(EnvironmentalHazardState hazard, uint serverTick)
     {
-        for (int i = 0; i < 6; i++)
+        for (int i = 0; i < EvolvingDungeonCatalog.PoisonOrbCount; i++)
         {
             float angle = i * MathF.PI * 2f / 6f + (hazard.EntityId % 7u) * 0.07f;
             NetVector2 direction = new(MathF.Cos(angle), MathF.Sin(angle));
@@ -368,21 +368,21 @@ public sealed partial class DungeonSimulation
             _projectiles.Add(id, new ProjectileState(
                 id, hazard.EntityId, false,
                 hazard.Position + direction * 11f,
-                direction * 590f, 430f, 8f,
+                direction * EvolvingDungeonCatalog.PoisonOrbSpeed, EvolvingDungeonCatalog.PoisonOrbRange, EvolvingDungeonCatalog.PoisonOrbRadius,
                 (ushort)Math.Clamp(MathF.Round(2f * HazardDamageMultiplier(_currentStage)), 1f, ushort.MaxValue),
                 1007, 1007, serverTick,
                 damageCategory: default, canCrit: false,
-                homingStrength: 0f, slowTicks: 36));
+                homingStrength: 0f, slowTicks: EvolvingDungeonCatalog.PoisonOrbSlowTicks));
             _projectileOrderDirty = true;
         }
     }
 
     private static int TargetHazardBurstCount(DungeonStageSlot stage) => stage switch
     {
-        DungeonStageSlot.StageOne => 2,
-        DungeonStageSlot.StageTwo => 3,
-        DungeonStageSlot.StageThree => 4,
-        DungeonStageSlot.Inferno => 5,
+        DungeonStageSlot.StageOne => EclipseTempleContentCatalog.StageOneHazardBurstCount,
+        DungeonStageSlot.StageTwo => EclipseTempleContentCatalog.StageTwoHazardBurstCount,
+        DungeonStageSlot.StageThree => EclipseTempleContentCatalog.StageThreeHazardBurstCount,
+        DungeonStageSlot.Inferno => EclipseTempleContentCatalog.FinaleHazardBurstCount,
         _ => 0
     };
 
@@ -416,10 +416,10 @@ public sealed partial class DungeonSimulation
         {
             return stage switch
             {
-                DungeonStageSlot.StageOne => 108u,
-                DungeonStageSlot.StageTwo => 96u,
-                DungeonStageSlot.StageThree => 84u,
-                _ => 78u
+                DungeonStageSlot.StageOne => EclipseTempleContentCatalog.StageOneHazardIntervalTicks,
+                DungeonStageSlot.StageTwo => EclipseTempleContentCatalog.StageTwoHazardIntervalTicks,
+                DungeonStageSlot.StageThree => EclipseTempleContentCatalog.StageThreeHazardIntervalTicks,
+                _ => EclipseTempleContentCatalog.FinaleHazardIntervalTicks
             };
         }
 
@@ -433,10 +433,10 @@ public sealed partial class DungeonSimulation
         {
             return stage switch
             {
-                DungeonStageSlot.StageOne => 1.10f,
-                DungeonStageSlot.StageTwo => 1.30f,
-                DungeonStageSlot.StageThree => 1.50f,
-                _ => 1.60f
+                DungeonStageSlot.StageOne => EclipseTempleContentCatalog.StageOneHazardDamageMultiplier,
+                DungeonStageSlot.StageTwo => EclipseTempleContentCatalog.StageTwoHazardDamageMultiplier,
+                DungeonStageSlot.StageThree => EclipseTempleContentCatalog.StageThreeHazardDamageMultiplier,
+                _ => EclipseTempleContentCatalog.FinaleHazardDamageMultiplier
             };
         }
 
@@ -499,11 +499,11 @@ public sealed partial class DungeonSimulation
 
         if (_dungeonKind == DungeonKind.Evolving &&
             _attemptKind == DungeonAttemptKind.Progression &&
-            _evolvingBlueprint.Level <= 10)
+            _evolvingBlueprint.Level <= EvolvingDungeonCatalog.MaxLevel)
         {
             if (_checkpoints.Count < 10)
                 _checkpoints.Add(_evolvingBlueprint with { IsCommitted = true });
-            if (_evolvingBlueprint.Level < 10)
+            if (_evolvingBlueprint.Level < EvolvingDungeonCatalog.MaxLevel)
                 _evolvingBlueprint = _evolvingBlueprint with
                 {
                     Level = (byte)(_evolvingBlueprint.Level + 1),

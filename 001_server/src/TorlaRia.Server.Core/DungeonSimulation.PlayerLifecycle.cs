@@ -30,14 +30,14 @@ public sealed partial class DungeonSimulation
                 if (!suppressRuneTriggers && player.IsSparkedFor(source.PeerId, serverTick) && abilityId is
                     1 or 6)
                 {
-                    vulnerableRequest = vulnerableRequest with { CriticalChanceBonusPercent = vulnerableRequest.CriticalChanceBonusPercent + (int)MathF.Round(30f * player.SparkPotency) };
+                    vulnerableRequest = vulnerableRequest with { CriticalChanceBonusPercent = vulnerableRequest.CriticalChanceBonusPercent + (int)MathF.Round(RuneLevelOneConfig.SparkCriticalChanceBonus * player.SparkPotency) };
                     player.ClearSpark();
                 }
                 var magic = ResolveMagicDamage(source, vulnerableRequest, sourceEntityId, PlayerEntityId(player.PeerId), abilityId, serverTick);
                 damage = magic.Amount;
                 flags = magic.Flags;
             }
-            damage = checked((ushort)Math.Max(1, MathF.Round(damage * 0.8f)));
+            damage = checked((ushort)Math.Max(1, MathF.Round(damage * PvpBalanceConfig.PlayerDamageMultiplier)));
             creditedPlayerId = source.PeerId;
         }
         if (!player.IsAlive || !IsAtOrAfter(serverTick, player.InvulnerableUntilTick)) return;
@@ -47,10 +47,10 @@ public sealed partial class DungeonSimulation
         if (player.IsShieldedAt(serverTick))
         {
             if (player.HasRune(RuneKind.RetaliationCore) || player.ShieldBulwarkActive)
-                player.RetaliationStacks = (byte)Math.Min(4, player.RetaliationStacks + 1);
+                player.RetaliationStacks = (byte)Math.Min(RuneLevelOneConfig.RetaliationMaxStacks, player.RetaliationStacks + 1);
             storedDamage = checked((ushort)Math.Max(
                 1,
-                MathF.Round(damage * (player.ShieldBulwarkActive ? 0.35f : player.ShieldRuneActive ? 0.55f : player.ShieldPulseWardActive ? 0.75f : player.ShieldFromAlly ? 0.8f : 0.65f), MidpointRounding.AwayFromZero)));
+                MathF.Round(damage * (player.ShieldBulwarkActive ? RuneLevelOneConfig.BulwarkDamageMultiplier : player.ShieldRuneActive ? ShieldAbilityConfig.RuneDamageMultiplier : player.ShieldPulseWardActive ? RuneLevelOneConfig.PulseWardDamageMultiplier : player.ShieldFromAlly ? ShieldAbilityConfig.AllyDamageMultiplier : ShieldAbilityConfig.DamageMultiplier), MidpointRounding.AwayFromZero)));
             storedFlags |= CombatEventFlags.ShieldMitigated;
         }
 
@@ -87,7 +87,7 @@ public sealed partial class DungeonSimulation
             && storedFlags.HasFlag(CombatEventFlags.CriticalHit))
         {
             source.HunterCriticalStacks = (byte)Math.Min(
-                6, source.HunterCriticalStacks + 1);
+                RuneLevelOneConfig.HunterMaxStacks, source.HunterCriticalStacks + 1);
         }
 
         if (!defeated)
@@ -115,7 +115,7 @@ public sealed partial class DungeonSimulation
                 if (markWasApplied)
                 {
                     if (!storedFlags.HasFlag(CombatEventFlags.CriticalHit)) player.ClearMark();
-                    ushort markDamage = RuneCrafting.Scale(18, player.MarkPotency);
+                    ushort markDamage = RuneCrafting.Scale(RuneLevelOneConfig.MarkComboDamage, player.MarkPotency);
                     var markRequest = new MagicDamageRequest(
                         markDamage, MagicDamageCategory.Combo, false, true, false, 0);
                     DamagePlayer(
@@ -133,7 +133,7 @@ public sealed partial class DungeonSimulation
             // PvP has no downed/revive state.
             player.IsDowned = false;
             player.DownedUntilTick = 0;
-            player.RespawnAtTick = serverTick + 300u;
+            player.RespawnAtTick = serverTick + PvpBalanceConfig.RespawnDelayTicks;
         }
         else
         {
@@ -205,14 +205,14 @@ public sealed partial class DungeonSimulation
                         attempt.Sequence, CoopActionKind.BeginRevive,
                         CoopActionResultCode.Interrupted, PlayerEntityId(attempt.TargetPeerId), 0)));
             }
-            else if (Elapsed(attempt.StartedAtTick, serverTick) >= 120u)
+            else if (Elapsed(attempt.StartedAtTick, serverTick) >= ReviveHoldTicks)
             {
                 ReviveDownedPlayer(target, serverTick);
                 _reviveAttempts.Remove(actorPeerId);
                 _coopActionResults.Enqueue(new CoopActionResolution(actorPeerId,
                     new CoopActionResultMessage(
                         attempt.Sequence, CoopActionKind.BeginRevive,
-                        CoopActionResultCode.Completed, PlayerEntityId(attempt.TargetPeerId), 120u)));
+                        CoopActionResultCode.Completed, PlayerEntityId(attempt.TargetPeerId), ReviveHoldTicks)));
             }
         }
     }
@@ -255,14 +255,14 @@ public sealed partial class DungeonSimulation
         foreach (var player in _players.Values)
         {
             if (player.IsAlive && player.ActiveBeamEntityId == 0)
-                player.ManaFixed = Math.Min(player.MaxManaFixed, player.ManaFixed + 80);
+                player.ManaFixed = Math.Min(player.MaxManaFixed, player.ManaFixed + AbilityCatalog.ManaRegenerationPerTick);
             if (player.IsAlive && player.Health < player.MaxHealthValue)
             {
-                player.HealthRegenerationProgress += 6;
-                if (player.HealthRegenerationProgress >= 120)
+                player.HealthRegenerationProgress += AbilityCatalog.HealthRegenerationPerTick;
+                if (player.HealthRegenerationProgress >= AbilityCatalog.HealthRegenerationScale)
                 {
                     HealPlayer(player, 1);
-                    player.HealthRegenerationProgress -= 120;
+                    player.HealthRegenerationProgress -= AbilityCatalog.HealthRegenerationScale;
                 }
             }
             else player.HealthRegenerationProgress = 0;
@@ -359,7 +359,7 @@ public sealed partial class DungeonSimulation
                 new PlayerMotionUpdate(player.PeerId, player.Position, false));
         }
         Phase = _players.Count > 0 ? nextPhase : DungeonRunPhase.Town;
-        _runPartySize = Phase == DungeonRunPhase.Active ? Math.Clamp(_players.Count, 1, 4) : 1;
+        _runPartySize = Phase == DungeonRunPhase.Active ? Math.Clamp(_players.Count, 1, ProtocolConstants.MaxPartyMembers) : 1;
         _emptySinceTick = (uint)(_players.Count == 0 ? serverTick : 0);
         _hasEmptySinceTick = _players.Count == 0;
     }

@@ -31,7 +31,7 @@ public sealed partial class DungeonSimulation
         public uint RunId;
         public int PlayerCount;
         public int CreatureCount;
-        public readonly HistoricalPlayerPose[] Players = new HistoricalPlayerPose[10];
+        public readonly HistoricalPlayerPose[] Players = new HistoricalPlayerPose[ProtocolConstants.MaxPlayers];
         public readonly HistoricalCreaturePose[] Creatures = new HistoricalCreaturePose[600];
         public readonly Dictionary<uint, int> CreatureIndex = new(600);
 
@@ -50,9 +50,9 @@ public sealed partial class DungeonSimulation
         public const ushort MaxHealth = 130;
         public const ushort MaxMana = 100;
         public const int MaxPendingAbilities = 32;
-        private readonly uint[] _cooldownEndTicks = new uint[6];
-        private readonly RuneStack[] _runeBag = new RuneStack[120];
-        private readonly EquippedRune[] _equippedRunes = new EquippedRune[6];
+        private readonly uint[] _cooldownEndTicks = new uint[AbilityCatalog.AbilityCount];
+        private readonly RuneStack[] _runeBag = new RuneStack[ProtocolConstants.RuneInventorySlotCount];
+        private readonly EquippedRune[] _equippedRunes = new EquippedRune[AbilityCatalog.AbilityCount];
         private MagicDamageStats _baseMagicDamageStats = MagicDamageStats.Neutral;
 
         public PlayerState(long peerId, NetVector2 spawnPosition)
@@ -72,8 +72,8 @@ public sealed partial class DungeonSimulation
         public ushort Health { get; set; }
         public int HealthRegenerationProgress { get; set; }
         public int ManaFixed { get; set; }
-        public int MaxManaFixed => MaxManaValue * 600;
-        public ushort ManaRounded => checked((ushort)Math.Clamp((ManaFixed + 300) / 600, 0, MaxManaValue));
+        public int MaxManaFixed => MaxManaValue * AbilityCatalog.ManaScale;
+        public ushort ManaRounded => checked((ushort)Math.Clamp((ManaFixed + 300) / AbilityCatalog.ManaScale, 0, MaxManaValue));
         public ushort MaxHealthValue { get; private set; } = MaxHealth;
         public ushort MaxManaValue { get; private set; } = MaxMana;
         public MagicDamageStats MagicDamageStats { get; private set; } = MagicDamageStats.Neutral;
@@ -148,7 +148,7 @@ public sealed partial class DungeonSimulation
         /// <summary>Converts an accepted allied pulse into a short damage shield. Stronger overlapping shields are preserved.</summary>
         public void ApplyAllyShield(uint serverTick)
         {
-            var requested = serverTick + 150u;
+            var requested = serverTick + ShieldAbilityConfig.AllyDurationTicks;
             if (IsShieldedAt(serverTick) && !DungeonSimulation.IsAtOrAfter(requested, ShieldEndsAtTick)) return;
             ShieldEndsAtTick = requested;
             ShieldRuneActive = false;
@@ -199,8 +199,8 @@ public sealed partial class DungeonSimulation
             if (abilityIndex < 0) return 0f;
             var socket = _equippedRunes[abilityIndex];
             if (socket.Kind != kind && socket.SecondaryKind != kind) return 0f;
-            if (socket.SecondaryKind != RuneKind.None) return 0.8f;
-            return socket.Level >= 2 ? 1.35f : 1f;
+            if (socket.SecondaryKind != RuneKind.None) return RuneCrafting.HybridPotency;
+            return socket.Level >= 2 ? RuneCrafting.TierTwoPotency : 1f;
         }
 
         public EquippedRune Socket(ushort abilityId) => _equippedRunes[AbilityCatalog.ToIndex(abilityId)];
@@ -212,8 +212,8 @@ public sealed partial class DungeonSimulation
             if (index < 0) return 1f;
             var socket = _equippedRunes[index];
             if (socket.IsEmpty) return 1f;
-            if (socket.SecondaryKind != RuneKind.None) return 0.8f;
-            return socket.Level >= 2 ? 1.35f : 1f;
+            if (socket.SecondaryKind != RuneKind.None) return RuneCrafting.HybridPotency;
+            return socket.Level >= 2 ? RuneCrafting.TierTwoPotency : 1f;
         }
 
         /// <summary>Sets the base stats, then recalculates them with equipped-rune bonuses.</summary>

@@ -183,9 +183,9 @@ public sealed partial class DungeonSimulation
         public void ApplyHardControl(uint serverTick, uint durationTicks)
         {
             if (HardControlImmuneUntilTick != 0 && !IsAtOrAfter(serverTick, HardControlImmuneUntilTick)) return;
-            var duration = Math.Min(54u, durationTicks);
+            var duration = Math.Min(PvpBalanceConfig.HardControlMaxTicks, durationTicks);
             PulledUntilTick = serverTick + duration;
-            HardControlImmuneUntilTick = PulledUntilTick + 90u;
+            HardControlImmuneUntilTick = PulledUntilTick + PvpBalanceConfig.HardControlImmunityTicks;
         }
 
         public bool IsDamageOverTimeAt(uint serverTick) =>
@@ -263,27 +263,27 @@ public sealed partial class DungeonSimulation
         {
             MarkOwnerPeerId = ownerPeerId;
             MarkPotency = potency;
-            MarkEndsAtTick = tick + RuneCrafting.ScaleTicks(270, potency);
+            MarkEndsAtTick = tick + RuneCrafting.ScaleTicks(RuneLevelOneConfig.MarkDurationTicks, potency);
         }
 
         public void ClearMark() { MarkOwnerPeerId = MarkEndsAtTick = 0; }
         public void ConfigurePvp(PvpTeam team)
         {
             Team = team;
-            MaxHealthValue = 137;
-            MaxManaValue = 105;
+            MaxHealthValue = PvpBalanceConfig.MaxHealth;
+            MaxManaValue = PvpBalanceConfig.MaxMana;
         }
 
         public void ConfigurePve()
         {
             Team = PvpTeam.None;
-            MaxHealthValue = 130;
-            MaxManaValue = 100;
+            MaxHealthValue = MaxHealth;
+            MaxManaValue = MaxMana;
         }
 
         public bool HasFocus(long ownerPeerId, uint serverTick)
         {
-            return FocusOwnerPeerId == ownerPeerId && FocusStacks >= 4 && FocusEndsAtTick != 0 &&
+            return FocusOwnerPeerId == ownerPeerId && FocusStacks >= RuneLevelOneConfig.FocusStacksRequired && FocusEndsAtTick != 0 &&
                 !IsAtOrAfter(serverTick, FocusEndsAtTick);
         }
 
@@ -292,8 +292,8 @@ public sealed partial class DungeonSimulation
             if (FocusOwnerPeerId != ownerPeerId || IsAtOrAfter(tick, FocusEndsAtTick)) FocusStacks = 0;
             FocusOwnerPeerId = ownerPeerId;
             FocusPotency = potency;
-            FocusEndsAtTick = tick + RuneCrafting.ScaleTicks(300, potency);
-            FocusStacks = (byte)Math.Min(4, FocusStacks + 1);
+            FocusEndsAtTick = tick + RuneCrafting.ScaleTicks(RuneLevelOneConfig.FocusDurationTicks, potency);
+            FocusStacks = (byte)Math.Min(RuneLevelOneConfig.FocusStacksRequired, FocusStacks + 1);
         }
 
         public void ClearFocus() { FocusOwnerPeerId = FocusEndsAtTick = 0; FocusStacks = 0; }
@@ -305,7 +305,7 @@ public sealed partial class DungeonSimulation
         {
             SparkOwnerPeerId = ownerPeerId;
             SparkPotency = potency;
-            SparkEndsAtTick = tick + RuneCrafting.ScaleTicks(260, potency);
+            SparkEndsAtTick = tick + RuneCrafting.ScaleTicks(RuneLevelOneConfig.SparkDurationTicks, potency);
         }
 
         public void ClearSpark() { SparkOwnerPeerId = SparkEndsAtTick = 0; }
@@ -313,7 +313,7 @@ public sealed partial class DungeonSimulation
         public bool IsVulnerableTo(long ownerPeerId, uint serverTick) =>
             VulnerableOwnerPeerId == ownerPeerId && VulnerableEndsAtTick != 0 && !IsAtOrAfter(serverTick, VulnerableEndsAtTick);
 
-        public void ApplyVulnerability(long ownerPeerId, uint tick, float potency = 1f, uint durationTicks = 210)
+        public void ApplyVulnerability(long ownerPeerId, uint tick, float potency = 1f, uint durationTicks = RuneLevelOneConfig.RiftVulnerabilityTicks)
         {
             VulnerableOwnerPeerId = ownerPeerId;
             VulnerabilityPotency = potency;
@@ -336,7 +336,7 @@ public sealed partial class DungeonSimulation
             ActiveBeamEntityId = NextBeamPulseTick = 0;
             ClearTransientAbilities();
             Position = SpawnPosition;
-            InvulnerableUntilTick = protect ? serverTick + (Team == PvpTeam.None ? 120u : 180u) : 0;
+            InvulnerableUntilTick = protect ? serverTick + (Team == PvpTeam.None ? SpawnProtectionTicks : PvpBalanceConfig.SpawnProtectionTicks) : 0;
         }
 
         public PlayerCombatSnapshot Snapshot() => new(PeerId, Position, Health, MaxHealthValue, ManaRounded,

@@ -108,7 +108,7 @@ public sealed partial class DungeonSimulation
         // Arrivals define the party size until the encounter is sealed.
         if (Phase == DungeonRunPhase.Active && _activatedGroups.Count == 0 && _aliveCreatureCount == 0 && _spawningGroupId is null)
         {
-            _runPartySize = Math.Clamp(_players.Count, 1, 4);
+            _runPartySize = Math.Clamp(_players.Count, 1, ProtocolConstants.MaxPartyMembers);
         }
     }
 
@@ -122,7 +122,7 @@ public sealed partial class DungeonSimulation
         _players.Remove(peerId);
         if (Phase == DungeonRunPhase.Active && _players.Count > 0)
         {
-            _runPartySize = Math.Clamp(_players.Count, 1, 4);
+            _runPartySize = Math.Clamp(_players.Count, 1, ProtocolConstants.MaxPartyMembers);
         }
 
         if (_players.Count == 0)
@@ -464,13 +464,13 @@ public sealed partial class DungeonSimulation
                 0,
                 DungeonCreatureKind.None,
                 DungeonEditorProperty.HazardFrequencyPercent,
-                stage.HazardFrequencySteps * 15));
+                stage.HazardFrequencySteps * EvolvingDungeonCatalog.HazardFrequencyPercentPerStep));
             values.Add(new(
                 stageSlot,
                 0,
                 DungeonCreatureKind.None,
                 DungeonEditorProperty.HazardDamagePercent,
-                stage.HazardDamageSteps * 15));
+                stage.HazardDamageSteps * EvolvingDungeonCatalog.HazardDamagePercentPerStep));
             values.Add(new(
                 stageSlot,
                 0,
@@ -484,13 +484,13 @@ public sealed partial class DungeonSimulation
                 0,
                 DungeonCreatureKind.None,
                 DungeonEditorProperty.SpecialSkillPercent,
-                stage.SpecialSkillSteps * 20));
+                stage.SpecialSkillSteps * EvolvingDungeonCatalog.SpecialSkillPercentPerStep));
             values.Add(new(
                 stageSlot,
                 0,
                 DungeonCreatureKind.None,
                 DungeonEditorProperty.HealDropReductionPercent,
-                stage.HealDropReductionSteps * 20));
+                stage.HealDropReductionSteps * EvolvingDungeonCatalog.HealDropReductionPercentPerStep));
         }
         return values.ToArray();
     }

@@ -208,18 +208,18 @@ public sealed partial class DungeonSimulation
                 var poison = targetCreature.IsDamageOverTimeAt(serverTick);
                 var poisonSourced = poison && (projectile.IsPlayerOwned || projectile.DamageCategory == MagicDamageCategory.Combo);
                 var baseDamage = projectile.AbilityId == 4 && poison
-                    ? projectile.AppliesRuneTimedDamage ? (ushort)62 : (ushort)63
+                    ? projectile.AppliesRuneTimedDamage ? RuneLevelOneConfig.InfernoComboDamage : InfernoVolleyAbilityConfig.DamageOverTimeComboDamage
                     : projectile.Damage;
                 var ownerState = projectile.IsPlayerOwned
                     ? _players.GetValueOrDefault(projectile.OwnerId)
                     : null;
                 var pushRatio = projectile.AbilityId == 1
-                    ? Math.Clamp(projectile.RemainingRange / 1100.0f, 0.0f, 1.0f)
+                    ? Math.Clamp(projectile.RemainingRange / PrimaryAbilityConfig.ProjectileRange, 0.0f, 1.0f)
                     : 0.0f;
                 if (projectile.AbilityId == 1)
                 {
                     baseDamage = (ushort)Math.Max(1, MathF.Round(baseDamage *
-                        (1.0f + 0.5f * pushRatio)));
+                        (1.0f + PrimaryAbilityConfig.BaseProximityDamageBonus * pushRatio)));
                 }
                 DamageCreature(
                     targetCreature,
@@ -250,7 +250,7 @@ public sealed partial class DungeonSimulation
                         projectile.AbilityId,
                         serverTick))
                     {
-                        ownerState.HunterCriticalStacks = (byte)Math.Min(6,
+                        ownerState.HunterCriticalStacks = (byte)Math.Min(RuneLevelOneConfig.HunterMaxStacks,
                             ownerState.HunterCriticalStacks + 1);
                     }
                 }
@@ -261,7 +261,7 @@ public sealed partial class DungeonSimulation
                         projectile.EntityId,
                         projectile.OwnerId,
                         serverTick,
-                        RuneCrafting.Scale(5,
+                        RuneCrafting.Scale(RuneLevelOneConfig.InfernoDamageOverTime,
                             ownerState?.SocketPotency(4) ?? 1.0f));
                 }
                 if (projectile.AbilityId == 1 && (ownerState?.HasRune(RuneKind.FrostBolt) ?? false) &&
@@ -269,7 +269,7 @@ public sealed partial class DungeonSimulation
                 {
                     targetCreature.SlowEndsAtTick = serverTick +
                         RuneCrafting.ScaleTicks(
-                            72u,
+                            RuneLevelOneConfig.FrostBoltSlowTicks,
                             ownerState.SocketPotency(1));
                 }
                 if (projectile.AbilityId == 1 &&
@@ -290,7 +290,7 @@ public sealed partial class DungeonSimulation
                         serverTick);
                     projectile.RecordHit(targetCreature.EntityId);
                     projectile.PiercesRemaining--;
-                    projectile.Damage = (ushort)Math.Max(1, MathF.Round(projectile.Damage * 0.82f));
+                    projectile.Damage = (ushort)Math.Max(1, MathF.Round(projectile.Damage * RuneLevelOneConfig.PiercingSparkDamageMultiplier));
                     projectile.Position = impactPosition + projectile.Velocity.Normalized() * 2.0f;
                 }
             }
@@ -339,7 +339,7 @@ public sealed partial class DungeonSimulation
                                     700.0f,
                                     MathF.Min(12.0f, projectile.Radius),
                                     RuneCrafting.Scale(
-                                        18,
+                                        RuneLevelOneConfig.AegisReflectDamage,
                                         targetPlayer.SocketPotency(2)),
                                     115,
                                     2,
@@ -354,7 +354,7 @@ public sealed partial class DungeonSimulation
                             if (targetPlayer.HasRune(RuneKind.RetaliationCore) ||
                                 targetPlayer.ShieldBulwarkActive)
                             {
-                                targetPlayer.RetaliationStacks = (byte)Math.Min(4, targetPlayer.RetaliationStacks + 1);
+                                targetPlayer.RetaliationStacks = (byte)Math.Min(RuneLevelOneConfig.RetaliationMaxStacks, targetPlayer.RetaliationStacks + 1);
                             }
                             EmitRuneEffect(
                                 targetPlayer,
@@ -377,9 +377,9 @@ public sealed partial class DungeonSimulation
                 var baseDamage = projectile.Damage;
                 if (projectile.AbilityId == 1 && projectile.IsPlayerOwned)
                 {
-                    var pushRatio = Math.Clamp(projectile.RemainingRange / 1100.0f, 0.0f, 1.0f);
+                    var pushRatio = Math.Clamp(projectile.RemainingRange / PrimaryAbilityConfig.ProjectileRange, 0.0f, 1.0f);
                     baseDamage = (ushort)Math.Max(1, MathF.Round(baseDamage *
-                        (1.0f + 0.5f * pushRatio)));
+                        (1.0f + PrimaryAbilityConfig.BaseProximityDamageBonus * pushRatio)));
                 }
                 DamagePlayer(
                     targetPlayer,
@@ -411,7 +411,7 @@ public sealed partial class DungeonSimulation
                         serverTick);
                     projectile.RecordHit(PlayerEntityId(targetPlayer.PeerId));
                     projectile.PiercesRemaining--;
-                    projectile.Damage = (ushort)Math.Max(1, MathF.Round(projectile.Damage * 0.82f));
+                    projectile.Damage = (ushort)Math.Max(1, MathF.Round(projectile.Damage * RuneLevelOneConfig.PiercingSparkDamageMultiplier));
                     projectile.Position = impactPosition + projectile.Velocity.Normalized() * 2.0f;
                 }
 
@@ -419,7 +419,7 @@ public sealed partial class DungeonSimulation
                 {
                     var slowTicks = _dungeonKind == DungeonKind.Pvp
                         ? (uint)Math.Max(1, MathF.Round(projectile.SlowTicks *
-                            0.6f))
+                            PvpBalanceConfig.ControlDurationMultiplier))
                         : projectile.SlowTicks;
                     targetPlayer.ApplySlow(serverTick, slowTicks);
                 }
@@ -429,17 +429,17 @@ public sealed partial class DungeonSimulation
                     targetPlayer.IsAlive &&
                     ownerState is not null)
                 {
-                    var pvpPushRatio = Math.Clamp(projectile.RemainingRange / 1100.0f, 0.0f, 1.0f);
-                    var energyKnockback = 18.0f * pvpPushRatio;
+                    var pvpPushRatio = Math.Clamp(projectile.RemainingRange / PrimaryAbilityConfig.ProjectileRange, 0.0f, 1.0f);
+                    var energyKnockback = PrimaryAbilityConfig.BaseProximityPushDistance * pvpPushRatio;
                     var magicKnockback = ownerState.HasRune(RuneKind.Primary)
-                        ? RuneCrafting.ScaleLength(30.0f, ownerState.SocketPotency(1))
+                        ? RuneCrafting.ScaleLength(RuneLevelOneConfig.PrimaryPushDistance, ownerState.SocketPotency(1))
                         : 0.0f;
                     var knockback = (energyKnockback + magicKnockback) *
-                        0.7f;
+                        PvpBalanceConfig.DisplacementMultiplier;
                     if (knockback > 0.01f)
                     {
                         targetPlayer.Impulse = ImpulseField.Clamp(
-                            targetPlayer.Impulse + projectile.Velocity.Normalized() * knockback * 6.5f);
+                            targetPlayer.Impulse + projectile.Velocity.Normalized() * knockback * RuneLevelOneConfig.PushSpeedPerPixel);
                     }
                 }
 
@@ -453,7 +453,7 @@ public sealed partial class DungeonSimulation
                     {
                         targetPlayer.Impulse = ImpulseField.Clamp(pull * projectile.PullSpeed);
                         targetPlayer.PulledUntilTick = serverTick +
-                            (IsFinalTargetBoss(caster.Slot.Archetype) ? (uint)24 : (uint)21);
+                            (IsFinalTargetBoss(caster.Slot.Archetype) ? EclipseTempleBossConfig.PullTicks : (uint)21);
                         RunTelegraphsHit++;
                     }
                 }

@@ -27,7 +27,7 @@ public sealed partial class DungeonSimulation
                 continue;
             }
 
-            var dashStep = MathF.Min(33.333332f * player.DashSpeedMultiplier, player.DashRemaining);
+            var dashStep = MathF.Min(FlameDashAbilityConfig.DistancePerTick * player.DashSpeedMultiplier, player.DashRemaining);
             var before = player.Position;
             var moved = GridCollision.MoveCircle(CurrentGeometry, before, before + player.DashDirection * dashStep, MovementConfig.Default.CollisionRadius);
             var delta = moved - before;
@@ -61,7 +61,7 @@ public sealed partial class DungeonSimulation
             {
                 if (_dungeonKind == DungeonKind.Pvp)
                 {
-                    var trailDamage = RuneCrafting.Scale(4, player.SocketPotency(5));
+                    var trailDamage = RuneCrafting.Scale(RuneLevelOneConfig.EmberTrailDamageOverTime, player.SocketPotency(5));
                     foreach (var enemy in _players.Values)
                     {
                         if (!enemy.IsAlive || enemy.Team == player.Team)
@@ -108,7 +108,7 @@ public sealed partial class DungeonSimulation
                         PlayerEntityId(player.PeerId),
                         player.PeerId,
                         serverTick,
-                        RuneCrafting.Scale(4, player.SocketPotency(5)));
+                        RuneCrafting.Scale(RuneLevelOneConfig.EmberTrailDamageOverTime, player.SocketPotency(5)));
                 }
 
                 if (_dungeonKind != DungeonKind.Pvp)
@@ -160,13 +160,13 @@ public sealed partial class DungeonSimulation
                     var pushPotency = player.SocketPotency(5);
                     ApplyRadialImpulse(
                         player.Position,
-                        RuneCrafting.ScaleLength(96f, pushPotency),
-                        RuneCrafting.ScaleLength(120f, pushPotency) * 6.5f,
+                        RuneCrafting.ScaleLength(RuneLevelOneConfig.TempestDashPushRadius, pushPotency),
+                        RuneCrafting.ScaleLength(RuneLevelOneConfig.TempestDashPushDistance, pushPotency) * RuneLevelOneConfig.PushSpeedPerPixel,
                         includePlayers: false,
                         serverTick);
                     if (_dungeonKind == DungeonKind.Pvp)
                     {
-                        var pushRadius = RuneCrafting.ScaleLength(96f, pushPotency);
+                        var pushRadius = RuneCrafting.ScaleLength(RuneLevelOneConfig.TempestDashPushRadius, pushPotency);
                         foreach (var target in _players.Values)
                         {
                             var contactDelta = target.Position - player.Position;
@@ -175,7 +175,7 @@ public sealed partial class DungeonSimulation
                                 continue;
                             }
 
-                            target.Impulse += contactDelta.Normalized() * RuneCrafting.ScaleLength(120f, pushPotency) * 0.7f * 6.5f;
+                            target.Impulse += contactDelta.Normalized() * RuneCrafting.ScaleLength(RuneLevelOneConfig.TempestDashPushDistance, pushPotency) * PvpBalanceConfig.DisplacementMultiplier * RuneLevelOneConfig.PushSpeedPerPixel;
                         }
                     }
                 }
@@ -198,7 +198,7 @@ public sealed partial class DungeonSimulation
                             continue;
                         }
 
-                        target.ApplyVulnerability(player.PeerId, serverTick, player.SocketPotency(5), (uint)HunterDashCooldownTicks);
+                        target.ApplyVulnerability(player.PeerId, serverTick, player.SocketPotency(5), RuneLevelOneConfig.RiftVulnerabilityTicks);
                     }
                 }
 
@@ -217,7 +217,7 @@ public sealed partial class DungeonSimulation
                         continue;
                     }
 
-                    creature.ApplyVulnerability(player.PeerId, serverTick, player.SocketPotency(5), (uint)HunterDashCooldownTicks);
+                    creature.ApplyVulnerability(player.PeerId, serverTick, player.SocketPotency(5), RuneLevelOneConfig.RiftVulnerabilityTicks);
                 }
             }
 
@@ -249,7 +249,7 @@ public sealed partial class DungeonSimulation
                     new MagicDamageRequest(
                         creature.DamageOverTimeDamage,
                         MagicDamageCategory.DamageOverTime));
-                creature.NextDamageOverTimeTick += (uint)SpawnStaggerPercent;
+                creature.NextDamageOverTimeTick += FireNovaAbilityConfig.DamageOverTimeTickIntervalTicks;
             }
 
             if (creature.State == CreatureAiState.Dead || IsAtOrAfter(serverTick, creature.DamageOverTimeEndsAtTick))
@@ -276,7 +276,7 @@ public sealed partial class DungeonSimulation
                         state.DamageOverTimeDamage,
                         MagicDamageCategory.DamageOverTime),
                     true);
-                state.NextDamageOverTimeTick += (uint)SpawnStaggerPercent;
+                state.NextDamageOverTimeTick += FireNovaAbilityConfig.DamageOverTimeTickIntervalTicks;
             }
 
             if (state.DamageOverTimeEndsAtTick != 0 && IsAtOrAfter(serverTick, state.DamageOverTimeEndsAtTick))
@@ -355,12 +355,12 @@ public sealed partial class DungeonSimulation
 
                         if (area.IsIceRune)
                         {
-                            target.ApplySlow(serverTick, (uint)Math.Max(1f, MathF.Round(RuneCrafting.ScaleTicks(165u, potency) * 0.6f)));
+                            target.ApplySlow(serverTick, (uint)Math.Max(1f, MathF.Round(RuneCrafting.ScaleTicks(RuneLevelOneConfig.IceNovaSlowTicks, potency) * PvpBalanceConfig.ControlDurationMultiplier)));
                         }
 
                         if (!area.IsIceRune || area.IsVolcanicRune)
                         {
-                            target.ApplyDamageOverTime(area.EntityId, owner.PeerId, serverTick, 4);
+                            target.ApplyDamageOverTime(area.EntityId, owner.PeerId, serverTick, FireNovaAbilityConfig.DamageOverTimeDamage);
                         }
 
                         if (area.IsSparkRune)
@@ -368,11 +368,11 @@ public sealed partial class DungeonSimulation
                             target.ApplySpark(owner.PeerId, serverTick, potency);
                         }
 
-                        var pvpImpulsePerTick = area.IsVortexRune ? -RuneCrafting.ScaleLength(90f, potency) : area.IsIceRune ? 0f : area.IsVolcanicRune ? RuneCrafting.ScaleLength(150f, potency) : 110f;
+                        var pvpImpulsePerTick = area.IsVortexRune ? -RuneCrafting.ScaleLength(RuneLevelOneConfig.VortexPullDistance, potency) : area.IsIceRune ? 0f : area.IsVolcanicRune ? RuneCrafting.ScaleLength(RuneLevelOneConfig.VolcanicNovaPushDistance, potency) : FireNovaAbilityConfig.PushDistance;
                         if (MathF.Abs(pvpImpulsePerTick) > 0.01f && delta.LengthSquared > 0.01f)
                         {
-                            target.Impulse += delta.Normalized() * pvpImpulsePerTick * 0.7f * 6.5f;
-                            target.PulledUntilTick = serverTick + (uint)(_dungeonKind == DungeonKind.Pvp ? (uint)Math.Max(1f, MathF.Round(18 * 0.6f)) : 18);
+                            target.Impulse += delta.Normalized() * pvpImpulsePerTick * PvpBalanceConfig.DisplacementMultiplier * RuneLevelOneConfig.PushSpeedPerPixel;
+                            target.PulledUntilTick = serverTick + (uint)(_dungeonKind == DungeonKind.Pvp ? (uint)Math.Max(1f, MathF.Round(18 * PvpBalanceConfig.ControlDurationMultiplier)) : 18);
                         }
                     }
 
@@ -422,12 +422,12 @@ public sealed partial class DungeonSimulation
 
                     if (area.IsIceRune)
                     {
-                        creature.SlowEndsAtTick = serverTick + RuneCrafting.ScaleTicks(165u, potency);
+                        creature.SlowEndsAtTick = serverTick + RuneCrafting.ScaleTicks(RuneLevelOneConfig.IceNovaSlowTicks, potency);
                     }
 
                     if (!area.IsIceRune || area.IsVolcanicRune)
                     {
-                        creature.ApplyDamageOverTime(area.EntityId, area.OwnerPeerId, serverTick, 4);
+                        creature.ApplyDamageOverTime(area.EntityId, area.OwnerPeerId, serverTick, FireNovaAbilityConfig.DamageOverTimeDamage);
                     }
 
                     if (area.IsSparkRune)
@@ -438,14 +438,14 @@ public sealed partial class DungeonSimulation
 
                 if (area.IsVortexRune)
                 {
-                    ApplyRadialImpulse(area.Position, radius, -RuneCrafting.ScaleLength(90f, potency) * 6.5f, includePlayers: false, serverTick);
+                    ApplyRadialImpulse(area.Position, radius, -RuneCrafting.ScaleLength(RuneLevelOneConfig.VortexPullDistance, potency) * RuneLevelOneConfig.PushSpeedPerPixel, includePlayers: false, serverTick);
                 }
                 else
                 {
-                    var impulsePerTick = area.IsVolcanicRune ? RuneCrafting.ScaleLength(150f, potency) : area.IsIceRune ? 0f : 110f;
+                    var impulsePerTick = area.IsVolcanicRune ? RuneCrafting.ScaleLength(RuneLevelOneConfig.VolcanicNovaPushDistance, potency) : area.IsIceRune ? 0f : FireNovaAbilityConfig.PushDistance;
                     if (impulsePerTick > 0f)
                     {
-                        ApplyRadialImpulse(area.Position, radius, impulsePerTick * 6.5f, includePlayers: false, serverTick);
+                        ApplyRadialImpulse(area.Position, radius, impulsePerTick * RuneLevelOneConfig.PushSpeedPerPixel, includePlayers: false, serverTick);
                     }
                 }
 
@@ -458,7 +458,7 @@ public sealed partial class DungeonSimulation
     }
 
     private static TimedRunePayload CreateContagionSeed(PlayerState source, uint sourceEntityId, uint tick) =>
-        new TimedRunePayload(RuneEffectKind.ContagionBurn, tick + (uint)RangedRepositionJitterTicks, tick + (uint)SpawnStaggerPercent, RuneCrafting.Scale(6, source.SocketPotency(1)), sourceEntityId, source.PeerId, 1f);
+        new TimedRunePayload(RuneEffectKind.ContagionBurn, tick + RuneLevelOneConfig.ContagionSeedDurationTicks, tick + FireNovaAbilityConfig.DamageOverTimeTickIntervalTicks, RuneCrafting.Scale(RuneLevelOneConfig.ContagionSeedDamagePerTick, source.SocketPotency(1)), sourceEntityId, source.PeerId, 1f);
 
     private void SpreadContagion(CreatureState struck, PlayerState source, uint serverTick, TimedRunePayload payload)
     {
@@ -468,18 +468,18 @@ public sealed partial class DungeonSimulation
         }
 
         EnsureCreatureSpatialIndex();
-        _creatureSpatial.QueryCircle(struck.Position, 280f, _creatureSpatialCandidates);
+        _creatureSpatial.QueryCircle(struck.Position, RuneLevelOneConfig.ContagionSpreadRadius, _creatureSpatialCandidates);
         var nextTarget = _creatureSpatialCandidates
             .Select(value => _creatures.TryGetValue(value, out var creature) ? creature : null)
             .Where(value => value is not null && value.State != CreatureAiState.Dead && value.EntityId != struck.EntityId)
             .OrderBy(value => (value!.Position - struck.Position).LengthSquared)
             .ThenBy(value => value!.EntityId)
-            .Take(4)
+            .Take(RuneLevelOneConfig.ContagionExtraTargets)
             .ToArray();
         foreach (var next in nextTarget!)
         {
             next!.ReceiveContagion(payload, source.PeerId);
-            var damage = RuneCrafting.Scale(8, source.SocketPotency(1));
+            var damage = RuneCrafting.Scale(RuneLevelOneConfig.ContagionInfectionDamage, source.SocketPotency(1));
             DamageCreature(
                 next!,
                 struck.EntityId,
@@ -507,14 +507,14 @@ public sealed partial class DungeonSimulation
 
         foreach (var next in _players.Values
             .Where(value => value.IsAlive && value.PeerId != struck.PeerId && value.Team != source.Team)
-            .Where(value => (value.Position - struck.Position).LengthSquared <= 280f * 280f)
+            .Where(value => (value.Position - struck.Position).LengthSquared <= RuneLevelOneConfig.ContagionSpreadRadius * RuneLevelOneConfig.ContagionSpreadRadius)
             .OrderBy(value => (value.Position - struck.Position).LengthSquared)
             .ThenBy(value => value.PeerId)
-            .Take(4)
+            .Take(RuneLevelOneConfig.ContagionExtraTargets)
             .ToArray())
         {
             next.ReceiveContagion(payload, source.PeerId);
-            var damage = RuneCrafting.Scale(8, source.SocketPotency(1));
+            var damage = RuneCrafting.Scale(RuneLevelOneConfig.ContagionInfectionDamage, source.SocketPotency(1));
             DamagePlayer(next, PlayerEntityId(struck.PeerId), damage, serverTick, 1, DamageKind.Normal, source.PeerId,
                 new MagicDamageRequest(damage, MagicDamageCategory.Combo, MagicChained: true), true);
             EmitRuneEffect(source, 1, payload.Kind, PlayerEntityId(struck.PeerId), PlayerEntityId(next.PeerId), struck.Position, next.Position, serverTick, 0, payload.EndsAtTick - serverTick);
@@ -524,15 +524,15 @@ public sealed partial class DungeonSimulation
     private void ApplyChainNovaArcs(GroundAreaState area, float areaRadius, uint serverTick)
     {
         var sourcePeerId = _players.GetValueOrDefault(area.OwnerPeerId);
-        var arcDamage = (ushort)Math.Max(1f, MathF.Round(NovaInitialDamage(area) * 0.6f));
+        var arcDamage = (ushort)Math.Max(1f, MathF.Round(NovaInitialDamage(area) * RuneLevelOneConfig.ChainNovaDamageMultiplier));
         EnsureCreatureSpatialIndex();
-        _creatureSpatial.QueryCircle(area.Position, 320f, _creatureSpatialCandidates);
+        _creatureSpatial.QueryCircle(area.Position, RuneLevelOneConfig.ChainNovaSearchRadius, _creatureSpatialCandidates);
         foreach (var target in _creatureSpatialCandidates
             .Select(value => _creatures.TryGetValue(value, out var creature) ? creature : null)
             .Where(value => value is not null && value.State != CreatureAiState.Dead)
             .OrderBy(value => (value!.Position - area.Position).LengthSquared)
             .ThenBy(value => value!.EntityId)
-            .Take(4)
+            .Take(RuneLevelOneConfig.ChainNovaExtraTargets)
             .ToArray())
         {
             if (target is null || target.State == CreatureAiState.Dead)
@@ -560,20 +560,20 @@ public sealed partial class DungeonSimulation
 
     private static float NovaRadius(GroundAreaState area)
     {
-        var radius = area.IsIceRune || area.IsVolcanicRune || area.IsVortexRune ? 0f : 160f;
+        var radius = area.IsIceRune || area.IsVolcanicRune || area.IsVortexRune ? 0f : FireNovaAbilityConfig.Radius;
         if (area.IsIceRune)
         {
-            radius = MathF.Max(radius, RuneCrafting.ScaleLength(205f, area.Potency));
+            radius = MathF.Max(radius, RuneCrafting.ScaleLength(RuneLevelOneConfig.IceNovaRadius, area.Potency));
         }
 
         if (area.IsVolcanicRune)
         {
-            radius = MathF.Max(radius, RuneCrafting.ScaleLength(125f, area.Potency));
+            radius = MathF.Max(radius, RuneCrafting.ScaleLength(RuneLevelOneConfig.VolcanicNovaRadius, area.Potency));
         }
 
         if (area.IsVortexRune)
         {
-            radius = MathF.Max(radius, RuneCrafting.ScaleLength(170f, area.Potency));
+            radius = MathF.Max(radius, RuneCrafting.ScaleLength(RuneLevelOneConfig.VortexRadius, area.Potency));
         }
 
         return radius;
@@ -581,15 +581,15 @@ public sealed partial class DungeonSimulation
 
     private static ushort NovaInitialDamage(GroundAreaState area)
     {
-        var damage = RuneCrafting.Scale(20, area.Potency);
+        var damage = RuneCrafting.Scale(FireNovaAbilityConfig.InitialDamage, area.Potency);
         if (area.IsIceRune)
         {
-            damage = Math.Max(damage, RuneCrafting.Scale(38, area.Potency));
+            damage = Math.Max(damage, RuneCrafting.Scale(RuneLevelOneConfig.IceNovaDamage, area.Potency));
         }
 
         if (area.IsVolcanicRune)
         {
-            damage = Math.Max(damage, RuneCrafting.Scale(46, area.Potency));
+            damage = Math.Max(damage, RuneCrafting.Scale(RuneLevelOneConfig.VolcanicNovaDamage, area.Potency));
         }
 
         return damage;

@@ -29,13 +29,13 @@ public sealed partial class DungeonSimulation
 
         if (command.Phase == AbilityCommandPhase.Release)
         {
-            if (command.AbilityId != 6) { return Resolve(AbilityResult.InvalidPhase, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero); }
+            if (command.AbilityId != AbilityCatalog.ArcaneBeamId) { return Resolve(AbilityResult.InvalidPhase, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero); }
             var releasedId = player.ActiveBeamEntityId;
             StopBeam(player, serverTick, EntityExitReason.Cancelled);
             return Resolve(AbilityResult.Accepted, releasedId, player.Position, player.Aim, player.Position);
         }
 
-        if (command.AbilityId != 6 && player.ActiveBeamEntityId != 0)
+        if (command.AbilityId != AbilityCatalog.ArcaneBeamId && player.ActiveBeamEntityId != 0)
         {
             StopBeam(player, serverTick, EntityExitReason.Cancelled);
         }
@@ -71,14 +71,14 @@ public sealed partial class DungeonSimulation
             return Resolve(AbilityResult.Cooldown, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero);
         }
 
-        if (command.AbilityId == 6 && player.ActiveBeamEntityId != 0)
+        if (command.AbilityId == AbilityCatalog.ArcaneBeamId && player.ActiveBeamEntityId != 0)
         {
             return Resolve(AbilityResult.AlreadyActive, player.ActiveBeamEntityId, player.Position, player.Aim, player.Position);
         }
 
-        var manaCost = definition.ManaCost * 600;
-        if (command.AbilityId == 5 && player.HasRune(RuneKind.ZephyrStep)) { manaCost = 0; }
-        if (command.AbilityId == 6)
+        var manaCost = definition.ManaCost * AbilityCatalog.ManaScale;
+        if (command.AbilityId == AbilityCatalog.FlameDashId && player.HasRune(RuneKind.ZephyrStep)) { manaCost = 0; }
+        if (command.AbilityId == AbilityCatalog.ArcaneBeamId)
         {
             if (player.ManaFixed <= 0) { return Resolve(AbilityResult.InsufficientMana, 0, NetVector2.Zero, NetVector2.Zero, NetVector2.Zero); }
         }
@@ -88,7 +88,7 @@ public sealed partial class DungeonSimulation
         }
 
         player.ManaFixed -= manaCost;
-        var cooldownTicks = command.AbilityId == 5 && player.HasRune(RuneKind.BlinkStep) ? 360u : definition.CooldownTicks;
+        var cooldownTicks = command.AbilityId == AbilityCatalog.FlameDashId && player.HasRune(RuneKind.BlinkStep) ? FlameDashAbilityConfig.RuneCooldownTicks : definition.CooldownTicks;
         player.SetCooldown(command.AbilityId, serverTick + cooldownTicks);
         var direction = command.Aim.LengthSquared >= 0.25f
             ? command.Aim.Normalized()
@@ -105,33 +105,33 @@ public sealed partial class DungeonSimulation
 
         switch (command.AbilityId)
         {
-            case 1:
+            case AbilityCatalog.PrimaryId:
                 spawnedEntityId = NextAbilityEntityId();
-                direction = ProjectileDispersion.Apply(direction, 1_450f, RunId, PlayerEntityId(player.PeerId), command.Sequence, true).Direction;
+                direction = ProjectileDispersion.Apply(direction, PrimaryAbilityConfig.ProjectileSpeed, RunId, PlayerEntityId(player.PeerId), command.Sequence, true).Direction;
                 origin = castOrigin;
                 var primaryProjectile = new ProjectileState(
                     spawnedEntityId,
                     player.PeerId,
                     true,
                     origin,
-                    direction * 1_450f,
+                    direction * PrimaryAbilityConfig.ProjectileSpeed,
                     1_135f,
-                    12f,
-                    22,
+                    PrimaryAbilityConfig.ProjectileRadius,
+                    PrimaryAbilityConfig.Damage,
                     player.HasRune(RuneKind.Primary) ? (ushort)204 :
                         player.HasRune(RuneKind.PiercingSpark) ? (ushort)207 :
                         player.HasRune(RuneKind.Markstone) ? (ushort)213 :
                         player.HasRune(RuneKind.SeekerBolt) ? (ushort)225 :
                         player.HasRune(RuneKind.FrostBolt) ? (ushort)219 :
                         player.HasRune(RuneKind.Contagion) ? (ushort)228 :
-                        (ushort)100,
-                    1,
+                        PrimaryAbilityConfig.VisualId,
+                    AbilityCatalog.PrimaryId,
                     serverTick,
                     MagicDamageCategory.Normal,
                     true,
-                    player.HasRune(RuneKind.FrostBolt) ? RuneCrafting.ScaleTicks(72, player.SocketPotency(1)) : 0,
+                    player.HasRune(RuneKind.FrostBolt) ? RuneCrafting.ScaleTicks(RuneLevelOneConfig.FrostBoltSlowTicks, player.SocketPotency(1)) : 0,
                     false,
-                    player.HasRune(RuneKind.PiercingSpark) ? 2 : 0,
+                    player.HasRune(RuneKind.PiercingSpark) ? RuneLevelOneConfig.PiercingSparkExtraTargets : 0,
                     0,
                     0f,
                     player.HasRune(RuneKind.SeekerBolt) ? player.SocketPotency(1) : 0f);
@@ -142,7 +142,7 @@ public sealed partial class DungeonSimulation
                 }
                 clientTarget = origin + direction * 1_135f;
                 break;
-            case 2:
+            case AbilityCatalog.ShieldId:
                 player.ShieldRuneActive = player.HasRune(RuneKind.Aegis);
                 player.ShieldPulseWardActive = player.HasRune(RuneKind.PulseWard);
                 player.ShieldBulwarkActive = player.HasRune(RuneKind.Bulwark);
@@ -150,17 +150,17 @@ public sealed partial class DungeonSimulation
                 var shieldPotency = player.SocketPotency(2);
                 player.ShieldEndsAtTick = serverTick +
                     (player.ShieldRuneActive || player.ShieldBulwarkActive
-                        ? RuneCrafting.ScaleTicks(390, shieldPotency)
-                        : 300);
+                        ? RuneCrafting.ScaleTicks(RuneLevelOneConfig.AegisDurationTicks, shieldPotency)
+                        : ShieldAbilityConfig.DurationTicks);
                 if (player.ShieldPulseWardActive)
                 {
-                    var wardRadius = RuneCrafting.ScaleLength(150f, shieldPotency);
+                    var wardRadius = RuneCrafting.ScaleLength(RuneLevelOneConfig.PulseWardRadius, shieldPotency);
                     foreach (var candidate in _creatures.Values)
                     {
                         if (candidate.State != CreatureAiState.Dead && (candidate.Position - player.Position).LengthSquared <= wardRadius * wardRadius)
                         {
-                            candidate.Impulse = ImpulseField.Clamp(candidate.Impulse + (candidate.Position - player.Position).Normalized() * (RuneCrafting.ScaleLength(110f, shieldPotency) * 6.5f));
-                            candidate.SlowEndsAtTick = serverTick + RuneCrafting.ScaleTicks(110, shieldPotency);
+                            candidate.Impulse = ImpulseField.Clamp(candidate.Impulse + (candidate.Position - player.Position).Normalized() * (RuneCrafting.ScaleLength(RuneLevelOneConfig.PulseWardPushDistance, shieldPotency) * RuneLevelOneConfig.PushSpeedPerPixel));
+                            candidate.SlowEndsAtTick = serverTick + RuneCrafting.ScaleTicks(RuneLevelOneConfig.PulseWardSlowTicks, shieldPotency);
                             candidate.ApplyVulnerability(player.PeerId, serverTick, shieldPotency, HunterDashCooldownTicks);
                         }
                     }
@@ -172,8 +172,8 @@ public sealed partial class DungeonSimulation
                             var offset = opponent.Position - player.Position;
                             if (offset.LengthSquared <= wardRadius * wardRadius && offset.LengthSquared >= 0.01f)
                             {
-                                opponent.Impulse += offset.Normalized() * RuneCrafting.ScaleLength(110f, shieldPotency) * 0.7f * 6.5f;
-                                opponent.ApplySlow(serverTick, (uint)Math.Max(1f, MathF.Round(RuneCrafting.ScaleTicks(110, shieldPotency) * 0.6f)));
+                                opponent.Impulse += offset.Normalized() * RuneCrafting.ScaleLength(RuneLevelOneConfig.PulseWardPushDistance, shieldPotency) * PvpBalanceConfig.DisplacementMultiplier * RuneLevelOneConfig.PushSpeedPerPixel;
+                                opponent.ApplySlow(serverTick, (uint)Math.Max(1f, MathF.Round(RuneCrafting.ScaleTicks(RuneLevelOneConfig.PulseWardSlowTicks, shieldPotency) * PvpBalanceConfig.ControlDurationMultiplier)));
                             }
                         }
                     }
@@ -181,21 +181,21 @@ public sealed partial class DungeonSimulation
                 foreach (var ally in _players.Values)
                 {
                     if (ally.PeerId == player.PeerId || !ally.IsAlive || (_dungeonKind == DungeonKind.Pvp && ally.Team != player.Team)) { continue; }
-                    if ((ally.Position - player.Position).LengthSquared <= 220f * 220f) { ally.ApplyAllyShield(serverTick); }
+                    if ((ally.Position - player.Position).LengthSquared <= ShieldAbilityConfig.AllyRadius * ShieldAbilityConfig.AllyRadius) { ally.ApplyAllyShield(serverTick); }
                 }
                 clientTarget = player.Position;
                 break;
-            case 3:
+            case AbilityCatalog.FireNovaId:
                 clientTarget = ClipGroundTarget(castOrigin, command.TargetPosition, direction);
                 spawnedEntityId = NextAbilityEntityId();
-                _groundAreas.Add(spawnedEntityId, new GroundAreaState(spawnedEntityId, player.PeerId, clientTarget, serverTick, serverTick + 18, player.HasRune(RuneKind.IceNova), player.HasRune(RuneKind.VolcanicNova), player.HasRune(RuneKind.SparkNova), player.HasRune(RuneKind.ChainNova), player.HasRune(RuneKind.VortexNova), player.SocketPotency(3)));
+                _groundAreas.Add(spawnedEntityId, new GroundAreaState(spawnedEntityId, player.PeerId, clientTarget, serverTick, serverTick + FireNovaAbilityConfig.TelegraphTicks, player.HasRune(RuneKind.IceNova), player.HasRune(RuneKind.VolcanicNova), player.HasRune(RuneKind.SparkNova), player.HasRune(RuneKind.ChainNova), player.HasRune(RuneKind.VortexNova), player.SocketPotency(3)));
                 _groundAreaOrderDirty = true;
                 origin = clientTarget;
                 break;
-            case 4:
+            case AbilityCatalog.InfernoVolleyId:
                 spawnedEntityId = NextAbilityEntityId();
                 player.UltimateCastEntityId = spawnedEntityId;
-                player.UltimateEndsAtTick = serverTick + 360;
+                player.UltimateEndsAtTick = serverTick + InfernoVolleyAbilityConfig.DurationTicks;
                 player.NextUltimateShotTick = serverTick;
                 player.UltimateShotsFired = 0;
                 player.UltimateSeed = Mix32(RunId ^ PlayerEntityId(player.PeerId) ^ command.Sequence);
@@ -214,11 +214,11 @@ public sealed partial class DungeonSimulation
                 player.UltimateHunterActive = player.HasRune(RuneKind.HunterStar);
                 if (player.HasRune(RuneKind.Inferno))
                 {
-                    player.UltimateEndsAtTick = serverTick + RuneCrafting.ScaleTicks(420, player.SocketPotency(4));
+                    player.UltimateEndsAtTick = serverTick + RuneCrafting.ScaleTicks(RuneLevelOneConfig.InfernoDurationTicks, player.SocketPotency(4));
                     player.NextUltimateShotTick = serverTick;
                 }
-                var ultimateEffectiveTotalShots = player.HasRune(RuneKind.MeteorFall) ? (byte)5 : player.HasRune(RuneKind.SunLance) ? (byte)7 : player.HasRune(RuneKind.Inferno) ? (byte)13 : (byte)10;
-                var ultimateEffectiveFireIntervalTicks = player.HasRune(RuneKind.MeteorFall) ? 72u : player.HasRune(RuneKind.SunLance) ? 60u : player.HasRune(RuneKind.Inferno) ? 32u : 36u;
+                var ultimateEffectiveTotalShots = player.HasRune(RuneKind.MeteorFall) ? RuneLevelOneConfig.MeteorFallShotCount : player.HasRune(RuneKind.SunLance) ? RuneLevelOneConfig.SunLanceShotCount : player.HasRune(RuneKind.Inferno) ? RuneLevelOneConfig.InfernoShotCount : InfernoVolleyAbilityConfig.ShotCount;
+                var ultimateEffectiveFireIntervalTicks = player.HasRune(RuneKind.MeteorFall) ? RuneLevelOneConfig.MeteorFallShotIntervalTicks : player.HasRune(RuneKind.SunLance) ? 60u : player.HasRune(RuneKind.Inferno) ? RuneLevelOneConfig.InfernoShotIntervalTicks : InfernoVolleyAbilityConfig.ShotIntervalTicks;
                 var ultimateEffectiveDurationTicks = (uint)((ultimateEffectiveTotalShots - 1u) * ultimateEffectiveFireIntervalTicks) + 1u;
                 var ultimateShotsEnd = serverTick + ultimateEffectiveDurationTicks;
                 if (IsAtOrAfter(ultimateShotsEnd, player.UltimateEndsAtTick))
@@ -227,24 +227,24 @@ public sealed partial class DungeonSimulation
                 }
                 clientTarget = player.Position;
                 break;
-            case 5:
+            case AbilityCatalog.FlameDashId:
                 player.DashDirection = direction;
-                var blinkDistance = player.HasRune(RuneKind.BlinkStep) ? 600f : 300f;
+                var blinkDistance = player.HasRune(RuneKind.BlinkStep) ? 600f : FlameDashAbilityConfig.Distance;
                 player.DashSpeedMultiplier = player.HasRune(RuneKind.BlinkStep) ? 2f : 1f;
                 player.DashRemaining = blinkDistance;
-                player.DashEndsAtTick = serverTick + 9;
+                player.DashEndsAtTick = serverTick + FlameDashAbilityConfig.DurationTicks;
                 clientTarget = player.Position + direction * blinkDistance;
                 break;
-            case 6:
+            case AbilityCatalog.ArcaneBeamId:
                 spawnedEntityId = NextAbilityEntityId();
                 player.Aim = direction;
                 player.LastAimInputTick = serverTick;
                 player.ActiveBeamEntityId = spawnedEntityId;
-                player.NextBeamPulseTick = serverTick + Math.Max(1u, 5u - rewindTicks);
-                var actualEnd = castOrigin + direction * 35f;
+                player.NextBeamPulseTick = serverTick + Math.Max(1u, ArcaneBeamAbilityConfig.PulseIntervalTicks - rewindTicks);
+                var actualEnd = castOrigin + direction * ArcaneBeamAbilityConfig.MuzzleOffset;
                 origin = actualEnd;
                 _beams.Add(spawnedEntityId, new BeamState(spawnedEntityId, player.PeerId, actualEnd, direction, serverTick, player.HasRune(RuneKind.Beam), player.HasRune(RuneKind.PrismBeam), player.HasRune(RuneKind.FocusPrism), player.HasRune(RuneKind.SiphonBeam), player.HasRune(RuneKind.TridentBeam), rewindTicks > 0 ? command.ViewServerTick : 0));
-                clientTarget = actualEnd + direction * 440f;
+                clientTarget = actualEnd + direction * ArcaneBeamAbilityConfig.Range;
                 break;
         }
 
@@ -397,9 +397,9 @@ public sealed partial class DungeonSimulation
         if (_runStartedAtTick == 0) { return; }
         var elapsed = serverTick - _runStartedAtTick;
         DungeonStageSlot target =
-            elapsed >= 16_200 ? DungeonStageSlot.Inferno :
+            elapsed >= EvolvingDungeonCatalog.OvertimeStartsAtTick ? DungeonStageSlot.Inferno :
             elapsed >= 10_800 ? DungeonStageSlot.StageThree :
-            elapsed >= 5_400 ? DungeonStageSlot.StageTwo :
+            elapsed >= EvolvingDungeonCatalog.StageDurationTicks ? DungeonStageSlot.StageTwo :
             DungeonStageSlot.StageOne;
         if (_dungeonKind != DungeonKind.Target && target > _currentStage) { BeginTimedStage(target, serverTick); }
         PullNextWaveForward(serverTick);
@@ -434,7 +434,7 @@ public sealed partial class DungeonSimulation
                 nextTick = releaseTick;
             }
         }
-        if (hasNext && occupiedMonsters <= 6) { _scheduledGroupReleaseTicks[nextGroup] = serverTick; }
+        if (hasNext && occupiedMonsters <= WaveOverlapThreshold) { _scheduledGroupReleaseTicks[nextGroup] = serverTick; }
     }
 
     private void BeginTimedStage(DungeonStageSlot stage, uint serverTick)

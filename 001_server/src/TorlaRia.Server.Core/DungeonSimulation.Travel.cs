@@ -90,7 +90,7 @@ private void BeginTimedRun(DungeonKind kind, DungeonAttemptKind attempt, uint se
     _completionReason = DungeonCompletionReason.None;
     _currentStage = DungeonStageSlot.StageOne;
     _runStartedAtTick = serverTick;
-    _runEndsAtTick = serverTick + 21600u;
+    _runEndsAtTick = serverTick + EvolvingDungeonCatalog.RunDurationTicks;
     _nextHazardTick = serverTick + 120u;
     _hazardSequence = 0;
     _pressureStartedTick = 0;
@@ -115,7 +115,7 @@ private void ScheduleStage(DungeonStageSlot stage, uint firstReleaseTick)
         if (_scheduledGroups.Add(groupId))
         {
             _scheduledGroupReleaseTicks[groupId] = firstReleaseTick + offset;
-            offset += 1080u;
+            offset += EvolvingDungeonCatalog.TimedWaveIntervalTicks;
         }
     }
 }
@@ -331,7 +331,7 @@ private static uint ResolveRewindTicks(uint requestedTick, uint currentTick)
         return 0;
     }
 
-    return Math.Min(9u, currentTick - requestedTick);
+    return Math.Min(MaxLagCompensationTicks, currentTick - requestedTick);
 }
 
 private bool TryGetHistoryFrame(uint requestedTick, uint currentTick, out LagHistoryFrame frame)
@@ -377,7 +377,7 @@ private bool TryFindHistoricalUltimateTarget(
         return false;
     }
 
-    const float range = 950f;
+    const float range = InfernoVolleyAbilityConfig.ProjectileRange;
     var maxDistanceSquared = range * range;
     var found = false;
     for (var i = 0; i < frame.CreatureCount; ++i)
@@ -492,7 +492,7 @@ private bool CatchUpPrimaryProjectile(
             projectile.RecordHit(creatureHit.EntityId);
             projectile.PiercesRemaining--;
             projectile.Damage = (ushort)Math.Max(1,
-                MathF.Round(projectile.Damage * 0.82f));
+                MathF.Round(projectile.Damage * RuneLevelOneConfig.PiercingSparkDamageMultiplier));
             projectile.Position = point + projectile.Velocity.Normalized()
                 * 2f;
             projectile.RemainingRange = MathF.Max(
@@ -541,8 +541,8 @@ private void ApplyHistoricalPrimaryHit(
     CreatureState creature,
     uint serverTick)
 {
-    var proximity = Math.Clamp(projectile.RemainingRange / 1100f, 0f, 1f);
-    var damage = (ushort)Math.Max(1, MathF.Round(projectile.Damage * (1f + (0.5f * proximity))));
+    var proximity = Math.Clamp(projectile.RemainingRange / PrimaryAbilityConfig.ProjectileRange, 0f, 1f);
+    var damage = (ushort)Math.Max(1, MathF.Round(projectile.Damage * (1f + (PrimaryAbilityConfig.BaseProximityDamageBonus * proximity))));
     var dot = creature.IsDamageOverTimeAt(serverTick);
     DamageCreature(creature, projectile.EntityId, damage, serverTick, abilityId: projectile.AbilityId,
         damageKind: DamageKind.Normal, damageFlags: dot ? CombatEventFlags.AppliedDamageOverTime : CombatEventFlags.None, source: owner,
@@ -554,7 +554,7 @@ private void ApplyHistoricalPrimaryHit(
     }
     if (owner?.HasRune(RuneKind.FrostBolt) == true)
     {
-        creature.SlowEndsAtTick = serverTick + RuneCrafting.ScaleTicks(72, owner.SocketPotency(1));
+        creature.SlowEndsAtTick = serverTick + RuneCrafting.ScaleTicks(RuneLevelOneConfig.FrostBoltSlowTicks, owner.SocketPotency(1));
     }
     ApplyPrimaryCreaturePush(creature, projectile, owner, proximity);
 }
@@ -567,14 +567,14 @@ private void ApplyPrimaryCreaturePush(
         return;
     }
 
-    var push = 18f * proximity;
+    var push = PrimaryAbilityConfig.BaseProximityPushDistance * proximity;
     if (owner?.HasRune(RuneKind.Primary) == true)
     {
-        push += RuneCrafting.ScaleLength(30f, owner.SocketPotency(1));
+        push += RuneCrafting.ScaleLength(RuneLevelOneConfig.PrimaryPushDistance, owner.SocketPotency(1));
     }
-    var resistance = IsFinalTargetBoss(creature.Slot.Archetype) ? 0f
+    var resistance = IsFinalTargetBoss(creature.Slot.Archetype) ? PrimaryAbilityConfig.FinalBossPushMultiplier
         : creature.Rank == CreatureRank.Boss
-        ? 0.35f : 1f;
+        ? PrimaryAbilityConfig.BossPushMultiplier : 1f;
     push *= resistance;
     if (push > 0)
         creature.Position = GridCollision.MoveCircle(
@@ -589,12 +589,12 @@ private NetVector2 ClipGroundTarget(NetVector2 origin, NetVector2 requested, Net
     var delta = requested - origin;
     if (!delta.IsFinite || delta.LengthSquared < 0.0001f)
     {
-        delta = fallbackDirection * 700f;
+        delta = fallbackDirection * FireNovaAbilityConfig.CastRange;
     }
 
-    if (delta.Length > 700f)
+    if (delta.Length > FireNovaAbilityConfig.CastRange)
     {
-        delta = delta.Normalized() * 700f;
+        delta = delta.Normalized() * FireNovaAbilityConfig.CastRange;
     }
 
     var candidate = origin + delta;

@@ -9,8 +9,8 @@ public sealed partial class DungeonSimulation
 {
 	private void ApplyPvpChainNovaArcs(DungeonSimulation.GroundAreaState area, float areaRadius, uint serverTick, DungeonSimulation.PlayerState owner)
 	{
-		ushort damage = (ushort)System.Math.Max(1f, System.MathF.Round(NovaInitialDamage(area) * 0.6f));
-		foreach (DungeonSimulation.PlayerState target in System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Take(System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(_players.Values, (DungeonSimulation.PlayerState value) => value.IsAlive && value.Team != owner.Team && (value.Position - area.Position).LengthSquared <= (areaRadius + 21f) * (areaRadius + 21f)), (DungeonSimulation.PlayerState value) => (value.Position - area.Position).LengthSquared), (DungeonSimulation.PlayerState value) => value.PeerId), 4)))
+		ushort damage = (ushort)System.Math.Max(1f, System.MathF.Round(NovaInitialDamage(area) * RuneLevelOneConfig.ChainNovaDamageMultiplier));
+		foreach (DungeonSimulation.PlayerState target in System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Take(System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(_players.Values, (DungeonSimulation.PlayerState value) => value.IsAlive && value.Team != owner.Team && (value.Position - area.Position).LengthSquared <= (areaRadius + 21f) * (areaRadius + 21f)), (DungeonSimulation.PlayerState value) => (value.Position - area.Position).LengthSquared), (DungeonSimulation.PlayerState value) => value.PeerId), RuneLevelOneConfig.ChainNovaExtraTargets)))
 		{
 			DamagePlayer(target, area.EntityId, damage, serverTick, 3, DamageKind.Normal, owner.PeerId, new TorlaRia.Shared.Gameplay.MagicDamageRequest(damage, TorlaRia.Shared.Gameplay.MagicDamageCategory.DamageOverTime, true, true, false));
 			EmitRuneEffect(owner, (ushort)3, RuneEffectKind.Push, area.EntityId, PlayerEntityId(target.PeerId), area.Position, target.Position, serverTick);
@@ -36,8 +36,8 @@ public sealed partial class DungeonSimulation
 			bool hunterCritical = player.HasRune(RuneKind.HunterStar);
 			bool thousandHitRune = player.HasRune(RuneKind.MeteorFall);
 			bool intenseCombustion = player.HasRune(RuneKind.EmberStorm);
-			byte shotCount = (byte)(thousandHitRune ? 5 : (empoweredMeteor ? 7 : (usesThreadedPath ? 13 : 10)));
-			uint interval = (uint)(thousandHitRune ? 72 : (empoweredMeteor ? 60 : (usesThreadedPath ? 32 : 36)));
+			byte shotCount = (byte)(thousandHitRune ? RuneLevelOneConfig.MeteorFallShotCount : (empoweredMeteor ? RuneLevelOneConfig.SunLanceShotCount : (usesThreadedPath ? RuneLevelOneConfig.InfernoShotCount : InfernoVolleyAbilityConfig.ShotCount)));
+			uint interval = (uint)(thousandHitRune ? RuneLevelOneConfig.MeteorFallShotIntervalTicks : (empoweredMeteor ? 60 : (usesThreadedPath ? RuneLevelOneConfig.InfernoShotIntervalTicks : InfernoVolleyAbilityConfig.ShotIntervalTicks)));
 			if (player.UltimateShotsFired >= shotCount || !IsAtOrAfter(serverTick, player.NextUltimateShotTick))
 			{
 				continue;
@@ -65,30 +65,30 @@ public sealed partial class DungeonSimulation
 			if (target != null || pvpTarget != null)
 			{
 				int hardpointIndex = (int)(Mix32(player.UltimateSeed ^ shotIndex) % (uint)UltimateHardpoints.Length);
-				NetVector2 impactPosition = CurrentGeometry.FindNearestWalkable(targetPosition + UltimateHardpoints[hardpointIndex].Normalized() * 46f, 21f);
+				NetVector2 impactPosition = CurrentGeometry.FindNearestWalkable(targetPosition + UltimateHardpoints[hardpointIndex].Normalized() * InfernoVolleyAbilityConfig.MeteorScatterRadius, 21f);
 				float socketPotency = player.SocketPotency(4);
-				float impactRadius = (thousandHitRune ? RuneCrafting.ScaleLength(70f, socketPotency) : 90f);
-				ushort damage = 42;
+				float impactRadius = (thousandHitRune ? RuneCrafting.ScaleLength(RuneLevelOneConfig.MeteorFallBlastRadius, socketPotency) : InfernoVolleyAbilityConfig.BlastRadius);
+				ushort damage = InfernoVolleyAbilityConfig.Damage;
 				if (thousandHitRune)
 				{
-					damage = Math.Max(damage, RuneCrafting.Scale(96, socketPotency));
+					damage = Math.Max(damage, RuneCrafting.Scale(RuneLevelOneConfig.MeteorFallDamage, socketPotency));
 				}
 				if (empoweredMeteor)
 				{
-					damage = Math.Max(damage, RuneCrafting.Scale(68, socketPotency));
+					damage = Math.Max(damage, RuneCrafting.Scale(RuneLevelOneConfig.SunLanceDamage, socketPotency));
 				}
 				if (usesThreadedPath)
 				{
-					damage = Math.Max(damage, RuneCrafting.Scale(42, socketPotency));
+					damage = Math.Max(damage, RuneCrafting.Scale(RuneLevelOneConfig.InfernoProjectileDamage, socketPotency));
 				}
 				if (hunterCritical)
 				{
-					damage = (ushort)System.MathF.Round(damage * (1f + (float)player.HunterCriticalStacks * 0.12f * socketPotency));
+					damage = (ushort)System.MathF.Round(damage * (1f + (float)player.HunterCriticalStacks * RuneLevelOneConfig.HunterDamagePerStackMultiplier * socketPotency));
 				}
 				uint meteorId = NextAbilityEntityId();
-				_meteorStrikes.Add(meteorId, new DungeonSimulation.MeteorStrikeState(meteorId, player.PeerId, impactPosition, impactRadius, damage, thousandHitRune ? (ushort)222 : (empoweredMeteor ? (ushort)211 : (usesThreadedPath ? (ushort)205 : (hunterCritical ? (ushort)217 : (intenseCombustion ? (ushort)229 : AbilityCatalog.InfernoVolley.VisualId)))), serverTick, serverTick + 24, player.HasRune(RuneKind.Inferno), hunterCritical ? ((int)System.MathF.Round(30f * socketPotency)) : 0));
+				_meteorStrikes.Add(meteorId, new DungeonSimulation.MeteorStrikeState(meteorId, player.PeerId, impactPosition, impactRadius, damage, thousandHitRune ? (ushort)222 : (empoweredMeteor ? (ushort)211 : (usesThreadedPath ? (ushort)205 : (hunterCritical ? (ushort)217 : (intenseCombustion ? (ushort)229 : AbilityCatalog.InfernoVolley.VisualId)))), serverTick, serverTick + InfernoVolleyAbilityConfig.MeteorFallTicks, player.HasRune(RuneKind.Inferno), hunterCritical ? ((int)System.MathF.Round(RuneLevelOneConfig.HunterCriticalChanceBonus * socketPotency)) : 0));
 				_entityRunes[meteorId] = player.Socket(4);
-				EmitRuneEffect(player, (ushort)4, RuneEffectKind.Cast, PlayerEntityId(player.PeerId), meteorId, player.Position, impactPosition, serverTick, impactRadius, 24u);
+				EmitRuneEffect(player, (ushort)4, RuneEffectKind.Cast, PlayerEntityId(player.PeerId), meteorId, player.Position, impactPosition, serverTick, impactRadius, InfernoVolleyAbilityConfig.MeteorFallTicks);
 			}
 		}
 	}
@@ -123,9 +123,9 @@ public sealed partial class DungeonSimulation
 		DungeonSimulation.PlayerState owner = _players.GetValueOrDefault(meteor.OwnerPeerId);
 		EmitRuneEffect(owner, (ushort)4, RuneEffectKind.Explosion, meteor.EntityId, 0u, meteor.Position, meteor.Position, serverTick, meteor.Radius);
 		float socketPotency = owner?.SocketPotency(4) ?? 1f;
-		uint stunEndsAtTick = serverTick + 90;
-		float coreRadius = meteor.Radius * 0.45f;
-		ushort edgeDamage = (ushort)System.Math.Max(1f, System.MathF.Round((float)(int)meteor.Damage * 0.5f));
+		uint stunEndsAtTick = serverTick + InfernoVolleyAbilityConfig.StunTicks;
+		float coreRadius = meteor.Radius * InfernoVolleyAbilityConfig.MeteorCoreFraction;
+		ushort edgeDamage = (ushort)System.Math.Max(1f, System.MathF.Round((float)(int)meteor.Damage * InfernoVolleyAbilityConfig.BlastDamageMultiplier));
 		if (_dungeonKind == DungeonKind.Pvp && owner != null)
 		{
 			foreach (DungeonSimulation.PlayerState target in _players.Values.OrderBy((DungeonSimulation.PlayerState value) => value.PeerId))
@@ -140,7 +140,7 @@ public sealed partial class DungeonSimulation
 				{
 					bool inCore = offset.LengthSquared <= (coreRadius + 21f) * (coreRadius + 21f);
 					bool burning = inCore && target.IsDamageOverTimeAt(serverTick);
-					ushort damage = (inCore ? (burning ? System.Math.Max(meteor.Damage, meteor.AppliesRuneTimedDamage ? RuneCrafting.Scale(62, socketPotency) : (ushort)63) : meteor.Damage) : edgeDamage);
+					ushort damage = (inCore ? (burning ? System.Math.Max(meteor.Damage, meteor.AppliesRuneTimedDamage ? RuneCrafting.Scale(RuneLevelOneConfig.InfernoComboDamage, socketPotency) : InfernoVolleyAbilityConfig.DamageOverTimeComboDamage) : meteor.Damage) : edgeDamage);
 					DamagePlayer(target, meteor.EntityId, damage, serverTick, 4, DamageKind.Normal, owner.PeerId, new TorlaRia.Shared.Gameplay.MagicDamageRequest(damage, burning ? TorlaRia.Shared.Gameplay.MagicDamageCategory.DamageOverTime : TorlaRia.Shared.Gameplay.MagicDamageCategory.Normal, true, burning, false, meteor.CriticalChanceBonus), suppressRuneTriggers: false, inCore ? DeathImpactProfile.Crushing : DeathImpactProfile.Standard);
 					if (!target.IsAlive)
 					{
@@ -148,17 +148,17 @@ public sealed partial class DungeonSimulation
 					}
 					if (inCore && meteor.AppliesRuneTimedDamage)
 					{
-						target.ApplyDamageOverTime(meteor.EntityId, meteor.OwnerPeerId, serverTick, RuneCrafting.Scale(5, socketPotency));
+						target.ApplyDamageOverTime(meteor.EntityId, meteor.OwnerPeerId, serverTick, RuneCrafting.Scale(RuneLevelOneConfig.InfernoDamageOverTime, socketPotency));
 					}
 					if (owner.HasRune(RuneKind.EmberStorm))
 					{
-						target.ApplyDamageOverTime(meteor.EntityId, meteor.OwnerPeerId, serverTick, RuneCrafting.Scale(8, socketPotency));
-						target.ApplyVulnerability(owner.PeerId, serverTick, socketPotency, 150u);
+						target.ApplyDamageOverTime(meteor.EntityId, meteor.OwnerPeerId, serverTick, RuneCrafting.Scale(RuneLevelOneConfig.EmberStormDamageOverTime, socketPotency));
+						target.ApplyVulnerability(owner.PeerId, serverTick, socketPotency, RuneLevelOneConfig.EmberStormVulnerableTicks);
 					}
 					target.ApplyHardControl(serverTick, 54u);
 					if (offset.LengthSquared > 0.01f)
 					{
-						target.Impulse += offset.Normalized() * 60f * 0.7f * 6.5f;
+						target.Impulse += offset.Normalized() * InfernoVolleyAbilityConfig.BlastPushDistance * PvpBalanceConfig.DisplacementMultiplier * RuneLevelOneConfig.PushSpeedPerPixel;
 					}
 				}
 			}
@@ -180,7 +180,7 @@ public sealed partial class DungeonSimulation
 			}
 			bool inCore = distanceSquared <= (coreRadius + creature.Radius) * (coreRadius + creature.Radius);
 			bool burning = creature.IsDamageOverTimeAt(serverTick);
-			ushort amount = (inCore ? (burning ? System.Math.Max(meteor.Damage, meteor.AppliesRuneTimedDamage ? RuneCrafting.Scale(62, socketPotency) : (ushort)63) : meteor.Damage) : edgeDamage);
+			ushort amount = (inCore ? (burning ? System.Math.Max(meteor.Damage, meteor.AppliesRuneTimedDamage ? RuneCrafting.Scale(RuneLevelOneConfig.InfernoComboDamage, socketPotency) : InfernoVolleyAbilityConfig.DamageOverTimeComboDamage) : meteor.Damage) : edgeDamage);
 			DamageCreature(creature, meteor.EntityId, amount, serverTick, 4, DamageKind.Normal, (inCore && burning) ? CombatEventFlags.AppliedDamageOverTime : CombatEventFlags.None, owner, new TorlaRia.Shared.Gameplay.MagicDamageRequest(amount, (inCore && burning) ? TorlaRia.Shared.Gameplay.MagicDamageCategory.DamageOverTime : TorlaRia.Shared.Gameplay.MagicDamageCategory.Normal, true, inCore && burning, false, meteor.CriticalChanceBonus), suppressRuneTriggers: false, inCore ? DeathImpactProfile.Crushing : DeathImpactProfile.Standard);
 			if (creature.State == CreatureAiState.Dead)
 			{
@@ -189,12 +189,12 @@ public sealed partial class DungeonSimulation
 			creature.StunEndsAtTick = stunEndsAtTick;
 			if (inCore && meteor.AppliesRuneTimedDamage)
 			{
-				creature.ApplyDamageOverTime(meteor.EntityId, meteor.OwnerPeerId, serverTick, RuneCrafting.Scale(5, socketPotency));
+				creature.ApplyDamageOverTime(meteor.EntityId, meteor.OwnerPeerId, serverTick, RuneCrafting.Scale(RuneLevelOneConfig.InfernoDamageOverTime, socketPotency));
 			}
 			if (owner?.HasRune(RuneKind.EmberStorm) == true)
 			{
-				creature.ApplyDamageOverTime(meteor.EntityId, meteor.OwnerPeerId, serverTick, RuneCrafting.Scale(8, socketPotency));
-				creature.ApplyVulnerability(meteor.OwnerPeerId, serverTick, socketPotency, 150u);
+				creature.ApplyDamageOverTime(meteor.EntityId, meteor.OwnerPeerId, serverTick, RuneCrafting.Scale(RuneLevelOneConfig.EmberStormDamageOverTime, socketPotency));
+				creature.ApplyVulnerability(meteor.OwnerPeerId, serverTick, socketPotency, RuneLevelOneConfig.EmberStormVulnerableTicks);
 			}
 		}
 		ApplyRadialImpulse(meteor.Position, meteor.Radius, 390f, includePlayers: false, serverTick);
@@ -254,18 +254,18 @@ public sealed partial class DungeonSimulation
 			{
 				continue;
 			}
-			if (!caster.IsAlive || Elapsed(caster.LastAimInputTick, serverTick) >= 15)
+			if (!caster.IsAlive || Elapsed(caster.LastAimInputTick, serverTick) >= ArcaneBeamAbilityConfig.StaleAimTicks)
 			{
 				StopBeam(caster, serverTick, EntityExitReason.Cancelled);
 				continue;
 			}
-			if (caster.ManaFixed < 80)
+			if (caster.ManaFixed < ArcaneBeamAbilityConfig.ManaDrainFixedPerTick)
 			{
 				caster.ManaFixed = 0;
 				StopBeam(caster, serverTick, EntityExitReason.ManaDepleted);
 				continue;
 			}
-			caster.ManaFixed -= 80;
+			caster.ManaFixed -= ArcaneBeamAbilityConfig.ManaDrainFixedPerTick;
 			if (!_beams.TryGetValue(caster.ActiveBeamEntityId, out var beam))
 			{
 				caster.ActiveBeamEntityId = 0u;
@@ -273,9 +273,9 @@ public sealed partial class DungeonSimulation
 			}
 			beam.Direction = caster.Aim;
 			beam.Position = BeamMuzzlePosition(caster);
-			NetVector2 beamEnd = beam.Position + beam.Direction * 440f;
-			float blockedFraction = TorlaRia.Shared.Gameplay.GridCollision.SegmentHitsBlocked(CurrentGeometry, beam.Position, beamEnd, 8f, out var wallFraction) ? wallFraction : 1f;
-			beam.Extent = 440f * blockedFraction;
+			NetVector2 beamEnd = beam.Position + beam.Direction * ArcaneBeamAbilityConfig.Range;
+			float blockedFraction = TorlaRia.Shared.Gameplay.GridCollision.SegmentHitsBlocked(CurrentGeometry, beam.Position, beamEnd, ArcaneBeamAbilityConfig.Radius, out var wallFraction) ? wallFraction : 1f;
+			beam.Extent = ArcaneBeamAbilityConfig.Range * blockedFraction;
 			beam.TargetEntityId = 0u;
 			if (!IsAtOrAfter(serverTick, caster.NextBeamPulseTick))
 			{
@@ -288,14 +288,14 @@ public sealed partial class DungeonSimulation
 			CreatureState closestCreature = null;
 			float closestFraction = float.MaxValue;
 			float socketPotency = caster.SocketPotency(6);
-			ushort pulseDamage = (rapidStacking ? ((ushort)(2 + (int)System.MathF.Round(caster.BeamRuneStacks / 3 * socketPotency))) : ((ushort)2));
+			ushort pulseDamage = (rapidStacking ? ((ushort)(ArcaneBeamAbilityConfig.PulseDamage + (int)System.MathF.Round(caster.BeamRuneStacks / RuneLevelOneConfig.BeamStacksPerBonusDamage * socketPotency))) : (ArcaneBeamAbilityConfig.PulseDamage));
 			if (_dungeonKind == DungeonKind.Pvp)
 			{
 				NetVector2[] directions = (caster.HasRune(RuneKind.TridentBeam) ? new NetVector2[3]
 				{
 					beam.Direction,
-					Rotate(beam.Direction, -0.28f),
-					Rotate(beam.Direction, 0.28f)
+					Rotate(beam.Direction, -RuneLevelOneConfig.TridentProngAngleRadians),
+					Rotate(beam.Direction, RuneLevelOneConfig.TridentProngAngleRadians)
 				} : new NetVector2[1] { beam.Direction });
 				PlayerState firstPlayerHit = null;
 				for (int j = 0; j < directions.Length; j++)
@@ -303,9 +303,9 @@ public sealed partial class DungeonSimulation
 					NetVector2 branchEnd = ClippedBeamEnd(beam.Position, directions[j]);
 					if (j > 0)
 					{
-						EmitRuneEffect(caster, (ushort)6, RuneEffectKind.PrismBranch, beam.EntityId, 0u, beam.Position, branchEnd, serverTick, 8f);
+						EmitRuneEffect(caster, (ushort)6, RuneEffectKind.PrismBranch, beam.EntityId, 0u, beam.Position, branchEnd, serverTick, ArcaneBeamAbilityConfig.Radius);
 					}
-					ushort branchDamage = ((j == 0) ? pulseDamage : RuneCrafting.Scale((int)System.MathF.Round((float)(int)pulseDamage * 0.55f), socketPotency));
+					ushort branchDamage = ((j == 0) ? pulseDamage : RuneCrafting.Scale((int)System.MathF.Round((float)(int)pulseDamage * RuneLevelOneConfig.TridentProngDamageMultiplier), socketPotency));
 					foreach (DungeonSimulation.PlayerState target in _players.Values.OrderBy((DungeonSimulation.PlayerState value) => (value.Position - beam.Position).LengthSquared).ThenBy((DungeonSimulation.PlayerState value) => value.PeerId))
 					{
 						if (target.IsAlive && target.Team != caster.Team && IsAtOrAfter(serverTick, target.InvulnerableUntilTick) && TorlaRia.Shared.Gameplay.GridCollision.SegmentHitsCircle(beam.Position, branchEnd, target.Position, 29f, out hitFraction))
@@ -327,31 +327,31 @@ public sealed partial class DungeonSimulation
 				if (caster.HasRune(RuneKind.SiphonBeam))
 				{
 					caster.SiphonPulses = (byte)(hitTarget ? (caster.SiphonPulses + 1) : 0);
-					if (caster.SiphonPulses >= 4)
+					if (caster.SiphonPulses >= RuneLevelOneConfig.SiphonBeamPulsesPerHeal)
 					{
 						caster.SiphonPulses = 0;
 						if (caster.Health < caster.MaxHealthValue)
 						{
 							EmitRuneEffect(caster, (ushort)6, RuneEffectKind.HealReturn, beam.EntityId, PlayerEntityId(caster.PeerId), beam.Position + beam.Direction * beam.Extent, caster.Position, serverTick);
 						}
-						HealPlayer(caster, RuneCrafting.Scale(2, socketPotency));
+						HealPlayer(caster, RuneCrafting.Scale(RuneLevelOneConfig.SiphonBeamHeal, socketPotency));
 					}
 				}
 				if (rapidStacking)
 				{
-					caster.BeamRuneStacks = (byte)(hitTarget ? ((byte)Math.Min(10, caster.BeamRuneStacks + 1)) : 0);
+					caster.BeamRuneStacks = (byte)(hitTarget ? ((byte)Math.Min(RuneLevelOneConfig.BeamMaxStacks, caster.BeamRuneStacks + 1)) : 0);
 				}
 				beam.RuneStacks = ((byte)(rapidStacking ? caster.BeamRuneStacks : 0));
 				beam.HistoricalAcquisitionTick = 0u;
-				caster.NextBeamPulseTick += 5u;
+				caster.NextBeamPulseTick += ArcaneBeamAbilityConfig.PulseIntervalTicks;
 				continue;
 			}
 			DungeonSimulation.LagHistoryFrame historyFrame = _lagHistory[0];
 			bool useHistory = beam.HistoricalAcquisitionTick != 0 && TryGetHistoryFrame(beam.HistoricalAcquisitionTick, serverTick, out historyFrame);
 			NetVector2 traceStart = (useHistory ? beam.HistoricalPosition : beam.Position);
 			NetVector2 traceDirection = (useHistory ? beam.HistoricalDirection : beam.Direction);
-			NetVector2 traceEnd = traceStart + traceDirection * 440f;
-			float traceLimit = TorlaRia.Shared.Gameplay.GridCollision.SegmentHitsBlocked(CurrentGeometry, traceStart, traceEnd, 8f, out var traceFraction) ? traceFraction : 1f;
+			NetVector2 traceEnd = traceStart + traceDirection * ArcaneBeamAbilityConfig.Range;
+			float traceLimit = TorlaRia.Shared.Gameplay.GridCollision.SegmentHitsBlocked(CurrentGeometry, traceStart, traceEnd, ArcaneBeamAbilityConfig.Radius, out var traceFraction) ? traceFraction : 1f;
 			if (useHistory)
 			{
 				_creatureSpatialCandidates.Clear();
@@ -366,7 +366,7 @@ public sealed partial class DungeonSimulation
 			else
 			{
 				EnsureCreatureSpatialIndex();
-				_creatureSpatial.QuerySweptSegment(traceStart, traceEnd, 8f, _creatureSpatialCandidates);
+				_creatureSpatial.QuerySweptSegment(traceStart, traceEnd, ArcaneBeamAbilityConfig.Radius, _creatureSpatialCandidates);
 			}
 			foreach (uint candidateId in _creatureSpatialCandidates)
 			{
@@ -382,7 +382,7 @@ public sealed partial class DungeonSimulation
 					creaturePosition = historicalCreaturePose.Position;
 					radius = historicalCreaturePose.Radius;
 				}
-				if (creature.State != CreatureAiState.Dead && TorlaRia.Shared.Gameplay.GridCollision.SegmentHitsCircle(traceStart, traceEnd, creaturePosition, 8f + radius, out creatureHitFraction) && (!(creatureHitFraction > traceLimit + 1E-05f)))
+				if (creature.State != CreatureAiState.Dead && TorlaRia.Shared.Gameplay.GridCollision.SegmentHitsCircle(traceStart, traceEnd, creaturePosition, ArcaneBeamAbilityConfig.Radius + radius, out creatureHitFraction) && (!(creatureHitFraction > traceLimit + 1E-05f)))
 				{
 					bool burning = creature.IsDamageOverTimeAt(serverTick);
 					hitTarget = true;
@@ -400,22 +400,22 @@ public sealed partial class DungeonSimulation
 			}
 			if (caster.HasRune(RuneKind.TridentBeam))
 			{
-				ushort branchDamage = RuneCrafting.Scale((int)System.MathF.Round((float)(int)pulseDamage * 0.55f), socketPotency);
+				ushort branchDamage = RuneCrafting.Scale((int)System.MathF.Round((float)(int)pulseDamage * RuneLevelOneConfig.TridentProngDamageMultiplier), socketPotency);
 				if ((beamEnd - beam.Position).Length > 1f)
 				{
 					for (int side = 0; side < 2; side++)
 					{
-						float angle = (((side == 0) ? (-1f) : 1f) * 0.28f);
+						float angle = (((side == 0) ? (-1f) : 1f) * RuneLevelOneConfig.TridentProngAngleRadians);
 						float cos = System.MathF.Cos(angle);
 						float sin = System.MathF.Sin(angle);
 						NetVector2 branchDirection = new NetVector2(beam.Direction.X * cos - beam.Direction.Y * sin, beam.Direction.X * sin + beam.Direction.Y * cos);
 						NetVector2 branchEnd = ClippedBeamEnd(beam.Position, branchDirection);
-						EmitRuneEffect(caster, (ushort)6, RuneEffectKind.PrismBranch, beam.EntityId, 0u, beam.Position, branchEnd, serverTick, 8f);
+						EmitRuneEffect(caster, (ushort)6, RuneEffectKind.PrismBranch, beam.EntityId, 0u, beam.Position, branchEnd, serverTick, ArcaneBeamAbilityConfig.Radius);
 						EnsureCreatureSpatialIndex();
-						_creatureSpatial.QuerySweptSegment(beam.Position, branchEnd, 8f, _creatureSpatialCandidates);
+						_creatureSpatial.QuerySweptSegment(beam.Position, branchEnd, ArcaneBeamAbilityConfig.Radius, _creatureSpatialCandidates);
 						foreach (uint branchCandidateId in _creatureSpatialCandidates)
 						{
-							if (_creatures.TryGetValue(branchCandidateId, out var branchCreature) && branchCreature.State != CreatureAiState.Dead && TorlaRia.Shared.Gameplay.GridCollision.SegmentHitsCircle(beam.Position, branchEnd, branchCreature.Position, 8f + branchCreature.Radius, out hitFraction))
+							if (_creatures.TryGetValue(branchCandidateId, out var branchCreature) && branchCreature.State != CreatureAiState.Dead && TorlaRia.Shared.Gameplay.GridCollision.SegmentHitsCircle(beam.Position, branchEnd, branchCreature.Position, ArcaneBeamAbilityConfig.Radius + branchCreature.Radius, out hitFraction))
 							{
 								hitTarget = true;
 								closestCreature = closestCreature ?? branchCreature;
@@ -437,30 +437,30 @@ public sealed partial class DungeonSimulation
 			if (caster.HasRune(RuneKind.SiphonBeam))
 			{
 				caster.SiphonPulses = (byte)(hitTarget ? (caster.SiphonPulses + 1) : 0);
-				if (caster.SiphonPulses >= 4)
+				if (caster.SiphonPulses >= RuneLevelOneConfig.SiphonBeamPulsesPerHeal)
 				{
 					caster.SiphonPulses = 0;
 					if (caster.Health < caster.MaxHealthValue)
 					{
 						EmitRuneEffect(caster, (ushort)6, RuneEffectKind.HealReturn, beam.EntityId, PlayerEntityId(caster.PeerId), closestCreature?.Position ?? beam.Position, caster.Position, serverTick);
 					}
-					HealPlayer(caster, RuneCrafting.Scale(2, socketPotency));
+					HealPlayer(caster, RuneCrafting.Scale(RuneLevelOneConfig.SiphonBeamHeal, socketPotency));
 				}
 			}
 			if (rapidStacking)
 			{
-				caster.BeamRuneStacks = (byte)(hitTarget ? ((byte)Math.Min(10, caster.BeamRuneStacks + 1)) : 0);
+				caster.BeamRuneStacks = (byte)(hitTarget ? ((byte)Math.Min(RuneLevelOneConfig.BeamMaxStacks, caster.BeamRuneStacks + 1)) : 0);
 			}
 			beam.RuneStacks = ((byte)(rapidStacking ? caster.BeamRuneStacks : 0));
 			beam.HistoricalAcquisitionTick = 0u;
-			caster.NextBeamPulseTick += 5u;
+			caster.NextBeamPulseTick += ArcaneBeamAbilityConfig.PulseIntervalTicks;
 		}
 	}
 
 	private NetVector2 ClippedBeamEnd(NetVector2 start, NetVector2 direction)
 	{
-		NetVector2 end = start + direction * 440f;
-		if (TorlaRia.Shared.Gameplay.GridCollision.SegmentHitsBlocked(CurrentGeometry, start, end, 8f, out var lowestFraction))
+		NetVector2 end = start + direction * ArcaneBeamAbilityConfig.Range;
+		if (TorlaRia.Shared.Gameplay.GridCollision.SegmentHitsBlocked(CurrentGeometry, start, end, ArcaneBeamAbilityConfig.Radius, out var lowestFraction))
 		{
 			return start + (end - start) * lowestFraction;
 		}

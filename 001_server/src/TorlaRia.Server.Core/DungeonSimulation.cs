@@ -75,7 +75,7 @@ public sealed partial class DungeonSimulation
         for (byte stage = 0; stage < 3; stage++)
         {
             var source = blueprint.Stages[stage];
-            var groupCount = (source.CreatureCount + 30 - 1) / 30;
+            var groupCount = (source.CreatureCount + EvolvingDungeonCatalog.MaxCreaturesPerGroup - 1) / EvolvingDungeonCatalog.MaxCreaturesPerGroup;
             for (var i = 0; i < groupCount; i++)
             {
                 _stageByGroup[(byte)(groupStart + i)] = (DungeonStageSlot)(stage + 1);
@@ -126,7 +126,7 @@ public sealed partial class DungeonSimulation
             slotId++,
             TargetBossGroupId,
             dominantArchetype,
-            _geometry.FindNearestWalkable(bossCenter, CreatureDefinition.For(dominantArchetype).Radius * 1.3f)));
+            _geometry.FindNearestWalkable(bossCenter, CreatureDefinition.For(dominantArchetype).Radius * EvolvingDungeonCatalog.BossRadiusMultiplier)));
 
         var guardCount = EvolvingDungeonCatalog.FinaleGuardCount(finalStage);
         for (var guard = 0; guard < guardCount; guard++)
@@ -145,7 +145,7 @@ public sealed partial class DungeonSimulation
             }
 
             var angle = (2f * MathF.PI * guard) / guardCount;
-            var offset = new NetVector2(MathF.Cos(angle), MathF.Sin(angle)) * 210f;
+            var offset = new NetVector2(MathF.Cos(angle), MathF.Sin(angle)) * EvolvingDungeonCatalog.FinaleGuardRingRadius;
             slots.Add(new SpawnSlotDefinition(
                 slotId++,
                 TargetBossGroupId,
@@ -167,16 +167,16 @@ public sealed partial class DungeonSimulation
         ushort slotId = 0;
         (int Swift, int Brute, int Ranged, int Mage, int Shaman)[] stageCounts =
         {
-            (66, 62, 22, 15, 5),
-            (75, 70, 27, 15, 6),
-            (81, 76, 29, 13, 6)
+            (EclipseTempleContentCatalog.StageOneCrescentHunters, EclipseTempleContentCatalog.StageOneNightBulwarks, EclipseTempleContentCatalog.StageOneVeilSpitters, EclipseTempleContentCatalog.StageOneEclipseWeavers, EclipseTempleContentCatalog.StageOneTwilightCantors),
+            (EclipseTempleContentCatalog.StageTwoCrescentHunters, EclipseTempleContentCatalog.StageTwoNightBulwarks, EclipseTempleContentCatalog.StageTwoVeilSpitters, EclipseTempleContentCatalog.StageTwoEclipseWeavers, EclipseTempleContentCatalog.StageTwoTwilightCantors),
+            (EclipseTempleContentCatalog.StageThreeCrescentHunters, EclipseTempleContentCatalog.StageThreeNightBulwarks, EclipseTempleContentCatalog.StageThreeVeilSpitters, EclipseTempleContentCatalog.StageThreeEclipseWeavers, EclipseTempleContentCatalog.StageThreeTwilightCantors)
         };
         var groupCursor = 0;
         for (var stage = 0; stage < stageCounts.Length; stage++)
         {
             var firstGroup = slots.Count;
             var groupCount = (stageCounts[stage].Swift + stageCounts[stage].Brute + stageCounts[stage].Ranged +
-                              stageCounts[stage].Mage + stageCounts[stage].Shaman + 30 - 1) / 30;
+                              stageCounts[stage].Mage + stageCounts[stage].Shaman + EvolvingDungeonCatalog.MaxCreaturesPerGroup - 1) / EvolvingDungeonCatalog.MaxCreaturesPerGroup;
             for (var slot = 0; slot < groupCount; slot++)
             {
                 _stageByGroup[(byte)(groupCursor + slot)] = (DungeonStageSlot)(stage + 1);
@@ -188,7 +188,7 @@ public sealed partial class DungeonSimulation
             AddStageSlots((byte)stageCounts[stage].Mage, CreatureArchetype.EclipseWeaver, groupCursor, groupCount, centers, slots, ref slotId);
             AddStageSlots((byte)stageCounts[stage].Shaman, CreatureArchetype.TwilightCantor, groupCursor, groupCount, centers, slots, ref slotId);
 
-            var eliteCount = stage switch { 0 => 10, 1 => 15, _ => 20 };
+            var eliteCount = stage switch { 0 => EclipseTempleContentCatalog.StageOneEliteCount, 1 => EclipseTempleContentCatalog.StageTwoEliteCount, _ => EclipseTempleContentCatalog.StageThreeEliteCount };
             var stageSlotCount = slots.Count - firstGroup;
             eliteCount = Math.Min(eliteCount, stageSlotCount);
             for (var elite = 0; elite < eliteCount; elite++)
@@ -247,7 +247,7 @@ public sealed partial class DungeonSimulation
             {
                 var candidate = (byte)(groupStart + offset);
                 var candidatePopulation = slots.Count(value => value.GroupId == candidate);
-                if (candidatePopulation >= 30)
+                if (candidatePopulation >= EvolvingDungeonCatalog.MaxCreaturesPerGroup)
                 {
                     continue;
                 }

@@ -165,9 +165,9 @@ public static class EvolvingDungeonCatalog
 
     public static readonly EditableStageDefinition[] DefaultStages =
     [
-        new(30, 20, 10,  8,  6, 0,                          0, 0, 0, 0, 0, EditableModifierFlags.None, 5, 0, 0),
-        new(30, 20, 10,  8,  6, 0,                          0, 0, 0, 0, 0, EditableModifierFlags.None, 5, 0, 0),
-        new(42, 26, 22, 12, 10, 0,                          0, 0, 0, 0, 0, EditableModifierFlags.None, 5, 0, 0),
+        new(30, 20, 10,  8,  6, 0,                          0, 0, 0, 0, 0, EditableModifierFlags.None, DefaultElitePercent, 0, 0),
+        new(30, 20, 10,  8,  6, 0,                          0, 0, 0, 0, 0, EditableModifierFlags.None, DefaultElitePercent, 0, 0),
+        new(42, 26, 22, 12, 10, 0,                          0, 0, 0, 0, 0, EditableModifierFlags.None, DefaultElitePercent, 0, 0),
     ];
 
     public static EditableModifierFlags DeriveAutomaticModifiers(EditableStageDefinition stage)

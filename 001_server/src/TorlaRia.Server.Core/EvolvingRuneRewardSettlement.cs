@@ -7,10 +7,10 @@ public static class EvolvingRuneRewardSettlement
 {
     public static bool IsValid(EvolvingRuneRewardReceipt? receipt) =>
         receipt is not null && receipt.AttemptId != Guid.Empty &&
-        receipt.Runes is { Count: > 0 and <= 6 } &&
+        receipt.Runes is { Count: > 0 and <= ProtocolConstants.RuneDropSlotCount } &&
         receipt.Runes.All(rune => rune != RuneKind.None &&
                                   Enum.IsDefined(rune)) &&
-        receipt.DeliveredCount is >= 0 and <= 6 &&
+        receipt.DeliveredCount is >= 0 and <= ProtocolConstants.RuneDropSlotCount &&
         receipt.DeliveredCount <= receipt.Runes.Count &&
         receipt.NotifiedCount >= 0 && receipt.NotifiedCount <= receipt.DeliveredCount;
 

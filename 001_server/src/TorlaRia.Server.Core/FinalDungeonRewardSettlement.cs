@@ -21,9 +21,9 @@ public static class FinalDungeonRewardSettlement
 
     public static PlayerInventorySnapshot EmptyInventory() => new(
         1,
-        new RuneStack[120],
+        new RuneStack[ProtocolConstants.RuneInventorySlotCount],
         0,
-        new EquippedRune[6]);
+        new EquippedRune[AbilityCatalog.AbilityCount]);
 
     public static EvolvingProgressSnapshot ApplyFinalVictory(EvolvingProgressSnapshot personal,
         Guid attemptId, IReadOnlyList<RuneStack> runes)
@@ -120,7 +120,7 @@ public static class FinalDungeonRewardSettlement
     public static PlayerInventorySnapshot? ExpandLegacyInventory(PlayerInventorySnapshot? inventory)
     {
         if (inventory?.Bag is not { Count: 36 } legacy) return inventory;
-        var bag = new RuneStack[120];
+        var bag = new RuneStack[ProtocolConstants.RuneInventorySlotCount];
         for (int slot = 0; slot < inventory.Bag.Count; slot++) bag[slot] = inventory.Bag[slot];
         return inventory with { Bag = bag };
     }
@@ -128,8 +128,8 @@ public static class FinalDungeonRewardSettlement
     public static bool IsValidInventory(PlayerInventorySnapshot? inventory)
     {
         if (inventory is null) return true;
-        if (inventory.Bag is not { Count: 120 } ||
-            inventory.EquippedRunes is not { Count: 6 } ||
+        if (inventory.Bag is not { Count: ProtocolConstants.RuneInventorySlotCount } ||
+            inventory.EquippedRunes is not { Count: AbilityCatalog.AbilityCount } ||
             inventory.Bag.Any(value => value != default && !IsValidStoredStone(value)))
             return false;
 
@@ -186,7 +186,7 @@ public static class FinalDungeonRewardSettlement
         out PlayerInventorySnapshot granted)
     {
         granted = inventory;
-        if (inventory.Bag.Count != 120) return false;
+        if (inventory.Bag.Count != ProtocolConstants.RuneInventorySlotCount) return false;
         RuneStack[] bag = inventory.Bag.ToArray();
         int match = Array.FindIndex(bag, stack => stack.Kind == rune.Kind &&
                                                    stack.SecondaryKind == rune.SecondaryKind &&

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using TorlaRia.Shared.Gameplay;
 
 namespace TorlaRia.Server.Core;
 
@@ -9,7 +10,7 @@ public static class RuneDropPolicy
     private const uint DropSalt = 0x2545_F491u;
 
     public const int SlotCount = 6;
-    public static int CapForLevel(int level) => Math.Clamp(level, 1, 10) >= 5 ? 6 : 3;
+    public static int CapForLevel(int level) => Math.Clamp(level, 1, EvolvingDungeonCatalog.MaxLevel) >= RuneDropBalance.ExpandedCapLevel ? RuneDropBalance.LateCap : RuneDropBalance.EarlyCap;
 
     public static ushort[] SlotChances(int level, int difficultyPercentTenths, int eliteKills, int bossKills,
         int fullyQualifiedRunes, bool hasPool) =>
@@ -22,9 +23,9 @@ public static class RuneDropPolicy
     {
         if (slotIndex is < 0 or >= SlotCount) return 0;
         if (slotIndex == 0) return 1000;
-        var pct = 45.0 + 0.4 * Math.Clamp(difficultyPercentTenths, 0, 1000) / 10.0 +
-            0.25 * Math.Clamp(eliteKills, 0, 40) + 8 * Math.Clamp(bossKills, 0, 1) + 4 * Math.Clamp(fullyQualifiedRunes, 0, 3);
-        return (ushort)Math.Round(Math.Clamp(pct, 0, 98) * SlotMultipliers[slotIndex] * 10.0);
+        var pct = RuneDropBalance.BaseQualityPercent + RuneDropBalance.DifficultyPercentCoefficient * Math.Clamp(difficultyPercentTenths, 0, 1000) / 10.0 +
+            RuneDropBalance.EliteQualityPercent * Math.Clamp(eliteKills, 0, RuneDropBalance.MaximumCountedElites) + RuneDropBalance.BossQualityPercent * Math.Clamp(bossKills, 0, 1) + RuneDropBalance.FullConditionQualityPercent * Math.Clamp(fullyQualifiedRunes, 0, RuneDropBalance.MaximumFullConditionBonuses);
+        return (ushort)Math.Round(Math.Clamp(pct, 0, RuneDropBalance.MaximumQualityPercent) * SlotMultipliers[slotIndex] * 10.0);
     }
 
     public static bool SlotAwards(uint runId, uint playerEntityId, int slotIndex, ushort chanceTenths) =>
@@ -36,7 +37,7 @@ public static class RuneDropPolicy
     public static ushort Weight(int requirementsMet, int requirementsTotal)
     {
         if (requirementsTotal <= 0 || requirementsMet <= 0) return 0;
-        return requirementsMet < requirementsTotal ? (ushort)(8 * requirementsMet) : (ushort)(100 + 50 * requirementsTotal);
+        return requirementsMet < requirementsTotal ? (ushort)(RuneDropBalance.PartialWeightPerRequirement * requirementsMet) : (ushort)(RuneDropBalance.FullBaseWeight + RuneDropBalance.FullWeightPerRequirement * requirementsTotal);
     }
 
     public static ushort FinalRuneChanceTenths(int targetIndex, IReadOnlyList<ushort> weights, IReadOnlyList<ushort> chances)
@@ -79,5 +80,5 @@ public static class RuneDropPolicy
         return value;
     }
 
-    private static readonly double[] SlotMultipliers = { 1.0, 0.85, 0.6, 0.55, 0.4, 0.25 };
+    private static readonly double[] SlotMultipliers = { 1.0, RuneDropBalance.SecondSlotMultiplier, RuneDropBalance.ThirdSlotMultiplier, RuneDropBalance.FourthSlotMultiplier, RuneDropBalance.FifthSlotMultiplier, RuneDropBalance.SixthSlotMultiplier };
 }

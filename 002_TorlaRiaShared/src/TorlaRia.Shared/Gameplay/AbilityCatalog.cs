@@ -20,7 +20,7 @@ public static class AbilityCatalog
     public const int HealthRegenerationScale = 120;
     public const int HealthRegenerationPerTick = 6;
 
-    public static readonly SharedAbilityDefinition Primary = new(PrimaryId, 100, 0, 18, AbilityTargetMode.Direction);
+    public static readonly SharedAbilityDefinition Primary = new(PrimaryId, PrimaryAbilityConfig.VisualId, PrimaryAbilityConfig.ManaCost, PrimaryAbilityConfig.CooldownTicks, AbilityTargetMode.Direction);
     public static readonly SharedAbilityDefinition Shield = new(ShieldId, 110, 10, 480, AbilityTargetMode.Self);
     public static readonly SharedAbilityDefinition FireNova = new(FireNovaId, 111, 16, 270, AbilityTargetMode.GroundPoint);
     public static readonly SharedAbilityDefinition InfernoVolley = new(InfernoVolleyId, 112, 36, 1500, AbilityTargetMode.Automatic);

@@ -24,7 +24,7 @@ public static class RuneLoadoutStats
 
     public static float Potency(EquippedRune socket)
     {
-        return socket.SecondaryKind == RuneKind.None ? socket.Level >= 2 ? 1.35f : 1f : 0.8f;
+        return socket.SecondaryKind == RuneKind.None ? socket.Level >= 2 ? RuneCrafting.TierTwoPotency : 1f : RuneCrafting.HybridPotency;
     }
 
     private static MagicDamageStats AddSocket(MagicDamageStats stats, EquippedRune socket)

@@ -6,7 +6,7 @@ public sealed class InputRateLimiter
     private ulong _windowStartMsec;
     private int _packetsInWindow;
 
-    public InputRateLimiter(int packetsPerSecond = 90)
+    public InputRateLimiter(int packetsPerSecond = ProtocolConstants.MaxInputPacketsPerSecond)
     {
         _packetsPerSecond = Math.Max(1, packetsPerSecond);
     }

@@ -100,7 +100,7 @@ public static partial class PacketCodec
 
     public static byte[] EncodePartyState(PartyStateMessage message)
     {
-        if (message.Members.Count > 4 ||
+        if (message.Members.Count > ProtocolConstants.MaxPartyMembers ||
             (byte)message.Phase > (byte)PartyPhase.Failed ||
             message.RoomCode.Length is not (0 or ProtocolConstants.PartyRoomCodeLength))
             throw new ArgumentOutOfRangeException(nameof(message));
@@ -288,7 +288,7 @@ public static partial class PacketCodec
 
     public static byte[] EncodeRunPrepare(RunPrepareMessage message)
     {
-        if (message.FrozenRoster.Count is < 1 or > 4 ||
+        if (message.FrozenRoster.Count is < 1 or > ProtocolConstants.MaxPartyMembers ||
             message.ConfigurationHash.Length > 128)
             throw new ArgumentOutOfRangeException(nameof(message));
         var stream = new MemoryStream();
@@ -643,7 +643,7 @@ public static partial class PacketCodec
 
     public static byte[] EncodeInput(InputBatch batch)
     {
-        if (batch.Commands.Count is < 1 or > 4) throw new ArgumentOutOfRangeException(nameof(batch));
+        if (batch.Commands.Count is < 1 or > ProtocolConstants.MaxInputCommandsPerPacket) throw new ArgumentOutOfRangeException(nameof(batch));
         var body = CreatePacket(PacketKind.Input, 1 + batch.Commands.Count * 24);
         var span = body.AsSpan(HeaderSize);
         span[0] = checked((byte)batch.Commands.Count);
@@ -682,7 +682,7 @@ public static partial class PacketCodec
 
     public static byte[] EncodeSnapshot(WorldSnapshot snapshot)
     {
-        if (snapshot.Players.Count > 10)
+        if (snapshot.Players.Count > ProtocolConstants.MaxPlayers)
             throw new ArgumentOutOfRangeException(nameof(snapshot), "Snapshot exceeds the player limit.");
         var bodyLength = 4 + 4 + 1 + (snapshot.Players.Count * PlayerSnapshotBytes);
         var body = CreatePacket(PacketKind.WorldSnapshot, bodyLength);
@@ -845,7 +845,7 @@ public static partial class PacketCodec
 
     public static byte[] EncodeEntityExit(EntityExitBatch batch)
     {
-        if (batch.Exits.Count > 40) throw new ArgumentOutOfRangeException(nameof(batch));
+        if (batch.Exits.Count > ProtocolConstants.MaxEntityExitsPerPacket) throw new ArgumentOutOfRangeException(nameof(batch));
         var body = CreatePacket(PacketKind.EntityExit, 1 + 4 + batch.Exits.Count * EntityExitBytes);
         var span = body.AsSpan(HeaderSize);
         BinaryPrimitives.WriteUInt32LittleEndian(span, batch.RunId);
@@ -916,7 +916,7 @@ public static partial class PacketCodec
 
     public static byte[] EncodeCombatEvents(CombatEventBatch batch)
     {
-        if (batch.Events.Count > 38) throw new ArgumentOutOfRangeException(nameof(batch));
+        if (batch.Events.Count > ProtocolConstants.MaxCombatEventsPerPacket) throw new ArgumentOutOfRangeException(nameof(batch));
         var body = CreatePacket(PacketKind.CombatEvents, 1 + 4 + batch.Events.Count * CombatEventBytes);
         var span = body.AsSpan(HeaderSize);
         BinaryPrimitives.WriteUInt32LittleEndian(span, batch.RunId);
@@ -1050,8 +1050,8 @@ public static partial class PacketCodec
 
     public static byte[] EncodeInventoryState(InventoryStateMessage message)
     {
-        if (message.Inventory.Bag.Count != 120 ||
-            message.Inventory.EquippedRunes.Count != 6)
+        if (message.Inventory.Bag.Count != ProtocolConstants.RuneInventorySlotCount ||
+            message.Inventory.EquippedRunes.Count != AbilityCatalog.AbilityCount)
             throw new ArgumentOutOfRangeException(nameof(message));
         using var stream = new MemoryStream(InventoryStateBytes);
         using var writer = new BinaryWriter(stream);
@@ -1127,7 +1127,7 @@ public static partial class PacketCodec
             body.Length < 24 + 1)
             return false;
         var count = body[0];
-        if (count is < 1 or > 4 || body.Length != 1 + count * 24) return false;
+        if (count is < 1 or > ProtocolConstants.MaxInputCommandsPerPacket || body.Length != 1 + count * 24) return false;
         var offset = 1;
         var previous = default(InputCommand);
         for (var index = 0; index < count; index++)
@@ -1154,7 +1154,7 @@ public static partial class PacketCodec
             body.Length < 24 + 1)
             return false;
         var count = body[0];
-        if (count is < 1 or > 4 || body.Length != 1 + count * 24) return false;
+        if (count is < 1 or > ProtocolConstants.MaxInputCommandsPerPacket || body.Length != 1 + count * 24) return false;
         var commands = new InputCommand[count];
         var offset = 1;
         for (var index = 0; index < count; index++)
@@ -1200,7 +1200,7 @@ public static partial class PacketCodec
         var runId = BinaryPrimitives.ReadUInt32LittleEndian(body);
         var serverTick = BinaryPrimitives.ReadUInt32LittleEndian(body[4..]);
         var playerCount = body[8];
-        if (playerCount > 10 || body.Length != 9 + playerCount * PlayerSnapshotBytes)
+        if (playerCount > ProtocolConstants.MaxPlayers || body.Length != 9 + playerCount * PlayerSnapshotBytes)
             return false;
 
         var players = new PlayerSnapshot[playerCount];
@@ -1283,7 +1283,7 @@ public static partial class PacketCodec
         var serverTick = BinaryPrimitives.ReadUInt32LittleEndian(body[4..]);
         var batchSequence = BinaryPrimitives.ReadUInt32LittleEndian(body[8..]);
         var count = body[12];
-        if (count > 25 ||
+        if (count > ProtocolConstants.MaxEntityBaselinesPerPacket ||
             body.Length != 13 + count * EntityBaselineBytes)
             return false;
 
@@ -1340,7 +1340,7 @@ public static partial class PacketCodec
         var priorityChunkCount = body[10];
         var count = body[11];
         if (chunkCount == 0 || chunkIndex >= chunkCount || priorityChunkCount > chunkCount ||
-            count > 48 ||
+            count > ProtocolConstants.MaxEntitySnapshotsPerPacket ||
             body.Length != 12 + count * EntitySnapshotBytes) return false;
         var entities = new EntitySnapshot[count];
         var offset = 12;
@@ -1405,7 +1405,7 @@ public static partial class PacketCodec
         priorityChunkCount = body[10];
         entityCount = body[11];
         if (chunkCount == 0 || chunkIndex >= chunkCount || priorityChunkCount > chunkCount ||
-            entityCount > 48 || entityCount > destination.Length ||
+            entityCount > ProtocolConstants.MaxEntitySnapshotsPerPacket || entityCount > destination.Length ||
             body.Length != 12 + entityCount * EntitySnapshotBytes)
             return false;
 
@@ -1469,7 +1469,7 @@ public static partial class PacketCodec
         priorityChunkCount = body[10];
         var count = body[11];
         return chunkCount > 0 && chunkIndex < chunkCount && priorityChunkCount <= chunkCount &&
-            count <= 48 &&
+            count <= ProtocolConstants.MaxEntitySnapshotsPerPacket &&
             body.Length == 12 + count * EntitySnapshotBytes;
     }
 
@@ -1478,8 +1478,8 @@ public static partial class PacketCodec
         if (bodyLength < 0 || HeaderSize + bodyLength > ProtocolConstants.MaxPacketBytes)
             throw new InvalidOperationException("Packet exceeds the protocol size limit.");
         var packet = new byte[HeaderSize + bodyLength];
-        BinaryPrimitives.WriteUInt16LittleEndian(packet, 0xF20D);
-        BinaryPrimitives.WriteUInt16LittleEndian(packet.AsSpan(2), 32);
+        BinaryPrimitives.WriteUInt16LittleEndian(packet, ProtocolConstants.Magic);
+        BinaryPrimitives.WriteUInt16LittleEndian(packet.AsSpan(2), ProtocolConstants.Version);
         packet[4] = (byte)kind;
         BinaryPrimitives.WriteUInt16LittleEndian(packet.AsSpan(5), checked((ushort)bodyLength));
         return packet;
@@ -1585,7 +1585,7 @@ public static partial class PacketCodec
             return false;
         var runId = BinaryPrimitives.ReadUInt32LittleEndian(body);
         var count = body[4];
-        if (count > 40 ||
+        if (count > ProtocolConstants.MaxEntityExitsPerPacket ||
             body.Length != 5 + count * EntityExitBytes) return false;
         var exits = new EntityExit[count];
         var offset = 5;
@@ -1650,7 +1650,7 @@ public static partial class PacketCodec
             return false;
         var runId = BinaryPrimitives.ReadUInt32LittleEndian(body);
         var count = body[4];
-        if (count > 38 || body.Length != 5 + count * CombatEventBytes) return false;
+        if (count > ProtocolConstants.MaxCombatEventsPerPacket || body.Length != 5 + count * CombatEventBytes) return false;
         var events = new CombatEventMessage[count];
         var offset = 5;
         for (var index = 0; index < count; index++)
@@ -1752,7 +1752,7 @@ public static partial class PacketCodec
         var requiredPercent = reader.ReadUInt16();
         var spentPercent = reader.ReadUInt16();
         var effectiveDropSlotCount = reader.ReadByte();
-        if (effectiveDropSlotCount != (dungeonLevel < 5 ? 3 : 6) ||
+        if (effectiveDropSlotCount != (dungeonLevel < RuneDropBalance.ExpandedCapLevel ? RuneDropBalance.EarlyCap : RuneDropBalance.LateCap) ||
             body.Length < DungeonEditorStateHeaderBytes + effectiveDropSlotCount * 2)
             return false;
         var effectiveDropSlotChances = new ushort[effectiveDropSlotCount];
@@ -1764,9 +1764,9 @@ public static partial class PacketCodec
         var expectedLength = DungeonEditorStateHeaderBytes + effectiveDropSlotCount * 2 +
             (valueCount + previousCount) * DungeonEditorValueBytes +
             eligibilityCount * DungeonRuneEligibilityBytes;
-        if (valueCount > 96 ||
-            previousCount > 96 ||
-            eligibilityCount > 32 || body.Length != expectedLength)
+        if (valueCount > ProtocolConstants.MaxDungeonEditorValues ||
+            previousCount > ProtocolConstants.MaxDungeonEditorValues ||
+            eligibilityCount > ProtocolConstants.MaxDungeonRuneEligibilityEntries || body.Length != expectedLength)
             return false;
         var values = new DungeonEditorValue[valueCount];
         for (var index = 0; index < values.Length; index++)
@@ -1832,19 +1832,19 @@ public static partial class PacketCodec
 
     private static bool IsValidInventoryCommand(InventoryCommand command) => command.Kind switch
     {
-        InventoryCommandKind.Equip => command.AbilityId is >= 1 and <= 6
-            && command.BagSlot < 120
+        InventoryCommandKind.Equip => command.AbilityId is >= AbilityCatalog.PrimaryId and <= AbilityCatalog.ArcaneBeamId
+            && command.BagSlot < ProtocolConstants.RuneInventorySlotCount
             && command.TargetSlot == 0,
-        InventoryCommandKind.Unequip => command.AbilityId is >= 1 and <= 6
+        InventoryCommandKind.Unequip => command.AbilityId is >= AbilityCatalog.PrimaryId and <= AbilityCatalog.ArcaneBeamId
             && command.BagSlot == 0 && command.TargetSlot == 0,
         InventoryCommandKind.Move => command.AbilityId == 0
-            && command.BagSlot < 120
-            && command.TargetSlot < 120,
-        InventoryCommandKind.DeveloperGrant => command.AbilityId is >= 1 and <= 6
+            && command.BagSlot < ProtocolConstants.RuneInventorySlotCount
+            && command.TargetSlot < ProtocolConstants.RuneInventorySlotCount,
+        InventoryCommandKind.DeveloperGrant => command.AbilityId is >= AbilityCatalog.PrimaryId and <= AbilityCatalog.ArcaneBeamId
             && command.BagSlot == 0 && command.TargetSlot == 0,
         InventoryCommandKind.Combine => command.AbilityId == 0
-            && command.BagSlot < 120
-            && command.TargetSlot < 120,
+            && command.BagSlot < ProtocolConstants.RuneInventorySlotCount
+            && command.TargetSlot < ProtocolConstants.RuneInventorySlotCount,
         _ => false
     };
 
@@ -1858,7 +1858,7 @@ public static partial class PacketCodec
         var runId = reader.ReadUInt32();
         var inventoryRevision = reader.ReadUInt32();
         var legacyMask = reader.ReadUInt16();
-        var bag = new RuneStack[120];
+        var bag = new RuneStack[ProtocolConstants.RuneInventorySlotCount];
         for (var index = 0; index < bag.Length; index++)
         {
             var primary = (RuneKind)reader.ReadByte();
@@ -1866,7 +1866,7 @@ public static partial class PacketCodec
             bag[index] = new(primary, reader.ReadByte(), reader.ReadByte(), secondary);
             if (!IsValidRuneCell(primary, secondary, bag[index].Level)) return false;
         }
-        var equipped = new EquippedRune[6];
+        var equipped = new EquippedRune[AbilityCatalog.AbilityCount];
         for (var index = 0; index < equipped.Length; index++)
         {
             equipped[index] = new((RuneKind)reader.ReadByte(), (RuneKind)reader.ReadByte(), reader.ReadByte());
@@ -1880,7 +1880,7 @@ public static partial class PacketCodec
     private static bool IsValidRuneCell(RuneKind kind, RuneKind secondary, byte level)
     {
         if (kind == RuneKind.None) return secondary == RuneKind.None && level <= 1;
-        if (!Enum.IsDefined(kind) || level is < 1 or > 2) return false;
+        if (!Enum.IsDefined(kind) || level is < 1 or > RuneCrafting.MaxLevel) return false;
         if (secondary == RuneKind.None) return true;
         return Enum.IsDefined(secondary) && secondary != kind && level == 1 &&
             RuneDefinition.For(secondary).AbilityId == RuneDefinition.For(kind).AbilityId;
@@ -1894,7 +1894,7 @@ public static partial class PacketCodec
     public static bool TryReadVersion(ReadOnlySpan<byte> packet, out ushort version)
     {
         version = 0;
-        if (packet.Length < HeaderSize || BinaryPrimitives.ReadUInt16LittleEndian(packet) != 0xF20D) return false;
+        if (packet.Length < HeaderSize || BinaryPrimitives.ReadUInt16LittleEndian(packet) != ProtocolConstants.Magic) return false;
         version = BinaryPrimitives.ReadUInt16LittleEndian(packet[2..]);
         return true;
     }
@@ -1904,8 +1904,8 @@ public static partial class PacketCodec
         if (HeaderSize + body.Length > ProtocolConstants.MaxPacketBytes)
             throw new InvalidOperationException("Packet exceeds the protocol size limit.");
         var packet = new byte[HeaderSize + body.Length];
-        BinaryPrimitives.WriteUInt16LittleEndian(packet, 0xF20D);
-        BinaryPrimitives.WriteUInt16LittleEndian(packet.AsSpan(2), 32);
+        BinaryPrimitives.WriteUInt16LittleEndian(packet, ProtocolConstants.Magic);
+        BinaryPrimitives.WriteUInt16LittleEndian(packet.AsSpan(2), ProtocolConstants.Version);
         packet[4] = (byte)kind;
         BinaryPrimitives.WriteUInt16LittleEndian(packet.AsSpan(5), (ushort)body.Length);
         body.CopyTo(packet.AsSpan(HeaderSize));
@@ -1920,8 +1920,8 @@ public static partial class PacketCodec
         kind = 0;
         body = default;
         if (packet.Length < HeaderSize || packet.Length > ProtocolConstants.MaxPacketBytes) return false;
-        if (BinaryPrimitives.ReadUInt16LittleEndian(packet) != 0xF20D ||
-            BinaryPrimitives.ReadUInt16LittleEndian(packet[2..]) != 32)
+        if (BinaryPrimitives.ReadUInt16LittleEndian(packet) != ProtocolConstants.Magic ||
+            BinaryPrimitives.ReadUInt16LittleEndian(packet[2..]) != ProtocolConstants.Version)
             return false;
         kind = (PacketKind)packet[4];
         var length = BinaryPrimitives.ReadUInt16LittleEndian(packet[5..]);
@@ -2115,7 +2115,7 @@ public static partial class PacketCodec
             var deadline = reader.ReadUInt32();
             var hash = reader.ReadString();
             var count = reader.ReadByte();
-            if (hash.Length > 128 || count is < 1 or > 4) return false;
+            if (hash.Length > 128 || count is < 1 or > ProtocolConstants.MaxPartyMembers) return false;
             var roster = new long[count];
             for (var index = 0; index < count; index++) roster[index] = reader.ReadInt64();
             if (reader.BaseStream.Position != reader.BaseStream.Length) return false;
@@ -2199,14 +2199,14 @@ public static partial class PacketCodec
             message.HighestCheckpoint > 10 || message.HighestCheckpoint > message.DungeonLevel ||
             message.Status > DungeonBlueprintStatus.CompletedCheckpoint ||
             message.TotalCreatures > 600 ||
-            message.Values.Count > 96 || message.EffectivePreviousValues.Count > 96 ||
-            message.RuneEligibility.Count > 32 ||
+            message.Values.Count > ProtocolConstants.MaxDungeonEditorValues || message.EffectivePreviousValues.Count > ProtocolConstants.MaxDungeonEditorValues ||
+            message.RuneEligibility.Count > ProtocolConstants.MaxDungeonRuneEligibilityEntries ||
             message.RequiredDifficultyPercentTenths > MaxPercentTenths ||
             message.PopulationHealthBonusPercentTenths > 4000 ||
             message.PopulationDamageBonusPercentTenths > 1000 ||
             message.DropSlotOneChanceTenths > MaxPercentTenths ||
             message.DropSlotTwoChanceTenths > MaxPercentTenths ||
-            (message.EffectiveDropSlotChances.Count != (message.DungeonLevel < 5 ? 3 : 6) ||
+            (message.EffectiveDropSlotChances.Count != (message.DungeonLevel < RuneDropBalance.ExpandedCapLevel ? RuneDropBalance.EarlyCap : RuneDropBalance.LateCap) ||
                 message.EffectiveDropSlotChances.Any(chance => chance > MaxPercentTenths))) return false;
         if (message.Values.Any(value => !IsDungeonEditorValueValid(value)) ||
             message.EffectivePreviousValues.Any(value => !IsDungeonEditorValueValid(value))) return false;
@@ -2336,13 +2336,13 @@ public static partial class PacketCodec
 
     private static void ValidateEntityCount(int count)
     {
-        if (count is < 0 or > 48)
+        if (count is < 0 or > ProtocolConstants.MaxEntitySnapshotsPerPacket)
             throw new ArgumentOutOfRangeException(nameof(count));
     }
 
     private static void ValidateEntityBaselineCount(int count)
     {
-        if (count is < 0 or > 25)
+        if (count is < 0 or > ProtocolConstants.MaxEntityBaselinesPerPacket)
             throw new ArgumentOutOfRangeException(nameof(count));
     }
 
@@ -2406,7 +2406,7 @@ public static partial class PacketCodec
     }
 
     private static bool IsRuneEffectValid(RuneEffectEvent value) =>
-        value.EventId != 0 && value.AbilityId is >= 1 and <= 6 &&
+        value.EventId != 0 && value.AbilityId is >= AbilityCatalog.PrimaryId and <= AbilityCatalog.ArcaneBeamId &&
         value.PrimaryRune is >= RuneKind.IceNova and <= RuneKind.BlinkStep &&
         (value.SecondaryRune == RuneKind.None || value.SecondaryRune is >= RuneKind.IceNova and <= RuneKind.BlinkStep) &&
         RuneDefinition.For(value.PrimaryRune).AbilityId == value.AbilityId &&

@@ -1,3 +1,5 @@
+using TorlaRia.Shared.Gameplay;
+
 namespace TorlaRia.Shared.Protocol;
 
 /// <summary>Absolute cooldown end ticks per ability slot.</summary>
@@ -5,12 +7,12 @@ public record struct AbilityCooldownSnapshot(uint Primary, uint Shield, uint Fir
 {
     public readonly uint For(ushort abilityId) => abilityId switch
     {
-        1 => Primary,
-        2 => Shield,
-        3 => FireNova,
-        4 => InfernoVolley,
-        5 => FlameDash,
-        6 => ArcaneBeam,
+        AbilityCatalog.PrimaryId => Primary,
+        AbilityCatalog.ShieldId => Shield,
+        AbilityCatalog.FireNovaId => FireNova,
+        AbilityCatalog.InfernoVolleyId => InfernoVolley,
+        AbilityCatalog.FlameDashId => FlameDash,
+        AbilityCatalog.ArcaneBeamId => ArcaneBeam,
         _ => 0,
     };
 }

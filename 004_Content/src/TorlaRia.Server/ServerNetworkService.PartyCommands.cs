@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using TorlaRia.Networking;
 using TorlaRia.Server.Core;
 using TorlaRia.Shared.Protocol;
+using TorlaRia.Shared.Gameplay;
 using Godot;
 
 namespace TorlaRia.Server;
@@ -40,7 +41,7 @@ public partial class ServerNetworkService
             return;
         }
         if (!PacketCodec.TryDecodeAbility(payload, out var command)) { RegisterInvalidPacket(senderId, RejectReason.ProtocolMismatch); return; }
-        var controlCancel = command.AbilityId == 6 && command.Phase == AbilityCommandPhase.Release;
+        var controlCancel = command.AbilityId == AbilityCatalog.ArcaneBeamId && command.Phase == AbilityCommandPhase.Release;
         if (!controlCancel && !abilityPeer.AllowAbilityPacket(Godot.Time.GetTicksMsec()))
         {
             _world.RejectAbility(abilityPeer.PlayerId, command, AbilityResult.Cooldown);
@@ -65,7 +66,7 @@ public partial class ServerNetworkService
             return;
         }
         if (!peer.TryBeginAbility(command.Sequence)) return;
-        var controlCancel = command.AbilityId == 6 && command.Phase == AbilityCommandPhase.Release;
+        var controlCancel = command.AbilityId == AbilityCatalog.ArcaneBeamId && command.Phase == AbilityCommandPhase.Release;
         if (!controlCancel && !peer.AllowAbilityPacket(Godot.Time.GetTicksMsec()))
         {
             _world.RejectAbility(peer.PlayerId, command, AbilityResult.Cooldown);
@@ -133,7 +134,7 @@ public partial class ServerNetworkService
             RejectPeer(peerId, RejectReason.RunInProgress);
             return;
         }
-        if (!_pendingPeers.ContainsKey(peerId) || (reservation is null && (_rooms.Values.Sum(value => value.World.PlayerCount) >= _settings.MaxPlayers || _partySession.MemberCount >= 4)))
+        if (!_pendingPeers.ContainsKey(peerId) || (reservation is null && (_rooms.Values.Sum(value => value.World.PlayerCount) >= _settings.MaxPlayers || _partySession.MemberCount >= ProtocolConstants.MaxPartyMembers)))
         {
             RejectPeer(peerId, RejectReason.ServerFull);
             return;
@@ -197,9 +198,9 @@ public partial class ServerNetworkService
         TrySendReliable(peerId, PacketCodec.EncodeControl(ControlMessage.Welcome(
             playerId,
             _world.ServerTick,
-            60,
-            20,
-            checked((byte)System.Math.Min(_settings.MaxPlayers, 4)),
+            ServerWorld.TickRate,
+            ServerWorld.SnapshotRate,
+            checked((byte)System.Math.Min(_settings.MaxPlayers, ProtocolConstants.MaxPartyMembers)),
             _world.RunId,
             BuildIdentity.GameplayHash,
             sessionToken)));

@@ -142,7 +142,7 @@ public partial class ServerNetworkService : Node
                 _inputGapSamples.AsSpan(0, _inputGapSampleCount).CopyTo(sorted);
                 sorted[.._inputGapSampleCount].Sort();
                 var index = (int)Math.Ceiling(_inputGapSampleCount * .99) - 1;
-                var observed = (uint)Math.Clamp((int)Math.Ceiling(sorted[Math.Clamp(index, 0, _inputGapSampleCount - 1)] / (1000d / 60)) + 3, 15, 18);
+                var observed = (uint)Math.Clamp((int)Math.Ceiling(sorted[Math.Clamp(index, 0, _inputGapSampleCount - 1)] / (1000d / ServerWorld.TickRate)) + 3, 15, 18);
                 if (observed > InputHoldTicks) { InputHoldTicks = observed; _inputStableSinceMsec = 0; }
             }
             if (LastInputGapMsec <= 50)

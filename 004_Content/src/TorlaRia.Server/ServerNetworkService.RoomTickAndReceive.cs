@@ -390,7 +390,7 @@ public partial class ServerNetworkService : Node
             return;
         }
 
-        var versionRejected = PacketCodec.TryReadVersion(payload, out var rejectedVersion) && rejectedVersion != 32;
+        var versionRejected = PacketCodec.TryReadVersion(payload, out var rejectedVersion) && rejectedVersion != ProtocolConstants.Version;
         RejectReason rejectReason = versionRejected
             ? RejectReason.ProtocolMismatch
             : RejectReason.InvalidPacket;

@@ -19,7 +19,7 @@ public partial class ServerNetworkService : Node
             .ToArray()).Trim();
         if (string.IsNullOrWhiteSpace(sanitized))
             sanitized = "Oyuncu";
-        return sanitized.Length > 24 ? sanitized.Substring(0, 24) : sanitized;
+        return sanitized.Length > ProtocolConstants.MaxDisplayNameLength ? sanitized.Substring(0, ProtocolConstants.MaxDisplayNameLength) : sanitized;
     }
     private bool IsLoopbackPeer(long peerId)
     {
@@ -32,7 +32,7 @@ public partial class ServerNetworkService : Node
     private bool TryNormalizeGuestIdentity(string guestId, out GolgufusIdentity? identity)
     {
         identity = null;
-        if (guestId.Length is < 16 or > 64 ||
+        if (guestId.Length is < 16 or > ProtocolConstants.MaxGuestIdentityLength ||
             guestId.Any(character => !Uri.IsHexDigit(character)))
             return false;
         identity = new GolgufusIdentity(

@@ -454,7 +454,7 @@ public partial class ServerNetworkService : Node {
 	private static string CreateRoomCode()
 	{
 		const string Alphabet = "ABCDEFGHJKMNPQRSTUVWXYZ23456789";
-		Span<byte> bytes = stackalloc byte[6];
+		Span<byte> bytes = stackalloc byte[ProtocolConstants.PartyRoomCodeLength];
 		RandomNumberGenerator.Fill(bytes);
 		return new string(bytes.ToArray().Select(value => Alphabet[value % Alphabet.Length]).ToArray());
 	}

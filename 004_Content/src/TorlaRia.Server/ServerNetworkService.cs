@@ -200,7 +200,7 @@ public partial class ServerNetworkService : Node
         _peer = new ENetMultiplayerPeer();
         var error = _peer.CreateServer(
             _settings.Port,
-            _settings.MaxPlayers + 2,
+            _settings.MaxPlayers + ProtocolConstants.AdmissionSlots,
             9);
         if (error == Error.Ok) Multiplayer.MultiplayerPeer = _peer;
         return error;

@@ -43,7 +43,7 @@ public partial class TargetRewardPersistenceQa : Node
             Check(progress.Save("qa:winner", personal), "seed winner");
             PlayerInventorySnapshot fullBag = bag with
             {
-                Bag = Enumerable.Repeat(new RuneStack(RuneKind.IceNova, 2, byte.MaxValue), 120).ToArray(),
+                Bag = Enumerable.Repeat(new RuneStack(RuneKind.IceNova, 2, byte.MaxValue), ProtocolConstants.RuneInventorySlotCount).ToArray(),
             };
             Check(progress.Save("qa:full", personal with { OwnerInventory = fullBag }), "seed full bag");
 
@@ -167,14 +167,14 @@ public partial class TargetRewardPersistenceQa : Node
             WithService(service => Invoke(service, "RecoverTargetRunJournals"));
             Check(journals.LoadAll().All(value => value.AttemptId != unfinished.AttemptId),
                 "unfinished free run retired without reward");
-            Check(migrated.OwnerInventory.Bag.Count == 120,
+            Check(migrated.OwnerInventory.Bag.Count == ProtocolConstants.RuneInventorySlotCount,
                 "v5 inventory pads36 slots to120");
             Check(progress.Save("qa:local-v6-small", personal with { OwnerInventory = bag with
             {
                 Bag = new RuneStack[36],
             }}), "seed earlier v6 small bag");
             WithService(service => Invoke(service, "PersonalProgressFor", "qa:local-v6-small"));
-            Check(Load(progress, "qa:local-v6-small").OwnerInventory.Bag.Count == 120,
+            Check(Load(progress, "qa:local-v6-small").OwnerInventory.Bag.Count == ProtocolConstants.RuneInventorySlotCount,
                 "same-version v6 legacy bag expansion is also durable");
 
             VerifyCorruptDataIsolation(root, progress, journals, personal, journal);

@@ -8,7 +8,7 @@ namespace EvreLor.Audio;
 /// <summary>Bounded, logical-event-keyed combat voice policy.</summary>
 public sealed class CombatAudioPolicy
 {
-    private readonly Voice[] _voices = new Voice[24];
+    private readonly Voice[] _voices = new Voice[WorldVoiceCount];
     private readonly Tombstone[] _history = new Tombstone[1024 + 2048];
     private readonly Cohort[] _cohorts = new Cohort[16];
     private double _tokens = 3;
@@ -159,7 +159,7 @@ public sealed class CombatAudioPolicy
 public static class CombatAudioRouting
 {
     public static CombatAudioCue? Terminal(ushort abilityId, EntityExitReason reason) => reason != EntityExitReason.Detonated ? null
-        : abilityId == 3 ? CombatAudioCue.PlayerNova : abilityId == 4 ? CombatAudioCue.PlayerMeteor : null;
+        : abilityId == AbilityCatalog.FireNovaId ? CombatAudioCue.PlayerNova : abilityId == AbilityCatalog.InfernoVolleyId ? CombatAudioCue.PlayerMeteor : null;
 
     public static CombatAudioCue? GroundResolve(ushort visualId) => visualId switch
     {

@@ -25,7 +25,7 @@ public partial class CombatAudioDirector : Node
         public float Gain, Fade, FadeGain;
     }
     private readonly CombatAudioPolicy _policy = new();
-    private readonly WorldVoice[] _world = new WorldVoice[24];
+    private readonly WorldVoice[] _world = new WorldVoice[CombatAudioPolicy.WorldVoiceCount];
     private readonly AudioStreamPlayer[] _ui = new AudioStreamPlayer[2];
     private readonly float[] _uiFade = new float[2], _uiFadeGain = new float[2];
     private readonly AudioStreamPlayer[] _local = new AudioStreamPlayer[2];

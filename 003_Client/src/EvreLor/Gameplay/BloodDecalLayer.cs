@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using TorlaRia.Shared.Gameplay;
 using TorlaRia.Shared.Protocol;
 using Godot;
 
@@ -102,13 +103,13 @@ public partial class BloodDecalLayer : Node2D
 
     private static float BloodAmountScale(ushort visualId) => visualId switch
     {
-        7 => 0.95f,
-        8 => 1.20f,
-        9 => 1.10f,
-        10 => 0.85f,
-        11 => 1.05f,
-        12 => 1.30f,
-        13 => 1.45f,
+        EclipseTempleContentCatalog.CrescentHunterVisualId => 0.95f,
+        EclipseTempleContentCatalog.NightBulwarkVisualId => 1.20f,
+        EclipseTempleContentCatalog.VeilSpitterVisualId => 1.10f,
+        EclipseTempleContentCatalog.EclipseWeaverVisualId => 0.85f,
+        EclipseTempleContentCatalog.TwilightCantorVisualId => 1.05f,
+        EclipseTempleContentCatalog.ThresholdWardenVisualId => 1.30f,
+        EclipseTempleContentCatalog.HollowSunSovereignVisualId => 1.45f,
         _ => 1.00f
     };
 

@@ -1,3 +1,4 @@
+using TorlaRia.Shared.Gameplay;
 using TorlaRia.Shared.Protocol;
 using TorlaRia.Shared.Simulation;
 using EvreLor.Presentation;
@@ -147,7 +148,7 @@ public partial class TopDownCharacterVisual : Node2D
         _manaStone.DrawColoredPolygon(outer, _stoneFacet);
         _manaStone.DrawPolyline([.. outer, outer[0]], _stoneEdge, 1.2f, true);
         _manaStone.DrawColoredPolygon(inner, _stoneCore);
-        for (int ability = 0; ability < 6; ability++)
+        for (int ability = 0; ability < AbilityCatalog.AbilityCount; ability++)
         {
             bool equipped = (_equippedRuneMask & (1 << ability)) != 0;
             var pip = Vector2.FromAngle(-MathF.PI / 2f + ability * MathF.Tau / 6f) * 10f;
@@ -167,7 +168,7 @@ public partial class TopDownCharacterVisual : Node2D
         _contentRoot = new Node2D
         {
             Name = "ContentRoot",
-            Scale = Vector2.One * 0.454f,
+            Scale = Vector2.One * ClientPresentationConfig.CharacterRuntimeScale,
             TextureFilter = CanvasItem.TextureFilterEnum.LinearWithMipmaps
         };
         AddChild(_contentRoot);
@@ -454,8 +455,8 @@ public partial class TopDownCharacterVisual : Node2D
 
         _upwardProjectionBlend = Mathf.Lerp(_upwardProjectionBlend, targetBlend, blend);
         _contentRoot.Scale = new Vector2(
-            0.454f * (1f - 0.01f * _upwardProjectionBlend),
-            0.454f * (1f - 0.05f * _upwardProjectionBlend)) * (1f + 0.05f * _castPulse);
+            ClientPresentationConfig.CharacterRuntimeScale * (1f - 0.01f * _upwardProjectionBlend),
+            ClientPresentationConfig.CharacterRuntimeScale * (1f - 0.05f * _upwardProjectionBlend)) * (1f + 0.05f * _castPulse);
         _contentRoot.Position = new Vector2(0f, 1.6f * _upwardProjectionBlend);
     }
 

@@ -259,7 +259,7 @@ public partial class ClientWorld
 		var direction = view.VelocityDirection;
 		if (direction.LengthSquared() < 0.001f)
 			return;
-		var segmentEnd = view.Position + direction * 166f;
+		var segmentEnd = view.Position + direction * CreatureTelegraphCatalog.DashLaneLength;
 		if (!EvreLor.Audio.CombatAudioPolicy.CorridorThreatens(
 			view.Position.X, view.Position.Y, segmentEnd.X, segmentEnd.Y, player.X, player.Y, 180f))
 			return;

@@ -36,16 +36,16 @@ public partial class ClientWorld
 	{
 		if (_dungeonState.Phase != DungeonPhase.Town || _localPlayer is null || EditorVisible || _externalInputBlocked)
 			return false;
-		if ((_localPlayer.WorldPosition - TownDefinition.Default.PvpPortalPosition).Length <= 150f)
+		if ((_localPlayer.WorldPosition - TownDefinition.Default.PvpPortalPosition).Length <= TownDefinition.PortalInteractionRadius)
 			PvpLobbyRequested?.Invoke();
-		else if ((_localPlayer.WorldPosition - TownDefinition.Default.TargetPortalPosition).Length <= 150f)
+		else if ((_localPlayer.WorldPosition - TownDefinition.Default.TargetPortalPosition).Length <= TownDefinition.PortalInteractionRadius)
 		{
 			_characterStatsPanel?.Close();
 			_inventoryPanel?.Close();
 			TravelRequested?.Invoke(TravelDestination.TargetDungeon);
 		}
 		else if ((_localPlayer.WorldPosition - TownDefinition.Default.PortalPosition).Length
-			<= 150f && _editorState != null)
+			<= TownDefinition.PortalInteractionRadius && _editorState != null)
 			OpenDungeonEditor();
 		else
 			return false;

@@ -28,26 +28,26 @@ namespace EvreLor.Gameplay
         {
             switch (abilityId)
             {
-                case 2:
+                case AbilityCatalog.ShieldId:
                     if (HasLocalRune(RuneKind.Aegis)) return 202;
                     if (HasLocalRune(RuneKind.PulseWard)) return 209;
                     if (HasLocalRune(RuneKind.RetaliationCore)) return 215;
                     if (HasLocalRune(RuneKind.WardBloom)) return 220;
                     if (HasLocalRune(RuneKind.Bulwark)) return 231;
                     break;
-                case 3:
+                case AbilityCatalog.FireNovaId:
                     if (HasLocalRune(RuneKind.IceNova)) return 201;
                     if (HasLocalRune(RuneKind.VolcanicNova)) return 210;
                     if (HasLocalRune(RuneKind.SparkNova)) return 216;
                     if (HasLocalRune(RuneKind.VortexNova)) return 227;
                     break;
-                case 4:
+                case AbilityCatalog.InfernoVolleyId:
                     if (HasLocalRune(RuneKind.Inferno)) return 205;
                     if (HasLocalRune(RuneKind.SunLance)) return 211;
                     if (HasLocalRune(RuneKind.HunterStar)) return 217;
                     if (HasLocalRune(RuneKind.EmberStorm)) return 229;
                     break;
-                case 5:
+                case AbilityCatalog.FlameDashId:
                     if (HasLocalRune(RuneKind.Dash)) return 206;
                     if (HasLocalRune(RuneKind.EmberTrail)) return 212;
                     if (HasLocalRune(RuneKind.RiftStone)) return 218;
@@ -55,14 +55,14 @@ namespace EvreLor.Gameplay
                     if (HasLocalRune(RuneKind.ZephyrStep)) return 226;
                     if (HasLocalRune(RuneKind.BlinkStep)) return 232;
                     break;
-                case 6:
+                case AbilityCatalog.ArcaneBeamId:
                     if (HasLocalRune(RuneKind.Beam)) return 203;
                     if (HasLocalRune(RuneKind.PrismBeam)) return 208;
                     if (HasLocalRune(RuneKind.FocusPrism)) return 214;
                     if (HasLocalRune(RuneKind.SiphonBeam)) return 224;
                     if (HasLocalRune(RuneKind.TridentBeam)) return 230;
                     break;
-                case 1:
+                case AbilityCatalog.PrimaryId:
                     if (HasLocalRune(RuneKind.Primary)) return 204;
                     if (HasLocalRune(RuneKind.PiercingSpark)) return 207;
                     if (HasLocalRune(RuneKind.Markstone)) return 213;
@@ -548,7 +548,7 @@ namespace EvreLor.Gameplay
                 return null;
             Vector2 direction = new Vector2(aim.X, aim.Y).Normalized();
             return new NetworkAbilityEffectView.BeamMuzzlePose(
-                ToGodot(_localPlayer.PresentationWorldPosition) + direction * 35.0f, direction);
+                ToGodot(_localPlayer.PresentationWorldPosition) + direction * ArcaneBeamAbilityConfig.MuzzleOffset, direction);
         }
 
         private NetVector2 LocalPresentationOrigin()
@@ -583,7 +583,7 @@ namespace EvreLor.Gameplay
                 if (effect.Kind == RuneEffectKind.Dash)
                     continue; // Authoritative sprite, fade, and cue already own this presentation.
                 if (effect.Kind == RuneEffectKind.Push
-                    && effect.AbilityId is 3 or 4
+                    && effect.AbilityId is AbilityCatalog.FireNovaId or AbilityCatalog.InfernoVolleyId
                     && effect.PrimaryRune != RuneKind.TempestDash
                     && effect.SecondaryRune != RuneKind.TempestDash)
                     continue; // Fixed active-wind presentation owns this predicted Primary/Secondary read.

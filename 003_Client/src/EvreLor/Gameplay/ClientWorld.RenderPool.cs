@@ -1,5 +1,6 @@
 using System.Linq;
 using TorlaRia.Shared.Protocol;
+using EvreLor.Presentation;
 using Godot;
 
 namespace EvreLor.Gameplay;
@@ -49,15 +50,15 @@ public partial class ClientWorld
 		_visibilityRefreshRemaining -= Math.Max(0d, delta);
 		Vector2 center = _camera.Position;
 		bool cameraAdvanced = !_lastVisibilityCameraPosition.IsFinite()
-			|| center.DistanceSquaredTo(_lastVisibilityCameraPosition) >= 32f * 32f;
+			|| center.DistanceSquaredTo(_lastVisibilityCameraPosition) >= ClientPresentationConfig.EntityCullCameraMoveThreshold * ClientPresentationConfig.EntityCullCameraMoveThreshold;
 		if (_visibilityRefreshRemaining > 0d && !cameraAdvanced)
 			return;
-		_visibilityRefreshRemaining = 0.1f;
+		_visibilityRefreshRemaining = ClientPresentationConfig.EntityCullRefreshSeconds;
 		_lastVisibilityCameraPosition = center;
 		Vector2 viewport = GetViewport().GetVisibleRect().Size;
 		Vector2 zoom = new(MathF.Max(0.001f, _camera.Zoom.X), MathF.Max(0.001f, _camera.Zoom.Y));
 		Vector2 half = viewport / zoom * 0.5f;
-		const float margin = 192f;
+		const float margin = ClientPresentationConfig.EntityCullMargin;
 		_entityVisibilityRect = new Rect2(center - half - Vector2.One * margin, half * 2f + Vector2.One * margin * 2f);
 
 		_visibleCreatureCount = 0;

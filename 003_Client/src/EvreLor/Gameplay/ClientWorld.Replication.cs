@@ -834,7 +834,7 @@ public partial class ClientWorld
 			{
 				return;
 			}
-			ushort visual = RuneVisualFor(command.AbilityId) ?? 100;
+			ushort visual = RuneVisualFor(command.AbilityId) ?? PrimaryAbilityConfig.VisualId;
 			NetworkProjectileView predicted = AcquirePredictedProjectile(
 				origin,
 				command.Aim,

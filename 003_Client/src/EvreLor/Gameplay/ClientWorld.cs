@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Godot;
+using TorlaRia.Shared.Gameplay;
 using TorlaRia.Shared.Protocol;
 using EvreLor.Audio;
 using EvreLor.Presentation;
@@ -56,10 +57,10 @@ public partial class ClientWorld : Node2D
     readonly List<NetworkEntityView> _offscreenCreatureScratch = new(128);
     readonly List<NetworkProjectileView> _offscreenProjectileScratch = new(192);
     readonly List<NetworkAbilityEffectView> _offscreenAbilityScratch = new(96);
-    readonly AbilityHudState[] _abilityHudStates = new AbilityHudState[6];
+    readonly AbilityHudState[] _abilityHudStates = new AbilityHudState[AbilityCatalog.AbilityCount];
     readonly List<uint> _entityIdScratch = new(128);
-    readonly List<long> _peerIdScratch = new(10);
-    readonly HashSet<long> _snapshotPeerIds = new(10);
+    readonly List<long> _peerIdScratch = new(ProtocolConstants.MaxPlayers);
+    readonly HashSet<long> _snapshotPeerIds = new(ProtocolConstants.MaxPlayers);
     readonly NetworkRenderClock _renderClock = new();
     IReadOnlyList<CanvasItem> _townDecorations = System.Array.Empty<CanvasItem>();
     readonly EditorCommandFence _editorFence = new();
@@ -67,7 +68,7 @@ public partial class ClientWorld : Node2D
     bool _editorCommandPending => _editorFence.IsPending;
     DungeonStateMessage _dungeonState = new(0, default, 210, 0, 210, 0, default, DungeonAttemptKind.Progression, default, 1, default, 0, 0, 0);
     readonly InventoryAudioTracker _inventoryAudio = new();
-    EquippedRune[] _localEquippedRunes = new EquippedRune[6];
+    EquippedRune[] _localEquippedRunes = new EquippedRune[AbilityCatalog.AbilityCount];
     TopDownCameraRig _camera;
     CombatAudioDirector _combatAudio;
     Vector2 _lastVisibilityCameraPosition = new(float.PositiveInfinity, float.PositiveInfinity);
@@ -370,7 +371,7 @@ public partial class ClientWorld : Node2D
         for (ushort creatureVisualId = 1; creatureVisualId <= 13; creatureVisualId++)
         {
             VisualCatalog.TryLoadCreatureTexture(creatureVisualId);
-            if (creatureVisualId <= 6 || creatureVisualId == 13)
+            if (creatureVisualId <= 6 || creatureVisualId == EclipseTempleContentCatalog.HollowSunSovereignVisualId)
             {
                 VisualCatalog.TryLoadBossCreatureTexture(creatureVisualId);
             }

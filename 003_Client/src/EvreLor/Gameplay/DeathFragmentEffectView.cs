@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using TorlaRia.Shared.Gameplay;
 using TorlaRia.Shared.Protocol;
 using Godot;
 
@@ -435,26 +436,26 @@ public partial class DeathFragmentEffectView : Node2D
 
     private static float BloodAmountScale(ushort visualId) => visualId switch
     {
-        7 => 0.95f,
-        8 => 1.2f,
-        9 => 1.1f,
-        10 => 0.85f,
-        11 => 1.05f,
-        12 => 1.3f,
-        13 => 1.45f,
+        EclipseTempleContentCatalog.CrescentHunterVisualId => 0.95f,
+        EclipseTempleContentCatalog.NightBulwarkVisualId => 1.2f,
+        EclipseTempleContentCatalog.VeilSpitterVisualId => 1.1f,
+        EclipseTempleContentCatalog.EclipseWeaverVisualId => 0.85f,
+        EclipseTempleContentCatalog.TwilightCantorVisualId => 1.05f,
+        EclipseTempleContentCatalog.ThresholdWardenVisualId => 1.3f,
+        EclipseTempleContentCatalog.HollowSunSovereignVisualId => 1.45f,
         _ => 1f
     };
 
     private static (Color Dark, Color Bright) BloodPalette(ushort visualId, bool player)
         => visualId switch
         {
-            7 => (new Color("151a43"), new Color("536db3")),
-            8 => (new Color("12172e"), new Color("40547e")),
-            9 => (new Color("102f3f"), new Color("45aeb7")),
-            10 => (new Color("24184a"), new Color("7963bb")),
-            11 => (new Color("163743"), new Color("6fc4bc")),
-            12 => (new Color("2b2143"), new Color("a08870")),
-            13 => (new Color("100d25"), new Color("7160a4")),
+            EclipseTempleContentCatalog.CrescentHunterVisualId => (new Color("151a43"), new Color("536db3")),
+            EclipseTempleContentCatalog.NightBulwarkVisualId => (new Color("12172e"), new Color("40547e")),
+            EclipseTempleContentCatalog.VeilSpitterVisualId => (new Color("102f3f"), new Color("45aeb7")),
+            EclipseTempleContentCatalog.EclipseWeaverVisualId => (new Color("24184a"), new Color("7963bb")),
+            EclipseTempleContentCatalog.TwilightCantorVisualId => (new Color("163743"), new Color("6fc4bc")),
+            EclipseTempleContentCatalog.ThresholdWardenVisualId => (new Color("2b2143"), new Color("a08870")),
+            EclipseTempleContentCatalog.HollowSunSovereignVisualId => (new Color("100d25"), new Color("7160a4")),
             _ => player ? (new Color("610817"), new Color("b81929"))
                 : (new Color("610817"), new Color("b81929"))
         };

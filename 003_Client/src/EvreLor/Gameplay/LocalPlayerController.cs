@@ -47,7 +47,7 @@ public partial class LocalPlayerController : Node2D
     private bool _combatActionInputBlocked;
     private DungeonGeometryDefinition _geometry = TownDefinition.Default.Geometry;
     private readonly List<InputCommand> _inputHistory = new(256);
-    private readonly LocalAbilityState[] _abilities = new LocalAbilityState[6];
+    private readonly LocalAbilityState[] _abilities = new LocalAbilityState[AbilityCatalog.AbilityCount];
     private NetVector2 _aim = new(0.0f, 1.0f);
     private NetVector2 _liveAim = new(0.0f, 1.0f);
 
@@ -352,17 +352,17 @@ public partial class LocalPlayerController : Node2D
             if (message.AbilityId == AbilityCatalog.ShieldId)
             {
                 StatusFlags |= PlayerStatusFlags.Shielded;
-                ShieldEndsAtTick = message.ResolvedAtServerTick + 300u;
+                ShieldEndsAtTick = message.ResolvedAtServerTick + ShieldAbilityConfig.DurationTicks;
             }
             else if (message.AbilityId == AbilityCatalog.InfernoVolleyId)
             {
                 StatusFlags |= PlayerStatusFlags.InfernoVolley;
-                UltimateEndsAtTick = message.ResolvedAtServerTick + 360u;
+                UltimateEndsAtTick = message.ResolvedAtServerTick + InfernoVolleyAbilityConfig.DurationTicks;
             }
             else if (message.AbilityId == AbilityCatalog.FlameDashId)
             {
                 StatusFlags |= PlayerStatusFlags.Dashing;
-                DashEndsAtTick = message.ResolvedAtServerTick + 9u;
+                DashEndsAtTick = message.ResolvedAtServerTick + FlameDashAbilityConfig.DurationTicks;
                 RebaseAcceptedDash(message);
             }
         }
@@ -504,7 +504,7 @@ public partial class LocalPlayerController : Node2D
                     AcceptedAtServerTick: 0,
                     Terminated: false);
                 StatusFlags |= PlayerStatusFlags.Dashing;
-                DashEndsAtTick = Math.Max(LastServerTick, _clientTick) + 9u;
+                DashEndsAtTick = Math.Max(LastServerTick, _clientTick) + FlameDashAbilityConfig.DurationTicks;
             }
 
             RecalculatePredictedMana();
@@ -517,7 +517,7 @@ public partial class LocalPlayerController : Node2D
 
     public void FillAbilityHudStates(AbilityHudState[] destination)
     {
-        if (destination.Length < 6)
+        if (destination.Length < AbilityCatalog.AbilityCount)
         {
             throw new ArgumentException("Ability HUD state buffer is too small.", nameof(destination));
         }
@@ -529,7 +529,7 @@ public partial class LocalPlayerController : Node2D
             "Q",
             "KALKAN",
             RemainingServerTicks(ShieldEndsAtTick),
-            300u,
+            ShieldAbilityConfig.DurationTicks,
             StatusFlags.HasFlag(PlayerStatusFlags.Shielded));
         FillHud(destination, AbilityCatalog.FireNova, "E", "NOVA", 0, 0, false);
         FillHud(
@@ -538,7 +538,7 @@ public partial class LocalPlayerController : Node2D
             "R",
             "ULTİ",
             RemainingServerTicks(UltimateEndsAtTick),
-            360u,
+            InfernoVolleyAbilityConfig.DurationTicks,
             StatusFlags.HasFlag(PlayerStatusFlags.InfernoVolley));
         FillHud(
             destination,
@@ -546,7 +546,7 @@ public partial class LocalPlayerController : Node2D
             "SPACE",
             "ATILIM",
             RemainingServerTicks(DashEndsAtTick),
-            9u,
+            FlameDashAbilityConfig.DurationTicks,
             StatusFlags.HasFlag(PlayerStatusFlags.Dashing));
         FillHud(
             destination,
@@ -759,7 +759,7 @@ public partial class LocalPlayerController : Node2D
 
         var mouse = ToNet(GetGlobalMousePosition());
         var delta = mouse - origin;
-        var maximumRange = definition.Id == 3 ? 700.0f : delta.Length;
+        var maximumRange = definition.Id == AbilityCatalog.FireNovaId ? FireNovaAbilityConfig.CastRange : delta.Length;
         if (!delta.IsFinite || delta.LengthSquared <= 0.0001f)
         {
             return origin;
@@ -868,7 +868,7 @@ public partial class LocalPlayerController : Node2D
         {
             return !Terminated
                 && unchecked((int)(clientTick - StartedAtClientTick)) >= 0
-                && clientTick - StartedAtClientTick < 9u;
+                && clientTick - StartedAtClientTick < FlameDashAbilityConfig.DurationTicks;
         }
     }
 

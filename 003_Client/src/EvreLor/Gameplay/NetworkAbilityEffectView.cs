@@ -66,7 +66,7 @@ public partial class NetworkAbilityEffectView : Node2D
             _direction = ToGodot(baseline.InitialVelocity.Normalized());
         if (baseline.Kind == EntityKind.GroundArea)
             ZIndex = baseline.VisualId == 1040 ? 2 : -2;
-        var extent = baseline.Kind == EntityKind.Beam ? 440f : 0f;
+        var extent = baseline.Kind == EntityKind.Beam ? ArcaneBeamAbilityConfig.Range : 0f;
         var runes = baseline.Kind == EntityKind.GroundArea ? (byte)3 : (byte)0;
         _runeStacks = runes;
         _extent = extent;

@@ -1,3 +1,4 @@
+using TorlaRia.Shared.Gameplay;
 using TorlaRia.Shared.Protocol;
 using Godot;
 using System;
@@ -27,11 +28,11 @@ public partial class NetworkProjectileView : Node2D
     private double _life;
     private float _terminalLife;
     private bool _presentationVisible = true;
-    private ushort _visualId = 100;
-    private ushort _abilityId = 1;
+    private ushort _visualId = PrimaryAbilityConfig.VisualId;
+    private ushort _abilityId = AbilityCatalog.PrimaryId;
     private Runes _primaryRune = Runes.None;
     private Runes _secondaryRune = Runes.None;
-    private float _radius = 12f;
+    private float _radius = PrimaryAbilityConfig.ProjectileRadius;
     private float _maxLife = 1.2586207f;
     private Vector2 _velocity;
     private Vector2 _authoritativeTarget;
@@ -60,10 +61,10 @@ public partial class NetworkProjectileView : Node2D
         Visible = false;
     }
 
-    public NetworkProjectileView(NetVector2 casterPosition, NetVector2 aim, NetworkRenderClock clock, ushort abilityId = 1, ushort visualId = 100) : this(clock)
+    public NetworkProjectileView(NetVector2 casterPosition, NetVector2 aim, NetworkRenderClock clock, ushort abilityId = AbilityCatalog.PrimaryId, ushort visualId = PrimaryAbilityConfig.VisualId) : this(clock)
         => ActivatePredicted(casterPosition, aim, abilityId, visualId);
 
-    public void ActivatePredicted(NetVector2 casterPosition, NetVector2 aim, ushort abilityId = 1, ushort visualId = 100)
+    public void ActivatePredicted(NetVector2 casterPosition, NetVector2 aim, ushort abilityId = AbilityCatalog.PrimaryId, ushort visualId = PrimaryAbilityConfig.VisualId)
     {
         ResetForActivation();
         _locallyPredicted = true;
@@ -387,7 +388,7 @@ public partial class NetworkProjectileView : Node2D
 
     private void ResetForActivation()
     {
-        Deactivate(); _life = 0; _terminalLife = 0; _terminalDuration = .1f; _terminalReason = EntityExitReason.InterestLeave; _maxLife = 1.2586207f; _visualId = 100; _abilityId = 1; _radius = 12; _finishRaised = false; Visible = true; ProcessMode = ProcessModeEnum.Inherit;
+        Deactivate(); _life = 0; _terminalLife = 0; _terminalDuration = .1f; _terminalReason = EntityExitReason.InterestLeave; _maxLife = 1.2586207f; _visualId = PrimaryAbilityConfig.VisualId; _abilityId = AbilityCatalog.PrimaryId; _radius = PrimaryAbilityConfig.ProjectileRadius; _finishRaised = false; Visible = true; ProcessMode = ProcessModeEnum.Inherit;
     }
 
     private void EvaluateRemote(float delta, bool smooth)
@@ -454,7 +455,7 @@ public partial class NetworkProjectileView : Node2D
         var color = visual.PrimaryColor;
         if (_terminal)
         {
-            if (_abilityId == 1)
+            if (_abilityId == AbilityCatalog.PrimaryId)
             {
                 DrawPrimaryTerminal(color);
                 return;
@@ -503,7 +504,7 @@ public partial class NetworkProjectileView : Node2D
             }
             return;
         }
-        if (_abilityId == 1)
+        if (_abilityId == AbilityCatalog.PrimaryId)
         {
             DrawPrimaryBolt(visual);
             var direction = _velocity.LengthSquared() > 1f
@@ -521,8 +522,8 @@ public partial class NetworkProjectileView : Node2D
                 var direction = _velocity.LengthSquared() > 1f
                 ? _velocity.Normalized()
                 : Vector2.Right;
-                var length = _abilityId == 4 ? 58f : MathF.Max(26f, _radius * 2.4f);
-                var width = _abilityId == 4 ? 42f : MathF.Max(18f, _radius * 1.7f);
+                var length = _abilityId == AbilityCatalog.InfernoVolleyId ? 58f : MathF.Max(26f, _radius * 2.4f);
+                var width = _abilityId == AbilityCatalog.InfernoVolleyId ? 42f : MathF.Max(18f, _radius * 1.7f);
                 DrawSetTransform(
                     Vector2.Zero,
                     direction.Angle(),
@@ -537,7 +538,7 @@ public partial class NetworkProjectileView : Node2D
                     0f,
                     Vector2.One);
             }
-            if (_visualId is 1032 or 1107)
+            if (_visualId is 1032 or EclipseTempleContentCatalog.PullLaneVisualId)
             {
                 var direction = _velocity.LengthSquared() > 1f
                     ? -_velocity.Normalized()
@@ -570,7 +571,7 @@ public partial class NetworkProjectileView : Node2D
     private bool DrawHostileProjectile(AbilityVisualDefinition visual)
     {
         if (!IsSpore &&
-            _visualId is not (115 or 1010 or 1011 or 1020 or 1102))
+            _visualId is not (115 or 1010 or 1011 or 1020 or EclipseTempleContentCatalog.VeilOrbVisualId))
             return false;
         var direction = _velocity.LengthSquared() > 1f ? _velocity.Normalized() : Vector2.Right;
         var color = visual.PrimaryColor;
@@ -589,7 +590,7 @@ public partial class NetworkProjectileView : Node2D
             if (_visualId == 1003)
                 DrawArc(Vector2.Zero, size + 1.9f, -.65f, .85f, 9, WithAlpha(accent, .7f), 1.2f);
         }
-        else if (_visualId == 1102 && _bodyTexture is not null)
+        else if (_visualId == EclipseTempleContentCatalog.VeilOrbVisualId && _bodyTexture is not null)
         {
             var diameter = MathF.Max(27f, _radius * 2.5f);
             DrawTextureRect(_bodyTexture, new Rect2(-diameter * .5f, -diameter * .5f, diameter, diameter), false);
@@ -814,9 +815,9 @@ public partial class NetworkProjectileView : Node2D
         }
     }
 
-    private static float SpeedFor(ushort abilityId) => abilityId == 4 ? 720f : 1450f;
-    private static float RadiusFor(ushort abilityId) => abilityId == 4 ? 34f : 12f;
-    private static float RangeFor(ushort abilityId) => abilityId == 4 ? 950f : 1100f;
+    private static float SpeedFor(ushort abilityId) => abilityId == AbilityCatalog.InfernoVolleyId ? InfernoVolleyAbilityConfig.ProjectileSpeed : PrimaryAbilityConfig.ProjectileSpeed;
+    private static float RadiusFor(ushort abilityId) => abilityId == AbilityCatalog.InfernoVolleyId ? InfernoVolleyAbilityConfig.ProjectileRadius : PrimaryAbilityConfig.ProjectileRadius;
+    private static float RangeFor(ushort abilityId) => abilityId == AbilityCatalog.InfernoVolleyId ? InfernoVolleyAbilityConfig.ProjectileRange : PrimaryAbilityConfig.ProjectileRange;
 
     private static float TerminalDurationFor(EntityExitReason reason) => reason switch
     {

@@ -235,13 +235,13 @@ public partial class PredictedAbilityView : Node2D
         _bodyTexture = VisualCatalog.TryLoadBodyTexture(visualId);
         _novaRadius = visualId switch
         {
-            201 => 205f,
-            210 => 125f,
-            227 => 170f,
-            _ => 160f
+            201 => RuneLevelOneConfig.IceNovaRadius,
+            210 => RuneLevelOneConfig.VolcanicNovaRadius,
+            227 => RuneLevelOneConfig.VortexRadius,
+            _ => FireNovaAbilityConfig.Radius
         };
-        Position = command.AbilityId == 3 ? new Vector2(command.TargetPosition.X, command.TargetPosition.Y)
-            : command.AbilityId == 6 ? new Vector2(origin.X + command.Aim.X * 35f, origin.Y + command.Aim.Y * 35f)
+        Position = command.AbilityId == AbilityCatalog.FireNovaId ? new Vector2(command.TargetPosition.X, command.TargetPosition.Y)
+            : command.AbilityId == AbilityCatalog.ArcaneBeamId ? new Vector2(origin.X + command.Aim.X * ArcaneBeamAbilityConfig.MuzzleOffset, origin.Y + command.Aim.Y * ArcaneBeamAbilityConfig.MuzzleOffset)
             : new Vector2(origin.X, origin.Y);
         _beamDirection = new Vector2(command.Aim.X, command.Aim.Y).Normalized();
     }
@@ -288,17 +288,17 @@ public partial class PredictedAbilityView : Node2D
             return;
         }
         if (_resolved) _fade = Mathf.Max(_fade - paced * 4f, 0f);
-        if (_command.AbilityId == 6)
+        if (_command.AbilityId == AbilityCatalog.ArcaneBeamId)
         {
             if (_liveOrigin?.Invoke() is { } livePosition)
-                Position = new Vector2(livePosition.X + _command.Aim.X * 35f, livePosition.Y + _command.Aim.Y * 35f);
+                Position = new Vector2(livePosition.X + _command.Aim.X * ArcaneBeamAbilityConfig.MuzzleOffset, livePosition.Y + _command.Aim.Y * ArcaneBeamAbilityConfig.MuzzleOffset);
         }
-        else if (_command.AbilityId != 3)
+        else if (_command.AbilityId != AbilityCatalog.FireNovaId)
         {
             // Keep target/direction labels attached to the live predicted caster.
             if (_liveOrigin?.Invoke() is { } livePosition) Position = new Vector2(livePosition.X, livePosition.Y);
         }
-        if (_command.AbilityId == 6 && _liveBeamMuzzle?.Invoke() is { } beamMuzzle)
+        if (_command.AbilityId == AbilityCatalog.ArcaneBeamId && _liveBeamMuzzle?.Invoke() is { } beamMuzzle)
         {
             // Keep the predicted bolt and the authoritative beam invariant.
             Position = beamMuzzle.Position;

@@ -159,7 +159,7 @@ public partial class TopDownActorView : Node2D
             DrawColoredPolygon(DashWake, new Color(0.94f, 0.35f, 0.12f, 0.13f));
             DrawLine(new Vector2(-67, -3), new Vector2(-15, -2), new Color(1f, 0.73f, 0.36f, 0.43f), 1.5f, true);
             DrawLine(new Vector2(-52, 5), new Vector2(-24, 3), new Color(1f, 0.45f, 0.18f, 0.36f), 1.2f, true);
-            if (HasEquippedRune(5))
+            if (HasEquippedRune(AbilityCatalog.FlameDashId))
             {
                 float ember = (_effectAge * 7f) % 1f;
                 DrawCircle(new Vector2(-38 - ember * 20, -6), 1.9f, new Color(1f, 0.91f, 0.61f, 0.7f * (1f - ember)));
@@ -175,7 +175,7 @@ public partial class TopDownActorView : Node2D
                     new Color(1f, 1f, 1f, 0.56f * intensity));
             DrawArc(Vector2.Zero, 29f, 0, Mathf.Tau, 40, new Color(0.48f, 0.88f, 1f, 0.66f * intensity), 1.7f, true);
             DrawArc(Vector2.Zero, 28.2f, 3.72f, 4.83f, 14, new Color(0.83f, 0.98f, 1f, 0.72f * intensity), 1f, true);
-            if (HasEquippedRune(2))
+            if (HasEquippedRune(AbilityCatalog.ShieldId))
             {
                 for (int i = 0; i < 3; i++)
                 {
@@ -194,7 +194,7 @@ public partial class TopDownActorView : Node2D
             DrawCircle(dot, 5.8f, new Color(1f, 0.28f, 0.08f, 0.12f));
             DrawCircle(dot, 3.6f, new Color(1f, 0.48f, 0.14f, 0.86f));
             DrawCircle(dot + new Vector2(-0.7f, -0.8f), 1.45f, new Color(1f, 0.91f, 0.63f, 0.93f));
-            if (HasEquippedRune(4))
+            if (HasEquippedRune(AbilityCatalog.InfernoVolleyId))
             {
                 DrawCircle(Vector2.FromAngle(spin - 0.24f) * 34f, 1.6f, new Color(1f, 0.78f, 0.35f, 0.72f));
                 DrawCircle(Vector2.FromAngle(spin - 0.42f) * 34f, 1f, new Color(1f, 0.52f, 0.18f, 0.47f));

@@ -24,21 +24,21 @@ public static class VisualCatalog
             4 => new CreatureVisualDefinition(4, CreatureBodyShape.Mage, new Color("#343184"), new Color("#77e8ff"), new Color("#151638"), 25f, 28f, "creature_arcane_mage_v1", 25f),
             5 => new CreatureVisualDefinition(5, CreatureBodyShape.Shaman, new Color("#426f59"), new Color("#e3b44d"), new Color("#19362f"), 26f, 29f, "creature_support_shaman_v1", 26f),
             6 => new CreatureVisualDefinition(6, CreatureBodyShape.Boss, new Color("#87483d"), new Color("#e6ac60"), new Color("#231824"), 33f, 33f, "ember_sovereign_v2", 36f),
-            7 => new CreatureVisualDefinition(7, CreatureBodyShape.Hunter, new Color("#17295f"), new Color("#61edff"), new Color("#0b1029"), 21f, 25f, "creature_hilal_avcisi_v1", 24f),
-            8 => new CreatureVisualDefinition(8, CreatureBodyShape.Brute, new Color("#202943"), new Color("#63efff"), new Color("#0a1022"), 34f, 30f, "creature_gece_siperi_v1", 32f),
-            9 => new CreatureVisualDefinition(9, CreatureBodyShape.Spitter, new Color("#24465b"), new Color("#7ceeff"), new Color("#0c1a2d"), 25f, 29f, "creature_perde_tukurucusu_v1", 27f),
-            10 => new CreatureVisualDefinition(10, CreatureBodyShape.Mage, new Color("#182b73"), new Color("#73efff"), new Color("#090f32"), 29f, 31f, "creature_tutulma_dokuyucusu_v1", 25f),
-            11 => new CreatureVisualDefinition(11, CreatureBodyShape.Shaman, new Color("#1d4650"), new Color("#b6a0ff"), new Color("#091d2a"), 30f, 32f, "creature_alacakaranlik_ilahicisi_v1", 26f),
-            12 => new CreatureVisualDefinition(12, CreatureBodyShape.Brute, new Color("#17255f"), new Color("#ddbc68"), new Color("#090d27"), 30f, 32f, "creature_esik_muhafizi_v2", 29f),
-            13 => new CreatureVisualDefinition(13, CreatureBodyShape.Boss, new Color("#0d1538"), new Color("#d4b977"), new Color("#050718"), 33f, 33f, "hollow_sun_sovereign_v2", 36f),
+            EclipseTempleContentCatalog.CrescentHunterVisualId => new CreatureVisualDefinition(EclipseTempleContentCatalog.CrescentHunterVisualId, CreatureBodyShape.Hunter, new Color("#17295f"), new Color("#61edff"), new Color("#0b1029"), 21f, 25f, "creature_hilal_avcisi_v1", 24f),
+            EclipseTempleContentCatalog.NightBulwarkVisualId => new CreatureVisualDefinition(EclipseTempleContentCatalog.NightBulwarkVisualId, CreatureBodyShape.Brute, new Color("#202943"), new Color("#63efff"), new Color("#0a1022"), 34f, 30f, "creature_gece_siperi_v1", 32f),
+            EclipseTempleContentCatalog.VeilSpitterVisualId => new CreatureVisualDefinition(EclipseTempleContentCatalog.VeilSpitterVisualId, CreatureBodyShape.Spitter, new Color("#24465b"), new Color("#7ceeff"), new Color("#0c1a2d"), 25f, 29f, "creature_perde_tukurucusu_v1", 27f),
+            EclipseTempleContentCatalog.EclipseWeaverVisualId => new CreatureVisualDefinition(EclipseTempleContentCatalog.EclipseWeaverVisualId, CreatureBodyShape.Mage, new Color("#182b73"), new Color("#73efff"), new Color("#090f32"), 29f, 31f, "creature_tutulma_dokuyucusu_v1", 25f),
+            EclipseTempleContentCatalog.TwilightCantorVisualId => new CreatureVisualDefinition(EclipseTempleContentCatalog.TwilightCantorVisualId, CreatureBodyShape.Shaman, new Color("#1d4650"), new Color("#b6a0ff"), new Color("#091d2a"), 30f, 32f, "creature_alacakaranlik_ilahicisi_v1", 26f),
+            EclipseTempleContentCatalog.ThresholdWardenVisualId => new CreatureVisualDefinition(EclipseTempleContentCatalog.ThresholdWardenVisualId, CreatureBodyShape.Brute, new Color("#17255f"), new Color("#ddbc68"), new Color("#090d27"), 30f, 32f, "creature_esik_muhafizi_v2", 29f),
+            EclipseTempleContentCatalog.HollowSunSovereignVisualId => new CreatureVisualDefinition(EclipseTempleContentCatalog.HollowSunSovereignVisualId, CreatureBodyShape.Boss, new Color("#0d1538"), new Color("#d4b977"), new Color("#050718"), 33f, 33f, "hollow_sun_sovereign_v2", 36f),
             _ => new CreatureVisualDefinition(visualId, CreatureBodyShape.Hunter, new Color("#8d718d"), new Color("#dfcae4"), new Color("#412d46"), 26f, 28f, "creature_fallback_v2", 26f)
         };
     public static float ExpectedWindupSeconds(ushort visualId, CreatureWindupKind kind)
     {
-        if (visualId == 12)
+        if (visualId == EclipseTempleContentCatalog.ThresholdWardenVisualId)
             return (kind switch { CreatureWindupKind.Basic => 24, CreatureWindupKind.Special => 36, _ => 30 }) / 60f;
-        if (visualId == 6 || visualId == 13)
-            return ((byte)kind == 0 ? 30u : 42u) / 60f;
+        if (visualId == 6 || visualId == EclipseTempleContentCatalog.HollowSunSovereignVisualId)
+            return ((byte)kind == 0 ? EclipseTempleBossConfig.MeleeWindupTicks : EclipseTempleBossConfig.MinimumTelegraphTicks) / 60f;
         if (kind == CreatureWindupKind.Grapple) return 40f / 60f;
         if (kind == CreatureWindupKind.Special)
             return visualId switch
@@ -47,11 +47,11 @@ public static class VisualCatalog
                 2 => 0.60f,
                 5 => 0.80f,
                 6 => 0.70f,
-                7 => 0.50f,
-                8 => 0.60f,
-                11 => 0.80f,
-                12 => 0.90f,
-                13 => 0.70f,
+                EclipseTempleContentCatalog.CrescentHunterVisualId => 0.50f,
+                EclipseTempleContentCatalog.NightBulwarkVisualId => 0.60f,
+                EclipseTempleContentCatalog.TwilightCantorVisualId => 0.80f,
+                EclipseTempleContentCatalog.ThresholdWardenVisualId => 0.90f,
+                EclipseTempleContentCatalog.HollowSunSovereignVisualId => 0.70f,
                 _ => 20f / 60f
             };
         return visualId switch
@@ -62,13 +62,13 @@ public static class VisualCatalog
             4 => 14f / 60f,
             5 => 16f / 60f,
             6 => 26f / 60f,
-            7 => 14f / 60f,
-            8 => 22f / 60f,
-            9 => 14f / 60f,
-            10 => 14f / 60f,
-            11 => 16f / 60f,
-            12 => 24f / 60f,
-            13 => 22f / 60f,
+            EclipseTempleContentCatalog.CrescentHunterVisualId => 14f / 60f,
+            EclipseTempleContentCatalog.NightBulwarkVisualId => 22f / 60f,
+            EclipseTempleContentCatalog.VeilSpitterVisualId => 14f / 60f,
+            EclipseTempleContentCatalog.EclipseWeaverVisualId => 14f / 60f,
+            EclipseTempleContentCatalog.TwilightCantorVisualId => 16f / 60f,
+            EclipseTempleContentCatalog.ThresholdWardenVisualId => 24f / 60f,
+            EclipseTempleContentCatalog.HollowSunSovereignVisualId => 22f / 60f,
             _ => 16f / 60f
         };
     }
@@ -124,23 +124,23 @@ public static class VisualCatalog
             1020 => new AbilityVisualDefinition(1020, 1020, "shaman_spirit_bolt", "procedural_teal_trail", "shaman_bolt_v1", new Color("#58ba8c"), new Color("#f0d782"), "", "", ""),
             1021 => new AbilityVisualDefinition(1021, 1021, "shaman_heal_pulse", "procedural_heal_ring", "shaman_heal_v1", new Color("#58d39b"), new Color("#d9ffb8"), "", "res://Assets/Creatures/ArcaneSupportV1/shaman_pulse_v1.png", ""),
             1022 => new AbilityVisualDefinition(1022, 1022, "shaman_empower_pulse", "procedural_empower_ring", "shaman_buff_v1", new Color("#42bda7"), new Color("#ffd36b"), "", "res://Assets/Creatures/ArcaneSupportV1/shaman_pulse_v1.png", ""),
-            1100 => new AbilityVisualDefinition(1100, 1100, "eclipse_crescent_trail", "eclipse_crescent", "eclipse_crescent_v1", new Color("#64eaff"), new Color("#d8b96a"), "", "res://Assets/Abilities/EclipseTempleV1/vfx_hilal_izi_v1.png", "res://Assets/Abilities/EclipseTempleV1/vfx_hilal_izi_v1.png"),
-            1101 => new AbilityVisualDefinition(1101, 1101, "eclipse_cone_shock", "eclipse_wave", "eclipse_cone_v1", new Color("#66e8ff"), new Color("#c6a2ff"), "", "res://Assets/Abilities/EclipseTempleV1/vfx_konik_sok_v1.png", "res://Assets/Abilities/EclipseTempleV1/vfx_konik_sok_v1.png"),
-            1102 => new AbilityVisualDefinition(1102, 1102, "eclipse_veil_orb", "eclipse_veil_trail", "eclipse_orb_v1", new Color("#9c83f2"), new Color("#78efff"), "", "res://Assets/Abilities/EclipseTempleV1/vfx_perde_kuresi_v1.png", "res://Assets/Abilities/EclipseTempleV1/vfx_perde_kuresi_v1.png"),
-            1103 => new AbilityVisualDefinition(1103, 1103, "eclipse_shadow_pool", "eclipse_low_mist", "eclipse_pool_v1", new Color("#292653"), new Color("#70e7ff"), "", "res://Assets/Abilities/EclipseTempleV1/vfx_golge_havuzu_v1.png", ""),
-            1104 => new AbilityVisualDefinition(1104, 1104, "eclipse_double_ring", "eclipse_ring", "eclipse_rings_v1", new Color("#796bd7"), new Color("#73eaff"), "", "res://Assets/Abilities/EclipseTempleV1/vfx_cift_halka_v1.png", ""),
-            1105 => new AbilityVisualDefinition(1105, 1105, "eclipse_heal_seal", "eclipse_heal", "eclipse_heal_v1", new Color("#72e5e1"), new Color("#c3a1ff"), "", "res://Assets/Abilities/EclipseTempleV1/vfx_iyilestirme_muhru_v1.png", ""),
-            1106 => new AbilityVisualDefinition(1106, 1106, "eclipse_empower_veil", "eclipse_curtain", "eclipse_buff_v1", new Color("#6ee8ff"), new Color("#d1b26b"), "", "res://Assets/Abilities/EclipseTempleV1/vfx_guclendirme_perdesi_v1.png", ""),
-            1107 => new AbilityVisualDefinition(1107, 1107, "eclipse_pull_lane", "eclipse_chain", "eclipse_pull_v1", new Color("#76eaff"), new Color("#d3b46b"), "", "res://Assets/Abilities/EclipseTempleV1/vfx_cekis_seridi_v1.png", "res://Assets/Abilities/EclipseTempleV1/vfx_cekis_seridi_v1.png"),
-            1108 => new AbilityVisualDefinition(1108, 1108, "eclipse_meteor_core", "eclipse_meteor", "eclipse_meteor_v1", new Color("#9a77ed"), new Color("#79edff"), "", "res://Assets/Abilities/EclipseTempleV1/vfx_meteor_cekirdegi_v1.png", "res://Assets/Abilities/EclipseTempleV1/vfx_meteor_cekirdegi_v1.png"),
-            1110 => new AbilityVisualDefinition(1110, 1110, "rage_fracture_warning", "none", "rage_lane", new Color("#ed5034"), new Color("#ffe1a0"), "", "", ""),
-            1111 => new AbilityVisualDefinition(1111, 1111, "rage_flame_fracture", "embers", "rage_fire", new Color("#b45b35"), new Color("#ffc078"), "", "res://Assets/Abilities/DungeonHazardsV1/hazard_burning_ground_v1.png", ""),
-            1112 => new AbilityVisualDefinition(1112, 1112, "rage_venom_fracture", "vapour", "rage_venom", new Color("#577742"), new Color("#afc77a"), "", "res://Assets/Abilities/DungeonHazardsV1/hazard_venom_fissure_v1.png", ""),
-            1113 => new AbilityVisualDefinition(1113, 1113, "boss_dash_warning", "none", "dash_lane", new Color("#4f96bf"), new Color("#a9edff"), "", "", ""),
-            1114 => new AbilityVisualDefinition(1114, 1114, "boss_nova_barrage", "arcane_ring", "nova_burst", new Color("#9c58db"), new Color("#e7c8ff"), "", "res://Assets/Abilities/EclipseTempleV1/vfx_cift_halka_v1.png", ""),
-            1115 => new AbilityVisualDefinition(1115, 1115, "overcrowding_tracking_blast", "eclipse_eruption", "pressure_blast", new Color("#9a65c7"), new Color("#efd0ff"), "", "res://Assets/Abilities/DungeonHazardsV1/hazard_eruption_v1.png", ""),
-            1116 => new AbilityVisualDefinition(1116, 1116, "boss_blink", "eclipse_fold", "blink", new Color("#7666c0"), new Color("#93dce8"), "", "res://Assets/Abilities/EclipseTempleV1/vfx_cift_halka_v1.png", ""),
-            1109 => new AbilityVisualDefinition(1109, 1109, "eclipse_boss_collapse", "eclipse_implosion", "eclipse_collapse_v1", new Color("#33265e"), new Color("#b99aff"), "", "res://Assets/Abilities/EclipseTempleV1/vfx_boss_cokusu_v1.png", "res://Assets/Abilities/EclipseTempleV1/vfx_boss_cokusu_v1.png")
+            EclipseTempleContentCatalog.CrescentTrailVisualId => new AbilityVisualDefinition(EclipseTempleContentCatalog.CrescentTrailVisualId, EclipseTempleContentCatalog.CrescentTrailVisualId, "eclipse_crescent_trail", "eclipse_crescent", "eclipse_crescent_v1", new Color("#64eaff"), new Color("#d8b96a"), "", "res://Assets/Abilities/EclipseTempleV1/vfx_hilal_izi_v1.png", "res://Assets/Abilities/EclipseTempleV1/vfx_hilal_izi_v1.png"),
+            EclipseTempleContentCatalog.ConeShockVisualId => new AbilityVisualDefinition(EclipseTempleContentCatalog.ConeShockVisualId, EclipseTempleContentCatalog.ConeShockVisualId, "eclipse_cone_shock", "eclipse_wave", "eclipse_cone_v1", new Color("#66e8ff"), new Color("#c6a2ff"), "", "res://Assets/Abilities/EclipseTempleV1/vfx_konik_sok_v1.png", "res://Assets/Abilities/EclipseTempleV1/vfx_konik_sok_v1.png"),
+            EclipseTempleContentCatalog.VeilOrbVisualId => new AbilityVisualDefinition(EclipseTempleContentCatalog.VeilOrbVisualId, EclipseTempleContentCatalog.VeilOrbVisualId, "eclipse_veil_orb", "eclipse_veil_trail", "eclipse_orb_v1", new Color("#9c83f2"), new Color("#78efff"), "", "res://Assets/Abilities/EclipseTempleV1/vfx_perde_kuresi_v1.png", "res://Assets/Abilities/EclipseTempleV1/vfx_perde_kuresi_v1.png"),
+            EclipseTempleContentCatalog.ShadowPoolVisualId => new AbilityVisualDefinition(EclipseTempleContentCatalog.ShadowPoolVisualId, EclipseTempleContentCatalog.ShadowPoolVisualId, "eclipse_shadow_pool", "eclipse_low_mist", "eclipse_pool_v1", new Color("#292653"), new Color("#70e7ff"), "", "res://Assets/Abilities/EclipseTempleV1/vfx_golge_havuzu_v1.png", ""),
+            EclipseTempleContentCatalog.DoubleRingVisualId => new AbilityVisualDefinition(EclipseTempleContentCatalog.DoubleRingVisualId, EclipseTempleContentCatalog.DoubleRingVisualId, "eclipse_double_ring", "eclipse_ring", "eclipse_rings_v1", new Color("#796bd7"), new Color("#73eaff"), "", "res://Assets/Abilities/EclipseTempleV1/vfx_cift_halka_v1.png", ""),
+            EclipseTempleContentCatalog.HealingSealVisualId => new AbilityVisualDefinition(EclipseTempleContentCatalog.HealingSealVisualId, EclipseTempleContentCatalog.HealingSealVisualId, "eclipse_heal_seal", "eclipse_heal", "eclipse_heal_v1", new Color("#72e5e1"), new Color("#c3a1ff"), "", "res://Assets/Abilities/EclipseTempleV1/vfx_iyilestirme_muhru_v1.png", ""),
+            EclipseTempleContentCatalog.EmpowerVeilVisualId => new AbilityVisualDefinition(EclipseTempleContentCatalog.EmpowerVeilVisualId, EclipseTempleContentCatalog.EmpowerVeilVisualId, "eclipse_empower_veil", "eclipse_curtain", "eclipse_buff_v1", new Color("#6ee8ff"), new Color("#d1b26b"), "", "res://Assets/Abilities/EclipseTempleV1/vfx_guclendirme_perdesi_v1.png", ""),
+            EclipseTempleContentCatalog.PullLaneVisualId => new AbilityVisualDefinition(EclipseTempleContentCatalog.PullLaneVisualId, EclipseTempleContentCatalog.PullLaneVisualId, "eclipse_pull_lane", "eclipse_chain", "eclipse_pull_v1", new Color("#76eaff"), new Color("#d3b46b"), "", "res://Assets/Abilities/EclipseTempleV1/vfx_cekis_seridi_v1.png", "res://Assets/Abilities/EclipseTempleV1/vfx_cekis_seridi_v1.png"),
+            EclipseTempleContentCatalog.MeteorCoreVisualId => new AbilityVisualDefinition(EclipseTempleContentCatalog.MeteorCoreVisualId, EclipseTempleContentCatalog.MeteorCoreVisualId, "eclipse_meteor_core", "eclipse_meteor", "eclipse_meteor_v1", new Color("#9a77ed"), new Color("#79edff"), "", "res://Assets/Abilities/EclipseTempleV1/vfx_meteor_cekirdegi_v1.png", "res://Assets/Abilities/EclipseTempleV1/vfx_meteor_cekirdegi_v1.png"),
+            EclipseTempleContentCatalog.RageDashWarningVisualId => new AbilityVisualDefinition(EclipseTempleContentCatalog.RageDashWarningVisualId, EclipseTempleContentCatalog.RageDashWarningVisualId, "rage_fracture_warning", "none", "rage_lane", new Color("#ed5034"), new Color("#ffe1a0"), "", "", ""),
+            EclipseTempleContentCatalog.RageFlameTrailVisualId => new AbilityVisualDefinition(EclipseTempleContentCatalog.RageFlameTrailVisualId, EclipseTempleContentCatalog.RageFlameTrailVisualId, "rage_flame_fracture", "embers", "rage_fire", new Color("#b45b35"), new Color("#ffc078"), "", "res://Assets/Abilities/DungeonHazardsV1/hazard_burning_ground_v1.png", ""),
+            EclipseTempleContentCatalog.RageVenomTrailVisualId => new AbilityVisualDefinition(EclipseTempleContentCatalog.RageVenomTrailVisualId, EclipseTempleContentCatalog.RageVenomTrailVisualId, "rage_venom_fracture", "vapour", "rage_venom", new Color("#577742"), new Color("#afc77a"), "", "res://Assets/Abilities/DungeonHazardsV1/hazard_venom_fissure_v1.png", ""),
+            EclipseTempleContentCatalog.DashWarningVisualId => new AbilityVisualDefinition(EclipseTempleContentCatalog.DashWarningVisualId, EclipseTempleContentCatalog.DashWarningVisualId, "boss_dash_warning", "none", "dash_lane", new Color("#4f96bf"), new Color("#a9edff"), "", "", ""),
+            EclipseTempleContentCatalog.BossNovaVisualId => new AbilityVisualDefinition(EclipseTempleContentCatalog.BossNovaVisualId, EclipseTempleContentCatalog.BossNovaVisualId, "boss_nova_barrage", "arcane_ring", "nova_burst", new Color("#9c58db"), new Color("#e7c8ff"), "", "res://Assets/Abilities/EclipseTempleV1/vfx_cift_halka_v1.png", ""),
+            EclipseTempleContentCatalog.PressureVisualId => new AbilityVisualDefinition(EclipseTempleContentCatalog.PressureVisualId, EclipseTempleContentCatalog.PressureVisualId, "overcrowding_tracking_blast", "eclipse_eruption", "pressure_blast", new Color("#9a65c7"), new Color("#efd0ff"), "", "res://Assets/Abilities/DungeonHazardsV1/hazard_eruption_v1.png", ""),
+            EclipseTempleContentCatalog.BlinkVisualId => new AbilityVisualDefinition(EclipseTempleContentCatalog.BlinkVisualId, EclipseTempleContentCatalog.BlinkVisualId, "boss_blink", "eclipse_fold", "blink", new Color("#7666c0"), new Color("#93dce8"), "", "res://Assets/Abilities/EclipseTempleV1/vfx_cift_halka_v1.png", ""),
+            EclipseTempleContentCatalog.BossCollapseVisualId => new AbilityVisualDefinition(EclipseTempleContentCatalog.BossCollapseVisualId, EclipseTempleContentCatalog.BossCollapseVisualId, "eclipse_boss_collapse", "eclipse_implosion", "eclipse_collapse_v1", new Color("#33265e"), new Color("#b99aff"), "", "res://Assets/Abilities/EclipseTempleV1/vfx_boss_cokusu_v1.png", "res://Assets/Abilities/EclipseTempleV1/vfx_boss_cokusu_v1.png")
             ,
             110 => new AbilityVisualDefinition(110, 2, "procedural_shield_ring", "procedural_shield_shimmer", "shield_loop_v1", new Color("#80dcff"), new Color("#e0f8ff")
                 , "res://Assets/Abilities/DallevexAbilityV1/icon_shield_q.png"
@@ -230,16 +230,16 @@ public static class VisualCatalog
             case 1030: return Ability(1030);
             case 1031: return Ability(1031);
             case 1032: return Ability(1032);
-            case 1100: return Ability(1100);
-            case 1101: return Ability(1101);
-            case 1102: return Ability(1102);
-            case 1103: return Ability(1103);
-            case 1104: return Ability(1104);
-            case 1105: return Ability(1105);
-            case 1106: return Ability(1106);
-            case 1107: return Ability(1107);
-            case 1108: return Ability(1108);
-            case 1109: return Ability(1109);
+            case EclipseTempleContentCatalog.CrescentTrailVisualId: return Ability(EclipseTempleContentCatalog.CrescentTrailVisualId);
+            case EclipseTempleContentCatalog.ConeShockVisualId: return Ability(EclipseTempleContentCatalog.ConeShockVisualId);
+            case EclipseTempleContentCatalog.VeilOrbVisualId: return Ability(EclipseTempleContentCatalog.VeilOrbVisualId);
+            case EclipseTempleContentCatalog.ShadowPoolVisualId: return Ability(EclipseTempleContentCatalog.ShadowPoolVisualId);
+            case EclipseTempleContentCatalog.DoubleRingVisualId: return Ability(EclipseTempleContentCatalog.DoubleRingVisualId);
+            case EclipseTempleContentCatalog.HealingSealVisualId: return Ability(EclipseTempleContentCatalog.HealingSealVisualId);
+            case EclipseTempleContentCatalog.EmpowerVeilVisualId: return Ability(EclipseTempleContentCatalog.EmpowerVeilVisualId);
+            case EclipseTempleContentCatalog.PullLaneVisualId: return Ability(EclipseTempleContentCatalog.PullLaneVisualId);
+            case EclipseTempleContentCatalog.MeteorCoreVisualId: return Ability(EclipseTempleContentCatalog.MeteorCoreVisualId);
+            case EclipseTempleContentCatalog.BossCollapseVisualId: return Ability(EclipseTempleContentCatalog.BossCollapseVisualId);
             default:
             {
                 SharedAbilityDefinition item = default;
@@ -250,7 +250,7 @@ public static class VisualCatalog
         }
     }
     /// <summary>Fire abilities (nova, ultimate, dash) carry a bright core over their body art.</summary>
-    public static bool AbilityExpectsEmissiveHotCore(ushort abilityId) => abilityId is 3 or 4 or 5;
+    public static bool AbilityExpectsEmissiveHotCore(ushort abilityId) => abilityId is AbilityCatalog.FireNovaId or AbilityCatalog.InfernoVolleyId or AbilityCatalog.FlameDashId;
     public static Color AbilityHotCoreColor(ushort abilityId) => CombatEventAbility(abilityId).SecondaryColor;
     /// <summary>Cells in an ability's body art; every body texture of this catalog is a single image.</summary>
     public static int AbilitySourceFrameCount(ushort abilityId) => 1;
@@ -271,13 +271,13 @@ public static class VisualCatalog
             4 => TryLoadPath("res://Assets/Creatures/ArcaneSupportV1/arcane_mage_v1.png"),
             5 => TryLoadPath("res://Assets/Creatures/ArcaneSupportV1/support_shaman_v1.png"),
             6 => TryLoadBossCreatureTexture(6),
-            7 => TryLoadPath("res://Assets/Creatures/EclipseTempleV1/creature_hilal_avcisi_v1.png"),
-            8 => TryLoadPath("res://Assets/Creatures/EclipseTempleV1/creature_gece_siperi_v1.png"),
-            9 => TryLoadPath("res://Assets/Creatures/EclipseTempleV1/creature_perde_tukurucusu_v1.png"),
-            10 => TryLoadPath("res://Assets/Creatures/EclipseTempleV1/creature_tutulma_dokuyucusu_v1.png"),
-            11 => TryLoadPath("res://Assets/Creatures/EclipseTempleV1/creature_alacakaranlik_ilahicisi_v1.png"),
-            12 => BossArt.CropPadding(TryLoadPath("res://Assets/Creatures/EclipseTempleV1/creature_esik_muhafizi_v2.png")),
-            13 => TryLoadBossCreatureTexture(13),
+            EclipseTempleContentCatalog.CrescentHunterVisualId => TryLoadPath("res://Assets/Creatures/EclipseTempleV1/creature_hilal_avcisi_v1.png"),
+            EclipseTempleContentCatalog.NightBulwarkVisualId => TryLoadPath("res://Assets/Creatures/EclipseTempleV1/creature_gece_siperi_v1.png"),
+            EclipseTempleContentCatalog.VeilSpitterVisualId => TryLoadPath("res://Assets/Creatures/EclipseTempleV1/creature_perde_tukurucusu_v1.png"),
+            EclipseTempleContentCatalog.EclipseWeaverVisualId => TryLoadPath("res://Assets/Creatures/EclipseTempleV1/creature_tutulma_dokuyucusu_v1.png"),
+            EclipseTempleContentCatalog.TwilightCantorVisualId => TryLoadPath("res://Assets/Creatures/EclipseTempleV1/creature_alacakaranlik_ilahicisi_v1.png"),
+            EclipseTempleContentCatalog.ThresholdWardenVisualId => BossArt.CropPadding(TryLoadPath("res://Assets/Creatures/EclipseTempleV1/creature_esik_muhafizi_v2.png")),
+            EclipseTempleContentCatalog.HollowSunSovereignVisualId => TryLoadBossCreatureTexture(EclipseTempleContentCatalog.HollowSunSovereignVisualId),
             _ => null
         };
     public static Texture2D? TryLoadBossCreatureTexture(ushort visualId)
@@ -290,7 +290,7 @@ public static class VisualCatalog
             4 => "mage_boss_v2.png",
             5 => "shaman_boss_v2.png",
             6 => "ember_sovereign_v2.png",
-            13 => "hollow_sun_sovereign_v2.png",
+            EclipseTempleContentCatalog.HollowSunSovereignVisualId => "hollow_sun_sovereign_v2.png",
             _ => string.Empty
         };
         return BossArt.CropPadding(TryLoadPath("res://Assets/Creatures/BossRedrawV2/" + fileName));

@@ -1,4 +1,5 @@
 using TorlaRia.Shared;
+using TorlaRia.Shared.Gameplay;
 using Godot;
 using TorlaRia.Networking;
 using TorlaRia.Shared.Protocol;
@@ -583,22 +584,22 @@ public partial class ClientMain : Node, IAgentGameHost
         }
         else if (@event.IsActionPressed("ability_shield", false, false))
         {
-            _world?.TryAbility(2);
+            _world?.TryAbility(AbilityCatalog.ShieldId);
             GetViewport().SetInputAsHandled();
         }
         else if (@event.IsActionPressed("ability_fire_nova", false, false))
         {
-            _world?.TryAbility(3);
+            _world?.TryAbility(AbilityCatalog.FireNovaId);
             GetViewport().SetInputAsHandled();
         }
         else if (@event.IsActionPressed("ability_inferno_volley", false, false))
         {
-            _world?.TryAbility(4);
+            _world?.TryAbility(AbilityCatalog.InfernoVolleyId);
             GetViewport().SetInputAsHandled();
         }
         else if (@event.IsActionPressed("ability_flame_dash", false, false))
         {
-            _world?.TryAbility(5);
+            _world?.TryAbility(AbilityCatalog.FlameDashId);
             GetViewport().SetInputAsHandled();
         }
     }
@@ -1276,7 +1277,7 @@ public partial class ClientMain : Node, IAgentGameHost
     private void ReadBotArguments(out string address, out int port)
     {
         address = OfflineServerAddress;
-        port = 7777;
+        port = ServerLaunch.DefaultPort;
         string[] arguments = OS.GetCmdlineUserArgs();
         foreach (string argument in arguments)
         {
@@ -1306,7 +1307,7 @@ public partial class ClientMain : Node, IAgentGameHost
                     .Trim();
                 if (suppliedName.Length > 0)
                     _launchDisplayName = suppliedName[..Math.Min(
-                        24, suppliedName.Length)];
+                        ProtocolConstants.MaxDisplayNameLength, suppliedName.Length)];
             }
             else if (argument.StartsWith(
                 "--guest-id=",
@@ -1314,7 +1315,7 @@ public partial class ClientMain : Node, IAgentGameHost
             {
                 string suppliedGuestId = argument["--guest-id=".Length..]
                     .Trim();
-                if (suppliedGuestId.Length is >= 16 and <= 64
+                if (suppliedGuestId.Length is >= 16 and <= ProtocolConstants.MaxGuestIdentityLength
                     && suppliedGuestId.All(Uri.IsHexDigit))
                 {
                     _launchGuestIdentity =
@@ -1362,7 +1363,7 @@ public partial class ClientMain : Node, IAgentGameHost
                     argument["--bot-party-size=".Length..],
                     out int expectedPartySize))
             {
-                _botExpectedPartySize = Math.Clamp(expectedPartySize, 1, 4);
+                _botExpectedPartySize = Math.Clamp(expectedPartySize, 1, ProtocolConstants.MaxPartyMembers);
             }
             else if (argument.StartsWith(
                 "--bot-seconds=",
@@ -1609,23 +1610,23 @@ public partial class ClientMain : Node, IAgentGameHost
             case "laser":
             case "secondary":
                 return _world.TryAbility(
-                    6,
+                    AbilityCatalog.ArcaneBeamId,
                     release
                         ? AbilityCommandPhase.Release
                         : AbilityCommandPhase.Press);
             case "shield":
             case "q":
-                return _world.TryAbility(2);
+                return _world.TryAbility(AbilityCatalog.ShieldId);
             case "nova":
             case "e":
-                return _world.TryAbility(3);
+                return _world.TryAbility(AbilityCatalog.FireNovaId);
             case "inferno":
             case "volley":
             case "r":
-                return _world.TryAbility(4);
+                return _world.TryAbility(AbilityCatalog.InfernoVolleyId);
             case "dash":
             case "space":
-                return _world.TryAbility(5);
+                return _world.TryAbility(AbilityCatalog.FlameDashId);
             default:
                 return false;
         }
@@ -1723,17 +1724,17 @@ public partial class ClientMain : Node, IAgentGameHost
     {
         abilityId =
             input.IsActionPressed("primary_attack", false, false)
-                ? (ushort)1
+                ? AbilityCatalog.PrimaryId
             : input.IsActionPressed("secondary_ability", false, false)
-                ? (ushort)6
+                ? AbilityCatalog.ArcaneBeamId
             : input.IsActionPressed("ability_shield", false, false)
-                ? (ushort)2
+                ? AbilityCatalog.ShieldId
             : input.IsActionPressed("ability_fire_nova", false, false)
-                ? (ushort)3
+                ? AbilityCatalog.FireNovaId
             : input.IsActionPressed("ability_inferno_volley", false, false)
-                ? (ushort)4
+                ? AbilityCatalog.InfernoVolleyId
             : input.IsActionPressed("ability_flame_dash", false, false)
-                ? (ushort)5
+                ? AbilityCatalog.FlameDashId
                 : (ushort)0;
         return abilityId != 0;
     }

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Godot;
+using TorlaRia.Shared.Protocol;
 
 namespace EvreLor.Networking;
 
@@ -135,7 +136,7 @@ public static class TalnodorAccountService
     };
 
     private static bool IsGuestId(string? value)
-        => value is { Length: >= 16 and <= 64 } && value.All(Uri.IsHexDigit);
+        => value is { Length: >= 16 and <= ProtocolConstants.MaxGuestIdentityLength } && value.All(Uri.IsHexDigit);
 
     private static void Save(TalnodorAccount account, string path)
     {

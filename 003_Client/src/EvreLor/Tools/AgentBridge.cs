@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using TorlaRia.Shared.Gameplay;
+using TorlaRia.Server;
 using Godot;
 
 namespace EvreLor.Tools;
@@ -246,7 +247,7 @@ public partial class AgentBridge : Node
 				_host.AgentQuickPlay();
 				return false;
 			case "connect":
-				_host.AgentConnect(instruction.Text("address", "127.0.0.1"), (int)instruction.Number("port", 7777), instruction.Text("name", "Ajan"), instruction.Text("room", string.Empty));
+				_host.AgentConnect(instruction.Text("address", "127.0.0.1"), (int)instruction.Number("port", ServerLaunch.DefaultPort), instruction.Text("name", "Ajan"), instruction.Text("room", string.Empty));
 				return false;
 			case "disconnect":
 				_host.AgentDisconnect();

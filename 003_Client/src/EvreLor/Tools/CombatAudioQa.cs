@@ -48,7 +48,7 @@ public partial class CombatAudioQa : Node2D
         double now = Time.GetTicksMsec() / 1000.0;
         double elapsed = now - _start;
         _maxVoices = Math.Max(_maxVoices, _audio.ActiveWorldVoices);
-        if (_audio.ActiveWorldVoices > 24 || _audio.GetChildCount() != _nodes)
+        if (_audio.ActiveWorldVoices > CombatAudioPolicy.WorldVoiceCount || _audio.GetChildCount() != _nodes)
         {
             Check(false, "fixed pool overflow or per-event node creation");
             Finish();

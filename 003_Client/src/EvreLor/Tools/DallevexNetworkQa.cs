@@ -19,7 +19,7 @@ namespace EvreLor.Tools;
 
 public partial class DallevexNetworkQa : Node
 {
-    private const ushort FlameDashAbility = 5;
+    private const ushort FlameDashAbility = AbilityCatalog.FlameDashId;
     private const byte FlameDashTrailVisual = 212;
     private ClientNetworkService _network;
     private string _directory = "";
@@ -318,7 +318,7 @@ public partial class DallevexNetworkQa : Node
                 var parts = size.Split('x');
                 GetWindow().Size = new Vector2I(int.Parse(parts[0]),
                     int.Parse(parts[1]));
-                GetWindow().ContentScaleSize = new Vector2I(1280, 720);
+                GetWindow().ContentScaleSize = new Vector2I(ClientPresentationConfig.ReferenceViewportWidth, ClientPresentationConfig.ReferenceViewportHeight);
                 GetWindow().ContentScaleMode = Window.ContentScaleModeEnum.CanvasItems;
             }
             _network.ConnectToServer("127.0.0.1", _port, _label, "", _identity,
@@ -424,7 +424,7 @@ public partial class DallevexNetworkQa : Node
                         throw new System.InvalidOperationException(
                             "Legitimate EmberTrail fixture stone missing.");
                     _network.SendInventory(new InventoryCommand(1,
-                        InventoryCommandKind.Equip, 5, (byte)index, 0));
+                        InventoryCommandKind.Equip, FlameDashAbility, (byte)index, 0));
                     break;
                 case "dash-east":
                     SendEffectsDash(new NetVector2(1f, 0f));
@@ -766,7 +766,7 @@ public partial class DallevexNetworkQa : Node
         {
             Name = "ProductionViewport",
             Size = GetWindow().Size,
-            Size2DOverride = new Vector2I(1280, 720),
+            Size2DOverride = new Vector2I(ClientPresentationConfig.ReferenceViewportWidth, ClientPresentationConfig.ReferenceViewportHeight),
             Size2DOverrideStretch = true,
             RenderTargetUpdateMode = SubViewport.UpdateMode.Always,
             HandleInputLocally = true
@@ -1321,7 +1321,7 @@ public partial class DallevexNetworkQa : Node
             && !value.IsEmpty))
         {
             world.SetDeveloperMode(true);
-            world.RequestDeveloperRunes(1);
+            world.RequestDeveloperRunes(AbilityCatalog.PrimaryId);
             await AwaitConnectionProbe(() => _inventory.Revision > revisionBefore
                 && _inventory.Bag.Any(value => value.Kind == RuneKind.Contagion
                     && !value.IsEmpty), "Developer grant did not reach the real inventory.");
@@ -1329,7 +1329,7 @@ public partial class DallevexNetworkQa : Node
         if ((_inventory.EquippedRuneMask & 1) != 0)
         {
             uint before = _inventory.Revision;
-            InvokeConnectionProbeMethod(panel, "Unequip", (ushort)1);
+            InvokeConnectionProbeMethod(panel, "Unequip", AbilityCatalog.PrimaryId);
             await AwaitConnectionProbe(() => _inventory.Revision > before
                 && (_inventory.EquippedRuneMask & 1) == 0,
                 "Existing primary rune did not unequip through its panel.");
@@ -1337,13 +1337,13 @@ public partial class DallevexNetworkQa : Node
         int bagIndex = _inventory.Bag.ToList().FindIndex(value =>
             value.Kind == RuneKind.Contagion && !value.IsEmpty);
         uint equipRevision = _inventory.Revision;
-        InvokeConnectionProbeMethod(panel, "Equip", (byte)bagIndex, (ushort)1);
+        InvokeConnectionProbeMethod(panel, "Equip", (byte)bagIndex, AbilityCatalog.PrimaryId);
         await AwaitConnectionProbe(() => _inventory.Revision > equipRevision
             && (_inventory.EquippedRuneMask & 1) != 0
             && _inventory.EquippedRunes[0].Kind == RuneKind.Contagion,
             "Town panel equip did not produce an authoritative inventory change.");
         uint unequipRevision = _inventory.Revision;
-        InvokeConnectionProbeMethod(panel, "Unequip", (ushort)1);
+        InvokeConnectionProbeMethod(panel, "Unequip", AbilityCatalog.PrimaryId);
         await AwaitConnectionProbe(() => _inventory.Revision > unequipRevision
             && (_inventory.EquippedRuneMask & 1) == 0,
             "Town panel unequip did not produce an authoritative inventory change.");

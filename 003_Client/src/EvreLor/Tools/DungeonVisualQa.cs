@@ -109,9 +109,9 @@ public partial class DungeonVisualQa : Node2D
     {
         var panel = new RuneInventoryPanel { Name = "RuneInventoryQa" };
         AddChild(panel);
-        var slots = new RuneStack[120];
+        var slots = new RuneStack[ProtocolConstants.RuneInventorySlotCount];
         slots[0] = new RuneStack(RuneKind.Inferno, 1, 3); slots[1] = new RuneStack(RuneKind.EmberStorm, 3, 1); slots[2] = new RuneStack(RuneKind.Beam, 2, 2);
-        panel.Apply(new InventoryStateMessage(1, new PlayerInventorySnapshot(4, slots, 0, new EquippedRune[6])), inTown: true);
+        panel.Apply(new InventoryStateMessage(1, new PlayerInventorySnapshot(4, slots, 0, new EquippedRune[AbilityCatalog.AbilityCount])), inTown: true);
         panel.Toggle();
     }
 

@@ -144,7 +144,7 @@ public partial class RemoteMotionQa : Node
     private void BossSmoothTurn()
     {
         var clock = new NetworkRenderClock(); SetTick(clock, 103);
-        var view = new NetworkEntityView(Baseline() with { VisualId = 13 }, 100, clock); AddChild(view);
+        var view = new NetworkEntityView(Baseline() with { VisualId = EclipseTempleContentCatalog.HollowSunSovereignVisualId }, 100, clock); AddChild(view);
         var boss = Snapshot(100) with { Velocity = NetVector2.Zero, Facing = Facing8.Right, Action = 3,
             StatusFlags = EntityStatusFlags.Boss };
         view.PushSnapshot(103, boss); view.AdvancePresentation(1.0 / 60.0);
@@ -164,7 +164,7 @@ public partial class RemoteMotionQa : Node
         Check(MathF.Abs(MathF.Abs(MathF.IEEERemainder(previous - before, MathF.PI * 2.0f)) - MathF.PI) < 0.002f,
             "boss failed to finish its half turn");
         view.Deactivate();
-        view.Activate(Baseline() with { VisualId = 13 }, 200);
+        view.Activate(Baseline() with { VisualId = EclipseTempleContentCatalog.HollowSunSovereignVisualId }, 200);
         view.PushSnapshot(203, boss with { Facing = Facing8.Down });
         SetTick(clock, 203);
         view.AdvancePresentation(1.0 / 60.0);

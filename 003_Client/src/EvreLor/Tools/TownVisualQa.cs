@@ -122,7 +122,7 @@ public partial class TownVisualQa : Node2D
         {
             var runes = new RuneInventoryPanel { Name = "RuneInventoryQa" };
             AddChild(runes);
-            var stacks = new RuneStack[120];
+            var stacks = new RuneStack[ProtocolConstants.RuneInventorySlotCount];
             for (int index = 0; index < 6; index++)
             {
                 stacks[index] = new RuneStack((RuneKind)(index + 1), 1, index == 0 ? (byte)3 : (byte)1);
@@ -146,14 +146,14 @@ public partial class TownVisualQa : Node2D
         {
             var character = new CharacterStatsPanel { Name = "CharacterStatsQa" };
             AddChild(character);
-            var equippedRunes = new EquippedRune[6];
+            var equippedRunes = new EquippedRune[AbilityCatalog.AbilityCount];
             if (!_showEmptyCharacter)
             {
-                equippedRunes[AbilityCatalog.ToIndex(1)] = new EquippedRune(RuneKind.Primary, RuneKind.None, 1);
-                equippedRunes[AbilityCatalog.ToIndex(6)] = new EquippedRune(RuneKind.PrismBeam, RuneKind.SiphonBeam, 1);
-                equippedRunes[AbilityCatalog.ToIndex(2)] = new EquippedRune(RuneKind.PulseWard, RuneKind.None, 2);
-                equippedRunes[AbilityCatalog.ToIndex(3)] = new EquippedRune(RuneKind.SparkNova, RuneKind.None, 1);
-                equippedRunes[AbilityCatalog.ToIndex(4)] = new EquippedRune(RuneKind.SunLance, RuneKind.None, 1);
+                equippedRunes[AbilityCatalog.ToIndex(AbilityCatalog.PrimaryId)] = new EquippedRune(RuneKind.Primary, RuneKind.None, 1);
+                equippedRunes[AbilityCatalog.ToIndex(AbilityCatalog.ArcaneBeamId)] = new EquippedRune(RuneKind.PrismBeam, RuneKind.SiphonBeam, 1);
+                equippedRunes[AbilityCatalog.ToIndex(AbilityCatalog.ShieldId)] = new EquippedRune(RuneKind.PulseWard, RuneKind.None, 2);
+                equippedRunes[AbilityCatalog.ToIndex(AbilityCatalog.FireNovaId)] = new EquippedRune(RuneKind.SparkNova, RuneKind.None, 1);
+                equippedRunes[AbilityCatalog.ToIndex(AbilityCatalog.InfernoVolleyId)] = new EquippedRune(RuneKind.SunLance, RuneKind.None, 1);
             }
             character.Apply(new PlayerInventorySnapshot(1, [], 31, equippedRunes));
             character.UpdateVitals(118, 130, 74, 100);

@@ -69,7 +69,7 @@ public partial class AbilitySlotControl : Control
         _state = state;
         _keyLabel.Text = state.KeyLabel;
         _nameLabel.Text = state.DisplayName;
-        _manaLabel.Text = state.AbilityId == 6 ? "16 mana/sn" : state.ManaCost == 0 ? string.Empty : $"{state.ManaCost} mana";
+        _manaLabel.Text = state.AbilityId == AbilityCatalog.ArcaneBeamId ? "16 mana/sn" : state.ManaCost == 0 ? string.Empty : $"{state.ManaCost} mana";
 
         if (state.IsChanneling)
             _timerLabel.Text = "AKTİF";
@@ -148,30 +148,30 @@ public partial class AbilitySlotControl : Control
         var shadow = new Color(0.02f, 0.04f, 0.08f, 0.85f);
         switch (_abilityId)
         {
-            case 1:
+            case AbilityCatalog.PrimaryId:
                 DrawLine(center + new Vector2(-15, 9), center + new Vector2(10, -7), new Color(color.R, color.G, color.B, 0.35f), 5, true);
                 DrawCircle(center + new Vector2(10, -7), 7, shadow);
                 DrawCircle(center + new Vector2(10, -7), 4, color);
                 break;
-            case 2:
+            case AbilityCatalog.ShieldId:
                 DrawArc(center, 14, 0, Mathf.Tau, 28, shadow, 6, true);
                 DrawArc(center, 13, 0.5654867f, Mathf.Tau - 0.5654867f, 24, color, 3, true);
                 break;
-            case 3:
+            case AbilityCatalog.FireNovaId:
                 DrawCircle(center, 13, new Color(color.R, color.G, color.B, 0.18f));
                 DrawArc(center, 12, 0.47123894f, Mathf.Tau - 0.47123894f, 22, color, 4, true);
                 DrawCircle(center + new Vector2(8, -7), 4, color.Lightened(0.25f));
                 break;
-            case 4:
+            case AbilityCatalog.InfernoVolleyId:
                 DrawCircle(center + new Vector2(-9, 4), 7, color);
                 DrawCircle(center + new Vector2(1, -8), 8, color.Lightened(0.18f));
                 DrawCircle(center + new Vector2(11, 5), 6, color.Darkened(0.12f));
                 break;
-            case 5:
+            case AbilityCatalog.FlameDashId:
                 DrawLine(center + new Vector2(-17, 9), center + new Vector2(13, -9), new Color(color.R, color.G, color.B, 0.30f), 9, true);
                 DrawLine(center + new Vector2(-9, 8), center + new Vector2(14, -9), color, 4, true);
                 break;
-            case 6:
+            case AbilityCatalog.ArcaneBeamId:
                 DrawLine(center + new Vector2(-17, 7), center + new Vector2(17, -7), shadow, 8, true);
                 DrawLine(center + new Vector2(-17, 7), center + new Vector2(17, -7), color, 3, true);
                 DrawCircle(center + new Vector2(17, -7), 4, color.Lightened(0.3f));
@@ -213,12 +213,12 @@ public partial class AbilitySlotControl : Control
 
     private static Color AccentFor(ushort abilityId) => abilityId switch
     {
-        1 => new Color("62e8ff"),
-        2 => new Color("80dcff"),
-        3 => new Color("ff9a3d"),
-        4 => new Color("ff533d"),
-        5 => new Color("ffca55"),
-        6 => new Color("b976ff"),
+        AbilityCatalog.PrimaryId => new Color("62e8ff"),
+        AbilityCatalog.ShieldId => new Color("80dcff"),
+        AbilityCatalog.FireNovaId => new Color("ff9a3d"),
+        AbilityCatalog.InfernoVolleyId => new Color("ff533d"),
+        AbilityCatalog.FlameDashId => new Color("ffca55"),
+        AbilityCatalog.ArcaneBeamId => new Color("b976ff"),
         _ => Colors.White,
     };
 

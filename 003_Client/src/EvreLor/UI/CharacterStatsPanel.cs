@@ -17,16 +17,16 @@ public partial class CharacterStatsPanel : CanvasLayer
     private VBoxContainer _profilePage = null!;
     private VBoxContainer _stonesPage = null!;
     private Button _stonesButton = null!;
-    private EquippedRune[] _equipped = new EquippedRune[6];
+    private EquippedRune[] _equipped = new EquippedRune[RuneInventoryRules.AbilityCount];
 
     private static readonly (ushort AbilityId, string Name, string Key)[] SocketOrder =
     [
-        (1, "TEMEL ATIŞ", "SOL TIK"),
-        (6, "ARKAN LAZER", "SAĞ TIK"),
-        (2, "ALEV KALKANI", "Q"),
-        (3, "NOVA", "E"),
-        (4, "ALEV YAĞMURU", "R"),
-        (5, "ALEV ATILIMI", "SPACE"),
+        (AbilityCatalog.PrimaryId, "TEMEL ATIŞ", "SOL TIK"),
+        (AbilityCatalog.ArcaneBeamId, "ARKAN LAZER", "SAĞ TIK"),
+        (AbilityCatalog.ShieldId, "ALEV KALKANI", "Q"),
+        (AbilityCatalog.FireNovaId, "NOVA", "E"),
+        (AbilityCatalog.InfernoVolleyId, "ALEV YAĞMURU", "R"),
+        (AbilityCatalog.FlameDashId, "ALEV ATILIMI", "SPACE"),
     ];
 
     public event Action<bool>? OpenChanged;
@@ -91,9 +91,9 @@ public partial class CharacterStatsPanel : CanvasLayer
 
     public void Apply(PlayerInventorySnapshot inventory)
     {
-        _equipped = inventory.EquippedRunes.Take(6).ToArray();
-        if (_equipped.Length < 6)
-            Array.Resize(ref _equipped, 6);
+        _equipped = inventory.EquippedRunes.Take(RuneInventoryRules.AbilityCount).ToArray();
+        if (_equipped.Length < RuneInventoryRules.AbilityCount)
+            Array.Resize(ref _equipped, RuneInventoryRules.AbilityCount);
         Refresh();
     }
 
@@ -276,9 +276,9 @@ public partial class CharacterStatsPanel : CanvasLayer
         _statCards[5].SetValue(Signed(magic.ComboDamagePercent), "Kuşanılmış taş bonusu");
         int equipped = _equipped.Count(socket => !socket.IsEmpty);
         if (_stoneCount != null)
-            _stoneCount.Text = $"TAŞ  {equipped} / {6}";
+            _stoneCount.Text = $"TAŞ  {equipped} / {RuneInventoryRules.AbilityCount}";
         if (_stonesButton != null)
-            _stonesButton.Text = $"TAKILI TAŞLARI GÖR   {equipped}/{6}   →";
+            _stonesButton.Text = $"TAKILI TAŞLARI GÖR   {equipped}/{RuneInventoryRules.AbilityCount}   →";
         foreach (Node child in _stoneList.GetChildren())
             child.QueueFree();
         if (equipped == 0)

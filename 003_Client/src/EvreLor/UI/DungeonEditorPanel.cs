@@ -45,7 +45,7 @@ public partial class DungeonEditorPanel : CanvasLayer
     private PanelContainer _shell;
     private Control _screenRoot;
     private const string RuneAtlasPath = "res://Assets/Items/DallevexRuneV1/rune_icons_v1.png";
-    private readonly Texture2D[] _runeTextures = new Texture2D[7];
+    private readonly Texture2D[] _runeTextures = new Texture2D[RuneInventoryRules.AbilityCount + 1];
     private static readonly Color Cyan = new("69dce0");
     private static readonly Color Mint = new("82dfb7");
     private static readonly Color Gold = new("e8bd63");
@@ -652,9 +652,9 @@ public partial class DungeonEditorPanel : CanvasLayer
 
     private static string AbilityName(ushort abilityId) => abilityId switch
     {
-        1 => "TEMEL ATIŞ", 2 => "KALKAN",
-        3 => "NOVA", 4 => "ULTİ",
-        5 => "ATILIM", 6 => "LAZER",
+        AbilityCatalog.PrimaryId => "TEMEL ATIŞ", AbilityCatalog.ShieldId => "KALKAN",
+        AbilityCatalog.FireNovaId => "NOVA", AbilityCatalog.InfernoVolleyId => "ULTİ",
+        AbilityCatalog.FlameDashId => "ATILIM", AbilityCatalog.ArcaneBeamId => "LAZER",
         _ => "YETENEK",
     };
 
@@ -764,7 +764,7 @@ public partial class DungeonEditorPanel : CanvasLayer
     private Texture2D RuneTexture(RuneKind kind) =>
         (byte)kind == 0 ? null
             : (byte)kind >= 13 ? VisualCatalog.TryLoadTexture(RuneDefinition.For(kind).VisualId)
-            : _runeTextures[((byte)kind - 1) % 6 + 1];
+            : _runeTextures[((byte)kind - 1) % RuneInventoryRules.AbilityCount + 1];
 
     private static Color RuneColor(RuneKind kind) => VisualCatalog.Ability(RuneDefinition.For(kind).VisualId).PrimaryColor;
 

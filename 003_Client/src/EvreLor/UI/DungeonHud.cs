@@ -8,9 +8,9 @@ namespace EvreLor.UI;
 public partial class DungeonHud : CanvasLayer
 {
     private const float VitalsWidth = 248f;
-    private const float VitalsContentWidth = 248f - (9f * 2f);
+    private const float VitalsContentWidth = VitalsWidth - (9f * 2f);
 
-    private readonly AbilitySlotControl?[] _abilitySlots = new AbilitySlotControl?[6];
+    private readonly AbilitySlotControl?[] _abilitySlots = new AbilitySlotControl?[AbilityCatalog.AbilityCount];
     private ProgressBar? _health;
     private ProgressBar? _mana;
     private Label? _remaining;
@@ -170,12 +170,12 @@ public partial class DungeonHud : CanvasLayer
         abilities.AddThemeConstantOverride("separation", 7);
         foreach (var (id, key, name) in new[]
         {
-            ((ushort)1, "LMB", "BOLT"),
-            ((ushort)6, "RMB", "LAZER"),
-            ((ushort)2, "Q", "KALKAN"),
-            ((ushort)3, "E", "NOVA"),
-            ((ushort)4, "R", "ULTİ"),
-            ((ushort)5, "SPACE", "ATILIM")
+            (AbilityCatalog.PrimaryId, "LMB", "BOLT"),
+            (AbilityCatalog.ArcaneBeamId, "RMB", "LAZER"),
+            (AbilityCatalog.ShieldId, "Q", "KALKAN"),
+            (AbilityCatalog.FireNovaId, "E", "NOVA"),
+            (AbilityCatalog.InfernoVolleyId, "R", "ULTİ"),
+            (AbilityCatalog.FlameDashId, "SPACE", "ATILIM")
         })
         {
             var slot = new AbilitySlotControl(id, key, name) { Name = $"AbilitySlot_{id}" };

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using EvreLor.Audio;
 using EvreLor.Networking;
 using Godot;
+using TorlaRia.Shared.Protocol;
 namespace EvreLor.UI;
 
 /// <summary>
@@ -307,7 +308,7 @@ public partial class MainMenu : CanvasLayer
 		var nameBlock = new VBoxContainer();
 		nameBlock.AddThemeConstantOverride("separation", 5);
 		nameBlock.AddChild(MenuTheme.Caption("OYUNCU ADI"));
-		_displayName = MenuTheme.Field("Oyuncu", 24, "Oyuncu");
+		_displayName = MenuTheme.Field("Oyuncu", ProtocolConstants.MaxDisplayNameLength, "Oyuncu");
 		nameBlock.AddChild(_displayName);
 		root.AddChild(nameBlock);
 		var quickPlay = MenuTheme.Primary("TEK BAŞINA OYNA");
@@ -383,7 +384,7 @@ public partial class MainMenu : CanvasLayer
 		page.AddChild(joinHeading);
 		var joinRow = new HBoxContainer();
 		joinRow.AddThemeConstantOverride("separation", 8);
-		_roomCode = MenuTheme.Field("ABC123", 6, "");
+		_roomCode = MenuTheme.Field("ABC123", ProtocolConstants.PartyRoomCodeLength, "");
 		_roomCode.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
 		_roomCode.Alignment = HorizontalAlignment.Center;
 		_roomCode.AddThemeFontSizeOverride("font_size", 18);
@@ -406,7 +407,7 @@ public partial class MainMenu : CanvasLayer
 
 		// A code is only worth submitting once it is complete.
 		join.Disabled = true;
-		_roomCode.TextChanged += text => join.Disabled = text.Trim().Length != 6;
+		_roomCode.TextChanged += text => join.Disabled = text.Trim().Length != ProtocolConstants.PartyRoomCodeLength;
 		_roomCode.TextSubmitted += _ => { if (!join.Disabled) RequestConnect(_roomCode.Text); };
 
 		_advancedToggle = MenuTheme.Ghost("GELİŞMİŞ SUNUCU AYARLARI");

@@ -22,7 +22,7 @@ public partial class PartyHud : CanvasLayer
 
     private readonly Func<long, PartyMemberVitals> _vitals;
     private readonly Func<double> _rttMsec;
-    private readonly List<MemberRow> _rows = new(4);
+    private readonly List<MemberRow> _rows = new(ProtocolConstants.MaxPartyMembers);
     private PanelContainer? _panel;
     private Label? _roomCode;
     private VBoxContainer? _members;

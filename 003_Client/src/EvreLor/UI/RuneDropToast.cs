@@ -129,7 +129,7 @@ namespace EvreLor.UI
                 Texture2D catalog = GD.Load<Texture2D>("res://Assets/Items/DallevexRuneV1/rune_icons_v1.png");
                 if (catalog != null)
                 {
-                    int index = ((byte)kind - 1) % 6;
+                    int index = ((byte)kind - 1) % RuneInventoryRules.AbilityCount;
                     Vector2 iconSize = catalog.GetSize() / new Vector2(3f, 2f);
                     var atlas = new AtlasTexture
                     {

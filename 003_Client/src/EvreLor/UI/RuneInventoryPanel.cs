@@ -548,7 +548,7 @@ public partial class RuneInventoryPanel : CanvasLayer
     _pageSelector?.Select(_activeBagPage);
     if (_previousPage != null) _previousPage.Disabled = _activeBagPage == 0;
     if (_nextPage != null) _nextPage.Disabled = _activeBagPage == RuneInventoryRules.CharacterBagPageCount - 1;
-    for (ushort abilityId = 1; abilityId <= RuneInventoryRules.AbilityCount; abilityId++)
+    for (ushort abilityId = AbilityCatalog.PrimaryId; abilityId <= RuneInventoryRules.AbilityCount; abilityId++)
     {
       var equipped = (_inventory.EquippedRuneMask & (1 << (abilityId - 1))) != 0;
       RuneDefinition.TryForAbility(abilityId, out var ability);

@@ -125,12 +125,12 @@ internal partial class RuneInventorySlotControl : Control
 
     private static string AbilityLabel(ushort abilityId) => abilityId switch
     {
-        1 => "TEMEL ATIŞ · SOL TIK",
-        2 => "ALEV KALKANI · Q",
-        3 => "NOVA · E",
-        4 => "ALEV YAĞMURU · R",
-        5 => "ALEV ATILIMI · SPACE",
-        6 => "ARKAN LAZER · SAĞ TIK",
+        AbilityCatalog.PrimaryId => "TEMEL ATIŞ · SOL TIK",
+        AbilityCatalog.ShieldId => "ALEV KALKANI · Q",
+        AbilityCatalog.FireNovaId => "NOVA · E",
+        AbilityCatalog.InfernoVolleyId => "ALEV YAĞMURU · R",
+        AbilityCatalog.FlameDashId => "ALEV ATILIMI · SPACE",
+        AbilityCatalog.ArcaneBeamId => "ARKAN LAZER · SAĞ TIK",
         _ => "YETENEK"
     };
 
@@ -138,7 +138,7 @@ internal partial class RuneInventorySlotControl : Control
     {
         if (data.VariantType != Variant.Type.Int) return false;
         int index = data.AsInt32() - 1;
-        if (index is < 0 or >= 120) return false;
+        if (index is < 0 or >= RuneInventoryRules.CharacterBagSlots) return false;
         return _abilityId == 0 ? index != _bagIndex : _inTown;
     }
 

@@ -30,7 +30,7 @@ public sealed partial class DungeonSimulation
             {
                 if (player.HasRune(RuneKind.FocusPrism))
                 {
-                    target.ApplyFocus(player.PeerId, tick, player.SocketPotency(6));
+                    target.ApplyFocus(player.PeerId, tick, player.SocketPotency(AbilityCatalog.ArcaneBeamId));
                 }
                 DamagePlayer(
                     target,
@@ -73,7 +73,7 @@ public sealed partial class DungeonSimulation
         {
             if (player.HasRune(RuneKind.FocusPrism))
             {
-                target.ApplyFocus(player.PeerId, tick, player.SocketPotency(6));
+                target.ApplyFocus(player.PeerId, tick, player.SocketPotency(AbilityCatalog.ArcaneBeamId));
             }
             bool burning = target.IsDamageOverTimeAt(tick);
             DamageCreature(
@@ -137,7 +137,7 @@ public sealed partial class DungeonSimulation
 
     private void ReleaseRetaliation(PlayerState player, uint serverTick)
     {
-        float shieldPotency = player.SocketPotency(2);
+        float shieldPotency = player.SocketPotency(AbilityCatalog.ShieldId);
         ushort damage = (ushort)(player.RetaliationStacks * RuneCrafting.Scale(
             RuneLevelOneConfig.RetaliationDamagePerStack,
             shieldPotency));
@@ -229,8 +229,8 @@ public sealed partial class DungeonSimulation
                 }
                 if (player.ShieldBulwarkActive)
                 {
-                    float radius = RuneCrafting.ScaleLength(RuneLevelOneConfig.BulwarkReleaseRadius, player.SocketPotency(2));
-                    float force = RuneCrafting.ScaleLength(RuneLevelOneConfig.BulwarkReleasePushDistance, player.SocketPotency(2));
+                    float radius = RuneCrafting.ScaleLength(RuneLevelOneConfig.BulwarkReleaseRadius, player.SocketPotency(AbilityCatalog.ShieldId));
+                    float force = RuneCrafting.ScaleLength(RuneLevelOneConfig.BulwarkReleasePushDistance, player.SocketPotency(AbilityCatalog.ShieldId));
                     ApplyRadialImpulse(player.Position, radius, force * RuneLevelOneConfig.PushSpeedPerPixel, false, serverTick);
                     if (_dungeonKind == DungeonKind.Pvp)
                     {
@@ -253,7 +253,7 @@ public sealed partial class DungeonSimulation
                 if (player.HasRune(RuneKind.WardBloom) && player.IsAlive)
                 {
                     int heal = Math.Max(1, (int)MathF.Round(
-                        player.MaxHealthValue * RuneLevelOneConfig.WardBloomHealPercent / 100f * player.SocketPotency(2)));
+                        player.MaxHealthValue * RuneLevelOneConfig.WardBloomHealPercent / 100f * player.SocketPotency(AbilityCatalog.ShieldId)));
                     if (player.Health < player.MaxHealthValue)
                     {
                         EmitRuneEffect(

@@ -11,12 +11,12 @@ public sealed partial class DungeonSimulation
         bool suppressRuneTriggers = false, DeathImpactProfile deathImpact = DeathImpactProfile.Standard)
     {
         if (creature.State == CreatureAiState.Dead) return;
-        var contagion = suppressRuneTriggers || abilityId != 1 || source?.HasRune(RuneKind.Contagion) != true
+        var contagion = suppressRuneTriggers || abilityId != AbilityCatalog.PrimaryId || source?.HasRune(RuneKind.Contagion) != true
             ? default
             : creature.CaptureContagion(serverTick, source.PeerId);
         bool startedContagionLocally = contagion.Kind == default(RuneEffectKind)
             && !suppressRuneTriggers
-            && abilityId == 1
+            && abilityId == AbilityCatalog.PrimaryId
             && source?.HasRune(RuneKind.Contagion) == true;
         if (startedContagionLocally) contagion = CreateContagionSeed(source!, sourceEntityId, serverTick);
 
@@ -25,7 +25,7 @@ public sealed partial class DungeonSimulation
         {
             if (creature.IsVulnerableTo(source.PeerId, serverTick))
                 request = request with { BaseDamage = (ushort)Math.Max(1f, MathF.Round(request.BaseDamage * (1f + 0.22000003f * creature.VulnerabilityPotency))) };
-            if (!suppressRuneTriggers && abilityId is 1 or 6 && creature.IsSparkedFor(source.PeerId, serverTick))
+            if (!suppressRuneTriggers && abilityId is AbilityCatalog.PrimaryId or AbilityCatalog.ArcaneBeamId && creature.IsSparkedFor(source.PeerId, serverTick))
             {
                 request = request with { CriticalChanceBonusPercent = request.CriticalChanceBonusPercent + (int)MathF.Round(RuneLevelOneConfig.SparkCriticalChanceBonus * creature.SparkPotency) };
                 creature.ClearSpark();
@@ -87,7 +87,7 @@ public sealed partial class DungeonSimulation
             SpreadContagion(creature, source, serverTick, contagion);
         }
 
-        if (!suppressRuneTriggers && abilityId == 4 && source is not null && source.UltimateHunterActive
+        if (!suppressRuneTriggers && abilityId == AbilityCatalog.InfernoVolleyId && source is not null && source.UltimateHunterActive
             && flags.HasFlag(CombatEventFlags.CriticalHit))
         {
             source.HunterCriticalStacks = (byte)Math.Min(RuneLevelOneConfig.HunterMaxStacks, source.HunterCriticalStacks + 1);
@@ -97,9 +97,9 @@ public sealed partial class DungeonSimulation
         {
             if (!suppressRuneTriggers && source is not null)
             {
-                if (abilityId == 1 && source.HasRune(RuneKind.Markstone))
-                    creature.ApplyMark(source.PeerId, serverTick, source.SocketPotency(1));
-                if (abilityId is 3 or 4 && creature.HasFocus(source.PeerId, serverTick))
+                if (abilityId == AbilityCatalog.PrimaryId && source.HasRune(RuneKind.Markstone))
+                    creature.ApplyMark(source.PeerId, serverTick, source.SocketPotency(AbilityCatalog.PrimaryId));
+                if (abilityId is AbilityCatalog.FireNovaId or AbilityCatalog.InfernoVolleyId && creature.HasFocus(source.PeerId, serverTick))
                 {
                     creature.ClearFocus();
                     var spillover = (ushort)Math.Max(1, MathF.Round(actualDamage * 0.35000002f * creature.FocusPotency));
@@ -107,7 +107,7 @@ public sealed partial class DungeonSimulation
                         CombatEventFlags.ComboBonus, source,
                         new MagicDamageRequest(spillover, MagicDamageCategory.Combo, false, true, false, 0), true);
                 }
-                if (abilityId != 1 && creature.State != CreatureAiState.Dead && creature.IsMarkedFor(source.PeerId, serverTick))
+                if (abilityId != AbilityCatalog.PrimaryId && creature.State != CreatureAiState.Dead && creature.IsMarkedFor(source.PeerId, serverTick))
                 {
                     if (!flags.HasFlag(CombatEventFlags.CriticalHit)) creature.ClearMark();
                     ushort markDamage = RuneCrafting.Scale(RuneLevelOneConfig.MarkComboDamage, creature.MarkPotency);

@@ -10,13 +10,13 @@ public sealed partial class DungeonSimulation
     private void DamagePlayer(PlayerState player, uint sourceEntityId, ushort damage, uint serverTick, ushort abilityId, DamageKind damageKind, long creditedPlayerId = 0, MagicDamageRequest? magicRequest = null, bool suppressRuneTriggers = false, DeathImpactProfile deathImpact = DeathImpactProfile.Standard)
     {
         var source = creditedPlayerId != 0 ? _players.GetValueOrDefault(creditedPlayerId) : ResolvePlayerSource(sourceEntityId);
-        var contagion = suppressRuneTriggers || abilityId != 1
+        var contagion = suppressRuneTriggers || abilityId != AbilityCatalog.PrimaryId
             || source?.HasRune(RuneKind.Contagion) != true
                 ? default
                 : player.CaptureContagion(serverTick, source.PeerId);
         bool startedContagionLocally = contagion.Kind == default(RuneEffectKind)
             && !suppressRuneTriggers
-            && abilityId == 1
+            && abilityId == AbilityCatalog.PrimaryId
             && source?.HasRune(RuneKind.Contagion) == true;
         if (startedContagionLocally) contagion = CreateContagionSeed(source!, sourceEntityId, serverTick);
         var flags = CombatEventFlags.None;
@@ -82,7 +82,7 @@ public sealed partial class DungeonSimulation
             SpreadPvpContagion(player, source, serverTick, contagion);
         }
 
-        if (!suppressRuneTriggers && abilityId == 4
+        if (!suppressRuneTriggers && abilityId == AbilityCatalog.InfernoVolleyId
             && source is not null && source.UltimateHunterActive
             && storedFlags.HasFlag(CombatEventFlags.CriticalHit))
         {
@@ -94,9 +94,9 @@ public sealed partial class DungeonSimulation
         {
             if (!suppressRuneTriggers && source is not null)
             {
-                if (abilityId == 1 && source.HasRune(RuneKind.Markstone))
-                    player.ApplyMark(source.PeerId, serverTick, source.SocketPotency(1));
-                bool wasFocused = abilityId is 3 or 4 &&
+                if (abilityId == AbilityCatalog.PrimaryId && source.HasRune(RuneKind.Markstone))
+                    player.ApplyMark(source.PeerId, serverTick, source.SocketPotency(AbilityCatalog.PrimaryId));
+                bool wasFocused = abilityId is AbilityCatalog.FireNovaId or AbilityCatalog.InfernoVolleyId &&
                     player.HasFocus(source.PeerId, serverTick);
                 if (wasFocused)
                 {
@@ -110,7 +110,7 @@ public sealed partial class DungeonSimulation
                         player, sourceEntityId, spillover, serverTick, abilityId, DamageKind.Normal,
                         source.PeerId, spilloverRequest, suppressRuneTriggers: true);
                 }
-                bool markWasApplied = abilityId != 1 &&
+                bool markWasApplied = abilityId != AbilityCatalog.PrimaryId &&
                     player.IsMarkedFor(source.PeerId, serverTick);
                 if (markWasApplied)
                 {

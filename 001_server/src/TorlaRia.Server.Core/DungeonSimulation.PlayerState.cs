@@ -138,7 +138,7 @@ public sealed partial class DungeonSimulation
         /// <summary>Grants a follow-up shield whose duration scales with the dash socket's potency. A longer already-active shield is never shortened.</summary>
         public void ActivateDashRuneShield(uint serverTick)
         {
-            var requested = serverTick + RuneCrafting.ScaleTicks(HunterDashCooldownTicks, SocketPotency(5));
+            var requested = serverTick + RuneCrafting.ScaleTicks(FlameDashAbilityConfig.RuneShieldDurationTicks, SocketPotency(AbilityCatalog.FlameDashId));
             if (IsShieldedAt(serverTick) && !DungeonSimulation.IsAtOrAfter(requested, ShieldEndsAtTick)) return;
             ShieldEndsAtTick = requested;
             ShieldRuneActive = HasRune(RuneKind.Dash);

@@ -207,16 +207,16 @@ public sealed partial class DungeonSimulation
             {
                 var poison = targetCreature.IsDamageOverTimeAt(serverTick);
                 var poisonSourced = poison && (projectile.IsPlayerOwned || projectile.DamageCategory == MagicDamageCategory.Combo);
-                var baseDamage = projectile.AbilityId == 4 && poison
+                var baseDamage = projectile.AbilityId == AbilityCatalog.InfernoVolleyId && poison
                     ? projectile.AppliesRuneTimedDamage ? RuneLevelOneConfig.InfernoComboDamage : InfernoVolleyAbilityConfig.DamageOverTimeComboDamage
                     : projectile.Damage;
                 var ownerState = projectile.IsPlayerOwned
                     ? _players.GetValueOrDefault(projectile.OwnerId)
                     : null;
-                var pushRatio = projectile.AbilityId == 1
+                var pushRatio = projectile.AbilityId == AbilityCatalog.PrimaryId
                     ? Math.Clamp(projectile.RemainingRange / PrimaryAbilityConfig.ProjectileRange, 0.0f, 1.0f)
                     : 0.0f;
-                if (projectile.AbilityId == 1)
+                if (projectile.AbilityId == AbilityCatalog.PrimaryId)
                 {
                     baseDamage = (ushort)Math.Max(1, MathF.Round(baseDamage *
                         (1.0f + PrimaryAbilityConfig.BaseProximityDamageBonus * pushRatio)));
@@ -235,7 +235,7 @@ public sealed partial class DungeonSimulation
                         poisonSourced ? MagicDamageCategory.Combo : projectile.DamageCategory,
                         projectile.CanCrit,
                         poisonSourced,
-                        projectile.AbilityId == 1 &&
+                        projectile.AbilityId == AbilityCatalog.PrimaryId &&
                             (ownerState?.HasRune(RuneKind.Primary) ?? false),
                         projectile.CriticalChanceBonus));
                 if (projectile.VisualId == 217 && ownerState is not null)
@@ -262,17 +262,17 @@ public sealed partial class DungeonSimulation
                         projectile.OwnerId,
                         serverTick,
                         RuneCrafting.Scale(RuneLevelOneConfig.InfernoDamageOverTime,
-                            ownerState?.SocketPotency(4) ?? 1.0f));
+                            ownerState?.SocketPotency(AbilityCatalog.InfernoVolleyId) ?? 1.0f));
                 }
-                if (projectile.AbilityId == 1 && (ownerState?.HasRune(RuneKind.FrostBolt) ?? false) &&
+                if (projectile.AbilityId == AbilityCatalog.PrimaryId && (ownerState?.HasRune(RuneKind.FrostBolt) ?? false) &&
                     targetCreature.State != CreatureAiState.Dead)
                 {
                     targetCreature.SlowEndsAtTick = serverTick +
                         RuneCrafting.ScaleTicks(
                             RuneLevelOneConfig.FrostBoltSlowTicks,
-                            ownerState.SocketPotency(1));
+                            ownerState.SocketPotency(AbilityCatalog.PrimaryId));
                 }
-                if (projectile.AbilityId == 1 &&
+                if (projectile.AbilityId == AbilityCatalog.PrimaryId &&
                     targetCreature.State != CreatureAiState.Dead)
                 {
                     ApplyPrimaryCreaturePush(targetCreature, projectile, ownerState, pushRatio);
@@ -340,7 +340,7 @@ public sealed partial class DungeonSimulation
                                     MathF.Min(12.0f, projectile.Radius),
                                     RuneCrafting.Scale(
                                         RuneLevelOneConfig.AegisReflectDamage,
-                                        targetPlayer.SocketPotency(2)),
+                                        targetPlayer.SocketPotency(AbilityCatalog.ShieldId)),
                                     115,
                                     2,
                                     serverTick,
@@ -375,7 +375,7 @@ public sealed partial class DungeonSimulation
                     ? _players.GetValueOrDefault(projectile.OwnerId)
                     : null;
                 var baseDamage = projectile.Damage;
-                if (projectile.AbilityId == 1 && projectile.IsPlayerOwned)
+                if (projectile.AbilityId == AbilityCatalog.PrimaryId && projectile.IsPlayerOwned)
                 {
                     var pushRatio = Math.Clamp(projectile.RemainingRange / PrimaryAbilityConfig.ProjectileRange, 0.0f, 1.0f);
                     baseDamage = (ushort)Math.Max(1, MathF.Round(baseDamage *
@@ -395,7 +395,7 @@ public sealed partial class DungeonSimulation
                             projectile.DamageCategory,
                             projectile.CanCrit,
                             false,
-                            projectile.AbilityId == 1 &&
+                            projectile.AbilityId == AbilityCatalog.PrimaryId &&
                                 ownerState.HasRune(RuneKind.Primary),
                             projectile.CriticalChanceBonus));
                 if (pierces)
@@ -425,14 +425,14 @@ public sealed partial class DungeonSimulation
                 }
 
                 if (_dungeonKind == DungeonKind.Pvp &&
-                    projectile.AbilityId == 1 &&
+                    projectile.AbilityId == AbilityCatalog.PrimaryId &&
                     targetPlayer.IsAlive &&
                     ownerState is not null)
                 {
                     var pvpPushRatio = Math.Clamp(projectile.RemainingRange / PrimaryAbilityConfig.ProjectileRange, 0.0f, 1.0f);
                     var energyKnockback = PrimaryAbilityConfig.BaseProximityPushDistance * pvpPushRatio;
                     var magicKnockback = ownerState.HasRune(RuneKind.Primary)
-                        ? RuneCrafting.ScaleLength(RuneLevelOneConfig.PrimaryPushDistance, ownerState.SocketPotency(1))
+                        ? RuneCrafting.ScaleLength(RuneLevelOneConfig.PrimaryPushDistance, ownerState.SocketPotency(AbilityCatalog.PrimaryId))
                         : 0.0f;
                     var knockback = (energyKnockback + magicKnockback) *
                         PvpBalanceConfig.DisplacementMultiplier;

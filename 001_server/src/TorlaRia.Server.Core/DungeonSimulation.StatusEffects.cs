@@ -61,7 +61,7 @@ public sealed partial class DungeonSimulation
             {
                 if (_dungeonKind == DungeonKind.Pvp)
                 {
-                    var trailDamage = RuneCrafting.Scale(RuneLevelOneConfig.EmberTrailDamageOverTime, player.SocketPotency(5));
+                    var trailDamage = RuneCrafting.Scale(RuneLevelOneConfig.EmberTrailDamageOverTime, player.SocketPotency(AbilityCatalog.FlameDashId));
                     foreach (var enemy in _players.Values)
                     {
                         if (!enemy.IsAlive || enemy.Team == player.Team)
@@ -108,7 +108,7 @@ public sealed partial class DungeonSimulation
                         PlayerEntityId(player.PeerId),
                         player.PeerId,
                         serverTick,
-                        RuneCrafting.Scale(RuneLevelOneConfig.EmberTrailDamageOverTime, player.SocketPotency(5)));
+                        RuneCrafting.Scale(RuneLevelOneConfig.EmberTrailDamageOverTime, player.SocketPotency(AbilityCatalog.FlameDashId)));
                 }
 
                 if (_dungeonKind != DungeonKind.Pvp)
@@ -157,7 +157,7 @@ public sealed partial class DungeonSimulation
                 var pushDirection = player.Position - before;
                 if (pushDirection.LengthSquared > 0.0001f)
                 {
-                    var pushPotency = player.SocketPotency(5);
+                    var pushPotency = player.SocketPotency(AbilityCatalog.FlameDashId);
                     ApplyRadialImpulse(
                         player.Position,
                         RuneCrafting.ScaleLength(RuneLevelOneConfig.TempestDashPushRadius, pushPotency),
@@ -198,7 +198,7 @@ public sealed partial class DungeonSimulation
                             continue;
                         }
 
-                        target.ApplyVulnerability(player.PeerId, serverTick, player.SocketPotency(5), RuneLevelOneConfig.RiftVulnerabilityTicks);
+                        target.ApplyVulnerability(player.PeerId, serverTick, player.SocketPotency(AbilityCatalog.FlameDashId), RuneLevelOneConfig.RiftVulnerabilityTicks);
                     }
                 }
 
@@ -217,7 +217,7 @@ public sealed partial class DungeonSimulation
                         continue;
                     }
 
-                    creature.ApplyVulnerability(player.PeerId, serverTick, player.SocketPotency(5), RuneLevelOneConfig.RiftVulnerabilityTicks);
+                    creature.ApplyVulnerability(player.PeerId, serverTick, player.SocketPotency(AbilityCatalog.FlameDashId), RuneLevelOneConfig.RiftVulnerabilityTicks);
                 }
             }
 
@@ -458,7 +458,7 @@ public sealed partial class DungeonSimulation
     }
 
     private static TimedRunePayload CreateContagionSeed(PlayerState source, uint sourceEntityId, uint tick) =>
-        new TimedRunePayload(RuneEffectKind.ContagionBurn, tick + RuneLevelOneConfig.ContagionSeedDurationTicks, tick + FireNovaAbilityConfig.DamageOverTimeTickIntervalTicks, RuneCrafting.Scale(RuneLevelOneConfig.ContagionSeedDamagePerTick, source.SocketPotency(1)), sourceEntityId, source.PeerId, 1f);
+        new TimedRunePayload(RuneEffectKind.ContagionBurn, tick + RuneLevelOneConfig.ContagionSeedDurationTicks, tick + FireNovaAbilityConfig.DamageOverTimeTickIntervalTicks, RuneCrafting.Scale(RuneLevelOneConfig.ContagionSeedDamagePerTick, source.SocketPotency(AbilityCatalog.PrimaryId)), sourceEntityId, source.PeerId, 1f);
 
     private void SpreadContagion(CreatureState struck, PlayerState source, uint serverTick, TimedRunePayload payload)
     {
@@ -479,7 +479,7 @@ public sealed partial class DungeonSimulation
         foreach (var next in nextTarget!)
         {
             next!.ReceiveContagion(payload, source.PeerId);
-            var damage = RuneCrafting.Scale(RuneLevelOneConfig.ContagionInfectionDamage, source.SocketPotency(1));
+            var damage = RuneCrafting.Scale(RuneLevelOneConfig.ContagionInfectionDamage, source.SocketPotency(AbilityCatalog.PrimaryId));
             DamageCreature(
                 next!,
                 struck.EntityId,
@@ -514,7 +514,7 @@ public sealed partial class DungeonSimulation
             .ToArray())
         {
             next.ReceiveContagion(payload, source.PeerId);
-            var damage = RuneCrafting.Scale(RuneLevelOneConfig.ContagionInfectionDamage, source.SocketPotency(1));
+            var damage = RuneCrafting.Scale(RuneLevelOneConfig.ContagionInfectionDamage, source.SocketPotency(AbilityCatalog.PrimaryId));
             DamagePlayer(next, PlayerEntityId(struck.PeerId), damage, serverTick, 1, DamageKind.Normal, source.PeerId,
                 new MagicDamageRequest(damage, MagicDamageCategory.Combo, MagicChained: true), true);
             EmitRuneEffect(source, 1, payload.Kind, PlayerEntityId(struck.PeerId), PlayerEntityId(next.PeerId), struck.Position, next.Position, serverTick, 0, payload.EndsAtTick - serverTick);

@@ -129,12 +129,12 @@ public sealed partial class DungeonSimulation
                     serverTick,
                     MagicDamageCategory.Normal,
                     true,
-                    player.HasRune(RuneKind.FrostBolt) ? RuneCrafting.ScaleTicks(RuneLevelOneConfig.FrostBoltSlowTicks, player.SocketPotency(1)) : 0,
+                    player.HasRune(RuneKind.FrostBolt) ? RuneCrafting.ScaleTicks(RuneLevelOneConfig.FrostBoltSlowTicks, player.SocketPotency(AbilityCatalog.PrimaryId)) : 0,
                     false,
                     player.HasRune(RuneKind.PiercingSpark) ? RuneLevelOneConfig.PiercingSparkExtraTargets : 0,
                     0,
                     0f,
-                    player.HasRune(RuneKind.SeekerBolt) ? player.SocketPotency(1) : 0f);
+                    player.HasRune(RuneKind.SeekerBolt) ? player.SocketPotency(AbilityCatalog.PrimaryId) : 0f);
                 if (!CatchUpPrimaryProjectile(primaryProjectile, player, command.ViewServerTick, serverTick, rewindTicks))
                 {
                     _projectiles.Add(spawnedEntityId, primaryProjectile);
@@ -147,7 +147,7 @@ public sealed partial class DungeonSimulation
                 player.ShieldPulseWardActive = player.HasRune(RuneKind.PulseWard);
                 player.ShieldBulwarkActive = player.HasRune(RuneKind.Bulwark);
                 player.ShieldFromAlly = false;
-                var shieldPotency = player.SocketPotency(2);
+                var shieldPotency = player.SocketPotency(AbilityCatalog.ShieldId);
                 player.ShieldEndsAtTick = serverTick +
                     (player.ShieldRuneActive || player.ShieldBulwarkActive
                         ? RuneCrafting.ScaleTicks(RuneLevelOneConfig.AegisDurationTicks, shieldPotency)
@@ -188,7 +188,7 @@ public sealed partial class DungeonSimulation
             case AbilityCatalog.FireNovaId:
                 clientTarget = ClipGroundTarget(castOrigin, command.TargetPosition, direction);
                 spawnedEntityId = NextAbilityEntityId();
-                _groundAreas.Add(spawnedEntityId, new GroundAreaState(spawnedEntityId, player.PeerId, clientTarget, serverTick, serverTick + FireNovaAbilityConfig.TelegraphTicks, player.HasRune(RuneKind.IceNova), player.HasRune(RuneKind.VolcanicNova), player.HasRune(RuneKind.SparkNova), player.HasRune(RuneKind.ChainNova), player.HasRune(RuneKind.VortexNova), player.SocketPotency(3)));
+                _groundAreas.Add(spawnedEntityId, new GroundAreaState(spawnedEntityId, player.PeerId, clientTarget, serverTick, serverTick + FireNovaAbilityConfig.TelegraphTicks, player.HasRune(RuneKind.IceNova), player.HasRune(RuneKind.VolcanicNova), player.HasRune(RuneKind.SparkNova), player.HasRune(RuneKind.ChainNova), player.HasRune(RuneKind.VortexNova), player.SocketPotency(AbilityCatalog.FireNovaId)));
                 _groundAreaOrderDirty = true;
                 origin = clientTarget;
                 break;
@@ -214,7 +214,7 @@ public sealed partial class DungeonSimulation
                 player.UltimateHunterActive = player.HasRune(RuneKind.HunterStar);
                 if (player.HasRune(RuneKind.Inferno))
                 {
-                    player.UltimateEndsAtTick = serverTick + RuneCrafting.ScaleTicks(RuneLevelOneConfig.InfernoDurationTicks, player.SocketPotency(4));
+                    player.UltimateEndsAtTick = serverTick + RuneCrafting.ScaleTicks(RuneLevelOneConfig.InfernoDurationTicks, player.SocketPotency(AbilityCatalog.InfernoVolleyId));
                     player.NextUltimateShotTick = serverTick;
                 }
                 var ultimateEffectiveTotalShots = player.HasRune(RuneKind.MeteorFall) ? RuneLevelOneConfig.MeteorFallShotCount : player.HasRune(RuneKind.SunLance) ? RuneLevelOneConfig.SunLanceShotCount : player.HasRune(RuneKind.Inferno) ? RuneLevelOneConfig.InfernoShotCount : InfernoVolleyAbilityConfig.ShotCount;

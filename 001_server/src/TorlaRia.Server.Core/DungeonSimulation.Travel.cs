@@ -554,7 +554,7 @@ private void ApplyHistoricalPrimaryHit(
     }
     if (owner?.HasRune(RuneKind.FrostBolt) == true)
     {
-        creature.SlowEndsAtTick = serverTick + RuneCrafting.ScaleTicks(RuneLevelOneConfig.FrostBoltSlowTicks, owner.SocketPotency(1));
+        creature.SlowEndsAtTick = serverTick + RuneCrafting.ScaleTicks(RuneLevelOneConfig.FrostBoltSlowTicks, owner.SocketPotency(AbilityCatalog.PrimaryId));
     }
     ApplyPrimaryCreaturePush(creature, projectile, owner, proximity);
 }
@@ -570,7 +570,7 @@ private void ApplyPrimaryCreaturePush(
     var push = PrimaryAbilityConfig.BaseProximityPushDistance * proximity;
     if (owner?.HasRune(RuneKind.Primary) == true)
     {
-        push += RuneCrafting.ScaleLength(RuneLevelOneConfig.PrimaryPushDistance, owner.SocketPotency(1));
+        push += RuneCrafting.ScaleLength(RuneLevelOneConfig.PrimaryPushDistance, owner.SocketPotency(AbilityCatalog.PrimaryId));
     }
     var resistance = IsFinalTargetBoss(creature.Slot.Archetype) ? PrimaryAbilityConfig.FinalBossPushMultiplier
         : creature.Rank == CreatureRank.Boss

@@ -66,7 +66,7 @@ public sealed partial class DungeonSimulation
 			{
 				int hardpointIndex = (int)(Mix32(player.UltimateSeed ^ shotIndex) % (uint)UltimateHardpoints.Length);
 				NetVector2 impactPosition = CurrentGeometry.FindNearestWalkable(targetPosition + UltimateHardpoints[hardpointIndex].Normalized() * InfernoVolleyAbilityConfig.MeteorScatterRadius, 21f);
-				float socketPotency = player.SocketPotency(4);
+				float socketPotency = player.SocketPotency(AbilityCatalog.InfernoVolleyId);
 				float impactRadius = (thousandHitRune ? RuneCrafting.ScaleLength(RuneLevelOneConfig.MeteorFallBlastRadius, socketPotency) : InfernoVolleyAbilityConfig.BlastRadius);
 				ushort damage = InfernoVolleyAbilityConfig.Damage;
 				if (thousandHitRune)
@@ -122,7 +122,7 @@ public sealed partial class DungeonSimulation
 	{
 		DungeonSimulation.PlayerState owner = _players.GetValueOrDefault(meteor.OwnerPeerId);
 		EmitRuneEffect(owner, (ushort)4, RuneEffectKind.Explosion, meteor.EntityId, 0u, meteor.Position, meteor.Position, serverTick, meteor.Radius);
-		float socketPotency = owner?.SocketPotency(4) ?? 1f;
+		float socketPotency = owner?.SocketPotency(AbilityCatalog.InfernoVolleyId) ?? 1f;
 		uint stunEndsAtTick = serverTick + InfernoVolleyAbilityConfig.StunTicks;
 		float coreRadius = meteor.Radius * InfernoVolleyAbilityConfig.MeteorCoreFraction;
 		ushort edgeDamage = (ushort)System.Math.Max(1f, System.MathF.Round((float)(int)meteor.Damage * InfernoVolleyAbilityConfig.BlastDamageMultiplier));
@@ -287,7 +287,7 @@ public sealed partial class DungeonSimulation
 			bool hitTarget = false;
 			CreatureState closestCreature = null;
 			float closestFraction = float.MaxValue;
-			float socketPotency = caster.SocketPotency(6);
+			float socketPotency = caster.SocketPotency(AbilityCatalog.ArcaneBeamId);
 			ushort pulseDamage = (rapidStacking ? ((ushort)(ArcaneBeamAbilityConfig.PulseDamage + (int)System.MathF.Round(caster.BeamRuneStacks / RuneLevelOneConfig.BeamStacksPerBonusDamage * socketPotency))) : (ArcaneBeamAbilityConfig.PulseDamage));
 			if (_dungeonKind == DungeonKind.Pvp)
 			{

@@ -35,7 +35,7 @@ public sealed partial class DungeonSimulation
                 RunTelegraphsResolved++;
                 break;
             case CreaturePendingAttack.BossRingSlam:
-                SpawnCreatureAreaEffect(EnvironmentalHazardKind.BossRingSlam, creature.Position, 300f, EffectiveSpecialDamage(creature, (ushort)LagHistoryFrameCount), serverTick, 54, 14, 0, creature.Slot.Archetype == CreatureArchetype.ThresholdWarden ? EclipseTempleContentCatalog.DoubleRingVisualId : (ushort)0);
+                SpawnCreatureAreaEffect(EnvironmentalHazardKind.BossRingSlam, creature.Position, 300f, EffectiveSpecialDamage(creature, LagHistoryFrameCount), serverTick, 54, 14, 0, creature.Slot.Archetype == CreatureArchetype.ThresholdWarden ? EclipseTempleContentCatalog.DoubleRingVisualId : (ushort)0);
                 RunTelegraphsResolved++;
                 break;
             case CreaturePendingAttack.TargetBossBlink:
@@ -206,8 +206,8 @@ public sealed partial class DungeonSimulation
                 creature.State = CreatureAiState.Chase;
                 creature.LineDashDirection = creature.PendingAttackDirection;
                 creature.LineDashHasHit = false;
-                creature.DashEndsAtTick = serverTick + (uint)(creature.Slot.Archetype == CreatureArchetype.ThresholdWarden ? ThresholdWardenConfig.DashDurationTicks : LagHistoryFrameCount);
-                creature.NextDashTick = serverTick + (uint)(creature.Slot.Archetype == CreatureArchetype.ThresholdWarden ? ThresholdWardenConfig.DashCooldownTicks : HunterDashCooldownTicks);
+                creature.DashEndsAtTick = serverTick + (creature.Slot.Archetype == CreatureArchetype.ThresholdWarden ? ThresholdWardenConfig.DashDurationTicks : LagHistoryFrameCount);
+                creature.NextDashTick = serverTick + (creature.Slot.Archetype == CreatureArchetype.ThresholdWarden ? ThresholdWardenConfig.DashCooldownTicks : HunterDashCooldownTicks);
                 creature.NextAttackTick = serverTick + creature.Definition.AttackCooldownTicks;
                 RunTelegraphsResolved++;
                 return;
@@ -259,7 +259,7 @@ public sealed partial class DungeonSimulation
         }
         _projectiles.Add(projectileEntityId, new ProjectileState(
             projectileEntityId,
-            (long)creature.EntityId,
+            creature.EntityId,
             false,
             creature.Position + direction * (creature.Radius + radius + 2),
             direction * speed,

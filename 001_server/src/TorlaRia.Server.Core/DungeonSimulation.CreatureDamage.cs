@@ -81,7 +81,7 @@ public sealed partial class DungeonSimulation
             if (startedContagionLocally && !killed)
             {
                 creature.ReceiveContagion(contagion, source.PeerId);
-                EmitRuneEffect(source, 1, contagion.Kind, sourceEntityId, creature.EntityId, creature.Position,
+                EmitRuneEffect(source, AbilityCatalog.PrimaryId, contagion.Kind, sourceEntityId, creature.EntityId, creature.Position,
                     creature.Position, serverTick, 0, contagion.EndsAtTick - serverTick);
             }
             SpreadContagion(creature, source, serverTick, contagion);

@@ -155,7 +155,7 @@ public sealed partial class DungeonSimulation
         int reduction = 0;
         for (int i = 0; i < completed; i++)
             reduction = System.Math.Max(reduction,
-                (int)_evolvingBlueprint.Stages[i].HealDropReductionSteps);
+                _evolvingBlueprint.Stages[i].HealDropReductionSteps);
         return reduction;
     }
 

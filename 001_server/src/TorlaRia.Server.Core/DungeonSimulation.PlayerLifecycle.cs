@@ -76,7 +76,7 @@ public sealed partial class DungeonSimulation
             {
                 player.ReceiveContagion(contagion, source.PeerId);
                 EmitRuneEffect(
-                    source, 1, contagion.Kind, sourceEntityId, PlayerEntityId(player.PeerId), player.Position,
+                    source, AbilityCatalog.PrimaryId, contagion.Kind, sourceEntityId, PlayerEntityId(player.PeerId), player.Position,
                     player.Position, serverTick, 0, contagion.EndsAtTick - serverTick);
             }
             SpreadPvpContagion(player, source, serverTick, contagion);
@@ -360,7 +360,7 @@ public sealed partial class DungeonSimulation
         }
         Phase = _players.Count > 0 ? nextPhase : DungeonRunPhase.Town;
         _runPartySize = Phase == DungeonRunPhase.Active ? Math.Clamp(_players.Count, 1, ProtocolConstants.MaxPartyMembers) : 1;
-        _emptySinceTick = (uint)(_players.Count == 0 ? serverTick : 0);
+        _emptySinceTick = _players.Count == 0 ? serverTick : 0;
         _hasEmptySinceTick = _players.Count == 0;
     }
 

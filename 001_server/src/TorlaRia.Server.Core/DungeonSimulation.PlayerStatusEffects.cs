@@ -77,7 +77,7 @@ public sealed partial class DungeonSimulation
             if (!target.IsEmpty && source.Kind == target.Kind && source.Level == target.Level &&
                 source.SecondaryKind == target.SecondaryKind)
             {
-                var moved = Math.Min((int)source.Count, byte.MaxValue - target.Count);
+                var moved = Math.Min(source.Count, byte.MaxValue - target.Count);
                 if (moved == 0) return false;
                 _runeBag[targetSlot] = target with { Count = (byte)(target.Count + moved) };
                 _runeBag[sourceSlot] = source.Count == moved ? default : source with { Count = (byte)(source.Count - moved) };

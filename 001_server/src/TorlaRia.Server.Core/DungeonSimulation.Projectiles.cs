@@ -453,7 +453,7 @@ public sealed partial class DungeonSimulation
                     {
                         targetPlayer.Impulse = ImpulseField.Clamp(pull * projectile.PullSpeed);
                         targetPlayer.PulledUntilTick = serverTick +
-                            (IsFinalTargetBoss(caster.Slot.Archetype) ? EclipseTempleBossConfig.PullTicks : (uint)21);
+                            (IsFinalTargetBoss(caster.Slot.Archetype) ? EclipseTempleBossConfig.PullTicks : 21);
                         RunTelegraphsHit++;
                     }
                 }

@@ -322,7 +322,7 @@ public sealed partial class DungeonSimulation
                 var potency = area.Potency;
                 var radius = NovaRadius(area);
                 var initialDamage = NovaInitialDamage(area);
-                EmitRuneEffect(_players.GetValueOrDefault(area.OwnerPeerId), 3, area.IsVortexRune ? RuneEffectKind.Pull : RuneEffectKind.Explosion, area.EntityId, 0, area.Position, area.Position, serverTick, radius);
+                EmitRuneEffect(_players.GetValueOrDefault(area.OwnerPeerId), AbilityCatalog.FireNovaId, area.IsVortexRune ? RuneEffectKind.Pull : RuneEffectKind.Explosion, area.EntityId, 0, area.Position, area.Position, serverTick, radius);
                 if (_dungeonKind == DungeonKind.Pvp)
                 {
                     var owner = _players.GetValueOrDefault(area.OwnerPeerId);
@@ -372,7 +372,7 @@ public sealed partial class DungeonSimulation
                         if (MathF.Abs(pvpImpulsePerTick) > 0.01f && delta.LengthSquared > 0.01f)
                         {
                             target.Impulse += delta.Normalized() * pvpImpulsePerTick * PvpBalanceConfig.DisplacementMultiplier * RuneLevelOneConfig.PushSpeedPerPixel;
-                            target.PulledUntilTick = serverTick + (uint)(_dungeonKind == DungeonKind.Pvp ? (uint)Math.Max(1f, MathF.Round(18 * PvpBalanceConfig.ControlDurationMultiplier)) : 18);
+                            target.PulledUntilTick = serverTick + (_dungeonKind == DungeonKind.Pvp ? (uint)Math.Max(1f, MathF.Round(18 * PvpBalanceConfig.ControlDurationMultiplier)) : 18);
                         }
                     }
 
@@ -494,7 +494,7 @@ public sealed partial class DungeonSimulation
                     MagicDamageCategory.Combo,
                     MagicChained: true),
                 true);
-            EmitRuneEffect(source, 1, payload.Kind, struck.EntityId, next!.EntityId, struck.Position, next.Position, serverTick, 0, payload.EndsAtTick - serverTick);
+            EmitRuneEffect(source, AbilityCatalog.PrimaryId, payload.Kind, struck.EntityId, next!.EntityId, struck.Position, next.Position, serverTick, 0, payload.EndsAtTick - serverTick);
         }
     }
 
@@ -517,7 +517,7 @@ public sealed partial class DungeonSimulation
             var damage = RuneCrafting.Scale(RuneLevelOneConfig.ContagionInfectionDamage, source.SocketPotency(AbilityCatalog.PrimaryId));
             DamagePlayer(next, PlayerEntityId(struck.PeerId), damage, serverTick, 1, DamageKind.Normal, source.PeerId,
                 new MagicDamageRequest(damage, MagicDamageCategory.Combo, MagicChained: true), true);
-            EmitRuneEffect(source, 1, payload.Kind, PlayerEntityId(struck.PeerId), PlayerEntityId(next.PeerId), struck.Position, next.Position, serverTick, 0, payload.EndsAtTick - serverTick);
+            EmitRuneEffect(source, AbilityCatalog.PrimaryId, payload.Kind, PlayerEntityId(struck.PeerId), PlayerEntityId(next.PeerId), struck.Position, next.Position, serverTick, 0, payload.EndsAtTick - serverTick);
         }
     }
 
@@ -554,7 +554,7 @@ public sealed partial class DungeonSimulation
                     MagicDamageCategory.Combo,
                     MagicAreaOfEffect: true,
                     MagicChained: true));
-            EmitRuneEffect(sourcePeerId, 3, RuneEffectKind.ChainNova, area.EntityId, target.EntityId, area.Position, target.Position, serverTick);
+            EmitRuneEffect(sourcePeerId, AbilityCatalog.FireNovaId, RuneEffectKind.ChainNova, area.EntityId, target.EntityId, area.Position, target.Position, serverTick);
         }
     }
 

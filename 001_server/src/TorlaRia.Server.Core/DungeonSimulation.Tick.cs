@@ -219,7 +219,7 @@ public sealed partial class DungeonSimulation
                 }
                 var ultimateEffectiveTotalShots = player.HasRune(RuneKind.MeteorFall) ? RuneLevelOneConfig.MeteorFallShotCount : player.HasRune(RuneKind.SunLance) ? RuneLevelOneConfig.SunLanceShotCount : player.HasRune(RuneKind.Inferno) ? RuneLevelOneConfig.InfernoShotCount : InfernoVolleyAbilityConfig.ShotCount;
                 var ultimateEffectiveFireIntervalTicks = player.HasRune(RuneKind.MeteorFall) ? RuneLevelOneConfig.MeteorFallShotIntervalTicks : player.HasRune(RuneKind.SunLance) ? 60u : player.HasRune(RuneKind.Inferno) ? RuneLevelOneConfig.InfernoShotIntervalTicks : InfernoVolleyAbilityConfig.ShotIntervalTicks;
-                var ultimateEffectiveDurationTicks = (uint)((ultimateEffectiveTotalShots - 1u) * ultimateEffectiveFireIntervalTicks) + 1u;
+                var ultimateEffectiveDurationTicks = (ultimateEffectiveTotalShots - 1u) * ultimateEffectiveFireIntervalTicks + 1u;
                 var ultimateShotsEnd = serverTick + ultimateEffectiveDurationTicks;
                 if (IsAtOrAfter(ultimateShotsEnd, player.UltimateEndsAtTick))
                 {

@@ -13,7 +13,7 @@ public sealed partial class DungeonSimulation
 		foreach (DungeonSimulation.PlayerState target in System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Take(System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(_players.Values, (DungeonSimulation.PlayerState value) => value.IsAlive && value.Team != owner.Team && (value.Position - area.Position).LengthSquared <= (areaRadius + 21f) * (areaRadius + 21f)), (DungeonSimulation.PlayerState value) => (value.Position - area.Position).LengthSquared), (DungeonSimulation.PlayerState value) => value.PeerId), RuneLevelOneConfig.ChainNovaExtraTargets)))
 		{
 			DamagePlayer(target, area.EntityId, damage, serverTick, 3, DamageKind.Normal, owner.PeerId, new TorlaRia.Shared.Gameplay.MagicDamageRequest(damage, TorlaRia.Shared.Gameplay.MagicDamageCategory.DamageOverTime, true, true, false));
-			EmitRuneEffect(owner, (ushort)3, RuneEffectKind.Push, area.EntityId, PlayerEntityId(target.PeerId), area.Position, target.Position, serverTick);
+			EmitRuneEffect(owner, AbilityCatalog.FireNovaId, RuneEffectKind.Push, area.EntityId, PlayerEntityId(target.PeerId), area.Position, target.Position, serverTick);
 		}
 	}
 
@@ -36,8 +36,8 @@ public sealed partial class DungeonSimulation
 			bool hunterCritical = player.HasRune(RuneKind.HunterStar);
 			bool thousandHitRune = player.HasRune(RuneKind.MeteorFall);
 			bool intenseCombustion = player.HasRune(RuneKind.EmberStorm);
-			byte shotCount = (byte)(thousandHitRune ? RuneLevelOneConfig.MeteorFallShotCount : (empoweredMeteor ? RuneLevelOneConfig.SunLanceShotCount : (usesThreadedPath ? RuneLevelOneConfig.InfernoShotCount : InfernoVolleyAbilityConfig.ShotCount)));
-			uint interval = (uint)(thousandHitRune ? RuneLevelOneConfig.MeteorFallShotIntervalTicks : (empoweredMeteor ? 60 : (usesThreadedPath ? RuneLevelOneConfig.InfernoShotIntervalTicks : InfernoVolleyAbilityConfig.ShotIntervalTicks)));
+			byte shotCount = thousandHitRune ? RuneLevelOneConfig.MeteorFallShotCount : (empoweredMeteor ? RuneLevelOneConfig.SunLanceShotCount : (usesThreadedPath ? RuneLevelOneConfig.InfernoShotCount : InfernoVolleyAbilityConfig.ShotCount));
+			uint interval = thousandHitRune ? RuneLevelOneConfig.MeteorFallShotIntervalTicks : (empoweredMeteor ? 60 : (usesThreadedPath ? RuneLevelOneConfig.InfernoShotIntervalTicks : InfernoVolleyAbilityConfig.ShotIntervalTicks));
 			if (player.UltimateShotsFired >= shotCount || !IsAtOrAfter(serverTick, player.NextUltimateShotTick))
 			{
 				continue;
@@ -83,12 +83,12 @@ public sealed partial class DungeonSimulation
 				}
 				if (hunterCritical)
 				{
-					damage = (ushort)System.MathF.Round(damage * (1f + (float)player.HunterCriticalStacks * RuneLevelOneConfig.HunterDamagePerStackMultiplier * socketPotency));
+					damage = (ushort)System.MathF.Round(damage * (1f + player.HunterCriticalStacks * RuneLevelOneConfig.HunterDamagePerStackMultiplier * socketPotency));
 				}
 				uint meteorId = NextAbilityEntityId();
 				_meteorStrikes.Add(meteorId, new DungeonSimulation.MeteorStrikeState(meteorId, player.PeerId, impactPosition, impactRadius, damage, thousandHitRune ? (ushort)222 : (empoweredMeteor ? (ushort)211 : (usesThreadedPath ? (ushort)205 : (hunterCritical ? (ushort)217 : (intenseCombustion ? (ushort)229 : AbilityCatalog.InfernoVolley.VisualId)))), serverTick, serverTick + InfernoVolleyAbilityConfig.MeteorFallTicks, player.HasRune(RuneKind.Inferno), hunterCritical ? ((int)System.MathF.Round(RuneLevelOneConfig.HunterCriticalChanceBonus * socketPotency)) : 0));
 				_entityRunes[meteorId] = player.Socket(4);
-				EmitRuneEffect(player, (ushort)4, RuneEffectKind.Cast, PlayerEntityId(player.PeerId), meteorId, player.Position, impactPosition, serverTick, impactRadius, InfernoVolleyAbilityConfig.MeteorFallTicks);
+				EmitRuneEffect(player, AbilityCatalog.InfernoVolleyId, RuneEffectKind.Cast, PlayerEntityId(player.PeerId), meteorId, player.Position, impactPosition, serverTick, impactRadius, InfernoVolleyAbilityConfig.MeteorFallTicks);
 			}
 		}
 	}
@@ -121,11 +121,11 @@ public sealed partial class DungeonSimulation
 	private void ApplyUltimateBlast(DungeonSimulation.MeteorStrikeState meteor, uint serverTick)
 	{
 		DungeonSimulation.PlayerState owner = _players.GetValueOrDefault(meteor.OwnerPeerId);
-		EmitRuneEffect(owner, (ushort)4, RuneEffectKind.Explosion, meteor.EntityId, 0u, meteor.Position, meteor.Position, serverTick, meteor.Radius);
+		EmitRuneEffect(owner, AbilityCatalog.InfernoVolleyId, RuneEffectKind.Explosion, meteor.EntityId, 0u, meteor.Position, meteor.Position, serverTick, meteor.Radius);
 		float socketPotency = owner?.SocketPotency(AbilityCatalog.InfernoVolleyId) ?? 1f;
 		uint stunEndsAtTick = serverTick + InfernoVolleyAbilityConfig.StunTicks;
 		float coreRadius = meteor.Radius * InfernoVolleyAbilityConfig.MeteorCoreFraction;
-		ushort edgeDamage = (ushort)System.Math.Max(1f, System.MathF.Round((float)(int)meteor.Damage * InfernoVolleyAbilityConfig.BlastDamageMultiplier));
+		ushort edgeDamage = (ushort)System.Math.Max(1f, System.MathF.Round(meteor.Damage * InfernoVolleyAbilityConfig.BlastDamageMultiplier));
 		if (_dungeonKind == DungeonKind.Pvp && owner != null)
 		{
 			foreach (DungeonSimulation.PlayerState target in _players.Values.OrderBy((DungeonSimulation.PlayerState value) => value.PeerId))
@@ -303,9 +303,9 @@ public sealed partial class DungeonSimulation
 					NetVector2 branchEnd = ClippedBeamEnd(beam.Position, directions[j]);
 					if (j > 0)
 					{
-						EmitRuneEffect(caster, (ushort)6, RuneEffectKind.PrismBranch, beam.EntityId, 0u, beam.Position, branchEnd, serverTick, ArcaneBeamAbilityConfig.Radius);
+						EmitRuneEffect(caster, AbilityCatalog.ArcaneBeamId, RuneEffectKind.PrismBranch, beam.EntityId, 0u, beam.Position, branchEnd, serverTick, ArcaneBeamAbilityConfig.Radius);
 					}
-					ushort branchDamage = ((j == 0) ? pulseDamage : RuneCrafting.Scale((int)System.MathF.Round((float)(int)pulseDamage * RuneLevelOneConfig.TridentProngDamageMultiplier), socketPotency));
+					ushort branchDamage = ((j == 0) ? pulseDamage : RuneCrafting.Scale((int)System.MathF.Round(pulseDamage * RuneLevelOneConfig.TridentProngDamageMultiplier), socketPotency));
 					foreach (DungeonSimulation.PlayerState target in _players.Values.OrderBy((DungeonSimulation.PlayerState value) => (value.Position - beam.Position).LengthSquared).ThenBy((DungeonSimulation.PlayerState value) => value.PeerId))
 					{
 						if (target.IsAlive && target.Team != caster.Team && IsAtOrAfter(serverTick, target.InvulnerableUntilTick) && TorlaRia.Shared.Gameplay.GridCollision.SegmentHitsCircle(beam.Position, branchEnd, target.Position, 29f, out hitFraction))
@@ -332,7 +332,7 @@ public sealed partial class DungeonSimulation
 						caster.SiphonPulses = 0;
 						if (caster.Health < caster.MaxHealthValue)
 						{
-							EmitRuneEffect(caster, (ushort)6, RuneEffectKind.HealReturn, beam.EntityId, PlayerEntityId(caster.PeerId), beam.Position + beam.Direction * beam.Extent, caster.Position, serverTick);
+							EmitRuneEffect(caster, AbilityCatalog.ArcaneBeamId, RuneEffectKind.HealReturn, beam.EntityId, PlayerEntityId(caster.PeerId), beam.Position + beam.Direction * beam.Extent, caster.Position, serverTick);
 						}
 						HealPlayer(caster, RuneCrafting.Scale(RuneLevelOneConfig.SiphonBeamHeal, socketPotency));
 					}
@@ -400,7 +400,7 @@ public sealed partial class DungeonSimulation
 			}
 			if (caster.HasRune(RuneKind.TridentBeam))
 			{
-				ushort branchDamage = RuneCrafting.Scale((int)System.MathF.Round((float)(int)pulseDamage * RuneLevelOneConfig.TridentProngDamageMultiplier), socketPotency);
+				ushort branchDamage = RuneCrafting.Scale((int)System.MathF.Round(pulseDamage * RuneLevelOneConfig.TridentProngDamageMultiplier), socketPotency);
 				if ((beamEnd - beam.Position).Length > 1f)
 				{
 					for (int side = 0; side < 2; side++)
@@ -410,7 +410,7 @@ public sealed partial class DungeonSimulation
 						float sin = System.MathF.Sin(angle);
 						NetVector2 branchDirection = new NetVector2(beam.Direction.X * cos - beam.Direction.Y * sin, beam.Direction.X * sin + beam.Direction.Y * cos);
 						NetVector2 branchEnd = ClippedBeamEnd(beam.Position, branchDirection);
-						EmitRuneEffect(caster, (ushort)6, RuneEffectKind.PrismBranch, beam.EntityId, 0u, beam.Position, branchEnd, serverTick, ArcaneBeamAbilityConfig.Radius);
+						EmitRuneEffect(caster, AbilityCatalog.ArcaneBeamId, RuneEffectKind.PrismBranch, beam.EntityId, 0u, beam.Position, branchEnd, serverTick, ArcaneBeamAbilityConfig.Radius);
 						EnsureCreatureSpatialIndex();
 						_creatureSpatial.QuerySweptSegment(beam.Position, branchEnd, ArcaneBeamAbilityConfig.Radius, _creatureSpatialCandidates);
 						foreach (uint branchCandidateId in _creatureSpatialCandidates)
@@ -442,7 +442,7 @@ public sealed partial class DungeonSimulation
 					caster.SiphonPulses = 0;
 					if (caster.Health < caster.MaxHealthValue)
 					{
-						EmitRuneEffect(caster, (ushort)6, RuneEffectKind.HealReturn, beam.EntityId, PlayerEntityId(caster.PeerId), closestCreature?.Position ?? beam.Position, caster.Position, serverTick);
+						EmitRuneEffect(caster, AbilityCatalog.ArcaneBeamId, RuneEffectKind.HealReturn, beam.EntityId, PlayerEntityId(caster.PeerId), closestCreature?.Position ?? beam.Position, caster.Position, serverTick);
 					}
 					HealPlayer(caster, RuneCrafting.Scale(RuneLevelOneConfig.SiphonBeamHeal, socketPotency));
 				}

@@ -43,7 +43,7 @@ public static class RuneDropPolicy
     public static ushort FinalRuneChanceTenths(int targetIndex, IReadOnlyList<ushort> weights, IReadOnlyList<ushort> chances)
     {
         if (targetIndex < 0 || targetIndex >= weights.Count || weights[targetIndex] == 0) return 0;
-        var totalWeight = weights.Sum(value => (int)value);
+        var totalWeight = weights.Sum(value => value);
         var state = new double[weights.Count + 1];
         state[weights.Count] = 1.0;
         foreach (var chance in chances)

@@ -716,10 +716,10 @@ public static partial class PacketCodec
             BinaryPrimitives.WriteUInt16LittleEndian(span[offset..], player.MaxHealth);
             offset += 2;
             BinaryPrimitives.WriteUInt16LittleEndian(
-                span[offset..], checked((ushort)player.Mana));
+                span[offset..], checked(player.Mana));
             offset += 2;
             BinaryPrimitives.WriteUInt16LittleEndian(
-                span[offset..], checked((ushort)player.MaxMana));
+                span[offset..], checked(player.MaxMana));
             offset += 2;
             span[offset++] = player.IsAlive ? (byte)1 : (byte)0;
             BinaryPrimitives.WriteUInt16LittleEndian(span[offset..], RemainingTicks(snapshot.ServerTick, player.RespawnAtTick));

@@ -36,7 +36,7 @@ public sealed class NetworkRenderClock
         : 0;
 
     public uint EstimatedServerTickSequence => _hasObservation
-        ? unchecked((uint)(_latestTick + (uint)Math.Floor(Math.Max(0, Time.GetTicksMsec() / 1000.0 - _latestArrivalSeconds) * TickRate)))
+        ? unchecked(_latestTick + (uint)Math.Floor(Math.Max(0, Time.GetTicksMsec() / 1000.0 - _latestArrivalSeconds) * TickRate))
         : 0;
 
     public int DelayTicks => _delayTicks;

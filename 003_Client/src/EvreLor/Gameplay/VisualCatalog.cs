@@ -38,7 +38,7 @@ public static class VisualCatalog
         if (visualId == EclipseTempleContentCatalog.ThresholdWardenVisualId)
             return (kind switch { CreatureWindupKind.Basic => 24, CreatureWindupKind.Special => 36, _ => 30 }) / 60f;
         if (visualId == 6 || visualId == EclipseTempleContentCatalog.HollowSunSovereignVisualId)
-            return ((byte)kind == 0 ? EclipseTempleBossConfig.MeleeWindupTicks : EclipseTempleBossConfig.MinimumTelegraphTicks) / 60f;
+            return (kind == 0 ? EclipseTempleBossConfig.MeleeWindupTicks : EclipseTempleBossConfig.MinimumTelegraphTicks) / 60f;
         if (kind == CreatureWindupKind.Grapple) return 40f / 60f;
         if (kind == CreatureWindupKind.Special)
             return visualId switch

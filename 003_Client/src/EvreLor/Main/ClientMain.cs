@@ -539,7 +539,7 @@ public partial class ClientMain : Node, IAgentGameHost
                     ++_coopSequence,
                     CoopActionKind.CancelRevive,
                     _lastPartyState.PartyId,
-                    (uint)(_world?.DungeonState.RunId ?? 0),
+                    _world?.DungeonState.RunId ?? 0,
                     _activeReviveTarget));
             _activeReviveTarget = 0;
             GetViewport().SetInputAsHandled();
@@ -1689,7 +1689,7 @@ public partial class ClientMain : Node, IAgentGameHost
         writer.WriteString(
             "phase",
             (dungeon?.Phase ?? default(DungeonPhase)).ToString());
-        writer.WriteNumber("runId", (uint)(dungeon?.RunId ?? 0));
+        writer.WriteNumber("runId", dungeon?.RunId ?? 0);
         writer.WriteNumber("remaining", dungeon?.Remaining ?? 0);
         writer.WriteNumber("dormant", dungeon?.Dormant ?? 0);
         writer.WriteEndObject();

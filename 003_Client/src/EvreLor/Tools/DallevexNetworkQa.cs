@@ -947,7 +947,7 @@ public partial class DallevexNetworkQa : Node
                         }) + "\n");
                     if (_renderEffects && _runeCapturedKinds.Add(name))
                     {
-                        if (_recordRuneMotion && (effect.Kind is > (RuneEffectKind)0
+                        if (_recordRuneMotion && (effect.Kind is > 0
                                 and <= RuneEffectKind.ChainNova
                             || (_runeEmptyAir && effect.Kind == RuneEffectKind.Cast)))
                             CaptureRuneMotion(_runeCaseIndex, name);

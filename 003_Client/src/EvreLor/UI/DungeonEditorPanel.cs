@@ -762,7 +762,7 @@ public partial class DungeonEditorPanel : CanvasLayer
     }
 
     private Texture2D RuneTexture(RuneKind kind) =>
-        (byte)kind == 0 ? null
+        kind == 0 ? null
             : (byte)kind >= 13 ? VisualCatalog.TryLoadTexture(RuneDefinition.For(kind).VisualId)
             : _runeTextures[((byte)kind - 1) % RuneInventoryRules.AbilityCount + 1];
 
